@@ -1,0 +1,139 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+
+namespace ElreTro.Desktop.Views;
+
+public partial class ERechnungAnsicht : Window
+{
+    /// <summary>
+    /// FuncDataTemplate&lt;object&gt; matches any item. Each call builds a fresh control tree, and
+    /// all values come from bindings.
+    /// </summary>
+    public static readonly FuncDataTemplate<object> PruefungsMeldungVorlage =
+        new((_, _) => ErstellePruefungsMeldung());
+
+    public static readonly FuncDataTemplate<object> ZusammenfassungsZeileVorlage =
+        new((_, _) => ErstelleZusammenfassungsZeile());
+
+    public static readonly FuncDataTemplate<object> SeitenBildVorlage =
+        new((_, _) => ErstelleSeitenBild());
+
+    private static Control ErstellePruefungsMeldung()
+    {
+        var panel = new StackPanel
+        {
+            Margin = new Thickness(0, 2, 0, 2)
+        };
+
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions
+            {
+                new ColumnDefinition(new GridLength(26, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(1, GridUnitType.Star))
+            }
+        };
+        panel.Children.Add(grid);
+
+        var symbol = new TextBlock();
+        symbol.Bind(TextBlock.TextProperty, new Binding("Symbol"));
+        symbol.FontWeight = FontWeight.SemiBold;
+        grid.Children.Add(symbol);
+
+        var meldung = new TextBlock();
+        Grid.SetColumn(meldung, 1);
+        meldung.TextWrapping = TextWrapping.Wrap;
+
+        var code = new Run();
+        code.Bind(Run.TextProperty, new Binding("Code"));
+        code.FontWeight = FontWeight.SemiBold;
+        meldung.Inlines!.Add(code);
+
+        // A fixed separator keeps the code and message in one wrapping text flow.
+        meldung.Inlines.Add(new Run(": "));
+
+        var text = new Run();
+        text.Bind(Run.TextProperty, new Binding("Text"));
+        meldung.Inlines.Add(text);
+
+        grid.Children.Add(meldung);
+
+        var hinweis = new TextBlock();
+        hinweis.Classes.Add("Hinweis");
+        // The left margin equals the 26-pixel symbol column, so the raw output lines up under the
+        // message text.
+        hinweis.Margin = new Thickness(26, 0, 0, 0);
+        hinweis.Bind(TextBlock.TextProperty, new Binding("RohAusgabe"));
+        hinweis.FontFamily = new FontFamily("Cascadia Mono,Consolas,monospace");
+        hinweis.FontSize = 11;
+        hinweis.TextWrapping = TextWrapping.Wrap;
+        // Visibility follows HatRohAusgabe on the enclosing Window's DataContext, not on the item,
+        // so raw output is shown or hidden for all findings at once. Outside a Window the binding
+        // finds no source.
+        hinweis.Bind(IsVisibleProperty, new Binding("DataContext.HatRohAusgabe")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+            {
+                AncestorType = typeof(Window)
+            }
+        });
+        panel.Children.Add(hinweis);
+
+        return panel;
+    }
+
+    private static Control ErstelleZusammenfassungsZeile()
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions
+            {
+                new ColumnDefinition(new GridLength(22, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(1, GridUnitType.Star))
+            },
+            Margin = new Thickness(0, 1, 0, 1)
+        };
+
+        var symbol = new TextBlock();
+        symbol.Bind(TextBlock.TextProperty, new Binding("Symbol"));
+        // SymbolFarbe must provide a brush.
+        symbol.Bind(TextBlock.ForegroundProperty, new Binding("SymbolFarbe"));
+        symbol.FontWeight = FontWeight.Bold;
+        grid.Children.Add(symbol);
+
+        var text = new TextBlock();
+        Grid.SetColumn(text, 1);
+        text.Bind(TextBlock.TextProperty, new Binding("Text"));
+        text.TextWrapping = TextWrapping.Wrap;
+        // Schriftgewicht must provide a FontWeight.
+        text.Bind(TextBlock.FontWeightProperty, new Binding("Schriftgewicht"));
+        grid.Children.Add(text);
+
+        return grid;
+    }
+
+    private static Control ErstelleSeitenBild()
+    {
+        var rahmen = new Border
+        {
+            BorderBrush = new ImmutableSolidColorBrush(0xFFC9CED4),
+            BorderThickness = new Thickness(1),
+            Margin = new Thickness(0, 0, 0, 12),
+            BoxShadow = BoxShadows.Parse("0 2 10 0 #33000000")
+        };
+
+        var bild = new Image();
+        // A path-less binding uses the item itself as the image source, so page items must be
+        // images.
+        bild.Bind(Image.SourceProperty, new Binding());
+        bild.Stretch = Stretch.Uniform;
+        rahmen.Child = bild;
+
+        return rahmen;
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace ElreTro.Desktop.Views;
+
+public partial class HauptFenster : Window
+{
+}

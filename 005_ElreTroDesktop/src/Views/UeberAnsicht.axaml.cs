@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+
+namespace ElreTro.Desktop.Views;
+
+public partial class UeberAnsicht : UserControl
+{
+    /// <summary>
+    /// Bindings come from the Meldung data context set by the host, not here.
+    /// </summary>
+    public UeberAnsicht()
+    {
+        InitializeComponent();
+    }
+}
