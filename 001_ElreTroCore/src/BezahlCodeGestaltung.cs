@@ -1,15 +1,5 @@
 namespace ElreTro.Core;
 
-/// <summary>Wie der Bezahl-Code auf der Rechnung erscheint.</summary>
-public enum BezahlCodeDesign
-{
-    Kopfband,
-
-    Schlicht,
-
-    FertigAusgefuellt
-}
-
 /// <summary>
 ///     Die Darstellung des Bezahl-Codes: Design und Hinweistext.
 /// </summary>

@@ -14,6 +14,7 @@ public enum Belegart
     Rechnungskorrektur
 }
 
+/// <summary>Wie der Bezahl-Code auf der Rechnung erscheint.</summary>
 public enum BezahlCodeDesign
 {
     Kopfband,

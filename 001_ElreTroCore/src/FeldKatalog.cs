@@ -59,7 +59,7 @@ public static class FeldKatalog
 
     /// <summary>Die Pflichtfelder für das Zielformat.</summary>
     public static IReadOnlyList<FeldInfo> Pflichtfelder(ZugferdFormat format) =>
-        Felder.Where(f => f.Pflicht || (f.NurXRechnung && format != ZugferdFormat.Zugferd10)).ToList();
+        Felder.Where(f => f.Pflicht || (f.NurXRechnung && format != ZugferdFormat.ZugferdEn16931)).ToList();
 
     /// <summary>
     /// Case-insensitive lookup by key; returns null for an unknown key. If keys repeated, the first
