@@ -139,6 +139,85 @@ public partial class PruefFenster : Window
         };
     }
 
+    /// <summary>
+    /// Öffnet das Fenster für eine Prüfung: verbindet die Ereignisse der Prüfung, der Zeilenlisten,
+    /// der Leiste und des Fensters mit ihren Behandlungen.
+    /// </summary>
+    public PruefFenster(PruefViewModel vm) : this()
+    {
+        DataContext = vm;
+
+        Opened += (_, _) => LadeBeimOeffnen(vm);
+        Closing += (_, e) => BeimSchliessen(vm, e);
+        KeyDown += (_, e) => TasteGedrueckt(vm, e);
+        ContextRequested += (_, e) => ObjektMenueAnfordern(vm, e);
+
+        // Tunnel, so a held Ctrl+Enter is stopped before any button or text box acts on it again.
+        StrgEnterSperre sperre = new();
+        AddHandler(KeyDownEvent, (_, e) => StrgEnterGedrueckt(sperre, e), RoutingStrategies.Tunnel);
+        AddHandler(KeyUpEvent, (_, e) => StrgEnterLosgelassen(sperre, e), RoutingStrategies.Tunnel);
+        Deactivated += (_, _) => StrgEnterZuruecksetzen(sperre);
+
+        vm.Geschlossen += () => { ErlaubeSchliessen(); Close(); };
+        vm.NachbauGewuenscht += ZeigeNachbau;
+        vm.SeiteAngefordert += ScrolleSpaeterZuSeite;
+        vm.StelleAngefordert += ScrolleSpaeterZuStelle;
+        vm.AnsichtVoreinstellungGewaehlt += SpalteZuruecksetzen;
+        vm.ZelleGewuenscht += FokussiereFeld;
+        vm.LangtextGewuenscht += FokussiereLangtext;
+        vm.SeitenListe.CollectionChanged += (_, e) => BeimSeitenwechsel(e);
+        vm.PropertyChanged += (_, e) =>
+        {
+            BeimBearbeitenWechsel(vm, e);
+            BeimEditorWechsel(vm, e);
+            BeimAuswahlWechsel(vm, e);
+            BeimKopfleistenWechsel(vm, e);
+            BeimAnsichtWechsel(vm, e);
+        };
+
+        foreach (string name in Zeilenlisten)
+        {
+            ItemsControl liste = this.FindControl<ItemsControl>(name)!;
+            bool positionen = name is "Positionen" or "ZuschlagZeilen";
+            liste.Tapped += (_, e) => ZeileGetippt(vm, e);
+            liste.DoubleTapped += (_, e) => ZeileDoppeltGetippt(vm, e);
+            liste.PointerMoved += (_, e) => ZeileUeberfahren(vm, e);
+            liste.PointerExited += (_, _) => ZeileVerlassen(vm);
+            liste.ContextRequested += (_, e) =>
+            {
+                if (positionen) PositionsMenueAnfordern(vm, liste, e);
+                else FeldMenueAnfordern(vm, liste, e);
+            };
+        }
+
+        // The grip captures the pointer, so moves and the release reach the list while dragging.
+        ItemsControl zeilen = this.FindControl<ItemsControl>("Positionen")!;
+        zeilen.PointerPressed += (_, e) => GriffGedrueckt(vm, e);
+        zeilen.PointerMoved += (_, e) => ZeileGezogen(vm, zeilen, e);
+        zeilen.PointerReleased += (_, e) => ZeileLosgelassen(vm, zeilen, e);
+
+        this.FindControl<ListBox>("Miniaturen")!.Tapped += (_, e) => MiniaturGetippt(vm, e);
+
+        ItemsControl aufgaben = this.FindControl<ItemsControl>("Aufgaben")!;
+        aufgaben.PointerMoved += (_, e) => AntwortUeberfahren(vm, e);
+        aufgaben.PointerExited += (_, _) => AntwortVerlassen(vm);
+
+        // Tunnel: the scroller of the data would otherwise take the arrow keys for scrolling.
+        this.FindControl<Control>("DatenBereich")!
+            .AddHandler(KeyDownEvent, (_, e) => PfeilGedrueckt(vm, e), RoutingStrategies.Tunnel);
+
+        Control leiste = this.FindControl<Control>("LeisteUnten")!;
+        leiste.AddHandler(KeyDownEvent, (_, e) => LeistenTasteGedrueckt(vm, e), RoutingStrategies.Tunnel);
+        leiste.AddHandler(KeyUpEvent, (_, e) => LeistenTasteLosgelassen(e), RoutingStrategies.Tunnel);
+
+        Grid rechts = this.FindControl<Grid>("RechterBereich")!;
+        Control oben = this.FindControl<Control>("ObererBereich")!;
+        rechts.AddHandler(PointerPressedEvent, (_, e) => MerkeKlickOben(vm, oben, e.Source),
+            RoutingStrategies.Tunnel, handledEventsToo: true);
+        ScrollViewer band = this.FindControl<ScrollViewer>("ZuKlaerenBand")!;
+        rechts.SizeChanged += (_, e) => PasseBandAn(band, e);
+    }
+
     // Pfeiltasten bleiben Eingabefeldern, Auswahllisten, Reglern und Menues, in denen sie gedrueckt werden.
     private static bool GehoertDenPfeilen(object quelle)
     {
@@ -201,7 +280,7 @@ public partial class PruefFenster : Window
         editor?.BringIntoView();
     }
 
-    private void ZelleFokus(object? sender, Avalonia.Input.FocusChangedEventArgs e)
+    internal void ZelleFokus(object? sender, Avalonia.Input.FocusChangedEventArgs e)
     {
         if (sender is not TextBox { Name: { } name }) return;
         if (DataContext is PruefViewModel vm) vm.ZelleFokussiert(name);

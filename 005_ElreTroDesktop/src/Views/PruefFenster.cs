@@ -19,7 +19,7 @@ namespace ElreTro.Desktop.Views
         /// </summary>
         private const double MinZoom = 0.35;
         private const double MaxZoom = 8d;
-        private const double SeitenAbstand = 12d;
+        public const double SeitenAbstand = 12d;
         private const double Rand = 8d;
         private const double RechtsMindestens = 600d;
         internal const double InhaltMindestens = 1280d;
