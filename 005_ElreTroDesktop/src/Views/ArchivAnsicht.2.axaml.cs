@@ -26,19 +26,13 @@ public partial class ArchivAnsicht : UserControl
     /// <summary>
     /// Waagerechte Leiste mit Abstand 6 als Element-Panel.
     /// </summary>
-    internal static readonly FuncTemplate<Panel?> LeisteVorlage = new(() =>
+    public static readonly FuncTemplate<Panel?> LeisteVorlage = new(() =>
         new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 });
 
     /// <summary>
     /// Vorlage für eine Zeile des Archivs mit optionaler Meldung darunter.
     /// </summary>
     internal static readonly FuncDataTemplate<object> ArchivZeileVorlage = new((_, _) => ErstelleArchivZeile());
-
-    /// <inheritdoc />
-    public ArchivAnsicht()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private static Control ErstelleArchivZeile()
     {
