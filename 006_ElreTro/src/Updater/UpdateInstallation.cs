@@ -26,9 +26,9 @@ internal sealed class UpdateInstallation
 
     // Pruefung, Start des Setups und Ordnerschutz sind austauschbar, damit der Ablauf
     // ohne echtes Setup getestet werden kann.
-    internal Func<string, string?> SignaturPruefen { get; } = PruefeSignatur;
-    internal Func<string, string, int> SetupStarten { get; } = StarteSetup;
-    internal Action<string> OrdnerSchuetzen { get; } = Schuetze;
+    internal Func<string, string?> SignaturPruefen { get; init; } = PruefeSignatur;
+    internal Func<string, string, int> SetupStarten { get; init; } = StarteSetup;
+    internal Action<string> OrdnerSchuetzen { get; init; } = Schuetze;
 
     public UpdateInstallation(string programm, string basis)
     {
@@ -62,7 +62,7 @@ internal sealed class UpdateInstallation
         if (pruefe >= 0 && pruefe + 1 < args.Length)
         {
             string? fehler = SignaturBindung.PruefeDatei(args[pruefe + 1], Console.WriteLine);
-            Console.WriteLine(fehler ?? "Signatur in Ordnung: Muster Softwarehaus GmbH");
+            Console.WriteLine(fehler ?? $"Signatur in Ordnung: {SignaturBindung.Herausgeber}");
             return fehler == null ? 0 : 1;
         }
 
