@@ -34,6 +34,7 @@ public partial class ArchivAnsicht : UserControl
     /// </summary>
     internal static readonly FuncDataTemplate<object> ArchivZeileVorlage = new((_, _) => ErstelleArchivZeile());
 
+    /// <inheritdoc />
     private static Control ErstelleArchivZeile()
     {
         // Only column 1 is star-sized, so the file name gets whatever width the six fixed columns
