@@ -20,7 +20,9 @@ public enum BezahlCodeDesign
     Kopfband,
     Quer,
     Schlicht,
-    FertigAusgefuellt
+    FertigAusgefuellt,
+    /// <summary>Ohne Bezahl-Code.</summary>
+    Keiner
 }
 
 public enum Lastschriftart

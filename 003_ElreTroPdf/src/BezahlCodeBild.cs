@@ -32,9 +32,9 @@ public sealed class BezahlCodeBild
     /// <summary>Randlage einer Wahl – der erste ist zugleich der Vorschlag für die Seite.</summary>
     public IReadOnlyList<BezahlCodeForm> Formen(double groesse) => Gestaltung.Design switch
     {
-        BezahlCodeDesign.UeberQr => [BezahlCodeForm.Kopfband, BezahlCodeForm.Quer],
-        BezahlCodeDesign.QrDarunter => [BezahlCodeForm.Quer, BezahlCodeForm.Kopfband],
-        BezahlCodeDesign.Handy => [BezahlCodeForm.Handy],
+        BezahlCodeDesign.Kopfband => [BezahlCodeForm.Kopfband, BezahlCodeForm.Quer],
+        BezahlCodeDesign.Quer => [BezahlCodeForm.Quer, BezahlCodeForm.Kopfband],
+        BezahlCodeDesign.FertigAusgefuellt => [BezahlCodeForm.Handy],
         _ => SchlichtFormen(groesse),
     };
 

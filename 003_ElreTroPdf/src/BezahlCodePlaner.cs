@@ -27,7 +27,7 @@ public static class BezahlCodePlaner
     /// <summary>Der Code ohne Quiet-Zone.</summary>
     public static QrCode Code(string giroCodeText)
     {
-        var data = DataSegment.MakeSegment(DataSegmentMode.Byte, new ArraySegment<byte>(System.Text.Encoding.UTF8.GetBytes(giroCodeText)));
+        var data = DataSegment.MakeSegment(DataSegmentMode.Binary, new ArraySegment<byte>(System.Text.Encoding.UTF8.GetBytes(giroCodeText)));
         // Der GiroCode verlangt Fehlerkorrektur nach M.
         return QrCode.EncodeSegments(new List<DataSegment> { data }, QrCode.Ecc.Medium, 1, 13, false);
     }

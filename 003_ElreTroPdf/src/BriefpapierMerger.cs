@@ -293,10 +293,10 @@ public static class BriefpapierMerger
     /// </summary>
     static int Rang( BriefpapierZuordnung zuordnung ) => zuordnung switch
     {
-        BriefpapierZuordnung.Erste or BriefpapierZuordnung.Seitenbereich => 4,
-        BriefpapierZuordnung.Letzte => 3,
-        BriefpapierZuordnung.Folgeseiten => 2,
-        BriefpapierZuordnung.Alle => 1,
+        BriefpapierZuordnung.GenauDieseSeite or BriefpapierZuordnung.VonBis => 4,
+        BriefpapierZuordnung.LetzteSeite => 3,
+        BriefpapierZuordnung.AbDieserSeite => 2,
+        BriefpapierZuordnung.AlleSeiten => 1,
         _ => 0,
     };
 
@@ -312,7 +312,7 @@ public static class BriefpapierMerger
     {
         if ( modus == GrafikenEntfernen.Alle )
             return true;
-        if ( modus != GrafikenEntfernen.NurInBriefpapierzone || seite.Height <= 0 || seite.Width <= 0 )
+        if ( modus != GrafikenEntfernen.KopfUndFuss || seite.Height <= 0 || seite.Width <= 0 )
             return false;
         // The PDF y axis grows upward, so a graphic whose bottom edge lies at 75 % of the height
         // or above sits entirely in the top quarter. The 0.5 pt tolerance lets graphics lying

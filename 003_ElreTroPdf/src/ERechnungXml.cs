@@ -73,7 +73,7 @@ public static class ERechnungLeser
             AbsenderName = rg.Verkaeufer?.Name,
             AbsenderPlz = rg.Verkaeufer?.Plz,
             AbsenderOrt = rg.Verkaeufer?.Ort,
-            AbsenderUStIdNr = rg.VerkaeuferSteuerNummern.Where(r => r.Schema == "VA").Select(r => r.Nummer).FirstOrDefault(),
+            AbsenderUStIdNr = rg.VerkaeuferSteuerNummern.Where(r => r.Name == "VA").Select(r => r.Nummer).FirstOrDefault(),
             // Die erste IBAN des Belegs.
             AbsenderIban = rg.Ibans.Count > 0 ? rg.Ibans[0] : null,
             Lieferanschrift = Lieferanschrift(rg),

@@ -81,9 +81,9 @@ public sealed class EigeneXml : IERechnungXml
     {
         // When the payment method marks the invoice as paid, the prepaid amount is written even if
         // it is 0 and the due amount is 0. Otherwise the prepaid amount is written only if it is
-        // above 0. Example: BereitsGezahltGesamt 0 with Zahlungsart.Bezahlt gives (0, 0); with
+        // above 0. Example: BereitsGezahltGesamt 0 with Zahlungsart.BereitsBezahlt gives (0, 0); with
         // another payment method it gives (null, FaelligerBetrag).
-        var bereitsBezahlt = rechnung.Zahlungsart == Zahlungsart.Bezahlt;
+        var bereitsBezahlt = rechnung.Zahlungsart == Zahlungsart.BereitsBezahlt;
         return (bereitsBezahlt || rechnung.BereitsGezahltGesamt > 0
                     ? rechnung.BereitsGezahltGesamt
                     : null,
@@ -104,7 +104,7 @@ public sealed class EigeneXml : IERechnungXml
 
         // Every format except Zugferd, UBL included, gets the XRechnung guideline and the business
         // process.
-        var xrechnung = format != ZugferdFormat.Zugferd;
+        var xrechnung = format != ZugferdFormat.ZugferdEn16931;
 
         // The billing period is only carried when both LeistungVon and LeistungBis are set. With
         // only one end present, neither date is written.
@@ -305,7 +305,7 @@ public sealed class EigeneXml : IERechnungXml
 
         // Rechnungsart in die Bemerkung
         if (rechnung.Belegart == Belegart.Rechnung
-            && rechnung.Rechnungsart != Rechnungsart.Normal)
+            && rechnung.Rechnungsart != Rechnungsart.Rechnung)
             b.Bemerkungen.Insert(0, rechnung.BelegartName);
 
         // Bemerkung der Abschlagsrechnung
@@ -345,7 +345,7 @@ public sealed class EigeneXml : IERechnungXml
     internal static string? BefreiungsCode(Steuerkategorie kategorie) => kategorie switch
     {
         Steuerkategorie.ReverseCharge => "VATEX-EU-AE",
-        Steuerkategorie.Innergemeinschaftlich => "VATEX-EU-IC",
+        Steuerkategorie.InnergemeinschaftlicheLieferung => "VATEX-EU-IC",
         Steuerkategorie.Ausfuhr => "VATEX-EU-G",
         Steuerkategorie.NichtSteuerbar => "VATEX-EU-O",
         _ => null,
@@ -549,7 +549,7 @@ public sealed class EigeneXml : IERechnungXml
         var beleg = Abbilde(rechnung.FuerERechnung(), stammdaten, format);
         return format == ZugferdFormat.XRechnungUbl
             ? SchreibeUbl(beleg)
-            : SchreibeCii(beleg, format == ZugferdFormat.XRechnung);
+            : SchreibeCii(beleg, format == ZugferdFormat.XRechnungCii);
     }
 
     /// <inheritdoc />
@@ -1045,7 +1045,7 @@ public sealed class EigeneXml : IERechnungXml
                     Basis: Zahl(Kind(t, "BasisAmount")) ?? 0,
                     Betrag: Zahl(Kind(t, "CalculatedAmount")) ?? 0,
                     Befreiungsgrund: Text(Kind(t, "ExemptionReason")),
-                    HatBefreiungsCode: Kind(t, "ExemptionReasonCode") != null))
+                    MitBefreiungsCode: Kind(t, "ExemptionReasonCode") != null))
                 .ToList(),
             Positionen = Kinder(transaktion, "IncludedSupplyChainTradeLineItem")
                 .Select(l =>
@@ -1110,7 +1110,7 @@ public sealed class EigeneXml : IERechnungXml
         return typCode?.Trim() switch
         {
             "381" => Belegart.Gutschrift,
-            "384" => Belegart.Korrektur,
+            "384" => Belegart.Rechnungskorrektur,
             _ => creditNote ? Belegart.Gutschrift : Belegart.Rechnung,
         };
     }
@@ -1166,7 +1166,7 @@ public sealed class EigeneXml : IERechnungXml
                         Basis: Zahl(tax.Element(cbc + "TaxableAmount")) ?? 0,
                         Betrag: Zahl(tax.Element(cbc + "TaxAmount")) ?? 0,
                         Befreiungsgrund: Text(kategorie?.Element(cbc + "TaxExemptionReason")),
-                        HatBefreiungsCode: kategorie?.Element(cbc + "TaxExemptionReasonCode") != null);
+                        MitBefreiungsCode: kategorie?.Element(cbc + "TaxExemptionReasonCode") != null);
                 })
                 .ToList(),
             Positionen = (wurzel.Elements(cac + (gutschrift ? "CreditNoteLine" : "InvoiceLine")))

@@ -54,6 +54,27 @@ public static class SeitenRenderer
 			return RendereSeite(daten, seite, dpi);
 	}
 
+	/// <summary>Wie <see cref="RendereRoh(string, int, int)"/>, für eine PDF im Speicher.</summary>
+	internal static (byte[] Daten, int Breite, int Hoehe)? RendereRoh(byte[] pdf, int seite, int dpi)
+	{
+		lock (Sperre)
+			return RendereSeite(pdf, seite, dpi);
+	}
+
+	/// <summary>Rendert die Seite (ab 1) als PNG-Datei im Temp-Unterordner <c>brarito-zugferd-seiten</c>
+	/// (von <see cref="TempOrdnung"/> geräumt) und liefert ihren Pfad; <c>null</c>, wenn die Seite nicht gerendert werden kann.</summary>
+	public static string? Rendere(string pdfPfad, int seite, int dpi)
+	{
+		if (RendereRoh(pdfPfad, seite, dpi) is not { } roh)
+			return null;
+		var ordner = Path.Combine(Path.GetTempPath(), "brarito-zugferd-seiten");
+		Directory.CreateDirectory(ordner);
+		// A new name per call: a viewer may still hold the previous image of the same page open.
+		var ziel = Path.Combine(ordner, Guid.NewGuid().ToString("N") + ".png");
+		File.WriteAllBytes(ziel, Png(roh.Daten, roh.Breite, roh.Hoehe));
+		return ziel;
+	}
+
 	// Der Seitenblock aus <see cref="RendereRoh"/>, gerufen im lock.
 	private static (byte[] Daten, int Breite, int Hoehe)? RendereSeite(byte[] daten, int seite, int dpi)
 	{

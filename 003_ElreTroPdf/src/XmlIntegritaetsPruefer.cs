@@ -133,7 +133,7 @@ public static class XmlIntegritaetsPruefer
 
         // An empty master-data IBAN or a cash payment disables the check, since no bank account is
         // then required.
-        if (!ibanPasst && !string.IsNullOrWhiteSpace(stammdaten.Iban) && rechnung.Zahlungsart != Zahlungsart.Bar)
+        if (!ibanPasst && !string.IsNullOrWhiteSpace(stammdaten.Iban) && rechnung.Zahlungsart != Zahlungsart.BereitsBezahlt)
         {
             throw new InvalidOperationException("XML-Rücklese-Prüfung: IBAN aus dem Stammdatenprofil fehlt im XML.");
         }
@@ -153,7 +153,7 @@ public static class XmlIntegritaetsPruefer
             }
         }
 
-        if (!verkaeuferNummerPasst && !string.IsNullOrWhiteSpace(stammdaten.UStIdNr) && rechnung.Steuerkategorie != Steuerkategorie.KleinunternehmerAusgenommen)
+        if (!verkaeuferNummerPasst && !string.IsNullOrWhiteSpace(stammdaten.UStIdNr) && rechnung.Steuerkategorie != Steuerkategorie.Kleinunternehmer)
         {
             throw new InvalidOperationException("XML-Rücklese-Prüfung: USt-IdNr. aus dem Stammdatenprofil fehlt im XML.");
         }

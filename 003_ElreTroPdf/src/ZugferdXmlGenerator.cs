@@ -9,7 +9,7 @@ namespace ElreTro.Pdf;
 public sealed class ZugferdXmlGenerator
 {
     public static void SchreibeXml(Invoice rechnung, Stammdaten stammdaten, string zielPfad) =>
-        SchreibeXml(rechnung, stammdaten, zielPfad, ZugferdFormat.FacturX);
+        SchreibeXml(rechnung, stammdaten, zielPfad, ZugferdFormat.ZugferdEn16931);
 
     public static void SchreibeXml(Invoice rechnung, Stammdaten stammdaten, string zielPfad, ZugferdFormat format)
     {
@@ -18,7 +18,7 @@ public sealed class ZugferdXmlGenerator
     }
 
     public static byte[] ErzeugeXmlBytes(Invoice rechnung, Stammdaten stammdaten) =>
-        ErzeugeXmlBytes(rechnung, stammdaten, ZugferdFormat.FacturX);
+        ErzeugeXmlBytes(rechnung, stammdaten, ZugferdFormat.ZugferdEn16931);
 
     public static byte[] ErzeugeXmlBytes(Invoice rechnung, Stammdaten stammdaten, ZugferdFormat format)
     {

@@ -138,7 +138,7 @@ public sealed class ERechnungBetrachter
 
         var befund = new ValidatorBefund(
             "PDFA-6.2.11.8-1",
-            BefundSchwere.Fehler,
+            BefundSchwere.Fatal,
             PdfGlyphPruefung.Text(zeichenvorrat),
             "PDF", "PDF/A");
         // The report is a record; a copy with the extra finding is returned rather than changing

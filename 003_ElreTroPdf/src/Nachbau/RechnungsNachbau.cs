@@ -9,9 +9,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using ElreTro.Core.Daten;
-using ElreTro.Core.Formate;
-using ElreTro.Core.Pdf;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
@@ -1450,9 +1447,9 @@ public static class RechnungsNachbau
         private byte[]? _fux;
         private (byte, byte, byte)? _textfarbe;
         private readonly bool _nurStandardschriften;
-        private readonly Dictionary<(Schriftart Art, bool Fett, bool Kursiv), AddedFont> _schriften = new();
+        private readonly Dictionary<(Schriftart Art, bool Fett, bool Kursiv), PdfDocumentBuilder.AddedFont> _schriften = new();
         private readonly HashSet<string> _festeBreite = new(StringComparer.Ordinal);
-        private readonly Dictionary<(AddedFont Schrift, string Text), double> _breiten = new();
+        private readonly Dictionary<(PdfDocumentBuilder.AddedFont Schrift, string Text), double> _breiten = new();
         private readonly Dictionary<(byte R, byte G, byte B), byte[]> _farben = new();
         private readonly Dictionary<(PdfPageBuilder Seite, string Schluessel), PdfPageBuilder.AddedImage> _bilder = new();
 
@@ -1795,7 +1792,7 @@ public static class RechnungsNachbau
         /// <summary>
         /// Setzt den Text; Zeichen, die die Schrift nicht kennt, lassen das Wort weg statt den Nachbau scheitern.
         /// </summary>
-        private static void Setze(PdfPageBuilder seite, string text, double groesse, PdfPoint punkt, AddedFont schrift)
+        private static void Setze(PdfPageBuilder seite, string text, double groesse, PdfPoint punkt, PdfDocumentBuilder.AddedFont schrift)
         {
             try
             {
@@ -1810,7 +1807,7 @@ public static class RechnungsNachbau
             => b.PointSize > 0.5 ? b.PointSize : Math.Max(1, b.FontSize);
 
         /// <summary>Breite eines Textes je Punkt Schriftgröße, zwischengespeichert.</summary>
-        private double Breite(PdfPageBuilder seite, AddedFont schrift, string text)
+        private double Breite(PdfPageBuilder seite, PdfDocumentBuilder.AddedFont schrift, string text)
         {
             if (_breiten.TryGetValue((schrift, text), out var vorhanden))
             {
@@ -1896,7 +1893,7 @@ public static class RechnungsNachbau
         private static readonly string[] FesteBreiteNamen = ["courier", "mono", "consol", "lucidaconsole", "fixed", "typewriter", "ocr"];
         private static readonly string[] FettNamen = ["bold", "black", "heavy", "semibold", "demi"];
 
-        private AddedFont Schrift(Letter b)
+        private PdfDocumentBuilder.AddedFont Schrift(Letter b)
         {
             var name = (b.FontName ?? string.Empty).ToLowerInvariant();
             var art = _festeBreite.Contains(b.FontName ?? string.Empty) || FesteBreiteNamen.Any(n => name.Contains(n, StringComparison.Ordinal))
@@ -1915,7 +1912,7 @@ public static class RechnungsNachbau
         /// <summary>
         /// Eine Schriftdatei aus Windows oder Linux (Liberation) — oder die Standardschriften als Rückfall.
         /// </summary>
-        private AddedFont LadeSchrift(Schriftart art, bool fett, bool kursiv)
+        private PdfDocumentBuilder.AddedFont LadeSchrift(Schriftart art, bool fett, bool kursiv)
         {
             var fonts = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
             if (string.IsNullOrEmpty(fonts))

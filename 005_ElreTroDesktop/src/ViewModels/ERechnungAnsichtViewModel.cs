@@ -448,10 +448,10 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
             {
                 Befunde.Add(new ERechnungBefundZeile(
                     befund.Regel,
-                    befund.Schwere == BefundSchwere.Fehler ? "Fehler" : "Hinweis",
+                    befund.Schwere == BefundSchwere.Fatal ? "Fehler" : "Hinweis",
                     ERechnungPruefung.Klartext(befund),
                     befund.Ort,
-                    befund.Schwere == BefundSchwere.Fehler)
+                    befund.Schwere == BefundSchwere.Fatal)
                 { Nr = $"{++nr}." });
             }
             // HatBefunde is computed from the collection, so the view has to be told after filling
