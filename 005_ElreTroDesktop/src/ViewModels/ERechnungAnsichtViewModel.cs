@@ -475,7 +475,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
             ErgebnisTitel = ERechnungPruefung.Ueberschrift(stufe, bericht, abgleich, Eigene);
             ErgebnisText = ERechnungPruefung.Erklaerung(
                 stufe, bericht, abgleich, Eigene,
-                ERechnungValidator.RegelwerkText([_betrachter.Format], aufFormatBezogen: true));
+                ERechnungValidator.RegelwerkText([_betrachter.Format], kurz: true));
             Stufe = stufe;
             Kurzergebnis = ERechnungPruefung.Kurz(bericht);
 
