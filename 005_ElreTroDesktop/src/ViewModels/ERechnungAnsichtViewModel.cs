@@ -448,10 +448,10 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
             {
                 Befunde.Add(new ERechnungBefundZeile(
                     befund.Regel,
-                    befund.Schwere == BefundSchwere.Fehler ? "Fehler" : "Hinweis",
+                    befund.Schwere == BefundSchwere.Fatal ? "Fehler" : "Hinweis",
                     ERechnungPruefung.Klartext(befund),
                     befund.Ort,
-                    befund.Schwere == BefundSchwere.Fehler)
+                    befund.Schwere == BefundSchwere.Fatal)
                 { Nr = $"{++nr}." });
             }
             // HatBefunde is computed from the collection, so the view has to be told after filling
@@ -475,7 +475,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
             ErgebnisTitel = ERechnungPruefung.Ueberschrift(stufe, bericht, abgleich, Eigene);
             ErgebnisText = ERechnungPruefung.Erklaerung(
                 stufe, bericht, abgleich, Eigene,
-                ERechnungValidator.RegelwerkText([_betrachter.Format], aufFormatBezogen: true));
+                ERechnungValidator.RegelwerkText([_betrachter.Format], kurz: true));
             Stufe = stufe;
             Kurzergebnis = ERechnungPruefung.Kurz(bericht);
 
