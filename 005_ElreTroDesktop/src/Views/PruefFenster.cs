@@ -45,7 +45,7 @@ namespace ElreTro.Desktop.Views
         internal const double NebenKnopfDaneben = 320d;
 
         private PositionsZeileAnzeige _gezogen;
-        private IReadOnlyList<KopfleistenSpalte> _kopfleiste;
+        private IReadOnlyList<KopfleistenSpalte> _kopfleiste = Array.Empty<KopfleistenSpalte>();
 
         private static Action<object> acx;
     }
