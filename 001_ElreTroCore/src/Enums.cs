@@ -180,7 +180,8 @@ public enum DienstLage
     Laeuft,
     WartetAufDaten,
     Fehler,
-    Gestoppt
+    Gestoppt,
+    Beendet
 }
 
 public enum PruefErgebnis

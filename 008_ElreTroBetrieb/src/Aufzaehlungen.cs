@@ -4,13 +4,6 @@ namespace ElreTro.Betrieb;
 /// Members are listed alphabetically; code that stores or compares their numeric values would break
 /// if one is inserted or renamed in between.
 /// </summary>
-public enum AbgleichStand
-{
-	Gleich,
-	NichtGefunden,
-	Abweichend,
-}
-
 public enum AblageArt
 {
 	Stelle,

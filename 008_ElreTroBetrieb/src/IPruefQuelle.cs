@@ -199,9 +199,9 @@ public interface IPruefQuelle : IBezahlCodeQuelle, ISperrbereichQuelle, ILayoutw
 
     void SetzeKorrekturStand(WartenderBeleg beleg, BelegStand stand) { }
 
-    (string, int)? LayoutStand(WartenderBeleg beleg) => null;
+    (string Layout, int Version)? LayoutStand(WartenderBeleg beleg) => null;
 
-    (string, int)? LayoutStand(WartenderBeleg beleg, string layout) => null;
+    (string Layout, int Version)? LayoutStand(WartenderBeleg beleg, string layout) => null;
 
     /// <summary>
     /// The default returns a list holding one message; an empty list is the only result without

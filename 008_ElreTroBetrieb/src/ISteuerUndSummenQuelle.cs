@@ -8,7 +8,7 @@ public interface ISteuerUndSummenQuelle
 {
     /// <summary>Die Summenzeile an der Stelle, als Zeile des aktuellen Belegs gelesen – <c>null</c>, wo der Beleg
     /// dort keine Summenzeile nennt.</summary>
-    (string Bedeutung, decimal Betrag, double Seite)? SummenzeileAn(WartenderBeleg beleg, int seite, double y) => null;
+    (string Name, decimal Betrag, double Y)? SummenzeileAn(WartenderBeleg beleg, int seite, double y) => null;
 
     /// <summary>Die Summenzeile an der Stelle in der Vorlage merken.</summary>
     VorlagenAenderung MerkeSummenzeile(WartenderBeleg beleg, int seite, double y, bool abzug,

@@ -1,4 +1,5 @@
 using ElreTro.Core;
+using ElreTro.Pipeline;
 
 namespace ElreTro.Betrieb;
 

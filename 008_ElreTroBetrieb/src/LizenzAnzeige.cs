@@ -1,4 +1,5 @@
 using ElreTro.Core;
+using ElreTro.Pipeline;
 
 namespace ElreTro.Betrieb;
 
@@ -42,7 +43,7 @@ public static class LizenzAnzeige
         }
 
         // All modules are shown as "alle". Otherwise the flag names come from the enum's ToString.
-        zeilen.Add("Module: " + (lizenz.Module == Modulbits.AlleModule
+        zeilen.Add("Module: " + (lizenz.Module == Modul.Alle
             ? "alle"
             : lizenz.Module.ToString()));
         return zeilen;

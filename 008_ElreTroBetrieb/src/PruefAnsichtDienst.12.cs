@@ -301,8 +301,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // the change log.
             var kennung = i < kennungen.Ids.Count ? kennungen.Ids[i] : string.Empty;
             var herkunft = protokoll.Any(a => a.Operation == PositionsOperation.Neu && a.Id == kennung)
-                ? PositionsHerkunft.ManuellNeu
-                : PositionsHerkunft.Gedruckt;
+                ? PositionsHerkunft.Neu
+                : PositionsHerkunft.Gelesen;
             anzeige.Add(eingelesen is not null
                 ? new PruefPosition(i + 1, eingelesen.ArtikelNummer, eingelesen.Bezeichnung, eingelesen.Beschreibung,
                     eingelesen.Menge, eingelesen.PositionsNetto, ort, bereiche, Merkmale(eingelesen),
@@ -324,7 +324,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             {
                 anzeige.Add(new PruefPosition(1, eingelesen.ArtikelNummer, eingelesen.Bezeichnung, eingelesen.Beschreibung,
                 eingelesen.Menge, eingelesen.PositionsNetto, null, null, string.Empty,
-                eingelesen.Einheit, eingelesen.Steuersatz, kennungen.Ids[0], PositionsHerkunft.ManuellErsetzt,
+                eingelesen.Einheit, eingelesen.Steuersatz, kennungen.Ids[0], PositionsHerkunft.Ersatz,
                 eingelesen.Einzelpreis));
             }
         }

@@ -230,7 +230,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return OrdneLieferantZu(beleg, betrieb);
 
         bool freirechnung = aktion is BelegAktion.IstEigenerBeleg
-                            or BelegAktion.EigenerBelegCorporate;
+                            or BelegAktion.IstEigenerBelegFuerLayout;
         // The corrections are written to disk first, because the exceptions below load them back
         // with BelegKorrekturen.Lade.
         if (freirechnung)

@@ -436,8 +436,8 @@ public sealed partial class PruefAnsichtDienst :
             .Concat(werte.Select(w => w.Nummer)).ToHashSet();
         var zuHand = positionen
             .Where(p => p.Herkunft
-                is not PositionsHerkunft.PrueferGeaendert
-                   and not PositionsHerkunft.VonHand
+                is not PositionsHerkunft.Geaendert
+                   and not PositionsHerkunft.Neu
                 && !ausgenommen.Contains(p.Nummer))
             .ToList();
         // The label falls back to the description when the label is empty. A missing unit price

@@ -42,7 +42,7 @@ public sealed partial class PruefAnsichtDienst
 
     /// <summary>Hauptangebot eines Halts: Neulesen oder Erstellen.</summary>
     private static AktionsAngebot HauptAngebot(ProfilBetrieb? betrieb, HaltGrund halt)
-        => new(LiestNurNeu(halt) ? BelegAktion.Neulesen : BelegAktion.Erstellen,
+        => new(LiestNurNeu(halt) ? BelegAktion.NeuLesen : BelegAktion.ErneutVerarbeiten,
                Hauptknopf(betrieb, halt));
 
     /// <summary>

@@ -594,7 +594,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     /// Die Summenzeile an der angeklickten Stelle, sofern das Layout sie noch nicht liest:
     /// Kopie, Betrag und Höhe der Zeile.
     /// </summary>
-    public (string Kopie, decimal Summe, double YNaechste)? SummenzeileAn(
+    public (string Name, decimal Betrag, double Y)? SummenzeileAn(
         WartenderBeleg beleg, int seite, double y)
     {
         var zeilen = LeseZeilen(beleg.PdfPfad);

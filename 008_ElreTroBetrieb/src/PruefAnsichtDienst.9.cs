@@ -13,7 +13,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     ILesartenQuelle, IZuKlaerenQuelle, INachbauQuelle
 {
     public IReadOnlyList<GemerkteRegel> GemerkteRegelnWieGelesen(WartenderBeleg beleg)
-        => LadeVorlageWieGelesen(beleg).Item1 is { } vorlage ? GemerkteRegeln.Von(vorlage) : [];
+        => LadeVorlageWieGelesen(beleg).Item1 is { } vorlage ? ElreTro.Betrieb.GemerkteRegeln.Von(vorlage) : [];
 
     /// <summary>Abstand zur höchsten gedruckten Endsumme (0 = der Beleg geht logisch auf).</summary>
     private static decimal? AbstandZumDruck(VerarbeitungsErgebnis ergebnis)

@@ -2,8 +2,6 @@ using ElreTro.Core;
 using ElreTro.Extraction;
 using ElreTro.Pipeline;
 using UglyToad.PdfPig;
-using Betrag = ElreTro.Core.Betrag;
-using Bildpunkt = ElreTro.Extraction.Bildpunkt;
 
 namespace ElreTro.Betrieb;
 
@@ -158,7 +156,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // With vorlage null or blank the entry is company-wide, as the log line below also
             // says.
             store.SpeichereLexikonEintrag(KopfAngaben.BaueEintrag(angabe.Beschriftung, angabe.Ziel.Rolle, vorlage));
-            ZugferdDrucker.Core.Protokoll.Info(
+            Protokoll.Info(
                 $"Lexikon ergänzt: '{angabe.Beschriftung}' heißt {angabe.Ziel.Name} "
                 + (string.IsNullOrWhiteSpace(vorlage) ? "für alle Layouts der Firma" : $"für Layout '{vorlage}'")
                 + " (im Prüffenster zugeordnet).");

@@ -192,14 +192,14 @@ public sealed class PruefBewertung
     public static bool IstLayoutModus(PruefAnsicht ansicht) => PruefAnsichtDienst.IstLayoutModus(ansicht.Halt);
 
     public static AktionsAngebot? Hauptaktion(PruefAnsicht ansicht) => ansicht.Aktionen
-        .FirstOrDefault(a => a.Aktion is BelegAktion.ErneutVerarbeiten or BelegAktion.NeuErstellen or BelegAktion.LayoutBearbeitungBeenden);
+        .FirstOrDefault(a => a.Aktion is BelegAktion.ErneutVerarbeiten or BelegAktion.NeuLesen or BelegAktion.LayoutBearbeitungBeenden);
 
     /// <summary>
     /// Fremdfrage: Der Beleg gehört vermutlich nicht zur eigenen Firma, die
     /// Pipeline soll nicht weiterlaufen.
     /// </summary>
     public static bool FremdFrage(PruefAnsicht ansicht) =>
-        ansicht.Aktionen.Any(a => a.Aktion is BelegAktion.KeineERechnung or BelegAktion.WertentscheidungAusgeben or BelegAktion.WertentscheidungUebergeben)
+        ansicht.Aktionen.Any(a => a.Aktion is BelegAktion.IstEigenerBeleg or BelegAktion.AnAndereFirmaUebergeben)
         && ansicht.Aktionen.Any(a => a.Aktion == BelegAktion.Verwerfen)
         && !IstLayoutModus(ansicht)
         && ansicht.Halt.Art != HaltArt.FremdkontaktKeineERechnung;
@@ -354,7 +354,7 @@ public sealed class PruefBewertung
         // blocks as there are positions that are neither substitute nor added later. Otherwise
         // block numbers might not match position numbers.
         if (ansicht.Tabellenbild is { } bild &&
-            bild.Positionen.Count == ansicht.Positionen.Count(p => p.Herkunft is not (PositionsHerkunft.Ersatz or PositionsHerkunft.Nachgetragen)))
+            bild.Positionen.Count == ansicht.Positionen.Count(p => p.Herkunft is not (PositionsHerkunft.Ersatz or PositionsHerkunft.Neu)))
         {
             // A block adds a warning only if no warning with its number exists yet and the
             // position with that number was actually read. Each position therefore gets at most

@@ -77,7 +77,7 @@ public interface ILayoutwerkzeugQuelle
         => VorlagenAenderung.Fehlschlag("Nicht möglich.");
 
     /// <summary>Die Blocksteuerzeile mit der Zuordnung, die auf diesem Beleg wirkt.</summary>
-    IReadOnlyList<(string Zeile, decimal? Satz3, decimal? Satz1)> SteuerkennzeichenAufBeleg(
+    IReadOnlyList<(string Kennzeichen, decimal? Gelernt, decimal? NettoBeleg)> SteuerkennzeichenAufBeleg(
         WartenderBeleg beleg)
         => [];
 
