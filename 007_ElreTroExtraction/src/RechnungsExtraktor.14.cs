@@ -224,6 +224,4 @@ public static partial class RechnungsExtraktor
         // 12" gives "Pos ##".
         return Regex.Replace(string.Join(" ", worte), @"\d", "#");
     }
-
-    internal sealed partial record Adressblock(int Start, int PlzOrtIndex, double StartX, IReadOnlyList<(int, string, WertKandidat)> Zeilen);
 }

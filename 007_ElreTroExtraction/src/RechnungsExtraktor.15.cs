@@ -11,7 +11,7 @@ public static partial class RechnungsExtraktor
     /// <summary>Ein erkannter Adressblock eines Geschäftspartners.</summary>
     /// <param name="PlzOrtIndex">Die Zeile, in der PLZ und Ort gemeinsam stehen.</param>
     /// <param name="StartX">Die x-Position, ab der die Zeile in das Adressfeld reicht.</param>
-    internal sealed partial record Adressblock(int Start, int PlzOrtIndex, double StartX, IReadOnlyList<(int Index, string Text, WertKandidat Kandidat)> Zeilen);
+    internal sealed partial record Adressblock(int Start, int PlzOrtIndex, double StartX, IReadOnlyList<(int Index, string Text, WertKandidat Ziel)> Zeilen);
 
     /// <summary>Der Entwurf einer Position aus dem Befund ihrer Wertezeile.</summary>
     private sealed class PositionsEntwurf(ZeilenBefund befund)

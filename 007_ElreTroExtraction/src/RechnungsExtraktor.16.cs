@@ -133,6 +133,33 @@ public static partial class RechnungsExtraktor
         public bool Optional { get; set; }
     }
 
+    /// <summary>Was eine Zeile im Tabellenbereich ist, wie die Klassifizierung sie sieht.</summary>
+    private enum Zeilenklasse
+    {
+        // Kandidat comes first: a fresh ZeilenBefund is a candidate until classified.
+        Kandidat,
+        Position,
+        Positionskopf,
+        Gruppentitel,
+        Gruppenkopf,
+        Artikelfolge,
+        Tabellenkopf,
+        FolgeseitenRahmen,
+        KopfdatenRahmen,
+        KurzeZeile,
+        OhneMenge,
+        OhneBetrag,
+        OhneBezeichnung,
+        Fliesstext,
+        Nullzeile,
+        Textzahl,
+        PraefixText,
+        Zwischensumme,
+        Zuschlagszeile,
+        Korrekturzeile,
+        KeinGeldbetrag
+    }
+
     /// <summary>
     /// OhneMenge is set by either BetragszeilenUebernehmen or PauschaleUebernehmen;
     /// JedeBetragszeile only by BetragszeilenUebernehmen.

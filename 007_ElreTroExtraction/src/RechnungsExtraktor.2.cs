@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using ElreTro.Core.Models;
 
 namespace ElreTro.Extraction;
 

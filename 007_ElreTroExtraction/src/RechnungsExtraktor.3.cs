@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using ElreTro.Core.Documents;
-using ElreTro.Core.Pdf;
-using ElreTro.Core.ZugFErd;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 

@@ -1,4 +1,3 @@
-using ElreTro.Extraction.Katalog;
 using UglyToad.PdfPig;
 
 namespace ElreTro.Extraction;
