@@ -11,7 +11,9 @@ public enum Belegart
 {
     Rechnung,
     Gutschrift,
-    Rechnungskorrektur
+    Rechnungskorrektur,
+    /// <summary>Belegart nicht festgelegt: Name und Typcode stehen am Beleg.</summary>
+    Automatisch
 }
 
 /// <summary>Wie der Bezahl-Code auf der Rechnung erscheint.</summary>

@@ -41,6 +41,42 @@ public enum HaltArt
     KeinRechnungsbeleg,
     Lizenz,
     SteuerAngabe,
+    // Used by ElreTro.Betrieb (check view, overview); stored by name.
+    Anschriftzeile,
+    EigeneKennungFehlt,
+    LayoutUnbekannt,
+    Fremdrechnung,
+    KeinePositionstabelle,
+    WartetAufFreigabe,
+    Vorlagenprobleme,
+    NurAnsehen,
+    TemplateVerdaechtigt,
+    KeinHinweisAuffindbar,
+    EigeneSeite,
+    Nullposition,
+    ErfassungGestoppt,
+    Pruefung,
+    Prueffelder,
+    ZielsicherheitPruefung,
+    NummernPruefungGrenze,
+    SollMehrdeutig,
+    OhneWort,
+    FremdkontaktBestaetigt,
+    FremdkontaktEigenerBeleg,
+    FremdkontaktKeineERechnung,
+    FremdkontaktRueckfrage,
+    FremdkontaktUebergabe,
+    Unbestaetigt,
+    Dublette,
+    Gutschrift,
+    Testdruck,
+    Nachfrage,
+    Korrektur,
+    Storno,
+    Abbruch,
+    Wartend,
+    Vorschau,
+    Manuell,
 }
 
 /// <summary>Der Ausgang eines Vorgangs im Belegjournal; gespeichert wird der Name.</summary>
@@ -56,6 +92,11 @@ public enum BelegStatus
     Testdruck,
     /// <summary>Im Prüffenster verworfen oder an eine andere Firma übergeben.</summary>
     Verworfen,
+    // Used by ElreTro.Betrieb (check view, overview); stored by name.
+    Entwurf,
+    Bestaetigt,
+    Erwartet,
+    PassTNichtPruefbar,
 }
 
 /// <summary>Die Art einer Layout-Regel; gespeichert wird der Name.</summary>
@@ -71,6 +112,9 @@ public enum BelegRegelArt
     BereichNieLesen,
     BereichWiederLesen,
     Tabelle,
+    // Used by ElreTro.Betrieb (check view, overview); stored by name.
+    Betraglos,
+    Bezeichnungen,
 }
 
 /// <summary>
@@ -103,6 +147,8 @@ public enum PositionsKorrekturAktion
     LangtextNachOben,
     /// <summary>Die Zeile ist Langtext der Position darunter.</summary>
     LangtextNachUnten,
+    // Used by ElreTro.Betrieb (LernAblage).
+    Ausblenden,
 }
 
 /// <summary>Wie ein Vorgang ins Belegarchiv gelangt ist.</summary>

@@ -57,7 +57,12 @@ public enum RegionRolle
 {
     Belegnummer, Belegdatum, Referenz,
     Kundenname, Kundenstrasse, KundenPlzOrt,
-    NettoSumme, SteuerSumme, Steuersatz, BruttoSumme
+    NettoSumme, SteuerSumme, Steuersatz, BruttoSumme,
+    // Used by ElreTro.Betrieb (click correction, gross prices).
+    Kundennummer,
+    Dienstleistungsempfaenger,
+    ColumnNetto,
+    ColumnGesamt,
 }
 
 public enum RegionTyp
@@ -66,7 +71,9 @@ public enum RegionTyp
     AnkerZeilenOffset,
     RegexZeile,
     LabelSpalte,
-    Stelle
+    Stelle,
+    // Used by ElreTro.Betrieb (click correction).
+    Abschnitt,
 }
 
 public enum SeitenKantenArt
@@ -132,5 +139,10 @@ public enum PositionsRegelAktion
     BetragszeilenUebernehmen,
     MengeMalPreisToleranz,
     TextZurPositionDarunter,
-    OhnePositionstabelle
+    OhnePositionstabelle,
+    // Used by ElreTro.Betrieb (line rules of the check view).
+    SteuerschluesselAntworten,
+    WeitereSteuerschluessel,
+    TelekomKopfUeberschreiben,
+    UebersetzungZeile,
 }

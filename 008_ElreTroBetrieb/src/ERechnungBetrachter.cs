@@ -46,7 +46,7 @@ public sealed class ERechnungBetrachter
     /// UBL variant.
     /// </summary>
     public ZugferdFormat Format => Beleg.IstXRechnung
-        ? Beleg.Syntax == "UBL" ? ZugferdFormat.XRechnung_UBL : ZugferdFormat.XRechnung_CII
+        ? Beleg.Syntax == "UBL" ? ZugferdFormat.XRechnungUbl : ZugferdFormat.XRechnungCii
         : ZugferdFormat.ZugferdEn16931;
 
     /// <summary>Nur Dateien, die dieses Programm öffnen kann: per Endung prüfen.</summary>

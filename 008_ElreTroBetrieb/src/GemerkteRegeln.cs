@@ -64,8 +64,8 @@ public static class GemerkteRegeln
                 $"Zuordnung|{zuordnung.Art}|{zuordnung.Beschriftung}", "Summenblock",
                 $"Zeilen „{zuordnung.Beschriftung}“ {zuordnung.Art switch
                 {
-                    SummenzeilenArt.Netto => "als Teil des Nettos",
-                    SummenzeilenArt.Ust => "als Teil der Umsatzsteuer",
+                    SummenzeilenArt.TeilNetto => "als Teil des Nettos",
+                    SummenzeilenArt.TeilSteuer => "als Teil der Umsatzsteuer",
                     _ => "ignorieren (kein Zuschlag, Abzug oder Vorauszahlung)",
                 }}", ""));
         // Blocked areas have no label of their own, so the key is the list position; after a
@@ -75,7 +75,7 @@ public static class GemerkteRegeln
                 "Beleg", "Bereich nie lesen: " + vorlage.Sperrbereiche[nr].Anzeige, ""));
         if (vorlage.SteuerRegel is { } steuer)
             ergebnis.Add(new GemerkteRegel(Steuer, "Steuer",
-                $"Bei „{steuer.Hinweis}“: " + (steuer.Kategorie == Steuerkategorie.Steuerpflichtig
+                $"Bei „{steuer.Hinweis}“: " + (steuer.Kategorie == Steuerkategorie.Standard
                     ? "Umsatzsteuer " + steuer.Satz.ToString("0.##", De) + " %"
                     : SteuerkategorieText.Anzeige(steuer.Kategorie)
                       + (steuer.Befreiungsgrund is { Length: > 0 } g ? " – „" + g + "“" : "")), ""));

@@ -21,12 +21,12 @@ public static class LayoutUebersicht
     public static IReadOnlyDictionary<string, LayoutNutzung> Erzeuge(IEnumerable<BelegJournalEintrag> eintraege)
         => eintraege
             .Where(e => !string.IsNullOrWhiteSpace(e.Vorlage)
-                     && (e.Status != BelegStatus.Angehalten || e.Halt.Art != HaltArt.Pruefung))
+                     && (e.Status != BelegStatus.Wartet || e.Halt.Art != HaltArt.Pruefung))
             .GroupBy(e => e.Vorlage, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => new LayoutNutzung(
                 g.Key,
                 g.Count(e => e.Status == BelegStatus.Erstellt),
-                g.Count(e => e.Status == BelegStatus.Angehalten),
+                g.Count(e => e.Status == BelegStatus.Wartet),
                 g.Count(e => e.Status == BelegStatus.Fehler),
                 g.Count(e => e.Status == BelegStatus.Verworfen),
                 g.Max(e => (DateTime?)e.Zeit),
@@ -72,7 +72,7 @@ public static class LayoutUebersicht
     /// Unsicher ist ein angehaltener Beleg, dessen Halt auf das Lesen zurückgeht.
     /// </summary>
     private static bool IstUnsicher(BelegJournalEintrag e)
-        => e.Status == BelegStatus.Angehalten && Uebersicht.Ursache(e.Halt) == HalteUrsache.Lesen;
+        => e.Status == BelegStatus.Wartet && Uebersicht.Ursache(e.Halt) == HalteUrsache.Lesen;
 
     /// <summary>
     /// Die Layout-Übersicht eines Profils aus dem Journal der letzten zwölf Monate.

@@ -169,7 +169,7 @@ public sealed class LernAblage
     {
         // Requires a changed printed line whose amount parses to exactly zero. An amount that
         // cannot be parsed or is missing does not count.
-        return a.Operation == PositionsOperation.Aenderung
+        return a.Operation == PositionsOperation.SetzeWert
             && a.Gedruckt != null
             && a.Werte != null
             && a.Werte.TryGetValue("Betrag", out var wert)
@@ -181,8 +181,8 @@ public sealed class LernAblage
     {
         return aktion switch
         {
-            PositionsKorrekturAktion.Langtext => "als Langtext zur Position darüber",
-            PositionsKorrekturAktion.Weglassen => "weglassen (keine Position)",
+            PositionsKorrekturAktion.LangtextNachOben => "als Langtext zur Position darüber",
+            PositionsKorrekturAktion.KeinePosition => "weglassen (keine Position)",
             _ => "als Rabatt/Zuschlag",
         };
     }
@@ -212,9 +212,9 @@ public sealed class LernAblage
 
     internal static string RollenText(RegionRolle rolle) => rolle switch
     {
-        RegionRolle.Nettosumme => "Nettosumme",
-        RegionRolle.Umsatzsteuer => "Umsatzsteuer",
-        RegionRolle.Gesamtbetrag => "Gesamtbetrag",
+        RegionRolle.NettoSumme => "Nettosumme",
+        RegionRolle.SteuerSumme => "Umsatzsteuer",
+        RegionRolle.BruttoSumme => "Gesamtbetrag",
         _ => FeldKatalog.Feld(rolle.ToString())?.Bezeichnung ?? rolle.ToString(),
     };
 

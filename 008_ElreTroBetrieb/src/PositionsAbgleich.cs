@@ -39,7 +39,7 @@ public static class PositionsAbgleich
         var zeilen = ergebnis.PositionsZeilen;
         // Only fixed-layout templates are checked; an empty result means nothing to report, not
         // that everything matches.
-        if (vorlage is null || vorlage.Formular != FormularTyp.Feste || zeilen.Count == 0) return warnungen;
+        if (vorlage is null || vorlage.Formular != FormularTyp.Zaehler || zeilen.Count == 0) return warnungen;
         var woerterZeilen = woerter.Count == 0 ? new List<List<TextWort>>() : PruefAnsichtDienst.Zeilen(woerter).ToList();
         // Das Zahlformat der Vorlage gilt auf demselben Weg wie in der Prüfansicht.
         if (vorlage.Zahlformat != null && woerterZeilen.Count > 0)

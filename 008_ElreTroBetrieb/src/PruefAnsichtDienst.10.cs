@@ -70,8 +70,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // Das Gerüst zählt nicht.
         bool stimmig = pos.Count > 0 && !ausBetragszeilen
             && roh is not null
-            && (roh.ExtrahierteWerte.ContainsKey(RegionRolle.NettoGesamt)
-                 || roh.ExtrahierteWerte.ContainsKey(RegionRolle.BruttoGesamt))
+            && (roh.ExtrahierteWerte.ContainsKey(RegionRolle.NettoSumme)
+                 || roh.ExtrahierteWerte.ContainsKey(RegionRolle.BruttoSumme))
             && !roh.Rechnung.Positionen.Any(ExtraktionsErgebnisBuilder.IstErsatzposition)
             && ExtraktionsErgebnisBuilder.VergleicheSummen(roh.ExtrahierteWerte, roh.Rechnung).Count == 0;
 
@@ -257,12 +257,12 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             && RechnungsExtraktor.TryParseDezimal(r.Wert, out var d) ? Math.Abs(d) : null;
         // A gap is only proposed when all positions share one tax rate.
         if (steuersaetze.Count != 1) return null;
-        var netto = Gedruckt(RegionRolle.NettoGesamt);
-        var brutto = Gedruckt(RegionRolle.BruttoGesamt);
+        var netto = Gedruckt(RegionRolle.NettoSumme);
+        var brutto = Gedruckt(RegionRolle.BruttoSumme);
         // The position of the read total bounds the search from below. Brutto is preferred when
         // both totals were read.
-        var summe = ergebnis.ExtrahierteWerte.TryGetValue(RegionRolle.BruttoGesamt, out var bw) ? bw
-            : ergebnis.ExtrahierteWerte.TryGetValue(RegionRolle.NettoGesamt, out var nw) ? nw : null;
+        var summe = ergebnis.ExtrahierteWerte.TryGetValue(RegionRolle.BruttoSumme, out var bw) ? bw
+            : ergebnis.ExtrahierteWerte.TryGetValue(RegionRolle.NettoSumme, out var nw) ? nw : null;
         if (summe is null) return null;
         // Die letzte Positionszeile begrenzt die Suche nach oben.
         var letzte = ergebnis.PositionsZeilen

@@ -309,11 +309,11 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
       // Otherwise the lines are accepted only when an invoice number was read and the printed net
       // matches the net before the entries within 0.01. All other printed totals must also match
       // the invoice.
-      return wert.TryGetValue(RegionRolle.RechnungsnummerProls, out _) &&
-        wert.TryGetValue(RegionRolle.Netto, out ExtrahierterWert? netto) &&
+      return wert.TryGetValue(RegionRolle.Belegnummer, out _) &&
+        wert.TryGetValue(RegionRolle.NettoSumme, out ExtrahierterWert? netto) &&
         RechnungsExtraktor.TryParseDezimal(netto.Wert, out decimal gedruckt) &&
         Math.Abs(Math.Abs(gedruckt) - Math.Abs(vorZeile)) <= 0.01m &&
-        ExtraktionsErgebnisBuilder.VergleicheSummen(wert.Where(w => w.Key != RegionRolle.Netto).ToDictionary(w => w.Key, w => w.Value), rechnung).Count == 0 &&
+        ExtraktionsErgebnisBuilder.VergleicheSummen(wert.Where(w => w.Key != RegionRolle.NettoSumme).ToDictionary(w => w.Key, w => w.Value), rechnung).Count == 0 &&
         (nettoOffen = SteuerAufschluesselung.Vergleiche(ergebnis.GedruckteSteuer, rechnung).Count == 0);
     }
     finally

@@ -292,7 +292,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // otherwise every row is built from the raw row data.
             var eingelesen = ergebnis.Rechnung.Positionen.Count == zeilen.Count
                 ? ergebnis.Rechnung.Positionen[i] : null;
-            bool zaehler = ergebnis.VerwendetesTemplate?.Formular == FormularTyp.AmtlicheRechnung;
+            bool zaehler = ergebnis.VerwendetesTemplate?.Formular == FormularTyp.Zaehler;
             var bereiche = zaehler
                 ? ZaehlerBereiche(zeilenWoerter, zeile, folge, geister)
                 : PositionsBereiche(zeilenWoerter, zeile, folge, RabattZeile.Grenze(ergebnis.VerwendetesTemplate), TabellenBildBauer.Langtext(zeile, eingelesen, zeilenWoerter), eingelesen?.Bezeichnung);
@@ -300,7 +300,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // Missing identifiers yield an empty string, and that never matches a "new" entry in
             // the change log.
             var kennung = i < kennungen.Ids.Count ? kennungen.Ids[i] : string.Empty;
-            var herkunft = protokoll.Any(a => a.Operation == PositionsOperation.Neu && a.Id == kennung)
+            var herkunft = protokoll.Any(a => a.Operation == PositionsOperation.LegeAn && a.Id == kennung)
                 ? PositionsHerkunft.Neu
                 : PositionsHerkunft.Gelesen;
             anzeige.Add(eingelesen is not null

@@ -33,7 +33,7 @@ public sealed partial class PruefAnsichtDienst :
         bool mitKennung)
     {
 // Only this halt type with a named layout leads to an offer; every other case returns null.
-if (halt is not null && halt.Art == ElreTro.Pipeline.HaltArt.BeleglayoutNichtAktiv
+if (halt is not null && halt.Art == ElreTro.Pipeline.HaltArt.Lieferant
             && halt.Layout is { Length: > 0 })
         {
             var layout = halt.Layout;
@@ -92,7 +92,7 @@ if (IstLayoutModus(halt))
             };
 
         // der PDF-Drucker hat die Seiten als Bild gedruckt – es gibt nichts zu lesen.
-        if (halt.Art == ElreTro.Pipeline.HaltArt.DruckerliefertKeinenText)
+        if (halt.Art == ElreTro.Pipeline.HaltArt.KeinText)
             return new List<AktionsAngebot>
             {
                 new(BelegAktion.Verwerfen, "Keine E-Rechnung – Beleg entfernen",
@@ -103,7 +103,7 @@ if (IstLayoutModus(halt))
 
         // A known layout offers both "only this document" and "remember for the layout". Without a
         // layout only the second remains, and it creates a new layout.
-        if (halt.Art == ElreTro.Pipeline.HaltArt.FirmaDesAbsendersUnbekannt)
+        if (halt.Art == ElreTro.Pipeline.HaltArt.FalscheFirma)
         {
             var meine = betrieb?.Profil.Name ?? "diese Firma";
             var eigener = new List<AktionsAngebot>();
@@ -253,7 +253,7 @@ if (IstLayoutModus(halt))
                 // wie im richtigen Lauf
                 PositionLangtext = betrieb.Drucker.Langtext,
                 UnterordnerJeJahr = false,
-                Ausgabeform = AusgabeForm.PdfMitXml,
+                Ausgabeform = AusgabeForm.ZugferdPdfMitXml,
                 Ausnahmen = new BelegAusnahmen
                 {
                     Vorschau = true,
@@ -371,11 +371,11 @@ if (IstLayoutModus(halt))
         // The index is needed for "comes to the one above", which also uses
         // Positionen.Take(index).
         var index = ansicht.Positionen.ToList().IndexOf(position);
-        if (aktion == ElreTro.Pipeline.PositionsKorrekturAktion.KommtZuDerDarüber && index == 0)
+        if (aktion == ElreTro.Pipeline.PositionsKorrekturAktion.LangtextNachOben && index == 0)
             return "Die erste Position hat keine Position darüber.";
         // die nächste darüberstehende Position, die nicht schon entfernt ist
         string? darüber = null;
-        if (aktion == ElreTro.Pipeline.PositionsKorrekturAktion.KommtZuDerDarüber)
+        if (aktion == ElreTro.Pipeline.PositionsKorrekturAktion.LangtextNachOben)
         {
             // Lines already marked as removed are skipped, so a line joins the nearest remaining
             // line above. If every line above is removed, this is refused just like the first
@@ -394,11 +394,11 @@ if (IstLayoutModus(halt))
         {
             Operation = aktion switch
             {
-                ElreTro.Pipeline.PositionsKorrekturAktion.KommtZuDerDarüber
-                    => ElreTro.Pipeline.PositionsOperation.ZurPositionesDarüber,
-                ElreTro.Pipeline.PositionsKorrekturAktion.GibtEsNicht
-                    => ElreTro.Pipeline.PositionsOperation.Weglassen,
-                _ => ElreTro.Pipeline.PositionsOperation.WieEinfacherText
+                ElreTro.Pipeline.PositionsKorrekturAktion.LangtextNachOben
+                    => ElreTro.Pipeline.PositionsOperation.AlsLangtext,
+                ElreTro.Pipeline.PositionsKorrekturAktion.KeinePosition
+                    => ElreTro.Pipeline.PositionsOperation.Loesche,
+                _ => ElreTro.Pipeline.PositionsOperation.AlsZuschlag
             },
             Id = position.Id,
             Zu = darüber,
@@ -450,9 +450,9 @@ if (IstLayoutModus(halt))
         ElreTro.Pipeline.PositionsKorrekturAktion aktion) =>
         aktion switch
         {
-            ElreTro.Pipeline.PositionsKorrekturAktion.KommtZuDerDarüber =>
+            ElreTro.Pipeline.PositionsKorrekturAktion.LangtextNachOben =>
                 "zur Position darüber",
-            ElreTro.Pipeline.PositionsKorrekturAktion.GibtEsNicht =>
+            ElreTro.Pipeline.PositionsKorrekturAktion.KeinePosition =>
                 "keine Position",
             _ => "Rabatt/Zuschlag"
         };

@@ -55,7 +55,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             var ich = AnzeigeVon(PositionMitId(ansicht, id));
             var fehler = WendePositionsAenderung(beleg, new PositionsAenderung
             {
-                Operation = PositionsOperation.Zusammenfuehren,
+                Operation = PositionsOperation.FuehreZusammen,
                 Id = id,
                 Zu = zuId,
                 Art = vorn ? "Vorn" : null,
@@ -86,7 +86,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // failing one are not applied; the ones before it stay stored.
         return ids.Select(id => WendePositionsAenderung(beleg, new PositionsAenderung
         {
-            Operation = PositionsOperation.Weg,
+            Operation = PositionsOperation.Loesche,
             Id = id,
             Anzeige = AnzeigeVon(PositionMitId(ansicht, id)),
         })).FirstOrDefault(f => f != null);
@@ -113,15 +113,15 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         {
             var aenderungen = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad);
             vorhanden = aenderungen
-                .Where(a => a.Operation is PositionsOperation.Verschlungen or PositionsOperation.Neu)
+                .Where(a => a.Operation is PositionsOperation.FuehreZusammen or PositionsOperation.LegeAn)
                 .Select(a => a.Id)
                 .Concat(aenderungen
-                    .Where(a => a.Operation == PositionsOperation.Anhalt && a.Id2 != null)
+                    .Where(a => a.Operation == PositionsOperation.AlsLangtext && a.Id2 != null)
                     .Select(a => a.Id2))
                 .ToHashSet(StringComparer.Ordinal);
         } while (BelegKorrekturen.EntfernePositionsAenderungen(
             beleg.PdfPfad,
-            a => a.Operation is PositionsOperation.Ersatz or PositionsOperation.Anhalt
+            a => a.Operation is PositionsOperation.SetzeWert or PositionsOperation.AlsLangtext
                 && a.Id is { } was && vorhanden.Contains(was)) > 0);
     }
 
@@ -191,7 +191,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             beleg.PdfPfad,
             new PositionsAenderung
             {
-                Operation = PositionsOperation.Hinter,
+                Operation = PositionsOperation.Verschiebe,
                 Id = position.Id,
                 Nach = nach?.Id,
                 Anzeige = AnzeigeVon(position),
@@ -289,7 +289,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             beleg.PdfPfad,
             new PositionsAenderung
             {
-                Operation = PositionsOperation.Neu,
+                Operation = PositionsOperation.LegeAn,
                 Id = neueId,
                 Nach = davor?.Id,
                 Werte = werte,
@@ -303,7 +303,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 beleg.PdfPfad,
                 new PositionsAenderung
                 {
-                    Operation = PositionsOperation.Rabatt,
+                    Operation = PositionsOperation.AlsZuschlag,
                     Id = neueId,
                     Anzeige = anzeige,
                 });
@@ -386,13 +386,13 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 beleg.PdfPfad,
                 new PositionsAenderung
                 {
-                    Operation = PositionsOperation.Ersatz,
+                    Operation = PositionsOperation.SetzeWert,
                     Id = position.Id,
                     Feld = "Steuersatz",
                     Wert = wert,
                     Anzeige = AnzeigeVon(position),
                 },
-                a => a.Operation == PositionsOperation.Ersatz && a.Id == position.Id
+                a => a.Operation == PositionsOperation.SetzeWert && a.Id == position.Id
                     && a.Feld == "Steuersatz");
             gesetzt++;
         }
@@ -519,13 +519,13 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 beleg.PdfPfad,
                 new PositionsAenderung
                 {
-                    Operation = PositionsOperation.Ersatz,
+                    Operation = PositionsOperation.SetzeWert,
                     Id = position.Id,
                     Feld = feld,
                     Wert = wert,
                     Anzeige = AnzeigeVon(position),
                 },
-                a => a.Operation == PositionsOperation.Ersatz && a.Id == position.Id
+                a => a.Operation == PositionsOperation.SetzeWert && a.Id == position.Id
                     && a.Feld == feld);
         }
         return null;
@@ -646,10 +646,10 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var ziele = new List<ZugferdFormat> { betrieb.Zielformat };
         // When the output is not a structured invoice, the automatic format is checked as well,
         // unless it already is the target.
-        if (betrieb.Drucker.Ausgabeform != AusgabeForm.StrukturierteRechnung
-            && betrieb.Zielformat != ZugferdFormat.Automatisch)
+        if (betrieb.Drucker.Ausgabeform != AusgabeForm.NurXml
+            && betrieb.Zielformat != ZugferdFormat.ZugferdEn16931)
         {
-            ziele.Add(ZugferdFormat.Automatisch);
+            ziele.Add(ZugferdFormat.ZugferdEn16931);
         }
         foreach (var ziel in ziele)
         {

@@ -106,7 +106,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 "Der Rahmen ist zu klein – bitte mit gedrückter Maustaste um den ganzen Bereich ziehen.");
         var regel = new BelegRegel
         {
-            Art = BelegRegelArt.BereichSperren,
+            Art = BelegRegelArt.BereichNieLesen,
             Text = "Bereich nie lesen: " + bereich.Anzeige,
             Bereich = bereich
         };
@@ -153,7 +153,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var stattGestaltung = BelegKorrekturen.Lade(beleg.PdfPfad).FirstOrDefault(k =>
         {
             var r = BelegRegeln.Lies(k);
-            return r is { Art: BelegRegelArt.BereichSperren }
+            return r is { Art: BelegRegelArt.BereichNieLesen }
                 && BelegRegeln.BereichSchluessel(r.Bereich) == schluessel;
         });
         if (stattGestaltung is not null)
@@ -165,7 +165,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
         var regel = new BelegRegel
         {
-            Art = BelegRegelArt.BereichLesen,
+            Art = BelegRegelArt.BereichWiederLesen,
             Text = "Bereich wieder lesen: " + bereich.Anzeige,
             Bereich = bereich
         };

@@ -162,9 +162,9 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
     private static BelegRegel LangtextRegel(string anfang) => new()
     {
-        Art = BelegRegelArt.Positionen,
+        Art = BelegRegelArt.Tabelle,
         Text = $"Langtextzeilen „{anfang}…“ weglassen",
-        Zeilenregel = new PositionsRegel { Beginnt = anfang, Aktion = PositionsRegelAktion.Weglassen }
+        Zeilenregel = new PositionsRegel { Beginnt = anfang, Aktion = PositionsRegelAktion.LangtextZeileWeglassen }
     };
 
     /// <summary>Setzt den Langtext einer Position nur an diesem Beleg; ein leerer Text wird zu „(kein Langtext)“.</summary>
@@ -179,9 +179,9 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // keep only the latest text.
         BelegKorrekturen.FuegePositionsAenderungHinzu(beleg.PdfPfad, new PositionsAenderung
         {
-            Operation = PositionsOperation.Text, Id = position.Id, Feld = "Beschreibung", Wert = wert,
+            Operation = PositionsOperation.SetzeWert, Id = position.Id, Feld = "Beschreibung", Wert = wert,
             Anzeige = AnzeigeVon(position)   // Kurztext für die Anzeige
-        }, a => a.Operation == PositionsOperation.Text && a.Id == position.Id && a.Feld == "Beschreibung");
+        }, a => a.Operation == PositionsOperation.SetzeWert && a.Id == position.Id && a.Feld == "Beschreibung");
         using var protokoll = Protokoll.FuerProfil(beleg.ProfilName);
         Protokoll.Info($"Prueffenster: Langtext von Position {nummer} angepasst (nur {Path.GetFileName(beleg.PdfPfad)}).");
         return null;

@@ -300,7 +300,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
     /// <summary>Die namentlich benannte Firma eines Absenderhaltgrunds, sonst null.</summary>
     private static string? AndereFirma(HaltGrund halt)
-        => halt is { Art: HaltArt.AbsenderUnbekannt, Firma: { Length: > 0 } } ? halt.Firma : null;
+        => halt is { Art: HaltArt.FalscheFirma, Firma: { Length: > 0 } } ? halt.Firma : null;
 
     private string UebergabeHinweis(HaltGrund halt)
     {
@@ -379,7 +379,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         {
             // A skipped line that was already added at about the same height on the same page is
             // not offered again. The tolerance is 1 unit.
-            bool bekannt = protokoll.Any(a => a.Operation == PositionsOperation.Hinzugefuegt
+            bool bekannt = protokoll.Any(a => a.Operation == PositionsOperation.LegeAn
                                               && a.Seite == u.Rahmen.Seite
                                               && Math.Abs(a.Y - u.Rahmen.Y) <= 1);
             if (bekannt)

@@ -233,7 +233,7 @@ public sealed partial class PruefAnsichtDienst :
     internal static decimal? NettoWieGedruckt(VerarbeitungsErgebnis? ergebnis)
     {
         if (ergebnis is null
-            || !ergebnis.ExtrahierteWerte.TryGetValue(RegionRolle.Netto, out ExtrahierterWert? netto)
+            || !ergebnis.ExtrahierteWerte.TryGetValue(RegionRolle.NettoSumme, out ExtrahierterWert? netto)
             || netto.Seite <= 0)
         {
             return null;
@@ -350,7 +350,7 @@ public sealed partial class PruefAnsichtDienst :
         // The document name is compared case-insensitively. Only completed entries count as
         // earlier versions.
         var fruehere = BelegJournal.Lese(umgebung, profilName, DateTime.MinValue)
-            .Where(e => e.Status == BelegStatus.Erledigt
+            .Where(e => e.Status == BelegStatus.Erstellt
                         && string.Equals(e.Belegname, belegname, StringComparison.OrdinalIgnoreCase))
             .ToList();
 

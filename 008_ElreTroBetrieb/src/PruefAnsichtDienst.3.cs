@@ -82,15 +82,15 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var verwaist = anwendung?.Verwaist.Select(v => v.Aenderung.Nr).ToHashSet() ?? new HashSet<string>();
         // Orphaned entries are left out here and listed once at the end as "Nicht mehr anwendbar".
         // The order follows the running position number, not the log order.
-        foreach (var a in protokoll.Where(a => a.Operation is PositionsOperation.Loeschen or PositionsOperation.Aendern or PositionsOperation.AlsRabatt)
+        foreach (var a in protokoll.Where(a => a.Operation is PositionsOperation.Loesche or PositionsOperation.AlsLangtext or PositionsOperation.AlsZuschlag)
                      .Where(a => !verwaist.Contains(a.Nr)).OrderBy(a => kennungen.NummerVon(a.Id)))
         {
             var laufnummer = kennungen.NummerVon(a.Id);
             var name = Name(a);
             var aktion = a.Operation switch
             {
-                PositionsOperation.Loeschen => "weggelassen",
-                PositionsOperation.Aendern => LangtextText(a),
+                PositionsOperation.Loesche => "weggelassen",
+                PositionsOperation.AlsLangtext => LangtextText(a),
                 _ => "als Rabatt/Zuschlag ohne Position"
             };
             aenderungen.Add(new BelegAenderung(AenderungsArt.PositionsAktion, string.Empty, laufnummer, $"{name}: {aktion}", a.Nr));
@@ -98,7 +98,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
         // Several "Einsetzen" entries for the same position collapse into one line, so a position
         // edited in many cells appears only once.
-        foreach (var gruppe in protokoll.Where(a => a.Operation == PositionsOperation.Einsetzen && !verwaist.Contains(a.Nr))
+        foreach (var gruppe in protokoll.Where(a => a.Operation == PositionsOperation.SetzeWert && !verwaist.Contains(a.Nr))
                      .GroupBy(a => kennungen.NummerVon(a.Id)).OrderBy(g => g.Key))
             aenderungen.Add(new BelegAenderung(AenderungsArt.PositionsWerte, string.Empty, gruppe.Key, $"{Bezeichnung(gruppe.Key)}: Werte von Hand korrigiert"));
 
@@ -106,13 +106,13 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // Deletions and changes therefore appear both per position above and in this sequence.
         foreach (var a in protokoll.Where(a => !verwaist.Contains(a.Nr)))
         {
-            var text = a.Operation == PositionsOperation.NeuAnlegen ? "Position angelegt: " + Kuerze(a.Werte?.GetValueOrDefault("Bezeichnung") ?? a.Anzeige ?? a.Id)
-                     : a.Operation == PositionsOperation.Zerlegen ? $"{Name(a)}: geteilt"
-                     : a.Operation == PositionsOperation.Zusammenfuehren ? $"{a.Ids?.Count ?? 0} Positionen zusammengeführt"
-                     : a.Operation == PositionsOperation.Verschieben ? $"{Name(a)}: verschoben"
-                     : a.Operation == PositionsOperation.Einsetzen ? $"{Name(a)}: Werte von Hand"
-                     : a.Operation == PositionsOperation.Loeschen ? $"{Name(a)}: weggelassen"
-                     : a.Operation == PositionsOperation.Aendern ? $"{Name(a)}: {LangtextText(a)}"
+            var text = a.Operation == PositionsOperation.LegeAn ? "Position angelegt: " + Kuerze(a.Werte?.GetValueOrDefault("Bezeichnung") ?? a.Anzeige ?? a.Id)
+                     : a.Operation == PositionsOperation.Teile ? $"{Name(a)}: geteilt"
+                     : a.Operation == PositionsOperation.FuehreZusammen ? $"{a.Ids?.Count ?? 0} Positionen zusammengeführt"
+                     : a.Operation == PositionsOperation.Verschiebe ? $"{Name(a)}: verschoben"
+                     : a.Operation == PositionsOperation.SetzeWert ? $"{Name(a)}: Werte von Hand"
+                     : a.Operation == PositionsOperation.Loesche ? $"{Name(a)}: weggelassen"
+                     : a.Operation == PositionsOperation.AlsLangtext ? $"{Name(a)}: {LangtextText(a)}"
                      : $"{Name(a)}: als Rabatt/Zuschlag ohne Position";
             aenderungen.Add(new BelegAenderung(AenderungsArt.PositionsStruktur, string.Empty, 0, text, a.Nr));
         }
@@ -142,7 +142,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var firma = LadeFirma(betrieb);
 
         // ── SEPA-Lastschrift ────────────────────────────────────────────────
-        var mandatFehlt = halt.Enthaelt(HaltArt.MandatsreferenzFehlt) || FehltMandat(rechnung, betrieb, firma);
+        var mandatFehlt = halt.Enthaelt(HaltArt.Mandat) || FehltMandat(rechnung, betrieb, firma);
         // The creditor ID is checked on company data only. It does not depend on the customer
         // lookup in the next block.
         if (mandatFehlt)
@@ -172,16 +172,16 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         }
 
         // ── ZUGFeRD XRechnung-Profil ────────────────────────────────────────
-        if (halt.Enthaelt(HaltArt.KeineLeitwegId))
+        if (halt.Enthaelt(HaltArt.LeitwegId))
             felder.Add(new EingabeAnfrage("LeitwegId", "Leitweg-ID des Kunden", "Vom öffentlichen Auftraggeber mitgeteilt, z. B. 04011000-1234512345-06."));
-        if (halt.Enthaelt(HaltArt.KeineKundenUStIdNr))
+        if (halt.Enthaelt(HaltArt.KundenUStId))
             felder.Add(new EingabeAnfrage("KundenUStIdNr", "Umsatzsteuer-ID (USt-IdNr.) des Kunden", "Mit Ländercode, z. B. ATU12345678."));
 
         // ── Land des Kunden ─────────────────────────────────────────────────
         var innergemeinschaftlich = SteuerkategorieRegeln.IstInnergemeinschaftlich(rechnung);
         // For an intra-community delivery the country is requested even without a hold, as soon as
         // no delivery country can be determined from the invoice and the sender country.
-        if (halt.Enthaelt(HaltArt.KeinKundenland) || (innergemeinschaftlich && SteuerkategorieRegeln.Lieferland(rechnung, LadeFirma(betrieb)?.AbsenderLand) == null))
+        if (halt.Enthaelt(HaltArt.Lieferland) || (innergemeinschaftlich && SteuerkategorieRegeln.Lieferland(rechnung, LadeFirma(betrieb)?.AbsenderLand) == null))
         {
             // The country derived from the customer's VAT ID is only shown as a hint. The user
             // still has to enter it.
@@ -191,18 +191,18 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                     ? "Ländercode, z. B. AT – bei EU-Lieferung Pflicht."
                     : $"Ländercode, laut USt-IdNr. des Kunden {gesehen}" + " – bei EU-Lieferung Pflicht."));
         }
-        else if (halt.Enthaelt(HaltArt.KeinDrittland) || SteuerkategorieRegeln.AusfuhrOhneDrittland(rechnung, LadeFirma(betrieb)?.AbsenderLand))
+        else if (halt.Enthaelt(HaltArt.AusfuhrLand) || SteuerkategorieRegeln.AusfuhrOhneDrittland(rechnung, LadeFirma(betrieb)?.AbsenderLand))
             felder.Add(new EingabeAnfrage("KundenLand", "Land des Kunden", "Ländercode außerhalb der EU, z. B. CH – bei Ausfuhr Pflicht."));
 
         // The field is also requested when the seller identification check reports a finding, even
         // if no matching hold was raised.
-        if (halt.Enthaelt(HaltArt.KeineEigeneLieferantennummer)
+        if (halt.Enthaelt(HaltArt.VerkaeuferKennung)
             || (LadeFirma(betrieb) is { } eigeneFirma && StammdatenValidator.PruefeVerkaeuferKennung(eigeneFirma, rechnung) != null))
             felder.Add(new EingabeAnfrage("Lieferantennummer", "Unsere Lieferantennr. beim Kunden",
                 "Ohne USt-IdNr. Pflicht, wenn die Firma keine Registernummer hat (Einstellungen → Firma)."));
 
         // ── Prüfliste: die Straßenanschrift ohne PLZ/Ort ────────────────────
-        if (halt.Enthaelt(HaltArt.AdresseOhneOrt))
+        if (halt.Enthaelt(HaltArt.Anschrift))
         {
             felder.Add(new EingabeAnfrage("KundenStrasse", "Straße und Hausnummer des Kunden", "Optional.", kannLeer: true));
             felder.Add(new EingabeAnfrage("KundenPlz", "Postleitzahl des Kunden", "z. B. 04109"));
@@ -212,7 +212,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // ── Termine und Benachrichtigungsmail ───────────────────────────────
         var schonBestaetigt = BelegKorrekturen.Lade(pdfPfad).Select(k => k.Feld)
             .ToHashSet(StringComparer.Ordinal);
-        if (halt.Enthaelt(HaltArt.LeistungsdatumFehlt) || halt.Enthaelt(HaltArt.LieferdatumFehlt)
+        if (halt.Enthaelt(HaltArt.Leistungsdatum) || halt.Enthaelt(HaltArt.EuLieferdatum)
             || (innergemeinschaftlich && !SteuerkategorieRegeln.HatLieferdatum(rechnung)))
         {
             // A date the user already confirmed for this document is not asked for again. The same
@@ -220,7 +220,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             if (!schonBestaetigt.Contains("Leistungsdatum"))
                 felder.Add(new EingabeAnfrage("Leistungsdatum", "Wann wurde geliefert bzw. die Leistung erbracht?", $"Gilt nur für diesen Beleg, z. B. {rechnung.Datum:dd.MM.yyyy}."));
         }
-        if (halt.Enthaelt(HaltArt.FaelligkeitFehlt) && !schonBestaetigt.Contains("Faelligkeit"))
+        if (halt.Enthaelt(HaltArt.Faelligkeit) && !schonBestaetigt.Contains("Faelligkeit"))
             felder.Add(new EingabeAnfrage("Faelligkeit", "Bis wann muss der Kunde zahlen?", $"Gilt nur für diesen Beleg, z. B. {rechnung.Datum.AddDays(14):dd.MM.yyyy}."));
         // If only optional fields remain (e.g. just MandatsDatum or KundenStrasse), the list is
         // cleared, so the "Es fehlen Angaben" hint never shows purely optional inputs. This runs

@@ -113,8 +113,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
     /// <summary>Ob aus dem Beleg ein Gesamtbetrag oder eine Steuersumme gelesen wurde.</summary>
     internal static bool SummeGedrucktVerglichen(VerarbeitungsErgebnis ergebnis) =>
-        ergebnis.ExtrahierteWerte.ContainsKey(RegionRolle.GesamtbetragBrutto) ||
-        ergebnis.ExtrahierteWerte.ContainsKey(RegionRolle.GesamtsteuerMwSt);
+        ergebnis.ExtrahierteWerte.ContainsKey(RegionRolle.BruttoSumme) ||
+        ergebnis.ExtrahierteWerte.ContainsKey(RegionRolle.SteuerSumme);
 
     /// <summary>Schlüssel, unter dem die Bestätigung eines Feldes für diesen Beleg
     /// gespeichert wird.</summary>
@@ -331,8 +331,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
     private static string FormatText(ZugferdFormat format) => format switch
     {
-        ZugferdFormat.XRechnungCII => "XRechnung (CII)",
-        ZugferdFormat.XRechnungUBL => "XRechnung (UBL)",
+        ZugferdFormat.XRechnungCii => "XRechnung (CII)",
+        ZugferdFormat.XRechnungUbl => "XRechnung (UBL)",
         _ => "ZUGFeRD (EN 16931)",
     };
 

@@ -233,7 +233,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return unrecht;
         }
         // A document-wide tax value is additionally checked against the document.
-        if (rolle == RegionRolle.BelegSteuer && SteuersatzGehtNicht(beleg, wert) is { } falschSatz)
+        if (rolle == RegionRolle.SteuerSumme && SteuersatzGehtNicht(beleg, wert) is { } falschSatz)
         {
             return falschSatz;
         }

@@ -28,7 +28,7 @@ public sealed partial class PruefAnsichtDienst
     private static bool LiestNurNeu(HaltGrund halt)
     {
         var art = halt.Art;
-        return art == HaltArt.Lueckenhaft || art == HaltArt.Vorlagenprobleme
+        return art == HaltArt.Luecken || art == HaltArt.Vorlagenprobleme
             || (art == HaltArt.EigeneSeite && halt.Einstellungen);
     }
 
@@ -52,7 +52,7 @@ public sealed partial class PruefAnsichtDienst
     public string? WaehleSteuerart(WartenderBeleg beleg, Core.Steuerkategorie kategorie)
     {
         if (!Enum.IsDefined(kategorie)) return "Unbekannte Steuerart.";
-        if (kategorie == Core.Steuerkategorie.Normal)
+        if (kategorie == Core.Steuerkategorie.Standard)
             return "„Normal“ mit 0 % ist nicht möglich – bitte eine Steuerart wählen oder den Steuersatz eintragen.";
         var ansicht = Erzeuge(beleg);
         if (ansicht.Ergebnis?.Rechnung is not { } r)
@@ -145,7 +145,7 @@ public sealed partial class PruefAnsichtDienst
                 // item and is rejected.
                 return liste != null && nummer >= 1 && nummer <= liste.Count && liste[nummer - 1] == satz
                        && BelegKorrekturen.ZuAbschlagSatzFeld(z!, abzug, nummer) == feld
-                    ? (satz == 0 && z!.KategorieFuerBelegebene(0) == Core.Steuerkategorie.Normal
+                    ? (satz == 0 && z!.KategorieFuerBelegebene(0) == Core.Steuerkategorie.Standard
                         ? "Normal besteuert mit 0 % ist nicht möglich – ohne Umsatzsteuer bitte die Steuerart wählen."
                         : PruefeSteuerFuerBeleg(e!))
                     : $"Diesen {art} gibt es im Summenbereich nicht – bei einem Zu-/Abschlag aus der Tabelle den Steuersatz über ✎ ändern.";

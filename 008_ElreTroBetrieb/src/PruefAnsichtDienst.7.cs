@@ -358,7 +358,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     public static string? LayoutImModus(HaltGrund? halt)
     {
         // A halt counts as layout mode only if it is a layout edit and names a non-empty layout.
-        return halt is { Art: HaltArt.LayoutBearbeitung, Layout.Length: > 0 } ? halt.Layout : null;
+        return halt is { Art: HaltArt.LayoutBearbeiten, Layout.Length: > 0 } ? halt.Layout : null;
     }
 
     /// <summary>

@@ -83,7 +83,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // Eine von Hand angelegte Position »n…« über denselben Betrag, die als Zuschlag
             // geführt wird, ist durch die gemerkte Summenzeile überholt und entfällt.
             var vonHand = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad)
-                .Where(a => a.Operation == PositionsOperation.Neu && a.Id.StartsWith('n')
+                .Where(a => a.Operation == PositionsOperation.LegeAn && a.Id.StartsWith('n')
                     && a.Werte is not null && a.Werte.TryGetValue("Betrag", out var text)
                     && decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var wert)
                     && Math.Abs(wert) == ermittelt.Betrag)
@@ -92,7 +92,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // Of those candidates, only ids also marked as surcharge are removed, so a manual
             // position with the same amount that is not a surcharge is kept.
             var zuschlaege = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad)
-                .Where(a => a.Operation == PositionsOperation.Zuschlag && vonHand.Contains(a.Id))
+                .Where(a => a.Operation == PositionsOperation.AlsZuschlag && vonHand.Contains(a.Id))
                 .Select(a => a.Id)
                 .ToHashSet(StringComparer.Ordinal);
             if (zuschlaege.Count > 0)
@@ -164,7 +164,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     {
         var was = brutto is null ? "Preise brutto/netto automatisch" :
             brutto.Value ? "Preise enthalten USt (brutto)" : "Preise sind netto";
-        var regel = new BelegRegel { Art = BelegRegelArt.PreiseBrutto, Text = was, Brutto = brutto };
+        var regel = new BelegRegel { Art = BelegRegelArt.Preise, Text = was, Brutto = brutto };
         return Wirke(beleg, amBeleg, regel, (vorlage, _) =>
         {
             // A null argument means automatic detection; if the layout already has the same value,

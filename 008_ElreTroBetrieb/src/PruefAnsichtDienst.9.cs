@@ -20,8 +20,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     {
         // Gross comes first, so when both were read the distance to the gross total wins; net is
         // only the fallback.
-        foreach (var (rolle, gedruckt) in new[] { (RegionRolle.Bruttobetrag, ergebnis.Rechnung.BruttoGesamt),
-                                                  (RegionRolle.Nettobetrag, ergebnis.Rechnung.NettoGesamt) })
+        foreach (var (rolle, gedruckt) in new[] { (RegionRolle.BruttoSumme, ergebnis.Rechnung.BruttoGesamt),
+                                                  (RegionRolle.NettoSumme, ergebnis.Rechnung.NettoGesamt) })
         {
             if (ergebnis.ExtrahierteWerte.TryGetValue(rolle, out var wert)
                 && RechnungsExtraktor.TryParseDezimal(wert.Wert, out var gelesen))
@@ -67,7 +67,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // rule is built from them.
         if (hinweis.Count(char.IsLetter) < 4)
             return VorlagenAenderung.Fehlschlag("Die Zeile ist zu kurz für einen Steuerhinweis.");
-        if (kategorie == Steuerkategorie.Vollbetrag)
+        if (kategorie == Steuerkategorie.Standard)
         {
             if (satz is <= 0m or > 30m)
                 return VorlagenAenderung.Fehlschlag("Bitte einen Steuersatz zwischen 0 und 30 % angeben.");
@@ -101,7 +101,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var grund = SteuerkategorieText.MitBefreiungsgrund(kategorie) && !string.IsNullOrWhiteSpace(befreiungsgrund)
             ? befreiungsgrund.Trim() : null;
         var regel = new SteuerRegel { Hinweis = hinweis, Kategorie = kategorie, Satz = satz, Befreiungsgrund = grund };
-        var was = kategorie == Steuerkategorie.Vollbetrag ? $"Umsatzsteuer {satz:0.##} %" : SteuerkategorieText.Anzeige(kategorie);
+        var was = kategorie == Steuerkategorie.Standard ? $"Umsatzsteuer {satz:0.##} %" : SteuerkategorieText.Anzeige(kategorie);
         var belegRegel = new BelegRegel
         {
             Art = BelegRegelArt.Steuer, Text = $@"Steuer „{was}“, wenn „{gedruckt}“ auf dem Beleg steht",
@@ -116,7 +116,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 BelegRegeln.WendeAn(vorlage, belegRegel);
                 var neu = new BelegVerarbeiter().VerarbeiteMitVorlage(beleg.PdfPfad, vorlage);
                 var rechnung = neu.Rechnung;
-                var gesetzt = kategorie == Steuerkategorie.Vollbetrag
+                var gesetzt = kategorie == Steuerkategorie.Standard
                     ? rechnung.Positionen.Any(p => p.Steuersatz == satz)
                     : rechnung.Steuerkategorie == kategorie;
                 // After re-reading, a full-rate rule must show up on at least one position and any
@@ -175,7 +175,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             if (!KannNeuesLayout(beleg)) return [];
         }
         // Nur lesbare Vorlagen, Formulare und Musterpositionen bekommen keine anderen Lesarten.
-        if (vorlage is not null && (vorlage.NurLesbar || vorlage.Formular == FormularTyp.EN16931
+        if (vorlage is not null && (vorlage.NurLesbar || vorlage.Formular == FormularTyp.Zaehler
                                     || vorlage.Musterposition is not null))
             return [];
         using var woerterbuch = Woerterbuch(beleg);

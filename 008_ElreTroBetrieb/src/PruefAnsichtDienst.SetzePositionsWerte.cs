@@ -50,11 +50,11 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             Beginnt = anfang,
             Aktion = aktion switch
             {
-                PositionsKorrekturAktion.Drin =>
-                    PositionsRegelAktion.NehmeAlle,
-                PositionsKorrekturAktion.Draussen =>
-                    PositionsRegelAktion.LasseAus,
-                _ => PositionsRegelAktion.ZeileTrennen,
+                PositionsKorrekturAktion.LangtextNachOben =>
+                    PositionsRegelAktion.ZurPositionDarueber,
+                PositionsKorrekturAktion.KeinePosition =>
+                    PositionsRegelAktion.KeinePosition,
+                _ => PositionsRegelAktion.Zuschlag,
             },
         });
         // The rule is saved with a readable description of the change.
@@ -139,7 +139,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // An unknown number is ignored without a message.
         if (position == null) return;
         BelegKorrekturen.EntfernePositionsAenderungen(beleg.PdfPfad, a =>
-            a.Operation == PositionsOperation.Werte
+            a.Operation == PositionsOperation.SetzeWert
             && GiltFuer(ansicht, a, position));
     }
 
@@ -168,7 +168,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         AltWerte(System.Collections.Generic.IReadOnlyList<PositionsAenderung> protokoll,
             PositionsKennungen kennungen)
         => protokoll
-            .Where(a => a.Operation == PositionsOperation.Werte
+            .Where(a => a.Operation == PositionsOperation.SetzeWert
                 && kennungen.NummerVon(a.Id) > 0)
             .GroupBy(a => kennungen.NummerVon(a.Id))
             .OrderBy(g => g.Key)
@@ -186,12 +186,12 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     {
         // Split ids take over all values from their line.
         var geteilt = anwendung.Angewendet
-            .Where(a => a.Operation == PositionsOperation.Teilung)
+            .Where(a => a.Operation == PositionsOperation.Teile)
             .Select(a => a.Id)
             .ToHashSet();
         // Positions that received text keep their numbers and only take the new description.
         var mitText = anwendung.Angewendet
-            .Where(a => a.Operation == PositionsOperation.Einziehen && a.Zu != null)
+            .Where(a => a.Operation == PositionsOperation.AlsLangtext && a.Zu != null)
             .Select(a => a.Zu)
             .ToHashSet();
         return positionen
@@ -230,7 +230,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 || neu.Any(p => p.Id == id))
                 continue;
             var eintrag = protokoll.FirstOrDefault(a =>
-                a.Operation == PositionsOperation.Neu && a.Id == id);
+                a.Operation == PositionsOperation.LegeAn && a.Id == id);
             // A highlight is only built when the log entry has a page and a positive width and
             // height.
             Markierung[] markierungen = eintrag != null && eintrag.Seite > 0
@@ -315,9 +315,9 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
     /// <summary>Entfernen, Einziehen oder Heben einer Position.</summary>
     private static bool IstAktion(PositionsAenderung a)
-        => a.Operation == PositionsOperation.Entfernen
-            || a.Operation == PositionsOperation.Einziehen
-            || a.Operation == PositionsOperation.Heben;
+        => a.Operation == PositionsOperation.Loesche
+            || a.Operation == PositionsOperation.AlsLangtext
+            || a.Operation == PositionsOperation.AlsZuschlag;
 
     /// <summary>Anzeigename einer Position, mit gekürzter Bezeichnung, wenn
     /// es eine gibt.</summary>
@@ -331,33 +331,33 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     {
         var ansicht = Erzeuge(beleg);
         var protokoll0 = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad);
-        if (aenderung.Operation == PositionsOperation.Neu
+        if (aenderung.Operation == PositionsOperation.LegeAn
             && string.IsNullOrEmpty(aenderung.Id))
             aenderung = aenderung with { Id =
                 PositionsAenderungen.NeueId(protokoll0) };
-        if (aenderung.Operation == PositionsOperation.Teilung
+        if (aenderung.Operation == PositionsOperation.Teile
             && string.IsNullOrEmpty(aenderung.Id2))
             aenderung = aenderung with { Id2 =
                 PositionsAenderungen.NeueId(protokoll0.Append(aenderung)) };
-        if (aenderung.Operation == PositionsOperation.Zusammenfuehrung
+        if (aenderung.Operation == PositionsOperation.FuehreZusammen
             && string.IsNullOrEmpty(aenderung.Id))
             aenderung = aenderung with { Id =
                 PositionsAenderungen.NeueId(protokoll0) };
         // New and merged positions carry ids that are not yet in the view, so only the other
         // operations must point at an existing position.
-        if (aenderung.Operation != PositionsOperation.Neu
-            && aenderung.Operation != PositionsOperation.Zusammenfuehrung
+        if (aenderung.Operation != PositionsOperation.LegeAn
+            && aenderung.Operation != PositionsOperation.FuehreZusammen
             && ansicht.Positionen.All(p => p.Id != aenderung.Id))
             return "Diese Position gibt es nicht.";
         // Pro Position und Feld zählt nur die jüngste Werte-Änderung; die
         // Aktionen einer Position ersetzen einander.
         System.Func<PositionsAenderung, bool> passt = aenderung.Operation switch
         {
-            PositionsOperation.Werte => a => a.Operation == PositionsOperation.Werte
+            PositionsOperation.SetzeWert => a => a.Operation == PositionsOperation.SetzeWert
                 && a.Id == aenderung.Id && a.Feld == aenderung.Feld,
-            var o when o == PositionsOperation.Entfernen
-                || o == PositionsOperation.Einziehen
-                || o == PositionsOperation.Heben => a => IstAktion(a)
+            var o when o == PositionsOperation.Loesche
+                || o == PositionsOperation.AlsLangtext
+                || o == PositionsOperation.AlsZuschlag => a => IstAktion(a)
                 && a.Id == aenderung.Id,
             _ => (Func<PositionsAenderung, bool>)null,
         };
@@ -383,7 +383,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return PositionNichtMehrDa;
         var fehler = WendePositionsAenderung(beleg, new PositionsAenderung
         {
-            Operation = PositionsOperation.Teilung,
+            Operation = PositionsOperation.Teile,
             Id = id,
             Art = art switch
             {
@@ -426,7 +426,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         if (!GleicheSteuer(oben, unten)) return VerschiedeneSteuernText;
         return WendePositionsAenderung(beleg, new PositionsAenderung
         {
-            Operation = PositionsOperation.Zusammenfuehrung,
+            Operation = PositionsOperation.FuehreZusammen,
             Ids = new System.Collections.Generic.List<string> { id, naechsteId },
             Anzeige = AnzeigeVon(oben),
         });

@@ -202,7 +202,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // Der Verweis berät nach der eigentlichen Ursache.
         halt = halt.Kern;
         // An empty halt, layout-edit mode and XRechnung halts get no extra advice.
-        if (halt.IstLeer || IstLayoutModus(halt) || halt.Art == HaltArt.XRechnung)
+        if (halt.IstLeer || IstLayoutModus(halt) || halt.Art == HaltArt.PruefungRot)
             return null;
         if (halt.Art == HaltArt.Anschriftzeile)
             return new Behebung(
@@ -214,11 +214,11 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return new Behebung(
                 "Die Angaben Ihrer Firma sind unvollständig. Ergänzen Sie sie, danach „E-Rechnung erstellen“.",
                 UebersichtZiel.Stammdaten, "Firmen-Einstellungen öffnen");
-        if (halt.Art == HaltArt.Positionstabelle)
+        if (halt.Art == HaltArt.KeinePositionstabelle)
             // Im Fenster: unter „Layout bearbeiten“ einen Rahmen um die Tabelle ziehen.
             return new Behebung(TabelleZeigenText, UebersichtZiel.Layouts, "Tabelle zeigen") { ImFenster = true };
         // Handled before the cause switch, since a Leitweg-ID may be part of a combined halt.
-        if (halt.Enthaelt(HaltArt.Leitweg))
+        if (halt.Enthaelt(HaltArt.LeitwegId))
             return new Behebung("Die Leitweg-ID wird beim Kunden gespeichert und gilt für alle seine Belege.",
                 UebersichtZiel.Kunden, "Zu den Kunden");
         switch (Uebersicht.Ursache(halt))
@@ -326,8 +326,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     /// </summary>
     private static bool Streng(BelegRegel regel) => regel.Art switch
     {
-        BelegRegelArt.Betraglos or BelegRegelArt.Bezeichnungen or BelegRegelArt.Steuerregel => false,
-        BelegRegelArt.Zeilenendemuster
+        BelegRegelArt.Betraglos or BelegRegelArt.Bezeichnungen or BelegRegelArt.Steuer => false,
+        BelegRegelArt.Zeilenregel
             when regel.Zeilenregel?.Aktion is PositionsRegelAktion.UebersetzungZeile
             or PositionsRegelAktion.TelekomKopfUeberschreiben => false,
         _ => true,

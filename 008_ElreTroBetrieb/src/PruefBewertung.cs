@@ -212,7 +212,7 @@ public sealed class PruefBewertung
         !laedt && !IstLayoutModus(ansicht) && ansicht.Felder.Count > 0 &&
         Hauptaktion(ansicht) != null &&
         !FremdFrage(ansicht) &&
-        ansicht.Halt.Art is HaltArt.Erstkontakt or HaltArt.Lernphase;
+        ansicht.Halt.Art is HaltArt.NeuesLayout or HaltArt.Lernphase;
 
     /// <summary>
     /// Summenprobe: Die Summen-Gruppe ist nicht rot.
@@ -224,8 +224,8 @@ public sealed class PruefBewertung
     /// Summenproblem im neuen Layout: Probe nicht bestanden oder keine Positionen.
     /// </summary>
     public static bool SummenproblemImNeuenLayout(PruefAnsicht ansicht) =>
-        !IstLayoutModus(ansicht) && ansicht.Halt.Art == HaltArt.Erstkontakt &&
-        ansicht.Halt.Ausserdem?.Art is HaltArt.KeineSteuer or HaltArt.OhneWort &&
+        !IstLayoutModus(ansicht) && ansicht.Halt.Art == HaltArt.NeuesLayout &&
+        ansicht.Halt.Ausserdem?.Art is HaltArt.SteuerAngabe or HaltArt.OhneWort &&
         (!SummenProbeOk(ansicht) || ansicht.Positionen.Count == 0);
 
     public static bool LayoutNichtLesbar(PruefAnsicht ansicht) =>
@@ -249,14 +249,14 @@ public sealed class PruefBewertung
     /// Prüf-Halte, in denen gesiegelt werden kann.
     /// </summary>
     public static bool SiegelHalt(HaltArt art) =>
-        art is HaltArt.WartetAufPruefung or HaltArt.Erstkontakt or HaltArt.Lernphase;
+        art is HaltArt.Bereit or HaltArt.NeuesLayout or HaltArt.Lernphase;
 
     /// <summary>
     /// Waiting for review is green; a new or learning layout is yellow; every other halt is red.
     /// </summary>
     public static Ampel VorabAmpel(HaltGrund halt) =>
-        halt.Art == HaltArt.WartetAufPruefung ? Ampel.Gruen :
-        halt.Art is HaltArt.Erstkontakt or HaltArt.Lernphase ? Ampel.Gelb : Ampel.Rot;
+        halt.Art == HaltArt.Bereit ? Ampel.Gruen :
+        halt.Art is HaltArt.NeuesLayout or HaltArt.Lernphase ? Ampel.Gelb : Ampel.Rot;
 
     /// <summary>
     /// Optionales Feld ohne Wert: nur gelb gezeigt, kein eigener Punkt.
@@ -333,7 +333,7 @@ public sealed class PruefBewertung
         }
         return halt.Art switch
         {
-            HaltArt.Erstkontakt => "Neues Layout",
+            HaltArt.NeuesLayout => "Neues Layout",
             HaltArt.Lernphase => "Layout in der Lernphase",
             HaltArt.FremdkontaktKeineERechnung => "Beleg einer anderen Firma",
             HaltArt.KeinePositionstabelle => "Layout nicht lesbar",
@@ -497,7 +497,7 @@ public sealed class PruefBewertung
     /// Neues Layout: Erstkontakt oder Lernphase.
     /// </summary>
     public static bool IstNeuesLayout(PruefAnsicht ansicht) =>
-        ansicht.Halt.Art is HaltArt.Erstkontakt or HaltArt.Lernphase;
+        ansicht.Halt.Art is HaltArt.NeuesLayout or HaltArt.Lernphase;
 
     /// <summary>
     /// Summenprobe grün, Positionen vorhanden und keine davon ersetzt oder aus
@@ -788,11 +788,11 @@ public sealed class PruefBewertung
             var firma = halt.Firma.Length > 0 ? halt.Firma : "einer anderen Firma";
             return ($"Beleg der Firma „{firma}“ – bitte übergeben, bestätigen oder „Keine E-Rechnung“ wählen", Ampel.Rot);
         }
-        if (halt.Art == HaltArt.KeinPdfText)
+        if (halt.Art == HaltArt.KeinText)
         {
             return (KeinTextStatus, Ampel.Gelb);
         }
-        if (halt.Art == HaltArt.Fehler)
+        if (halt.Art == HaltArt.Programmfehler)
         {
             return (ProgrammfehlerText, Ampel.Rot);
         }
@@ -823,7 +823,7 @@ public sealed class PruefBewertung
                     : " · verglichen – Bereit – bitte prüfen und erstellen"),
                 nochVergleichen ? Ampel.Gelb : Ampel.Gruen);
         }
-        if ((halt.Art is HaltArt.WartetAufPruefung or HaltArt.WartetAufFreigabe) && _ansicht.Felder.Count > 0)
+        if ((halt.Art is HaltArt.Bereit or HaltArt.WartetAufFreigabe) && _ansicht.Felder.Count > 0)
         {
             return ("Bereit – bitte prüfen und erstellen · alles erkannt", Ampel.Gruen);
         }

@@ -17,7 +17,7 @@ public static class TabellenBildBauer
 	{
 		var t = ergebnis.VerwendetesTemplate;
 		var kopf = ergebnis.PositionsZeilen;
-		if (t is null || t.Formular != FormularTyp.Freies_Format || kopf.Count == 0 || woerter.Count == 0) return null;
+		if (t is null || t.Formular != FormularTyp.Standard || kopf.Count == 0 || woerter.Count == 0) return null;
 
 		var textZeilen = PruefAnsichtDienst.Zeilen(woerter)
 			.Select(z => z.Where(w => !string.IsNullOrWhiteSpace(w.Text)).ToList())

@@ -194,12 +194,12 @@ public static class Uebersicht
         ? HalteUrsache.KeinProblem
         : halt.Art switch
         {
-            HaltArt.KundeEmail => HalteUrsache.KundeEmail,
-            HaltArt.KundeUStId => HalteUrsache.KundeUStId,
-            HaltArt.KundeAnschriftFehlt or HaltArt.KundeAnschriftUnvollstaendig => HalteUrsache.KundeAnschrift,
+            HaltArt.Email => HalteUrsache.KundeEmail,
+            HaltArt.KundenUStId => HalteUrsache.KundeUStId,
+            HaltArt.Anschrift or HaltArt.Anschrift => HalteUrsache.KundeAnschrift,
             HaltArt.Leistungsdatum => HalteUrsache.Leistungsdatum,
             HaltArt.Faelligkeit => HalteUrsache.Faelligkeit,
-            HaltArt.SepaFehlt => halt.Einstellungen ? HalteUrsache.Firma : HalteUrsache.KundeMandat,
+            HaltArt.Mandat => halt.Einstellungen ? HalteUrsache.Firma : HalteUrsache.KundeMandat,
             HaltArt.NeuesLayout or HaltArt.Unbestaetigt or HaltArt.Dublette or HaltArt.Gutschrift
                 or HaltArt.Testdruck or HaltArt.Nachfrage or HaltArt.Korrektur or HaltArt.Storno
                 or HaltArt.Abbruch or HaltArt.Wartend or HaltArt.Vorschau or HaltArt.Manuell

@@ -152,7 +152,7 @@ public sealed class VorlagenPruefDienst
         // Duplicates are removed case-insensitively before Take, so the limit counts distinct
         // paths.
         List<string> aus_journal = [.. BelegJournal.Lese(umgebung, profilName, seit)
-            .Where(e => e.Status == BelegStatus.Akzeptiert && string.Equals(e.Vorlage, vorlagenName, StringComparison.Ordinal))
+            .Where(e => e.Status == BelegStatus.Erstellt && string.Equals(e.Vorlage, vorlagenName, StringComparison.Ordinal))
             .Select(e => new[] { e.Datei, e.Archiv }
                 .FirstOrDefault(d => !string.IsNullOrEmpty(d) && d.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && File.Exists(d)))
             .Where(d => d is not null)
