@@ -58,11 +58,9 @@ public enum RegionRolle
     Belegnummer, Belegdatum, Referenz,
     Kundenname, Kundenstrasse, KundenPlzOrt,
     NettoSumme, SteuerSumme, Steuersatz, BruttoSumme,
-    // Used by ElreTro.Betrieb (click correction, gross prices).
+    // Used by ElreTro.Betrieb (click correction).
     Kundennummer,
     Dienstleistungsempfaenger,
-    ColumnNetto,
-    ColumnGesamt,
 }
 
 public enum RegionTyp

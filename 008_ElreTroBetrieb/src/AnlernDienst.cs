@@ -201,7 +201,7 @@ namespace ElreTro.Betrieb
                         b => Path.GetFileName(b.Pfad), b => shaJeBeleg[b]),
                     Selbsttest = selbsttest.ToDictionary(
                         kv => Path.GetFileName(kv.Key.Pfad),
-                        kv => kv.Value.Meldungen),
+                        kv => kv.Value.Probleme),
                 };
                 vorlage.Luecken.AddRange(AnlernLueckenAnalyse.Finde(c.Belege, template));
                 // Struktur-Vergleich gegen die bereits gelernte Version des Names
@@ -384,7 +384,7 @@ namespace ElreTro.Betrieb
             // then discarded.
             var positionsZeilen = template.Formular == FormularTyp.Zaehler
                 ? ZaehlerPositionsExtraktor.ExtrahierePositionen(
-                    zeilen, meldungen, protokolliere: false, zaehler: template.Zaehler)
+                    zeilen, meldungen, merkmale: template.Zaehler)
                 : RechnungsExtraktor.ExtrahierePositionen(zeilen, template);
             // A document type fixed in the template wins with confidence 1.0. Otherwise it is
             // detected from the lines.

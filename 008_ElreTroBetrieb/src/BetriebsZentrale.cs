@@ -382,7 +382,7 @@ public sealed class BetriebsZentrale : IDisposable
     {
         ProfilVerwaltung verwaltung = new(_basisOrdner);
         return verwaltung.LadeAlleDrucker()
-            .Select(d => new ProfilBetrieb(d.Profil, d.Drucker, _umgebung))
+            .Select(d => new ProfilBetrieb(d.Firma, d.Drucker, _umgebung))
             .ToList();
     }
 

@@ -41,7 +41,7 @@ public static class DatenordnerDienst
             umgebung,
             firma,
             zielZip,
-            new FirmenExportOptionen(MitBelegjournal: mitBelegjournal, MitHistorie: false));
+            new FirmenExportOptionen(MitBelegjournal: mitBelegjournal, MitAusgabe: false));
 
     /// <summary>
     /// Importiert eine Firma (<see cref="FirmenTransfer.Importiere"/>).

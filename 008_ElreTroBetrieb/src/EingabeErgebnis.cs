@@ -8,4 +8,4 @@ namespace ElreTro.Betrieb;
 /// </summary>
 public sealed record EingabeErgebnis(
     IReadOnlyList<string> Fehler,
-    NacharbeitErgebnis Nacharbeit);
+    NacharbeitErgebnis? Nacharbeit = null);

@@ -149,7 +149,7 @@ public static class KorrekturRegeln
         else vorlageInDb.AbgeschalteteMerkmale.Remove(merkmal);
         // The change label names the feature and its new state, for example "Lieferdatum-Prüfung
         // abgeschaltet".
-        store.Speichere(vorlageInDb, $"{merkmal}-Prüfung {(abgeschaltet ? "abgeschaltet" : "wieder eingeschaltet")}", mitStilMarke: false);
+        store.Speichere(vorlageInDb, $"{merkmal}-Prüfung {(abgeschaltet ? "abgeschaltet" : "wieder eingeschaltet")}", nurUnveraendert: false);
     }
 
     /// <summary>

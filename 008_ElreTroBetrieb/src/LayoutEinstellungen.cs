@@ -47,13 +47,13 @@ public static class LayoutEinstellungen
         // Before the first change the unchanged state is saved as a version with an empty note, so
         // the state before the binding was released stays in the version history.
         if (store.LadeVersionen(name).Count == 0)
-            _ = store.Speichere(vorlage, string.Empty, faengeNeuerAuf: false); // erste Version: der bisherige Zustand
+            _ = store.Speichere(vorlage, string.Empty, nurUnveraendert: false); // erste Version: der bisherige Zustand
         // Both the IDs and the hint are cleared together, so Lade reports no binding afterwards.
         vorlage.LieferantenKennungen = null;
         vorlage.LieferantenHinweis = null;
         // A false return from Speichere is reported with the same reason as a read-only layout,
         // and nothing is logged.
-        if (!store.Speichere(vorlage, "Lieferanten-Bindung gelöst (Einstellung unter Layouts)", faengeNeuerAuf: false))
+        if (!store.Speichere(vorlage, "Lieferanten-Bindung gelöst (Einstellung unter Layouts)", nurUnveraendert: false))
             return "Layout stammt aus neuerer Version: Auf einem anderen PC läuft bereits eine neuere Version. Bitte diesen PC aktualisieren – sonst lassen sich neuere Layouts hier nur lesen.";
         Protokoll.Info($"Layout '{name}': Lieferanten-Bindung gelöst (Einstellung unter Layouts).");
         return null;

@@ -110,7 +110,7 @@ public sealed class LernAblage
             if (eintraege.Any(e => e.Schluessel == schluessel)) continue;
             eintraege.Add(new AblageEintrag(schluessel, AblageArt.Beschriftung,
                 BeschriftungText(zuordnung), zuordnung.Ziel.Feld, zuordnung.Beschriftung,
-                zuordnung.Stelle, Zuordnung: zuordnung));
+                zuordnung.Stelle, Angabe: zuordnung));
         }
 
         // Hidden lines are never offered as a rule.
@@ -192,7 +192,7 @@ public sealed class LernAblage
     /// </summary>
     public static bool IstGezeigteStelle(BelegAenderung a)
     {
-        return a.Art == PruefPunktArt.Warnung
+        return a.Art == AenderungsArt.Feld
                && a.Text.EndsWith("im Beleg gezeigt", StringComparison.Ordinal)
                && !KlickKorrektur.IstKopfFeld(a.Feld);
     }

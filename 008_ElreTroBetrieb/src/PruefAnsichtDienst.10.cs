@@ -80,7 +80,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // Both sides are taken as absolute values, so credit notes compare the same way.
         decimal? nettoOffen = ansicht.NettoGedruckt is { } n
             ? Math.Abs(n) - Math.Abs(pos.Sum(p => p.Gesamt)
-                + ansicht.ZuUndAbschlaege.Sum(z => z.Betrag))
+                + ansicht.ZuUndAbschlaege.Sum(z => z.Wert))
             : null;
 
         // Only lines that gave a definite yes or no count. Null results are dropped, so

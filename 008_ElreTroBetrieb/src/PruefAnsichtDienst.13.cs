@@ -23,6 +23,23 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         bool Trifft(List<TextWort> zeile, int seite, double y) =>
             zeile[0].Seite == seite && Math.Abs(zeile[0].Y - y) <= 2.5;
 
+        // A device line names a learned device word, or starts with a two to four digit number
+        // followed by text, as the meter reader in Extraction reads it.
+        bool IstGeraeteZeile(List<TextWort> zeile)
+        {
+            var texte = zeile.Select(w => w.Text.Trim()).Where(t => t.Length > 0).ToList();
+            return texte.Any(t => geraeteWoerter.Any(g => string.Equals(t, g, StringComparison.OrdinalIgnoreCase)))
+                   || (texte.Count >= 2 && Regex.IsMatch(texte[0], @"^\d{2,4}$") && texte.Skip(1).Any(t => Regex.IsMatch(t, "[A-Za-z]")));
+        }
+
+        // The head line of a meter block: meter number, readings or consumption.
+        bool IstZaehlerKopf(List<TextWort> zeile) =>
+            Regex.IsMatch(ZeilenText(zeile), @"Z(ä|ae)hler|Ablesung|Verbrauch", RegexOptions.IgnoreCase);
+
+        // A line that separates two blocks: a new delivery point or billing period.
+        bool IstBlockGrenze(List<TextWort> zeile) =>
+            Regex.IsMatch(ZeilenText(zeile), @"^(Verbrauchsstelle|Lieferstelle|Abnahmestelle|Marktlokation|Messlokation|Abrechnungszeitraum)", RegexOptions.IgnoreCase);
+
         var start = -1;
         // Takes the first line whose first word is on the same page and within 2.5 units of the
         // item's Y. Lines further down that also match are ignored.
@@ -58,7 +75,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             zeile.Any(w => GeldBetrag.IsMatch(w.Text.Trim()));
         var wertLinks = textZeilen.Skip(start).TakeWhile(IstGeraeteZeile)
             .Concat(textZeilen.Take(start).Reverse().TakeWhile(IstGeraeteZeile))
-            .SelectMany(zf)
+            .SelectMany(NichtLeereWoerter)
             .Select(w => w.X)
             .DefaultIfEmpty(textZeilen[start][0].X)
             .Min();
@@ -223,13 +240,13 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         }
 
         // Steht der Anfang der Bezeichnung nicht in der Positionszeile, liegt er in den Zeilen darüber.
-        var bez = zi(bezeichnung ?? p.Bezeichnung ?? string.Empty);
+        var bez = MusterWort(bezeichnung ?? p.Bezeichnung ?? string.Empty);
         // The item line is always the first found line. Lines above it are inserted in front of
         // it, so the list stays in page order.
         List<List<TextWort>> gefunden = [textZeilen[start]];
         if (bez.Length > 0)
         {
-            var zeile = zi(string.Concat(textZeilen[start].Select(w => w.Text)));
+            var zeile = MusterWort(string.Concat(textZeilen[start].Select(w => w.Text)));
             // Only the first 12 characters of the label are compared. A label that is wrapped
             // after that point still counts as present.
             if (!zeile.Contains(bez.Length > 12 ? bez[..12] : bez, StringComparison.Ordinal))
@@ -247,11 +264,11 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 if (prev == start - 1 && !BeginntMitNummer(textZeilen[start]) &&
                     beschreibung is { Length: > 0 })
                 {
-                    var erwartet = zi(beschreibung!);
+                    var erwartet = MusterWort(beschreibung!);
                     var unter = new List<List<TextWort>>();
                     for (var j = start - 1; j >= 0 && j >= start - 8 && textZeilen[j][0].Seite == p.Seite; j--)
                     {
-                        var zeile2 = zi(string.Concat(textZeilen[j].Select(w => w.Text)));
+                        var zeile2 = MusterWort(string.Concat(textZeilen[j].Select(w => w.Text)));
                         if (BeginntMitNummer(textZeilen[j]) && IstFortsetzung(j))
                         {
                             unter.Insert(0, textZeilen[j]);
@@ -315,7 +332,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                     while (prev >= 0 && folge.Count < 6 && textZeilen[prev][0].Seite == seite - 1)
                     {
                         var zeile2 = PositionsNummerVorn.Replace(
-                            zi(string.Concat(textZeilen[prev].Select(w => w.Text))), string.Empty);
+                            MusterWort(string.Concat(textZeilen[prev].Select(w => w.Text))), string.Empty);
                         // Lines on the previous page must be at least 6 characters long after
                         // removing a leading item number, and must be part of the label.
                         if (zeile2.Length < 6 || !bez.Contains(zeile2, StringComparison.Ordinal))
@@ -354,7 +371,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // lkDnStart only moves forward, so one text line is never matched twice.
         foreach (var zeile in (beschreibung ?? string.Empty).Split('\n'))
         {
-            var erwartet = zi(zeile);
+            var erwartet = MusterWort(zeile);
             if (erwartet.Length == 0)
             {
                 continue;
@@ -362,7 +379,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
             for (var j = lkDnStart; j < ende && j < lkDnStart + 60; j++)
             {
-                if (!zi(string.Concat(textZeilen[j].Select(w => w.Text))).Contains(erwartet, StringComparison.Ordinal))
+                if (!MusterWort(string.Concat(textZeilen[j].Select(w => w.Text))).Contains(erwartet, StringComparison.Ordinal))
                 {
                     continue;
                 }
@@ -388,7 +405,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         }
 
         // Das Ende der Bezeichnung, wenn es in keiner gefundenen Zeile steht: die Zeile nach der letzten Beschreibungszeile.
-        var verworfen = zi(string.Concat(gefunden.Where(IstBeschreibungsZeile).Select(z => string.Concat(z.Select(w => w.Text)))));
+        var verworfen = MusterWort(string.Concat(gefunden.Where(IstBeschreibungsZeile).Select(z => string.Concat(z.Select(w => w.Text)))));
         // danach is the last matched description line, or the item line if none matched.
         var folgeIndex = danach + 1;
         if (bez.Length > 0 && folgeIndex < ende)
@@ -408,7 +425,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
             if (!verworfen.Contains(k12, StringComparison.Ordinal))
             {
-                var zeile = zi(string.Concat(textZeilen[folgeIndex].Select(w => w.Text)));
+                var zeile = MusterWort(string.Concat(textZeilen[folgeIndex].Select(w => w.Text)));
                 // The next line is added only if it has at least 6 characters and the label ends
                 // with it, so a short common fragment cannot match.
                 if (zeile.Length >= 6 && bez.EndsWith(zeile, StringComparison.Ordinal) &&
@@ -448,7 +465,20 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         }
 
         return (start, gefunden);
+
+        // A continuation line carries a piece of the label (at least three characters, without a
+        // leading item number) and no amount.
+        bool IstFortsetzung(int index)
+        {
+            var teil = PositionsNummerVorn.Replace(MusterWort(string.Concat(textZeilen[index].Select(w => w.Text))), string.Empty);
+            return teil.Length >= 3 && bez.Contains(teil, StringComparison.Ordinal)
+                   && !textZeilen[index].Any(w => Betragswort.IsMatch(w.Text.Trim()));
+        }
     }
+
+    /// <summary>Eine Zeile der Beschreibung: Text ohne Betrag.</summary>
+    private static bool IstBeschreibungsZeile(List<TextWort> zeile) =>
+        zeile.Any(w => w.Text.Any(char.IsLetter)) && !zeile.Any(w => Betragswort.IsMatch(w.Text.Trim()));
 
     /// <summary>Die Stelle einer Zeile in der Zeilenliste, -1 wo sie fehlt.</summary>
     private static int IndexVon(IReadOnlyList<List<TextWort>> zeilen, List<TextWort> zeile)
@@ -482,7 +512,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
         // A limit or ambiguity hold counts as out of date only when every field is green.
         if ((halt.Enthaelt(HaltArt.NummernPruefungGrenze) || halt.Enthaelt(HaltArt.SollMehrdeutig)) &&
-            felder.Count > 0 && felder.All(f => f.Ampel == PruefFeldAmpel.Gruen))
+            felder.Count > 0 && felder.All(f => f.Ampel == Ampel.Gruen))
         {
             return grund + " (Stand beim Druck – inzwischen passen alle erkannten Werte; „E-Rechnung erstellen“ prüft den Beleg neu.)";
         }
@@ -498,8 +528,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     /// <param name="firma">Die Firma, wie sie für den Beleg gilt</param>
     public static bool EmpfaengerIstEigeneFirma(Invoice rechnung, Stammdaten? firma)
     {
-        var absender = zj(firma?.AbsenderName);
-        var empfaenger = zj(rechnung.Kunde.Name);
+        var absender = SperrbereichText(firma?.AbsenderName);
+        var empfaenger = SperrbereichText(rechnung.Kunde.Name);
 
         // Names shorter than 4 characters are too short to compare. In that case, and when no
         // company is given, the document counts as the user's own.
@@ -515,11 +545,11 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return true;
         }
 
-        var strasse = zj(firma.AbsenderStrasse);
+        var strasse = SperrbereichText(firma.AbsenderStrasse);
         // An empty sender street never matches an address. Postcodes are compared only when the
         // streets are equal.
         return strasse.Length > 0
-               && strasse == zj(rechnung.Kunde.Strasse) && zj(firma.AbsenderPlz) == zj(rechnung.Kunde.Plz);
+               && strasse == SperrbereichText(rechnung.Kunde.Strasse) && SperrbereichText(firma.AbsenderPlz) == SperrbereichText(rechnung.Kunde.Plz);
     }
 
     /// <summary>Die Angebote der Nachfrage auf Ihren eigenen Beleg (§9.15.1): nur dieser Beleg, oder auch das Layout merken.</summary>

@@ -79,8 +79,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // An alternative draft is built only when the header shows split columns; the flat draft
         // is always returned as the main one.
         var geteilt = spalten.Teilungen.Count > 0 ? Entwurf(spalten.Geteilt()) : null;
-        return new GedruckteSpalten(Entwurf: flach, Teilungen: spalten.Teilungen, AlternativEntwurf: geteilt,
-            Hinweise: spalten.Hinweise);
+        return new GedruckteSpalten(Fehler: null, Entwurf: flach, Teilungen: spalten.Teilungen, EntwurfGeteilt: geteilt,
+            Hinweise: spalten.Hinweise, Vorschau: null);
     }
 
     // ── Sperrbereiche (#120) ─────────────────────────────────
@@ -110,7 +110,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             Text = "Bereich nie lesen: " + bereich.Anzeige,
             Bereich = bereich
         };
-        return Wirke(beleg, amBeleg, regel, (vorlage, zeilen) =>
+        return Wirke(beleg, amBeleg, regel, gegentestStreng: Streng(regel), aenderung: (vorlage, zeilen) =>
         {
             // Enthält nur der Ausschnitt nichts (leere Spalte, leere Seite), greift die Regel ins Leere –
             // statt einen Bereich zu behalten, der nichts bewirkt (#120 r5).
@@ -160,7 +160,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         {
             BelegKorrekturen.Entferne(beleg.PdfPfad, stattGestaltung.Feld);
             return new VorlagenAenderung(null,
-                "Bereich wird wieder gelesen (" + bereich.Anzeige + ").", string.Empty, 0);
+                "Bereich wird wieder gelesen (" + bereich.Anzeige + ").", string.Empty, 0,
+                Array.Empty<PositionsKorrektur>(), Array.Empty<PositionsWerte>());
         }
 
         var regel = new BelegRegel
@@ -170,7 +171,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             Bereich = bereich
         };
         // Nur am Beleg (#251): das Layout behält sein Sperrgebiet.
-        return Wirke(beleg, amBeleg: true, regel,
+        return Wirke(beleg, amBeleg: true, regel, gegentestStreng: Streng(regel), aenderung:
             (vorlage, _) => { BelegRegeln.WendeAn(vorlage, regel); return null; });
     }
 
@@ -276,7 +277,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 $"Vorlage '{neueVorlage}' aus dem im Prüffenster gezeigten Tabellenrahmen angelegt ({Path.GetFileName(beleg.PdfPfad)}).");
         return new VorlagenAenderung(null,
             "Neues Layout „" + neueVorlage + "“ angelegt und der Beleg damit gelesen – bitte die Werte prüfen. Gespeichert bleibt es mit dem ersten „E-Rechnung erstellen“.",
-            neueVorlage)
+            neueVorlage, 0, Array.Empty<PositionsKorrektur>(), Array.Empty<PositionsWerte>())
         { NeuGelesen = wiederholung };
     }
 }

@@ -96,10 +96,10 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         return new TabellenStand(vorlage.Name, meldung, rechtecke, spalten, null,
             rechtecke.Count != 0 ? TabellenAnpassung.Pruefe(vorlage.Spalten) : [],
             grenzen, kopfTitel, false, TabellenBereichsRegel.Aus(vorlage), rahmen,
-            MusterOhneSpalten: false, Raender: TabellenRaender.Aus(vorlage),
+            Muster: false, Raender: TabellenRaender.Aus(vorlage),
             // Die Seiten melden, ob der Beleg dort die Titelzeile trägt.
             SeitenMitKopf: TabellenAnpassung.SeitenMitKopf(zeilen, vorlage),
-            Zahlformat: vorlage.Zahlformat, Brutto: vorlage.PreiseBrutto);
+            Zahlformat: vorlage.Zahlformat, PreiseBrutto: vorlage.PreiseBrutto);
     }
 
     /// <summary>
@@ -120,8 +120,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             ? "Positionen nach der umrahmten Position – in diesem Beleg passt keine Zeile dazu."
             : $"Positionen nach der umrahmten Position ({positionen} gefunden)";
         return new TabellenStand(vorlage.Name, meldung, rechtecke, [], null, null, null, null, false,
-            // MusterOhneSpalten trägt den Fall.
-            null, 0, MusterOhneSpalten: true);
+            // Muster trägt den Fall.
+            null, 0, Muster: true);
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     ISteuerUndSummenQuelle, IGedruckteSpaltenQuelle, ILesartenQuelle, IZuKlaerenQuelle, INachbauQuelle
 {
     /// <summary>Marker dafür, dass eine im Prüffenster gezogene Tabelle nur an diesem einen Beleg gilt.</summary>
-    internal static readonly string TabelleAmBelegFeld = DynamischeVorlage.EntsorgungsTabelle;
+    internal static readonly string TabelleAmBelegFeld = "TabelleImBeleg";
 
     /// <summary>Übernimmt die im Prüffenster gezogene Unterschrift als Tabelle dieses einen Belegs.</summary>
     public VorlagenAenderung UebernimmTabelleAmBeleg(WartenderBeleg beleg, TabellenEntwurf entwurf)

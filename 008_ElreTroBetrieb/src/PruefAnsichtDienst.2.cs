@@ -102,8 +102,8 @@ public sealed partial class PruefAnsichtDienst :
         }
 
         return new VorlagenAenderung(
-            Bemerkung: null,
-            Hinweis: was + " – gilt für alle Belege des Layouts „" + vorlage.Name + "“.",
+            Fehler: null,
+            Meldung: was + " – gilt für alle Belege des Layouts „" + vorlage.Name + "“.",
             vorlage.Name,
             versionVorher,
             Array.Empty<PositionsKorrektur>(),
@@ -141,8 +141,8 @@ public sealed partial class PruefAnsichtDienst :
     {
         var profile = new ProfilVerwaltung(_umgebung).LadeAlleDrucker();
         return profile
-            .Where(d => d.Profil.Name == beleg.ProfilName && d.Drucker.Name == beleg.DruckerName)
-            .Select(d => new ProfilBetrieb(d.Profil, d.Drucker, _umgebung))
+            .Where(d => d.Firma.Name == beleg.ProfilName && d.Drucker.Name == beleg.DruckerName)
+            .Select(d => new ProfilBetrieb(d.Firma, d.Drucker, _umgebung))
             .FirstOrDefault();
     }
 
@@ -265,7 +265,7 @@ public sealed partial class PruefAnsichtDienst :
         BezahlCodeVorschau? Plane(string pdf)
         {
             return BezahlCodePlaner.Vorschau(pdf, rechnung, stammdaten,
-                kunde?.OhneBezahlCode ?? false, vorlage?.BezahlCode, DateTime.Today, wunschBeleg: wunsch,
+                kunde?.OhneBezahlCode ?? false, vorlage?.BezahlCode, DateTime.Today, wunsch: wunsch,
                 gestaltung: BezahlCodeGestaltung.Fuer(betrieb?.Drucker, stammdaten));
         }
 

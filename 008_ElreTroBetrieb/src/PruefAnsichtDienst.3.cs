@@ -122,6 +122,16 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         foreach (var verwaiste in anwendung?.Verwaist ?? Array.Empty<VerwaisteAenderung>())
             aenderungen.Add(new BelegAenderung(AenderungsArt.PositionsVerwaist, string.Empty, 0, $"Nicht mehr anwendbar: {verwaiste.Text}", verwaiste.Aenderung.Nr));
         return aenderungen;
+
+        // A position is named by its running number and, where still shown, its shortened label.
+        string Bezeichnung(int nummer) =>
+            positionen.FirstOrDefault(p => p.Nummer == nummer) is { Bezeichnung.Length: > 0 } p
+                ? $"Position {nummer} „{Kuerze(p.Bezeichnung)}“"
+                : $"Position {nummer}";
+
+        // The log entry's own display text wins; otherwise the position it points at.
+        string Name(PositionsAenderung a) =>
+            !string.IsNullOrWhiteSpace(a.Anzeige) ? Kuerze(a.Anzeige) : Bezeichnung(kennungen.NummerVon(a.Id));
     }
 
     /// <summary>Der Name für die Aufmachung: ein langer Name wird gekürzt.</summary>

@@ -43,7 +43,7 @@ public sealed partial class PruefAnsichtDienst
     /// <summary>Hauptangebot eines Halts: Neulesen oder Erstellen.</summary>
     private static AktionsAngebot HauptAngebot(ProfilBetrieb? betrieb, HaltGrund halt)
         => new(LiestNurNeu(halt) ? BelegAktion.NeuLesen : BelegAktion.ErneutVerarbeiten,
-               Hauptknopf(betrieb, halt));
+               Hauptknopf(betrieb, halt), string.Empty);
 
     /// <summary>
     /// Wählt die Steuerart für die Positionen mit 0 % ohne Steuerart; stehen alle

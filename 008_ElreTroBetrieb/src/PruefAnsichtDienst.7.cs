@@ -72,7 +72,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var treffer = 0;
         // Words are grouped into lines with a vertical tolerance of 2.0 and joined in X order with
         // single spaces, so the search sees each line the way it reads.
-        foreach (var zeile in PdfTextExtraktor.GruppiereNachZeilen(woerterAufSeite, schwelle: 2.0))
+        foreach (var zeile in PdfTextExtraktor.GruppiereNachZeilen(woerterAufSeite, toleranz: 2.0))
         {
             var zeileNormalisiert = string.Join(" ", zeile.OrderBy(w => w.X).Select(w => w.Text.Trim())
                 .Where(t => t.Length > 0));

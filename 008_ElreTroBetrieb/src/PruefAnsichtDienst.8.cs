@@ -27,8 +27,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // darf keinen gelesenen Wert wiederholen.
         var bekannt = Erzeuge(beleg).Felder.FirstOrDefault(f =>
             f.Schluessel is "NettoSumme" or "SteuerSumme" or "BruttoSumme"
-                && f.Stelle is { } s && s.Seite == ermittelt.Stelle.Seite
-                && ermittelt.Stelle.Y >= s.Y - 2 && ermittelt.Stelle.Y <= s.Y + s.Hoehe + 2);
+                && f.Stelle is { } s && s.Seite == ermittelt.Wort.Seite
+                && ermittelt.Wort.Y >= s.Y - 2 && ermittelt.Wort.Y <= s.Y + s.Hoehe + 2);
         // A totals field overlapping the line (with two units of slack above and below) blocks the
         // rule, unless AusTeilen allows that key, since the line would otherwise be counted twice.
         if (bekannt is not null && !AusTeilen(beleg, bekannt.Schluessel))
@@ -133,8 +133,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         if (rechnung.Positionen.Count == 0 || rechnung.Positionen.Any(ExtraktionsErgebnisBuilder.IstErsatzposition))
             return "keine Positionen gelesen";
 
-        var netto = Gedruckt(RegionRolle.ColumnNetto);
-        var brutto = Gedruckt(RegionRolle.ColumnGesamt);
+        var netto = Gedruckt(RegionRolle.NettoSumme);
+        var brutto = Gedruckt(RegionRolle.BruttoSumme);
         // Without mitBrutto either printed total suffices; with it the gross total is required,
         // and its absence is a failure even if the net is printed.
         if (mitBrutto ? brutto is null : netto is null && brutto is null)
@@ -309,9 +309,9 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 return "Das Layout ordnet Text zwischen zwei Positionen schon der Position darunter zu.";
             BelegRegeln.WendeAn(vorlage, regel);
             return null;
-        }, respektAmbig: false,
+        }, gegentestStreng: false,
             // Frühere Belege werden für diese Regel nicht verglichen.
-            aufVergleichsbelegen: "Bezeichnungen früherer Belege vergleicht das Programm nicht – bitte beim nächsten Beleg kurz ansehen.");
+            vergleichHinweis: "Bezeichnungen früherer Belege vergleicht das Programm nicht – bitte beim nächsten Beleg kurz ansehen.");
     }
 
     public IReadOnlyList<GemerkteRegel> GemerkteRegeln(WartenderBeleg beleg)

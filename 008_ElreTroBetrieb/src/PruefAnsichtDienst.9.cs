@@ -130,7 +130,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                     return $@"Mit „{was}“ geht der gedruckte Gesamtbetrag schlechter auf als bisher – nicht gemerkt. Bitte den Steuersatz prüfen.";
                 // Even a rule that improves the total is refused unless the sum check passes to
                 // zero, so a remembered tax rule never leaves a known gap.
-                var tor = SummenTor(neu, aufNullPruefen: true);
+                var tor = SummenTor(neu, mitBrutto: true);
                 return tor == null ? null : $@"Mit „{was}“: {tor} – nicht gemerkt.";
             }, true, null);
     }
@@ -239,7 +239,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // Each preview runs on a copy of the template and is not saved, so trying a reading
             // never changes the stored template.
             var (vorschau, kopie) = Vorschau(beleg,
-                vorlage is null ? null : Kopie(vorlage), zeilen, richtung, speichern: false);
+                vorlage is null ? null : BelegRegeln.Kopie(vorlage), zeilen, richtung, wieGelesen: false);
             if (vorschau.Ansicht is null || kopie is null) continue;
             var bewertung = BewerteLesart(vorschau.Ansicht, kopie, zeilen);
             // A reading is kept only if it is backed by the lines, scores better than the current

@@ -173,9 +173,9 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             .GroupBy(a => kennungen.NummerVon(a.Id))
             .OrderBy(g => g.Key)
             .Select(g => new PositionsWerte(g.Key,
-                Letzte(g, "Bezeichnung")?.Wert ?? string.Empty,
-                Letzte(g, "Beschreibung")?.Wert ?? string.Empty,
-                ZahlAus(Letzte(g, "Menge")), ZahlAus(Letzte(g, "Betrag"))))
+                JuengsteKorrektur(g, "Bezeichnung")?.Wert ?? string.Empty,
+                JuengsteKorrektur(g, "Beschreibung")?.Wert ?? string.Empty,
+                KorrekturWert(JuengsteKorrektur(g, "Menge")), KorrekturWert(JuengsteKorrektur(g, "Betrag"))))
             .ToList();
 
     /// <summary>Gelesene Positionen ohne die ersetzten; geteilte Positionen

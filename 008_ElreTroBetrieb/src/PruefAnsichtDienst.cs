@@ -123,7 +123,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var (auswahl, grund) = AuswahlFuer(beleg, eintrag);
         if (auswahl is null)
             return grund;
-        var ergebnis = LerneStelle(beleg, auswahl, eintrag.Wert, merken: true);
+        var ergebnis = LerneStelle(beleg, auswahl, eintrag.Wert, trotzAbweichung: true);
         // null means saved to the layout; if the value was only kept for this receipt, the hint
         // says so.
         return ergebnis.Fehler ?? (ergebnis.FuersLayout ? null : ergebnis.Hinweis);
@@ -438,7 +438,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         {
             // A false return means the stored layout was written by a newer program version and
             // can only be read here.
-            if (!store.Speichere(geaendert, "Beim Erstellen gemerkt: " + regel.Text, wieGelesen: true))
+            if (!store.Speichere(geaendert, "Beim Erstellen gemerkt: " + regel.Text, nurUnveraendert: true))
                 return "Layout stammt aus neuerer Version: Auf einem anderen PC läuft bereits eine neuere Version. "
                        + "Bitte diesen PC aktualisieren – sonst lassen sich neuere Layouts hier nur lesen.";
         }

@@ -53,8 +53,8 @@ public sealed class VorlagenPruefDienst
         List<string> fehler = [];
         // No template store, matcher or lexicon, and no saved artifacts, so only the given
         // template is applied and the check leaves nothing behind.
-        BelegVerarbeiter verarbeiter = new(templateStore: null, matcher: null, saveArtifacts: false,
-            konfiguriertesAbsender: absender, lexikon: null);
+        BelegVerarbeiter verarbeiter = new(store: null, matcher: null, positionLangtext: false,
+            absender: absender, lexikon: null);
         VerarbeitungsErgebnis ergebnis = verarbeiter.VerarbeiteMitVorlage(pdf, vorlage);
         Invoice rechnung = ergebnis.Rechnung;
         if (ergebnis.Ausschluss is { } ausschluss)
@@ -110,8 +110,8 @@ public sealed class VorlagenPruefDienst
             {
                 // Each document gets its own processor, built the same way as in Pruefe but
                 // without a configured sender.
-                BelegVerarbeiter verarbeiter = new(templateStore: null, matcher: null, saveArtifacts: false,
-                    konfiguriertesAbsender: null, lexikon: null);
+                BelegVerarbeiter verarbeiter = new(store: null, matcher: null, positionLangtext: false,
+                    absender: null, lexikon: null);
                 rechnung = verarbeiter.VerarbeiteMitVorlage(pdf, vorlage).Rechnung;
             }
             catch (Exception ex) when (ex is System.IO.IOException or InvalidOperationException or ArgumentException)
@@ -126,7 +126,7 @@ public sealed class VorlagenPruefDienst
             pruefenMenge++;
             // Only fields that do not match are kept, and the header fields are compared as well;
             // a document with no mismatching field is not listed.
-            List<FeldVergleich> abweichungen = [.. SollVergleich.Vergleiche(soll, rechnung, verglicheVorspann: true).Where(f => !f.Treffer)];
+            List<FeldVergleich> abweichungen = [.. SollVergleich.Vergleiche(soll, rechnung).Where(f => !f.Treffer)];
             if (abweichungen.Count > 0)
             {
                 anders.Add(new GegentestAbweichung(Path.GetFileName(pdf), abweichungen));
