@@ -11,7 +11,9 @@ public enum Belegart
 {
     Rechnung,
     Gutschrift,
-    Rechnungskorrektur
+    Rechnungskorrektur,
+    /// <summary>Gutschrift über zurückgesandte Ware (wird in Vorlagen als Belegart gemerkt).</summary>
+    GutschriftMitRuecksendung
 }
 
 /// <summary>Wie der Bezahl-Code auf der Rechnung erscheint.</summary>
@@ -38,7 +40,9 @@ public enum Steuerkategorie
     Ausfuhr,
     Steuerfrei,
     NichtSteuerbar,
-    Nullsatz
+    Nullsatz,
+    /// <summary>Stromsteuer-Regel einer Vorlage (Format-Stufe 5).</summary>
+    Stromsteuer
 }
 
 public enum Zahlungsart

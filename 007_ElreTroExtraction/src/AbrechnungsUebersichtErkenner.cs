@@ -197,12 +197,12 @@ public static class AbrechnungsUebersichtErkenner
     }
 
     /// <summary>
-    /// Rechnungsart aus den kurzen Titelzeilen, ohne die Abzugszeilen. <c>Unbekannt</c>, wo kein
+    /// Rechnungsart aus den kurzen Titelzeilen, ohne die Abzugszeilen. <c>Rechnung</c>, wo kein
     /// Titelwort steht.
     /// </summary>
     public static Rechnungsart RechnungsartAus(IReadOnlyList<List<TextWort>> zeilen)
     {
-        Rechnungsart art = Rechnungsart.Unbekannt;
+        Rechnungsart art = Rechnungsart.Rechnung;
         foreach (var zeile in zeilen)
         {
             string text = Text(zeile);
@@ -218,10 +218,10 @@ public static class AbrechnungsUebersichtErkenner
                 return Rechnungsart.Schlussrechnung;
             // The first down-payment title found is kept, but a later final title still overrides
             // it.
-            if (art == Rechnungsart.Unbekannt && AbschlagsTitel.Match(text) is { Success: true } m)
-                art = m.Value.StartsWith("anzahlung", StringComparison.OrdinalIgnoreCase) ? Rechnungsart.Anzahlung
-                    : m.Value.StartsWith("teil", StringComparison.OrdinalIgnoreCase) ? Rechnungsart.Teilabschlag
-                    : Rechnungsart.Abschlag;
+            if (art == Rechnungsart.Rechnung && AbschlagsTitel.Match(text) is { Success: true } m)
+                art = m.Value.StartsWith("anzahlung", StringComparison.OrdinalIgnoreCase) ? Rechnungsart.Anzahlungsrechnung
+                    : m.Value.StartsWith("teil", StringComparison.OrdinalIgnoreCase) ? Rechnungsart.Teilrechnung
+                    : Rechnungsart.Abschlagsrechnung;
         }
 
         return art;

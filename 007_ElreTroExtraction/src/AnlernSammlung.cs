@@ -113,7 +113,7 @@ public static class AnlernSammlung
         template.Name = BaueName(praefix, template, verwendeteNamen);
         // Columns are learned across samples only for normal forms with at least two samples;
         // otherwise those from the proposal stay.
-        if (template.Formular == FormularTyp.Normal && cluster.Belege.Count > 1)
+        if (template.Formular == FormularTyp.Standard && cluster.Belege.Count > 1)
             template.Spalten = SpaltenLerner.LerneSpaltenAusBelegen(cluster.Belege.Select(b => b.Zeilen).ToList(), template);
         return template;
     }
@@ -153,7 +153,7 @@ public static class AnlernSammlung
         if (kopf.Length > 0 && kopf.Any(char.IsLetter) && !System.Text.RegularExpressions.Regex.IsMatch(kopf, @"^(nr|pos|lfd|art)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
             return kopf;
         // Sonst ein indikatives Spaltenmerkmal ("Menge/Nettowert" = ohne Einzelpreis)
-        if (template.Formular == FormularTyp.Normal
+        if (template.Formular == FormularTyp.Standard
             && template.Spalten.Any(s => s.Name == "Menge")
             && template.Spalten.Any(s => s.Name == "Gesamt")
             && !template.Spalten.Any(s => s.Name == "Einzelpreis"))

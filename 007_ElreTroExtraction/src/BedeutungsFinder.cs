@@ -32,12 +32,12 @@ public static class BedeutungsFinder
     /// <summary>Mindestzahl an Buchstaben eines Label-Kandidaten</summary>
     private const int MinBuchstaben = 4;
 
-    /// <summary>Sammelt die Vorschlaege eines Beleges. Nur Templates mit dem Formular Proforma liefern Vorschlaege;
+    /// <summary>Sammelt die Vorschlaege eines Beleges. Nur Templates mit dem Formular Standard liefern Vorschlaege;
     /// die aus den Positionen errechneten Summen dienen zur Einordnung der Kandidaten</summary>
     public static List<BedeutungsVorschlag> FindeFuerBeleg(
         IReadOnlyList<List<TextWort>> zeilen, RechnungTemplate template)
     {
-        if (template.Formular != Formular.Proforma)
+        if (template.Formular != FormularTyp.Standard)
             return new List<BedeutungsVorschlag>();
         // Header values are read without the optional last argument; the totals below come from
         // the positions, not from labels printed on the document.

@@ -23,7 +23,7 @@ namespace ElreTro.Extraction
 
         private bool _keineKennungErwartet;
 
-        public BelegVerarbeiter(SqliteTemplateStore store, TemplateMatcher matcher = null,
+        public BelegVerarbeiter(SqliteTemplateStore store = null, TemplateMatcher matcher = null,
             bool positionLangtext = false, Absender absender = null, LabelLexikon lexikon = null)
         {
             _absender = absender;
@@ -191,7 +191,7 @@ namespace ElreTro.Extraction
             AndereFormVon = null;
             // Only plain table layouts without a sample line are tried again, and only when the
             // totals disagree.
-            if (template.Formular != FormularTyp.Keiner
+            if (template.Formular != FormularTyp.Standard
                 || template.Musterposition is not null || ergebnis.Abweichungen().Count == 0)
                 return null;
 
@@ -201,7 +201,7 @@ namespace ElreTro.Extraction
                 eigeneFirma ? null : _absender);
             // A proposal with the same table header label would read the same table again, so it
             // is not a different form.
-            if (vorschlag is null || vorschlag.Formular != FormularTyp.Keiner
+            if (vorschlag is null || vorschlag.Formular != FormularTyp.Standard
                 || StringComparer.OrdinalIgnoreCase.Equals(
                     vorschlag.TabellenKopfLabel?.Trim(), template.TabellenKopfLabel?.Trim()))
                 return null;

@@ -42,7 +42,7 @@ public static class BelegartErkenner
         // classed as a credit note.
         var korrekturTitel = zeilen.FirstOrDefault(IstKorrekturTitel);
         if (korrekturTitel != null)
-            return new BelegartErkennung(Core.Belegart.Korrekturbeleg, 1.0, $"Textmerkmal '{ZeilenText(korrekturTitel)}'");
+            return new BelegartErkennung(Core.Belegart.Rechnungskorrektur, 1.0, $"Textmerkmal '{ZeilenText(korrekturTitel)}'");
 
         if (rechnungsMerkmal)
             return new BelegartErkennung(Core.Belegart.Rechnung, 0.9, "Textmerkmal 'Rechnung'");

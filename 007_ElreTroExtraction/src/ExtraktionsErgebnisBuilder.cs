@@ -181,7 +181,7 @@ public static class ExtraktionsErgebnisBuilder
         Invoice rechnung = new()
         {
             Belegart = belegart.Belegart,
-            Rechnungsart = belegart.Belegart == Belegart.Rechnung && zeilen != null ? AbrechnungsUebersichtErkenner.RechnungsartAus(zeilen) : Rechnungsart.Ohne,
+            Rechnungsart = belegart.Belegart == Belegart.Rechnung && zeilen != null ? AbrechnungsUebersichtErkenner.RechnungsartAus(zeilen) : Rechnungsart.Rechnung,
             Baubezug = zeilen != null && AbrechnungsUebersichtErkenner.HatBaubezug(zeilen),
             Nummer = extraktion.Werte.TryGetValue(RegionRolle.Belegnummer, out ExtrahierterWert? nummerWert) ? OhneFolgetext(nummerWert.Wert) : string.Empty,
             Referenz = extraktion.Werte.TryGetValue(RegionRolle.Referenz, out ExtrahierterWert? referenzWert) ? referenzWert.Wert : string.Empty,
@@ -295,7 +295,7 @@ public static class ExtraktionsErgebnisBuilder
             }
 
             Zahlungsart nbBeleg = ZahlungsartErkenner.Erkenne(zeilen);
-            if (rechnung.Belegart == Belegart.Rechnung && nbBeleg != Zahlungsart.Ohne)
+            if (rechnung.Belegart == Belegart.Rechnung && nbBeleg != Zahlungsart.Ueberweisung)
             {
                 rechnung.Zahlungsart = nbBeleg;
                 if (nbBeleg == Zahlungsart.Lastschrift)
@@ -518,13 +518,13 @@ public static class ExtraktionsErgebnisBuilder
         if (zeilen != null && !HatGedruckteSteuer(extraktion))
         {
             (Steuerkategorie kategorie, string befreiung) = SteuerhinweisErkenner.Erkenne(zeilen);
-            if (kategorie != Steuerkategorie.Automatisch)
+            if (kategorie != Steuerkategorie.Standard)
             {
                 rechnung.SetzeSteuerfrei(kategorie, befreiung);
             }
         }
 
-        if (zeilen != null && rechnung.Steuerkategorie == Steuerkategorie.Automatisch)
+        if (zeilen != null && rechnung.Steuerkategorie == Steuerkategorie.Standard)
         {
             rechnung.NullsatzHinweis = SteuerhinweisErkenner.NullsatzHinweis(zeilen);
         }
@@ -547,16 +547,16 @@ public static class ExtraktionsErgebnisBuilder
         {
             // Paid status is measured against the printed gross when it is positive, else the
             // computed gross.
-            ZahlungsstandErkenner.Stand? stand = ZahlungsstandErkenner.Erkenne(zeilen, extraktion.Werte.TryGetValue(RegionRolle.BruttoSumme, out ExtrahierterWert? bs) && RechnungsExtraktor.TryParseDezimal(bs.Wert, out decimal bw) && bw > 0 ? bw : rechnung.BruttoGesamt, rechnung.Zahlungsart == Zahlungsart.Rechnung);
+            ZahlungsstandErkenner.Stand? stand = ZahlungsstandErkenner.Erkenne(zeilen, extraktion.Werte.TryGetValue(RegionRolle.BruttoSumme, out ExtrahierterWert? bs) && RechnungsExtraktor.TryParseDezimal(bs.Wert, out decimal bw) && bw > 0 ? bw : rechnung.BruttoGesamt, rechnung.Zahlungsart == Zahlungsart.BereitsBezahlt);
             if (stand is not null)
             {
                 ZahlungsstandErkenner.WendeAn(rechnung, stand, ZahlungsartErkenner.ErkenneOffen(zeilen));
             }
         }
 
-        // A learned due date is removed again for plain invoice payment, together with its record
+        // A learned due date is removed again for an invoice already paid, together with its record
         // in GelernteKopfAngaben.
-        if (zahlungszielGelernt && rechnung.Zahlungsart == Zahlungsart.Rechnung)
+        if (zahlungszielGelernt && rechnung.Zahlungsart == Zahlungsart.BereitsBezahlt)
         {
             rechnung.FaelligkeitsDatum = default;
             extraktion.GelernteKopfAngaben.RemoveAll(g => g.Rolle == LexikonRolle.Faelligkeit);

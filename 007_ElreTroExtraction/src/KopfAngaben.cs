@@ -272,9 +272,9 @@ public static class KopfAngaben
         var nummer = KopfFeldFinder.NummerAb(woerter, ab);
         // The number must begin at the first word after the label; a number found further right
         // belongs to another cell.
-        if (nummer is null || !ReferenceEquals(nummer.Value.Erstwort, woerter[ab]))
+        if (nummer is null || !ReferenceEquals(nummer.Value.wort, woerter[ab]))
             return null;
-        var wert = nummer.Value.Nummer;
+        var wert = nummer.Value.wert;
         // Two to 25 characters; a trailing dot marks an abbreviation or sentence end, not an
         // identifier.
         if (wert.Length is < 2 or > 25 || KeinWert.IsMatch(wert) || wert.EndsWith('.')) return null;

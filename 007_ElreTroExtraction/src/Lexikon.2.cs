@@ -57,7 +57,11 @@ public enum RegionRolle
 {
     Belegnummer, Belegdatum, Referenz,
     Kundenname, Kundenstrasse, KundenPlzOrt,
-    NettoSumme, SteuerSumme, Steuersatz, BruttoSumme
+    NettoSumme, SteuerSumme, Steuersatz, BruttoSumme,
+    // Appended: templates store the role by number.
+    Einzelpreis, Gesamtpreis,
+    Zuschlaege, Abzug,
+    Wechselnd, Kernlabel, Kernwert, Stammdaten, Seitenfuß
 }
 
 public enum RegionTyp
@@ -66,7 +70,9 @@ public enum RegionTyp
     AnkerZeilenOffset,
     RegexZeile,
     LabelSpalte,
-    Stelle
+    Stelle,
+    /// <summary>Der Wert steht rechts neben dem Label in derselben Zeile.</summary>
+    LabelRechts
 }
 
 public enum SeitenKantenArt
@@ -92,7 +98,8 @@ public enum SummenzeilenArt
 {
     TeilNetto,
     TeilSteuer,
-    Ignorieren
+    Ignorieren,
+    Zuschlag
 }
 
 public enum ZaehlerSpalte
@@ -132,5 +139,11 @@ public enum PositionsRegelAktion
     BetragszeilenUebernehmen,
     MengeMalPreisToleranz,
     TextZurPositionDarunter,
-    OhnePositionstabelle
+    OhnePositionstabelle,
+    // Appended: templates store the action by number.
+    LangtextZeileBehalten,
+    /// <summary>Zeilenregeln (Format-Stufe 5).</summary>
+    ZeileUeberspringen,
+    ZeileAlsRabatt,
+    ZeileAlsZuschlag
 }

@@ -87,7 +87,7 @@ public sealed class PdfTextExtraktor : IDisposable
         {
             // Any failure, including a missing file, is logged and reported as unreadable, never
             // thrown.
-            ZugferdDrucker.Core.Protokoll.Info($"PDF nicht lesbar ({Path.GetFileName(pfad)}): {exc.GetType().Name}: {exc.Message}");
+            ElreTro.Core.Protokoll.Info($"PDF nicht lesbar ({Path.GetFileName(pfad)}): {exc.GetType().Name}: {exc.Message}");
             return false;
         }
     }
@@ -168,7 +168,7 @@ public sealed class PdfTextExtraktor : IDisposable
                 {
                     // Ohne Vektor-Striche weiter.
                     striche = null;
-                    ZugferdDrucker.Core.Protokoll.Warnung($"Vektor-Striche nicht lesbar: {exc.GetType().Name}: {exc.Message}");
+                    ElreTro.Core.Protokoll.Warnung($"Vektor-Striche nicht lesbar: {exc.GetType().Name}: {exc.Message}");
                 }
             }
 

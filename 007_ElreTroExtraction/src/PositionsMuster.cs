@@ -18,7 +18,7 @@ public static class PositionsMuster
     private const double KopfAbstandFaktor = 4;
 
     /// <summary>Die Wörter in Zeilen, geordnet von links nach rechts.</summary>
-    private static List<List<TextWort>> Zeilen(IReadOnlyList<List<TextWort>> zeilen) =>
+    private static List<Zeile> Zeilen(IReadOnlyList<List<TextWort>> zeilen) =>
         [.. zeilen
             .Select(z => z.Where(w => !string.IsNullOrWhiteSpace(w.Text)).OrderBy(w => w.X).ToList())
             .Where(z => z.Count > 0)

@@ -198,7 +198,7 @@ public sealed class RechnungTemplate
     public TabellenEndeArt? TabellenEnde { get; set; }
 
     /// <summary>
-    /// Bei <see cref="TabellenEndeArt.MehrereZeilen"/>: WIEVIELE Zeilen das
+    /// Bei <see cref="TabellenEndeArt.NachZeilen"/>: WIEVIELE Zeilen das
     /// Tabellen-Ende umfasst.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
@@ -236,7 +236,7 @@ public sealed class RechnungTemplate
     /// </summary>
     [JsonIgnore]
     public bool EndeOhneText =>
-        TabellenEnde is TabellenEndeArt.FalscheZeiten or TabellenEndeArt.MehrereZeilen;
+        TabellenEnde is TabellenEndeArt.Seitenende or TabellenEndeArt.NachZeilen;
 
     /// <summary>Das Ende der Tabelle ist GELERNT.</summary>
     [JsonIgnore]

@@ -64,7 +64,7 @@ public static partial class RechnungsExtraktor
         // The guard below reads the template only after MitBetragJeSatz has been applied, so the
         // checks and the later column lookups all use its result.
         template = MitBetragJeSatz(template);
-        if (template.Formular != FormularFamilie.Zugferd
+        if (template.Formular != FormularTyp.Standard
             || !template.KopfIstPositionsPraefix
                && template.Spalten.All(s => s.Rolle != "Pos")  // 10.os: keine Positionsspalte
             || string.IsNullOrWhiteSpace(template.TabellenKopfLabel) || !template.HatTabellenEnde)
@@ -243,7 +243,7 @@ public static partial class RechnungsExtraktor
                 zeile[0].Seite, zeile.Min(w => w.X), zeile[0].Y,
                 nummer, bezeichnung, string.Join("\n", langtextTeile), einheit, betragWert,
                 vorgaenger < 0 ? -1 : positionen.ToList().IndexOf(gelesen[vorgaenger]), rahmen,
-                ZeilenNoetig: [vorschauText, .. langtextTeile]));
+                Zeilen: [vorschauText, .. langtextTeile]));
         }
 
         return uebergangenePositionen;

@@ -410,6 +410,10 @@ public static partial class RechnungsExtraktor
 
         public PositionsZeile MitPosition(string position) => KopieMit(position, Bezeichnung, Beschreibung);
 
+        /// <summary>Die Position neu nummeriert: Nummer und Bezeichnung ersetzt, die Nummer stammt nicht mehr aus dem PDF.</summary>
+        public PositionsZeile Nummeriert(string position, string bezeichnung) =>
+            KopieMit(position, bezeichnung, Beschreibung, nummerAusPdf: false);
+
         /// <summary>Die Position mit Rabatt: Der gedruckte Preis wird, wo vorhanden, zum Einzelpreis.</summary>
         public PositionsZeile MitRabatt(decimal prozent) =>
             new(Position, Bezeichnung, Beschreibung, Menge, GedruckterPreis ?? Einzelpreis, Gesamt, Seite, X, Y, NummerAusPdf)
@@ -428,8 +432,8 @@ public static partial class RechnungsExtraktor
                 Merkmale = Merkmale,
             };
 
-        private PositionsZeile KopieMit(string position, string bezeichnung, string beschreibung) =>
-            new(position, bezeichnung, beschreibung, Menge, Einzelpreis, Gesamt, Seite, X, Y, NummerAusPdf)
+        private PositionsZeile KopieMit(string position, string bezeichnung, string beschreibung, bool? nummerAusPdf = null) =>
+            new(position, bezeichnung, beschreibung, Menge, Einzelpreis, Gesamt, Seite, X, Y, nummerAusPdf ?? NummerAusPdf)
             {
                 Steuersatz = Steuersatz,
                 Steuerkennzeichen = Steuerkennzeichen,

@@ -128,7 +128,7 @@ public static partial class RechnungsExtraktor
         public TextWort? Gesamt { get; set; }
         public decimal? MengeLautRegel { get; set; }
         public PositionsZeile? Position { get; set; }
-        public (string Key, string Wert, double Von)? Trennung { get; set; }
+        public (string Artikel, string Bezeichnung, double X)? Trennung { get; set; }
 
         public bool Optional { get; set; }
     }

@@ -26,6 +26,29 @@ public static partial class RechnungsExtraktor
     }
 
     /// <summary>
+    /// Steht das Label mitten im Fließtext? Ja, wenn die Zeile mindestens <see cref="SatzWoerter"/> Wörter hat und
+    /// direkt vor dem ersten Wort des Labels ein klein geschriebenes Wort ohne Doppelpunkt steht.
+    /// </summary>
+    internal static bool IstSatzAmLabel(List<TextWort> zeile, string label)
+    {
+        var woerter = zeile.Where(w => !string.IsNullOrWhiteSpace(w.Text))
+                           .OrderBy(w => w.X).ToList();
+        var erstes = (label.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                           .FirstOrDefault() ?? string.Empty).TrimEnd(':');
+        var index = woerter.FindIndex(w =>
+            w.Text.Trim().TrimEnd(':').Equals(erstes, StringComparison.OrdinalIgnoreCase));
+        // A label at the start of the line (or not found) is a heading, never part of a sentence.
+        if (index <= 0 || woerter.Count < SatzWoerter) return false;
+        var davor = woerter[index - 1].Text.Trim();
+        // A lower-case word runs into the label ("bitte die Rechnungsnummer angeben"); numbers,
+        // capitalised words and "Label:" cells do not.
+        return davor.Length > 1 && char.IsLower(davor[0]) && !davor.EndsWith(':');
+    }
+
+    /// <summary>Nur Kleinbuchstaben und Ziffern: „Muster-Str. 5“ wird „musterstr5“.</summary>
+    private static string Kompakt(string text) => new(text.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
+
+    /// <summary>
     /// True only for a single word that glues the label, a colon and a digit together, such as
     /// "Nr:123". Empty labels never match. The length check guarantees that the character after the
     /// colon exists before it is read.
@@ -407,7 +430,7 @@ public static partial class RechnungsExtraktor
                 && !((region.Rolle
                       is RegionRolle.Kundenname
                          or RegionRolle.Kundenstrasse
-                         or RegionRolle.Kundenplzort)
+                         or RegionRolle.KundenPlzOrt)
                      && AnlernAssistent.IstLieferanschriftBlock(zeilen, i)))
             {
                 if (verbleibend-- <= 0)
@@ -466,7 +489,7 @@ public static partial class RechnungsExtraktor
         }
 
         // Adresszeilen auf die Spalte des Muster-Treffers beschränken.
-        if (region.Rolle is RegionRolle.Kundenstrasse or RegionRolle.Kundenplzort
+        if (region.Rolle is RegionRolle.Kundenstrasse or RegionRolle.KundenPlzOrt
             && zeilen[anker].Count > 0)
         {
             zeile = AdressSpalte(zeile, TextAnfang(zeilen[anker]));

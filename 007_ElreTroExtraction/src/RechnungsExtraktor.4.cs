@@ -573,7 +573,7 @@ public static partial class RechnungsExtraktor
     }
 
     // Die Zerlegung einer PLZ/Ort-Zeile liegt bei Anschrift.
-    public static (string PLZ, string Ort, string Land)? ParsePlzOrt(string text) => Anschrift.Zerlege(text);
+    public static (string Plz, string Ort, string? Land)? ParsePlzOrt(string text) => Anschrift.Zerlege(text);
 
     /// <summary>Trägt der Text – klein geschrieben, nur Buchstaben und Ziffern – einen Marker
     /// für den Ausschluss der Umsatzsteuer?</summary>

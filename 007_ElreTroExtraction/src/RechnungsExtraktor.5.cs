@@ -52,7 +52,7 @@ public static partial class RechnungsExtraktor
             if (lauf.Positionen[posIndex].ArtikelNummer.Length > 0)
                 lauf.Positionen[posIndex].ArtikelNummer += fortsetzung;
             else if (positionLangtext)
-                HaengeFolgezeileAn(lauf.Positionen, posIndex, folge, template, bedingteAnteile: true);
+                HaengeFolgezeileAn(lauf.Positionen, posIndex, folge, template, mitText: true);
         }
         // Indices are removed in descending order so that each removal leaves the lower indices
         // still pointing at the right entries.

@@ -399,7 +399,10 @@ public static partial class RechnungsExtraktor
                 : p.NummerAusPdf && !artikelNr && !p.Bezeichnung.StartsWith(p.Position + " ", StringComparison.Ordinal) ? p.Position + " " + p.Bezeichnung : p.Bezeichnung;
             // Every row gets a new sequential position and loses NummerAusPdf, so a second pass
             // sees a linear list and returns it unchanged.
-            positionen[i] = p with { Position = (i + 1).ToString(CultureInfo.InvariantCulture), Bezeichnung = bezeichnung, NummerAusPdf = false, ArtikelNummer = artikelNr ? p.Position : p.ArtikelNummer, GedruckteNummer = kennung ? NormalisierteNummer(p.Position) : string.Empty };
+            PositionsZeile neu = p.Nummeriert((i + 1).ToString(CultureInfo.InvariantCulture), bezeichnung);
+            neu.ArtikelNummer = artikelNr ? p.Position : p.ArtikelNummer;
+            neu.GedruckteNummer = kennung ? NormalisierteNummer(p.Position) : string.Empty;
+            positionen[i] = neu;
         }
 
         return positionen;

@@ -398,7 +398,7 @@ public static partial class RechnungsExtraktor
                 }
                 // The search for the end label starts after the table header; a miss gives -1,
                 // which is returned further down.
-                ende = FindeLabelZeile(zeilen, template.TabellenEndeLabel, tabellenAnfang + 1).Index;
+                ende = FindeLabelZeile(zeilen, template.TabellenEndeLabel, tabellenAnfang + 1).Zeile;
                 // Eine Zwischensumme mit dem Endlabel ist kein Ende, solange danach
                 // noch Positionen folgen.
                 var zwischensummenIndex = ende;
@@ -407,7 +407,7 @@ public static partial class RechnungsExtraktor
                 while (zwischensummenIndex >= 0
                     && (IstZwischensumme(zeilen[zwischensummenIndex]) && FolgtPosition(zeilen, zwischensummenIndex)))
                 {
-                    zwischensummenIndex = FindeLabelZeile(zeilen, template.TabellenEndeLabel, zwischensummenIndex + 1).Index;
+                    zwischensummenIndex = FindeLabelZeile(zeilen, template.TabellenEndeLabel, zwischensummenIndex + 1).Zeile;
                     if (zwischensummenIndex >= 0)
                     {
                         ende = zwischensummenIndex;
@@ -572,14 +572,14 @@ public static partial class RechnungsExtraktor
         // Rows that appeared before the table on the first page count as page header rows wherever
         // they repeat.
         HashSet<string> rand = Enumerable.Range(0, Math.Max(0, tabellenAnfang))
-            .Select(i => string.Join(" ", ZeilenWorte(zeilen[i])))
+            .Select(i => string.Join(" ", SichtbareWorte(zeilen[i])))
             .Where(t => t.Length > 0).ToHashSet(StringComparer.Ordinal);
         bool IstRand(List<string> worte) => rand.Contains(string.Join(" ", worte));
 
         var erstezeile = beginn;
         while (erstezeile < erste)
         {
-            var worte = ZeilenWorte(zeilen[erstezeile]);
+            var worte = SichtbareWorte(zeilen[erstezeile]);
             if (worte.Count != 0 && !IstRand(worte) && !IstSeitenkopfRahmen(worte))
             {
                 break;
@@ -590,7 +590,7 @@ public static partial class RechnungsExtraktor
         // non-header rows came earlier.
         for (var i = erste - 1; i >= erstezeile; i--)
         {
-            var worte = ZeilenWorte(zeilen[i]);
+            var worte = SichtbareWorte(zeilen[i]);
             if (worte is { Count: > 0 } && IstRand(worte))
             {
                 erstezeile = i + 1;

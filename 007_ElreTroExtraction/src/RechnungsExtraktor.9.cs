@@ -150,7 +150,7 @@ public static partial class RechnungsExtraktor
         // A price per unit (for example 12.50 per 100) overrides the unit price as 12.50 / 100 =
         // 0.125 and marks it as valid, so the check below compares against that value.
         if (gesamt is not null && PreisJeEinheit(e.Werte, menge, gesamt, mengeWert, gesamtWert) is { } je)
-        { einzelpreisWert = je.Pj / je.Einheit; preiseinheit = je.Einheit; preisMitVierStellen = true; }
+        { einzelpreisWert = je.Einzelpreis / je.Einheiten; preiseinheit = je.Einheiten; preisMitVierStellen = true; }
 
         decimal? gedruckterPreis = null;
         // Passt der gedruckte Preis nicht zum Betrag, bleibt er als gedruckter Preis erhalten;
@@ -251,8 +251,8 @@ public static partial class RechnungsExtraktor
         if ((bezeichnung.Count == 0 || (bezeichnung.Count <= 2 && (SchwacheBezeichnung.IsMatch(bez) || nurKopf)) || kopfMitZahl || IstMengenangabe(bezeichnung))
             && TryFindePraefixKopf(zeilen, i, lauf.SchleifenStart, out var praefixKopf))
         {
-            bezeichnung = praefixKopf.Text;
-            if (!posGueltig && praefixKopf.Pos.Length > 0) { posNr = praefixKopf.Pos; posGueltig = true; }
+            bezeichnung = praefixKopf.Worte;
+            if (!posGueltig && praefixKopf.Nummer.Length > 0) { posNr = praefixKopf.Nummer; posGueltig = true; }
         }
 
         // Ohne Bezeichnung liefert sie die nahe Zeile darüber ohne Geldbetrag,

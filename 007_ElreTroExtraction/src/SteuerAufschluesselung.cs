@@ -120,7 +120,7 @@ public static class SteuerAufschluesselung
             return;
         }
 
-        var saetze = rechnung.SteuerAufstellung().Where(t => t.Netto != 0 && t.Satz != 0).ToList();
+        var saetze = rechnung.SteuerAufstellung().Where(t => t.Basis != 0 && t.Satz != 0).ToList();
         var aufschluesselung = kandidaten.Count == 0 ? null : Auswahl(kandidaten, rechnung.NettoGesamt);
 
         if (aufschluesselung is not null)
@@ -426,8 +426,8 @@ public static class SteuerAufschluesselung
 
         // Amounts are compared as absolute values, so credit notes with negative amounts compare
         // the same way.
-        var berechnet = rechnung.SteuerAufstellung().Where(t => t.Netto != 0)
-            .ToDictionary(t => t.Satz, t => (Netto: Math.Abs(t.Netto), Steuer: Math.Abs(t.Steuer)));
+        var berechnet = rechnung.SteuerAufstellung().Where(t => t.Basis != 0)
+            .ToDictionary(t => t.Satz, t => (Netto: Math.Abs(t.Basis), Steuer: Math.Abs(t.Steuer)));
 
         foreach (var z in gedruckt)
         {

@@ -16,10 +16,10 @@ public static class SteuerhinweisErkenner
     [
         (Steuerkategorie.ReverseCharge, new Regex(@"§\s*13\s*b|steuerschuldnerschaft\s+des\s+leistungsempf|reverse[\s-]*charge|umkehr\s+der\s+steuerschuld|übergang\s+der\s+steuerschuld", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)),
         (Steuerkategorie.Kleinunternehmer, new Regex(@"§\s*19\s*(?:abs\.?\s*1\s*)?ustg|kleinunternehmer", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)),
-        (Steuerkategorie.SteuerbefreiungIG, new Regex(@"innergemeinschaftliche\s+(?:waren)?lieferung|§\s*4\s*nr\.?\s*1\s*b|§\s*6\s*a\s*ustg|intra[\s-]*community\s+(?:supply|delivery)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)),
-        (Steuerkategorie.SteuerbefreiungDrittland, new Regex(@"ausfuhrlieferung|steuerfreie\s+ausfuhr|§\s*4\s*nr\.?\s*1\s*a|§\s*6\s*ustg|ausfuhr\s+in\s+(?:ein\s+)?drittland|(?:tax|vat)[\s-]*(?:free|exempt)\s+export|export\s+delivery|zero[\s-]*rated\s+export", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)),
-        (Steuerkategorie.SteuerbefreiungSonstige, new Regex(@"nicht\s+(?:im\s+inland\s+)?steuerbar", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)),
-        (Steuerkategorie.Differenzbesteuerung, new Regex(@"§\s*25\s*a\s*(?:abs\.?\s*\d+\s*)?ustg|differenzbesteuerung", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)),
+        (Steuerkategorie.InnergemeinschaftlicheLieferung, new Regex(@"innergemeinschaftliche\s+(?:waren)?lieferung|§\s*4\s*nr\.?\s*1\s*b|§\s*6\s*a\s*ustg|intra[\s-]*community\s+(?:supply|delivery)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)),
+        (Steuerkategorie.Ausfuhr, new Regex(@"ausfuhrlieferung|steuerfreie\s+ausfuhr|§\s*4\s*nr\.?\s*1\s*a|§\s*6\s*ustg|ausfuhr\s+in\s+(?:ein\s+)?drittland|(?:tax|vat)[\s-]*(?:free|exempt)\s+export|export\s+delivery|zero[\s-]*rated\s+export", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)),
+        (Steuerkategorie.NichtSteuerbar, new Regex(@"nicht\s+(?:im\s+inland\s+)?steuerbar", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)),
+        (Steuerkategorie.Steuerfrei, new Regex(@"§\s*25\s*a\s*(?:abs\.?\s*\d+\s*)?ustg|differenzbesteuerung", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)),
     ];
 
     /// <summary>
@@ -44,8 +44,8 @@ public static class SteuerhinweisErkenner
                 if (muster.IsMatch(text)) return (kategorie, text);
             }
         }
-        // No line matched any pattern: Unbekannt with an empty text, never null.
-        return (Steuerkategorie.Unbekannt, string.Empty);
+        // No line matched any pattern: Standard with an empty text, never null.
+        return (Steuerkategorie.Standard, string.Empty);
     }
 
     /// <summary>

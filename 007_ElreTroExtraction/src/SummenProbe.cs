@@ -89,7 +89,7 @@ public static class SummenProbe
         if (s is not > 0m)
         {
             // Ohne gelesene Steuer: ein erkannter Steuerhinweis schließt die Probe aus.
-            if (SteuerhinweisErkenner.Erkenne(zeilen).Item1 != Steuerkategorie.Unbekannt)
+            if (SteuerhinweisErkenner.Erkenne(zeilen).Item1 != Steuerkategorie.Standard)
             {
                 return false;
             }

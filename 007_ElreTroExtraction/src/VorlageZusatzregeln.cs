@@ -195,7 +195,7 @@ public static class LayoutRegeln
 
         // Any category other than S is an exemption, and it replaces all rates through
         // SetzeSteuerfrei.
-        if (regel.Kategorie != Steuerkategorie.S)
+        if (regel.Kategorie != Steuerkategorie.Standard)
         {
             // If tax is printed on the document, that contradicts an exemption note, so the rule
             // is not applied.
@@ -207,7 +207,7 @@ public static class LayoutRegeln
         }
 
         // A standard-rate rule does not override an invoice that is already exempt.
-        if (rechnung.Steuerkategorie != Steuerkategorie.S) return false;
+        if (rechnung.Steuerkategorie != Steuerkategorie.Standard) return false;
         // Positionen, deren Satz aus den Positionsspalten stammt, behalten ihn.
         var ausPositionsspalten = positionen.Count == rechnung.Positionen.Count;
         for (var i = 0; i < rechnung.Positionen.Count; i++)

@@ -26,7 +26,7 @@ public static class VorlagenReife
         // Deleted files are pruned before counting, so the two-document threshold only counts
         // files that still exist.
         vorlage.ReifeBelege.RemoveAll(p => !File.Exists(p));
-        return vorlage.ReifeBelege.Count >= 2 && vorlage.Formular == FormularLage.StandardA4 && !string.IsNullOrWhiteSpace(vorlage.TabellenKopfLabel) ? Verfeinere(vorlage, vorlage.ReifeBelege) : null;
+        return vorlage.ReifeBelege.Count >= 2 && vorlage.Formular == FormularTyp.Standard && !string.IsNullOrWhiteSpace(vorlage.TabellenKopfLabel) ? Verfeinere(vorlage, vorlage.ReifeBelege) : null;
     }
 
     /// <summary>

@@ -73,14 +73,14 @@ public static class ZahlungsartErkenner
         // The paid check runs first and returns at once, so a paid note outranks any direct-debit
         // wording.
         return texte.Any(t => LastschriftMuster.IsMatch(t) && !AngebotMuster.IsMatch(t))
-            ? Zahlungsart.Bankeinzug
+            ? Zahlungsart.Lastschrift
             : Zahlungsart.Ueberweisung;
     }
 
     /// Wie <see cref="Erkenne"/>, aber ohne Bezahlt-Vermerke: Bankeinzug oder Überweisung.
     public static Zahlungsart ErkenneOffen(IReadOnlyList<List<TextWort>> zeilen)
         => zeilen.Select(ZeilenText).Any(t => LastschriftMuster.IsMatch(t) && !AngebotMuster.IsMatch(t))
-            ? Zahlungsart.Bankeinzug
+            ? Zahlungsart.Lastschrift
             : Zahlungsart.Ueberweisung;
 
     /// Liefert die Mandatsreferenz ("Mandatsreferenz: ABC-123") der ersten Zeile, die

@@ -217,7 +217,7 @@ public static class ZahlungsstandErkenner
         // A balance of at most 0,01 counts as paid even when the paid sum differs from the total.
         if (Math.Abs(stand.Gezahlt - rechnung.BruttoMitRundung) <= Toleranz || stand.Rest is <= Toleranz)
         {
-            rechnung.Zahlungsart = Zahlungsart.Bezahlt;
+            rechnung.Zahlungsart = Zahlungsart.BereitsBezahlt;
             return;
         }
         // Schon bekannte Vorauszahlungen sind abgezogen; nur der Unterschied wird neu verbucht.
@@ -235,7 +235,7 @@ public static class ZahlungsstandErkenner
         }
         // A partly paid invoice must not stay marked as paid, so it gets the method for open
         // invoices.
-        if (rechnung.Zahlungsart == Zahlungsart.Bezahlt)
+        if (rechnung.Zahlungsart == Zahlungsart.BereitsBezahlt)
         {
             rechnung.Zahlungsart = offeneZahlungsart;
         }
