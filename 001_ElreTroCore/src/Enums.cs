@@ -12,6 +12,8 @@ public enum Belegart
     Rechnung,
     Gutschrift,
     Rechnungskorrektur,
+    /// <summary>Gutschrift über zurückgesandte Ware (wird in Vorlagen als Belegart gemerkt).</summary>
+    GutschriftMitRuecksendung,
     /// <summary>Belegart nicht festgelegt: Name und Typcode stehen am Beleg.</summary>
     Automatisch
 }
@@ -42,7 +44,9 @@ public enum Steuerkategorie
     Ausfuhr,
     Steuerfrei,
     NichtSteuerbar,
-    Nullsatz
+    Nullsatz,
+    /// <summary>Stromsteuer-Regel einer Vorlage (Format-Stufe 5).</summary>
+    Stromsteuer
 }
 
 public enum Zahlungsart

@@ -58,6 +58,10 @@ public enum RegionRolle
     Belegnummer, Belegdatum, Referenz,
     Kundenname, Kundenstrasse, KundenPlzOrt,
     NettoSumme, SteuerSumme, Steuersatz, BruttoSumme,
+    // Appended: templates store the role by number.
+    Einzelpreis, Gesamtpreis,
+    Zuschlaege, Abzug,
+    Wechselnd, Kernlabel, Kernwert, Stammdaten, Seitenfuß,
     // Used by ElreTro.Betrieb (click correction).
     Kundennummer,
     Dienstleistungsempfaenger,
@@ -70,6 +74,8 @@ public enum RegionTyp
     RegexZeile,
     LabelSpalte,
     Stelle,
+    /// <summary>Der Wert steht rechts neben dem Label in derselben Zeile.</summary>
+    LabelRechts,
     // Used by ElreTro.Betrieb (click correction).
     Abschnitt,
 }
@@ -97,7 +103,8 @@ public enum SummenzeilenArt
 {
     TeilNetto,
     TeilSteuer,
-    Ignorieren
+    Ignorieren,
+    Zuschlag
 }
 
 public enum ZaehlerSpalte
@@ -138,6 +145,12 @@ public enum PositionsRegelAktion
     MengeMalPreisToleranz,
     TextZurPositionDarunter,
     OhnePositionstabelle,
+    // Appended: templates store the action by number.
+    LangtextZeileBehalten,
+    /// <summary>Zeilenregeln (Format-Stufe 5).</summary>
+    ZeileUeberspringen,
+    ZeileAlsRabatt,
+    ZeileAlsZuschlag,
     // Used by ElreTro.Betrieb (line rules of the check view).
     SteuerschluesselAntworten,
     WeitereSteuerschluessel,

@@ -53,8 +53,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 PositionsKorrekturAktion.LangtextNachOben =>
                     PositionsRegelAktion.ZurPositionDarueber,
                 PositionsKorrekturAktion.KeinePosition =>
-                    PositionsRegelAktion.KeinePosition,
-                _ => PositionsRegelAktion.Zuschlag,
+                    PositionsRegelAktion.ZeileUeberspringen,
+                _ => PositionsRegelAktion.ZeileAlsZuschlag,
             },
         });
         // The rule is saved with a readable description of the change.

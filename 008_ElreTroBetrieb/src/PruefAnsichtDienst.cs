@@ -258,7 +258,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     /// schon im Layout stand.
     /// </summary>
     private VorlagenAenderung Wirke(WartenderBeleg beleg, bool amBeleg, BelegRegel regel,
-        Func<RechnungTemplate, IReadOnlyList<List<TextWort>>, string?> aenderung, bool gegentestStreng,
+        Func<RechnungTemplate, IReadOnlyList<List<TextWort>>, string?> aenderung, bool gegentestStreng = true,
         string? vergleichHinweis = null)
     {
         // Nur am Beleg: die Regel gilt allein für dieses eine PDF.
