@@ -636,7 +636,7 @@ public static class BelegKorrekturen
     {
         switch (rolle)
         {
-            case RegionRolle.Rechnungsreferenz:
+            case RegionRolle.Referenz:
                 rechnung.Referenz = string.Empty;
                 rechnung.ReferenzDatum = default;
                 break;
@@ -658,7 +658,7 @@ public static class BelegKorrekturen
             case RegionRolle.Belegnummer:
                 rechnung.Nummer = wert;
                 break;
-            case RegionRolle.Rechnungsreferenz:
+            case RegionRolle.Referenz:
                 rechnung.Referenz = wert;
                 break;
             case RegionRolle.Belegdatum:
@@ -704,7 +704,7 @@ public static class BelegKorrekturen
 
             // At least one digit is required on top of the parser, so text without digits never
             // counts as an amount.
-            case RegionRolle.Belegsumme or RegionRolle.SteuerSumme or RegionRolle.Brutto
+            case RegionRolle.NettoSumme or RegionRolle.SteuerSumme or RegionRolle.BruttoSumme
                 when !Regex.IsMatch(wert, @"\d") || !RechnungsExtraktor.TryParseDezimal(wert, out _):
                 return $"„{wert}“ ist kein Betrag.";
         }

@@ -65,7 +65,7 @@ public static class Datensicherung
                 {
                     string firmenzip = Path.Combine(arbeit, $"{i}.nitfirma.zip");
                     FirmenTransfer.Exportiere(umgebung, firmen[i], firmenzip,
-                        new FirmenExportOptionen(VollesLernmodell: true, MitParameterdateien: false));
+                        new FirmenExportOptionen(MitBelegjournal: true, MitAusgabe: false));
                     // The entry goes in uncompressed because the company archive is already
                     // (partly) compressed.
                     archiv.CreateEntryFromFile(firmenzip, FirmenPfad + i + ".nitfirma.zip",

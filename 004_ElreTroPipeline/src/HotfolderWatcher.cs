@@ -563,16 +563,15 @@ public sealed class HotfolderWatcher : IDisposable
     public static IReadOnlyList<FixDefinition> FixwerteFuer(ProfilBetrieb betrieb) =>
         FixwerteFuerDrucker(betrieb);
 
-    // Fixwert bei Ausgabe in ein Zielformat: die LeitwegID aus dem Drucker.
+    // Fixwert bei Ausgabe als XRechnung: die LeitwegID aus dem Kundenstamm.
     private static FixDefinition[] FixwerteFuerDrucker(ProfilBetrieb betrieb)
     {
-        // Without a target format, no fixed values are set; otherwise only the routing ID comes
-        // from the printer.
-        if (betrieb.Zielformat == ZugferdFormat.Kein)
+        // ZUGFeRD needs no routing ID; for XRechnung it comes from the customer's master data.
+        if (betrieb.Zielformat == ZugferdFormat.ZugferdEn16931)
             return [];
         return
         [
-            new FixDefinition { Feld = "LeitwegId", Quelle = FixQuelle.Drucker, Verweis = "LeitwegId" },
+            new FixDefinition { Feld = "LeitwegId", Quelle = FixQuelle.Kunde, Verweis = "LeitwegId" },
         ];
     }
 

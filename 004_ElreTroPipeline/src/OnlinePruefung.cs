@@ -255,12 +255,12 @@ public static class OnlineUpdate
     Directory.CreateDirectory(ordner);
     var datei = Path.Combine(ordner, "BRARITO-ZUGFeRD-Drucker-Setup.exe");
 
-    fortschritt?.Report(new UpdateFortschritt(UpdatePhase.Herunterladen, stand.Version, 0, stand.Groesse));
+    fortschritt?.Report(new UpdateFortschritt(UpdatePhase.Laden, stand.Version, 0, stand.Groesse));
     abruf.HoleDatei(quelle, datei, stand.Groesse ?? HoechstGroesse,
       fortschritt is null ? null : geladen => fortschritt.Report(
-        new UpdateFortschritt(UpdatePhase.Herunterladen, stand.Version, geladen, stand.Groesse)),
+        new UpdateFortschritt(UpdatePhase.Laden, stand.Version, geladen, stand.Groesse)),
       abbruch);
-    fortschritt?.Report(new UpdateFortschritt(UpdatePhase.Pruefe, stand.Version));
+    fortschritt?.Report(new UpdateFortschritt(UpdatePhase.Pruefen, stand.Version));
 
     // The size check runs before hashing so an incomplete file is rejected with a clearer message.
     if (stand.Groesse is { } laenge && new FileInfo(datei).Length != laenge)

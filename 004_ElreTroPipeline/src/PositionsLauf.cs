@@ -512,7 +512,7 @@ public sealed class PositionsLauf
                 {
                     linie.Steuerkategorie = kat;
                     // Any category other than S forces the tax rate to 0.
-                    if (kat != Steuerkategorie.S) linie.Steuersatz = 0m;
+                    if (kat != Steuerkategorie.Standard) linie.Steuersatz = 0m;
                     return null;
                 }
                 return "„" + wert + "“ ist keine Steuerart";

@@ -106,8 +106,7 @@ public sealed class ProfilBetrieb
             DateiMuster = string.IsNullOrWhiteSpace(Drucker.DateiMuster)
                 ? "[Belegart] [RG-Nr]"
                 : Drucker.DateiMuster,
-            ErzeugeZusatzPdf = Drucker.Ausgabeform != AusgabeForm.NurDatei
-                && Drucker.Zielformat != ZugferdFormat.Xml,
+            ErzeugeZusatzPdf = Drucker.Ausgabeform != AusgabeForm.NurXml,
             MailAktiv = mail?.Aktiv ?? false,
             MailBetreffMuster = string.IsNullOrWhiteSpace(mail?.BetreffMuster)
                 ? "[Belegart] [RG-Nr]"

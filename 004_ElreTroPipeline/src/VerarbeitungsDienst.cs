@@ -188,7 +188,7 @@ public sealed class VerarbeitungsDienst
         Directory.CreateDirectory(lauf.SchreibOrdner);
         lauf.Belegname = Belegname(rechnung);
         lauf.DateiBasis = DateinamenFabrik.ErzeugeDateiBasis(lauf.Ausgabe.DateiMuster, rechnung, lauf.ProfilName);
-        string xmlDateiname = lauf.Zielformat == ZugferdFormat.ZugferdReinesXml
+        string xmlDateiname = lauf.Zielformat == ZugferdFormat.ZugferdEn16931
             ? DateinamenFabrik.Bereinige(lauf.Belegname) + ".xml"
             : lauf.DateiBasis + ".xml";
         lauf.XmlPfad = Path.Combine(lauf.SchreibOrdner, xmlDateiname);
@@ -210,7 +210,7 @@ public sealed class VerarbeitungsDienst
         // Precedence: NurXml, or || binds the second part as a group: XRechnung without an extra
         // PDF. In both cases no PDF is produced.
         if (lauf.Ausgabeform == AusgabeForm.NurXml
-            || lauf.Zielformat != ZugferdFormat.ZugferdReinesXml && !lauf.Ausgabe.ErzeugeZusatzPdf)
+            || lauf.Zielformat != ZugferdFormat.ZugferdEn16931 && !lauf.Ausgabe.ErzeugeZusatzPdf)
         {
             // reines XML, oder XRechnung ohne Zusatz-PDF: kein Sichtbild
             ablage.Lege(lauf.ErzeugteDateien);
@@ -225,8 +225,8 @@ public sealed class VerarbeitungsDienst
 
         // The displayed file is the PDF for pure ZUGFeRD, or when the XML did not survive NurPdf
         // pruning. Otherwise it is the XML, with the PDF passed along as its viewing copy.
-        string anzeige = lauf.Zielformat == ZugferdFormat.ZugferdReinesXml || !File.Exists(lauf.XmlPfad) ? lauf.ZielPdf : lauf.XmlPfad;
-        return Bericht(lauf, lauf.ZielPdf, lauf.Zielformat == ZugferdFormat.ZugferdReinesXml ? lauf.ZielPdf : lauf.XmlPfad, anzeige,
+        string anzeige = lauf.Zielformat == ZugferdFormat.ZugferdEn16931 || !File.Exists(lauf.XmlPfad) ? lauf.ZielPdf : lauf.XmlPfad;
+        return Bericht(lauf, lauf.ZielPdf, lauf.Zielformat == ZugferdFormat.ZugferdEn16931 ? lauf.ZielPdf : lauf.XmlPfad, anzeige,
             anzeige == lauf.ZielPdf ? null : lauf.ZielPdf);
     }
 
@@ -360,7 +360,7 @@ public sealed class VerarbeitungsDienst
         string endgueltigesPdf = Path.Combine(lauf.SchreibOrdner, lauf.PdfName);
         string xmlDateiname = lauf.DateiBasis + "-zugferd.xml";
         lauf.PdfXmlPfad = Path.Combine(lauf.SchreibOrdner, xmlDateiname);
-        if (lauf.Zielformat == ZugferdFormat.ZugferdReinesXml)
+        if (lauf.Zielformat == ZugferdFormat.ZugferdEn16931)
         {
             // For pure ZUGFeRD the checked XML itself becomes the attachment. It is renamed in the
             // working folder, and entry 0 of ErzeugteDateien, the XML path added first, is
@@ -372,7 +372,7 @@ public sealed class VerarbeitungsDienst
         {
             // For XRechnung the PDF still embeds ZUGFeRD XML, taken from the checked bytes when
             // the rule check produced them.
-            SchreibeXml(rechnung, stammdaten, ablage.Arbeit(lauf.PdfXmlPfad), ZugferdFormat.ZugferdReinesXml, lauf.GeprueftesXml); // eingebettete Kopie für das PDF – dieselben Bytes wie die geprüfte XML
+            SchreibeXml(rechnung, stammdaten, ablage.Arbeit(lauf.PdfXmlPfad), ZugferdFormat.ZugferdEn16931, lauf.GeprueftesXml); // eingebettete Kopie für das PDF – dieselben Bytes wie die geprüfte XML
             lauf.ErzeugteDateien.Add(lauf.PdfXmlPfad);
         }
 
@@ -418,10 +418,10 @@ public sealed class VerarbeitungsDienst
 
     private static void LegeZugferdPdfAb(VerarbeitungsLauf lauf)
     {
-        if (lauf.Ausgabeform == AusgabeForm.NurPdf)
+        if (lauf.Ausgabeform == AusgabeForm.ZugferdPdf)
         {
             // nur das PDF – bei XRechnung bleibt die XML-Datei dazu
-            bool xrechnung = lauf.Zielformat != ZugferdFormat.ZugferdReinesXml;
+            bool xrechnung = lauf.Zielformat != ZugferdFormat.ZugferdEn16931;
             // With NurPdf only the PDF stays, plus the standalone XML for XRechnung. The embedded
             // XML copy is never placed.
             lauf.ErzeugteDateien.RemoveAll(d => d != lauf.ZielPdf && (!xrechnung || d != lauf.XmlPfad));
@@ -440,7 +440,7 @@ public sealed class VerarbeitungsDienst
         // The training copy takes the XML from the working folder, because that folder is still
         // there until the storage area is disposed.
         string? lernkopie = Lernbelege.Kopiere(lauf.Umgebung, lauf.ProfilName ?? string.Empty, lauf.Vorlage?.Name,
-            lauf.EingangsPdf, lauf.Ablage.Arbeit(lauf.Zielformat == ZugferdFormat.ZugferdReinesXml ? lauf.PdfXmlPfad : lauf.XmlPfad));
+            lauf.EingangsPdf, lauf.Ablage.Arbeit(lauf.Zielformat == ZugferdFormat.ZugferdEn16931 ? lauf.PdfXmlPfad : lauf.XmlPfad));
         string archivdatei2 = string.Empty;
         int archivversion2 = 0;
         Nachgang("die Zweitkopie ins Archiv",
@@ -552,7 +552,7 @@ public sealed class VerarbeitungsDienst
         var formate = new List<ElreTro.Core.ZugferdFormat> { zielformat };   // die XML im Zusatz-PDF wird mitgeprüft
         // With an extra PDF for XRechnung the embedded ZUGFeRD XML is checked as well, so both
         // formats have to pass.
-        if (mitZusatzPdf && zielformat != ZugferdFormat.ZugferdReinesXml) formate.Add(ZugferdFormat.ZugferdReinesXml);
+        if (mitZusatzPdf && zielformat != ZugferdFormat.ZugferdEn16931) formate.Add(ZugferdFormat.ZugferdEn16931);
         var alle = new List<ValidatorBefund>();
         // dieselbe Hinweis-Regel zählt einmal, nicht je Format
         var gemeldet = new HashSet<string>(StringComparer.Ordinal);
@@ -897,9 +897,9 @@ public sealed class VerarbeitungsDienst
             => ergebnis.ExtrahierteWerte.TryGetValue(rolle, out var w)
                && ElreTro.Extraction.RechnungsExtraktor.TryParseDezimal(w.Wert, out var dez) ? dez : null;
         // Any non-zero tax amount counts, including negative amounts on credit notes.
-        if (Gelesen(RegionRolle.Steuerbetrag) is { } steuerbetrag && steuerbetrag != 0) return true;
+        if (Gelesen(RegionRolle.SteuerSumme) is { } steuerbetrag && steuerbetrag != 0) return true;
         // kein Steuerbetrag gelesen: die Differenz von Brutto und Netto entscheidet
-        if (Gelesen(RegionRolle.NettoBetrag) is { } netto && Gelesen(RegionRolle.BruttoBetrag) is { } brutto)
+        if (Gelesen(RegionRolle.NettoSumme) is { } netto && Gelesen(RegionRolle.BruttoSumme) is { } brutto)
             return Math.Abs(brutto - netto) > 0.01m;
         return false;
     }
@@ -921,8 +921,8 @@ public sealed class VerarbeitungsDienst
             kategorie = Steuerkategorie.Kleinunternehmer;
             grund = "Ihre Firma ist unter Einstellungen → Firma als Kleinunternehmer eingetragen";
         }
-        else if (kunde is not null && kunde.Steuerkategorie != Steuerkategorie.Normalsteuersatz
-                 && rechnung.Steuerkategorie == Steuerkategorie.Normalsteuersatz)
+        else if (kunde is not null && kunde.Steuerkategorie != Steuerkategorie.Standard
+                 && rechnung.Steuerkategorie == Steuerkategorie.Standard)
         {
             kategorie = kunde.Steuerkategorie;
             grund = $"Kunde „{kunde.Name}“ steht unter Kunden mit der Steuerart „{SteuerkategorieText.Anzeige(kategorie)}“";
@@ -1231,10 +1231,10 @@ public sealed class VerarbeitungsDienst
                 + $"({vorschlag.Begruendung}) - im Prueffenster unter \"Neue Woerter gelernt\" oder mit "
                 + $"'lexikon add \"{vorschlag.Label}\" {vorschlag.Rolle}' uebernehmen.");
         // steuerfreie Rechnung ohne gelesenen Steuerbetrag: keine Nachfrage zum Steuerbetrag
-        if (gelesen.Rechnung.Steuerkategorie != Steuerkategorie.Normalsteuersatz && gelesen.Rechnung.SteuerGesamt == 0
-            && (!gelesen.ExtrahierteWerte.TryGetValue(RegionRolle.Steuerbetrag, out var steuer)
+        if (gelesen.Rechnung.Steuerkategorie != Steuerkategorie.Standard && gelesen.Rechnung.SteuerGesamt == 0
+            && (!gelesen.ExtrahierteWerte.TryGetValue(RegionRolle.SteuerSumme, out var steuer)
                 || RechnungsExtraktor.TryParseDezimal(steuer.Wert, out var betrag) && betrag == 0))
-            gelesen.Nachfragen.RemoveAll(n => n.Rolle == RegionRolle.Steuerbetrag);
+            gelesen.Nachfragen.RemoveAll(n => n.Rolle == RegionRolle.SteuerSumme);
         if (gelesen.Nachfragen.Count > 0)
             return lauf.Halt(HaltGrund.Unsicher(gelesen.Nachfragen.Select(n => n.Bezeichnung), gelesen.Nachfragen.Select(UrsacheJeNachfrage)),
                 HaltAngaben.Nachfragen);
@@ -1282,7 +1282,7 @@ public sealed class VerarbeitungsDienst
         var rechnung = lauf.Rechnung;
         // Cash invoices and non-invoice documents need no due date. Without a due date and without
         // the prompt setting, the invoice date is used.
-        if (rechnung.Belegart == Belegart.Rechnung && rechnung.Zahlungsart != Zahlungsart.Bar && rechnung.FaelligkeitsDatum == default)
+        if (rechnung.Belegart == Belegart.Rechnung && rechnung.Zahlungsart != Zahlungsart.BereitsBezahlt && rechnung.FaelligkeitsDatum == default)
         {
             var eingetragen = ausnahmen.Korrekturen.FirstOrDefault(k => k.Feld == FaelligkeitFeld);
             if (eingetragen is not null && RechnungsExtraktor.ParseDatum(eingetragen.Wert) is { } faellig)
@@ -1307,7 +1307,7 @@ public sealed class VerarbeitungsDienst
                 lauf.LieferdatumAngenommen = true;
             }
         }
-        if (lauf.Zielformat != ZugferdFormat.ZugferdReinesXml)
+        if (lauf.Zielformat != ZugferdFormat.ZugferdEn16931)
         {
             var fehler = StammdatenValidator.ValidateXRechnung(stammdaten);
             if (fehler.Count > 0)
@@ -1339,14 +1339,14 @@ public sealed class VerarbeitungsDienst
         }
         // A missing Leitweg ID for XRechnung halts. A missing mandate is attached to the same
         // halt, so both are asked for at once.
-        if (zielformat != ZugferdFormat.ZugferdReinesXml && string.IsNullOrWhiteSpace(rechnung.LeitwegId))
+        if (zielformat != ZugferdFormat.ZugferdEn16931 && string.IsNullOrWhiteSpace(rechnung.LeitwegId))
         {
             var leitwegGrund = HaltGrund.LeitwegId(rechnung.Kunde.Name,
                 mandatVollstaendig ? null : HaltGrund.Mandat(rechnung.Kunde.Name, string.IsNullOrWhiteSpace(stammdaten.GlaeubigerId)));
             Protokoll.Warnung(leitwegGrund.Text);
             return lauf.Halt(leitwegGrund, HaltAngaben.NachfragenZahlungsart);
         }
-        bool xrechnung = zielformat != ZugferdFormat.ZugferdReinesXml;
+        bool xrechnung = zielformat != ZugferdFormat.ZugferdEn16931;
         // Creating without mandate data is an exception for ZUGFeRD only. For XRechnung the
         // receipt stays halted.
         bool ohneMandat = ausnahmen.OhneMandatsdaten && !xrechnung;
@@ -1362,7 +1362,7 @@ public sealed class VerarbeitungsDienst
         if (rechnung.Kategorien().Any(k => k is Steuerkategorie.ReverseCharge or Steuerkategorie.InnergemeinschaftlicheLieferung)
             && string.IsNullOrWhiteSpace(rechnung.KundenUStIdNr))
             fehlt = HaltArt.KundenUStId;
-        else if (zielformat != ZugferdFormat.ZugferdReinesXml
+        else if (zielformat != ZugferdFormat.ZugferdEn16931
                  && (string.IsNullOrWhiteSpace(rechnung.Kunde.Plz) || string.IsNullOrWhiteSpace(rechnung.Kunde.Ort)))
             fehlt = HaltArt.Anschrift;
         else if (SteuerkategorieRegeln.IstInnergemeinschaftlich(rechnung) && lauf.LieferdatumAngenommen)
@@ -1387,7 +1387,7 @@ public sealed class VerarbeitungsDienst
         var ausnahmen = lauf.Ausnahmen;
         var vorlage = lauf.Vorlage;
         bool mitZusatzPdf = lauf.Ausgabeform != AusgabeForm.NurXml
-            && (lauf.Zielformat == ZugferdFormat.ZugferdReinesXml || lauf.Ausgabe.ErzeugeZusatzPdf);
+            && (lauf.Zielformat == ZugferdFormat.ZugferdEn16931 || lauf.Ausgabe.ErzeugeZusatzPdf);
         string pruefung = string.Empty;
         IReadOnlyDictionary<ZugferdFormat, byte[]>? geprueftesXml = null;
         // Preview skips the rule check, so RegelPruefung stays empty and GeprueftesXml stays null.
@@ -1628,10 +1628,10 @@ public sealed class VerarbeitungsDienst
             ElreTro.Core.Belegart.Rechnungskorrektur => "RK",
             _ => rechnung.Rechnungsart switch
             {
-                ElreTro.Core.Rechnungsart.UrspruenglicheRechnung
-                    or ElreTro.Core.Rechnungsart.Gutschrift
-                    or ElreTro.Core.Rechnungsart.Zwischenrechnung => "AR",
-                ElreTro.Core.Rechnungsart.TeilschlussrechnungsArt => "TSR",
+                ElreTro.Core.Rechnungsart.Abschlagsrechnung
+                    or ElreTro.Core.Rechnungsart.Teilrechnung
+                    or ElreTro.Core.Rechnungsart.Anzahlungsrechnung => "AR",
+                ElreTro.Core.Rechnungsart.Teilschlussrechnung => "TSR",
                 ElreTro.Core.Rechnungsart.Schlussrechnung => "SR",
                 _ => "RE"
             }

@@ -36,7 +36,7 @@ public static class VerfahrensdokuVorlage
         var jahre = a.AufbewahrungJahre.ToString(CultureInfo.InvariantCulture);
         // Archive folders come from all printers. Empty entries are dropped, and paths that differ
         // only in letter case count once, so two printers sharing a folder list it once.
-        var archivOrdner = a.Drucker.Select(d => d.Archiv).Where(p => p.Length > 0)
+        var archivOrdner = a.Drucker.Select(d => d.ArchivPfad).Where(p => p.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         // With no archive folder on any printer, the text says so openly as a gap. It never
         // invents a path, because without a folder there is no document archive to describe.
@@ -102,9 +102,9 @@ public static class VerfahrensdokuVorlage
             w.Tabelle(["Drucker", "Format", "Rechnungsordner", "Archivordner"],
                     a.Drucker.Select(d => new[]
                     {
-                        d.Drucker, d.Format,
-                        d.Ausgang.Length > 0 ? d.Ausgang : "–",
-                        d.Archiv.Length > 0 ? d.Archiv : "–"
+                        d.Name, d.Format,
+                        d.AusgabePfad.Length > 0 ? d.AusgabePfad : "–",
+                        d.ArchivPfad.Length > 0 ? d.ArchivPfad : "–"
                     }), [25, 20, 30, 25]);
         }
 
