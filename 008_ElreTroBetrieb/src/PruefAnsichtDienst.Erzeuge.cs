@@ -67,12 +67,19 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         if (ergebnis is null)
             return Notansicht(beleg);
 
-        // The corrections go in as in the run: header values first, then the position log on top
-        // of the lines as read.
+        // The corrections go in as in the run (PositionsAenderungen.Wende): header values first,
+        // then the values of the position log, then its structure. The lines are taken between the
+        // two steps, while they still pair with the rows as read but carry the values set by hand.
         BelegKorrekturen.WendeAn(ergebnis, korrekturen);
         var kennungen = PositionsKennungen.Lese(ergebnis);
-        var gelesen = Positionen(ergebnis, woerter, kennungen, protokoll);
-        var anwendung = PositionsAenderungen.Wende(ergebnis, protokoll);
+        var lauf = new PositionsLauf(ergebnis, protokoll);
+        lauf.WendeWerte();
+        var gelesen = Positionen(ergebnis, woerter, kennungen, protokoll)
+            .Select(p => p.Herkunft == PositionsHerkunft.Gelesen
+                         && protokoll.Any(a => a.Operation == PositionsOperation.SetzeWert && a.Id == p.Id)
+                ? p with { Herkunft = PositionsHerkunft.Geaendert } : p)
+            .ToList();
+        var anwendung = lauf.WendeStruktur();
         var r = ergebnis.Rechnung;
         var kunde = KundenStamm.LadeNebenStammdaten(betrieb.StammdatenDatei).Finde(r.Kunde.Name, r.KundenNummer);
         if (stammdaten is not null)
@@ -161,10 +168,13 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         string Geld(decimal betrag) => (r.GutschriftMitMinus ? -betrag : betrag).ToString("N2", De);
 
         void Feld(string schluessel, RegionRolle? rolle, string bezeichnung, string wert, string bt, bool pflicht,
-            bool betrag = false)
+            bool betrag = false, bool abgeleitet = false)
         {
             var stelle = rolle is { } ro && ergebnis.ExtrahierteWerte.TryGetValue(ro, out var gelesen)
                 ? Stelle(woerter, gelesen, wert, betrag) : null;
+            // A value without a read region (due date, customer number from the lines) is looked
+            // up as printed text; amounts are not, since the same amount may stand several times.
+            stelle ??= !betrag && wert.Length > 0 ? Fundstellen.Finde(woerter, wert) : null;
             var korrektur = korrekturen.FirstOrDefault(k => k.Feld == schluessel);
             // A value set by hand counts as checked; the marked place is the one shown.
             if (korrektur is not null)
@@ -173,6 +183,12 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                     korrektur.GibtEsNicht ? "steht nicht auf diesem Beleg" : korrektur.Seite == 0 ? "eingetragen (nur dieser Beleg)" : "im Beleg gezeigt (nur dieser Beleg)",
                     korrektur.Seite > 0 ? new Markierung(korrektur.Seite, korrektur.X, korrektur.Y, Math.Max(wert.Length * 5d, 20d), 10d) : stelle,
                     FeldHerkunft.Beleg, bt));
+                return;
+            }
+            // A value the run derives (payment method from the wording) has no single place to show.
+            if (abgeleitet && wert.Length > 0)
+            {
+                felder.Add(new PruefFeld(schluessel, bezeichnung, wert, Ampel.Gruen, "aus dem Beleg abgeleitet", null!, FeldHerkunft.Automatisch, bt));
                 return;
             }
             var (ampel, hinweis) = wert.Length == 0
@@ -196,7 +212,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         Feld("Leistungsdatum", null, "Liefer-/Leistungsdatum",
             r.LeistungVon != default && r.LeistungBis != default && r.LeistungVon != r.LeistungBis
                 ? Datum(r.LeistungVon) + " – " + Datum(r.LeistungBis) : Datum(r.LieferDatum), "BT-72", false);
-        Feld("Zahlungsart", null, "Zahlung", ZahlungsartText(r.Zahlungsart), "BT-81", false);
+        Feld("Zahlungsart", null, "Zahlung", ZahlungsartText(r.Zahlungsart), "BT-81", false, abgeleitet: true);
         Feld("NettoSumme", RegionRolle.NettoSumme, "Summe netto", Geld(r.NettoGesamt), "BT-109", true, betrag: true);
         Feld("SteuerSumme", RegionRolle.SteuerSumme, "Umsatzsteuer", Geld(r.SteuerGesamt), "BT-110", true, betrag: true);
         Feld("BruttoSumme", RegionRolle.BruttoSumme, "Gesamtbetrag", Geld(r.BruttoGesamt), "BT-112", true, betrag: true);

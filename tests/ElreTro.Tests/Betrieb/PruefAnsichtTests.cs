@@ -1,0 +1,101 @@
+using ElreTro.Betrieb;
+using ElreTro.Core;
+using ElreTro.Extraction;
+using ElreTro.Pipeline;
+using ElreTro.Tests.Pipeline;
+using Xunit;
+
+namespace ElreTro.Tests.Betrieb;
+
+public class PruefAnsichtTests
+{
+    /// <summary>Der Lauf des Dienstes: der Beleg wartet danach in „Zu prüfen“, wie ihn das Prüffenster findet.</summary>
+    internal static WartenderBeleg ImDienstGehalten(Datenordner d, string nummer = "1001")
+    {
+        var pdf = d.LegeRechnung(d.Betrieb.Hotfolder, $"Rechnung {nummer}.pdf", nummer);
+        using var watcher = new HotfolderWatcher([d.Betrieb], _ => d.Dienst());
+        var bericht = watcher.VerarbeiteEreignis(d.Betrieb, pdf);
+        Assert.True(bericht?.WartetAufPruefung);
+        return WartendeBelege.Finde(d.Umgebung, [d.Profil]).Single(b => b.PdfPfad.Contains(nummer));
+    }
+
+    [Fact]
+    public void Gehaltener_beleg_zeigt_kopffelder_mit_ampel_positionen_und_summen()
+    {
+        using var d = new Datenordner();
+        var beleg = ImDienstGehalten(d);
+
+        var ansicht = new PruefAnsichtDienst(d.Umgebung).Erzeuge(beleg);
+
+        var nummer = ansicht.Felder.Single(f => f.Schluessel == "Belegnummer");
+        Assert.Contains("1001", nummer.Wert);
+        Assert.Equal(Ampel.Gruen, nummer.Ampel);
+        Assert.NotNull(nummer.Stelle);
+        Assert.Equal("Kunde AG", ansicht.KundeName);
+        Assert.Equal(["Beratung", "Reisekosten"], ansicht.Positionen.Select(p => p.Bezeichnung));
+        Assert.Equal([200m, 50m], ansicht.Positionen.Select(p => p.Gesamt));
+        Assert.All(ansicht.Positionen, p => Assert.NotEmpty(p.Stellen));
+        Assert.Equal("250,00", ansicht.Felder.Single(f => f.Schluessel == "NettoSumme").Wert);
+        Assert.Equal("297,50", ansicht.Felder.Single(f => f.Schluessel == "BruttoSumme").Wert);
+        Assert.Equal("Alle erkannten Werte passen.", ansicht.Zusammenfassung);
+        Assert.Equal(BelegAktion.ErneutVerarbeiten, PruefBewertung.Hauptaktion(ansicht)?.Aktion);
+    }
+
+    [Fact]
+    public void Korrektur_an_feld_und_position_bleibt_beim_neu_lesen_erhalten()
+    {
+        using var d = new Datenordner();
+        var beleg = ImDienstGehalten(d);
+        var dienst = new PruefAnsichtDienst(d.Umgebung);
+        var faellig = dienst.Erzeuge(beleg).Felder.Single(f => f.Schluessel == "Faelligkeit").Stelle;
+
+        // The user points at the printed due date and types another value, then edits line 2.
+        var auswahl = ((IPruefQuelle)dienst).TextDerStelle(beleg, "Faelligkeit", faellig, "24.03.2026");
+        Assert.NotNull(auswahl);
+        Assert.Null(dienst.Zeige(beleg, auswahl!, "31.03.2026"));
+        Assert.Null(dienst.SetzePositionsWerte(beleg, 2, "Reisekosten Bahn", "", "1", "60,00"));
+
+        var neu = new PruefAnsichtDienst(d.Umgebung).Erzeuge(beleg);
+        Assert.Equal("31.03.2026", neu.Felder.Single(f => f.Schluessel == "Faelligkeit").Wert);
+        var zwei = neu.Positionen.Single(p => p.Nummer == 2);
+        Assert.Equal(("Reisekosten Bahn", 60m), (zwei.Bezeichnung, zwei.Gesamt));
+        Assert.True(File.Exists(BelegKorrekturen.DateiFuer(beleg.PdfPfad)));
+        Assert.True(File.Exists(BelegKorrekturen.ProtokollDateiFuer(beleg.PdfPfad)));
+        Assert.Contains(neu.Aenderungen, a => a.Art == AenderungsArt.PositionsWerte && a.Nummer == 2);
+    }
+
+    [Fact]
+    public void Erstellen_aus_dem_pruefenster_schreibt_zugferd_und_das_layout_liest_den_naechsten_beleg_ohne_halt()
+    {
+        using var d = new Datenordner();
+        var beleg = ImDienstGehalten(d);
+
+        var ergebnis = new PruefAnsichtDienst(d.Umgebung).Fuehre(beleg, BelegAktion.ErneutVerarbeiten);
+
+        Assert.True(ergebnis.Erledigt, ergebnis.Bericht.Fehler);
+        Assert.NotNull(EingebetteteDateien.ErstesXml(ergebnis.Bericht.ZielPdf));
+        Assert.False(File.Exists(beleg.PdfPfad));
+        // The layout learned with the first receipt reads the next one; the service still holds it,
+        // but only for the release.
+        var zweiter = ImDienstGehalten(d, "1002");
+        Assert.Equal(HaltArt.Bereit, zweiter.Halt.Art);
+        var ansicht = new PruefAnsichtDienst(d.Umgebung).Erzeuge(zweiter);
+        Assert.False(ansicht.LayoutLernt);
+        Assert.Equal(2, ansicht.Positionen.Count);
+    }
+
+    [Fact]
+    public void Unlesbares_pdf_bekommt_die_notansicht_mit_verwerfen()
+    {
+        using var d = new Datenordner();
+        Directory.CreateDirectory(d.Betrieb.ZuPruefenOrdner);
+        var pdf = Path.Combine(d.Betrieb.ZuPruefenOrdner, "kaputt.pdf");
+        File.WriteAllText(pdf, "%PDF-1.7 kein Inhalt");
+        var beleg = new WartenderBeleg(Datenordner.Firma, Datenordner.DruckerName, pdf, DateTime.Now, "Nicht lesbar.");
+
+        var ansicht = new PruefAnsichtDienst(d.Umgebung).Erzeuge(beleg);
+
+        Assert.Empty(ansicht.Felder);
+        Assert.Equal([BelegAktion.Verwerfen], ansicht.Aktionen.Select(a => a.Aktion));
+    }
+}
