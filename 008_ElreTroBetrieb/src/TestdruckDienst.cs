@@ -36,8 +36,7 @@ public static class TestdruckDienst
             // the raw PDF, then the connection is closed.
             using var client = new TcpClient();
             client.Connect(System.Net.IPAddress.Loopback, drucker.Port);
-            using (var strom = client.GetStream())
-                strom.Write(pdf);
+            client.GetStream().Write(pdf);
             client.Client.Shutdown(SocketShutdown.Send);
         }
         catch (SocketException)
