@@ -115,7 +115,7 @@ public class DienstTests
 
         await worker.StartAsync(CancellationToken.None);
         Assert.True(Warte(() => DienstStatus.Lese(d.Umgebung)?.Lage == DienstLage.Laeuft));
-        Assert.True(File.Exists(ArbeitsplatzRegister.Datei(d.Umgebung, Environment.MachineName)));
+        Assert.True(Warte(() => File.Exists(ArbeitsplatzRegister.Datei(d.Umgebung, Environment.MachineName))));
         await worker.StopAsync(CancellationToken.None);
 
         Assert.Equal(DienstLage.Beendet, DienstStatus.Lese(d.Umgebung)?.Lage);
