@@ -1,0 +1,107 @@
+using ElreTro.Core;
+using ElreTro.Extraction;
+using Xunit;
+
+namespace ElreTro.Tests.Extraction;
+
+/// <summary>Liest Rechnungen wie die Pipeline: Verarbeite, sonst mit dem Vorschlag lesen; Vorlage lernen.</summary>
+public sealed class BelegVerarbeiterTests : IDisposable
+{
+    private readonly string _ordner = Directory.CreateTempSubdirectory("extraktion-").FullName;
+
+    private static Absender EigeneFirma(string ustId = "DE123456789") =>
+        new("Muster Handwerk GmbH", "10115", "Berlin")
+        {
+            Kennungen = new Dictionary<string, string> { [Absender.UStIdNr] = ustId }
+        };
+
+    public void Dispose() => Directory.Delete(_ordner, true);
+
+    private string Pdf(string name, RechnungsPdf.Angaben angaben) =>
+        RechnungsPdf.Schreibe(Path.Combine(_ordner, name), angaben);
+
+    [Fact]
+    public void Rechnung_ohne_vorlage_wird_mit_dem_vorschlag_gelesen()
+    {
+        var pdf = Pdf("erste.pdf", RechnungsPdf.Erste);
+        using var store = new SqliteTemplateStore(Path.Combine(_ordner, "vorlagen.db"));
+        var verarbeiter = new BelegVerarbeiter(store, null, false, EigeneFirma(), null);
+
+        var (ergebnis, vorschlag) = verarbeiter.Verarbeite(pdf, "Standardlayout");
+        Assert.Null(ergebnis);
+        Assert.NotNull(vorschlag);
+        // The own VAT ID is printed in the footer, so the receipt belongs to this firm.
+        Assert.False(verarbeiter.OhneEigeneKennung);
+        Assert.Null(verarbeiter.LetzterAusschluss);
+
+        var gelesen = verarbeiter.VerarbeiteMitVorlage(pdf, vorschlag);
+        var r = gelesen.Rechnung;
+        Assert.Equal("RE-2026-0417", r.Nummer);
+        Assert.Equal(new DateTime(2026, 3, 12), r.Datum);
+        Assert.Equal(Belegart.Rechnung, r.Belegart);
+        Assert.Equal(("Beispiel Bau AG", "Kundenweg 5", "80331", "Muenchen"),
+            (r.Kunde.Name, r.Kunde.Strasse, r.Kunde.Plz, r.Kunde.Ort));
+        Assert.Equal((75.00m, 14.25m, 89.25m), (r.NettoGesamt, r.SteuerGesamt, r.BruttoGesamt));
+        Assert.Equal(["Schrauben verzinkt", "Muttern M8"], r.Positionen.Select(p => p.Bezeichnung));
+        Assert.Equal([(10m, 2.50m, 19m), (4m, 12.50m, 19m)], r.Positionen.Select(p => (p.Menge, p.Einzelpreis, p.Steuersatz)));
+        // Printed totals and the computed ones agree.
+        Assert.Empty(gelesen.Abweichungen());
+    }
+
+    [Fact]
+    public void Gelerntes_layout_liest_die_naechste_rechnung_aus_der_vorlagen_db()
+    {
+        var db = Path.Combine(_ordner, "vorlagen.db");
+        string name;
+        using (var store = new SqliteTemplateStore(db))
+        {
+            var (_, vorschlag) = new BelegVerarbeiter(store, null, false, EigeneFirma(), null)
+                .Verarbeite(Pdf("erste.pdf", RechnungsPdf.Erste), "Standardlayout");
+            name = vorschlag.Name;
+            Assert.True(store.Speichere(vorschlag, "Automatisch angelegt aus erste.pdf", false));
+        }
+
+        // A new store on the same file stands for the next run of the service.
+        using var wieder = new SqliteTemplateStore(db);
+        var verarbeiter = new BelegVerarbeiter(wieder, null, false, EigeneFirma(), null);
+        var (ergebnis, neuerVorschlag) = verarbeiter.Verarbeite(Pdf("zweite.pdf", RechnungsPdf.Zweite), "Standardlayout");
+
+        Assert.Null(neuerVorschlag);
+        Assert.NotNull(ergebnis);
+        Assert.Equal(name, ergebnis.VerwendetesTemplate?.Name);
+        Assert.True(ergebnis.MatchAehnlichkeit >= 0.85);
+        var r = ergebnis.Rechnung;
+        Assert.Equal("RE-2026-0533", r.Nummer);
+        Assert.Equal(new DateTime(2026, 4, 2), r.Datum);
+        Assert.Equal(("Nordlicht Technik GmbH", "20095", "Hamburg"), (r.Kunde.Name, r.Kunde.Plz, r.Kunde.Ort));
+        Assert.Equal(["Duebel 8 mm", "Holzleim", "Anfahrt"], r.Positionen.Select(p => p.Bezeichnung));
+        Assert.Equal(119.00m, r.BruttoGesamt);
+        Assert.Empty(ergebnis.Abweichungen());
+    }
+
+    [Fact]
+    public void Pdf_ohne_text_ergibt_weder_ergebnis_noch_vorschlag()
+    {
+        var pdf = RechnungsPdf.SchreibeOhneText(Path.Combine(_ordner, "bild.pdf"));
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma(), null);
+
+        var (ergebnis, vorschlag) = verarbeiter.Verarbeite(pdf, "Standardlayout");
+
+        // The pipeline halts with "kein Text" on exactly this state.
+        Assert.Null(ergebnis);
+        Assert.Null(vorschlag);
+        Assert.Equal(0, verarbeiter.WoerterGefunden);
+    }
+
+    [Fact]
+    public void Beleg_ohne_eigene_kennung_nennt_die_fremde()
+    {
+        var pdf = Pdf("fremd.pdf", RechnungsPdf.Erste);
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma("DE987654321"), null);
+
+        verarbeiter.Verarbeite(pdf, "Standardlayout");
+
+        Assert.True(verarbeiter.OhneEigeneKennung);
+        Assert.Contains(verarbeiter.FremdeKennungen, k => k.Contains("DE123456789"));
+    }
+}
