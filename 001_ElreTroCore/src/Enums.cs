@@ -22,7 +22,9 @@ public enum BezahlCodeDesign
     Kopfband,
     Quer,
     Schlicht,
-    FertigAusgefuellt
+    FertigAusgefuellt,
+    /// <summary>Ohne Bezahl-Code.</summary>
+    Keiner
 }
 
 public enum Lastschriftart
