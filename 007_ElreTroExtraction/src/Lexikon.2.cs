@@ -60,7 +60,6 @@ public enum RegionRolle
     NettoSumme, SteuerSumme, Steuersatz, BruttoSumme,
     // Appended: templates store the role by number.
     Einzelpreis, Gesamtpreis,
-    Zuschlaege, Abzug,
     Wechselnd, Kernlabel, Kernwert, Stammdaten, Seitenfuß
 }
 
@@ -98,8 +97,7 @@ public enum SummenzeilenArt
 {
     TeilNetto,
     TeilSteuer,
-    Ignorieren,
-    Zuschlag
+    Ignorieren
 }
 
 public enum ZaehlerSpalte

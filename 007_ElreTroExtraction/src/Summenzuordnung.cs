@@ -14,7 +14,7 @@ public sealed class SummenzeilenZuordnung
     public SummenzeilenArt Art { get; set; }
 }
 
-/// <summary>Übernimmt die als Zuschlag bzw. Abzug zugeordneten Summenzeilen und entfernt die als ignoriert zugeordneten wieder.</summary>
+/// <summary>Übernimmt die als Teil des Nettos bzw. der Steuer zugeordneten Summenzeilen und entfernt die als ignoriert zugeordneten wieder.</summary>
 public static class Summenzuordnung
 {
     /// <summary>
@@ -79,9 +79,9 @@ public static class Summenzuordnung
                     }
                     break;
 
-                default: // Zuschlag / Abzug – nur falls der Textextraktor den Betrag nicht ohnehin erfasst hat
+                default: // Teil des Nettos / der Steuer – nur falls der Textextraktor den Betrag nicht ohnehin erfasst hat
                 {
-                    RegionRolle rolle = zuordnung.Art == SummenzeilenArt.Zuschlag ? RegionRolle.Zuschlaege : RegionRolle.Abzug;
+                    RegionRolle rolle = zuordnung.Art == SummenzeilenArt.TeilNetto ? RegionRolle.NettoSumme : RegionRolle.SteuerSumme;
                     // The amount is added only if the role has no value yet or its value lies on a
                     // different line, so an amount is never counted twice.
                     if (!extraktion.Werte.TryGetValue(rolle, out ExtrahierterWert? vorhanden) || !Gleich(vorhanden, betragWort))
