@@ -463,6 +463,10 @@ public static partial class RechnungsExtraktor
         return true;
     }
 
+    /// <summary>Parst einen Geldbetrag (<c>1.234,50</c>, <c>-12,00</c>, <c>1,234.50</c>); null, wenn der Text keiner ist.</summary>
+    public static decimal? ParseBetrag(string text) =>
+        IstGeldwertPosition(text) ? ParseGeldPosition(text) : null;
+
     /// <summary>Parst ein Belegdatum: deutsch, ISO, mit Schrägstrich, mit zweistelligem Jahr
     /// (<c>17.03.26</c>) oder mit Monatsnamen.</summary>
     public static DateTime? ParseDatum(string text)

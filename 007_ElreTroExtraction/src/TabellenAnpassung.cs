@@ -8,7 +8,7 @@ namespace ElreTro.Extraction;
 /// </summary>
 public static class TabellenAnpassung
 {
-    public static readonly IReadOnlyList<(string, string, bool)> Spalten =
+    public static readonly IReadOnlyList<(string Id, string Anzeige, bool Pflicht)> Spalten =
         SpaltenTyp.Alle.Select(t => (t.Item1, t.Item2, t.Item3)).ToArray();
 
     public static string Anzeige(string name) => SpaltenTyp.Anzeige(name);

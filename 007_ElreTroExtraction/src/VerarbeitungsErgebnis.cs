@@ -16,6 +16,10 @@ public sealed class VerarbeitungsErgebnis
     public List<BedeutungsVorschlag> BedeutungsVorschlaege { get; } = [];
     public HashSet<RegionRolle> AusGenerischemFallback { get; } = [];
     public List<(LexikonRolle Rolle, KopfAngabe Angabe)> GelernteKopfAngaben { get; } = [];
+
+    /// <summary>Ob die Angabe als gelernte Kopfangabe in das Ergebnis einging – sie lässt sich dort rückgängig machen.</summary>
+    public bool KannRueckgaengig(KopfAngabe angabe) =>
+        GelernteKopfAngaben.Any(g => g.Angabe.Schluessel == angabe.Schluessel);
     /// <summary>
     /// Builds a new list each call; the extra note needs the printed total to exceed the absolute
     /// gross total by more than 0.05.
