@@ -284,6 +284,8 @@ public sealed partial class Belegarchiv
     /// </summary>
     public ArchivUebernahme Uebernimm()
     {
+        if (!Directory.Exists(Archivordner))
+            throw new DirectoryNotFoundException("Der Archivordner " + Archivordner + " ist nicht erreichbar.");
         int uebernommen = 0, schonDa = 0, keine = 0;
         var fehler = new List<string>();
         foreach (var datei in Altbestand().ToList())
