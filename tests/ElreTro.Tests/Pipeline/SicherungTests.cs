@@ -67,3 +67,48 @@ public class SicherungTests
         System.Xml.Linq.XDocument.Parse(dokument);
     }
 }
+
+public class DatenordnerSetupTests
+{
+    /// <summary>Führt die Prüfung unter dem Konto aus, ohne sich anzumelden – und merkt sich, für wen.</summary>
+    private sealed class KontoOhneAnmeldung : IKontoZugriff
+    {
+        public string? Konto { get; private set; }
+
+        public SetupErgebnis Ausfuehren(string konto, string kennwort, Func<SetupErgebnis> arbeit)
+        {
+            Konto = konto;
+            return arbeit();
+        }
+    }
+
+    [Fact]
+    public void Setup_meldet_dem_installer_die_stufe_als_rueckgabewert_und_setzt_danach_das_dienstkonto()
+    {
+        using var d = new Datenordner();
+        var ziel = Path.Combine(d.Basis, "Server", "BRARITO");
+        var ausgabe = new StringWriter();
+        var konto = new KontoOhneAnmeldung();
+        string? gesetzt = null;
+        SetupErgebnis Setze(string dienst, string name, string kennwort)
+        {
+            gesetzt = dienst + " " + name;
+            return SetupErgebnis.Ok("Konto gesetzt.");
+        }
+
+        // A drive path is refused: the service does not see mapped drives.
+        Assert.Equal((int)SetupStufe.Fehler, DatenordnerSetup.Hauptprogramm(
+            ["--setup-datenordner-pruefen", "--pfad", "C:\\Daten", "--art", "neu"], d.Umgebung, ausgabe, konto, Setze, uncPflicht: true));
+        Assert.Equal(2, (int)SetupStufe.Fehler);
+        Assert.Equal(0, DatenordnerSetup.Hauptprogramm(
+            ["--setup-datenordner-pruefen", "--pfad", ziel, "--art", "neu", "--konto", "FIRMA\\dienst"], d.Umgebung, ausgabe, konto, Setze, uncPflicht: false));
+        Assert.Equal("FIRMA\\dienst", konto.Konto);
+        Assert.Equal(0, DatenordnerSetup.Hauptprogramm(
+            ["--setup-datenordner-anwenden", "--pfad", ziel, "--art", "neu", "--konto", "FIRMA\\dienst", "--dienst", "ZugferdDrucker"],
+            d.Umgebung, ausgabe, konto, Setze, uncPflicht: false));
+
+        Assert.Equal("ZugferdDrucker FIRMA\\dienst", gesetzt);
+        Assert.True(Directory.Exists(Path.Combine(OrdnerKonventionen.ProgrammdatenIn(ziel), "Firmen")));
+        Assert.Contains("Konto gesetzt.", ausgabe.ToString());
+    }
+}
