@@ -987,6 +987,11 @@ public sealed class VerarbeitungsDienst
         }
         foreach (var fix in fixwerte)
         {
+            // The printer's Leitweg-ID fix value reads the customer's master data: without a known
+            // customer, or with none stored there, the value read from the receipt stays and the
+            // LeitwegId halt asks for a missing one.
+            if (fix.Quelle == FixQuelle.Kunde && string.IsNullOrWhiteSpace(kunde?.LeitwegId) && fix.Verweis == "LeitwegId")
+                continue;
             string wert = FixwertAufloeser.Aufloesen(fix, stammdaten, kunde, rechnung);
             UebernehmeFixwert(rechnung, fix.Feld, wert);
             Protokoll.Info($"Fixwert gesetzt: {fix.Feld} ({fix.Quelle}: {fix.Verweis})");

@@ -59,6 +59,30 @@ public class VerarbeitungTests
     }
 
     [Fact]
+    public void XRechnung_nimmt_die_leitweg_id_aus_dem_kundenstamm_und_haelt_ohne_sie_an()
+    {
+        using var d = new Datenordner();
+        d.Drucker.Zielformat = ZugferdFormat.XRechnungCii;
+        var pdf = d.LegeRechnung(d.Betrieb.ZuPruefenOrdner);
+        var freigabe = new BelegAusnahmen { ImPrueffensterFreigegeben = true };
+
+        // An unknown customer: the receipt names no Leitweg-ID either, so the check window asks for it.
+        var ohne = HotfolderWatcher.VerarbeiteFuerDrucker(d.Dienst(), d.Betrieb, pdf, HotfolderWatcher.ImDienst(d.Betrieb));
+        Assert.True(ohne.Halt.Enthaelt(HaltArt.LeitwegId));
+
+        KundenStamm.Aendere(KundenStamm.PfadNebenStammdaten(d.Umgebung.StammdatenDateiFuer(Datenordner.Firma)), stamm =>
+        {
+            stamm.Kunden.Add(new Kunde { Name = "Kunde AG", Kundennummer = "K-4711", LeitwegId = "991-12345-67", Strasse = "Ringstrasse 5", Plz = "80331", Ort = "Muenchen", Land = "DE" });
+            return true;
+        });
+        var bericht = HotfolderWatcher.VerarbeiteFuerDrucker(d.Dienst(), d.Betrieb, pdf, freigabe);
+
+        Assert.True(bericht.Erfolgreich, bericht.Fehler);
+        var xml = Assert.Single(bericht.ErzeugteDateien, f => f.EndsWith(".xml", StringComparison.OrdinalIgnoreCase));
+        Assert.Contains("991-12345-67", File.ReadAllText(xml));
+    }
+
+    [Fact]
     public void Abgelaufene_demo_haelt_die_erstellung_an_und_behaelt_den_beleg()
     {
         using var d = new Datenordner();
