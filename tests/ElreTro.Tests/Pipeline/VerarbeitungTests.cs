@@ -31,6 +31,12 @@ public class VerarbeitungTests
         var eintrag = Assert.Single(BelegJournal.Lese(d.Umgebung, Datenordner.Firma, DateTime.Today));
         Assert.Equal(HaltArt.NeuesLayout, eintrag.Halt.Art);
         Assert.Equal(wartend, BelegJournal.OffenerBeleg(d.Umgebung, eintrag));
+
+        // Discarded in the check window: the new line takes the receipt's data from the waiting one.
+        BelegJournal.SchreibeVerworfen(d.Umgebung, Datenordner.Firma, Datenordner.DruckerName, wartend, "Doppelt gedruckt");
+        var stand = Assert.Single(BelegJournal.NurNeuesterStand(BelegJournal.Lese(d.Umgebung, Datenordner.Firma, DateTime.Today)));
+        Assert.Equal((BelegStatus.Verworfen, eintrag.Belegname), (stand.Status, stand.Belegname));
+        Assert.EndsWith("Doppelt gedruckt", stand.Hinweis);
     }
 
     [Fact]
@@ -49,6 +55,8 @@ public class VerarbeitungTests
         Assert.NotNull(EingebetteteDateien.ErstesXml(bericht.ZielPdf));
         Assert.True(File.Exists(bericht.ArchivDatei));
         Assert.Equal(ArchivStatus.Archiviert, bericht.Belegarchiv);
+        // The archive began with this receipt: its second copy beside it is no earlier stock to take over.
+        Assert.True(Belegarchiv.FuerFirma(d.Umgebung, d.Profil)[0].UebernahmeErledigt);
         var beleg = Assert.Single(Belegarchiv.FuerFirma(d.Umgebung, d.Profil)[0].Belege(null, null));
         Assert.Contains("1001", beleg.Beleg);
         Assert.Equal(297.50m, beleg.Brutto);
