@@ -16,13 +16,26 @@ public static partial class BelegJournal
     {
         var datei = umgebung.BelegJournalFuer(profilName);
         var zeile = JsonSerializer.Serialize(eintrag, Optionen) + "\n";
+        var bytes = new UTF8Encoding(false).GetBytes(zeile);
         lock (Sperre)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(datei)!);
-            // Append with FileShare.Read, so readers (Lese opens with ReadWrite) keep working while one line is added.
-            using var strom = new FileStream(datei, FileMode.Append, FileAccess.Write, FileShare.Read);
-            var bytes = new UTF8Encoding(false).GetBytes(zeile);
-            strom.Write(bytes, 0, bytes.Length);
+            // The service and the desktop program of this PC write the same file; the other one
+            // holds it only for the moment of one line, so a few short retries suffice.
+            for (var versuch = 1; ; versuch++)
+            {
+                try
+                {
+                    // FileShare.Read keeps readers (Lese opens with ReadWrite) working while a line is added.
+                    using var strom = new FileStream(datei, FileMode.Append, FileAccess.Write, FileShare.Read);
+                    strom.Write(bytes, 0, bytes.Length);
+                    return;
+                }
+                catch (IOException) when (versuch < 10)
+                {
+                    Thread.Sleep(50 * versuch);
+                }
+            }
         }
     }
 }
