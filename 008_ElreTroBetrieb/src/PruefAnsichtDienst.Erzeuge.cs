@@ -168,10 +168,10 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         string Geld(decimal betrag) => (r.GutschriftMitMinus ? -betrag : betrag).ToString("N2", De);
 
         void Feld(string schluessel, RegionRolle? rolle, string bezeichnung, string wert, string bt, bool pflicht,
-            bool betrag = false, bool abgeleitet = false)
+            bool betrag = false, bool abgeleitet = false, Markierung? gefunden = null)
         {
             var stelle = rolle is { } ro && ergebnis.ExtrahierteWerte.TryGetValue(ro, out var gelesen)
-                ? Stelle(woerter, gelesen, wert, betrag) : null;
+                ? Stelle(woerter, gelesen, wert, betrag) : gefunden;
             // A value without a read region (due date, customer number from the lines) is looked
             // up as printed text; amounts are not, since the same amount may stand several times.
             stelle ??= !betrag && wert.Length > 0 ? Fundstellen.Finde(woerter, wert) : null;
@@ -185,10 +185,17 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                     FeldHerkunft.Beleg, bt));
                 return;
             }
-            // A value the run derives (payment method from the wording) has no single place to show.
+            // A value the run derives (payment method from the wording) is shown where its wording
+            // stands, if that is found.
             if (abgeleitet && wert.Length > 0)
             {
-                felder.Add(new PruefFeld(schluessel, bezeichnung, wert, Ampel.Gruen, "aus dem Beleg abgeleitet", null!, FeldHerkunft.Automatisch, bt));
+                felder.Add(new PruefFeld(schluessel, bezeichnung, wert, Ampel.Gruen, "aus dem Beleg abgeleitet", stelle!, FeldHerkunft.Automatisch, bt));
+                return;
+            }
+            // Totals that were neither read nor compared with print say so instead of "not found".
+            if (betrag && stelle is null && !SummeGedrucktVerglichen(ergebnis))
+            {
+                felder.Add(new PruefFeld(schluessel, bezeichnung, wert, Ampel.Gelb, SummenNichtVerglichen, null!, FeldHerkunft.Beleg, bt));
                 return;
             }
             var (ampel, hinweis) = wert.Length == 0
@@ -208,11 +215,17 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         Feld("KundenPlzOrt", RegionRolle.KundenPlzOrt, "PLZ / Ort",
             (LandVorPlz(r.Kunde.Land) + r.Kunde.Plz + " " + r.Kunde.Ort).Trim(), "BT-53", false);
         Feld("KundenNummer", RegionRolle.Kundennummer, "Kundennummer", r.KundenNummer, "BT-46", false);
-        Feld("Faelligkeit", null, "Fällig am", Datum(r.FaelligkeitsDatum), "BT-9", false);
+        if (r.KundenUStIdNr.Length > 0)
+            Feld("KundenUStIdNr", null, "USt-IdNr. des Kunden", r.KundenUStIdNr, "BT-48", false, gefunden: UStIdStelle(woerter, r.KundenUStIdNr));
+        Feld("Faelligkeit", null, "Fällig am", Datum(r.FaelligkeitsDatum), "BT-9", false,
+            gefunden: GelernteStelle(ergebnis, LexikonRolle.Faelligkeit, r.FaelligkeitsDatum));
+        bool zeitraum = r.LeistungVon != default && r.LeistungBis != default && r.LeistungVon != r.LeistungBis;
         Feld("Leistungsdatum", null, "Liefer-/Leistungsdatum",
-            r.LeistungVon != default && r.LeistungBis != default && r.LeistungVon != r.LeistungBis
-                ? Datum(r.LeistungVon) + " – " + Datum(r.LeistungBis) : Datum(r.LieferDatum), "BT-72", false);
-        Feld("Zahlungsart", null, "Zahlung", ZahlungsartText(r.Zahlungsart), "BT-81", false, abgeleitet: true);
+            zeitraum ? Datum(r.LeistungVon) + " – " + Datum(r.LeistungBis) : Datum(r.LieferDatum), "BT-72", false,
+            gefunden: zeitraum ? ZeileMit(woerter, ZeitraumText(r.LeistungVon, r.LeistungBis))
+                : GelernteStelle(ergebnis, LexikonRolle.Lieferdatum, r.LieferDatum));
+        Feld("Zahlungsart", null, "Zahlung", ZahlungsartText(r.Zahlungsart), "BT-81", false, abgeleitet: true,
+            gefunden: r.Zahlungsart == Zahlungsart.Lastschrift ? SatzMit(woerter, Lastschrifttext) : null);
         Feld("NettoSumme", RegionRolle.NettoSumme, "Summe netto", Geld(r.NettoGesamt), "BT-109", true, betrag: true);
         Feld("SteuerSumme", RegionRolle.SteuerSumme, "Umsatzsteuer", Geld(r.SteuerGesamt), "BT-110", true, betrag: true);
         Feld("BruttoSumme", RegionRolle.BruttoSumme, "Gesamtbetrag", Geld(r.BruttoGesamt), "BT-112", true, betrag: true);

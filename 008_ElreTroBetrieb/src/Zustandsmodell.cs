@@ -5,7 +5,16 @@ using ElreTro.Extraction;
 namespace ElreTro.Betrieb;
 
 /// <summary>Ein Kopftitel mit seiner Spanne (Von/Bis) und seinem Text.</summary>
-public sealed record KopfTitel(double Von, double Bis, string Titel);
+public sealed record KopfTitel(double Von, double Bis, string Titel)
+{
+  /// <summary>Der Kopftext über dem Bereich von <paramref name="von"/> bis <paramref name="bis"/>:
+  /// die Titel, deren Mitte darin liegt, in Leserichtung; leer ohne Titel.</summary>
+  public static string Aufspalten(double von, double bis, IReadOnlyList<KopfTitel>? kopf) =>
+    kopf is null
+      ? string.Empty
+      : string.Join(" ", kopf.Where(k => (k.Von + k.Bis) / 2 >= von && (k.Von + k.Bis) / 2 < bis)
+          .OrderBy(k => k.Von).Select(k => k.Titel.Trim()).Where(t => t.Length > 0));
+}
 
 /// <summary>Eine Spaltengrenze: Name, linke und rechte Kante (Von/Bis), dazu optional
 /// Typ, Titel und Steuersatz der Spalte.</summary>
