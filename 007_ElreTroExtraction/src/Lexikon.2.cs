@@ -65,13 +65,12 @@ public enum RegionRolle
 
 public enum RegionTyp
 {
+    /// <summary>Der Wert steht rechts neben dem Label in derselben Zeile.</summary>
     LabelWert,
     AnkerZeilenOffset,
     RegexZeile,
     LabelSpalte,
-    Stelle,
-    /// <summary>Der Wert steht rechts neben dem Label in derselben Zeile.</summary>
-    LabelRechts
+    Stelle
 }
 
 public enum SeitenKantenArt

@@ -395,7 +395,7 @@ public static partial class RechnungsExtraktor
         if (region.WertIndex.HasValue)
             return LeseGeldwertAusFolgezeile(zeilen, zeile, region, probleme, exakt);
 
-        if (region.Typ == RegionTyp.LabelRechts)
+        if (region.Typ == RegionTyp.LabelWert)
         {
             var wert = LeseWertRechtsVomLabel(zeilen, zeile, region, probleme, exakt);
             if (wert == null || region.Rolle != RegionRolle.SteuerSumme)
@@ -468,7 +468,7 @@ public static partial class RechnungsExtraktor
     private static TemplateRegion? AndererBelegtitel(IReadOnlyList<List<TextWort>> zeilen, TemplateRegion region)
     {
         var label = region.Label.Trim();
-        if (region.Rolle != RegionRolle.Belegnummer || region.Typ != RegionTyp.LabelRechts
+        if (region.Rolle != RegionRolle.Belegnummer || region.Typ != RegionTyp.LabelWert
             || region.Muster == null || !BelegtitelErkenner.IstRechnungstitel(label)
             || !region.Muster.Contains(label, StringComparison.Ordinal))
             return null;

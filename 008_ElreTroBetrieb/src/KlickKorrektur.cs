@@ -556,7 +556,7 @@ public static partial class KlickKorrektur
             return !region.NamensAufbau.WieAbsender && beschriftungBelegt;
         return beschriftungBelegt && IstEinzelwert(region.Rolle) && !string.IsNullOrWhiteSpace(region.Label)
             && (region.Typ == RegionTyp.LabelSpalte
-                || region.Typ == RegionTyp.LabelRechts && !string.IsNullOrEmpty(region.Muster));
+                || region.Typ == RegionTyp.LabelWert && !string.IsNullOrEmpty(region.Muster));
     }
 
     private static bool BekannteBeschriftung(RegionRolle rolle, string label)
@@ -648,14 +648,14 @@ public static partial class KlickKorrektur
             {
                 yield return (new TemplateRegion
                 {
-                    Rolle = rolle, Typ = RegionTyp.LabelRechts, Label = label,
+                    Rolle = rolle, Typ = RegionTyp.LabelWert, Label = label,
                     Muster = Regex.Escape(label) + @"\s*(" + wertMuster + ")"
                 }, "rechts neben „" + label + "“", true);
                 // A label-only rule without a value pattern is offered only when the label words
                 // are everything before the value and nothing follows it, so the rest of the line
                 // can only be the value.
                 if (!textDanach && davor.Count == anzahl)
-                    yield return (new TemplateRegion { Rolle = rolle, Typ = RegionTyp.LabelRechts, Label = label },
+                    yield return (new TemplateRegion { Rolle = rolle, Typ = RegionTyp.LabelWert, Label = label },
                         "rechts neben „" + label + "“", true);
             }
         }

@@ -49,6 +49,21 @@ public sealed class BelegVerarbeiterTests : IDisposable
     }
 
     [Fact]
+    public void Lexikon_labels_liefern_den_wert_ohne_label()
+    {
+        // "Rechnungsnummer:" and "Datum:" are built-in lexicon labels; the learner gives their
+        // regions no pattern, so the value is the text right of the label.
+        var pdf = RechnungsPdf.Schreibe(Path.Combine(_ordner, "lexikon.pdf"), RechnungsPdf.Erste, "Rechnungsnummer:");
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma(), null);
+        var (_, vorschlag) = verarbeiter.Verarbeite(pdf, "Standardlayout");
+
+        var ergebnis = verarbeiter.VerarbeiteMitVorlage(pdf, vorschlag);
+
+        Assert.Equal("RE-2026-0417", ergebnis.Rechnung.Nummer);
+        Assert.Equal("12.03.2026", ergebnis.ExtrahierteWerte[RegionRolle.Belegdatum].Wert);
+    }
+
+    [Fact]
     public void Gelerntes_layout_liest_die_naechste_rechnung_aus_der_vorlagen_db()
     {
         var db = Path.Combine(_ordner, "vorlagen.db");

@@ -30,7 +30,7 @@ public class KopfwerteTests
     {
         var zeilen = new List<List<TextWort>> { Zeile(700, obereZeile), Zeile(680, "Beleg-Nr.: RE-77") };
         var vorlage = new RechnungTemplate { Name = "Test" };
-        vorlage.Regionen.Add(new TemplateRegion { Rolle = RegionRolle.Belegnummer, Typ = RegionTyp.LabelRechts, Label = "Beleg-Nr.:" });
+        vorlage.Regionen.Add(new TemplateRegion { Rolle = RegionRolle.Belegnummer, Typ = RegionTyp.LabelWert, Label = "Beleg-Nr.:" });
 
         var ergebnis = RechnungsExtraktor.Extrahiere(zeilen, vorlage);
 

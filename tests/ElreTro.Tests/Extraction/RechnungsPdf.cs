@@ -22,7 +22,7 @@ internal static class RechnungsPdf
         "100,00", "19,00", "119,00");
 
     /// <summary>Schreibt die Rechnung als PDF in die Datei.</summary>
-    public static string Schreibe(string pfad, Angaben a)
+    public static string Schreibe(string pfad, Angaben a, string nummernLabel = "Beleg-Nr.:")
     {
         var builder = new PdfDocumentBuilder();
         var schrift = builder.AddStandard14Font(Standard14Font.Helvetica);
@@ -45,10 +45,10 @@ internal static class RechnungsPdf
         Links(a.Strasse, 56, 696);
         Links(a.PlzOrt, 56, 682);
         Links("Rechnung", 56, 620, 16, fett);
-        Links("Beleg-Nr.:", 340, 650);
-        Links(a.Nummer, 420, 650);
+        Links(nummernLabel, 340, 650);
+        Links(a.Nummer, 440, 650);
         Links("Datum:", 340, 636);
-        Links(a.Datum, 420, 636);
+        Links(a.Datum, 440, 636);
 
         Links("Pos", 56, 580);
         Links("Bezeichnung", 90, 580);

@@ -20,7 +20,7 @@ public sealed class VorlagenFreigabeTests : IDisposable
         using var a = Arbeitsplatz("pc-a");
         using var b = Arbeitsplatz("pc-b");
         var vorlage = new RechnungTemplate { Name = "Lieferant A" };
-        vorlage.Regionen.Add(new TemplateRegion { Rolle = RegionRolle.Belegnummer, Typ = RegionTyp.LabelRechts, Label = "Beleg-Nr.:" });
+        vorlage.Regionen.Add(new TemplateRegion { Rolle = RegionRolle.Belegnummer, Typ = RegionTyp.LabelWert, Label = "Beleg-Nr.:" });
         vorlage.Spalten.Add(new SpaltenBand { Name = "Gesamt", Von = 480, Bis = 560, Steuersatz = 19m });
 
         Assert.True(a.Speichere(vorlage, "angelegt", false));
@@ -28,7 +28,7 @@ public sealed class VorlagenFreigabeTests : IDisposable
         // B fetches the published state; region and column survive the JSON round trip.
         var geholt = b.Lade("Lieferant A");
         Assert.NotNull(geholt);
-        Assert.Equal((RegionRolle.Belegnummer, RegionTyp.LabelRechts, "Beleg-Nr.:"),
+        Assert.Equal((RegionRolle.Belegnummer, RegionTyp.LabelWert, "Beleg-Nr.:"),
             (geholt.Regionen[0].Rolle, geholt.Regionen[0].Typ, geholt.Regionen[0].Label));
         Assert.Equal(("Gesamt", 19m), (geholt.Spalten[0].Rolle, geholt.Spalten[0].Steuersatz));
 
