@@ -68,13 +68,12 @@ public enum RegionRolle
 
 public enum RegionTyp
 {
+    /// <summary>Der Wert steht rechts neben dem Label in derselben Zeile.</summary>
     LabelWert,
     AnkerZeilenOffset,
     RegexZeile,
     LabelSpalte,
     Stelle,
-    /// <summary>Der Wert steht rechts neben dem Label in derselben Zeile.</summary>
-    LabelRechts,
     // Used by ElreTro.Betrieb (click correction).
     Abschnitt,
 }
