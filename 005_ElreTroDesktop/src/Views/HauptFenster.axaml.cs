@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -34,6 +35,8 @@ public partial class HauptFenster : Window
     public HauptFenster()
     {
         InitializeComponent();
+        // The navigation entry is built in code (MainWindow.xaml.cs).
+        Navigation.ItemTemplate = new FuncDataTemplate<Seite>((_, _) => BaueRegisterEintrag());
 
         // E-Rechnungen lassen sich auf das Fenster ziehen und werden dann angezeigt.
         DragDrop.SetAllowDrop(this, true);

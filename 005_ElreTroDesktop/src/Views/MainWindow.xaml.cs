@@ -70,8 +70,8 @@ public partial class HauptFenster : Window
         // Bound to the resource lookup instead of assigned once, so the badge follows a theme
         // change of Warnfarbe.
         zaehler.Bind(Border.BackgroundProperty, zaehler.GetResourceObservable("Warnfarbe"));
-        // The badge is hidden entirely when HatZuPruefende is false, rather than showing zero.
-        zaehler.Bind(Visual.IsVisibleProperty, new Binding("HatZuPruefende"));
+        // The badge is hidden entirely when HatZahl is false, rather than showing zero.
+        zaehler.Bind(Visual.IsVisibleProperty, new Binding("HatZahl"));
         ToolTip.SetTip(zaehler, "Belege zu prüfen");
 
         var anzahl = new TextBlock
@@ -81,7 +81,7 @@ public partial class HauptFenster : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        anzahl.Bind(TextBlock.TextProperty, new Binding("AnzahlZuPruefen"));
+        anzahl.Bind(TextBlock.TextProperty, new Binding("Zahl"));
         anzahl.Bind(TextBlock.ForegroundProperty, anzahl.GetResourceObservable("WarnfarbeText"));
         zaehler.Child = anzahl;
         raster.Children.Add(zaehler);
@@ -97,7 +97,7 @@ public partial class HauptFenster : Window
         Grid.SetColumn(ungespeichert, 3);
         // Uses the same Warnfarbe as the badge, resolved from resources for the same reason.
         ungespeichert.Bind(Shape.FillProperty, ungespeichert.GetResourceObservable("Warnfarbe"));
-        ungespeichert.Bind(Visual.IsVisibleProperty, new Binding("HatUngespeicherteAenderungen"));
+        ungespeichert.Bind(Visual.IsVisibleProperty, new Binding("Ungespeichert"));
         ToolTip.SetTip(ungespeichert, "Ungespeicherte Änderungen");
         raster.Children.Add(ungespeichert);
 
