@@ -20,7 +20,9 @@ public enum BezahlCodeDesign
     Kopfband,
     Quer,
     Schlicht,
-    FertigAusgefuellt
+    FertigAusgefuellt,
+    /// <summary>Ohne Bezahl-Code.</summary>
+    Keiner
 }
 
 public enum Lastschriftart
@@ -180,7 +182,8 @@ public enum DienstLage
     Laeuft,
     WartetAufDaten,
     Fehler,
-    Gestoppt
+    Gestoppt,
+    Beendet
 }
 
 public enum PruefErgebnis
