@@ -6,6 +6,17 @@ using ElreTro.Core;
 
 namespace ElreTro.Desktop.Dienste;
 
+/// <summary>Der Zustand des Hintergrunddienstes, wie ihn die Dienststeuerung liest.</summary>
+public enum DienstZustand
+{
+    Unbekannt,
+    NichtInstalliert,
+    Gestoppt,
+    Startet,
+    Laeuft,
+    Stoppt
+}
+
 /// <summary>
 /// Steuerung des Prüfdienstes durch die Oberfläche ("Dienst" im Menü). Verweigert Windows den Zugriff, wird der
 /// Befehl erhöht wiederholt.

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using ElreTro.Betrieb;
 using ElreTro.Core;
-using ElreTro.Desktop.Anzeige;
 using ElreTro.Pipeline;
 using ElreTro.Pdf;
 

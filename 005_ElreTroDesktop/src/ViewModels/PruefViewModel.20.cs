@@ -132,7 +132,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     /// <summary>
     /// Saving changes is blocked while a task is running and when there is nothing to save.
     /// </summary>
-    private bool HatAenderungen() => !Laeuft && Aenderungen.Count > 0;
+    private bool AenderungenSpeicherbar() => !Laeuft && Aenderungen.Count > 0;
 
     private void ZumVorigenBeleg()
     {

@@ -620,7 +620,6 @@ namespace ElreTro.Desktop.ViewModels
 
 		private string _kundenWertEingabe = string.Empty;
 
-		private string _hakenHinweis = string.Empty;
 
 		private readonly List<(string Hinweis, int Zeile)> _hakenSchritte = new List<(string, int)>();
 		public bool PfeilLinks

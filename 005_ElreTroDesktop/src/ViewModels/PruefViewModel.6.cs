@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
 using ElreTro.Betrieb;
 using ElreTro.Desktop.Dienste;
-using ElreTro.Desktop.Generisch;
 
 namespace ElreTro.Desktop.ViewModels;
 

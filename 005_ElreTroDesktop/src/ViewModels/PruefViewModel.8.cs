@@ -85,7 +85,7 @@ namespace ElreTro.Desktop.ViewModels
         /// </summary>
         public bool SummenGehenAuf => Felder.Any(f => f.Feld is { Schluessel: "Summen", Ampel: Ampel.Gruen });
 
-        private string _hakenHinweis;        // weshalb die Prüfung von vorn muss
+        private string _hakenHinweis = string.Empty;        // weshalb die Prüfung von vorn muss
 
         public string HakenHinweis
         {

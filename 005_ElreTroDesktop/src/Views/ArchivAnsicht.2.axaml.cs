@@ -35,11 +35,6 @@ public partial class ArchivAnsicht : UserControl
     internal static readonly FuncDataTemplate<object> ArchivZeileVorlage = new((_, _) => ErstelleArchivZeile());
 
     /// <inheritdoc />
-    public ArchivAnsicht()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control ErstelleArchivZeile()
     {
         // Only column 1 is star-sized, so the file name gets whatever width the six fixed columns

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace ElreTro.Desktop.Views;
 
-public class BezahlCodeKachelnAnsicht : UserControl
+public partial class BezahlCodeKachelnAnsicht : UserControl
 {
     public BezahlCodeKachelnAnsicht()
     {

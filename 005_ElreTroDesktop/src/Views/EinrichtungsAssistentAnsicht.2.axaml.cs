@@ -6,7 +6,6 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using ElreTro.Desktop.Helpers;
 
 public partial class EinrichtungsAssistentAnsicht : UserControl
 {

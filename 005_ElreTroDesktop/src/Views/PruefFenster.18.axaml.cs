@@ -14,11 +14,6 @@ namespace ElreTro.Desktop.Views;
 
 public partial class PruefFenster : Window
 {
-    public PruefFenster()
-    {
-        InitializeComponent(true);
-    }
-
     /// <summary>
     /// Builds one review row in code; every binding path resolves against the row's DataContext, so
     /// the item type must expose all these property names or the binding stays silent and the

@@ -14,11 +14,6 @@ namespace ElreTro.Desktop.Views;
 /// </summary>
 public partial class PruefFenster : Window
 {
-    public PruefFenster()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Eintrag der Warteschlange: Statuspunkt, Titel und Hinweiszeile; ein Klick wählt die Rechnung.
     /// </summary>

@@ -16,11 +16,6 @@ namespace ElreTro.Desktop.Views;
 /// </summary>
 public partial class PruefFenster : Window
 {
-    public PruefFenster()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Copies the shown source text on a pointer press. This is an async void event handler, so the
     /// awaited clipboard call finishes after the handler has returned.
