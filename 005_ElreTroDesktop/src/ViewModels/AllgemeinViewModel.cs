@@ -310,7 +310,7 @@ public sealed class AllgemeinViewModel : ViewModelBasis
         JetztSuchenBefehl.MeldeAenderung();
         JetztInstallierenBefehl.MeldeAenderung();
         UpdateMeldung = string.Empty;
-        ZeigeFortschritt(new UpdateFortschritt(UpdatePhase.Verbinden, null, 0));
+        ZeigeFortschritt(new UpdateFortschritt(UpdatePhase.Suche, null, 0));
         Melde(nameof(SucheLaeuft));
 
         // Progress captures the current synchronisation context when it is created. Reports from

@@ -146,7 +146,7 @@ public sealed class ArchivViewModel : ViewModelBasis, IFirmenSeite
         new Auswahl<ArchivBelegStatus?>(null, "Alle"),
         new Auswahl<ArchivBelegStatus?>(ArchivBelegStatus.InFrist, "In der Frist"),
         new Auswahl<ArchivBelegStatus?>(ArchivBelegStatus.FristAbgelaufen, "Frist abgelaufen"),
-        new Auswahl<ArchivBelegStatus?>(ArchivBelegStatus.Geaendert, "Ablaufhemmung"),
+        new Auswahl<ArchivBelegStatus?>(ArchivBelegStatus.Ablaufhemmung, "Ablaufhemmung"),
         new Auswahl<ArchivBelegStatus?>(ArchivBelegStatus.Geloescht, "Gelöscht"),
     ];
 

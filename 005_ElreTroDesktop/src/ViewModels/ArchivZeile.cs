@@ -33,7 +33,7 @@ public sealed class ArchivZeile
     /// <summary>In Worten: sehr deutlich unterscheidbar, nicht nur in Farbe.</summary>
     public string StatusText => Beleg.Status switch
     {
-        ArchivBelegStatus.Aktiv => "✓ in der Frist",
+        ArchivBelegStatus.InFrist => "✓ in der Frist",
         ArchivBelegStatus.FristAbgelaufen => "⚠ Frist abgelaufen",
         ArchivBelegStatus.Ablaufhemmung => "‖ Ablaufhemmung",
         _ => "– gelöscht",
@@ -101,8 +101,8 @@ public sealed class ArchivVersionZeile
             return $"Fassung {Eintrag.Version}"
                 + (Eintrag.Art switch
                 {
-                    ArchivArt.ErneuterDruck => " · erneut gedruckt, inhaltlich gleich",
-                    ArchivArt.Uebernahme => " · aus dem bisherigen Archivordner übernommen",
+                    ArchivArt.ErneutErstellt => " · erneut gedruckt, inhaltlich gleich",
+                    ArchivArt.Uebernommen => " · aus dem bisherigen Archivordner übernommen",
                     _ => string.Empty,
                 });
         }

@@ -65,7 +65,7 @@ namespace ElreTro.Desktop.ViewModels
                 () => DateiVorhanden);
             // Only finished entries whose file still exists and has a supported format offer the
             // e-invoice check. Unsure or failed entries never do, even with a callback.
-            KannERechnungPruefen = eintrag.Status == BelegStatus.Fertig
+            KannERechnungPruefen = eintrag.Status == BelegStatus.Erstellt
                 && eRechnungPruefen != null
                 && DateiVorhanden
                 && ERechnungBetrachter.IstUnterstuetzt(eintrag.Datei);
@@ -81,7 +81,7 @@ namespace ElreTro.Desktop.ViewModels
         {
             // Non-finished entries get empty text, so HatPruefung is false and no check column
             // shows.
-            if (e.Status != BelegStatus.Fertig)
+            if (e.Status != BelegStatus.Erstellt)
                 return (string.Empty, string.Empty, string.Empty);
             var p = e.Pruefung ?? string.Empty;
             // The stored check text must start with „gültig“, compared ordinally and
@@ -125,12 +125,12 @@ namespace ElreTro.Desktop.ViewModels
         public void SetzePruefung(ERechnungStufe stufe, string kurz)
         {
             // While checking runs, a fixed text replaces the short result passed in.
-            _pruefText = stufe == ERechnungStufe.Arbeitet ? "wird geprüft …" : kurz;
+            _pruefText = stufe == ERechnungStufe.Laeuft ? "wird geprüft …" : kurz;
             _pruefFarbe = ERechnungAnsichtViewModel.StufenFarbe(stufe);
             _pruefTipp = stufe switch
             {
-                ERechnungStufe.Arbeitet => "Wird mit den aktuellen Prüfregeln geprüft …",
-                ERechnungStufe.Nein => "Jetzt geprüft: nach den aktuellen Regeln nicht gültig. "
+                ERechnungStufe.Laeuft => "Wird mit den aktuellen Prüfregeln geprüft …",
+                ERechnungStufe.Rot => "Jetzt geprüft: nach den aktuellen Regeln nicht gültig. "
                     + "„E-Rechnung prüfen“ zeigt, was fehlt.",
                 _ => "Jetzt mit den aktuellen Prüfregeln geprüft: " + kurz,
             };
@@ -234,9 +234,9 @@ namespace ElreTro.Desktop.ViewModels
             {
                 return Eintrag.Status switch
                 {
-                    BelegStatus.Fertig => "✓ fertig",
-                    BelegStatus.Unsicher => _nochOffen ? "zu prüfen" : "– Ohne E-Rechnung",
-                    BelegStatus.BelegOhneEDatei => "– Ohne E-Rechnung",
+                    BelegStatus.Erstellt => "✓ fertig",
+                    BelegStatus.Wartet => _nochOffen ? "zu prüfen" : "– Ohne E-Rechnung",
+                    BelegStatus.Verworfen => "– Ohne E-Rechnung",
                     BelegStatus.Testdruck => "✓ Testdruck",
                     _ => "✗ Fehler",
                 };
@@ -246,8 +246,8 @@ namespace ElreTro.Desktop.ViewModels
         /// <summary>
         /// Der Stand der Zeile: ein unsicherer Eintrag, der nicht mehr offen ist, zählt als Beleg ohne E-Datei.
         /// </summary>
-        public BelegStatus Stand => Eintrag.Status == BelegStatus.Unsicher && !_nochOffen
-            ? BelegStatus.BelegOhneEDatei
+        public BelegStatus Stand => Eintrag.Status == BelegStatus.Wartet && !_nochOffen
+            ? BelegStatus.Verworfen
             : Eintrag.Status;
 
         public Ampel? Ampel { get; }
@@ -282,7 +282,7 @@ namespace ElreTro.Desktop.ViewModels
                     return $"{Drucke}× gedruckt, zuletzt {Eintrag.Zeit:dd.MM. HH:mm}"
                         + " (die Datei wurde jeweils neu geschrieben)"
                         + (string.IsNullOrWhiteSpace(Eintrag.Hinweis) ? string.Empty : " – " + Eintrag.Hinweis);
-                return Eintrag.Status == BelegStatus.Unsicher && !_nochOffen
+                return Eintrag.Status == BelegStatus.Wartet && !_nochOffen
                     ? "Aus „Zu prüfen“ entfernt – Ohne E-Rechnung"
                       + (string.IsNullOrWhiteSpace(Eintrag.Hinweis) ? "." : " – Grund war: " + Eintrag.Hinweis)
                     : Eintrag.Hinweis;

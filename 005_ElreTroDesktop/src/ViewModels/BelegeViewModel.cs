@@ -66,10 +66,10 @@ public sealed class BelegeViewModel : ViewModelBasis
     /// </summary>
     public IReadOnlyList<BelegFilter> StatusFilter { get; } =
     [
-        new(BelegStatus.ZuPruefen, "Zu prüfen"),
+        new(BelegStatus.Wartet, "Zu prüfen"),
         new(BelegStatus.Fehler, "Fehler"),
-        new(BelegStatus.Fertig, "Fertig"),
-        new(BelegStatus.Unvollstaendig, "Ohne E-Rechnung"),
+        new(BelegStatus.Erstellt, "Fertig"),
+        new(BelegStatus.Verworfen, "Ohne E-Rechnung"),
         new(null, "Alle"),
     ];
 
@@ -246,7 +246,7 @@ public sealed class BelegeViewModel : ViewModelBasis
             // All rows are set to Offen first, so results left over from an earlier run are not
             // shown as current while the loop is still running.
             foreach (var zeile in zeilen)
-                zeile.SetzePruefung(ERechnungStufe.Offen, string.Empty);
+                zeile.SetzePruefung(ERechnungStufe.Laeuft, string.Empty);
             for (int i = 0; i < zeilen.Count; i++)
             {
                 ExportMeldung = $"Prüfe {i + 1} von {zeilen.Count} …";
@@ -264,10 +264,10 @@ public sealed class BelegeViewModel : ViewModelBasis
                     }
                     catch (ERechnungLeseException e)
                     {
-                        return (ERechnungStufe.Fehlerhaft, e.Message);
+                        return (ERechnungStufe.Rot, e.Message);
                     }
                 });
-                if (stufe == ERechnungStufe.Fehlerhaft)
+                if (stufe == ERechnungStufe.Rot)
                     rot++;
                 MerkePruefung(datei, stufe, kurz);
                 zeile.SetzePruefung(stufe, kurz);

@@ -45,9 +45,9 @@ namespace ElreTro.Desktop.ViewModels
         /// </summary>
         public string Beschreibung => Design switch
         {
-            BezahlCodeDesign.Querformat => "Quer: Code links, Betrag und Verwendungszweck rechts",
-            BezahlCodeDesign.Clean => "Schlicht: nur der Code und eine Zeile Text",
-            BezahlCodeDesign.Pfeil => "Fertig ausgefüllt: Pfeil auf ein Handy mit ausgefüllter Überweisung",
+            BezahlCodeDesign.Quer => "Quer: Code links, Betrag und Verwendungszweck rechts",
+            BezahlCodeDesign.Schlicht => "Schlicht: nur der Code und eine Zeile Text",
+            BezahlCodeDesign.FertigAusgefuellt => "Fertig ausgefüllt: Pfeil auf ein Handy mit ausgefüllter Überweisung",
             _ => "Kopfband: Rahmen mit Band, darunter Betrag und Verwendungszweck",
         };
     }

@@ -13,7 +13,7 @@ public sealed class BriefpapierSeite : ViewModelBasis
 
     public string Fehler { get; private set => Setze(ref field, value); } = string.Empty;
 
-    private BriefpapierZuordnung _zuordnung = BriefpapierZuordnung.AbSeite;
+    private BriefpapierZuordnung _zuordnung = BriefpapierZuordnung.AbDieserSeite;
     private int _von = 1;
     private int _bis = 1;
 
@@ -68,7 +68,7 @@ public sealed class BriefpapierSeite : ViewModelBasis
         Melde(nameof(ZuordnungAuswahl)); Melde(nameof(ZeigtVon)); Melde(nameof(ZeigtBis)); Melde(nameof(ZuordnungText)); Melde(nameof(VonText)); Melde(nameof(ZuordnungUngueltig));
     }
 
-    /// <summary>1-basierte Seite des Hauptdokuments. Bei <see cref="BriefpapierZuordnung.AbSeite"/> die erste Seite.</summary>
+    /// <summary>1-basierte Seite des Hauptdokuments. Bei <see cref="BriefpapierZuordnung.AbDieserSeite"/> die erste Seite.</summary>
     public int Von
     {
         get => _von;
@@ -87,27 +87,27 @@ public sealed class BriefpapierSeite : ViewModelBasis
     /// Only a page range can be invalid. For NurSeite and AbSeite the stored Bis is not used, so
     /// Bis below Von is allowed there.
     /// </summary>
-    public bool ZuordnungUngueltig => Zuordnung == BriefpapierZuordnung.Seitenbereich && Bis < Von;
+    public bool ZuordnungUngueltig => Zuordnung == BriefpapierZuordnung.VonBis && Bis < Von;
 
-    public bool ZeigtVon => Zuordnung is BriefpapierZuordnung.NurSeite or BriefpapierZuordnung.AbSeite or BriefpapierZuordnung.Seitenbereich;
+    public bool ZeigtVon => Zuordnung is BriefpapierZuordnung.GenauDieseSeite or BriefpapierZuordnung.AbDieserSeite or BriefpapierZuordnung.VonBis;
 
-    public bool ZeigtBis => Zuordnung == BriefpapierZuordnung.Seitenbereich;
+    public bool ZeigtBis => Zuordnung == BriefpapierZuordnung.VonBis;
 
     public string ZuordnungText => Zuordnung switch
     {
-        BriefpapierZuordnung.NurSeite => $"nur Seite {Von}",
-        BriefpapierZuordnung.AbSeite => Von <= 1 ? "alle Seiten" : $"ab Seite {Von}",
-        BriefpapierZuordnung.Seitenbereich => $"Seiten {Von}–{Bis}",
-        BriefpapierZuordnung.Alle => "alle Seiten",
-        BriefpapierZuordnung.Letzte => "letzte Seite",
+        BriefpapierZuordnung.GenauDieseSeite => $"nur Seite {Von}",
+        BriefpapierZuordnung.AbDieserSeite => Von <= 1 ? "alle Seiten" : $"ab Seite {Von}",
+        BriefpapierZuordnung.VonBis => $"Seiten {Von}–{Bis}",
+        BriefpapierZuordnung.AlleSeiten => "alle Seiten",
+        BriefpapierZuordnung.LetzteSeite => "letzte Seite",
         _ => string.Empty
     };
 
     public string VonText => Zuordnung switch
     {
-        BriefpapierZuordnung.NurSeite => "auf Seite",
-        BriefpapierZuordnung.AbSeite => "ab Seite",
-        BriefpapierZuordnung.Seitenbereich => "von Seite",
+        BriefpapierZuordnung.GenauDieseSeite => "auf Seite",
+        BriefpapierZuordnung.AbDieserSeite => "ab Seite",
+        BriefpapierZuordnung.VonBis => "von Seite",
         _ => "Seite"
     };
 
@@ -126,17 +126,17 @@ public sealed class BriefpapierViewModel : ViewModelBasis
 {
     public static readonly IReadOnlyList<Auswahl<BriefpapierZuordnung>> Zuordnungen =
         [
-            new(BriefpapierZuordnung.NurSeite, "Nur auf einer Seite …"),
-            new(BriefpapierZuordnung.AbSeite, "Ab Seite …"),
-            new(BriefpapierZuordnung.Alle, "Auf allen Seiten"),
-            new(BriefpapierZuordnung.Letzte, "Nur auf der letzten Seite"),
-            new(BriefpapierZuordnung.Seitenbereich, "Seitenbereich von – bis …")
+            new(BriefpapierZuordnung.GenauDieseSeite, "Nur auf einer Seite …"),
+            new(BriefpapierZuordnung.AbDieserSeite, "Ab Seite …"),
+            new(BriefpapierZuordnung.AlleSeiten, "Auf allen Seiten"),
+            new(BriefpapierZuordnung.LetzteSeite, "Nur auf der letzten Seite"),
+            new(BriefpapierZuordnung.VonBis, "Seitenbereich von – bis …")
         ];
 
     public IReadOnlyList<Auswahl<GrafikenEntfernen>> GrafikenWahl { get; } =
         [
             new(GrafikenEntfernen.Keine, "Alle Grafiken behalten"),
-            new(GrafikenEntfernen.KopfFuss, "Grafiken in Kopf- und Fußzeile entfernen"),
+            new(GrafikenEntfernen.KopfUndFuss, "Grafiken in Kopf- und Fußzeile entfernen"),
             new(GrafikenEntfernen.Alle, "Alle Grafiken entfernen")
         ];
 
@@ -252,8 +252,8 @@ public sealed class BriefpapierViewModel : ViewModelBasis
                 Datei = s.DateiName,
                 Name = string.IsNullOrWhiteSpace(s.Anzeige) || s.Anzeige == s.DateiName ? string.Empty : s.Anzeige.Trim(),
                 Zuordnung = s.Zuordnung,
-                Von = s.Zuordnung is BriefpapierZuordnung.Alle or BriefpapierZuordnung.Letzte ? 1 : s.Von,
-                Bis = Math.Max(s.Bis, s.Zuordnung == BriefpapierZuordnung.Seitenbereich ? s.Von : 1)
+                Von = s.Zuordnung is BriefpapierZuordnung.AlleSeiten or BriefpapierZuordnung.LetzteSeite ? 1 : s.Von,
+                Bis = Math.Max(s.Bis, s.Zuordnung == BriefpapierZuordnung.VonBis ? s.Von : 1)
             })],
             WeisseFlaechenEntfernen = WeisseFlaechenEntfernen,
             ImVordergrund = ImVordergrund,
@@ -283,7 +283,7 @@ public sealed class BriefpapierViewModel : ViewModelBasis
         // the check.
         var seite = new BriefpapierSeite(zielName, Path.GetFileNameWithoutExtension(quellPfad), fehler)
         {
-            Zuordnung = Seiten.Count == 0 ? BriefpapierZuordnung.NurSeite : BriefpapierZuordnung.AbSeite,
+            Zuordnung = Seiten.Count == 0 ? BriefpapierZuordnung.GenauDieseSeite : BriefpapierZuordnung.AbDieserSeite,
             Von = Seiten.Count == 0 ? 1 : 2
         };
         FuegeHinzu(seite);

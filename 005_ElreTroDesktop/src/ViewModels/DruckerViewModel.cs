@@ -37,9 +37,9 @@ namespace ElreTro.Desktop.ViewModels
 
         public IReadOnlyList<Auswahl<ZugferdFormat>> Formate { get; } =
         [
-            new(ZugferdFormat.Zugferd, "ZUGFeRD (PDF mit eingebetteter E-Rechnung)"),
+            new(ZugferdFormat.ZugferdEn16931, "ZUGFeRD (PDF mit eingebetteter E-Rechnung)"),
             new(ZugferdFormat.XRechnungUbl, "XRechnung für öffentliche Auftraggeber (Standard, UBL)"),
-            new(ZugferdFormat.XRechnung, "XRechnung, Variante CII (nur wenn der Empfänger es verlangt)"),
+            new(ZugferdFormat.XRechnungCii, "XRechnung, Variante CII (nur wenn der Empfänger es verlangt)"),
         ];
 
         public IReadOnlyList<Auswahl<string>> MailWege { get; } =
@@ -308,7 +308,7 @@ namespace ElreTro.Desktop.ViewModels
         /// <summary>Kurzbezeichnung des Zielformats für den Hinweistext.</summary>
         public static string FormatText(ZugferdFormat format) => format switch
         {
-            ZugferdFormat.XRechnung => "XRechnung (CII)",
+            ZugferdFormat.XRechnungCii => "XRechnung (CII)",
             ZugferdFormat.XRechnungUbl => "XRechnung (UBL)",
             _ => "ZUGFeRD",
         };
@@ -318,11 +318,11 @@ namespace ElreTro.Desktop.ViewModels
         /// XRechnung gibt es kein PDF (KAPITEL_16 §3.1) – dort reine XML-Dateien.
         /// </summary>
         public static IReadOnlyList<Auswahl<AusgabeForm>> AusgabeformenFuer(ZugferdFormat format) =>
-            format == ZugferdFormat.Zugferd
-                ? [new(AusgabeForm.Pdf, "PDF (E-Rechnung eingebettet)"),
-                   new(AusgabeForm.PdfUndXml, "PDF, zusätzlich XML-Datei")]
-                : [new(AusgabeForm.Xml, "Nur XML-Datei"),
-                   new(AusgabeForm.Pdf, "XML-Datei, zusätzlich PDF fürs Archiv")];
+            format == ZugferdFormat.ZugferdEn16931
+                ? [new(AusgabeForm.ZugferdPdf, "PDF (E-Rechnung eingebettet)"),
+                   new(AusgabeForm.ZugferdPdfMitXml, "PDF, zusätzlich XML-Datei")]
+                : [new(AusgabeForm.NurXml, "Nur XML-Datei"),
+                   new(AusgabeForm.ZugferdPdf, "XML-Datei, zusätzlich PDF fürs Archiv")];
 
         public IReadOnlyList<Auswahl<AusgabeForm>> Ausgabeformen => AusgabeformenFuer(Format.Wert);
 
@@ -331,9 +331,9 @@ namespace ElreTro.Desktop.ViewModels
             var optionen = AusgabeformenFuer(format);
             // The XRechnung lists have no PdfUndXml entry. It is mapped to Pdf, and any other
             // value that is missing falls back to the first option.
-            if (format != ZugferdFormat.Zugferd && form == AusgabeForm.PdfUndXml)
+            if (format != ZugferdFormat.ZugferdEn16931 && form == AusgabeForm.ZugferdPdfMitXml)
             {
-                form = AusgabeForm.Pdf; // ZUGFeRD-Profil kann XRechnung-Format geladen haben
+                form = AusgabeForm.ZugferdPdf; // ZUGFeRD-Profil kann XRechnung-Format geladen haben
             }
             return optionen.FirstOrDefault(f => f.Wert == form) ?? optionen[0];
         }
@@ -530,7 +530,7 @@ namespace ElreTro.Desktop.ViewModels
         }
 
         /// <summary>Das gewählte Zielformat ist eine XRechnung (kein ZUGFeRD).</summary>
-        public bool IstXRechnung => Format.Wert != ZugferdFormat.Zugferd;
+        public bool IstXRechnung => Format.Wert != ZugferdFormat.ZugferdEn16931;
 
         public Auswahl<AusgabeForm> Ausgabeform
         {
@@ -564,12 +564,12 @@ namespace ElreTro.Desktop.ViewModels
             set { if (Setze(ref _lastschriftOrdner, value)) { Melde(nameof(LastschriftHinweis)); Melde(nameof(LastschriftWarnung)); } }
         }
 
-        public string AusgabeHinweis => OrdnerHinweis(Ausgabeordner, ZielArt.Ausgabeordner, out _);
-        public bool AusgabeWarnung => OrdnerWarnung(Ausgabeordner, ZielArt.Ausgabeordner);
+        public string AusgabeHinweis => OrdnerHinweis(Ausgabeordner, ZielArt.Ausgabe, out _);
+        public bool AusgabeWarnung => OrdnerWarnung(Ausgabeordner, ZielArt.Ausgabe);
         public string ArchivHinweis => OrdnerHinweis(Archiv, ZielArt.Archiv, out _);
         public bool ArchivWarnung => OrdnerWarnung(Archiv, ZielArt.Archiv);
-        public string LastschriftHinweis => OrdnerHinweis(LastschriftOrdner, ZielArt.Datenordner, out _);
-        public bool LastschriftWarnung => OrdnerWarnung(LastschriftOrdner, ZielArt.Datenordner);
+        public string LastschriftHinweis => OrdnerHinweis(LastschriftOrdner, ZielArt.Lastschrift, out _);
+        public bool LastschriftWarnung => OrdnerWarnung(LastschriftOrdner, ZielArt.Lastschrift);
 
         private string OrdnerHinweis(string? pfad, ZielArt art, out bool warnung) =>
             DienstOrdnerSicht.Hinweis(DienstOrdnerSicht.Lage(pfad), art,

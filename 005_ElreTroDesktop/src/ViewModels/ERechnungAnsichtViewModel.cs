@@ -45,12 +45,12 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
     {
         _betrachter = betrachter;
         Eigene = eigene;
-        IstPdf = betrachter.Art == ERechnungQuelleArt.Pdf;
+        IstPdf = betrachter.Art == ERechnungQuelleArt.ZugferdPdf;
         // A PDF opens side by side with its pages, and XML opens with the data only.
         _sicht = IstPdf ? ERechnungSicht.Nebeneinander : ERechnungSicht.Daten;
         // Until the check ends, title and text show the waiting stage with no report.
-        _ergebnisTitel = ERechnungPruefung.Ueberschrift(ERechnungStufe.Warte, null, null, eigene);
-        _ergebnisText = ERechnungPruefung.Erklaerung(ERechnungStufe.Warte, null, null, eigene, string.Empty);
+        _ergebnisTitel = ERechnungPruefung.Ueberschrift(ERechnungStufe.Laeuft, null, null, eigene);
+        _ergebnisText = ERechnungPruefung.Erklaerung(ERechnungStufe.Laeuft, null, null, eigene, string.Empty);
 
         var beleg = betrachter.Beleg;
         var waehrung = beleg.Waehrung;
@@ -58,7 +58,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
         // Trim removes the stray space when type or number is empty.
         Titel = $"{beleg.Belegart} {beleg.Nummer}".Trim();
         Dateiname = betrachter.Dateiname;
-        QuelleText = (betrachter.Art == ERechnungQuelleArt.Pdf ? "ZUGFeRD-PDF (eingebettete XML)" : "XML-Datei")
+        QuelleText = (betrachter.Art == ERechnungQuelleArt.ZugferdPdf ? "ZUGFeRD-PDF (eingebettete XML)" : "XML-Datei")
             + " · " + (beleg.Syntax == "UBL" ? "UBL" : "CII")
             + (beleg.IstXRechnung ? " · XRechnung" : string.Empty);
         Absender = string.Join(" · ", beleg.Verkaeufer.Anschrift());
@@ -379,14 +379,14 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
     /// A result with only Hinweise still counts as valid. Only Ungueltig, or the waiting stage,
     /// does not.
     /// </summary>
-    public bool IstGueltig => _stufe is ERechnungStufe.Gueltig or ERechnungStufe.Hinweise;
+    public bool IstGueltig => _stufe is ERechnungStufe.Gruen or ERechnungStufe.Gelb;
     public string ErgebnisTitel { get => _ergebnisTitel; private set => Setze(ref _ergebnisTitel, value); }
     public string ErgebnisText { get => _ergebnisText; private set => Setze(ref _ergebnisText, value); }
     public string ErgebnisZeichen => _stufe switch
     {
-        ERechnungStufe.Gueltig => "✓",
-        ERechnungStufe.Hinweise => "!",
-        ERechnungStufe.Ungueltig => "✕",
+        ERechnungStufe.Gruen => "✓",
+        ERechnungStufe.Gelb => "!",
+        ERechnungStufe.Rot => "✕",
         _ => "…",
     };
     // Die Stufe steckt im Zeichen, im Titel und im Rand; die Farbe ist zur Betonung dabei —
@@ -394,9 +394,9 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
     private string Grundfarbe => StufenFarbe(_stufe).TrimStart('#');
     public static string StufenFarbe(ERechnungStufe stufe) => stufe switch
     {
-        ERechnungStufe.Gueltig => "#2E9E44",
-        ERechnungStufe.Hinweise => "#D99A00",
-        ERechnungStufe.Ungueltig => "#D93025",
+        ERechnungStufe.Gruen => "#2E9E44",
+        ERechnungStufe.Gelb => "#D99A00",
+        ERechnungStufe.Rot => "#D93025",
         _ => "#8A9099",
     };
     public IBrush ErgebnisFarbe => Brush.Parse("#" + Grundfarbe);
@@ -462,8 +462,8 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
             {
                 Abgleich.Add(zeile.Stand switch
                 {
-                    AbgleichStand.Passt => new ERechnungAbgleichZeile("✓", "#2E9E44", zeile.Text, false),
-                    AbgleichStand.Abweichung => new ERechnungAbgleichZeile("!", "#D93025", zeile.Text, true),
+                    AbgleichStand.Gleich => new ERechnungAbgleichZeile("✓", "#2E9E44", zeile.Text, false),
+                    AbgleichStand.Abweichend => new ERechnungAbgleichZeile("!", "#D93025", zeile.Text, true),
                     _ => new ERechnungAbgleichZeile("?", "#B26B00", zeile.Text, false),
                 });
             }
@@ -481,7 +481,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
 
             // A query mail is drafted only for fatal findings or a mismatch in the comparison.
             // Mere hints leave the button off.
-            if (bericht.Fatale.Count > 0 || abgleich.Any(a => a.Stand == AbgleichStand.Abweichung))
+            if (bericht.Fatale.Count > 0 || abgleich.Any(a => a.Stand == AbgleichStand.Abweichend))
             {
                 _rueckfrage = ERechnungPruefung.RueckfrageMail(_betrachter.Beleg, bericht, abgleich);
                 Melde(nameof(KannRueckfrage));

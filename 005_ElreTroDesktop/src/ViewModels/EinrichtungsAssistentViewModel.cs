@@ -285,8 +285,8 @@ public sealed class EinrichtungsAssistentViewModel : ViewModelBasis
     /// Formate[0] is taken as the ZUGFeRD entry. XRechnung is looked up by value and only set when
     /// the format is currently ZUGFeRD, so choosing it again does not replace the entry.
     /// </summary>
-    public bool IstZugferd { get => Drucker.Format.Wert == ZugferdFormat.Zugferd; set { if (value) Drucker.Format = Drucker.Formate[0]; } }
-    public bool IstXRechnung { get => !IstZugferd; set { if (value && IstZugferd) Drucker.Format = Drucker.Formate.First(f => f.Wert == ZugferdFormat.XRechnung); } }
+    public bool IstZugferd { get => Drucker.Format.Wert == ZugferdFormat.ZugferdEn16931; set { if (value) Drucker.Format = Drucker.Formate[0]; } }
+    public bool IstXRechnung { get => !IstZugferd; set { if (value && IstZugferd) Drucker.Format = Drucker.Formate.First(f => f.Wert == ZugferdFormat.XRechnungCii); } }
 
     /// <summary>Beim Anlegen vorgeschlagen - hier der Schalter, wie auf der Druckerseite nachher auch.</summary>
     public bool BezahlCodeAn
@@ -321,14 +321,14 @@ public sealed class EinrichtungsAssistentViewModel : ViewModelBasis
     {
         // Any setting other than Belasse counts as "leave out graphics". Switching on always
         // chooses Voll.
-        get => Drucker.Briefpapier.Grafiken.Wert != GrafikenEntfernen.Belasse;
+        get => Drucker.Briefpapier.Grafiken.Wert != GrafikenEntfernen.Keine;
         set
         {
             if (value == WawiGrafikenWeglassen)
             {
                 return;
             }
-            var wert = value ? GrafikenEntfernen.Voll : GrafikenEntfernen.Belasse;
+            var wert = value ? GrafikenEntfernen.Alle : GrafikenEntfernen.Keine;
             Drucker.Briefpapier.Grafiken = Drucker.Briefpapier.GrafikenWahl.First(g => g.Wert == wert);
             Melde(nameof(WawiGrafikenWeglassen));
         }
@@ -727,7 +727,7 @@ public sealed class EinrichtungsAssistentViewModel : ViewModelBasis
     private string? KontaktFehlt()
     {
         // For ZUGFeRD no recipient data is checked, and without a firm there is nothing to read.
-        if (Drucker.Format.Wert == ZugferdFormat.Zugferd || _firma is null)
+        if (Drucker.Format.Wert == ZugferdFormat.ZugferdEn16931 || _firma is null)
         {
             return null;
         }

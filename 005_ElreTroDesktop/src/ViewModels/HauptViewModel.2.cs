@@ -200,12 +200,12 @@ public sealed class HauptViewModel : ViewModelBasis
         Start.GeheZuAngefordert += GeheZu;
         Start.KundenZeigenAngefordert += (firma, namen, grund) =>
         {
-            GeheZu(UebersichtZiel.Kundschaft, firma);
+            GeheZu(UebersichtZiel.Kunden, firma);
             Kunden.ZeigeNur(namen, grund);
         };
         Start.LayoutZeigenAngefordert += (firma, layout) =>
         {
-            GeheZu(UebersichtZiel.Layout, firma);
+            GeheZu(UebersichtZiel.Layouts, firma);
             Einstellungen.Layouts.WaehleVorlage(layout);
         };
         Start.EinrichtenAngefordert += StarteNeueFirma;
@@ -522,7 +522,7 @@ public sealed class HauptViewModel : ViewModelBasis
         switch (ziel)
         {
             // Ohne Firma die Anlage, sonst die Stammdaten.
-            case UebersichtZiel.NeueFirma:
+            case UebersichtZiel.FirmaAnlegen:
                 // Without companies this goes straight to creating one; otherwise to the master
                 // data tab.
                 if (Firmen.Count == 0)
@@ -536,7 +536,7 @@ public sealed class HauptViewModel : ViewModelBasis
                     Einstellungen.Reiter = 0;
                 }
                 break;
-            case UebersichtZiel.Firma:
+            case UebersichtZiel.Stammdaten:
                 AktuelleSeite =
                     Seiten.First(s => s.Inhalt is EinstellungenViewModel);
                 Einstellungen.Reiter = 0;
@@ -547,12 +547,12 @@ public sealed class HauptViewModel : ViewModelBasis
                     Seiten.First(s => s.Inhalt is EinstellungenViewModel);
                 Einstellungen.Reiter = 1;
                 break;
-            case UebersichtZiel.Layout:
+            case UebersichtZiel.Layouts:
                 AktuelleSeite =
                     Seiten.First(s => s.Inhalt is EinstellungenViewModel);
                 Einstellungen.Reiter = 2;
                 break;
-            case UebersichtZiel.Kundschaft:
+            case UebersichtZiel.Kunden:
                 AktuelleSeite = Seiten.First(s => s.Inhalt is KundenViewModel);
                 break;
             case UebersichtZiel.Lizenz:
@@ -560,7 +560,7 @@ public sealed class HauptViewModel : ViewModelBasis
                     Seiten.First(s => s.Inhalt is EinstellungenViewModel);
                 Einstellungen.Reiter = 3;
                 break;
-            case UebersichtZiel.Voreinstellungen:
+            case UebersichtZiel.Programm:
                 AktuelleSeite =
                     Seiten.First(s => s.Inhalt is EinstellungenViewModel);
                 Einstellungen.Reiter = 3;
@@ -630,9 +630,9 @@ public sealed class HauptViewModel : ViewModelBasis
     {
         GeheZu(ziel, firma);
         // Narrows the view only when a customer or layout name was given.
-        if (ziel == UebersichtZiel.Kundschaft && kunde.Length > 0)
+        if (ziel == UebersichtZiel.Kunden && kunde.Length > 0)
             Kunden.ZeigeNur([kunde], "Angaben fehlen");
-        else if (ziel == UebersichtZiel.Layout && layout.Length > 0)
+        else if (ziel == UebersichtZiel.Layouts && layout.Length > 0)
             Layouts.WaehleVorlage(layout);
     }
 

@@ -47,7 +47,7 @@ public sealed class ZuletztGeprueftZeile
     /// check had.
     /// </summary>
     public IBrush Farbe => Brush.Parse(ERechnungAnsichtViewModel.StufenFarbe(
-        Vorhanden ? Eintrag.Stufe : ERechnungStufe.Unvollstaendig));
+        Vorhanden ? Eintrag.Stufe : ERechnungStufe.Gelb));
 
     public string Tipp => Eintrag.Pfad;
 

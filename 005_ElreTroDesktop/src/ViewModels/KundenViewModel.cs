@@ -175,8 +175,8 @@ public sealed class KundenViewModel : PruefendesViewModel, IFirmenSeite
     public IReadOnlyList<Auswahl<Steuerkategorie>> SteuerOptionen { get; } =
         new[]
         {
-            Steuerkategorie.VollStandard,
-            Steuerkategorie.Ermaessigt,
+            Steuerkategorie.Standard,
+            Steuerkategorie.ReverseCharge,
             Steuerkategorie.Nullsatz,
             Steuerkategorie.Kleinunternehmer,
         }.Select(k => new Auswahl<Steuerkategorie>(k, SteuerkategorieText.Anzeige(k))).ToList();
@@ -443,7 +443,7 @@ public sealed class KundenViewModel : PruefendesViewModel, IFirmenSeite
         // accepts both this form and 5.3.2024.
         MandatsDatum = kunde.MandatsDatum is { } d ? d.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) : string.Empty;
         Iban = kunde.Iban;
-        Firmenlastschrift = kunde.Lastschriftart == Lastschriftart.Firmenlastschrift;
+        Firmenlastschrift = kunde.Lastschriftart == Lastschriftart.Firmen;
         OhneBezahlCode = kunde.OhneBezahlCode;
         // An unknown stored category falls back to the first option rather than leaving the
         // selection empty.
@@ -490,7 +490,7 @@ public sealed class KundenViewModel : PruefendesViewModel, IFirmenSeite
             MandatsReferenz = MandatsReferenz,
             MandatsDatum = datum,
             Iban = Iban,
-            Lastschriftart = Firmenlastschrift ? Lastschriftart.Firmenlastschrift : Lastschriftart.Bankeinzug,
+            Lastschriftart = Firmenlastschrift ? Lastschriftart.Firmen : Lastschriftart.Basis,
             Steuerkategorie = Steuer.Wert,
             OhneBezahlCode = OhneBezahlCode,
         };

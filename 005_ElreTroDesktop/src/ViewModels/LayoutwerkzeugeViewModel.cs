@@ -592,17 +592,17 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
     /// <summary>Wahlpunkte der Nachfrage für den ganzen Beleg: der Standardsatz zuerst.</summary>
     private static readonly Steuerkategorie[] BelegSteuerarten =
     [
-        Steuerkategorie.Standard, Steuerkategorie.HalberSatz, Steuerkategorie.KleinunternehmerKU,
-        Steuerkategorie.HalberSatzKU, Steuerkategorie.Umkehr13b, Steuerkategorie.InnergemeinschaftlicheLieferung,
+        Steuerkategorie.Standard, Steuerkategorie.Nullsatz, Steuerkategorie.Kleinunternehmer,
+        Steuerkategorie.Ausfuhr, Steuerkategorie.ReverseCharge, Steuerkategorie.InnergemeinschaftlicheLieferung,
         Steuerkategorie.NichtSteuerbar, Steuerkategorie.Steuerfrei
     ];
 
     /// <summary>Wahlpunkte der Nachfrage am Feld „Steuerart“: ohne den Standardsatz.</summary>
     private static readonly Steuerkategorie[] NachfrageSteuerarten =
     [
-        Steuerkategorie.HalberSatz, Steuerkategorie.Steuerfrei, Steuerkategorie.Umkehr13b,
-        Steuerkategorie.InnergemeinschaftlicheLieferung, Steuerkategorie.NichtSteuerbar, Steuerkategorie.HalberSatzKU,
-        Steuerkategorie.KleinunternehmerKU
+        Steuerkategorie.Nullsatz, Steuerkategorie.Steuerfrei, Steuerkategorie.ReverseCharge,
+        Steuerkategorie.InnergemeinschaftlicheLieferung, Steuerkategorie.NichtSteuerbar, Steuerkategorie.Ausfuhr,
+        Steuerkategorie.Kleinunternehmer
     ];
 
     /// <summary>Wahlpunkte der Nachfrage am Zahlungsart-Feld: nichts Offenes zuerst.</summary>

@@ -261,10 +261,10 @@ public sealed class PositionsZeileAnzeige : ViewModelBasis
             null when VonHand => "von Hand korrigiert",
             null when Verschoben => "verschoben",
             null => string.Empty,
-            var k when k.Aktion == ElreTro.Pipeline.PositionsKorrekturAktion.ZumDarueberLiegenden => "als Langtext zur Position darüber",
-            var k when k.Aktion == ElreTro.Pipeline.PositionsKorrekturAktion.ZumDarunterLiegenden => "als Langtext zur Position darunter",
-            var k when k.Aktion == ElreTro.Pipeline.PositionsKorrekturAktion.Weggelassen => "weggelassen",
-            var k when k.Aktion == ElreTro.Pipeline.PositionsKorrekturAktion.Rabatt => "als Rabatt/Zuschlag ohne Position geführt",
+            var k when k.Aktion == ElreTro.Pipeline.PositionsKorrekturAktion.LangtextNachOben => "als Langtext zur Position darüber",
+            var k when k.Aktion == ElreTro.Pipeline.PositionsKorrekturAktion.LangtextNachUnten => "als Langtext zur Position darunter",
+            var k when k.Aktion == ElreTro.Pipeline.PositionsKorrekturAktion.KeinePosition => "weggelassen",
+            var k when k.Aktion == ElreTro.Pipeline.PositionsKorrekturAktion.Zuschlag => "als Rabatt/Zuschlag ohne Position geführt",
             _ => string.Empty,
         };
 
@@ -275,7 +275,7 @@ public sealed class PositionsZeileAnzeige : ViewModelBasis
     public bool HatKorrektur => Korrektur != null || VonHand || Verschoben
                                 || Position.Herkunft == ElreTro.Betrieb.PositionsHerkunft.Neu || IstErsatz;
 
-    public bool IstErsatz => Position.Herkunft == ElreTro.Betrieb.PositionsHerkunft.SummenErsatz;
+    public bool IstErsatz => Position.Herkunft == ElreTro.Betrieb.PositionsHerkunft.Ersatz;
     public bool ErsatzDurchAngelegte { get; init; }
 
     /// <summary>Bestätigt: der Beleg hat keine Positionstabelle.</summary>

@@ -121,9 +121,9 @@ public sealed partial class PruefViewModel : ViewModelBasis
     /// </summary>
     public bool LesartenUnterZuKlaeren =>
         HatLesarten && !TabellenLinse
-        && ((ZuKlaeren.Aktuell?.Punkt?.Art == KlaerArt.Lesart)
+        && ((ZuKlaeren.Aktuell?.Punkt?.Art == KlaerArt.KopfAngabe)
             || (ZuKlaeren.FreiwilligOffen
-                && ZuKlaeren.Freiwillige.Any(a => a.Punkt?.Art == KlaerArt.Lesart)));
+                && ZuKlaeren.Freiwillige.Any(a => a.Punkt?.Art == KlaerArt.KopfAngabe)));
 
     public bool HatLesartWieGedruckt => Lesarten.Any(l => l.Name.StartsWith(
         "Spalten wie gedruckt", StringComparison.Ordinal));

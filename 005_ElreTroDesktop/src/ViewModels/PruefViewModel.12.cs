@@ -64,7 +64,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         // previous one was still showing.
         OffeneBestaetigung = null;
         _arbeitsFrage = new AktionsAngebot(
-            BelegAktion.Erstellen, string.Empty,
+            BelegAktion.ErneutVerarbeiten, string.Empty,
             $"Unter „Fürs Layout merken“ {(anzahl == 1 ? "ist 1 Haken" : $"sind {anzahl} Haken")} von Ihnen gesetzt bzw. entfernt, aber noch nicht " +
             $"gemerkt – gemerkt wird erst mit „{HauptAktion?.Text ?? "E-Rechnung erstellen"}“. Die Korrekturen selbst bleiben bei diesem " +
             "Beleg. Die Haken verwerfen und weiter, oder hier bleiben?",

@@ -257,7 +257,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     public void FuegeEinVor(PositionsZeileAnzeige zeile)
     {
         if (Laeuft) return;
-        BeginneEntwurf(NeuePositionArt.Position, null, ZaehlendeDavor(zeile));
+        BeginneEntwurf(NeuePositionArt.Leer, null, ZaehlendeDavor(zeile));
     }
 
     public Befehl<PositionsZeileAnzeige> FuegeEinVorBefehl =>

@@ -190,7 +190,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
   private static bool KannWeglassen(FeldZeile feld) =>
       feld.Feld.Schluessel == "Vorauszahlung" ||
-      KorrekturRegeln.Aktionen(feld.Feld.Schluessel).Contains(KorrekturAktion.Weglassen) &&
+      KorrekturRegeln.Aktionen(feld.Feld.Schluessel).Contains(KorrekturAktion.GibtEsNicht) &&
       KorrekturRegeln.GibtEsNichtFuerVorlageErlaubt(feld.Feld.Schluessel, vorlagenweise:false);
 
   private bool WaehleWert(FeldZeile feld)

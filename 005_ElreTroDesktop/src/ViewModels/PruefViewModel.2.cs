@@ -275,7 +275,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
             if (fehler is not null && !fehler.StartsWith("GESPEICHERT|", StringComparison.Ordinal)) { Meldung = fehler; MeldungIstFehler = true; return; }
             LadeNeu(feld, "");
             // Ist die Fundstelle schon zum Merken angehakt, sagt die Meldung das.
-            bool schonGemerkt = _ablage.Eintraege.Any(e => e.Art == AblageArt.KlickStelle && e.Feld == feld && _ablage.Gewaehlt(e));
+            bool schonGemerkt = _ablage.Eintraege.Any(e => e.Art == AblageArt.Stelle && e.Feld == feld && _ablage.Gewaehlt(e));
             Meldung = $"Übernommen: {wert} als {ziel.Name} – gilt für diesen Beleg. "
                 + (schonGemerkt ? $"Das Layout merkt sich „{angebot.Beschriftung}“ beim Erstellen (Haken unter „Fürs Layout merken“)."
                     : $"Fürs Layout: unter „Fürs Layout merken“ abhaken.");

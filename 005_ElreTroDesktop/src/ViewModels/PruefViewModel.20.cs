@@ -39,7 +39,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     private static readonly CultureInfo DeAktion = CultureInfo.GetCultureInfo("de-DE");
 
     private static readonly PositionsTeilung[] TeilungsArten =
-        { PositionsTeilung.AusTabelle, PositionsTeilung.EinzelneZahl, PositionsTeilung.VonOben };
+        { PositionsTeilung.NachMenge, PositionsTeilung.NachBetrag, PositionsTeilung.AbLangtextzeile };
 
     private static readonly string[] Umbrueche = { "\r\n", "\n" };
 
@@ -52,7 +52,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     private static readonly Steuerkategorie?[] PositionsSteuerarten =
     {
         null, Steuerkategorie.Standard, Steuerkategorie.Kleinunternehmer, Steuerkategorie.Steuerfrei,
-        Steuerkategorie.UmkehrDerSteuerschuld, Steuerkategorie.Innergemeinschaftlich, Steuerkategorie.Ausfuhr,
+        Steuerkategorie.ReverseCharge, Steuerkategorie.InnergemeinschaftlicheLieferung, Steuerkategorie.Ausfuhr,
     };
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -112,11 +112,11 @@ public sealed partial class PruefViewModel : ViewModelBasis
     private bool KannGibtEsNichtWaehlen() => KannGibtEsNicht;
 
     private void ZuKeinerPosition(PositionsZeileAnzeige z) => PositionsAktion(
-        PositionsKorrekturAktion.KeineMehrPosition, z);
+        PositionsKorrekturAktion.KeinePosition, z);
     private void PositionVerwerfen(PositionsZeileAnzeige z) => PositionsAktion(
-        PositionsKorrekturAktion.PositionVerwerfen, z);
+        PositionsKorrekturAktion.KeinePosition, z);
     private void PositionAusnehmen(PositionsZeileAnzeige z) => PositionsAktion(
-        PositionsKorrekturAktion.Ausnehmen, z);
+        PositionsKorrekturAktion.KeinePosition, z);
 
     private bool PositionWirdBearbeitet() => _positionBearbeiten != null;
 

@@ -188,13 +188,13 @@ public sealed class FeldZeile : ViewModelBasis
             if (KannBearbeiten) return string.Empty;
             return Feld.Herkunft switch
             {
-                FeldHerkunft.Einstellung
+                FeldHerkunft.Firma
                     => "Nur Anzeige – ändern unter " + (string.IsNullOrWhiteSpace(Feld.Quelle)
                         ? "Einstellungen → Firma bzw. Drucker" : Feld.Quelle),
-                FeldHerkunft.Kundendatei
+                FeldHerkunft.Kunden
                     => "Nur Anzeige – ändern unter Kunden" + (string.IsNullOrWhiteSpace(Feld.Quelle)
                         ? string.Empty : " (" + Feld.Quelle + ")"),
-                FeldHerkunft.Ableitung
+                FeldHerkunft.Automatisch
                     => "Nur Anzeige – automatisch ergänzt; ändert sich mit den Angaben, aus denen er folgt",
                 _ => Feld.Schluessel == "Summen"
                     ? "Nur Anzeige – berechnet; ändern über die Positionen bzw. Beträge"
@@ -314,18 +314,18 @@ public sealed class FeldZeile : ViewModelBasis
     /// <summary>Woher der Wert bei der nächsten Rechnung kommt, in einem Satz für die Liste.</summary>
     public string HerkunftErklaerung => Feld.Herkunft switch
     {
-        FeldHerkunft.Kundendatei => "aus „Kunden“; gilt für alle Rechnungen an diesen Kunden",
-        FeldHerkunft.Einstellung => "aus Ihren Firmenangaben bzw. der Einstellung des Druckers",
-        FeldHerkunft.Ableitung => "automatisch ergänzt, steht nicht auf dem Beleg",
+        FeldHerkunft.Kunden => "aus „Kunden“; gilt für alle Rechnungen an diesen Kunden",
+        FeldHerkunft.Firma => "aus Ihren Firmenangaben bzw. der Einstellung des Druckers",
+        FeldHerkunft.Automatisch => "automatisch ergänzt, steht nicht auf dem Beleg",
         _ => "Steht auf dem Beleg",
     } + (string.IsNullOrWhiteSpace(Feld.Quelle) || Feld.Herkunft == FeldHerkunft.Beleg
         ? string.Empty : ": " + Feld.Quelle);
 
     internal static string HerkunftTextFuer(FeldHerkunft h) => h switch
     {
-        FeldHerkunft.Kundendatei => "aus Kunden",
-        FeldHerkunft.Einstellung => "aus Ihren Firmenangaben",
-        FeldHerkunft.Ableitung => "automatisch ergänzt",
+        FeldHerkunft.Kunden => "aus Kunden",
+        FeldHerkunft.Firma => "aus Ihren Firmenangaben",
+        FeldHerkunft.Automatisch => "automatisch ergänzt",
         _ => "vom Beleg",
     };
 
@@ -354,7 +354,7 @@ public sealed class FeldZeile : ViewModelBasis
         => HatHinweis
            && !SatzStehtImPunkt
            && !OhnePunkt
-           && (Feld.Ampel != Ampel.Gruen || Feld.Herkunft == FeldHerkunft.Ableitung
+           && (Feld.Ampel != Ampel.Gruen || Feld.Herkunft == FeldHerkunft.Automatisch
                || Feld.Hinweis.Contains("Nur dieser Beleg", StringComparison.OrdinalIgnoreCase)
                || Wortmarken.IstEigeneKorrektur(Feld.Hinweis));
 

@@ -132,7 +132,7 @@ public sealed class AufgabeZeile : ViewModelBasis
     public string Zeile => Punkt?.Zeile ?? Text;
 
     /// <summary>Der Punkt stammt aus einer fremden Datenquelle.</summary>
-    public bool IstFremd => Punkt?.Art == ElreTro.Betrieb.KlaerArt.FremdeDatenQuelle;
+    public bool IstFremd => Punkt?.Art == ElreTro.Betrieb.KlaerArt.FremderBeleg;
 
     /// <summary>Der Stimmt-Knopf darf direkt in der Kopfzeile stehen.</summary>
     internal bool StimmtDirekt { get; init; } = true;

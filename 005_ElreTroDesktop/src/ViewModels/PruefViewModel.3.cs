@@ -262,7 +262,7 @@ public sealed partial class PruefViewModel : ViewModelBasis {
         OffeneBestaetigung = null;
         _ersatzBeleg = naechster;
         _vorErsatz = vorWechsel;
-        OffeneBestaetigung = new AktionsAngebot(BelegAktion.LayoutBeenden, "Layout-Bearbeitung beenden?",
+        OffeneBestaetigung = new AktionsAngebot(BelegAktion.LayoutBearbeitungBeenden, "Layout-Bearbeitung beenden?",
             "Layout-Bearbeitung beenden? Nicht gespeicherte Änderungen gehen verloren.", "Beenden");
     }
 
@@ -330,20 +330,20 @@ public sealed partial class PruefViewModel : ViewModelBasis {
             .ToDictionary(g => g.Key, g => g.OrderBy(k => k.Nummer).Last());
         HashSet<int> mitWerten = _ansicht.PositionsWerte.Select(w => w.Nummer).ToHashSet();
         HashSet<string> verschobeneIds = _ansicht.PositionsAenderungen
-            .Where(a => a.Operation == PositionsOperation.Verschieben)
+            .Where(a => a.Operation == PositionsOperation.Verschiebe)
             .Select(a => a.Id)
             .ToHashSet();
         // True when at least one line was created by the user and has no correction of its own;
         // every row receives this same flag.
         bool ersatzDurchAngelegte = _ansicht.Positionen
-            .Any(p => p.Herkunft == PositionsHerkunft.Angelegt && !korrekturJeNummer.ContainsKey(p.Nummer));
+            .Any(p => p.Herkunft == PositionsHerkunft.Neu && !korrekturJeNummer.ContainsKey(p.Nummer));
         foreach (PruefPosition position in _ansicht.Positionen) {
             PositionsKorrektur? korrektur = korrekturJeNummer.TryGetValue(position.Nummer, out PositionsKorrektur? k) ? k : null;
             Positionen.Add(new PositionsZeileAnzeige(position, korrektur, mitWerten.Contains(position.Nummer)) {
                 Pruefung = this,
                 Warnung = WarnungFuer(position.Nummer),
                 OhnePositionenBestaetigt = _ansicht.OhnePositionstabelle,
-                Verschoben = position.Herkunft != PositionsHerkunft.Angelegt && verschobeneIds.Contains(position.Id),
+                Verschoben = position.Herkunft != PositionsHerkunft.Neu && verschobeneIds.Contains(position.Id),
                 ErsatzDurchAngelegte = ersatzDurchAngelegte,
             });
         }
@@ -381,12 +381,12 @@ public sealed partial class PruefViewModel : ViewModelBasis {
         foreach (AktionsAngebot angebot in _ansicht.Aktionen) {
             // Only the first main action and the first skip action get their own buttons; any
             // later ones fall through to the general action list.
-            bool istHaupt = angebot.Aktion is BelegAktion.Ausgeben or BelegAktion.AusgebenTrotzdem or BelegAktion.LayoutBeenden;
+            bool istHaupt = angebot.Aktion is BelegAktion.Ausgeben or BelegAktion.AusgebenTrotzdem or BelegAktion.LayoutBearbeitungBeenden;
             if (istHaupt && HauptAktion is null) {
                 HauptAktion = new AktionsKnopf(angebot, Waehle);
-            } else if (angebot.Aktion == BelegAktion.Ueberspringen && VerwerfenAktion is null) {
+            } else if (angebot.Aktion == BelegAktion.Verwerfen && VerwerfenAktion is null) {
                 VerwerfenAktion = new AktionsKnopf(angebot, Waehle);
-            } else if (angebot.Aktion is BelegAktion.RechnungUebernehmenOhne or BelegAktion.RechnungUebernehmenMit or BelegAktion.AlsEigenerBeleg) {
+            } else if (angebot.Aktion is BelegAktion.OhneMandatsdaten or BelegAktion.IstDochRechnung or BelegAktion.IstEigenerBelegFuerLayout) {
                 EigenerBelegAktionen.Add(new AktionsKnopf(angebot, Waehle));
             } else {
                 Aktionen.Add(new AktionsKnopf(angebot, Waehle));

@@ -115,7 +115,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
         // A pending table change takes over creation entirely and skips the warning and entry
         // checks below.
-        if (TabellenAenderungOffen && angebot.Aktion == BelegAktion.Erstellen)
+        if (TabellenAenderungOffen && angebot.Aktion == BelegAktion.ErneutVerarbeiten)
         {
             ErstelleMitTabellenAenderung(angebot);
             return;
@@ -129,7 +129,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
         // Create and preview first save typed entries, or required entries not yet saved, and
         // continue from the saved result.
-        if ((angebot.Aktion is BelegAktion.Erstellen or BelegAktion.Vorschau)
+        if ((angebot.Aktion is BelegAktion.ErneutVerarbeiten or BelegAktion.Vorschau)
             && (Eingaben.Any(e => !string.IsNullOrWhiteSpace(e.Wert))
                 || (!_gespeichert && Eingaben.Any(e => !e.Anfrage.Optional))))
         {
@@ -293,9 +293,9 @@ public sealed partial class PruefViewModel : ViewModelBasis
     private void Fuehre(AktionsAngebot angebot)
     {
         var beleg = Beleg;
-        bool eigener = angebot.Aktion == BelegAktion.EigenerBeleg;
+        bool eigener = angebot.Aktion == BelegAktion.IstEigenerBeleg;
         bool ohneErstellen = angebot.Aktion is BelegAktion.NurSpeichern or BelegAktion.NeuLesen;
-        bool zuordnen = angebot.Aktion == BelegAktion.LayoutZuordnen;
+        bool zuordnen = angebot.Aktion == BelegAktion.ZuLayoutZuordnen;
 
         if (Laeuft)
         {
@@ -319,7 +319,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
         Protokolliere($"„{angebot.Text}“ geklickt ({Path.GetFileName(beleg.PdfPfad)}).");
 
-        bool erstellen = angebot.Aktion == BelegAktion.Erstellen && !IstLayoutModus;
+        bool erstellen = angebot.Aktion == BelegAktion.ErneutVerarbeiten && !IstLayoutModus;
         // Outside a real creation, or in layout mode, nothing is remembered: both lists stay
         // empty.
         IReadOnlyList<AblageEintrag> zuMerken = erstellen ? _ablage.ZuMerken : Array.Empty<AblageEintrag>();
@@ -442,6 +442,6 @@ public sealed partial class PruefViewModel : ViewModelBasis
     {
         // Relies on the enum order: every action declared from skip to own document counts as a
         // way out.
-        return aktion >= BelegAktion.Ueberspringen && aktion <= BelegAktion.EigenerBeleg;
+        return aktion >= BelegAktion.Verwerfen && aktion <= BelegAktion.IstEigenerBeleg;
     }
 }

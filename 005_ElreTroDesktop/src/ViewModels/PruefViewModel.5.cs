@@ -79,11 +79,11 @@ namespace ElreTro.Desktop.ViewModels
 			GibtEsNichtBefehl = new Befehl(GibtEsNicht, () => KannGibtEsNicht);
 			PositionDarueberBefehl = new Befehl<PositionsZeileAnzeige>(delegate (PositionsZeileAnzeige z)
 			{
-				PositionsAktion(PositionsKorrekturAktion.Darueber, z);
+				PositionsAktion(PositionsKorrekturAktion.LangtextNachOben, z);
 			});
 			PositionWegBefehl = new Befehl<PositionsZeileAnzeige>(delegate (PositionsZeileAnzeige z)
 			{
-				PositionsAktion(PositionsKorrekturAktion.Weg, z);
+				PositionsAktion(PositionsKorrekturAktion.KeinePosition, z);
 			});
 			PositionZuschlagBefehl = new Befehl<PositionsZeileAnzeige>(delegate (PositionsZeileAnzeige z)
 			{

@@ -212,7 +212,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
     public bool NichtsGewaehlt => Auswahl is null && PositionsAuswahl is null && _tabelle is null;
     public bool FeldGewaehlt => Auswahl is not null;
-    public bool FeldNurAnzeige => Auswahl is not null && !KannZeigen && Auswahl.Herkunft == FeldHerkunft.Xml;
+    public bool FeldNurAnzeige => Auswahl is not null && !KannZeigen && Auswahl.Herkunft == FeldHerkunft.Automatisch;
     public string AuswahlHinweis => Auswahl?.Hinweis ?? string.Empty;
 
     public bool PositionGewaehlt => PositionsAuswahl is not null;
@@ -317,7 +317,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 stellen = Enumerable.Empty<Markierung>();
             else if (k.Felder.Count > 0)
                 stellen = k.Felder.Where(f => f.Stelle is not null).Select(f => f.Stelle!);
-            else if (k.Art == KlaerArt.Offen && k.Position > 0)
+            else if (k.Art == KlaerArt.Punkt && k.Position > 0)
                 stellen = _ansicht.Positionen
                     .Where(p => p.Nummer == k.Position)
                     .SelectMany(p => p.Stellen.Take(1));

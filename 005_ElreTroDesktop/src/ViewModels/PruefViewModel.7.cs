@@ -17,7 +17,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
         switch (punkt.Art)
         {
-            case PunktArt.Summe:
+            case PunktArt.Plausibilitaet:
                 // Every field of a summary point must be present in zeileVon, and there must be at
                 // least one, because gruppe[0] is read next.
                 gruppe = punkt.Felder.Select(f => zeileVon[f]).ToList();
@@ -34,7 +34,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                     GleicheBreit: punkt.Luecke is not null && punkt.BetrifftSummen && Positionen.Count > 0 ? PositionUmrahmenVorschlag : null)
                 { Punkt = k };
 
-            case PunktArt.Zeile:
+            case PunktArt.AuffaelligePosition:
                 var nummer = punkt.Position;
                 return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, () => ZeigeZeile(nummer), punkt.Kurz, () => ZeilenUrteil(null),
                     "✓ Stimmt so", "Die Position ist richtig gelesen und gehört zur Rechnung – der Hinweis entfällt für diesen Beleg.", null,
@@ -52,7 +52,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                     Luecke: WenigePositionen ? SpaltenVorschlag : null)
                 { Punkt = k };
 
-            case PunktArt.OhneTabelleFrage:
+            case PunktArt.OhneTabelle:
                 // Can be null when no substitute position exists; the jump action then does
                 // nothing.
                 var ersatz = Positionen.FirstOrDefault(p => p.IstErsatz);
@@ -258,7 +258,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     public bool AbsenderEditorOffen => EditorBeiAbsender && FeldOffen;
     public bool FussEditorOffen => EditorImFuss && FeldOffen;
 
-    public bool AuswahlHerkunftSichtbar => Auswahl is not null && Auswahl.Herkunft != FeldHerkunft.KeineAngabe;
+    public bool AuswahlHerkunftSichtbar => Auswahl is not null && Auswahl.Herkunft != FeldHerkunft.Beleg;
     public string AuswahlTitel => Auswahl is null ? string.Empty : $"{Auswahl.Bezeichnung} · {Auswahl.Wert}";
     /// <summary>Der BT-Code des gewählten Feldes.</summary>
     public string AuswahlBt => Auswahl?.Feld.Bt ?? string.Empty;

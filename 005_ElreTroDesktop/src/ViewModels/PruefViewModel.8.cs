@@ -509,8 +509,8 @@ namespace ElreTro.Desktop.ViewModels
                 }
                 string bezeichnung = aktion switch
                 {
-                    PositionsKorrekturAktion.ZurVorgaengerin => "Zur Position darüber",
-                    PositionsKorrekturAktion.WirdGelassen    => "Position weggelassen",
+                    PositionsKorrekturAktion.LangtextNachOben => "Zur Position darüber",
+                    PositionsKorrekturAktion.KeinePosition    => "Position weggelassen",
                     _                                        => "Als Rabatt/Zuschlag",
                 };
                 LadeNeuOhneFeld(bezeichnung + " gespeichert – gilt nur für diesen Beleg."
@@ -531,10 +531,10 @@ namespace ElreTro.Desktop.ViewModels
             string nr = position.IstNeu
                 ? _ansicht.PositionsAenderungen
                     .FirstOrDefault(a => (a.Id == position.Position.Id
-                                          && a.Operation is PositionsOperation.Anlegen
-                                              or PositionsOperation.MarkeEinfuegen)
+                                          && a.Operation is PositionsOperation.LegeAn
+                                              or PositionsOperation.AlsLangtext)
                                          || (a.Id2 == position.Position.Id
-                                             && a.Operation == PositionsOperation.MarkeTrennen))?.Nr
+                                             && a.Operation == PositionsOperation.Teile))?.Nr
                 : null;
             Starte(() =>
             {
@@ -578,14 +578,14 @@ namespace ElreTro.Desktop.ViewModels
             // values.
             switch (a.Art)
             {
-                case AenderungsArt.Wert:
+                case AenderungsArt.Feld:
                     ((ILayoutwerkzeugQuelle)_dienst).NimmZurueck(beleg, a.Feld);
                     break;
-                case AenderungsArt.PositionsKorrektur:
+                case AenderungsArt.PositionsAktion:
                     _dienst.NimmPositionsAktionZurueck(beleg, a.Nummer);
                     break;
-                case AenderungsArt.PositionsAenderung:
-                case AenderungsArt.PositionsTrennung:
+                case AenderungsArt.PositionsStruktur:
+                case AenderungsArt.PositionsVerwaist:
                     _dienst.NimmPositionsAenderungZurueck(beleg, a.Nr);
                     break;
                 default:
@@ -733,7 +733,7 @@ namespace ElreTro.Desktop.ViewModels
 
         // Ein gewählter Ablage-Eintrag mit diesem Wert nimmt die Stelle mit.
         private bool AblageMitStelle(string wert)
-            => _ablage.Eintraege.Any(e => e.Art == AblageArt.Wert
+            => _ablage.Eintraege.Any(e => e.Art == AblageArt.Stelle
                                           && e.Wert.Trim() == wert.Trim() && _ablage.Gewaehlt(e));
     }
 }

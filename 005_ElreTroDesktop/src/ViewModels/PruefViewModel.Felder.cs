@@ -191,7 +191,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     /// <summary>Hält das Erstellen an, solange die Bewertung es noch nicht zulässt, und zeigt, was fehlt.</summary>
     private bool HaeltVorDemErstellen(AktionsAngebot angebot, bool eingetragenZaehlt = false)
     {
-        if (angebot.Aktion != BelegAktion.Erstellen || IstLayoutModus)
+        if (angebot.Aktion != BelegAktion.ErneutVerarbeiten || IstLayoutModus)
             return false;
         // Frisch bewerten; Eingetragenes zählt nur auf Wunsch mit
         var ansicht = _ansicht;
@@ -214,7 +214,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         // Nichts mehr offen – neu lesen statt ins Leere zu warten
         if (!bewertung.Laedt && bewertung.OffenZahl == 0)
         {
-            Fuehre(new AktionsAngebot(BelegAktion.EinmalErgaenzen, "Neu lesen", string.Empty, string.Empty));
+            Fuehre(new AktionsAngebot(BelegAktion.NeuLesen, "Neu lesen", string.Empty, string.Empty));
             return true;
         }
         // While loading there is nowhere yet to jump; only the message is shown.
@@ -254,7 +254,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         // Ungespeicherte Eingaben gingen beim Schließen verloren – erst nachfragen
         if (Eingaben.Any(e => !string.IsNullOrWhiteSpace(e.Wert)) && !_gespeichert)
         {
-            _behebungFrage = new AktionsAngebot(BelegAktion.EinmalErgaenzen, string.Empty,
+            _behebungFrage = new AktionsAngebot(BelegAktion.NeuLesen, string.Empty,
                 "Ihre Eingaben sind noch nicht gespeichert und gehen verloren, wenn das Fenster jetzt schließt. " +
                 "Erst „Speichern“ bzw. „" + (HauptAktion?.Text ?? "E-Rechnung erstellen") + "“, oder trotzdem wechseln?",
                 string.Empty);

@@ -510,7 +510,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
             // An unchanged value counts as no change if the field is now Ok. If it is not Ok, the
             // light and the hint must also match, so a new or changed warning on the same value is
             // reported.
-            if (frueher is not null && frueher.Wert == feld.Wert && (feld.Ampel == Ampel.Ok
+            if (frueher is not null && frueher.Wert == feld.Wert && (feld.Ampel == Ampel.Gruen
                 || (frueher.Ampel == feld.Ampel && frueher.Hinweis == feld.Hinweis)))
             {
                 continue;
@@ -519,7 +519,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
             // The user's own input is not reported only if the field covered by that input ends up
             // Ok and was empty, missing or a warning before. Overwriting a value that was already
             // fine is still listed.
-            if (erlaubt.Contains(feld.Schluessel) && feld.Ampel == Ampel.Ok && (frueher is null || string.IsNullOrWhiteSpace(frueher.Wert) || frueher.Ampel == Ampel.Warnung))
+            if (erlaubt.Contains(feld.Schluessel) && feld.Ampel == Ampel.Gruen && (frueher is null || string.IsNullOrWhiteSpace(frueher.Wert) || frueher.Ampel == Ampel.Gelb))
             {
                 continue; // die eigene Eingabe ist keine Änderung
             }

@@ -206,7 +206,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     /// <summary>Die Titelzeilen der Position auf dieser Seite, die über ihrem Kopf stehen – oder
     /// auf einer Seite vor der des Kopfes.</summary>
     private static List<ZeilenStueck> TitelZeilen(PositionsBlock block, int seite) =>
-        [.. block.Zeilen.Where(z => z.Seite == seite && z.Rolle == ZeilenRolle.Titel
+        [.. block.Zeilen.Where(z => z.Seite == seite && z.Rolle == ZeilenRolle.Bezeichnung
             && (z.Seite < block.Kopf.Seite
                 || MitteVon(z) > block.Kopf.Y + block.Kopf.Hoehe))];
 

@@ -17,7 +17,7 @@ public sealed partial class PruefViewModel
         var ausweg = IstAusweg(aktion);
         // Without an escape action, only a handover whose stored state differs from the state on
         // screen needs checking; every other action proceeds unchanged.
-        if (!ausweg && (aktion != BelegAktion.Uebergeben || _dienst.Stand(beleg) == gezeigt.Stand)) return null;
+        if (!ausweg && (aktion != BelegAktion.AnAndereFirmaUebergeben || _dienst.Stand(beleg) == gezeigt.Stand)) return null;
         // Only an escape action is run here without creating; a handover with changed state is
         // re-read from the plain receipt below.
         var ergebnis = ausweg ? _dienst.FuehreOhneErstellen(beleg, aktion) : null;
@@ -418,7 +418,7 @@ public sealed partial class PruefViewModel
                 punkte.Add(new TabellenMenuePunkt($"Ende vor „{ende}“ nicht mehr merken", () => EntferneRand(SeitenKantenArt.Ende), false, false));
             var anfang = Raender.FolgeAnfang;
             if (anfang is not null)
-                punkte.Add(new TabellenMenuePunkt($"Anfang nach „{anfang}“ nicht mehr merken", () => EntferneRand(SeitenKantenArt.Folge), false, false));
+                punkte.Add(new TabellenMenuePunkt($"Anfang nach „{anfang}“ nicht mehr merken", () => EntferneRand(SeitenKantenArt.Anfang), false, false));
         }
         punkte.Add(new TabellenMenuePunkt("Ganze Tabelle", null, false, false));
         punkte.Add(new TabellenMenuePunkt(AktionsKatalog.Text(ObjektArt.Tabelle, KatalogAktion.RahmenNeuZiehen),

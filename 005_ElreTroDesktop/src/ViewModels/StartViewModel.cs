@@ -308,8 +308,8 @@ public sealed class StartViewModel : ViewModelBasis
     internal static string ProblemAus(DienstZustand zustand, DienstStatus? status)
         => status?.Lage switch
         {
-            DienstLage.Gestartet when zustand == DienstZustand.Laeuft => status.Meldung,
-            DienstLage.Geschlossen when zustand is DienstZustand.Gestoppt or DienstZustand.Unbekannt
+            DienstLage.Laeuft when zustand == DienstZustand.Laeuft => status.Meldung,
+            DienstLage.Beendet when zustand is DienstZustand.Gestoppt or DienstZustand.Unbekannt
                 => $"Beim letzten Start ({status.Zeit:dd.MM. HH:mm}) hat sich der Hintergrunddienst beendet: {status.Meldung}",
             _ => string.Empty,
         };
@@ -892,7 +892,7 @@ public sealed class StartViewModel : ViewModelBasis
             // pointing to Rechtefehler, with zero counts, so the page still renders; other
             // exceptions propagate.
             return new UebersichtStand(string.Empty, Array.Empty<EinrichtungsSchritt>(),
-                new[] { new UebersichtHinweis("Übersicht nicht lesbar: " + ex.Message, UebersichtZiel.Rechtefehler, null, "Ansehen", false, null, null) },
+                new[] { new UebersichtHinweis("Übersicht nicht lesbar: " + ex.Message, UebersichtZiel.Diagnose, null, "Ansehen", false, null, null) },
                 0, 0, 0, null);
         }
     }
@@ -913,7 +913,7 @@ public sealed class StartViewModel : ViewModelBasis
                 }
 
                 // A layout hint without a file falls through to the normal jump as well.
-                if (h.Ziel == UebersichtZiel.Layout) //Rechnungslayout: die Datei selbst öffnen
+                if (h.Ziel == UebersichtZiel.Layouts) //Rechnungslayout: die Datei selbst öffnen
                 {
                     if (h.Layout is { } datei)
                     {

@@ -67,9 +67,9 @@ public sealed class SteuerUndSummenViewModel : ViewModelBasis
             [KatalogAktion.AlsAbzug] = () =>
                 Summenzeile(seite, y, name, zeile.Value.Betrag, abzug: true),
             [KatalogAktion.ZumNetto] = () =>
-                OrdneSummenzeileZu(seite, y, SummenzeilenArt.Netto),
+                OrdneSummenzeileZu(seite, y, SummenzeilenArt.TeilNetto),
             [KatalogAktion.ZurSteuer] = () =>
-                OrdneSummenzeileZu(seite, y, SummenzeilenArt.Steuer),
+                OrdneSummenzeileZu(seite, y, SummenzeilenArt.TeilSteuer),
             [KatalogAktion.Weglassen] = () =>
                 OrdneSummenzeileZu(seite, y, SummenzeilenArt.Ignorieren),
         }));
@@ -132,7 +132,7 @@ public sealed class SteuerUndSummenViewModel : ViewModelBasis
             var aend = _quelle.SummenzeileAmBeleg(beleg, seite, y, abzug);
             if (aend.Fehler is not null)
                 return (Aend: aend,
-                    Fehler: _quelle.LegePositionMitWerten(beleg, 0, NeuePositionArt.ZuUndAbschlag,
+                    Fehler: _quelle.LegePositionMitWerten(beleg, 0, NeuePositionArt.Zuschlag,
                         felder, null, null));
             return (Aend: aend, Fehler: (string?)null);
         }, t =>
@@ -207,14 +207,14 @@ public sealed class SteuerUndSummenViewModel : ViewModelBasis
         // category is stored with rate 0.
         if (_koordinator.HaeufigsterSatz is { } satz)
             menue.Add(new("Umsatzsteuer " + satz.ToString("0.##", De) + " %",
-                () => MerkeSteuer(seite, y, Steuerkategorie.Regelbesteuerung, satz)));
+                () => MerkeSteuer(seite, y, Steuerkategorie.Standard, satz)));
 
         foreach (var kategorie in new[]
         {
             Steuerkategorie.Kleinunternehmer, Steuerkategorie.NichtSteuerbar,
-            Steuerkategorie.Ausfuhr, Steuerkategorie.Steuerbefreit,
+            Steuerkategorie.Ausfuhr, Steuerkategorie.Steuerfrei,
             Steuerkategorie.Nullsatz, Steuerkategorie.ReverseCharge,
-            Steuerkategorie.Innergemeinschaftlich,
+            Steuerkategorie.InnergemeinschaftlicheLieferung,
         })
         {
             // The hint appears only when a reason is entered and the category accepts an exemption

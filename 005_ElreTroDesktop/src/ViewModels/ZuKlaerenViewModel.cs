@@ -244,15 +244,15 @@ public sealed class ZuKlaerenViewModel : ViewModelBasis
     /// Der Punkt hinter einer offenen Position ohne Eingabefelder, gefunden über die Nummer der Position.
     /// </summary>
     internal AufgabeZeile? PunktVonPosition(int nummer)
-        => nummer > 0 ? Aufgaben.FirstOrDefault(a => a.Punkt is {Art: KlaerArt.OffenPosition,
+        => nummer > 0 ? Aufgaben.FirstOrDefault(a => a.Punkt is {Art: KlaerArt.Punkt,
             Position: int p, Felder.Count: 0 } && p == nummer) : null;
 
     /// <summary>
     /// Der Punkt hinter einer Warnung zu einer Position, gefunden über die Nummer der Position. Ohne Treffer nichts.
     /// </summary>
     internal AufgabeZeile? PunktVonWarnung(int nummer)
-        => nummer > 0 ? Aufgaben.FirstOrDefault(a => a.Punkt is {Art: KlaerArt.OffenPosition,
-            Punkt: {Art: PunktArt.Warnung}, Position: int p } && p == nummer) : null;
+        => nummer > 0 ? Aufgaben.FirstOrDefault(a => a.Punkt is {Art: KlaerArt.Punkt,
+            Punkt: {Art: PunktArt.AuffaelligePosition}, Position: int p } && p == nummer) : null;
 
     /// <summary>
     /// Keine der angebotenen Angaben trifft zu. Der Dienst hält das für diesen Beleg fest, danach wird neu geladen –
