@@ -11,7 +11,7 @@ public static partial class RechnungsExtraktor
     /// <summary>Ein erkannter Adressblock eines Geschäftspartners.</summary>
     /// <param name="PlzOrtIndex">Die Zeile, in der PLZ und Ort gemeinsam stehen.</param>
     /// <param name="StartX">Die x-Position, ab der die Zeile in das Adressfeld reicht.</param>
-    internal sealed partial record Adressblock(int Start, int PlzOrtIndex, double StartX, IReadOnlyList<(int Index, string Text, WertKandidat Kandidat)> Zeilen);
+    internal sealed partial record Adressblock(int Start, int PlzOrtIndex, double StartX, IReadOnlyList<(int Index, string Text, WertKandidat Ziel)> Zeilen);
 
     /// <summary>Der Entwurf einer Position aus dem Befund ihrer Wertezeile.</summary>
     private sealed class PositionsEntwurf(ZeilenBefund befund)
@@ -410,6 +410,10 @@ public static partial class RechnungsExtraktor
 
         public PositionsZeile MitPosition(string position) => KopieMit(position, Bezeichnung, Beschreibung);
 
+        /// <summary>Die Position neu nummeriert: Nummer und Bezeichnung ersetzt, die Nummer stammt nicht mehr aus dem PDF.</summary>
+        public PositionsZeile Nummeriert(string position, string bezeichnung) =>
+            KopieMit(position, bezeichnung, Beschreibung, nummerAusPdf: false);
+
         /// <summary>Die Position mit Rabatt: Der gedruckte Preis wird, wo vorhanden, zum Einzelpreis.</summary>
         public PositionsZeile MitRabatt(decimal prozent) =>
             new(Position, Bezeichnung, Beschreibung, Menge, GedruckterPreis ?? Einzelpreis, Gesamt, Seite, X, Y, NummerAusPdf)
@@ -428,8 +432,8 @@ public static partial class RechnungsExtraktor
                 Merkmale = Merkmale,
             };
 
-        private PositionsZeile KopieMit(string position, string bezeichnung, string beschreibung) =>
-            new(position, bezeichnung, beschreibung, Menge, Einzelpreis, Gesamt, Seite, X, Y, NummerAusPdf)
+        private PositionsZeile KopieMit(string position, string bezeichnung, string beschreibung, bool? nummerAusPdf = null) =>
+            new(position, bezeichnung, beschreibung, Menge, Einzelpreis, Gesamt, Seite, X, Y, nummerAusPdf ?? NummerAusPdf)
             {
                 Steuersatz = Steuersatz,
                 Steuerkennzeichen = Steuerkennzeichen,

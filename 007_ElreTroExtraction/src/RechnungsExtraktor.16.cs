@@ -128,9 +128,36 @@ public static partial class RechnungsExtraktor
         public TextWort? Gesamt { get; set; }
         public decimal? MengeLautRegel { get; set; }
         public PositionsZeile? Position { get; set; }
-        public (string Key, string Wert, double Von)? Trennung { get; set; }
+        public (string Artikel, string Bezeichnung, double X)? Trennung { get; set; }
 
         public bool Optional { get; set; }
+    }
+
+    /// <summary>Was eine Zeile im Tabellenbereich ist, wie die Klassifizierung sie sieht.</summary>
+    private enum Zeilenklasse
+    {
+        // Kandidat comes first: a fresh ZeilenBefund is a candidate until classified.
+        Kandidat,
+        Position,
+        Positionskopf,
+        Gruppentitel,
+        Gruppenkopf,
+        Artikelfolge,
+        Tabellenkopf,
+        FolgeseitenRahmen,
+        KopfdatenRahmen,
+        KurzeZeile,
+        OhneMenge,
+        OhneBetrag,
+        OhneBezeichnung,
+        Fliesstext,
+        Nullzeile,
+        Textzahl,
+        PraefixText,
+        Zwischensumme,
+        Zuschlagszeile,
+        Korrekturzeile,
+        KeinGeldbetrag
     }
 
     /// <summary>

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using ElreTro.Betrieb;
 using ElreTro.Core;
-using ElreTro.Desktop.Anzeige;
 using ElreTro.Pipeline;
 using ElreTro.Pdf;
 
@@ -258,7 +257,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     public void FuegeEinVor(PositionsZeileAnzeige zeile)
     {
         if (Laeuft) return;
-        BeginneEntwurf(NeuePositionArt.Position, null, ZaehlendeDavor(zeile));
+        BeginneEntwurf(NeuePositionArt.Leer, null, ZaehlendeDavor(zeile));
     }
 
     public Befehl<PositionsZeileAnzeige> FuegeEinVorBefehl =>
