@@ -36,6 +36,9 @@ public sealed class ZuletztGeprueftZeile
         ? Eintrag.Absender
         : Path.GetFileName(Eintrag.Pfad);
 
+    /// <summary>Der Name der geprüften Datei, ohne Ordner.</summary>
+    public string Dateiname => Path.GetFileName(Eintrag.Pfad);
+
     public string Nummer => Eintrag.Nummer;
     public string Betrag => Eintrag.Betrag;
 

@@ -41,7 +41,7 @@ public partial class ERechnungAnsicht : Window
         panel.Children.Add(grid);
 
         var symbol = new TextBlock();
-        symbol.Bind(TextBlock.TextProperty, new Binding("Symbol"));
+        symbol.Bind(TextBlock.TextProperty, new Binding("Nr"));
         symbol.FontWeight = FontWeight.SemiBold;
         grid.Children.Add(symbol);
 
@@ -50,7 +50,7 @@ public partial class ERechnungAnsicht : Window
         meldung.TextWrapping = TextWrapping.Wrap;
 
         var code = new Run();
-        code.Bind(Run.TextProperty, new Binding("Code"));
+        code.Bind(Run.TextProperty, new Binding("Art"));
         code.FontWeight = FontWeight.SemiBold;
         meldung.Inlines!.Add(code);
 
@@ -68,14 +68,14 @@ public partial class ERechnungAnsicht : Window
         // The left margin equals the 26-pixel symbol column, so the raw output lines up under the
         // message text.
         hinweis.Margin = new Thickness(26, 0, 0, 0);
-        hinweis.Bind(TextBlock.TextProperty, new Binding("RohAusgabe"));
+        hinweis.Bind(TextBlock.TextProperty, new Binding("Technik"));
         hinweis.FontFamily = new FontFamily("Cascadia Mono,Consolas,monospace");
         hinweis.FontSize = 11;
         hinweis.TextWrapping = TextWrapping.Wrap;
-        // Visibility follows HatRohAusgabe on the enclosing Window's DataContext, not on the item,
+        // Visibility follows DetailsSichtbar on the enclosing Window's DataContext, not on the item,
         // so raw output is shown or hidden for all findings at once. Outside a Window the binding
         // finds no source.
-        hinweis.Bind(IsVisibleProperty, new Binding("DataContext.HatRohAusgabe")
+        hinweis.Bind(IsVisibleProperty, new Binding("DataContext.DetailsSichtbar")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -100,9 +100,9 @@ public partial class ERechnungAnsicht : Window
         };
 
         var symbol = new TextBlock();
-        symbol.Bind(TextBlock.TextProperty, new Binding("Symbol"));
-        // SymbolFarbe must provide a brush.
-        symbol.Bind(TextBlock.ForegroundProperty, new Binding("SymbolFarbe"));
+        symbol.Bind(TextBlock.TextProperty, new Binding("Zeichen"));
+        // Farbe must provide a brush.
+        symbol.Bind(TextBlock.ForegroundProperty, new Binding("Farbe"));
         symbol.FontWeight = FontWeight.Bold;
         grid.Children.Add(symbol);
 
@@ -110,8 +110,8 @@ public partial class ERechnungAnsicht : Window
         Grid.SetColumn(text, 1);
         text.Bind(TextBlock.TextProperty, new Binding("Text"));
         text.TextWrapping = TextWrapping.Wrap;
-        // Schriftgewicht must provide a FontWeight.
-        text.Bind(TextBlock.FontWeightProperty, new Binding("Schriftgewicht"));
+        // Gewicht must provide a FontWeight.
+        text.Bind(TextBlock.FontWeightProperty, new Binding("Gewicht"));
         grid.Children.Add(text);
 
         return grid;
@@ -135,5 +135,59 @@ public partial class ERechnungAnsicht : Window
         rahmen.Child = bild;
 
         return rahmen;
+    }
+
+    /// <summary>
+    /// Eine Positionszeile im Blatt; die Spalten stimmen mit der Kopfzeile überein.
+    /// </summary>
+    private static Control PositionVorlage()
+    {
+        // Same column widths as the header row in PapierAufbauen, so values sit under their
+        // headings.
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("36,*,90,100,70,100"),
+            Margin = new Thickness(0, 4, 0, 4)
+        };
+
+        var nr = new TextBlock();
+        nr.Bind(TextBlock.TextProperty, new Binding("Nr"));
+        grid.Children.Add(nr);
+
+        var bezeichnung = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap
+        };
+        bezeichnung.Bind(TextBlock.TextProperty, new Binding("Bezeichnung"));
+
+        var zusatz = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap
+        };
+        zusatz.Classes.Add("Blass");
+        zusatz.Bind(TextBlock.TextProperty, new Binding("Zusatz"));
+        zusatz.Bind(IsVisibleProperty, new Binding("HatZusatz"));
+
+        var beschreibung = new StackPanel
+        {
+            Margin = new Thickness(0, 0, 8, 0),
+            Children = { bezeichnung, zusatz }
+        };
+        Grid.SetColumn(beschreibung, 1);
+        grid.Children.Add(beschreibung);
+
+        string[] zahlen = ["Menge", "Einzelpreis", "Steuer", "Betrag"];
+        for (var i = 0; i < zahlen.Length; i++)
+        {
+            var zelle = new TextBlock
+            {
+                TextAlignment = TextAlignment.Right
+            };
+            zelle.Bind(TextBlock.TextProperty, new Binding(zahlen[i]));
+            Grid.SetColumn(zelle, i + 2);
+            grid.Children.Add(zelle);
+        }
+
+        return grid;
     }
 }

@@ -136,9 +136,9 @@ public partial class ERechnungAnsicht : Window
         ueberschrift.Bind(TextBlock.TextProperty, new Binding("Titel"));
 
         var quelleLauf = new Run();
-        quelleLauf.Bind(Run.TextProperty, new Binding("Quelle"));
+        quelleLauf.Bind(Run.TextProperty, new Binding("Dateiname"));
         var formatLauf = new Run();
-        formatLauf.Bind(Run.TextProperty, new Binding("Format"));
+        formatLauf.Bind(Run.TextProperty, new Binding("Untertitel"));
 
         var quelleZeile = Benennen(namen, "QuelleZeile", new TextBlock
         {
@@ -161,21 +161,21 @@ public partial class ERechnungAnsicht : Window
         });
         reiterNebeneinander.Classes.Add("Reiter");
         // The side-by-side tab is hidden when the view model reports that no PDF view is possible.
-        reiterNebeneinander.Bind(Visual.IsVisibleProperty, new Binding("NebeneinanderMoeglich"));
+        reiterNebeneinander.Bind(Visual.IsVisibleProperty, new Binding("IstPdf"));
         // IsChecked is OneWay, so clicking a tab never writes back to the view model. The command
         // changes the view, and the check state follows the view model's flags, which keeps
         // exactly the tabs it reports as checked.
-        reiterNebeneinander.Bind(ToggleButton.IsCheckedProperty, new Binding("IstNebeneinander") { Mode = BindingMode.OneWay });
-        reiterNebeneinander.Bind(Button.CommandProperty, new Binding("NebeneinanderCommand"));
+        reiterNebeneinander.Bind(ToggleButton.IsCheckedProperty, new Binding("NebeneinanderGewaehlt") { Mode = BindingMode.OneWay });
+        reiterNebeneinander.Bind(Button.CommandProperty, new Binding("NebeneinanderBefehl"));
         ToolTip.SetTip(reiterNebeneinander, "Links die PDF, rechts was in den Daten steht");
 
         var reiterAnsicht = Benennen(namen, "ReiterAnsicht", new ToggleButton());
         reiterAnsicht.Classes.Add("Reiter");
         // This tab's caption comes from the view model, so it can change with the state instead of
         // being fixed.
-        reiterAnsicht.Bind(ContentControl.ContentProperty, new Binding("AnsichtReiterText"));
-        reiterAnsicht.Bind(ToggleButton.IsCheckedProperty, new Binding("IstAnsicht") { Mode = BindingMode.OneWay });
-        reiterAnsicht.Bind(Button.CommandProperty, new Binding("AnsichtCommand"));
+        reiterAnsicht.Bind(ContentControl.ContentProperty, new Binding("DatenReiterText"));
+        reiterAnsicht.Bind(ToggleButton.IsCheckedProperty, new Binding("DatenGewaehlt") { Mode = BindingMode.OneWay });
+        reiterAnsicht.Bind(Button.CommandProperty, new Binding("AnsichtBefehl"));
         ToolTip.SetTip(reiterAnsicht, "Die Rechnung so, wie sie in den Daten steht (verbindlich)");
 
         var reiterXml = Benennen(namen, "ReiterXml", new ToggleButton
@@ -183,8 +183,8 @@ public partial class ERechnungAnsicht : Window
             Content = "XML"
         });
         reiterXml.Classes.Add("Reiter");
-        reiterXml.Bind(ToggleButton.IsCheckedProperty, new Binding("IstXml") { Mode = BindingMode.OneWay });
-        reiterXml.Bind(Button.CommandProperty, new Binding("XmlCommand"));
+        reiterXml.Bind(ToggleButton.IsCheckedProperty, new Binding("XmlSichtbar") { Mode = BindingMode.OneWay });
+        reiterXml.Bind(Button.CommandProperty, new Binding("XmlBefehl"));
         ToolTip.SetTip(reiterXml, "Die Datei, wie sie der Absender geschickt hat");
 
         var reiterStapel = new StackPanel
@@ -203,7 +203,7 @@ public partial class ERechnungAnsicht : Window
             VerticalAlignment = VerticalAlignment.Center
         });
         Grid.SetColumn(pdfSpeichern, 2);
-        pdfSpeichern.Bind(Button.CommandProperty, new Binding("PdfSpeichernCommand"));
+        pdfSpeichern.Bind(Button.CommandProperty, new Binding("PdfBefehl"));
         ToolTip.SetTip(pdfSpeichern, "Speichert eine lesbare PDF der Daten (für Kolleginnen und Kollegen ohne XRechnung-Programm).");
 
         var kopf = new Border
@@ -265,7 +265,7 @@ public partial class ERechnungAnsicht : Window
 
         var befundListe = Benennen(namen, "BefundListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungBefundZeile>((_, _) => BefundVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungBefundZeile>((_, _) => ErstellePruefungsMeldung())
         });
         befundListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Befunde"));
 
@@ -281,7 +281,7 @@ public partial class ERechnungAnsicht : Window
 
         var abgleichListe = Benennen(namen, "AbgleichListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungAbgleichZeile>((_, _) => AbgleichVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungAbgleichZeile>((_, _) => ErstelleZusammenfassungsZeile())
         });
         abgleichListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Abgleich"));
 
@@ -315,8 +315,8 @@ public partial class ERechnungAnsicht : Window
             HorizontalAlignment = HorizontalAlignment.Stretch
         });
         rueckfrage.Classes.Add("accent");
-        rueckfrage.Bind(Button.CommandProperty, new Binding("RueckfrageCommand"));
-        rueckfrage.Bind(Visual.IsVisibleProperty, new Binding("RueckfrageMoeglich"));
+        rueckfrage.Bind(Button.CommandProperty, new Binding("RueckfrageBefehl"));
+        rueckfrage.Bind(Visual.IsVisibleProperty, new Binding("KannRueckfrage"));
         ToolTip.SetTip(rueckfrage, "Öffnet Ihr Mailprogramm mit einer vorbereiteten Nachricht an den Absender; die Fehler stehen darin. Gesendet wird erst dort.");
 
         var technischeDetails = Benennen(namen, "TechnischeDetails", new Button
@@ -324,7 +324,7 @@ public partial class ERechnungAnsicht : Window
             Content = "Technische Details",
             HorizontalAlignment = HorizontalAlignment.Stretch
         });
-        technischeDetails.Bind(Button.CommandProperty, new Binding("TechnischeDetailsCommand"));
+        technischeDetails.Bind(Button.CommandProperty, new Binding("DetailsBefehl"));
         // Technical details use the same visibility flag as the findings list, so the button shows
         // only while there are findings.
         technischeDetails.Bind(Visual.IsVisibleProperty, new Binding("HatBefunde"));
@@ -350,17 +350,17 @@ public partial class ERechnungAnsicht : Window
                 Children = { ergebnisSiegel, mitte, knoepfe }
             }
         });
-        ergebnisBand.Bind(Border.BackgroundProperty, new Binding("ErgebnisHintergrund"));
-        ergebnisBand.Bind(Border.BorderBrushProperty, new Binding("ErgebnisRahmen"));
+        ergebnisBand.Bind(Border.BackgroundProperty, new Binding("ErgebnisGrund"));
+        ergebnisBand.Bind(Border.BorderBrushProperty, new Binding("ErgebnisRand"));
 
         var speicherMeldung = Benennen(namen, "SpeicherMeldung", new TextBlock());
-        speicherMeldung.Bind(TextBlock.TextProperty, new Binding("SpeicherMeldung"));
+        speicherMeldung.Bind(TextBlock.TextProperty, new Binding("Meldung"));
         speicherMeldung.Classes.Add("Hinweis");
         // The "Fehler" class is switched on and off by the SpeicherFehler flag, so a failed save
         // is styled differently from a successful one.
-        speicherMeldung.BindClass("Fehler", new Binding("SpeicherFehler"), null!);
+        speicherMeldung.BindClass("Fehler", new Binding("MeldungIstFehler"), null!);
         // The message line takes no space while the message is null or empty.
-        speicherMeldung.Bind(Visual.IsVisibleProperty, new Binding("SpeicherMeldung")
+        speicherMeldung.Bind(Visual.IsVisibleProperty, new Binding("Meldung")
         {
             Converter = StringConverters.IsNotNullOrEmpty
         });
@@ -384,7 +384,7 @@ public partial class ERechnungAnsicht : Window
             Margin = new Thickness(20, 10, 20, 20)
         });
         xmlAnsicht.Bind(XmlBetrachter.XmlProperty, new Binding("Xml"));
-        xmlAnsicht.Bind(Visual.IsVisibleProperty, new Binding("IstXml"));
+        xmlAnsicht.Bind(Visual.IsVisibleProperty, new Binding("XmlSichtbar"));
 
         var pdfHinweis = new TextBlock
         {
@@ -399,7 +399,7 @@ public partial class ERechnungAnsicht : Window
 
         var seitenListe = Benennen(namen, "SeitenListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<Bitmap>((_, _) => SeitenVorlage())
+            ItemTemplate = new FuncDataTemplate<Bitmap>((_, _) => ErstelleSeitenBild())
         });
         seitenListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Seiten"));
 
@@ -415,7 +415,7 @@ public partial class ERechnungAnsicht : Window
                 Children = { pdfHinweis, seitenHinweis, seitenListe }
             }
         });
-        pdfSpalte.Bind(Visual.IsVisibleProperty, new Binding("ZeigtPdf"));
+        pdfSpalte.Bind(Visual.IsVisibleProperty, new Binding("PdfSpalteSichtbar"));
 
         var datenHinweis = new TextBlock
         {
@@ -425,7 +425,7 @@ public partial class ERechnungAnsicht : Window
         datenHinweis.Classes.Add("Hinweis");
         // The "binding data" caption is shown only while the PDF column is shown, because it
         // labels the right half of the comparison.
-        datenHinweis.Bind(Visual.IsVisibleProperty, new Binding("ZeigtPdf"));
+        datenHinweis.Bind(Visual.IsVisibleProperty, new Binding("PdfSpalteSichtbar"));
 
         var ansichtBlatt = Benennen(namen, "AnsichtBlatt", new ScrollViewer
         {
@@ -439,15 +439,15 @@ public partial class ERechnungAnsicht : Window
         });
         // The data sheet's column and span come from the view model. Column 0 with span 2 fills
         // the grid for the data-only view, and column 1 with span 1 puts it beside the PDF.
-        ansichtBlatt.Bind(Grid.ColumnProperty, new Binding("AnsichtSpalte"));
-        ansichtBlatt.Bind(Grid.ColumnSpanProperty, new Binding("AnsichtSpaltenBreite"));
+        ansichtBlatt.Bind(Grid.ColumnProperty, new Binding("DatenSpalte"));
+        ansichtBlatt.Bind(Grid.ColumnSpanProperty, new Binding("DatenSpalten"));
 
         var ansichtGitter = Benennen(namen, "AnsichtGitter", new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,*"),
             Children = { pdfSpalte, ansichtBlatt }
         });
-        ansichtGitter.Bind(Visual.IsVisibleProperty, new Binding("ZeigtAnsicht"));
+        ansichtGitter.Bind(Visual.IsVisibleProperty, new Binding("AnsichtSichtbar"));
 
         return new Grid
         {
@@ -466,7 +466,7 @@ public partial class ERechnungAnsicht : Window
             TextWrapping = TextWrapping.Wrap
         });
         absenderZeile.Classes.Add("Blass");
-        absenderZeile.Bind(TextBlock.TextProperty, new Binding("AbsenderZeile"));
+        absenderZeile.Bind(TextBlock.TextProperty, new Binding("Absender"));
 
         var empfaengerText = Benennen(namen, "EmpfaengerText", new TextBlock
         {
@@ -489,7 +489,7 @@ public partial class ERechnungAnsicht : Window
 
         var angabenListe = Benennen(namen, "AngabenListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => AngabenVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => ZeilenVorlagen.ErstelleDetailZeile())
         });
         // The detail list goes in the right half, next to the recipient and delivery address in
         // column 0.
@@ -556,16 +556,16 @@ public partial class ERechnungAnsicht : Window
 
         var summenListe = Benennen(namen, "SummenListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => SummenVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => ZeilenVorlagen.ErstelleBetragsZeile())
         });
         summenListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Summen"));
 
         var summenHinweise = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<string>((_, _) => SummenHinweisVorlage())
+            ItemTemplate = new FuncDataTemplate<string>((_, _) => ZeilenVorlagen.ErstelleHinweisZeile())
         };
-        summenHinweise.Bind(ItemsControl.ItemsSourceProperty, new Binding("SummenHinweise"));
-        summenHinweise.Bind(Visual.IsVisibleProperty, new Binding("HatSummenHinweise"));
+        summenHinweise.Bind(ItemsControl.ItemsSourceProperty, new Binding("Befreiungen"));
+        summenHinweise.Bind(Visual.IsVisibleProperty, new Binding("HatBefreiungen"));
 
         var summen = new StackPanel
         {
@@ -584,7 +584,7 @@ public partial class ERechnungAnsicht : Window
 
         var zahlungListe = Benennen(namen, "ZahlungListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => ZahlungVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => ZeilenVorlagen.ErstelleDetailZeile())
         });
         zahlungListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Zahlung"));
 
@@ -614,8 +614,8 @@ public partial class ERechnungAnsicht : Window
             TextWrapping = TextWrapping.Wrap
         });
         verkaeuferAngaben.Classes.Add("Blass");
-        verkaeuferAngaben.Bind(TextBlock.TextProperty, new Binding("VerkaeuferAngaben"));
-        verkaeuferAngaben.Bind(Visual.IsVisibleProperty, new Binding("HatVerkaeuferAngaben"));
+        verkaeuferAngaben.Bind(TextBlock.TextProperty, new Binding("Verkaeuferangaben"));
+        verkaeuferAngaben.Bind(Visual.IsVisibleProperty, new Binding("HatVerkaeuferangaben"));
 
         // MaxWidth 820 with centring keeps a page-like width on wide windows. On narrow windows
         // the sheet shrinks because the scroll viewer allows no horizontal scrolling.
