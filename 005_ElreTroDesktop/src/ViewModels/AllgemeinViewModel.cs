@@ -208,7 +208,7 @@ public sealed class AllgemeinViewModel : ViewModelBasis
     /// <summary>Im Internet nach Updates suchen.</summary>
     public bool UpdatesAusDemInternet
     {
-        get => ProgrammStand.UpdateSuche(_umgebung).aktiv;
+        get => ProgrammStand.UpdateSuche(_umgebung).Aktiv;
         // Each setter saves both values, taking the other one from what is currently stored.
         set => SpeichereUpdates(value, Testgruppe);
     }
@@ -216,7 +216,7 @@ public sealed class AllgemeinViewModel : ViewModelBasis
     /// <summary>Entwicklungsstände beim Suchen einschließen.</summary>
     public bool Testgruppe
     {
-        get => ProgrammStand.UpdateSuche(_umgebung).testgruppe;
+        get => ProgrammStand.UpdateSuche(_umgebung).IstTestgruppe;
         set => SpeichereUpdates(UpdatesAusDemInternet, value);
     }
 

@@ -152,7 +152,7 @@ public sealed class ArchivExportViewModel : ViewModelBasis
                 return ergebnis.Zusammenfassung;
             });
             ErgebnisOrdner = ergebnis.Ordner;
-            Fingerabdruck = ergebnis.Fingerabdruck;
+            Fingerabdruck = ergebnis.HashlisteFingerabdruck;
         }
         catch (Exception ex) when (ex is IOException
             or UnauthorizedAccessException or ArgumentException

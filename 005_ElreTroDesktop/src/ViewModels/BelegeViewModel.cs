@@ -163,11 +163,11 @@ public sealed class BelegeViewModel : ViewModelBasis
         _alle = profile
             .SelectMany(p => BelegJournal.NurNeuesterStandMitAnzahl(
                 BelegJournal.Lese(_verwaltung.Umgebung, p.Name, seit)))
-            .OrderByDescending(t => t.Eintrag.Zeit)
-            .Select(t => new BelegZeile(_verwaltung.Umgebung, t.Eintrag, _oeffnen, t.Fassungen,
+            .OrderByDescending(t => t.Item1.Zeit)
+            .Select(t => new BelegZeile(_verwaltung.Umgebung, t.Item1, _oeffnen, t.Fassungen,
                 Pruefe, ErneutPruefe,
-                kannErneutPruefen: t.Eintrag.Status == BelegStatus.Fehler &&
-                                   FehlerBelege.KannErneutPruefen(_verwaltung.Umgebung, t.Eintrag,
+                kannErneutPruefen: t.Item1.Status == BelegStatus.Fehler &&
+                                   FehlerBelege.KannErneutPruefen(_verwaltung.Umgebung, t.Item1,
                                        profile),
                 z => ERechnungPruefenAngefordert?.Invoke(z), ordnerZeigen: _ordnerZeigen))
             .OrderBy(z => z.KannPruefen ? 0 : 1) // was noch geprüft werden kann, steht oben

@@ -27,7 +27,7 @@ namespace ElreTro.Desktop.ViewModels
 
         /// <summary>Wer diese Software erstellt hat – nur zum Nachlesen.</summary>
         public IReadOnlyList<HerstellerZeile> HerstellerAngaben { get; } =
-            Hersteller.Angaben().Select(a => new HerstellerZeile(a.Bezeichnung, a.Wert)).ToList();
+            Hersteller.Angaben().Select(a => new HerstellerZeile(a.Beschriftung, a.Wert)).ToList();
 
         public ObservableCollection<ArbeitsplatzZeile> Arbeitsplaetze { get; } = new();
         private string _arbeitsplatzFazit = string.Empty;

@@ -69,26 +69,26 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
 
         var angaben = new List<ERechnungWertZeile>
         {
-            new("Nummer", beleg.Nummer, fett: false),
-            new("Datum", ERechnungAnzeige.Datum(beleg.Datum), fett: false),
+            new("Nummer", beleg.Nummer, Fett: false),
+            new("Datum", ERechnungAnzeige.Datum(beleg.Datum), Fett: false),
         };
         if (beleg.Leistungsdatum.HasValue)
         {
-            angaben.Add(new("Leistungsdatum", ERechnungAnzeige.Datum(beleg.Leistungsdatum), fett: false));
+            angaben.Add(new("Leistungsdatum", ERechnungAnzeige.Datum(beleg.Leistungsdatum), Fett: false));
         }
         if (beleg.LeistungVon.HasValue || beleg.LeistungBis.HasValue)
         {
-            angaben.Add(new("Leistungszeitraum", ERechnungAnzeige.Datum(beleg.LeistungVon) + " bis " + ERechnungAnzeige.Datum(beleg.LeistungBis), fett: false));
+            angaben.Add(new("Leistungszeitraum", ERechnungAnzeige.Datum(beleg.LeistungVon) + " bis " + ERechnungAnzeige.Datum(beleg.LeistungBis), Fett: false));
         }
         if (beleg.Faelligkeit.HasValue)
         {
-            angaben.Add(new("Fällig am", ERechnungAnzeige.Datum(beleg.Faelligkeit), fett: false));
+            angaben.Add(new("Fällig am", ERechnungAnzeige.Datum(beleg.Faelligkeit), Fett: false));
         }
         if (beleg.Leitweg.Length > 0)
         {
-            angaben.Add(new("Leitweg-ID", beleg.Leitweg, fett: false));
+            angaben.Add(new("Leitweg-ID", beleg.Leitweg, Fett: false));
         }
-        angaben.AddRange(beleg.Referenzen.Select(r => new ERechnungWertZeile(r.Bezeichnung, r.Wert, fett: false)));
+        angaben.AddRange(beleg.Referenzen.Select(r => new ERechnungWertZeile(r.Bezeichnung, r.Wert, Fett: false)));
         // Rows whose value is empty or only spaces are dropped, including references without a
         // value.
         Angaben = new ObservableCollection<ERechnungWertZeile>(angaben.Where(a => a.Wert.Trim().Length > 0));
@@ -142,7 +142,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
                 "Umsatzsteuer " + ERechnungAnzeige.Steuer(steuer.Kategorie, steuer.Satz)
                 + " auf " + ERechnungAnzeige.Geld(steuer.Basis, waehrung),
                 ERechnungAnzeige.Geld(steuer.Betrag, waehrung),
-                fett: false));
+                Fett: false));
         }
         Zeile("Steuer gesamt", beleg.Steuer);
         Zeile("Brutto", beleg.Brutto);
@@ -153,7 +153,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
             Zeile("Bereits gezahlt", -beleg.Vorauszahlung);
         }
         Zeile("Rundung", beleg.Rundung);
-        Zeile("Zu zahlen", beleg.Zahlbetrag, fett: true);
+        Zeile("Zu zahlen", beleg.Zahlbetrag, Fett: true);
         Summen = new ObservableCollection<ERechnungWertZeile>(summen);
 
         Befreiungen = new ObservableCollection<string>(beleg.Steuern
@@ -169,7 +169,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
             {
                 if (wert.Length > 0)
                 {
-                    zahlung.Add(new ERechnungWertZeile(name, wert, fett: false));
+                    zahlung.Add(new ERechnungWertZeile(name, wert, Fett: false));
                 }
             }
             Zahlung("Zahlart", z.Zahlart);
@@ -182,7 +182,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
         }
         if (beleg.Verwendungszweck.Length > 0)
         {
-            zahlung.Add(new ERechnungWertZeile("Verwendungszweck", beleg.Verwendungszweck, fett: false));
+            zahlung.Add(new ERechnungWertZeile("Verwendungszweck", beleg.Verwendungszweck, Fett: false));
         }
         Zahlung = new ObservableCollection<ERechnungWertZeile>(zahlung);
         Zahlungsbedingung = beleg.Zahlungsbedingung;
@@ -475,7 +475,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
             ErgebnisTitel = ERechnungPruefung.Ueberschrift(stufe, bericht, abgleich, Eigene);
             ErgebnisText = ERechnungPruefung.Erklaerung(
                 stufe, bericht, abgleich, Eigene,
-                ERechnungValidator.RegelwerkText([_betrachter.Format], aufFormatBezogen: true));
+                ERechnungValidator.RegelwerkText([_betrachter.Format], kurz: true));
             Stufe = stufe;
             Kurzergebnis = ERechnungPruefung.Kurz(bericht);
 

@@ -45,7 +45,7 @@ public sealed class GedruckteSpaltenViewModel : ViewModelBasis
         _gedruckt = _gedruckt with { EntwurfGeteilt = null };
         _koordinator.SpaltenHinweis = "Spalten geteilt – bitte die Bedeutungen prüfen.";
         MeldeAlles();
-        _koordinator.ZeigeVorschau(geteilt, null, leiste: true);
+        _koordinator.ZeigeVorschau(geteilt, null, angeboten: true);
     });
 
     /// <summary>Das letzte Ergebnis von „Spalten wie gedruckt“.</summary>
@@ -83,7 +83,7 @@ public sealed class GedruckteSpaltenViewModel : ViewModelBasis
         _gedruckt = ergebnis;
         _koordinator.SpaltenHinweis = "Spalten wie gedruckt – bitte die Bedeutungen prüfen, " +
             "dann „" + (_koordinator.IstLayoutModus ? "Fürs Layout merken" : "Übernehmen") + "“ oder „Verwerfen“.";
-        _koordinator.ZeigeVorschau(ergebnis.Entwurf, ergebnis.Vorschau, leiste: true);
+        _koordinator.ZeigeVorschau(ergebnis.Entwurf, ergebnis.Vorschau, angeboten: true);
     }
 
     private void OeffneTabelleZumRahmen()

@@ -154,7 +154,7 @@ public sealed class HauptViewModel : ViewModelBasis
         // the dependent views refresh afterwards.
         void FirmenNeuLaden()
         {
-            Start.Aktualisiere(bruecke: true);
+            Start.Aktualisiere(vollstaendig: true);
             LadeFirmen();
             Diagnose.Aktualisiere();
             Belege.Aktualisiere();
@@ -504,7 +504,7 @@ public sealed class HauptViewModel : ViewModelBasis
         _neueFirmaAktiv = false;
         _firmaVorNeu = null;
         Start.NeueFirmaLaeuft = false;
-        Start.Aktualisiere(bruecke: true);
+        Start.Aktualisiere(vollstaendig: true);
     }
 
     /// <summary>
@@ -615,7 +615,7 @@ public sealed class HauptViewModel : ViewModelBasis
         fenster.Belegliste = WartendeJetzt;
         fenster.BelegErledigt += _ =>
         {
-            Start.Aktualisiere(bruecke: true);
+            Start.Aktualisiere(vollstaendig: true);
             Belege.Aktualisiere();
         };
         fenster.BehebungAngefordert += GeheZuBehebung;
@@ -647,7 +647,7 @@ public sealed class HauptViewModel : ViewModelBasis
         var fenster = PruefFabrik(beleg);
         fenster.BelegErledigt += _ =>
         {
-            Start.Aktualisiere(bruecke: true);
+            Start.Aktualisiere(vollstaendig: true);
             Belege.Aktualisiere();
         };
         _offen = fenster;
@@ -720,7 +720,7 @@ public sealed class HauptViewModel : ViewModelBasis
         // opens a new window.
         PruefungOffen = false;
         _offen = null;
-        Start.Aktualisiere(bruecke: true);
+        Start.Aktualisiere(vollstaendig: true);
         Belege.Aktualisiere();
         Kunden.Aktualisiere();
         Layouts.Aktualisiere();
@@ -811,6 +811,6 @@ public sealed class HauptViewModel : ViewModelBasis
                 StringComparison.OrdinalIgnoreCase)) ?? Firmen.FirstOrDefault();
         Melde(nameof(FirmenauswahlSichtbar));
         Melde(nameof(FirmenKnopfText));
-        Start.Aktualisiere(bruecke: true);
+        Start.Aktualisiere(vollstaendig: true);
     }
 }

@@ -37,9 +37,11 @@ public interface IPruefKoordinator
     void Starte<T>(Func<T> arbeit, Action<T> danach);
     bool FragtWegenTabellenAenderung();
     void LadeNeu(string meldung);
-    void ZeigeMeldung(string text, bool fehler);
+    void ZeigeMeldung(string text, bool fehler = false);
     void LeereMeldung();
     void WendeLayoutRegelAn(VorlagenAenderung aenderung);
+    void MerkeLayoutAenderung(VorlagenAenderung aenderung);
+    void Protokolliere(string text);
     void ZeichneNeu();
     void ZeichneListeNeu();
     void SichtGewechselt(int seite);

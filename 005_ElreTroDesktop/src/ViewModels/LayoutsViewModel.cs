@@ -43,7 +43,7 @@ public sealed class LayoutsViewModel : ViewModelBasis, IFirmenSeite
     public ObservableCollection<VorlageZeile> Vorlagen { get; } = new();
     private string _vorlagenMeldung = string.Empty;
     private string _neuerName = string.Empty;
-    private LayoutEinstellung _einstellung = new(NurLesbar: true);
+    private LayoutEinstellung _einstellung = new(AbsenderPruefen: false, NurLesbar: true);
 
     /// <summary>Setzt die gewählte Firma und lädt ihre Layouts neu.</summary>
     public void FirmaGewechselt(ProfilDatei firma)
@@ -323,7 +323,7 @@ public sealed class LayoutsViewModel : ViewModelBasis, IFirmenSeite
     {
         // Start from read-only so that a missing file, a missing selection or a read error leaves
         // the settings unchangeable.
-        _einstellung = new LayoutEinstellung(NurLesbar: true);
+        _einstellung = new LayoutEinstellung(AbsenderPruefen: false, NurLesbar: true);
         if (_firma is not null && AusgewaehlteVorlage is not null && File.Exists(DbPfad))
         {
             try

@@ -149,7 +149,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
             && !decimal.TryParse(SteuerBelegSatz.Replace("%", string.Empty).Trim(),
                 System.Globalization.NumberStyles.Number, De, out satz))
         {
-            _koordinator.ZeigeMeldung("Bitte den Steuersatz als Zahl angeben (z. B. 19).", fehlerhaft: true);
+            _koordinator.ZeigeMeldung("Bitte den Steuersatz als Zahl angeben (z. B. 19).", fehler: true);
             return;
         }
 
@@ -162,7 +162,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
         {
             if (fehler is not null)
             {
-                _koordinator.ZeigeMeldung(fehler, fehlerhaft: true);
+                _koordinator.ZeigeMeldung(fehler, fehler: true);
             }
             else
             {
@@ -229,7 +229,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
             if (!decimal.TryParse(zeile.Satz.Replace("%", string.Empty).Trim(), System.Globalization.NumberStyles.Number,
                     De, out var wert))
             {
-                _koordinator.ZeigeMeldung($"Bitte für „{zeile.Kennzeichen}“ einen Steuersatz angeben (z. B. 19).", fehlerhaft: true);
+                _koordinator.ZeigeMeldung($"Bitte für „{zeile.Kennzeichen}“ einen Steuersatz angeben (z. B. 19).", fehler: true);
                 return;
             }
 
@@ -409,7 +409,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
         {
             if (fehler is not null)
             {
-                _koordinator.ZeigeMeldung(fehler, fehlerhaft: true);
+                _koordinator.ZeigeMeldung(fehler, fehler: true);
             }
             else
             {
@@ -454,7 +454,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
     {
         if (SteuerartWahl < 0)
         {
-            _koordinator.ZeigeMeldung("Bitte eine Steuerart wählen.", fehlerhaft: true);
+            _koordinator.ZeigeMeldung("Bitte eine Steuerart wählen.", fehler: true);
             return;
         }
 
@@ -469,7 +469,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
         {
             if (fehler is not null)
             {
-                _koordinator.ZeigeMeldung(fehler, fehlerhaft: true);
+                _koordinator.ZeigeMeldung(fehler, fehler: true);
             }
             else
             {
@@ -504,7 +504,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
     {
         if (ZahlungWahl < 0)
         {
-            _koordinator.ZeigeMeldung("Bitte die Zahlung wählen.", fehlerhaft: true);
+            _koordinator.ZeigeMeldung("Bitte die Zahlung wählen.", fehler: true);
             return;
         }
 
@@ -519,7 +519,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
         {
             if (fehler is not null)
             {
-                _koordinator.ZeigeMeldung(fehler, fehlerhaft: true);
+                _koordinator.ZeigeMeldung(fehler, fehler: true);
             }
             else
             {
@@ -556,7 +556,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
         {
             if (!decimal.TryParse(text, System.Globalization.NumberStyles.Number, De, out var wert))
             {
-                _koordinator.ZeigeMeldung("Bitte den Steuersatz als Zahl angeben (z. B. 19).", fehlerhaft: true);
+                _koordinator.ZeigeMeldung("Bitte den Steuersatz als Zahl angeben (z. B. 19).", fehler: true);
                 return;
             }
 
@@ -573,7 +573,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
         {
             if (fehler is not null)
             {
-                _koordinator.ZeigeMeldung(fehler, fehlerhaft: true);
+                _koordinator.ZeigeMeldung(fehler, fehler: true);
             }
             else
             {
@@ -795,7 +795,7 @@ public sealed class LayoutwerkzeugeViewModel : ViewModelBasis
                 {
                     _koordinator.AktualisiereWerkzeuge();
                     _koordinator.MeldeBearbeitung();
-                    _koordinator.ZeigeMeldung(schritt.Text + ": " + ergebnis.Fehler, fehlerhaft: true);
+                    _koordinator.ZeigeMeldung(schritt.Text + ": " + ergebnis.Fehler, fehler: true);
                 }
                 else
                 {

@@ -290,7 +290,7 @@ public sealed class StammdatenViewModel : PruefendesViewModel, IFirmenSeite
         var drucker = File.Exists(pfad) ? ProfilDatei.Lade(pfad).Drucker : _firma.Drucker;
         // Any printer with a format other than ZUGFeRD PDF makes the contact fields mandatory;
         // with no printers nothing is mandatory.
-        PflichtXRechnung = drucker.Any(d => d.Zielformat != Zielformat.ZugferdPdf);
+        PflichtXRechnung = drucker.Any(d => d.Zielformat != ZugferdFormat.ZugferdEn16931);
     }
 
     // Bankverbindung

@@ -901,7 +901,7 @@ public sealed class StartViewModel : ViewModelBasis
     {
         UebersichtZeile Zeile(UebersichtHinweis h)
         {//Der Knopf am Hinweis springt zum Ziel (GUI-2.7).
-            return new UebersichtZeile(h.Text, aktion: () =>
+            return new UebersichtZeile(h.Text, false, gehe: () =>
             {
                 // Customer names are only shown when the list is non-empty; otherwise the click
                 // falls through to a normal jump.
@@ -923,7 +923,7 @@ public sealed class StartViewModel : ViewModelBasis
                 }
 
                 GeheZuAngefordert?.Invoke(h.Ziel, h.Firma);
-            }, knopfText: h.Knopf, firma: h.Firma);
+            }, knopf: h.Knopf, firma: h.Firma);
         }
 
         // Stamped before filling, so UebersichtFaellig counts the 30 seconds from this takeover,

@@ -73,7 +73,7 @@ public sealed class SteuerUndSummenViewModel : ViewModelBasis
             [KatalogAktion.Weglassen] = () =>
                 OrdneSummenzeileZu(seite, y, SummenzeilenArt.Ignorieren),
         }));
-        menue.Add(new(GiltFuerDiesenBelegHinweis, IstUeberschrift: true));
+        menue.Add(new(GiltFuerDiesenBelegHinweis, IstHinweis: true));
         return menue;
     }
 
@@ -88,7 +88,7 @@ public sealed class SteuerUndSummenViewModel : ViewModelBasis
         if (menue.Count == 0)
             _koordinator.ZeigeMeldung(
                 "Dort steht keine Zeile mit Beschriftung und Betrag, die nicht schon eine Summe oder Position ist.",
-                istFehler: true);
+                fehler: true);
         return menue;
     }
 
@@ -148,7 +148,7 @@ public sealed class SteuerUndSummenViewModel : ViewModelBasis
             }
             if (fehler is not null)
             {
-                _koordinator.ZeigeMeldung(fehler, istFehler: true);
+                _koordinator.ZeigeMeldung(fehler, fehler: true);
                 return;
             }
             _koordinator.LadeNeu(
@@ -220,13 +220,13 @@ public sealed class SteuerUndSummenViewModel : ViewModelBasis
             // The hint appears only when a reason is entered and the category accepts an exemption
             // reason, matching when MerkeSteuer actually passes it.
             string zustz = !string.IsNullOrWhiteSpace(SteuerMerkenGrund)
-                && kategorie.MitBefreiungsgrund()
+                && SteuerkategorieText.MitBefreiungsgrund(kategorie)
                     ? " – mit eigenem Grund"
                     : string.Empty;
-            menue.Add(new(kategorie.Anzeige() + zustz,
+            menue.Add(new(SteuerkategorieText.Anzeige(kategorie) + zustz,
                 () => MerkeSteuer(seite, y, kategorie, 0m)));
         }
-        menue.Add(new(GiltFuerDiesenBelegHinweis, IstUeberschrift: true));
+        menue.Add(new(GiltFuerDiesenBelegHinweis, IstHinweis: true));
         return menue;
     }
 
@@ -260,7 +260,7 @@ public sealed class SteuerUndSummenViewModel : ViewModelBasis
         var beleg = _koordinator.Beleg;
         // The trimmed reason is sent only for categories that accept one; a blank reason becomes
         // null.
-        string? grund = kategorie.MitBefreiungsgrund() && !string.IsNullOrWhiteSpace(SteuerMerkenGrund)
+        string? grund = SteuerkategorieText.MitBefreiungsgrund(kategorie) && !string.IsNullOrWhiteSpace(SteuerMerkenGrund)
             ? SteuerMerkenGrund.Trim()
             : null;
         _koordinator.Starte(() => _quelle.SteuerAmBeleg(beleg, seite, y, kategorie, satz, grund),

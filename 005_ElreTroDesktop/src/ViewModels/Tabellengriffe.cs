@@ -39,7 +39,7 @@ public sealed record SpaltenAbschnitt(double Von, double Bis, string Name);
 /// Ein Punkt im Menue einer Tabelle. Ohne Aktion und ohne Hinweis ist er eine Ueberschrift.
 /// </summary>
 public sealed record TabellenMenuePunkt(
-    string Text, Action? Aktion, bool Gewaehlt = false, bool IstHinweis = false)
+    string Text, Action? Aktion = null, bool Gewaehlt = false, bool IstHinweis = false)
 {
     /// <summary>
     /// A hint without an action is shown as a hint, not as a heading.

@@ -14,7 +14,7 @@ public partial class ERechnungAnsicht : Window
 {
     public ERechnungAnsicht()
     {
-        InitializeComponent();
+        OberflaecheAufbauen();
     }
 
     public ERechnungAnsicht(ERechnungAnsichtViewModel vm) : this()

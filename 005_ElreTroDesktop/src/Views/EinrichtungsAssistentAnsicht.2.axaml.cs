@@ -54,14 +54,14 @@ public partial class EinrichtungsAssistentAnsicht : UserControl
     });
 
     /// <summary>Title of a single step, marked when it is the current one.</summary>
-    private static readonly IDataTemplate SchrittTitelVorlage = new FuncDataTemplate<SchrittViewModel>((schritt, namensraum) =>
+    private static readonly IDataTemplate SchrittTitelVorlage = new FuncDataTemplate<SchrittAnzeige>((schritt, namensraum) =>
     {
         TextBlock titel = new TextBlock();
         titel.Classes.Add("Schrittname");
         // The "Aktuell" class is toggled from the step's Aktuell value, which lets a style
         // highlight the current step's title.
-        titel.BindClass("Aktuell", new Binding(nameof(SchrittViewModel.Aktuell)), null!);
-        titel.Bind(TextBlock.TextProperty, new Binding(nameof(SchrittViewModel.Titel)));
+        titel.BindClass("Aktuell", new Binding(nameof(SchrittAnzeige.IstAktuell)), null!);
+        titel.Bind(TextBlock.TextProperty, new Binding(nameof(SchrittAnzeige.Text)));
         return titel;
     });
 }

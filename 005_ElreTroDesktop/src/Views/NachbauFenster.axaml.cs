@@ -19,6 +19,13 @@ public partial class NachbauFenster : Window
         this.FindControl<Button>("Schliessen")!.Click += (_, _) => Close();
     }
 
+    /// <summary>Das Fenster zum Nachbau eines Belegs: links der Beleg, rechts der Nachbau.</summary>
+    public NachbauFenster(NachbauViewModel vm) : this()
+    {
+        DataContext = vm;
+        ZeichneSeiten(vm);
+    }
+
     // Zweispaltig je Seite: links der Beleg, rechts der Nachbau. Ein Klick auf
     // eine der beiden Seiten ersetzt das Wort unter dem Klick im Nachbau.
     private void ZeichneSeiten(NachbauViewModel vm)
