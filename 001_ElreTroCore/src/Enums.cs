@@ -51,7 +51,9 @@ public enum Zahlungsart
 {
     Ueberweisung,
     Lastschrift,
-    BereitsBezahlt
+    BereitsBezahlt,
+    /// <summary>Noch nicht bekannt: die Nachfrage im Prüffenster bietet es als ersten Punkt an.</summary>
+    Unbekannt
 }
 
 public enum GrafikenEntfernen

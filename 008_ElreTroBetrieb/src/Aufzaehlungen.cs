@@ -196,6 +196,8 @@ public enum UebersichtZiel
 	Diagnose,
 	Programm,
 	Kunden,
+	/// <summary>Die Lizenz auf der Seite „Einstellungen“, Reiter Programm.</summary>
+	Lizenz,
 }
 
 public enum ZeilenRolle

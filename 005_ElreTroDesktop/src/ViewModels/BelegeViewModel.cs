@@ -164,7 +164,7 @@ public sealed class BelegeViewModel : ViewModelBasis
             .SelectMany(p => BelegJournal.NurNeuesterStandMitAnzahl(
                 BelegJournal.Lese(_verwaltung.Umgebung, p.Name, seit)))
             .OrderByDescending(t => t.Item1.Zeit)
-            .Select(t => new BelegZeile(_verwaltung.Umgebung, t.Item1, _oeffnen, t.Fassungen,
+            .Select(t => new BelegZeile(_verwaltung.Umgebung, t.Item1, _oeffnen, t.Item2,
                 Pruefe, ErneutPruefe,
                 kannErneutPruefen: t.Item1.Status == BelegStatus.Fehler &&
                                    FehlerBelege.KannErneutPruefen(_verwaltung.Umgebung, t.Item1,

@@ -136,7 +136,7 @@ public sealed class BezahlCodeViewModel : ViewModelBasis
     private (BezahlCodeForm Form, Rect Umriss) CodeUmriss(BezahlCodePlatz p, BezahlCodeForm? form = null)
     {
         if (CodeVorschau?.Bild is not { } bild)
-            return (BezahlCodeForm.HoheUndSchmale, new Rect(p.Links, p.Oben, p.Groesse, p.Groesse));
+            return (BezahlCodeForm.Unten, new Rect(p.Links, p.Oben, p.Groesse, p.Groesse));
         // The form comes from the explicitly given one, then from the page's arrangement for this
         // spot, then from the first form the image offers for this size.
         var gewaehlt = form ?? CodeVorschau.Karte?.Anordnung(p.Links, p.Oben, p.Groesse, bild) ?? bild.Formen(p.Groesse)[0];

@@ -88,7 +88,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
         {
             angaben.Add(new("Leitweg-ID", beleg.Leitweg, Fett: false));
         }
-        angaben.AddRange(beleg.Referenzen.Select(r => new ERechnungWertZeile(r.Bezeichnung, r.Wert, Fett: false)));
+        angaben.AddRange(beleg.Referenzen.Select(r => new ERechnungWertZeile(r.Art, r.Wert, Fett: false)));
         // Rows whose value is empty or only spaces are dropped, including references without a
         // value.
         Angaben = new ObservableCollection<ERechnungWertZeile>(angaben.Where(a => a.Wert.Trim().Length > 0));
@@ -153,7 +153,7 @@ public sealed class ERechnungAnsichtViewModel : ViewModelBasis
             Zeile("Bereits gezahlt", -beleg.Vorauszahlung);
         }
         Zeile("Rundung", beleg.Rundung);
-        Zeile("Zu zahlen", beleg.Zahlbetrag, Fett: true);
+        Zeile("Zu zahlen", beleg.Zahlbetrag, fett: true);
         Summen = new ObservableCollection<ERechnungWertZeile>(summen);
 
         Befreiungen = new ObservableCollection<string>(beleg.Steuern

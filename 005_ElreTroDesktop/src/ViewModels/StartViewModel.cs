@@ -905,7 +905,7 @@ public sealed class StartViewModel : ViewModelBasis
             {
                 // Customer names are only shown when the list is non-empty; otherwise the click
                 // falls through to a normal jump.
-                if (h.Ziel == UebersichtZiel.KundenErstmals
+                if (h.Ziel == UebersichtZiel.Kunden
                     && h.Kunden is { Count: > 0 }) //die Kundennamen zeigen
                 {
                     KundenZeigenAngefordert?.Invoke(h.Firma!, h.Kunden, h.Text);

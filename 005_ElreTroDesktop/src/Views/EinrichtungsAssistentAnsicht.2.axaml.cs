@@ -6,6 +6,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using ElreTro.Desktop.ViewModels;
 
 public partial class EinrichtungsAssistentAnsicht : UserControl
 {
