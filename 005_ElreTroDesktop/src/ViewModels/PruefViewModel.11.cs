@@ -47,7 +47,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 {
                     // Der Beleg wurde neu gelesen: die Linse schließt und das
                     // neue Ergebnis wird weiterverarbeitet.
-                    ZeigeTabelle();
+                    ZeigeTabelle(null, null);
                     _tabelleGeoeffnetFuer = null;
                     Verarbeite(neu, false, null, true, ergebnis.Meldung);
                     return;
@@ -63,10 +63,10 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 if (HatVorgemerktes)
                 {
                     Layoutwerkzeuge.WendeVorgemerktesAn(
-                        () => ZeigeTabelle(), danach);
+                        () => ZeigeTabelle(null, null), danach);
                     return;
                 }
-                ZeigeTabelle();
+                ZeigeTabelle(null, null);
                 danach?.Invoke();
             });
     }
@@ -102,7 +102,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                     _xml = null;
                     MeldeXml();
                     Uebernimm();
-                    ZeigeTabelle();
+                    ZeigeTabelle(null, null);
                     Meldung = hinweis;
                     MeldungIstFehler = false;
                     return;

@@ -38,7 +38,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         if (TabellenAenderungOffen && !FragtVorDemVerlassen)
         {
             // Die noch nicht angebotene Tabellenaenderung am Beleg uebernehmen, dann erneut pruefen.
-            UebernimmTabelleAmBeleg(merken: true, weiter: () => MitOffenerArbeit(weiter), danachLinsenFrage: false);
+            UebernimmTabelleAmBeleg(true, () => MitOffenerArbeit(weiter), false);
             return;
         }
         if (TabellenAenderungOffen)
@@ -219,9 +219,9 @@ public sealed partial class PruefViewModel : ViewModelBasis
         {
             // By default the message asks the user to choose again, since the action that led here
             // is dropped.
-            UebernimmTabelleAmBeleg(merken: true,
-                weiter: danach ?? (() => Meldung = (Meldung + " Bitte noch einmal wählen.").Trim()),
-                danachLinsenFrage: false);
+            UebernimmTabelleAmBeleg(true,
+                danach ?? (() => Meldung = (Meldung + " Bitte noch einmal wählen.").Trim()),
+                false);
             return true;
         }
         LinsenFrage = true;
@@ -679,30 +679,16 @@ public sealed partial class PruefViewModel : ViewModelBasis
             if (TabellenEintragGewaehlt)
             {
                 // Der Platz gilt fuers Layout (neuen oder geaenderten): speichern, dann erstellen.
-                SpeichereBearbeitung(() => ErstelleMitSprung(angebot, gezeigt, neuesLayout));
+                SpeichereBearbeitung(() => Waehle(angebot));
                 return;
             }
             // Der Platz gilt nur fuer diesen Beleg: erst am Beleg uebernehmen, dann erstellen.
-            var beleg = Beleg;
-            Starte(() =>
-            {
-                var auslassung = _dienst.UebernimmTabelleAmBeleg(_ansicht, beleg);
-                // Saved as agreed for this document, without remembering it for the layout.
-                return Haendel.Speichere(auslassung, new ZugestimmtenAenderungen(true, false));
-            }, ergebnis =>
-            {
-                // The returned view replaces the shown one before the action completes, so the new
-                // table is in place for creating.
-                _ansicht = (PruefAnsicht)ergebnis.BelegSicht;
-                _gesehen = beleg;
-                MeldeFunde();
-                Vollzug(angebot, ergebnis.Meldung);
-            });
+            UebernimmTabelleAmBeleg(true, () => Waehle(angebot), false);
             return;
         }
         // Without a layout change the shown table is first applied to the document, then the
         // document is created.
-        UebernimmTabelleAmBeleg(merken: true, weiter: () => ErstelleMitSprung(angebot, gezeigt), danachLinsenFrage: false);
+        UebernimmTabelleAmBeleg(true, () => Waehle(angebot), false);
     }
 
     // ---- Kopfleiste ueber der Tabelle ----

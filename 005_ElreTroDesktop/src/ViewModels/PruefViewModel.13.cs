@@ -340,9 +340,9 @@ public sealed partial class PruefViewModel : ViewModelBasis
         // _kartePflegt blocks calculation while the card fills its fields, and an amount typed by
         // hand is never overwritten.
         if (_kartePflegt || _betragVonHand || _positionBearbeiten is null) return;
-        if (!LiesZahl(PositionWerteMenge, out var menge) || !LiesZahl(PositionWerteEinzelpreis, out var preis)) return;
+        if (!LiesZahl(PositionWerteMenge, out var menge, DeWerkzeug) || !LiesZahl(PositionWerteEinzelpreis, out var preis, DeWerkzeug)) return;
         // A missing or unreadable discount stays 0, so the amount is quantity times price.
-        LiesZahl(PositionWerteRabatt, out var rabatt);
+        LiesZahl(PositionWerteRabatt, out var rabatt, DeWerkzeug);
         // Example: 3 × 9.99 with 10 % discount gives 26.973, rounded to 26.97; a midpoint rounds
         // away from zero.
         var betrag = Math.Round(menge * preis * (1 - rabatt / 100m), 2, MidpointRounding.AwayFromZero);

@@ -333,7 +333,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     public Befehl TabelleUebernehmenBefehl => _tabelleUebernehmenBefehl
         ??= new(TabelleUebernehmen, () => _vorschauAktiv);
     public Befehl TabelleVerwerfenBefehl => _tabelleVerwerfenBefehl
-        ??= new(() => VerwirfVorschau(), () => _vorschauAktiv);
+        ??= new(() => VerwirfVorschau(true), () => _vorschauAktiv);
     /// <summary>Ja übernimmt den Vorschlag; Nein lehnt ihn ab.</summary>
     public Befehl VorschlagJaBefehl => _vorschlagJaBefehl ??= new(UebernimmVorschlag);
     public Befehl VorschlagNeinBefehl => _vorschlagNeinBefehl ??= new(() =>

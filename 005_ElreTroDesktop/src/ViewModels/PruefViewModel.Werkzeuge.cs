@@ -285,10 +285,10 @@ public sealed partial class PruefViewModel
         if (TabelleNeuesLayout) return;
         if (HatVorgemerktes)
         {
-            Layoutwerkzeuge.WendeVorgemerktesAn(() => ZeigeTabelle(), danach);
+            Layoutwerkzeuge.WendeVorgemerktesAn(() => ZeigeTabelle(null, null), danach);
             return;
         }
-        ZeigeTabelle();
+        ZeigeTabelle(null, null);
         Meldung = "Layout unverändert – weiter mit dem Beleg.";
         MeldungIstFehler = false;
         danach?.Invoke();
@@ -307,10 +307,10 @@ public sealed partial class PruefViewModel
         if (_vorschauAktiv) { TabelleUebernehmen(true, danach); return; }
         if (HatVorgemerktes)
         {
-            Layoutwerkzeuge.WendeVorgemerktesAn(() => ZeigeTabelle(), danach);
+            Layoutwerkzeuge.WendeVorgemerktesAn(() => ZeigeTabelle(null, null), danach);
             return;
         }
-        ZeigeTabelle();
+        ZeigeTabelle(null, null);
         LadeNeuOhneFeld(meldung);
         danach?.Invoke();
     }
@@ -341,7 +341,7 @@ public sealed partial class PruefViewModel
             ZeigeVorschau(s.Entwurf with { Muster = s.Muster });
             return;
         }
-        VerwirfVorschau();
+        VerwirfVorschau(true);
     }
 
     /// <summary>Einen Bearbeitungsschritt zurück, wenn es einen gibt.</summary>
