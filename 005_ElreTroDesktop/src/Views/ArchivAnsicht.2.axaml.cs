@@ -26,7 +26,7 @@ public partial class ArchivAnsicht : UserControl
     /// <summary>
     /// Waagerechte Leiste mit Abstand 6 als Element-Panel.
     /// </summary>
-    internal static readonly FuncTemplate<Panel?> LeisteVorlage = new(() =>
+    public static readonly FuncTemplate<Panel?> LeisteVorlage = new(() =>
         new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 });
 
     /// <summary>
