@@ -13,7 +13,9 @@ public enum Belegart
     Gutschrift,
     Rechnungskorrektur,
     /// <summary>Gutschrift über zurückgesandte Ware (wird in Vorlagen als Belegart gemerkt).</summary>
-    GutschriftMitRuecksendung
+    GutschriftMitRuecksendung,
+    /// <summary>Belegart nicht festgelegt: Name und Typcode stehen am Beleg.</summary>
+    Automatisch
 }
 
 /// <summary>Wie der Bezahl-Code auf der Rechnung erscheint.</summary>

@@ -617,6 +617,46 @@ public static partial class KlickKorrektur
     /// derselben Spalte darüber oder darunter, und – wenn die Zeile nur aus dem
     /// Wert besteht – als Zeile unter einer Beschriftung.
     /// </summary>
+    /// <summary>
+    /// Die festen Stellen für einen Wert ohne Beschriftung: der Platz auf der Seite (erste oder
+    /// letzte Seite) und, steht er unter der Positionstabelle, die wievielte Betragszeile dort.
+    /// </summary>
+    private static IEnumerable<(TemplateRegion Region, string Beschreibung)> StelleKandidaten(
+        string pdf, RechnungTemplate vorlage, IReadOnlyList<List<TextWort>> zeilen, KlickAuswahl auswahl,
+        RegionRolle rolle, string wert)
+    {
+        var stelle = auswahl.Stelle;
+        int letzteSeite = zeilen.Where(z => z.Count > 0).Select(z => z[0].Seite).DefaultIfEmpty(1).Max();
+        // A value on the last page of a multi-page receipt is learned relative to the last page,
+        // because the number of pages varies from receipt to receipt.
+        int seiteNr = stelle.Seite == 1 ? 1 : stelle.Seite == letzteSeite ? -1 : stelle.Seite;
+        var positionen = RechnungsExtraktor.ExtrahierePositionen(zeilen, vorlage);
+        var letzte = positionen.OrderBy(p => p.Seite).ThenByDescending(p => p.Y).LastOrDefault();
+        if (letzte is not null && (stelle.Seite > letzte.Seite || (stelle.Seite == letzte.Seite && stelle.Y < letzte.Y)))
+        {
+            // Amount lines below the table are counted from the top, so the n-th amount line stays
+            // the same when the table grows.
+            var darunter = zeilen.Where(z => z.Count > 0
+                    && (z[0].Seite > letzte.Seite || (z[0].Seite == letzte.Seite && z[0].Y < letzte.Y - 2.5))
+                    && z.Any(w => BetragsWort.IsMatch(w.Text.Trim())))
+                .OrderBy(z => z[0].Seite).ThenByDescending(z => z[0].Y).ToList();
+            int nr = darunter.FindIndex(z => z[0].Seite == stelle.Seite && Math.Abs(z[0].Y - stelle.Y) < 2.5);
+            if (nr >= 0)
+                yield return (new TemplateRegion
+                {
+                    Rolle = rolle, Typ = RegionTyp.Stelle, StelleBezug = "Tabelle", StelleZeile = nr,
+                    StelleLinks = Math.Round(stelle.X, 1), StelleRechts = Math.Round(stelle.X + stelle.Breite, 1),
+                    StelleSeiteNr = seiteNr,
+                }, $"die {nr + 1}. Betragszeile unter der Positionstabelle");
+        }
+        yield return (new TemplateRegion
+        {
+            Rolle = rolle, Typ = RegionTyp.Stelle, StelleSeiteNr = seiteNr,
+            StelleLinks = Math.Round(stelle.X, 1), StelleRechts = Math.Round(stelle.X + stelle.Breite, 1),
+            StelleY = Math.Round(stelle.Y, 1),
+        }, seiteNr == -1 ? "der feste Platz auf der letzten Seite" : $"der feste Platz auf Seite {stelle.Seite}");
+    }
+
     private static IEnumerable<(TemplateRegion Region, string Beschreibung, bool Belegt)> Kandidaten(
         IReadOnlyList<List<TextWort>> zeilen, KlickAuswahl auswahl, RegionRolle rolle, string wert)
     {
@@ -702,7 +742,7 @@ public static partial class KlickKorrektur
                 if (IstBeschriftung(label))
                     yield return (new TemplateRegion
                     {
-                        Rolle = rolle, Typ = RegionTyp.ZeilenUnterLabel, Label = label, ZeilenOffset = abstand
+                        Rolle = rolle, Typ = RegionTyp.AnkerZeilenOffset, Label = label, ZeilenOffset = abstand
                     }, abstand == 1 ? "als Zeile unter „" + label + "“" : $"als {abstand}. Zeile unter „{label}“", false);
             }
         }

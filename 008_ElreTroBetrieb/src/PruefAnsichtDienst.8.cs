@@ -27,8 +27,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // darf keinen gelesenen Wert wiederholen.
         var bekannt = Erzeuge(beleg).Felder.FirstOrDefault(f =>
             f.Schluessel is "NettoSumme" or "SteuerSumme" or "BruttoSumme"
-                && f.Stelle is { } s && s.Seite == ermittelt.Stelle.Seite
-                && ermittelt.Stelle.Y >= s.Y - 2 && ermittelt.Stelle.Y <= s.Y + s.Hoehe + 2);
+                && f.Stelle is { } s && s.Seite == ermittelt.Wort.Seite
+                && ermittelt.Wort.Y >= s.Y - 2 && ermittelt.Wort.Y <= s.Y + s.Hoehe + 2);
         // A totals field overlapping the line (with two units of slack above and below) blocks the
         // rule, unless AusTeilen allows that key, since the line would otherwise be counted twice.
         if (bekannt is not null && !AusTeilen(beleg, bekannt.Schluessel))
@@ -83,7 +83,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // Eine von Hand angelegte Position »n…« über denselben Betrag, die als Zuschlag
             // geführt wird, ist durch die gemerkte Summenzeile überholt und entfällt.
             var vonHand = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad)
-                .Where(a => a.Operation == PositionsOperation.Neu && a.Id.StartsWith('n')
+                .Where(a => a.Operation == PositionsOperation.LegeAn && a.Id.StartsWith('n')
                     && a.Werte is not null && a.Werte.TryGetValue("Betrag", out var text)
                     && decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var wert)
                     && Math.Abs(wert) == ermittelt.Betrag)
@@ -92,7 +92,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // Of those candidates, only ids also marked as surcharge are removed, so a manual
             // position with the same amount that is not a surcharge is kept.
             var zuschlaege = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad)
-                .Where(a => a.Operation == PositionsOperation.Zuschlag && vonHand.Contains(a.Id))
+                .Where(a => a.Operation == PositionsOperation.AlsZuschlag && vonHand.Contains(a.Id))
                 .Select(a => a.Id)
                 .ToHashSet(StringComparer.Ordinal);
             if (zuschlaege.Count > 0)
@@ -133,8 +133,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         if (rechnung.Positionen.Count == 0 || rechnung.Positionen.Any(ExtraktionsErgebnisBuilder.IstErsatzposition))
             return "keine Positionen gelesen";
 
-        var netto = Gedruckt(RegionRolle.ColumnNetto);
-        var brutto = Gedruckt(RegionRolle.ColumnGesamt);
+        var netto = Gedruckt(RegionRolle.NettoSumme);
+        var brutto = Gedruckt(RegionRolle.BruttoSumme);
         // Without mitBrutto either printed total suffices; with it the gross total is required,
         // and its absence is a failure even if the net is printed.
         if (mitBrutto ? brutto is null : netto is null && brutto is null)
@@ -164,7 +164,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     {
         var was = brutto is null ? "Preise brutto/netto automatisch" :
             brutto.Value ? "Preise enthalten USt (brutto)" : "Preise sind netto";
-        var regel = new BelegRegel { Art = BelegRegelArt.PreiseBrutto, Text = was, Brutto = brutto };
+        var regel = new BelegRegel { Art = BelegRegelArt.Preise, Text = was, Brutto = brutto };
         return Wirke(beleg, amBeleg, regel, (vorlage, _) =>
         {
             // A null argument means automatic detection; if the layout already has the same value,
@@ -309,9 +309,9 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 return "Das Layout ordnet Text zwischen zwei Positionen schon der Position darunter zu.";
             BelegRegeln.WendeAn(vorlage, regel);
             return null;
-        }, respektAmbig: false,
+        }, gegentestStreng: false,
             // Frühere Belege werden für diese Regel nicht verglichen.
-            aufVergleichsbelegen: "Bezeichnungen früherer Belege vergleicht das Programm nicht – bitte beim nächsten Beleg kurz ansehen.");
+            vergleichHinweis: "Bezeichnungen früherer Belege vergleicht das Programm nicht – bitte beim nächsten Beleg kurz ansehen.");
     }
 
     public IReadOnlyList<GemerkteRegel> GemerkteRegeln(WartenderBeleg beleg)

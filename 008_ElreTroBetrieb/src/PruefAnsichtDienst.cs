@@ -123,7 +123,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var (auswahl, grund) = AuswahlFuer(beleg, eintrag);
         if (auswahl is null)
             return grund;
-        var ergebnis = LerneStelle(beleg, auswahl, eintrag.Wert, merken: true);
+        var ergebnis = LerneStelle(beleg, auswahl, eintrag.Wert, trotzAbweichung: true);
         // null means saved to the layout; if the value was only kept for this receipt, the hint
         // says so.
         return ergebnis.Fehler ?? (ergebnis.FuersLayout ? null : ergebnis.Hinweis);
@@ -202,7 +202,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // Der Verweis berät nach der eigentlichen Ursache.
         halt = halt.Kern;
         // An empty halt, layout-edit mode and XRechnung halts get no extra advice.
-        if (halt.IstLeer || IstLayoutModus(halt) || halt.Art == HaltArt.XRechnung)
+        if (halt.IstLeer || IstLayoutModus(halt) || halt.Art == HaltArt.PruefungRot)
             return null;
         if (halt.Art == HaltArt.Anschriftzeile)
             return new Behebung(
@@ -214,11 +214,11 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return new Behebung(
                 "Die Angaben Ihrer Firma sind unvollständig. Ergänzen Sie sie, danach „E-Rechnung erstellen“.",
                 UebersichtZiel.Stammdaten, "Firmen-Einstellungen öffnen");
-        if (halt.Art == HaltArt.Positionstabelle)
+        if (halt.Art == HaltArt.KeinePositionstabelle)
             // Im Fenster: unter „Layout bearbeiten“ einen Rahmen um die Tabelle ziehen.
             return new Behebung(TabelleZeigenText, UebersichtZiel.Layouts, "Tabelle zeigen") { ImFenster = true };
         // Handled before the cause switch, since a Leitweg-ID may be part of a combined halt.
-        if (halt.Enthaelt(HaltArt.Leitweg))
+        if (halt.Enthaelt(HaltArt.LeitwegId))
             return new Behebung("Die Leitweg-ID wird beim Kunden gespeichert und gilt für alle seine Belege.",
                 UebersichtZiel.Kunden, "Zu den Kunden");
         switch (Uebersicht.Ursache(halt))
@@ -258,7 +258,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     /// schon im Layout stand.
     /// </summary>
     private VorlagenAenderung Wirke(WartenderBeleg beleg, bool amBeleg, BelegRegel regel,
-        Func<RechnungTemplate, IReadOnlyList<List<TextWort>>, string?> aenderung, bool gegentestStreng,
+        Func<RechnungTemplate, IReadOnlyList<List<TextWort>>, string?> aenderung, bool gegentestStreng = true,
         string? vergleichHinweis = null)
     {
         // Nur am Beleg: die Regel gilt allein für dieses eine PDF.
@@ -326,8 +326,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     /// </summary>
     private static bool Streng(BelegRegel regel) => regel.Art switch
     {
-        BelegRegelArt.Betraglos or BelegRegelArt.Bezeichnungen or BelegRegelArt.Steuerregel => false,
-        BelegRegelArt.Zeilenendemuster
+        BelegRegelArt.Betraglos or BelegRegelArt.Bezeichnungen or BelegRegelArt.Steuer => false,
+        BelegRegelArt.Zeilenregel
             when regel.Zeilenregel?.Aktion is PositionsRegelAktion.UebersetzungZeile
             or PositionsRegelAktion.TelekomKopfUeberschreiben => false,
         _ => true,
@@ -438,7 +438,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         {
             // A false return means the stored layout was written by a newer program version and
             // can only be read here.
-            if (!store.Speichere(geaendert, "Beim Erstellen gemerkt: " + regel.Text, wieGelesen: true))
+            if (!store.Speichere(geaendert, "Beim Erstellen gemerkt: " + regel.Text, nurUnveraendert: true))
                 return "Layout stammt aus neuerer Version: Auf einem anderen PC läuft bereits eine neuere Version. "
                        + "Bitte diesen PC aktualisieren – sonst lassen sich neuere Layouts hier nur lesen.";
         }

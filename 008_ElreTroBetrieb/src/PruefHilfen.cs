@@ -1,0 +1,40 @@
+namespace ElreTro.Betrieb;
+
+/// <summary>Der Nachsatz einer Änderung am Beleg: wofür sie gilt.</summary>
+internal static class LaufAdresse
+{
+    /// <summary>Korrekturen im Lauf gelten nur für den Beleg, an dem sie gesetzt wurden.</summary>
+    public static string Nachsatz(string feld) => "Nur dieser Beleg";
+}
+
+/// <summary>Vergleich zweier Stellen im Beleg.</summary>
+internal static class Intervall
+{
+    /// <summary>Dieselbe Stelle: gleiche Seite, Anfang auf einen Punkt genau.</summary>
+    public static bool Gleich(Markierung a, Markierung b) =>
+        a.Seite == b.Seite && Math.Abs(a.X - b.X) < 1 && Math.Abs(a.Y - b.Y) < 1;
+}
+
+/// <summary>Ob eine Kopfangabe von einer anderen oder von der Positionstabelle verdeckt ist.</summary>
+internal static class ReferenzFremd
+{
+    /// <summary>
+    /// Verdeckt ist <paramref name="hier"/>, wenn es auf der Zeile von <paramref name="stelle"/>
+    /// liegt oder in das Band der Positionen seiner Seite fällt.
+    /// </summary>
+    public static bool Verdeckt(Markierung stelle, Markierung hier, IReadOnlyDictionary<int, (double Oben, double Unten)> baender) =>
+        (stelle.Seite == hier.Seite && Math.Abs(stelle.Y - hier.Y) < 2.5)
+        || (baender.TryGetValue(hier.Seite, out var band) && hier.Y >= band.Oben && hier.Y <= band.Unten);
+}
+
+/// <summary>Was ein Verarbeitungsergebnis über eine Angabe im Kopf weiß.</summary>
+internal static class ErgebnisAngaben
+{
+    /// <summary>
+    /// Die Angabe ist schon ein gelesener Wert des Ergebnisses (auf derselben Zeile, mit demselben
+    /// Text) – sie lässt sich über dessen Korrektur zurücknehmen und wird nicht noch einmal angeboten.
+    /// </summary>
+    public static bool KannRueckgaengig(this ElreTro.Extraction.VerarbeitungsErgebnis ergebnis, ElreTro.Extraction.KopfAngabe angabe) =>
+        ergebnis.ExtrahierteWerte.Values.Any(w => w.Seite == angabe.Seite && Math.Abs(w.Y - angabe.Y) < 2.5
+            && Fundstellen.Norm(w.Wert) == Fundstellen.Norm(angabe.Wert));
+}
