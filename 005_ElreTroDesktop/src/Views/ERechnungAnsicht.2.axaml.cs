@@ -41,7 +41,7 @@ public partial class ERechnungAnsicht : Window
         panel.Children.Add(grid);
 
         var symbol = new TextBlock();
-        symbol.Bind(TextBlock.TextProperty, new Binding("Symbol"));
+        symbol.Bind(TextBlock.TextProperty, new Binding("Nr"));
         symbol.FontWeight = FontWeight.SemiBold;
         grid.Children.Add(symbol);
 
@@ -50,7 +50,7 @@ public partial class ERechnungAnsicht : Window
         meldung.TextWrapping = TextWrapping.Wrap;
 
         var code = new Run();
-        code.Bind(Run.TextProperty, new Binding("Code"));
+        code.Bind(Run.TextProperty, new Binding("Regel"));
         code.FontWeight = FontWeight.SemiBold;
         meldung.Inlines!.Add(code);
 
@@ -68,14 +68,14 @@ public partial class ERechnungAnsicht : Window
         // The left margin equals the 26-pixel symbol column, so the raw output lines up under the
         // message text.
         hinweis.Margin = new Thickness(26, 0, 0, 0);
-        hinweis.Bind(TextBlock.TextProperty, new Binding("RohAusgabe"));
+        hinweis.Bind(TextBlock.TextProperty, new Binding("Technik"));
         hinweis.FontFamily = new FontFamily("Cascadia Mono,Consolas,monospace");
         hinweis.FontSize = 11;
         hinweis.TextWrapping = TextWrapping.Wrap;
-        // Visibility follows HatRohAusgabe on the enclosing Window's DataContext, not on the item,
+        // Visibility follows DetailsSichtbar on the enclosing Window's DataContext, not on the item,
         // so raw output is shown or hidden for all findings at once. Outside a Window the binding
         // finds no source.
-        hinweis.Bind(IsVisibleProperty, new Binding("DataContext.HatRohAusgabe")
+        hinweis.Bind(IsVisibleProperty, new Binding("DataContext.DetailsSichtbar")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -100,9 +100,9 @@ public partial class ERechnungAnsicht : Window
         };
 
         var symbol = new TextBlock();
-        symbol.Bind(TextBlock.TextProperty, new Binding("Symbol"));
-        // SymbolFarbe must provide a brush.
-        symbol.Bind(TextBlock.ForegroundProperty, new Binding("SymbolFarbe"));
+        symbol.Bind(TextBlock.TextProperty, new Binding("Zeichen"));
+        // Farbe must provide a brush.
+        symbol.Bind(TextBlock.ForegroundProperty, new Binding("Farbe"));
         symbol.FontWeight = FontWeight.Bold;
         grid.Children.Add(symbol);
 
@@ -110,8 +110,8 @@ public partial class ERechnungAnsicht : Window
         Grid.SetColumn(text, 1);
         text.Bind(TextBlock.TextProperty, new Binding("Text"));
         text.TextWrapping = TextWrapping.Wrap;
-        // Schriftgewicht must provide a FontWeight.
-        text.Bind(TextBlock.FontWeightProperty, new Binding("Schriftgewicht"));
+        // Gewicht must provide a FontWeight.
+        text.Bind(TextBlock.FontWeightProperty, new Binding("Gewicht"));
         grid.Children.Add(text);
 
         return grid;

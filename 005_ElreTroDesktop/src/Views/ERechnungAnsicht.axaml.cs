@@ -265,7 +265,7 @@ public partial class ERechnungAnsicht : Window
 
         var befundListe = Benennen(namen, "BefundListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungBefundZeile>((_, _) => BefundVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungBefundZeile>((_, _) => ErstellePruefungsMeldung())
         });
         befundListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Befunde"));
 
@@ -281,7 +281,7 @@ public partial class ERechnungAnsicht : Window
 
         var abgleichListe = Benennen(namen, "AbgleichListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungAbgleichZeile>((_, _) => AbgleichVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungAbgleichZeile>((_, _) => ErstelleZusammenfassungsZeile())
         });
         abgleichListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Abgleich"));
 
@@ -399,7 +399,7 @@ public partial class ERechnungAnsicht : Window
 
         var seitenListe = Benennen(namen, "SeitenListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<Bitmap>((_, _) => SeitenVorlage())
+            ItemTemplate = new FuncDataTemplate<Bitmap>((_, _) => ErstelleSeitenBild())
         });
         seitenListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Seiten"));
 
@@ -489,7 +489,7 @@ public partial class ERechnungAnsicht : Window
 
         var angabenListe = Benennen(namen, "AngabenListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => AngabenVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => ZeilenVorlagen.ErstelleDetailZeile())
         });
         // The detail list goes in the right half, next to the recipient and delivery address in
         // column 0.
@@ -533,7 +533,7 @@ public partial class ERechnungAnsicht : Window
 
         var positionsListe = Benennen(namen, "PositionsListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungPositionZeile>((_, _) => PositionVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungPositionZeile>((_, _) => ErstellePositionsZeile())
         });
         positionsListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Positionen"));
 
@@ -556,13 +556,13 @@ public partial class ERechnungAnsicht : Window
 
         var summenListe = Benennen(namen, "SummenListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => SummenVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => ZeilenVorlagen.ErstelleBetragsZeile())
         });
         summenListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Summen"));
 
         var summenHinweise = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<string>((_, _) => SummenHinweisVorlage())
+            ItemTemplate = new FuncDataTemplate<string>((_, _) => ZeilenVorlagen.ErstelleHinweisZeile())
         };
         summenHinweise.Bind(ItemsControl.ItemsSourceProperty, new Binding("SummenHinweise"));
         summenHinweise.Bind(Visual.IsVisibleProperty, new Binding("HatSummenHinweise"));
@@ -584,7 +584,7 @@ public partial class ERechnungAnsicht : Window
 
         var zahlungListe = Benennen(namen, "ZahlungListe", new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => ZahlungVorlage())
+            ItemTemplate = new FuncDataTemplate<ERechnungWertZeile>((_, _) => ZeilenVorlagen.ErstelleBetragsZeile())
         });
         zahlungListe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Zahlung"));
 
@@ -653,6 +653,33 @@ public partial class ERechnungAnsicht : Window
     /// A column heading in the positions table. Number columns pass rechtsbuendig = true so the
     /// heading lines up with right-aligned figures; the "Kopf" class gives it the bold paper style.
     /// </summary>
+    /// <summary>
+    /// Zeile einer Position in den Spalten der Kopfzeile: Pos, Bezeichnung mit Zusatz, Menge, Einzelpreis, Steuer, Betrag.
+    /// </summary>
+    static Grid ErstellePositionsZeile()
+    {
+        var zeile = new Grid { ColumnDefinitions = new ColumnDefinitions("36,*,90,100,70,100"), Margin = new Thickness(0, 2, 0, 2) };
+        var bezeichnung = new StackPanel();
+        var titel = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        titel.Bind(TextBlock.TextProperty, new Binding("Bezeichnung"));
+        var zusatz = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11 };
+        zusatz.Classes.Add("Blass");
+        zusatz.Bind(TextBlock.TextProperty, new Binding("Zusatz"));
+        zusatz.Bind(Visual.IsVisibleProperty, new Binding("HatZusatz"));
+        bezeichnung.Children.Add(titel);
+        bezeichnung.Children.Add(zusatz);
+        Grid.SetColumn(bezeichnung, 1);
+        zeile.Children.Add(bezeichnung);
+        foreach (var (pfad, spalte) in new[] { ("Nr", 0), ("Menge", 2), ("Einzelpreis", 3), ("Steuer", 4), ("Betrag", 5) })
+        {
+            var zelle = new TextBlock { TextAlignment = spalte == 0 ? TextAlignment.Left : TextAlignment.Right };
+            zelle.Bind(TextBlock.TextProperty, new Binding(pfad));
+            Grid.SetColumn(zelle, spalte);
+            zeile.Children.Add(zelle);
+        }
+        return zeile;
+    }
+
     static TextBlock KopfZelle(string text, int spalte, bool rechtsbuendig)
     {
         var zelle = new TextBlock

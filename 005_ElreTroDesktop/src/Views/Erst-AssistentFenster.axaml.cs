@@ -25,8 +25,8 @@ public partial class ERechnungAnsicht : Window
             };
 
             TextBlock bezeichnung = new TextBlock();
-            bezeichnung.Bind(TextBlock.TextProperty, new Binding("Bezeichnung"));
-            bezeichnung.Bind(TextBlock.FontWeightProperty, new Binding("Schriftgewicht"));
+            bezeichnung.Bind(TextBlock.TextProperty, new Binding("Name"));
+            bezeichnung.Bind(TextBlock.FontWeightProperty, new Binding("Gewicht"));
             bezeichnung.TextWrapping = TextWrapping.Wrap;
             zeile.Children.Add(bezeichnung);
 
@@ -35,7 +35,7 @@ public partial class ERechnungAnsicht : Window
             wert.Bind(TextBlock.TextProperty, new Binding("Wert"));
             wert.Margin = new Thickness(16, 0, 0, 0);
             wert.TextAlignment = TextAlignment.Right;
-            wert.Bind(TextBlock.FontWeightProperty, new Binding("Schriftgewicht"));
+            wert.Bind(TextBlock.FontWeightProperty, new Binding("Gewicht"));
             zeile.Children.Add(wert);
 
             return zeile;
@@ -70,7 +70,7 @@ public partial class ERechnungAnsicht : Window
 
             TextBlock bezeichnung = new TextBlock();
             bezeichnung.Classes.Add("Blass");
-            bezeichnung.Bind(TextBlock.TextProperty, new Binding("Bezeichnung"));
+            bezeichnung.Bind(TextBlock.TextProperty, new Binding("Name"));
             bezeichnung.VerticalAlignment = VerticalAlignment.Center;
             zeile.Children.Add(bezeichnung);
 
