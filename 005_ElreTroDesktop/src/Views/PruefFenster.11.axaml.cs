@@ -215,8 +215,8 @@ public partial class PruefFenster : Window
         var angaben = new ItemsControl();
         angaben.Bind(ItemsControl.ItemsSourceProperty, new Binding("Angaben"));
         angaben.Bind(Visual.IsVisibleProperty, new Binding("HatAngaben"));
-        angaben.ItemsPanel = new FuncTemplate<Panel?>(() => BaueAngabenPanel());
-        angaben.ItemTemplate = new FuncDataTemplate<AngabenAntwort>((_, zeilenScope) => BaueAngabenZeile(zeilenScope));
+        angaben.ItemsPanel = new FuncTemplate<Panel?>(() => BaueAntwortenPanel());
+        angaben.ItemTemplate = new FuncDataTemplate<AngabenAntwort>((_, zeilenScope) => BaueAntwortZeile(zeilenScope));
         inhalt.Children.Add(angaben);
 
         // Eingaben mit Speichern
@@ -260,5 +260,19 @@ public partial class PruefFenster : Window
         eingabeBereich.Children.Add(speichern);
 
         return punktOffen;
+    }
+
+    /// <summary>Die Antworten und Angaben stehen nebeneinander und brechen um.</summary>
+    private static Panel BaueAntwortenPanel() => new WrapPanel();
+
+    /// <summary>Eine wählbare Antwort oder Angabe als Link-Knopf mit Text, Tipp und Befehl der Zeile.</summary>
+    private static Control BaueAntwortZeile(INameScope zeilenScope)
+    {
+        var knopf = new Button { Margin = new Thickness(0, 1, 10, 1) };
+        knopf.Classes.Add("Link");
+        knopf.Bind(ContentControl.ContentProperty, new Binding("Text"));
+        knopf.Bind(Button.CommandProperty, new Binding("Befehl"));
+        knopf.Bind(ToolTip.TipProperty, new Binding("Tipp"));
+        return knopf;
     }
 }

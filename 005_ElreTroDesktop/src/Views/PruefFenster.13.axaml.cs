@@ -14,10 +14,10 @@ public partial class PruefFenster : Window
     /// Builds one field row: the value box with its save button, then the pick link with the hint,
     /// then the error text.
     /// </summary>
-    private static Control BlockZeile(FeldZeile zeile)
+    private static Control BlockZeile(EingabeZeile zeile)
     {
         // None of these bindings names a source, so each one resolves against the inherited
-        // DataContext, which has to be a FeldZeile.
+        // DataContext, which has to be an EingabeZeile.
         return new StackPanel
         {
             Margin = new Thickness(0, 1, 0, 1),
@@ -36,9 +36,9 @@ public partial class PruefFenster : Window
                             // LostFocus writes the typed text back to EingabeWert only when the
                             // box loses focus, not on every keystroke.
                             Name = "EingabeWert",
-                            [!TextBox.TextProperty] = new Binding(nameof(FeldZeile.EingabeWert)) { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus },
-                            [!TextBox.PlaceholderTextProperty] = new Binding(nameof(FeldZeile.Platzhalter)),
-                            [!ToolTip.TipProperty] = new Binding(nameof(FeldZeile.ErklaerungPruefung)),
+                            [!TextBox.TextProperty] = new Binding(nameof(EingabeZeile.Wert)) { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus },
+                            [!TextBox.PlaceholderTextProperty] = new Binding(nameof(EingabeZeile.Bezeichnung)),
+                            [!ToolTip.TipProperty] = new Binding(nameof(EingabeZeile.Ziel)),
                         },
                         new Button
                         {
@@ -47,7 +47,7 @@ public partial class PruefFenster : Window
                             Content = "✓ Übernehmen",
                             Classes = { "Klein" },
                             Margin = new Thickness(6, 0, 0, 0),
-                            [!Button.CommandProperty] = new Binding(nameof(FeldZeile.AendernCommand)),
+                            [!Button.CommandProperty] = new Binding(nameof(EingabeZeile.UebernehmenBefehl)),
                             VerticalAlignment = VerticalAlignment.Stretch,
                             [ToolTip.TipProperty] = "Speichert die Angabe beim Kunden bzw. bei der Firma und frischt die Ansicht auf",
                         },
@@ -62,14 +62,14 @@ public partial class PruefFenster : Window
                         {
                             // The link caption is bound rather than fixed, so the row supplies its
                             // text.
-                            [!ContentControl.ContentProperty] = new Binding(nameof(FeldZeile.ImBelegWaehlenText)),
-                            [!Button.CommandProperty] = new Binding(nameof(FeldZeile.ImBelegWaehlenCommand)),
+                            [!ContentControl.ContentProperty] = new Binding(nameof(EingabeZeile.ZeigenText)),
+                            [!Button.CommandProperty] = new Binding(nameof(EingabeZeile.ZeigenBefehl)),
                             Classes = { "Link" },
                             [ToolTip.TipProperty] = "Statt zu tippen: danach im Beleg links auf den Wert klicken oder einen Rahmen darum ziehen.",
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding(nameof(FeldZeile.Erklaerung)),
+                            [!TextBlock.TextProperty] = new Binding(nameof(EingabeZeile.Hinweis)),
                             Classes = { "Hinweis" },
                             FontSize = SeitenAbstand,
                             VerticalAlignment = VerticalAlignment.Center,
@@ -80,11 +80,11 @@ public partial class PruefFenster : Window
 
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding(nameof(FeldZeile.Pruefung)),
+                    [!TextBlock.TextProperty] = new Binding(nameof(EingabeZeile.Fehler)),
                     Classes = { "Fehler" },
                     FontSize = SeitenAbstand,
                     TextWrapping = TextWrapping.Wrap,
-                    [!Visual.IsVisibleProperty] = new Binding(nameof(FeldZeile.PruefungHinweis)),
+                    [!Visual.IsVisibleProperty] = new Binding(nameof(EingabeZeile.HatFehler)),
                 },
             },
         };
@@ -92,8 +92,8 @@ public partial class PruefFenster : Window
 
     private static IDataTemplate FeldZeilenVorlage()
     {
-        // A new control tree is built for each FeldZeile item, and that item becomes its
+        // A new control tree is built for each EingabeZeile item, and that item becomes its
         // DataContext.
-        return new FuncDataTemplate<FeldZeile>((zeile, _) => FeldZeilenInhalt(zeile));
+        return new FuncDataTemplate<EingabeZeile>((zeile, _) => BlockZeile(zeile));
     }
 }

@@ -650,7 +650,7 @@ public partial class PruefFenster : Window
             int seite = _rahmenSeite;
             _rahmenAb = null;
             this.FindControl<Border>("Aufziehrahmen")!.IsVisible = false;
-            if (PdfPunkt(e, vm, festhalten: true, seite) is not var (qx, qy))
+            if (PdfPunkt(e, vm, true, seite) is not var (qx, qy))
             {
                 return;
             }
@@ -658,17 +658,17 @@ public partial class PruefFenster : Window
             Point u = Ursprung(vm, seite);
             // The starting point is in stack coordinates and is converted here; the end point
             // already comes from PdfPunkt in PDF units.
-            double x = anker.X - u.X;
+            double ax = anker.X - u.X;
             // PDF-Koordinaten zählen von der Unterkante der Seite.
-            double y = vm.SeitenHoehe - (anker.Y - u.Y);
+            double ay = vm.SeitenHoehe - (anker.Y - u.Y);
             if (vm.TabelleAufziehenAktiv
                 || (vm.RahmenUmrahmtPosition && vm.TabelleGewaehlt))
             {
-                vm.TabelleAufgezogen(x, y, qx, qy);
+                vm.TabelleAufgezogen(ax, ay, qx, qy);
             }
             else
             {
-                vm.RahmenImPdf(x, y, qx, qy);
+                vm.RahmenImPdf(ax, ay, qx, qy);
             }
 
             return;
@@ -682,7 +682,7 @@ public partial class PruefFenster : Window
             return;
         }
 
-        if (PdfPunkt(e, vm, festhalten: true) is not var (x, y))
+        if (PdfPunkt(e, vm, true) is not var (x, y))
         {
             return;
         }

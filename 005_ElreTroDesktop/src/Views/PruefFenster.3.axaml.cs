@@ -256,7 +256,7 @@ public partial class PruefFenster : Window
         {
             // While a handle is dragged the point is mapped onto the selected page, so leaving
             // that page does not lose the drag.
-            if (PdfPunkt(e, vm, false, seite: _griff == null ? null : vm.Seite) is var (tx, ty))
+            if (PdfPunkt(e, vm, false, festeSeite: _griff == null ? null : vm.Seite) is var (tx, ty))
             {
                 if (_griff is { } gezogen)
                 {
@@ -287,7 +287,7 @@ public partial class PruefFenster : Window
             }
         }
         else if (_griff is { } ziehe &&
-            PdfPunkt(e, vm, false, seite: vm.Seite) is var (zx, zy))
+            PdfPunkt(e, vm, false, festeSeite: vm.Seite) is var (zx, zy))
         {
             vm.ZieheGriff(ziehe, zx, zy);
             return;

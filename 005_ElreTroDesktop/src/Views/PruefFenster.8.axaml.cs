@@ -18,9 +18,9 @@ public partial class PruefFenster
     private static IDataTemplate PositionMehrVorlageErstellen() =>
         new FuncDataTemplate<PruefViewModel>((_, namen) => PositionMehrBereichErstellen(namen));
 
-    /// <summary>Vorlage, deren Inhalt <see cref="FolgeVorlageInhaltErstellen"/> aufbaut.</summary>
+    /// <summary>Vorlage, deren Inhalt <see cref="PositionMehrBereichErstellen"/> aufbaut.</summary>
     private static IDataTemplate FolgeVorlageErstellen() =>
-        new FuncDataTemplate<PruefViewModel>((_, namen) => FolgeVorlageInhaltErstellen(namen));
+        new FuncDataTemplate<PruefViewModel>((_, namen) => PositionMehrBereichErstellen(namen));
 
     /// <summary>
     /// Builds one position's expanded area. Each control is registered under its Name in the
