@@ -61,7 +61,10 @@ public enum RegionRolle
     // Appended: templates store the role by number.
     Einzelpreis, Gesamtpreis,
     Zuschlaege, Abzug,
-    Wechselnd, Kernlabel, Kernwert, Stammdaten, Seitenfuß
+    Wechselnd, Kernlabel, Kernwert, Stammdaten, Seitenfuß,
+    // Used by ElreTro.Betrieb (click correction).
+    Kundennummer,
+    Dienstleistungsempfaenger,
 }
 
 public enum RegionTyp
@@ -72,7 +75,9 @@ public enum RegionTyp
     LabelSpalte,
     Stelle,
     /// <summary>Der Wert steht rechts neben dem Label in derselben Zeile.</summary>
-    LabelRechts
+    LabelRechts,
+    // Used by ElreTro.Betrieb (click correction).
+    Abschnitt,
 }
 
 public enum SeitenKantenArt
@@ -145,5 +150,10 @@ public enum PositionsRegelAktion
     /// <summary>Zeilenregeln (Format-Stufe 5).</summary>
     ZeileUeberspringen,
     ZeileAlsRabatt,
-    ZeileAlsZuschlag
+    ZeileAlsZuschlag,
+    // Used by ElreTro.Betrieb (line rules of the check view).
+    SteuerschluesselAntworten,
+    WeitereSteuerschluessel,
+    TelekomKopfUeberschreiben,
+    UebersetzungZeile,
 }

@@ -79,8 +79,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // An alternative draft is built only when the header shows split columns; the flat draft
         // is always returned as the main one.
         var geteilt = spalten.Teilungen.Count > 0 ? Entwurf(spalten.Geteilt()) : null;
-        return new GedruckteSpalten(Entwurf: flach, Teilungen: spalten.Teilungen, AlternativEntwurf: geteilt,
-            Hinweise: spalten.Hinweise);
+        return new GedruckteSpalten(Fehler: null, Entwurf: flach, Teilungen: spalten.Teilungen, EntwurfGeteilt: geteilt,
+            Hinweise: spalten.Hinweise, Vorschau: null);
     }
 
     // ── Sperrbereiche (#120) ─────────────────────────────────
@@ -106,11 +106,11 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 "Der Rahmen ist zu klein – bitte mit gedrückter Maustaste um den ganzen Bereich ziehen.");
         var regel = new BelegRegel
         {
-            Art = BelegRegelArt.BereichSperren,
+            Art = BelegRegelArt.BereichNieLesen,
             Text = "Bereich nie lesen: " + bereich.Anzeige,
             Bereich = bereich
         };
-        return Wirke(beleg, amBeleg, regel, (vorlage, zeilen) =>
+        return Wirke(beleg, amBeleg, regel, gegentestStreng: Streng(regel), aenderung: (vorlage, zeilen) =>
         {
             // Enthält nur der Ausschnitt nichts (leere Spalte, leere Seite), greift die Regel ins Leere –
             // statt einen Bereich zu behalten, der nichts bewirkt (#120 r5).
@@ -153,24 +153,25 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var stattGestaltung = BelegKorrekturen.Lade(beleg.PdfPfad).FirstOrDefault(k =>
         {
             var r = BelegRegeln.Lies(k);
-            return r is { Art: BelegRegelArt.BereichSperren }
+            return r is { Art: BelegRegelArt.BereichNieLesen }
                 && BelegRegeln.BereichSchluessel(r.Bereich) == schluessel;
         });
         if (stattGestaltung is not null)
         {
             BelegKorrekturen.Entferne(beleg.PdfPfad, stattGestaltung.Feld);
             return new VorlagenAenderung(null,
-                "Bereich wird wieder gelesen (" + bereich.Anzeige + ").", string.Empty, 0);
+                "Bereich wird wieder gelesen (" + bereich.Anzeige + ").", string.Empty, 0,
+                Array.Empty<PositionsKorrektur>(), Array.Empty<PositionsWerte>());
         }
 
         var regel = new BelegRegel
         {
-            Art = BelegRegelArt.BereichLesen,
+            Art = BelegRegelArt.BereichWiederLesen,
             Text = "Bereich wieder lesen: " + bereich.Anzeige,
             Bereich = bereich
         };
         // Nur am Beleg (#251): das Layout behält sein Sperrgebiet.
-        return Wirke(beleg, amBeleg: true, regel,
+        return Wirke(beleg, amBeleg: true, regel, gegentestStreng: Streng(regel), aenderung:
             (vorlage, _) => { BelegRegeln.WendeAn(vorlage, regel); return null; });
     }
 
@@ -276,7 +277,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 $"Vorlage '{neueVorlage}' aus dem im Prüffenster gezeigten Tabellenrahmen angelegt ({Path.GetFileName(beleg.PdfPfad)}).");
         return new VorlagenAenderung(null,
             "Neues Layout „" + neueVorlage + "“ angelegt und der Beleg damit gelesen – bitte die Werte prüfen. Gespeichert bleibt es mit dem ersten „E-Rechnung erstellen“.",
-            neueVorlage)
+            neueVorlage, 0, Array.Empty<PositionsKorrektur>(), Array.Empty<PositionsWerte>())
         { NeuGelesen = wiederholung };
     }
 }

@@ -102,8 +102,8 @@ public sealed partial class PruefAnsichtDienst :
         }
 
         return new VorlagenAenderung(
-            Bemerkung: null,
-            Hinweis: was + " – gilt für alle Belege des Layouts „" + vorlage.Name + "“.",
+            Fehler: null,
+            Meldung: was + " – gilt für alle Belege des Layouts „" + vorlage.Name + "“.",
             vorlage.Name,
             versionVorher,
             Array.Empty<PositionsKorrektur>(),
@@ -141,8 +141,8 @@ public sealed partial class PruefAnsichtDienst :
     {
         var profile = new ProfilVerwaltung(_umgebung).LadeAlleDrucker();
         return profile
-            .Where(d => d.Profil.Name == beleg.ProfilName && d.Drucker.Name == beleg.DruckerName)
-            .Select(d => new ProfilBetrieb(d.Profil, d.Drucker, _umgebung))
+            .Where(d => d.Firma.Name == beleg.ProfilName && d.Drucker.Name == beleg.DruckerName)
+            .Select(d => new ProfilBetrieb(d.Firma, d.Drucker, _umgebung))
             .FirstOrDefault();
     }
 
@@ -233,7 +233,7 @@ public sealed partial class PruefAnsichtDienst :
     internal static decimal? NettoWieGedruckt(VerarbeitungsErgebnis? ergebnis)
     {
         if (ergebnis is null
-            || !ergebnis.ExtrahierteWerte.TryGetValue(RegionRolle.Netto, out ExtrahierterWert? netto)
+            || !ergebnis.ExtrahierteWerte.TryGetValue(RegionRolle.NettoSumme, out ExtrahierterWert? netto)
             || netto.Seite <= 0)
         {
             return null;
@@ -265,7 +265,7 @@ public sealed partial class PruefAnsichtDienst :
         BezahlCodeVorschau? Plane(string pdf)
         {
             return BezahlCodePlaner.Vorschau(pdf, rechnung, stammdaten,
-                kunde?.OhneBezahlCode ?? false, vorlage?.BezahlCode, DateTime.Today, wunschBeleg: wunsch,
+                kunde?.OhneBezahlCode ?? false, vorlage?.BezahlCode, DateTime.Today, wunsch: wunsch,
                 gestaltung: BezahlCodeGestaltung.Fuer(betrieb?.Drucker, stammdaten));
         }
 
@@ -350,7 +350,7 @@ public sealed partial class PruefAnsichtDienst :
         // The document name is compared case-insensitively. Only completed entries count as
         // earlier versions.
         var fruehere = BelegJournal.Lese(umgebung, profilName, DateTime.MinValue)
-            .Where(e => e.Status == BelegStatus.Erledigt
+            .Where(e => e.Status == BelegStatus.Erstellt
                         && string.Equals(e.Belegname, belegname, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
