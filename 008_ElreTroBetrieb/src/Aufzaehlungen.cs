@@ -23,6 +23,10 @@ public enum AenderungsArt
 	PositionsWerte,
 	PositionsStruktur,
 	PositionsVerwaist,
+	/// <summary>Nur ein Hinweis in der Liste der Änderungen, nichts zurückzunehmen.</summary>
+	Hinweis,
+	/// <summary>Ein Schritt des Bearbeitungsverlaufs.</summary>
+	Verlauf,
 }
 
 public enum Ampel
@@ -30,6 +34,8 @@ public enum Ampel
 	Gruen,
 	Gelb,
 	Rot,
+	/// <summary>Grau: noch nicht beurteilt.</summary>
+	Unbekannt,
 }
 
 public enum BelegAktion
@@ -184,6 +190,10 @@ public enum PunktArt
 	OhneTabelle,
 	KeinePositionen,
 	TabelleOhnePositionen,
+	/// <summary>Der Name einer Spalte ist zu prüfen.</summary>
+	SpaltenName,
+	/// <summary>Der Kopf einer Spalte ist zu prüfen.</summary>
+	Spaltenkopf,
 }
 
 public enum UebersichtZiel

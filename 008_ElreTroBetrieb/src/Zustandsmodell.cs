@@ -5,7 +5,12 @@ using ElreTro.Extraction;
 namespace ElreTro.Betrieb;
 
 /// <summary>Ein Kopftitel mit seiner Spanne (Von/Bis) und seinem Text.</summary>
-public sealed record KopfTitel(double Von, double Bis, string Titel);
+public sealed record KopfTitel(double Von, double Bis, string Titel)
+{
+    /// <summary>Die Kopftitel, deren Mitte zwischen <paramref name="von"/> und <paramref name="bis"/> liegt, als ein Text; leer ohne solche.</summary>
+    public static string Aufspalten(double von, double bis, IReadOnlyList<KopfTitel>? kopf) =>
+        string.Join(" ", (kopf ?? []).Where(k => (k.Von + k.Bis) / 2 > von && (k.Von + k.Bis) / 2 < bis).Select(k => k.Titel));
+}
 
 /// <summary>Eine Spaltengrenze: Name, linke und rechte Kante (Von/Bis), dazu optional
 /// Typ, Titel und Steuersatz der Spalte.</summary>

@@ -243,6 +243,9 @@ public sealed class PositionsZeileAnzeige : ViewModelBasis
     /// </summary>
     public ElreTro.Betrieb.PruefPosition? Position { get; }
     public ElreTro.Pipeline.PositionsKorrektur? Korrektur { get; internal set; }
+
+    /// <summary>Die Zeile wird als Rabatt oder Zuschlag ohne Position geführt.</summary>
+    public bool IstNachlass => Korrektur?.Aktion == ElreTro.Pipeline.PositionsKorrekturAktion.Zuschlag;
     public bool VonHand { get; internal set; }
     public bool Verschoben { get; init; }
 

@@ -536,7 +536,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     public string EigeneFrageText => PruefBewertung.EigeneFrageText(_ansicht);
 
     public AktionsKnopf? EigenerBelegEmpfohlen =>
-        EigenerBelegAktionen.FirstOrDefault(a => a.Angebot.Aktion == BelegAktion.Drucken);
+        EigenerBelegAktionen.FirstOrDefault(a => a.Angebot.Aktion == BelegAktion.IstEigenerBelegFuerLayout);
 
     public string FremdKartenTitel => EigeneFrage ? EigeneFrageTitel : "Vermutlich kein eigener Beleg";
 

@@ -56,7 +56,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     /// This is also true when there are no positions at all, since every position counts as missing
     /// when none exists.
     /// </summary>
-    private bool KeinePositionGelesen => !_ansicht.Positionen.Any(p => p.Herkunft != PositionsHerkunft.Fehlt);
+    private bool KeinePositionGelesen => !_ansicht.Positionen.Any(p => p.Herkunft != PositionsHerkunft.Ersatz);
     public Avalonia.Media.IBrush TabellenStatusFarbe => Avalonia.Media.Brush.Parse(
         TabellenStatusOk ? "#16A34A" : SummenProbeOk ? "#CA8A04" : Warnrot);
 

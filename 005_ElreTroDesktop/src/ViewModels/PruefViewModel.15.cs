@@ -79,7 +79,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
     /// <returns>Die Farbumkehrung auf einer Seite; ohne eine gar keine.</returns>
     List<(double, double)>? WerteAuf(int seite) => Tabellenbild
-        ?.Werte.Where(w => w.Seite == seite).Select(w => (w.Von, w.Bis)).ToList() is { Count: > 0 } w ? w : null;
+        ?.Werte.Where(w => w.Seite == seite).Select(w => (w.Links, w.Rechts)).ToList() is { Count: > 0 } w ? w : null;
 
     /// <returns>Die Spalten auf einer Seite: die auf den anderen kommen von der Geometrie.</returns>
     List<SpaltenAbschnitt> AktuelleAbschnitte(int seite)
@@ -113,7 +113,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     static string PositionsZusammenfassung(PruefAnsicht ansicht)
     {
         // Items whose origin is Nichts are not counted as read.
-        var n = ansicht.Positionen.Count(p => p.Herkunft != PositionsHerkunft.Nichts);
+        var n = ansicht.Positionen.Count(p => p.Herkunft != PositionsHerkunft.Ersatz);
         return n == 1
             ? "Dieser Beleg: 1 Position gelesen."
             : n == 0 && ansicht.OhnePositionenGrund.Length > 0

@@ -21,9 +21,9 @@ namespace ElreTro.Desktop.ViewModels
         /// </summary>
         private TabellenGriff? KlammerGriffBei(double x, double y)
             => Tabellenbild is not null && Math.Abs(x - KlammerX) <= 7
-                ? Klammern().SelectMany(k => new[] { (TabellenGriffArt.PositionsAnfang, k.Position.Nummer, Math.Abs(y - k.Fuss)),
-                    (TabellenGriffArt.PositionsEnde,   k.Position.Nummer,
-                        Tabellenbild.LangtextAktiv ? Math.Abs(y - k.Spitze) : double.MaxValue) })
+                ? Klammern().SelectMany(k => new[] { (TabellenGriffArt.PositionsAnfang, k.Block.Nummer, Math.Abs(y - k.Oben)),
+                    (TabellenGriffArt.PositionsEnde,   k.Block.Nummer,
+                        Tabellenbild.LangtextAktiv ? Math.Abs(y - k.Unten) : double.MaxValue) })
                     .Where(t => t.Item3 <= 4).OrderBy(t => t.Item3)
                     .Select(t => new TabellenGriff(t.Item1, t.Item2)).FirstOrDefault()
                 : null;

@@ -39,7 +39,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         if (Tabellenbild is { LangtextAktiv: true } bild)
         {
             var treffer = bild.Positionen.SelectMany(b => b.Zeilen.Select(z => (Block: b, Zeile: z))).FirstOrDefault(t =>
-                t.Zeile.Rolle == ZeilenRolle.Langtext && TrifftLangtext(t.Zeile, Seite, x, y));
+                t.Zeile.Rolle == ZeilenRolle.Langtext && TrifftZeile(t.Zeile, Seite, x, y));
             // `FirstOrDefault` on a value tuple yields a default with a null `Block` when nothing
             // was hit.
             if (treffer.Block != null)
@@ -135,7 +135,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         z.Seite == seite && y >= z.Unten && y <= z.Oben && x >= z.Links - 4 && x <= z.Rechts + 4;
     private PositionsBlock? BlockDarunter(ZeilenStueck zeile) =>
         Tabellenbild?.Positionen.Select(b => (Block: b, Zeile: b.Zeilen
-                .Append(new ZeilenStueck(b.Kopf.Seite, b.Kopf.X, b.Kopf.X + b.Kopf.Breite, b.Kopf.Y, b.Kopf.Y + b.Kopf.Hoehe, ZeilenRolle.Kopf, ""))
+                .Append(new ZeilenStueck(b.Kopf.Seite, b.Kopf.X, b.Kopf.X + b.Kopf.Breite, b.Kopf.Y, b.Kopf.Y + b.Kopf.Hoehe, ZeilenRolle.Bezeichnung, ""))
                 .OrderBy(z => z.Seite).ThenByDescending(z => z.Oben).First()))
             .Where(t => t.Zeile.Seite > zeile.Seite || t.Zeile.Seite == zeile.Seite && t.Zeile.Oben < zeile.Unten + 1)
             .OrderBy(t => t.Zeile.Seite).ThenByDescending(t => t.Zeile.Oben).Select(t => t.Block).FirstOrDefault();

@@ -43,14 +43,14 @@ public sealed partial class PruefViewModel : ViewModelBasis
         // Zu schmale Lücken zwischen zwei Spalten kennzeichnen.
         var gassen = bild?.Gassen.Where(g => g.Seite == seite).ToList() ?? [];
 
-        foreach (var gasse in gassen.Where(g => g.Schmal))
+        foreach (var gasse in gassen.Where(g => g.Eng))
         {
             // Gaps are stored with Unten below Oben, so Oben minus Unten is the positive height.
             Markierungen.Add(new MarkierungsRahmen(
                 new Markierung(seite, gasse.Von, gasse.Unten, gasse.Bis - gasse.Von, gasse.Oben - gasse.Unten),
                 SeitenHoehe, GasseGelb,
                 "Sehr schmale Lücke – hier bitte prüfen, ob die Spalten richtig getrennt sind.",
-                entfernbar: false, ziehbar: false, anpassbar: false)
+                position: false)
             {
                 Dicke = new Thickness(0),
                 Fuellung = Farbe(GasseGelb, 0.35),
@@ -80,7 +80,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 Fuege(Linie(x, oben, x, unten), farbe, 2.2);
             else
                 foreach (var (u, o) in strecken)
-                    Fuege(Linie(x, o, x, u), farbe, 1.1, gepunktet: true);
+                    Fuege(Linie(x, o, x, u), farbe, 1.1, gestrichelt: true);
 
             // Die Griffe nur auf der Seite mit dem Tabellenkopf.
             if (kopf)
@@ -97,7 +97,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 Markierungen.Add(new MarkierungsRahmen(
                     new Markierung(seite, feld.Von + 1, u, Math.Max(0.5, feld.Bis - feld.Von - 2), o - u),
                     SeitenHoehe, SpaltenFarbe(feld.Name!), $"Spalte „{TabellenAnpassungAnzeige(feld.Name!)}“",
-                    entfernbar: false, ziehbar: false, anpassbar: false)
+                    position: false)
                 {
                     Dicke = new Thickness(0),
                     Fuellung = Farbe(SpaltenFarbe(feld.Name!), 0.13),
@@ -153,7 +153,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
             var rein = block.Zeilen.Where(z => z.Seite == seite).ToList();
 
             // Fenster: Bezeichnung und Langtext, wie sie übernommen werden.
-            foreach (var abschnitt in Abschnitte(rein.Where(z => z.IstFenster).Select(z => (z.Links, z.Oben, z.Rechts, z.Unten)).ToList()))
+            foreach (var abschnitt in Abschnitte(rein.Where(z => z.Rolle is ZeilenRolle.Bezeichnung or ZeilenRolle.Langtext).Select(z => (z.Links, z.Oben, z.Rechts, z.Unten)).ToList()))
                 Formen.Add(new TabellenForm
                 {
                     Geometrie = Geometry.Parse(Kontur(abschnitt, 2, 3)),
@@ -163,12 +163,12 @@ public sealed partial class PruefViewModel : ViewModelBasis
                     Tipp = $"Position {block.Nummer}: Bezeichnung und Langtext, wie sie übernommen werden",
                 });
 
-            foreach (var zeile in rein.Where(z => z.IstNummer))
+            foreach (var zeile in rein.Where(z => z.Rolle == ZeilenRolle.Artikelnummer))
                 Fuege(Rechteck(zeile.Links - 2, zeile.Unten, zeile.Rechts + 2, zeile.Oben, 2.5),
                     SpaltenFarben["Pos"], 1.2, SpaltenFarben["Pos"], 0.08, tipp:
                     $"Artikelnummer der Position {block.Nummer}: {zeile.Text} – eigenes Feld der E-Rechnung, nicht Teil der Bezeichnung");
 
-            foreach (var zeile in rein.Where(z => z.IstRabatt))
+            foreach (var zeile in rein.Where(z => z.Rolle == ZeilenRolle.Rabatt))
                 Fuege(Rechteck(zeile.Links - 2, zeile.Unten, zeile.Rechts + 2, zeile.Oben, 2.5),
                     "#EA580C", 1.2, Aktiv, 0.08, tipp: $"Rabatt der Position {block.Nummer}: {zeile.Text}");
 
@@ -186,7 +186,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 Markierungen.Add(new MarkierungsRahmen(
                     new Markierung(seite, links, betrag.Y - 0.5, breite, Math.Max(PunktSchild, betrag.Hoehe + 1)),
                     SeitenHoehe, Warnrot, $"Position {block.Nummer}: {block.Warnung}",
-                    entfernbar: false, ziehbar: false, anpassbar: false)
+                    position: false)
                 {
                     Dicke = new Thickness(1),
                     Fuellung = Farbe("#FEE2E2"),
@@ -253,7 +253,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
         foreach (var streifen in freie)
             Fuege(Rechteck(streifen.Links - 2, streifen.Unten, streifen.Rechts + 2, streifen.Oben, 2),
-                Grau, 1, "#FFFFFF", 0.35, gepunktet: true,
+                Grau, 1, "#FFFFFF", 0.35, gestrichelt: true,
                 tipp: bild!.LangtextAktiv
                     ? "Wird nicht übernommen – Rechtsklick: als Langtext zur Position darüber nehmen."
                     : "Wird nicht übernommen (Langtext ist beim Drucker ausgeschaltet).");
@@ -272,7 +272,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 var vorschlagUnten = sichtbar.Min(z => z.Unten) - 1.5;
 
                 Fuege(Rechteck(vorschlagLinks, vorschlagUnten, vorschlagRechts, vorschlagOben, 3),
-                    GestricheltGrau, 1.2, "#FFFFFF", 0.45, gepunktet: true,
+                    GestricheltGrau, 1.2, "#FFFFFF", 0.45, gestrichelt: true,
                     tipp: "Vorschlag: solche Zeilen immer weglassen – rechts „Ja“ oder „Nein“ wählen.");
 
                 Markierungen.Add(MarkierungsRahmen.Reiter(
@@ -283,15 +283,15 @@ public sealed partial class PruefViewModel : ViewModelBasis
         }
 
         // Summenprobe: die gelesenen Positionszeilen gegen den bekannten Nettobetrag.
-        var netto = _ansicht.Felder.FirstOrDefault(f => f.Feld == UiretFelder.Netto)?.Stelle;
+        var netto = _ansicht.Felder.FirstOrDefault(f => f.Schluessel == "NettoSumme")?.Stelle;
 
         if (netto is not null && netto.Seite == seite)
         {
             var kultur = CultureInfo.GetCultureInfo("de-DE");
             // Discount entries are left out of the item sum, and surcharges and reductions are
             // added, so the total is compared on the same basis as the net amount.
-            var gesamt = Positionen.Where(p => !p.IstNachlass).Sum(p => p.Gesamt)
-                         + _ansicht.ZuUndAbschlaege.Sum(p => p.Betrag);
+            var gesamt = Positionen.Where(p => !p.IstNachlass).Sum(p => p.Position.Gesamt)
+                         + _ansicht.ZuUndAbschlaege.Sum(p => p.Wert);
             // Green needs both a passing sum check and no item with a warning; a passing sum with
             // open warnings shows the count instead of the tick.
             var passt = SummenProbeOk && Tabellenbild?.Positionen.Any(p => p.HatWarnung) != true;
@@ -310,7 +310,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         // Auf Folgeseiten mit wiederholter Überschrift den Anfang der Tabelle zeigen.
         if (!kopf && seite > entwurf.KopfSeite && KopfAufSeite(seite) && _tabelle.Bereich.Any(r => r.Seite == seite))
         {
-            Fuege(Linie(von, oben, bis, oben), TabellenFarbe, 1, gepunktet: true, tipp: "");
+            Fuege(Linie(von, oben, bis, oben), TabellenFarbe, 1, gestrichelt: true, tipp: "");
 
             // The margin tab sits up to 56 points left of the table, but never closer than 2
             // points to the page edge.
@@ -345,7 +345,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
             var y = zeilenoben ? oben : unten;
             var farbe = zeitweise ? Aktiv : TabellenFarbe;
 
-            Fuege(Linie(von, y, bis, y), farbe, zeitweise ? 2.5 : 1.2, gepunktet: !zeitweise);
+            Fuege(Linie(von, y, bis, y), farbe, zeitweise ? 2.5 : 1.2, gestrichelt: !zeitweise);
 
             var rechts = Math.Max(2d, von - 56);
 

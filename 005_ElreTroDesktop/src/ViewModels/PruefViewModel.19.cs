@@ -137,6 +137,10 @@ public sealed partial class PruefViewModel : ViewModelBasis
   public ObservableCollection<PositionsZeileAnzeige> ZuschlagZeilen { get; } = [];
   public bool HatZuschlagZeilen => ZuschlagZeilen.Count > 0;
 
+  /// <summary>Ein Betragstext ohne Vorzeichen, Währungszeichen und Leerraum, so dass gedruckte und gerechnete Beträge vergleichbar sind.</summary>
+  private static string Betrag(string text) =>
+      text.Replace("€", string.Empty).Replace("-", string.Empty).Replace("−", string.Empty).Trim();
+
   private System.Collections.Generic.List<FeldZeile> OhneZuschlagZeilen(IEnumerable<FeldZeile> felder)
   {
     var rest = ZuschlagZeilen.Where(z => !z.IstEntwurf)
@@ -191,7 +195,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
   private static bool KannWeglassen(FeldZeile feld) =>
       feld.Feld.Schluessel == "Vorauszahlung" ||
       KorrekturRegeln.Aktionen(feld.Feld.Schluessel).Contains(KorrekturAktion.GibtEsNicht) &&
-      KorrekturRegeln.GibtEsNichtFuerVorlageErlaubt(feld.Feld.Schluessel, vorlagenweise:false);
+      KorrekturRegeln.GibtEsNichtFuerVorlageErlaubt(feld.Feld.Schluessel, false);
 
   private bool WaehleWert(FeldZeile feld)
   {
@@ -244,15 +248,15 @@ public sealed partial class PruefViewModel : ViewModelBasis
     if (Laeuft || ZeigeModus || RahmenModus)
       return System.Array.Empty<TabellenMenuePunkt>();
 
-    if (Felder.FirstOrDefault(f => f.Feld.Stelle is { } stelle && UmrahmtPunkt(stelle, Seite, x, y)) is { } feld)
+    if (Felder.FirstOrDefault(f => f.Feld.Stelle is { } stelle && TrifftStelle(stelle, Seite, x, y)) is { } feld)
       return WaehleWert(feld) ? WertMenue(feld) : System.Array.Empty<TabellenMenuePunkt>();
 
     if (Positionsliste.OfType<UebergangeneZeileAnzeige>()
-        .FirstOrDefault(u => UmrahmtPunkt(u.Zeile.Rahmen, Seite, x, y)) is { } uebergangene)
+        .FirstOrDefault(u => TrifftStelle(u.Zeile.Rahmen, Seite, x, y)) is { } uebergangene)
       return ZeilenMenue(uebergangene);
 
     if (Positionen.FirstOrDefault(p => !p.IstEntwurf && p.Position.Stellen.Any(
-            st => UmrahmtPunkt(st, Seite, x, y))) is { } position)
+            st => TrifftStelle(st, Seite, x, y))) is { } position)
     {
       if (!ReferenceEquals(PositionsAuswahl, position))
         PositionsAuswahl = position;

@@ -335,8 +335,8 @@ public sealed partial class PruefViewModel : ViewModelBasis
             if (!IstXml) return "";
             // The rule check is cached together with the XML text it ran on and computed again
             // only when the text changes.
-            if (_xmlPruefung?.xml != _xml) _xmlPruefung = (_xml!, PruefAnsichtDienst.PruefregelText(_xml!));
-            return _xmlPruefung.Value.sachlich;
+            if (_xmlPruefung?.Meldung != _xml) _xmlPruefung = (_xml!, PruefAnsichtDienst.PruefregelText(_xml!));
+            return _xmlPruefung.Value.Sammlung;
         }
     }
     public bool HatXmlPruefregeln => XmlPruefregeln.Length > 0;

@@ -219,6 +219,8 @@ public sealed class FeldZeile : ViewModelBasis
 
     private EingabeZeile? _eingabe;
 
+    private AufgabeZeile? _punkt;
+
     public AufgabeZeile? Punkt
     {
         get => _punkt;

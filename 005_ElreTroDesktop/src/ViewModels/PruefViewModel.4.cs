@@ -129,7 +129,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
         // Create and preview first save typed entries, or required entries not yet saved, and
         // continue from the saved result.
-        if ((angebot.Aktion is BelegAktion.ErneutVerarbeiten or BelegAktion.Vorschau)
+        if ((angebot.Aktion is BelegAktion.ErneutVerarbeiten)
             && (Eingaben.Any(e => !string.IsNullOrWhiteSpace(e.Wert))
                 || (!_gespeichert && Eingaben.Any(e => !e.Anfrage.Optional))))
         {
@@ -189,7 +189,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         {
             var layoutBeleg = Beleg;
             Starte(
-                () => _dienst.Fuehre(layoutBeleg, BelegAktion.NurSpeichern),
+                () => _dienst.Fuehre(layoutBeleg, BelegAktion.LayoutBearbeitungBeenden),
                 _ =>
                 {
                     _vorErsatz?.Invoke();
@@ -294,7 +294,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     {
         var beleg = Beleg;
         bool eigener = angebot.Aktion == BelegAktion.IstEigenerBeleg;
-        bool ohneErstellen = angebot.Aktion is BelegAktion.NurSpeichern or BelegAktion.NeuLesen;
+        bool ohneErstellen = angebot.Aktion is BelegAktion.LayoutBearbeitungBeenden or BelegAktion.NeuLesen;
         bool zuordnen = angebot.Aktion == BelegAktion.ZuLayoutZuordnen;
 
         if (Laeuft)
@@ -323,10 +323,9 @@ public sealed partial class PruefViewModel : ViewModelBasis
         // Outside a real creation, or in layout mode, nothing is remembered: both lists stay
         // empty.
         IReadOnlyList<AblageEintrag> zuMerken = erstellen ? _ablage.ZuMerken : Array.Empty<AblageEintrag>();
-        // Only entries whose kind lies in the range from supplier word to position word are
-        // treated as words; this depends on the declaration order of AblageArt.
+        // Only word entries are treated as words.
         var woerter = zuMerken
-            .Where(e => e.Art >= AblageArt.Lieferantenwort && e.Art <= AblageArt.Positionswort)
+            .Where(e => e.Art == AblageArt.Wort)
             .Select(e => (e, _ablage.Firmenweit(e)))
             .ToList();
         IReadOnlyList<AblageEintrag> ungeprueft = erstellen ? _ablage.VorgesetztOhneVergleich : Array.Empty<AblageEintrag>();
@@ -340,7 +339,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 // non-empty layout name yields a target layout; anything else leaves it null and
                 // no layout state is read.
                 string zuordnungsLayout = zuordnen
-                    && beleg.Halt is { Art: HaltArt.LayoutVorschlag, Layout: { Length: > 0 } haltLayout }
+                    && beleg.Halt is { Art: HaltArt.Lieferant, Layout: { Length: > 0 } haltLayout }
                     ? haltLayout
                     : null;
 
@@ -425,12 +424,12 @@ public sealed partial class PruefViewModel : ViewModelBasis
                     return;
                 }
 
-                bool bleibt = angebot.Aktion is BelegAktion.Vorschau or BelegAktion.Ablegen;
+                bool bleibt = false;
                 Verarbeite(
                     ergebnis,
                     !bleibt && !ohneErstellen,
                     ohneErstellen ? ergebnis.Bericht.Fehler : null,
-                    angebot.Aktion == BelegAktion.Vorschau,
+                    false,
                     zuordnen ? "Dem Layout zugeordnet und neu gelesen – bitte prüfen und erstellen." : null);
 
                 if (gemerkt.Length > 0)
@@ -440,8 +439,8 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
     private static bool IstAusweg(BelegAktion aktion)
     {
-        // Relies on the enum order: every action declared from skip to own document counts as a
-        // way out.
-        return aktion >= BelegAktion.Verwerfen && aktion <= BelegAktion.IstEigenerBeleg;
+        // Discarding, handing over and the own-document answers are the ways out.
+        return aktion is BelegAktion.Verwerfen or BelegAktion.AnAndereFirmaUebergeben or BelegAktion.OhneMandatsdaten
+            or BelegAktion.IstDochRechnung or BelegAktion.IstEigenerBeleg or BelegAktion.IstEigenerBelegFuerLayout;
     }
 }

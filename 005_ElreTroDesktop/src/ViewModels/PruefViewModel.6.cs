@@ -379,6 +379,16 @@ public sealed partial class PruefViewModel : ViewModelBasis
         return zeile;
     }
 
+    /// <summary>
+    /// Die Zeile eines Punkts unter „Zu klären“: mit offenem Punkt dessen Zeile, sonst Titel und Satz mit dem
+    /// Sprung zum ersten Feld.
+    /// </summary>
+    private AufgabeZeile BauePunktNeu(KlaerPunkt k, Dictionary<PruefFeld, FeldZeile> zeileVon) =>
+        k.Punkt is { } punkt
+            ? BaueOffenenPunkt(k, punkt, zeileVon)
+            : new AufgabeZeile(k.Ampel == Ampel.Rot ? "✗" : "?", FarbeFuer(k.Ampel), k.Titel,
+                () => WaehleFeld(k.Felder.FirstOrDefault()?.Schluessel ?? string.Empty), k.Satz) { Punkt = k };
+
     private void OeffneTabellenLinse()
     {
         // The first tab is selected before the table is opened, and the open command runs only if

@@ -22,34 +22,34 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 // least one, because gruppe[0] is read next.
                 gruppe = punkt.Felder.Select(f => zeileVon[f]).ToList();
                 var feld = gruppe[0];
-                var aktionen = gruppe.Select(z => new Action(() => ToggleKontrolle(z))).ToList();
+                var aktionen = gruppe.Select(z => new Action(() => WaehleFeld(z.Feld.Schluessel))).ToList();
                 // The first field's toggle is the main action; each field in the group also gets
                 // its own toggle in the list of actions.
-                return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, aktionen[0], punkt.Kurz, punkt.Bestaetigbar ? (() => BestaetigeZeile(k)) : null,
+                return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, aktionen[0], punkt.Kurz, punkt.Bestaetigbar ? () => BestaetigeFelder(gruppe) : null,
                     "✓ Stimmt", "Der gelesene Wert ist richtig (gilt für diesen Beleg)", aktionen,
-                    Luecke: punkt.Luecke is { } luecke ? (luecke.KnopfText, luecke.KnopfTipp, () => WendeLueckeAn(luecke))
+                    werkzeug: punkt.Luecke is { } luecke ? (luecke.KnopfText, luecke.KnopfTipp, (Action)(() => WendeLueckeAn(luecke)))
                         : punkt.BetrifftSummen && Positionen.Count > 0 ? PositionUmrahmenVorschlag : null,
-                    Folgen: punkt.Folgen,
-                    AufPayload: gruppe.Count == 1 ? AntwortZeilen(feld) : null,
-                    GleicheBreit: punkt.Luecke is not null && punkt.BetrifftSummen && Positionen.Count > 0 ? PositionUmrahmenVorschlag : null)
+                    folgen: punkt.Folgen,
+                    antworten: gruppe.Count == 1 ? AntwortZeilen(feld) : null,
+                    werkzeug2: punkt.Luecke is not null && punkt.BetrifftSummen && Positionen.Count > 0 ? PositionUmrahmenVorschlag : null)
                 { Punkt = k };
 
             case PunktArt.AuffaelligePosition:
                 var nummer = punkt.Position;
-                return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, () => ZeigeZeile(nummer), punkt.Kurz, () => ZeilenUrteil(null),
+                return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, () => PositionsAuswahl = ListenZeilen.FirstOrDefault(p => p.Position.Nummer == nummer), punkt.Kurz, null,
                     "✓ Stimmt so", "Die Position ist richtig gelesen und gehört zur Rechnung – der Hinweis entfällt für diesen Beleg.", null,
-                    ("Weglassen", "Die Zeile gehört nicht zur Rechnung und wird nicht übernommen (Strg+Z nimmt es zurück).", () => ZeilenUrteil(false)))
+                    ("Weglassen", "Die Zeile gehört nicht zur Rechnung und wird nicht übernommen (Strg+Z nimmt es zurück).", () => PositionWegBefehl.Execute(ListenZeilen.FirstOrDefault(p => p.Position.Nummer == nummer))))
                 { Punkt = k };
 
             case PunktArt.SpaltenName:
-                return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, () => StelleAngefordert?.Invoke(punkt.Stelle),
+                return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, () => StelleAngefordert?.Invoke(punkt.Felder.FirstOrDefault()?.Stelle!),
                     punkt.Kurz, null, "✓ Stimmt", "Der gelesene Wert ist richtig (gilt für diesen Beleg)", null)
                 { Punkt = k };
 
             case PunktArt.Spaltenkopf:
-                return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, () => StelleAngefordert?.Invoke(punkt.Stelle),
+                return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, () => StelleAngefordert?.Invoke(punkt.Felder.FirstOrDefault()?.Stelle!),
                     punkt.Kurz, null, "✓ Stimmt", "Der gelesene Wert ist richtig (gilt für diesen Beleg)", null,
-                    Luecke: WenigePositionen ? SpaltenVorschlag : null)
+                    werkzeug: WenigePositionen ? SpaltenVorschlag : null)
                 { Punkt = k };
 
             case PunktArt.OhneTabelle:
@@ -63,18 +63,18 @@ public sealed partial class PruefViewModel : ViewModelBasis
                     "", true)
                 { Punkt = k };
 
-            case PunktArt.OhneTabelle:
+            case PunktArt.TabelleOhnePositionen:
                 var ohne = Positionen.FirstOrDefault(p => p.IstErsatz);
                 // While a preview is active, the point cannot be confirmed directly.
                 return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, () => { if (ohne is not null) PositionsAuswahl = ohne; },
                     punkt.Kurz, _vorschauAktiv ? null : UebernimmOhnePositionen, OhneTabelleNein,
                     "Der Rechnungsbetrag wird eine Position – für diesen Beleg. Erstellt wird erst mit „E-Rechnung erstellen“.",
-                    null, TabellenLinse ? null : ("Tabelle ansehen", "Öffnet die Linse „Tabelle“: Spalten, Anfang und Ende der Tabelle im Beleg.", () => Layoutwerkzeuge.Klappe = "Tabelle"))
+                    null, TabellenLinse ? null : ("Tabelle ansehen", "Öffnet die Linse „Tabelle“: Spalten, Anfang und Ende der Tabelle im Beleg.", (Action)(() => TabellenLinseBefehl.Execute(null))))
                 { Punkt = k, StimmtDirekt = false };
         }
 
         // Field points, and any kind not handled above, jump to their field by key.
-        return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, () => ZeigeFeld(punkt.Feld.Schluessel), punkt.Kurz, null,
+        return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, () => WaehleFeld(punkt.Felder.FirstOrDefault()?.Schluessel ?? string.Empty), punkt.Kurz, null,
             "✓ Stimmt", "Der gelesene Wert ist richtig (gilt für diesen Beleg)", null, SpaltenVorschlag)
         { Punkt = k };
     }
@@ -217,9 +217,9 @@ public sealed partial class PruefViewModel : ViewModelBasis
         // Search order sets the priority: fields come before positions, and positions before
         // skipped rows, when areas overlap.
         var seite = seitenNummer ?? Seite;
-        object? treffer = Felder.FirstOrDefault(f => f.Feld.Stelle is { } s && Trifft(s, seite, x, y));
-        treffer ??= Positionen.FirstOrDefault(p => p.Position.Stellen.Any(st => Trifft(st, seite, x, y)));
-        treffer ??= Positionsliste.OfType<UebergangeneZeileAnzeige>().FirstOrDefault(u => Trifft(u.Zeile.Rahmen, seite, x, y));
+        object? treffer = Felder.FirstOrDefault(f => f.Feld.Stelle is { } s && TrifftMarkierung(s, seite, x, y));
+        treffer ??= Positionen.FirstOrDefault(p => p.Position.Stellen.Any(st => TrifftMarkierung(st, seite, x, y)));
+        treffer ??= Positionsliste.OfType<UebergangeneZeileAnzeige>().FirstOrDefault(u => TrifftMarkierung(u.Zeile.Rahmen, seite, x, y));
         Hover = treffer;
     }
 
@@ -362,7 +362,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     {
         // The link is undone only when the linked checkbox was recorded at exactly the last step
         // index, that is, when no later step has been recorded since the box was ticked.
-        if (_hakenMitSchritt is { } koppeli && _hakenSchritte.FindIndex(s => s.Haken == koppeli) is >= 0 and var i && _hakenSchritte[i].Schritt == _schritte.Count - 1)
+        if (_hakenMitSchritt is { } koppeli && _hakenSchritte.FindIndex(s => s.Hinweis == koppeli) is >= 0 and var i && _hakenSchritte[i].Zeile == _schritte.Count - 1)
         {
             _hakenMitSchritt = null;
             // Any linked key other than KopfVerglichen resets PositionenVerglichen.
@@ -375,7 +375,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     private void MerkeHakenSchritt(string haken, bool gesetzt)
     {
         // Keeps at most one entry per checkbox; unticking removes the entry and drops the link.
-        _hakenSchritte.RemoveAll(s => s.Haken == haken);
+        _hakenSchritte.RemoveAll(s => s.Hinweis == haken);
         if (_hakenMitSchritt == haken)
             _hakenMitSchritt = null;
         if (gesetzt)

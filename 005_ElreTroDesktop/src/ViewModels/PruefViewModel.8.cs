@@ -19,14 +19,14 @@ namespace ElreTro.Desktop.ViewModels
             // Only the newest tick can be undone, and only while no later step has been recorded;
             // a tick whose Stand lies below the step count is older than the last change and
             // stays.
-            if (_hakenSchritte.Count == 0 || _hakenSchritte[^1].Stand < _schritte.Count)
+            if (_hakenSchritte.Count == 0 || _hakenSchritte[^1].Zeile < _schritte.Count)
             {
                 return false;
             }
             // The setter below records a new tick step and rebuilds tasks, status and markings, so
             // the undo goes through the property rather than the field.
             var holt = _hakenSchritte[^1];
-            if (holt.Feld == "KopfVerglichen")
+            if (holt.Hinweis == "KopfVerglichen")
             {
                 KopfVerglichen = false;
             }
@@ -34,7 +34,7 @@ namespace ElreTro.Desktop.ViewModels
             {
                 PositionenVerglichen = false;
             }
-            Meldung = "Zurückgenommen: " + (holt.Feld == "KopfVerglichen"
+            Meldung = "Zurückgenommen: " + (holt.Hinweis == "KopfVerglichen"
                 ? "Kopf einmal vergleichen"
                 : "Positionen einmal vergleichen");
             MeldungIstFehler = false;
@@ -155,7 +155,7 @@ namespace ElreTro.Desktop.ViewModels
                 _kopfStand = null;
                 // Steps for a fallen tick are removed so a later undo does not reach back to a
                 // tick that no longer stands.
-                _hakenSchritte.RemoveAll(s => s.Feld == nameof(KopfVerglichen));
+                _hakenSchritte.RemoveAll(s => s.Hinweis == nameof(KopfVerglichen));
                 geaendert.Add("Kopf");
                 Melde(nameof(KopfVerglichen));
             }
@@ -163,7 +163,7 @@ namespace ElreTro.Desktop.ViewModels
             {
                 _positionenVerglichen = false;
                 _positionenStand = null;
-                _hakenSchritte.RemoveAll(s => s.Feld == nameof(PositionenVerglichen));
+                _hakenSchritte.RemoveAll(s => s.Hinweis == nameof(PositionenVerglichen));
                 geaendert.Add("Positionen");
                 Melde(nameof(PositionenVerglichen));
             }
@@ -390,11 +390,11 @@ namespace ElreTro.Desktop.ViewModels
             {
                 // Sonst findet der Klick das Feld oder die Position, zu der die Stelle gehört.
                 FeldZeile an = Felder.FirstOrDefault(f => f.Feld.Stelle is { } st
-                                                       && Trifft(st, Seite, x, y));
+                                                       && TrifftMarkierung(st, Seite, x, y));
                 // Fields win over line items: items are searched only when no field place was hit.
                 PositionsZeileAnzeige aufPosition = an is not null ? null
                     : Positionen.FirstOrDefault(p => p.Position.Stellen
-                          .Any(st => Trifft(st, Seite, x, y)));
+                          .Any(st => TrifftMarkierung(st, Seite, x, y)));
                 if (an is null && aufPosition is null)
                 {
                     return;

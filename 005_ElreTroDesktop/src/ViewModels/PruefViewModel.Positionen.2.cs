@@ -288,7 +288,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         {
             NeuePositionArt.Kopie => bezug!.Position with
             {
-                Nummer = 0, Id = string.Empty, Herkunft = PositionsHerkunft.Neu, Bereiche = null, Stelle = null, GedrucktNr = string.Empty,
+                Nummer = 0, Id = string.Empty, Herkunft = PositionsHerkunft.Neu, Stellen = null, Stelle = null, GedrucktNr = string.Empty,
             },
             NeuePositionArt.Zuschlag => new PruefPosition(0, string.Empty, "Rabatt/Zuschlag", string.Empty, 1m, 0m, null, null,
                     string.Empty, string.Empty, steuersatz, string.Empty, PositionsHerkunft.Neu),

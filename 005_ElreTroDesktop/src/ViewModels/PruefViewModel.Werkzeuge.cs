@@ -25,7 +25,7 @@ public sealed partial class PruefViewModel
             return new ErstellHalt(ergebnis, [], ausweg);
         // An escape result that stops for any reason other than rework is shown as is, without
         // re-reading and comparing.
-        if (ergebnis is not null && ergebnis.Bericht.Halt?.Art is not HaltArt.Nacharbeit)
+        if (ergebnis is not null && ergebnis.Bericht.Halt?.Art is not HaltArt.Nachfrage)
             return new ErstellHalt(ergebnis, [], ausweg);
         // The view is rebuilt from the receipt carrying the new reason, so the comparison with the
         // displayed view reflects the latest layouts and corrections.
@@ -91,14 +91,16 @@ public sealed partial class PruefViewModel
         var aufzeichnen = !_naechsteOhneVerlauf;
         _naechsteOhneVerlauf = false;
         var davor = _ansicht.Aenderungen;    // Zu diesem Stand wird verglichen, auch wenn die Rückfrage im Hintergrund läuft.
-        NacharbeitErgebnis? vorher = null;
-        NacharbeitErgebnis? nachher = null;
+        // The document's correction state before and after the work, for the history step.
+        BelegStand? vorher = aufzeichnen ? StandVon(beleg) : null;
+        BelegStand? nachher = null;
         try
         {
             // With _sofort set the work runs inline on the calling thread, so the whole run
             // completes synchronously; otherwise it runs on the thread pool and the continuation
             // comes back here.
             var wert = _sofort ? arbeit() : await Task.Run(arbeit);
+            if (aufzeichnen) nachher = StandVon(beleg);
             Meldung = string.Empty;
             // Laeuft is cleared before danach runs, so the follow-up can itself start another
             // action or edit without being rejected by the guard above.
@@ -525,9 +527,7 @@ public sealed partial class PruefViewModel
         _bearbeitungVergleich = null;
         MeldeBearbeitungsVergleich();
         var beleg = Beleg;    // Die Vorlage, deren Abweichung gezeigt wird, auch in dem Fall, dass weitergesprungen wird.
-        AblageAbgleich Frage() => _vergleich.AbgleichUnterlegt(entwurf.UnterlegungFuer(beleg.Absender), beleg.Absender,
-            UnterlegungWoanders(beleg),
-            _gegenlesung.KleinesAnzeigenRaster(beleg.PdfPfad, _ansicht.TabellenWortCache(), entwurf.Size, LadePdfSeite));
+        AblageAbgleich Frage() => _dienst.VergleicheTabelle(beleg, entwurf);
         AblageAbgleich abgleich;
         // A failed comparison becomes an "impossible" result shown as text instead of throwing out
         // of this async void method.
