@@ -27,7 +27,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 // its own toggle in the list of actions.
                 return new AufgabeZeile(punkt.Symbol, farbe, punkt.Text, aktionen[0], punkt.Kurz, punkt.Bestaetigbar ? () => BestaetigeFelder(gruppe) : null,
                     "✓ Stimmt", "Der gelesene Wert ist richtig (gilt für diesen Beleg)", aktionen,
-                    werkzeug: punkt.Luecke is { } luecke ? (luecke.KnopfText, luecke.KnopfTipp, (Action)(() => WendeLueckeAn(luecke)))
+                    werkzeug: punkt.Luecke is { } luecke ? (luecke.KnopfText, luecke.KnopfTipp, (Action)(() => SteuerUndSummen.UebernimmLuecke(luecke)))
                         : punkt.BetrifftSummen && Positionen.Count > 0 ? PositionUmrahmenVorschlag : null,
                     folgen: punkt.Folgen,
                     antworten: gruppe.Count == 1 ? AntwortZeilen(feld) : null,
