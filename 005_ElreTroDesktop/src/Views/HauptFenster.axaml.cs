@@ -25,10 +25,10 @@ public partial class HauptFenster : Window
     private Window? _protokollFenster;
     private Window? _ueberFenster;
 
-    internal const double ProtokollMindestBreite = 600;
-    internal const double ProtokollMindestHoehe = 400;
-    internal const double UeberMindestBreite = 480;
-    internal const double UeberMindestHoehe = 360;
+    public const double ProtokollMindestBreite = 600;
+    public const double ProtokollMindestHoehe = 400;
+    public const double UeberMindestBreite = 480;
+    public const double UeberMindestHoehe = 360;
 
     private PruefFenster? _pruefFenster;
 
