@@ -103,8 +103,7 @@ public enum SummenzeilenArt
 {
     TeilNetto,
     TeilSteuer,
-    Ignorieren,
-    Zuschlag
+    Ignorieren
 }
 
 public enum ZaehlerSpalte
