@@ -31,6 +31,12 @@ public class VerarbeitungTests
         var eintrag = Assert.Single(BelegJournal.Lese(d.Umgebung, Datenordner.Firma, DateTime.Today));
         Assert.Equal(HaltArt.NeuesLayout, eintrag.Halt.Art);
         Assert.Equal(wartend, BelegJournal.OffenerBeleg(d.Umgebung, eintrag));
+
+        // Discarded in the check window: the new line takes the receipt's data from the waiting one.
+        BelegJournal.SchreibeVerworfen(d.Umgebung, Datenordner.Firma, Datenordner.DruckerName, wartend, "Doppelt gedruckt");
+        var stand = Assert.Single(BelegJournal.NurNeuesterStand(BelegJournal.Lese(d.Umgebung, Datenordner.Firma, DateTime.Today)));
+        Assert.Equal((BelegStatus.Verworfen, eintrag.Belegname), (stand.Status, stand.Belegname));
+        Assert.EndsWith("Doppelt gedruckt", stand.Hinweis);
     }
 
     [Fact]
@@ -49,6 +55,8 @@ public class VerarbeitungTests
         Assert.NotNull(EingebetteteDateien.ErstesXml(bericht.ZielPdf));
         Assert.True(File.Exists(bericht.ArchivDatei));
         Assert.Equal(ArchivStatus.Archiviert, bericht.Belegarchiv);
+        // The archive began with this receipt: its second copy beside it is no earlier stock to take over.
+        Assert.True(Belegarchiv.FuerFirma(d.Umgebung, d.Profil)[0].UebernahmeErledigt);
         var beleg = Assert.Single(Belegarchiv.FuerFirma(d.Umgebung, d.Profil)[0].Belege(null, null));
         Assert.Contains("1001", beleg.Beleg);
         Assert.Equal(297.50m, beleg.Brutto);
@@ -56,6 +64,30 @@ public class VerarbeitungTests
         Assert.Equal(BelegStatus.Erstellt, eintrag.Status);
         Assert.Equal(bericht.ZielPdf, eintrag.Datei);
         Assert.Equal(ArchivVersionen.Pruefsumme(bericht.ZielPdf), eintrag.Pruefsumme);
+    }
+
+    [Fact]
+    public void XRechnung_nimmt_die_leitweg_id_aus_dem_kundenstamm_und_haelt_ohne_sie_an()
+    {
+        using var d = new Datenordner();
+        d.Drucker.Zielformat = ZugferdFormat.XRechnungCii;
+        var pdf = d.LegeRechnung(d.Betrieb.ZuPruefenOrdner);
+        var freigabe = new BelegAusnahmen { ImPrueffensterFreigegeben = true };
+
+        // An unknown customer: the receipt names no Leitweg-ID either, so the check window asks for it.
+        var ohne = HotfolderWatcher.VerarbeiteFuerDrucker(d.Dienst(), d.Betrieb, pdf, HotfolderWatcher.ImDienst(d.Betrieb));
+        Assert.True(ohne.Halt.Enthaelt(HaltArt.LeitwegId));
+
+        KundenStamm.Aendere(KundenStamm.PfadNebenStammdaten(d.Umgebung.StammdatenDateiFuer(Datenordner.Firma)), stamm =>
+        {
+            stamm.Kunden.Add(new Kunde { Name = "Kunde AG", Kundennummer = "K-4711", LeitwegId = "991-12345-67", Strasse = "Ringstrasse 5", Plz = "80331", Ort = "Muenchen", Land = "DE" });
+            return true;
+        });
+        var bericht = HotfolderWatcher.VerarbeiteFuerDrucker(d.Dienst(), d.Betrieb, pdf, freigabe);
+
+        Assert.True(bericht.Erfolgreich, bericht.Fehler);
+        var xml = Assert.Single(bericht.ErzeugteDateien, f => f.EndsWith(".xml", StringComparison.OrdinalIgnoreCase));
+        Assert.Contains("991-12345-67", File.ReadAllText(xml));
     }
 
     [Fact]
