@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using ElreTro.Betrieb;
 using ElreTro.Core;
-using ElreTro.Desktop.Anzeige;
 using ElreTro.Pipeline;
 using ElreTro.Pdf;
 
@@ -258,7 +257,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     public void FuegeEinVor(PositionsZeileAnzeige zeile)
     {
         if (Laeuft) return;
-        BeginneEntwurf(NeuePositionArt.Position, null, ZaehlendeDavor(zeile));
+        BeginneEntwurf(NeuePositionArt.Leer, null, ZaehlendeDavor(zeile));
     }
 
     public Befehl<PositionsZeileAnzeige> FuegeEinVorBefehl =>
@@ -341,9 +340,9 @@ public sealed partial class PruefViewModel : ViewModelBasis
         // _kartePflegt blocks calculation while the card fills its fields, and an amount typed by
         // hand is never overwritten.
         if (_kartePflegt || _betragVonHand || _positionBearbeiten is null) return;
-        if (!LiesZahl(PositionWerteMenge, out var menge) || !LiesZahl(PositionWerteEinzelpreis, out var preis)) return;
+        if (!LiesZahl(PositionWerteMenge, out var menge, DeWerkzeug) || !LiesZahl(PositionWerteEinzelpreis, out var preis, DeWerkzeug)) return;
         // A missing or unreadable discount stays 0, so the amount is quantity times price.
-        LiesZahl(PositionWerteRabatt, out var rabatt);
+        LiesZahl(PositionWerteRabatt, out var rabatt, DeWerkzeug);
         // Example: 3 × 9.99 with 10 % discount gives 26.973, rounded to 26.97; a midpoint rounds
         // away from zero.
         var betrag = Math.Round(menge * preis * (1 - rabatt / 100m), 2, MidpointRounding.AwayFromZero);
@@ -537,7 +536,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     public string EigeneFrageText => PruefBewertung.EigeneFrageText(_ansicht);
 
     public AktionsKnopf? EigenerBelegEmpfohlen =>
-        EigenerBelegAktionen.FirstOrDefault(a => a.Angebot.Aktion == BelegAktion.Drucken);
+        EigenerBelegAktionen.FirstOrDefault(a => a.Angebot.Aktion == BelegAktion.IstEigenerBelegFuerLayout);
 
     public string FremdKartenTitel => EigeneFrage ? EigeneFrageTitel : "Vermutlich kein eigener Beleg";
 

@@ -26,7 +26,7 @@ public partial class ArchivAnsicht : UserControl
     /// <summary>
     /// Waagerechte Leiste mit Abstand 6 als Element-Panel.
     /// </summary>
-    internal static readonly FuncTemplate<Panel?> LeisteVorlage = new(() =>
+    public static readonly FuncTemplate<Panel?> LeisteVorlage = new(() =>
         new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 });
 
     /// <summary>
@@ -35,11 +35,6 @@ public partial class ArchivAnsicht : UserControl
     internal static readonly FuncDataTemplate<object> ArchivZeileVorlage = new((_, _) => ErstelleArchivZeile());
 
     /// <inheritdoc />
-    public ArchivAnsicht()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control ErstelleArchivZeile()
     {
         // Only column 1 is star-sized, so the file name gets whatever width the six fixed columns

@@ -4,6 +4,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using ElreTro.Desktop.ViewModels;
@@ -16,11 +17,6 @@ namespace ElreTro.Desktop.Views;
 /// </summary>
 public partial class PruefFenster : Window
 {
-    public PruefFenster()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Copies the shown source text on a pointer press. This is an async void event handler, so the
     /// awaited clipboard call finishes after the handler has returned.
