@@ -11,7 +11,11 @@ public enum Belegart
 {
     Rechnung,
     Gutschrift,
-    Rechnungskorrektur
+    Rechnungskorrektur,
+    /// <summary>Gutschrift über zurückgesandte Ware (wird in Vorlagen als Belegart gemerkt).</summary>
+    GutschriftMitRuecksendung,
+    /// <summary>Belegart nicht festgelegt: Name und Typcode stehen am Beleg.</summary>
+    Automatisch
 }
 
 /// <summary>Wie der Bezahl-Code auf der Rechnung erscheint.</summary>
@@ -40,14 +44,18 @@ public enum Steuerkategorie
     Ausfuhr,
     Steuerfrei,
     NichtSteuerbar,
-    Nullsatz
+    Nullsatz,
+    /// <summary>Stromsteuer-Regel einer Vorlage (Format-Stufe 5).</summary>
+    Stromsteuer
 }
 
 public enum Zahlungsart
 {
     Ueberweisung,
     Lastschrift,
-    BereitsBezahlt
+    BereitsBezahlt,
+    /// <summary>Noch nicht bekannt: die Nachfrage im Prüffenster bietet es als ersten Punkt an.</summary>
+    Unbekannt
 }
 
 public enum GrafikenEntfernen
@@ -182,7 +190,8 @@ public enum DienstLage
     Laeuft,
     WartetAufDaten,
     Fehler,
-    Gestoppt
+    Gestoppt,
+    Beendet
 }
 
 public enum PruefErgebnis

@@ -57,16 +57,25 @@ public enum RegionRolle
 {
     Belegnummer, Belegdatum, Referenz,
     Kundenname, Kundenstrasse, KundenPlzOrt,
-    NettoSumme, SteuerSumme, Steuersatz, BruttoSumme
+    NettoSumme, SteuerSumme, Steuersatz, BruttoSumme,
+    // Appended: templates store the role by number.
+    Einzelpreis, Gesamtpreis,
+    Wechselnd, Kernlabel, Kernwert, Stammdaten, Seitenfuß,
+    // Used by ElreTro.Betrieb (click correction).
+    Kundennummer,
+    Dienstleistungsempfaenger,
 }
 
 public enum RegionTyp
 {
+    /// <summary>Der Wert steht rechts neben dem Label in derselben Zeile.</summary>
     LabelWert,
     AnkerZeilenOffset,
     RegexZeile,
     LabelSpalte,
-    Stelle
+    Stelle,
+    // Used by ElreTro.Betrieb (click correction).
+    Abschnitt,
 }
 
 public enum SeitenKantenArt
@@ -132,5 +141,16 @@ public enum PositionsRegelAktion
     BetragszeilenUebernehmen,
     MengeMalPreisToleranz,
     TextZurPositionDarunter,
-    OhnePositionstabelle
+    OhnePositionstabelle,
+    // Appended: templates store the action by number.
+    LangtextZeileBehalten,
+    /// <summary>Zeilenregeln (Format-Stufe 5).</summary>
+    ZeileUeberspringen,
+    ZeileAlsRabatt,
+    ZeileAlsZuschlag,
+    // Used by ElreTro.Betrieb (line rules of the check view).
+    SteuerschluesselAntworten,
+    WeitereSteuerschluessel,
+    TelekomKopfUeberschreiben,
+    UebersetzungZeile,
 }

@@ -72,7 +72,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // Jede angetastete Beschriftung des Beleges kann einer anderen Angabe gehören
         List<KopfAngabe> kopfAngaben = KopfAngaben.Sammle(ergebnis.Zeilen)
             .Where(kandidat => RechnungsExtraktor.ParseDatum(kandidat.Wert) is not null
-                || RechnungsExtraktor.ParseBetrag(kandidat.Wert) is not null || kandidat.Wert.Length >= 4).ToList();
+                || RechnungsExtraktor.TryParseDezimal(kandidat.Wert, out _) || kandidat.Wert.Length >= 4).ToList();
         // Korrekturen, die auf eine Stelle des Beleges zeigen
         IReadOnlyList<FeldKorrektur> gezeigt = korrekturen.Where(k => k.Seite > 0 && !k.GibtEsNicht).ToList();
         foreach (KopfAngabe angabe in kopfAngaben)
@@ -233,7 +233,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return unrecht;
         }
         // A document-wide tax value is additionally checked against the document.
-        if (rolle == RegionRolle.BelegSteuer && SteuersatzGehtNicht(beleg, wert) is { } falschSatz)
+        if (rolle == RegionRolle.SteuerSumme && SteuersatzGehtNicht(beleg, wert) is { } falschSatz)
         {
             return falschSatz;
         }

@@ -13,15 +13,15 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     ILesartenQuelle, IZuKlaerenQuelle, INachbauQuelle
 {
     public IReadOnlyList<GemerkteRegel> GemerkteRegelnWieGelesen(WartenderBeleg beleg)
-        => LadeVorlageWieGelesen(beleg).Item1 is { } vorlage ? GemerkteRegeln.Von(vorlage) : [];
+        => LadeVorlageWieGelesen(beleg).Item1 is { } vorlage ? ElreTro.Betrieb.GemerkteRegeln.Von(vorlage) : [];
 
     /// <summary>Abstand zur höchsten gedruckten Endsumme (0 = der Beleg geht logisch auf).</summary>
     private static decimal? AbstandZumDruck(VerarbeitungsErgebnis ergebnis)
     {
         // Gross comes first, so when both were read the distance to the gross total wins; net is
         // only the fallback.
-        foreach (var (rolle, gedruckt) in new[] { (RegionRolle.Bruttobetrag, ergebnis.Rechnung.BruttoGesamt),
-                                                  (RegionRolle.Nettobetrag, ergebnis.Rechnung.NettoGesamt) })
+        foreach (var (rolle, gedruckt) in new[] { (RegionRolle.BruttoSumme, ergebnis.Rechnung.BruttoGesamt),
+                                                  (RegionRolle.NettoSumme, ergebnis.Rechnung.NettoGesamt) })
         {
             if (ergebnis.ExtrahierteWerte.TryGetValue(rolle, out var wert)
                 && RechnungsExtraktor.TryParseDezimal(wert.Wert, out var gelesen))
@@ -67,7 +67,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // rule is built from them.
         if (hinweis.Count(char.IsLetter) < 4)
             return VorlagenAenderung.Fehlschlag("Die Zeile ist zu kurz für einen Steuerhinweis.");
-        if (kategorie == Steuerkategorie.Vollbetrag)
+        if (kategorie == Steuerkategorie.Standard)
         {
             if (satz is <= 0m or > 30m)
                 return VorlagenAenderung.Fehlschlag("Bitte einen Steuersatz zwischen 0 und 30 % angeben.");
@@ -101,7 +101,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var grund = SteuerkategorieText.MitBefreiungsgrund(kategorie) && !string.IsNullOrWhiteSpace(befreiungsgrund)
             ? befreiungsgrund.Trim() : null;
         var regel = new SteuerRegel { Hinweis = hinweis, Kategorie = kategorie, Satz = satz, Befreiungsgrund = grund };
-        var was = kategorie == Steuerkategorie.Vollbetrag ? $"Umsatzsteuer {satz:0.##} %" : SteuerkategorieText.Anzeige(kategorie);
+        var was = kategorie == Steuerkategorie.Standard ? $"Umsatzsteuer {satz:0.##} %" : SteuerkategorieText.Anzeige(kategorie);
         var belegRegel = new BelegRegel
         {
             Art = BelegRegelArt.Steuer, Text = $@"Steuer „{was}“, wenn „{gedruckt}“ auf dem Beleg steht",
@@ -116,7 +116,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 BelegRegeln.WendeAn(vorlage, belegRegel);
                 var neu = new BelegVerarbeiter().VerarbeiteMitVorlage(beleg.PdfPfad, vorlage);
                 var rechnung = neu.Rechnung;
-                var gesetzt = kategorie == Steuerkategorie.Vollbetrag
+                var gesetzt = kategorie == Steuerkategorie.Standard
                     ? rechnung.Positionen.Any(p => p.Steuersatz == satz)
                     : rechnung.Steuerkategorie == kategorie;
                 // After re-reading, a full-rate rule must show up on at least one position and any
@@ -130,7 +130,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                     return $@"Mit „{was}“ geht der gedruckte Gesamtbetrag schlechter auf als bisher – nicht gemerkt. Bitte den Steuersatz prüfen.";
                 // Even a rule that improves the total is refused unless the sum check passes to
                 // zero, so a remembered tax rule never leaves a known gap.
-                var tor = SummenTor(neu, aufNullPruefen: true);
+                var tor = SummenTor(neu, mitBrutto: true);
                 return tor == null ? null : $@"Mit „{was}“: {tor} – nicht gemerkt.";
             }, true, null);
     }
@@ -175,7 +175,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             if (!KannNeuesLayout(beleg)) return [];
         }
         // Nur lesbare Vorlagen, Formulare und Musterpositionen bekommen keine anderen Lesarten.
-        if (vorlage is not null && (vorlage.NurLesbar || vorlage.Formular == FormularTyp.EN16931
+        if (vorlage is not null && (vorlage.NurLesbar || vorlage.Formular == FormularTyp.Zaehler
                                     || vorlage.Musterposition is not null))
             return [];
         using var woerterbuch = Woerterbuch(beleg);
@@ -239,7 +239,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // Each preview runs on a copy of the template and is not saved, so trying a reading
             // never changes the stored template.
             var (vorschau, kopie) = Vorschau(beleg,
-                vorlage is null ? null : Kopie(vorlage), zeilen, richtung, speichern: false);
+                vorlage is null ? null : BelegRegeln.Kopie(vorlage), zeilen, richtung, wieGelesen: false);
             if (vorschau.Ansicht is null || kopie is null) continue;
             var bewertung = BewerteLesart(vorschau.Ansicht, kopie, zeilen);
             // A reading is kept only if it is backed by the lines, scores better than the current

@@ -17,7 +17,7 @@ public sealed partial class PruefViewModel
         var ausweg = IstAusweg(aktion);
         // Without an escape action, only a handover whose stored state differs from the state on
         // screen needs checking; every other action proceeds unchanged.
-        if (!ausweg && (aktion != BelegAktion.Uebergeben || _dienst.Stand(beleg) == gezeigt.Stand)) return null;
+        if (!ausweg && (aktion != BelegAktion.AnAndereFirmaUebergeben || _dienst.Stand(beleg) == gezeigt.Stand)) return null;
         // Only an escape action is run here without creating; a handover with changed state is
         // re-read from the plain receipt below.
         var ergebnis = ausweg ? _dienst.FuehreOhneErstellen(beleg, aktion) : null;
@@ -25,7 +25,7 @@ public sealed partial class PruefViewModel
             return new ErstellHalt(ergebnis, [], ausweg);
         // An escape result that stops for any reason other than rework is shown as is, without
         // re-reading and comparing.
-        if (ergebnis is not null && ergebnis.Bericht.Halt?.Art is not HaltArt.Nacharbeit)
+        if (ergebnis is not null && ergebnis.Bericht.Halt?.Art is not HaltArt.Nachfrage)
             return new ErstellHalt(ergebnis, [], ausweg);
         // The view is rebuilt from the receipt carrying the new reason, so the comparison with the
         // displayed view reflects the latest layouts and corrections.
@@ -91,14 +91,16 @@ public sealed partial class PruefViewModel
         var aufzeichnen = !_naechsteOhneVerlauf;
         _naechsteOhneVerlauf = false;
         var davor = _ansicht.Aenderungen;    // Zu diesem Stand wird verglichen, auch wenn die Rückfrage im Hintergrund läuft.
-        NacharbeitErgebnis? vorher = null;
-        NacharbeitErgebnis? nachher = null;
+        // The document's correction state before and after the work, for the history step.
+        BelegStand? vorher = aufzeichnen ? StandVon(beleg) : null;
+        BelegStand? nachher = null;
         try
         {
             // With _sofort set the work runs inline on the calling thread, so the whole run
             // completes synchronously; otherwise it runs on the thread pool and the continuation
             // comes back here.
             var wert = _sofort ? arbeit() : await Task.Run(arbeit);
+            if (aufzeichnen) nachher = StandVon(beleg);
             Meldung = string.Empty;
             // Laeuft is cleared before danach runs, so the follow-up can itself start another
             // action or edit without being rejected by the guard above.
@@ -285,10 +287,10 @@ public sealed partial class PruefViewModel
         if (TabelleNeuesLayout) return;
         if (HatVorgemerktes)
         {
-            Layoutwerkzeuge.WendeVorgemerktesAn(() => ZeigeTabelle(), danach);
+            Layoutwerkzeuge.WendeVorgemerktesAn(() => ZeigeTabelle(null, null), danach);
             return;
         }
-        ZeigeTabelle();
+        ZeigeTabelle(null, null);
         Meldung = "Layout unverändert – weiter mit dem Beleg.";
         MeldungIstFehler = false;
         danach?.Invoke();
@@ -307,10 +309,10 @@ public sealed partial class PruefViewModel
         if (_vorschauAktiv) { TabelleUebernehmen(true, danach); return; }
         if (HatVorgemerktes)
         {
-            Layoutwerkzeuge.WendeVorgemerktesAn(() => ZeigeTabelle(), danach);
+            Layoutwerkzeuge.WendeVorgemerktesAn(() => ZeigeTabelle(null, null), danach);
             return;
         }
-        ZeigeTabelle();
+        ZeigeTabelle(null, null);
         LadeNeuOhneFeld(meldung);
         danach?.Invoke();
     }
@@ -341,7 +343,7 @@ public sealed partial class PruefViewModel
             ZeigeVorschau(s.Entwurf with { Muster = s.Muster });
             return;
         }
-        VerwirfVorschau();
+        VerwirfVorschau(true);
     }
 
     /// <summary>Einen Bearbeitungsschritt zurück, wenn es einen gibt.</summary>
@@ -418,7 +420,7 @@ public sealed partial class PruefViewModel
                 punkte.Add(new TabellenMenuePunkt($"Ende vor „{ende}“ nicht mehr merken", () => EntferneRand(SeitenKantenArt.Ende), false, false));
             var anfang = Raender.FolgeAnfang;
             if (anfang is not null)
-                punkte.Add(new TabellenMenuePunkt($"Anfang nach „{anfang}“ nicht mehr merken", () => EntferneRand(SeitenKantenArt.Folge), false, false));
+                punkte.Add(new TabellenMenuePunkt($"Anfang nach „{anfang}“ nicht mehr merken", () => EntferneRand(SeitenKantenArt.Anfang), false, false));
         }
         punkte.Add(new TabellenMenuePunkt("Ganze Tabelle", null, false, false));
         punkte.Add(new TabellenMenuePunkt(AktionsKatalog.Text(ObjektArt.Tabelle, KatalogAktion.RahmenNeuZiehen),
@@ -525,9 +527,7 @@ public sealed partial class PruefViewModel
         _bearbeitungVergleich = null;
         MeldeBearbeitungsVergleich();
         var beleg = Beleg;    // Die Vorlage, deren Abweichung gezeigt wird, auch in dem Fall, dass weitergesprungen wird.
-        AblageAbgleich Frage() => _vergleich.AbgleichUnterlegt(entwurf.UnterlegungFuer(beleg.Absender), beleg.Absender,
-            UnterlegungWoanders(beleg),
-            _gegenlesung.KleinesAnzeigenRaster(beleg.PdfPfad, _ansicht.TabellenWortCache(), entwurf.Size, LadePdfSeite));
+        AblageAbgleich Frage() => _dienst.VergleicheTabelle(beleg, entwurf);
         AblageAbgleich abgleich;
         // A failed comparison becomes an "impossible" result shown as text instead of throwing out
         // of this async void method.

@@ -308,8 +308,8 @@ public sealed class StartViewModel : ViewModelBasis
     internal static string ProblemAus(DienstZustand zustand, DienstStatus? status)
         => status?.Lage switch
         {
-            DienstLage.Gestartet when zustand == DienstZustand.Laeuft => status.Meldung,
-            DienstLage.Geschlossen when zustand is DienstZustand.Gestoppt or DienstZustand.Unbekannt
+            DienstLage.Laeuft when zustand == DienstZustand.Laeuft => status.Meldung,
+            DienstLage.Beendet when zustand is DienstZustand.Gestoppt or DienstZustand.Unbekannt
                 => $"Beim letzten Start ({status.Zeit:dd.MM. HH:mm}) hat sich der Hintergrunddienst beendet: {status.Meldung}",
             _ => string.Empty,
         };
@@ -892,7 +892,7 @@ public sealed class StartViewModel : ViewModelBasis
             // pointing to Rechtefehler, with zero counts, so the page still renders; other
             // exceptions propagate.
             return new UebersichtStand(string.Empty, Array.Empty<EinrichtungsSchritt>(),
-                new[] { new UebersichtHinweis("Übersicht nicht lesbar: " + ex.Message, UebersichtZiel.Rechtefehler, null, "Ansehen", false, null, null) },
+                new[] { new UebersichtHinweis("Übersicht nicht lesbar: " + ex.Message, UebersichtZiel.Diagnose, null, "Ansehen", false, null, null) },
                 0, 0, 0, null);
         }
     }
@@ -901,11 +901,11 @@ public sealed class StartViewModel : ViewModelBasis
     {
         UebersichtZeile Zeile(UebersichtHinweis h)
         {//Der Knopf am Hinweis springt zum Ziel (GUI-2.7).
-            return new UebersichtZeile(h.Text, aktion: () =>
+            return new UebersichtZeile(h.Text, false, gehe: () =>
             {
                 // Customer names are only shown when the list is non-empty; otherwise the click
                 // falls through to a normal jump.
-                if (h.Ziel == UebersichtZiel.KundenErstmals
+                if (h.Ziel == UebersichtZiel.Kunden
                     && h.Kunden is { Count: > 0 }) //die Kundennamen zeigen
                 {
                     KundenZeigenAngefordert?.Invoke(h.Firma!, h.Kunden, h.Text);
@@ -913,7 +913,7 @@ public sealed class StartViewModel : ViewModelBasis
                 }
 
                 // A layout hint without a file falls through to the normal jump as well.
-                if (h.Ziel == UebersichtZiel.Layout) //Rechnungslayout: die Datei selbst öffnen
+                if (h.Ziel == UebersichtZiel.Layouts) //Rechnungslayout: die Datei selbst öffnen
                 {
                     if (h.Layout is { } datei)
                     {
@@ -923,7 +923,7 @@ public sealed class StartViewModel : ViewModelBasis
                 }
 
                 GeheZuAngefordert?.Invoke(h.Ziel, h.Firma);
-            }, knopfText: h.Knopf, firma: h.Firma);
+            }, knopf: h.Knopf, firma: h.Firma);
         }
 
         // Stamped before filling, so UebersichtFaellig counts the 30 seconds from this takeover,
