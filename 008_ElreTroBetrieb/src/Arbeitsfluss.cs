@@ -12,7 +12,7 @@ public static class Wortmarken
 	public const string FuersLayoutMerken = "Fürs Layout merken";
 
 	public const string NurDieserBeleg = "Nur dieser Beleg";
-	public const string NurDieserBelegKlammer = "(Nur dieser Beleg)";
+	public const string NurDieserBelegKlammer = "(nur dieser Beleg)";
 	public const string GiltFuerDiesenBelegKlammer = "(gilt für diesen Beleg)";
 	public const string Weglassen = "Weglassen";
 	public const string NieLesen = "Nie lesen";

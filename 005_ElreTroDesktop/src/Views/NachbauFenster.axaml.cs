@@ -24,6 +24,11 @@ public partial class NachbauFenster : Window
     {
         DataContext = vm;
         ZeichneSeiten(vm);
+        // The pages come from the background build, so they are drawn again whenever it delivers.
+        vm.Seiten.CollectionChanged += (_, _) => ZeichneSeiten(vm);
+        vm.SpeichernGewuenscht += () => Sicher.Lauf(() => SpeichereAsync(vm), "Nachbau speichern");
+        Opened += (_, _) => Sicher.Lauf(vm.LadeAsync, "Nachbau bauen");
+        Closed += (_, _) => vm.Aufraeumen();
     }
 
     // Zweispaltig je Seite: links der Beleg, rechts der Nachbau. Ein Klick auf
