@@ -62,4 +62,51 @@ public class PruefenTests
             Assert.NotEmpty(vm.Aufgaben);
         });
     }
+
+    [Fact]
+    public void D13_e_rechnung_erstellen_legt_zugferd_pdf_ab_und_der_beleg_verlaesst_zu_pruefen()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            var beleg = PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+            var erledigt = new List<WartenderBeleg>();
+            vm.BelegErledigt += erledigt.Add;
+
+            vm.KopfVerglichen = true;
+            vm.PositionenVerglichen = true;
+            vm.HauptAktion!.Befehl.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(vm.Erledigt, vm.Meldung);
+            Assert.True(vm.FertigSichtbar);
+            Assert.Equal(beleg.PdfPfad, Assert.Single(erledigt).PdfPfad);
+            Assert.False(File.Exists(beleg.PdfPfad));
+            Assert.Single(Directory.GetFiles(d.Drucker.Ausgabeordner.Pfad, "*.pdf", SearchOption.AllDirectories));
+            Assert.Contains("Erstellt", File.ReadAllText(Directory.GetFiles(Path.Combine(d.Basis, "Firmen"), "*.jsonl", SearchOption.AllDirectories).Single()));
+        });
+    }
+
+    [Fact]
+    public void D14_ein_eingetragener_kopfwert_bietet_wie_gelesen_und_nimmt_sich_zurueck()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+            FeldZeile Kundennummer() => vm.Felder.Single(f => f.Feld.Schluessel == "KundenNummer");
+
+            vm.Bearbeite(Kundennummer());
+            vm.FeldWertEingabe = "K-4712";
+            vm.FeldWertSpeichernBefehl.Execute(null);
+            Assert.Equal("K-4712", Kundennummer().Feld.Wert);
+
+            // An own correction is offered back "as read".
+            var wieGelesen = vm.WertMenue(Kundennummer()).Single(p => p.Text.Contains("Wie gelesen"));
+            wieGelesen.Aktion!();
+            Assert.Equal("K-4711", Kundennummer().Feld.Wert);
+        });
+    }
 }
