@@ -109,4 +109,92 @@ public class PruefenTests
             Assert.Equal("K-4711", Kundennummer().Feld.Wert);
         });
     }
+
+    [Fact]
+    public void D15_position_bearbeiten_als_zuschlag_und_weglassen()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            vm.Bearbeite(vm.Positionen[0]);
+            vm.PositionWerteBezeichnung = "Beratung vor Ort";
+            vm.PositionWerteSpeichernBefehl.Execute(null);
+            Assert.Equal("Beratung vor Ort", vm.Positionen[0].Position.Bezeichnung);
+
+            vm.PositionZuschlagBefehl.Execute(vm.Positionen[1]);
+            Assert.Contains(vm.Aenderungen, a => a.Text.Contains("Rabatt/Zuschlag"));
+
+            vm.PositionWegBefehl.Execute(vm.Positionen[0]);
+            Assert.Contains(vm.Aenderungen, a => a.Text.Contains("weggelassen"));
+        });
+    }
+
+    [Fact]
+    public void D17_keine_e_rechnung_verwirft_den_beleg_nach_rueckfrage()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            var beleg = PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            vm.VerwerfenAktion!.Befehl.Execute(null);
+            Assert.True(File.Exists(beleg.PdfPfad));
+            vm.BestaetigenBefehl.Execute(null);
+
+            Assert.False(File.Exists(beleg.PdfPfad));
+            Assert.Contains("Verworfen", File.ReadAllText(Directory.GetFiles(Path.Combine(d.Basis, "Firmen"), "*.jsonl", SearchOption.AllDirectories).Single()));
+        });
+    }
+
+    [Fact]
+    public void D18_xml_ansehen_zeigt_die_rechnung_als_xml_ohne_regelbefund()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            vm.XmlAnsehenBefehl.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(vm.XmlSichtbar);
+            Assert.True(vm.IstXml, vm.XmlHinweis);
+            Assert.Contains("<ram:ID>1001</ram:ID>", vm.XmlText);
+            // The receipt's XML keeps every rule, so no findings are listed.
+            Assert.False(vm.HatXmlPruefregeln, vm.XmlPruefregeln);
+        });
+    }
+
+    [Fact]
+    public void D20_der_nachbau_schwaerzt_eine_stelle_und_speichert_pdf_und_notiz()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+            NachbauViewModel? nachbau = null;
+            vm.NachbauGewuenscht += n => nachbau = n;
+
+            vm.NachbauBefehl.Execute(null);
+            nachbau!.LadeAsync().GetAwaiter().GetResult();
+            var seite = Assert.Single(nachbau.Seiten);
+            var vorher = seite.Ersetzt.Count;
+            // A click on the printed label "Kundennummer" (baseline 644 pt from the bottom, kept by
+            // the rebuild) blacks it out; the window passes page units from the top edge.
+            Assert.True(nachbau.SchwaerzeAsync(1, 60, 842 - 644 - 4).GetAwaiter().GetResult());
+            Assert.True(nachbau.Seiten.Single().Ersetzt.Count > vorher);
+
+            var ziel = Path.Combine(d.Basis, "Anonymer Nachbau.pdf");
+            nachbau.Speichere(ziel);
+            Assert.True(File.Exists(ziel));
+            Assert.True(File.Exists(Path.ChangeExtension(ziel, ".txt")));
+            nachbau.Aufraeumen();
+        });
+    }
 }
