@@ -1,5 +1,8 @@
 using System.Collections.Concurrent;
+using System.Diagnostics.CodeAnalysis;
 using System.Net;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
@@ -15,7 +18,7 @@ namespace ElreTro.Tests.Update;
 /// </summary>
 internal sealed class Gegenstelle : IDisposable
 {
-    private static readonly Lazy<X509Certificate2> Zertifikat = new(Vertraue);
+    private static X509Certificate2 Zertifikat = null!;
 
     private WebApplication? _app;
 
@@ -31,7 +34,7 @@ internal sealed class Gegenstelle : IDisposable
         var stelle = new Gegenstelle();
         var bauer = WebApplication.CreateSlimBuilder();
         bauer.Logging.ClearProviders();
-        bauer.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(Zertifikat.Value)));
+        bauer.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, l => l.UseHttps(Zertifikat)));
         stelle._app = bauer.Build();
         stelle._app.Run(kontext =>
         {
@@ -60,7 +63,13 @@ internal sealed class Gegenstelle : IDisposable
 
     public void Dispose() => _app!.DisposeAsync().AsTask().GetAwaiter().GetResult();
 
-    private static X509Certificate2 Vertraue()
+    /// <summary>
+    /// Macht das Zertifikat und legt es als einzige Vertrauensdatei dieses Testprozesses fest
+    /// (SSL_CERT_FILE), bevor der Prozess seine Vertrauensliste zum ersten Mal lädt.
+    /// </summary>
+    [ModuleInitializer]
+    [SuppressMessage("Usage", "CA2255", Justification = "Must run before the first TLS use in the test process.")]
+    internal static void Vertraue()
     {
         using var schluessel = RSA.Create(2048);
         var anfrage = new CertificateRequest("CN=ElreTro.Tests Gegenstelle", schluessel,
@@ -71,21 +80,20 @@ internal sealed class Gegenstelle : IDisposable
         anfrage.CertificateExtensions.Add(san.Build());
         anfrage.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         using var erzeugt = anfrage.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-        var zertifikat = X509CertificateLoader.LoadPkcs12(erzeugt.Export(X509ContentType.Pfx), null);
-        // The program's own HTTP clients validate against the machine's trust; the user's root store
-        // is part of it on Linux, and the entry is taken out again when the test process ends.
-        var oeffentlich = X509CertificateLoader.LoadCertificate(zertifikat.RawData);
-        using (var speicher = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        Zertifikat = X509CertificateLoader.LoadPkcs12(erzeugt.Export(X509ContentType.Pfx), null);
+        if (!OperatingSystem.IsLinux())
         {
-            speicher.Open(OpenFlags.ReadWrite);
-            speicher.Add(oeffentlich);
+            return;
         }
-        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
-        {
-            using var speicher = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-            speicher.Open(OpenFlags.ReadWrite);
-            speicher.Remove(oeffentlich);
-        };
-        return zertifikat;
+        // The program's own HTTP clients check against the process's trust list. OpenSSL reads
+        // SSL_CERT_FILE from the native environment once, at the first chain build, so it is set
+        // there and only for this process; the system's certificate directory still counts.
+        var pem = Path.Combine(Path.GetTempPath(), $"elretro-tests-{Environment.ProcessId}.pem");
+        File.WriteAllText(pem, Zertifikat.ExportCertificatePem() + "\n");
+        _ = SetzeUmgebung("SSL_CERT_FILE", pem, 1);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(pem);
     }
+
+    [DllImport("libc", EntryPoint = "setenv", CharSet = CharSet.Ansi)]
+    private static extern int SetzeUmgebung(string name, string wert, int ueberschreiben);
 }

@@ -63,6 +63,30 @@ public sealed class NachbauEinsendungTests : IDisposable
         Assert.Empty(_empfang.Anfragen);
     }
 
+    [Theory]
+    [InlineData(true, "kunde@beispiel", "Die E-Mail-Adresse für Rückfragen sieht nicht richtig aus. Bitte prüfen oder leer lassen.")]
+    [InlineData(false, "", "Im Nachbau steht noch Text Ihres Belegs. Bitte die Stelle schwärzen.")]
+    public void Senden_im_nachbaufenster_meldet_den_grund(bool sauber, string kontakt, string meldung)
+    {
+        var wurzel = Directory.CreateTempSubdirectory("brarito-nachbau-").FullName;
+        try
+        {
+            var pdf = Path.Combine(wurzel, "nachbau.pdf");
+            File.WriteAllText(pdf, "%PDF-1.7 Nachbau");
+            var vorschau = new ElreTro.Betrieb.NachbauVorschau(pdf, [], [], false, sauber, [], "Seiten: 1", 0);
+
+            // Both refusals come before any connection, so the fixed submission address is never used.
+            var sendung = new ElreTro.Betrieb.PruefAnsichtDienst(new ElreTro.Core.Arbeitsumgebung(wurzel))
+                .SendeNachbau(vorschau, "Die Summe wird nicht gefunden.", kontakt);
+
+            Assert.Equal(new ElreTro.Betrieb.NachbauSendung(false, meldung), sendung);
+        }
+        finally
+        {
+            Directory.Delete(wurzel, recursive: true);
+        }
+    }
+
     [Fact]
     public void Zu_grosser_nachbau_wird_nicht_verschickt()
     {

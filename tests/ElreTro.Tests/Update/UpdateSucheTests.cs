@@ -92,15 +92,18 @@ public sealed class UpdateSucheTests : IDisposable
     }
 
     [Fact]
-    public void Auf_linux_lehnt_die_eigene_signaturpruefung_das_setup_ab()
+    public void D9_aus_den_einstellungen_endet_auf_linux_an_der_signaturpruefung()
     {
-        Veroeffentliche("alle", "2.0.0");
+        Veroeffentliche("alle", "99.0.0");
         Einstellen();
 
-        // Without a given check the search uses SetupSignatur, which answers only on Windows.
-        Assert.Equal("Update-Suche: Die Signatur lässt sich nur unter Windows prüfen.",
-            OnlineUpdate.Suchen(Pc, eigeneVersion: "1.0.0", sofort: true));
+        // The settings page searches through ProgrammStand with the program's own signature check,
+        // which answers only on Windows; the setup was fetched and its hash checked before that.
+        Assert.Equal("Die Signatur lässt sich nur unter Windows prüfen.", ElreTro.Betrieb.ProgrammStand.JetztSuchen(Pc));
+
+        Assert.Equal("/alle/Setup-99.0.0.exe", _server.Anfragen.Last());
         Assert.Null(ProgrammVerteilung.LeseStand(Bereit));
+        Assert.StartsWith("Letzte Suche am ", ElreTro.Betrieb.ProgrammStand.UpdateKurzText(Pc));
     }
 
     [Fact]
