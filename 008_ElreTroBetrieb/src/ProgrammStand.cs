@@ -106,7 +106,7 @@ public static class ProgrammStand
     /// </summary>
     public static string JetztSuchen(Arbeitsumgebung umgebung, System.IProgress<UpdateFortschritt>? fortschritt = null)
     {
-        var ergebnis = OnlineUpdate.Suchen(umgebung, fortschritt: fortschritt) ?? string.Empty;
+        var ergebnis = OnlineUpdate.Suchen(umgebung, sofort: true, fortschritt: fortschritt) ?? string.Empty;
         // The comparison runs after the search so a version just downloaded can be counted as
         // ready.
         ProgrammVerteilung.Abgleichen(umgebung);

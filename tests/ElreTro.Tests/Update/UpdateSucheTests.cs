@@ -104,6 +104,11 @@ public sealed class UpdateSucheTests : IDisposable
         Assert.Equal("/alle/Setup-99.0.0.exe", _server.Anfragen.Last());
         Assert.Null(ProgrammVerteilung.LeseStand(Bereit));
         Assert.StartsWith("Letzte Suche am ", ElreTro.Betrieb.ProgrammStand.UpdateKurzText(Pc));
+
+        // "Jetzt suchen" searches again at once, not only after the 4 hours the service waits.
+        Veroeffentliche("alle", "99.0.0", sha256: new string('0', 64));
+        Assert.Equal("Die Prüfsumme des heruntergeladenen Setups stimmt nicht.", ElreTro.Betrieb.ProgrammStand.JetztSuchen(Pc));
+        Assert.Equal(4, _server.Anfragen.Count);
     }
 
     [Fact]
