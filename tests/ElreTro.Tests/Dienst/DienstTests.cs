@@ -121,6 +121,42 @@ public class DienstTests
         Assert.Equal(DienstLage.Beendet, DienstStatus.Lese(d.Umgebung)?.Lage);
     }
 
+    [Fact]
+    public void Start_des_betriebs_prueft_die_layouts_nach_einem_programmupdate()
+    {
+        using var d = new Datenordner();
+        // A first receipt leaves the company a layout database to check.
+        PruefAnsichtTests.ImDienstGehalten(d);
+        using var zentrale = new BetriebsZentrale(d.Umgebung);
+
+        zentrale.Starte();
+
+        // The first run after an update only records today's state; the report says so.
+        Assert.True(Warte(() => File.Exists(UpdatePruefung.BerichtDatei(d.Umgebung, Datenordner.Firma))));
+        Assert.True(Warte(() => File.Exists(UpdatePruefung.StandDatei(d.Umgebung, Datenordner.Firma))));
+    }
+
+    [Fact]
+    public void Archivpflege_beim_start_reicht_den_wartenden_eintrag_nach()
+    {
+        var sperre = Path.Combine(Path.GetTempPath(), "elretro-archiv-" + Guid.NewGuid().ToString("N")[..8]);
+        File.WriteAllText(sperre, "noch keine Freigabe");
+        using var d = new Datenordner(Path.Combine(sperre, "Archiv"));
+        var beleg = PruefAnsichtTests.ImDienstGehalten(d);
+        // While a file stands where the archive folder should be, the created invoice waits on this PC.
+        var bericht = HotfolderWatcher.VerarbeiteFuerDrucker(d.Dienst(), d.Betrieb, beleg.PdfPfad,
+            new BelegAusnahmen { ImPrueffensterFreigegeben = true });
+        Assert.Equal(ArchivStatus.Wartet, bericht.Belegarchiv);
+        File.Delete(sperre);
+
+        using var watcher = new HotfolderWatcher([d.Betrieb], _ => d.Dienst());
+        watcher.Starte();
+
+        var archiv = Belegarchiv.FuerFirma(d.Umgebung, d.Profil)[0];
+        Assert.True(Warte(() => archiv.Wartend == 0 && archiv.Belege(null, null).Count() == 1));
+        Directory.Delete(sperre, true);
+    }
+
     [Theory]
     [InlineData("--setup-datenordner-pruefen")]
     [InlineData("--setup-datenordner-anwenden")]
