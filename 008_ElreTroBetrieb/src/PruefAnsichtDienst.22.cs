@@ -172,8 +172,11 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return null;
         var zeile = zeilen[index];
         var vorlage = LadeVorlageWieGelesen(beleg).Vorlage;
-        // A line the layout already reads as a position needs no rule.
-        if (vorlage is not null && Gelesen(new BelegVerarbeiter().VerarbeiteMitVorlage(beleg.PdfPfad, vorlage), zeile))
+        // Line rules act inside the position table only; a line the layout already reads as a
+        // position needs no rule.
+        if (vorlage is not null && (TabellenAnpassung.Bereich(zeilen, vorlage) is not { } bereich
+                || index <= bereich.Item1 || index >= bereich.Item2
+                || Gelesen(new BelegVerarbeiter().VerarbeiteMitVorlage(beleg.PdfPfad, vorlage), zeile)))
             return null;
         var anfang = ZeilenAnfang(zeile);
         if (anfang.Length == 0)

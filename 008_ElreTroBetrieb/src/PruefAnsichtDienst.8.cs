@@ -301,7 +301,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             Zeilenregel = zeilenregel,
         };
         // This rule cannot be measured against totals, so it is stored without a probe;
-        // respektAmbig false and the message for earlier receipts say it is not checked against
+        // gegentestStreng false and the message for earlier receipts say it is not checked against
         // them either.
         return Wirke(beleg, amBeleg, regel, (vorlage, _) =>
         {

@@ -65,6 +65,25 @@ public class PruefAnsichtTests
     }
 
     [Fact]
+    public void Korrekturstand_nimmt_zurueck_und_wiederholt()
+    {
+        using var d = new Datenordner();
+        var beleg = ImDienstGehalten(d);
+        var dienst = new PruefAnsichtDienst(d.Umgebung);
+        Assert.Null(dienst.LegePositionMitWerten(beleg, 1, NeuePositionArt.Leer,
+            new Dictionary<string, string> { ["Bezeichnung"] = "Anfahrt", ["Betrag"] = "10" }));
+        var stand = dienst.KorrekturStand(beleg)!;
+
+        dienst.SetzeKorrekturStand(beleg, BelegStand.Leer);
+        Assert.Equal(["Beratung", "Reisekosten"], dienst.Erzeuge(beleg).Positionen.Select(p => p.Bezeichnung));
+        dienst.SetzeKorrekturStand(beleg, stand);
+
+        // The added line comes back behind the one it was added after.
+        Assert.Equal(["Beratung", "Anfahrt", "Reisekosten"], dienst.Erzeuge(beleg).Positionen.Select(p => p.Bezeichnung));
+        Assert.Single(Assert.Single(stand.Eintraege).Erzeugt);
+    }
+
+    [Fact]
     public void Erstellen_aus_dem_pruefenster_schreibt_zugferd_und_das_layout_liest_den_naechsten_beleg_ohne_halt()
     {
         using var d = new Datenordner();

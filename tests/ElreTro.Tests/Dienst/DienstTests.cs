@@ -149,12 +149,15 @@ public class DienstTests
         Assert.Equal(ArchivStatus.Wartet, bericht.Belegarchiv);
         File.Delete(sperre);
 
-        using var watcher = new HotfolderWatcher([d.Betrieb], _ => d.Dienst());
-        watcher.Starte();
+        using (var watcher = new HotfolderWatcher([d.Betrieb], _ => d.Dienst()))
+        {
+            watcher.Starte();
 
-        var archiv = Belegarchiv.FuerFirma(d.Umgebung, d.Profil)[0];
-        Assert.True(Warte(() => archiv.Wartend == 0 && archiv.Belege(null, null).Count() == 1));
-        Directory.Delete(sperre, true);
+            var archiv = Belegarchiv.FuerFirma(d.Umgebung, d.Profil)[0];
+            Assert.True(Warte(() => archiv.Wartend == 0 && archiv.Belege(null, null).Count() == 1));
+        }
+        try { Directory.Delete(sperre, true); }
+        catch (IOException) { /* The upkeep may still hold the folder; it only stays behind in temp. */ }
     }
 
     [Theory]
