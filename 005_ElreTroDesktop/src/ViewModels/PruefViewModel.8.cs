@@ -19,14 +19,14 @@ namespace ElreTro.Desktop.ViewModels
             // Only the newest tick can be undone, and only while no later step has been recorded;
             // a tick whose Stand lies below the step count is older than the last change and
             // stays.
-            if (_hakenSchritte.Count == 0 || _hakenSchritte[^1].Stand < _schritte.Count)
+            if (_hakenSchritte.Count == 0 || _hakenSchritte[^1].Zeile < _schritte.Count)
             {
                 return false;
             }
             // The setter below records a new tick step and rebuilds tasks, status and markings, so
             // the undo goes through the property rather than the field.
             var holt = _hakenSchritte[^1];
-            if (holt.Feld == "KopfVerglichen")
+            if (holt.Hinweis == "KopfVerglichen")
             {
                 KopfVerglichen = false;
             }
@@ -34,7 +34,7 @@ namespace ElreTro.Desktop.ViewModels
             {
                 PositionenVerglichen = false;
             }
-            Meldung = "Zurückgenommen: " + (holt.Feld == "KopfVerglichen"
+            Meldung = "Zurückgenommen: " + (holt.Hinweis == "KopfVerglichen"
                 ? "Kopf einmal vergleichen"
                 : "Positionen einmal vergleichen");
             MeldungIstFehler = false;
@@ -85,7 +85,7 @@ namespace ElreTro.Desktop.ViewModels
         /// </summary>
         public bool SummenGehenAuf => Felder.Any(f => f.Feld is { Schluessel: "Summen", Ampel: Ampel.Gruen });
 
-        private string _hakenHinweis;        // weshalb die Prüfung von vorn muss
+        private string _hakenHinweis = string.Empty;        // weshalb die Prüfung von vorn muss
 
         public string HakenHinweis
         {
@@ -155,7 +155,7 @@ namespace ElreTro.Desktop.ViewModels
                 _kopfStand = null;
                 // Steps for a fallen tick are removed so a later undo does not reach back to a
                 // tick that no longer stands.
-                _hakenSchritte.RemoveAll(s => s.Feld == nameof(KopfVerglichen));
+                _hakenSchritte.RemoveAll(s => s.Hinweis == nameof(KopfVerglichen));
                 geaendert.Add("Kopf");
                 Melde(nameof(KopfVerglichen));
             }
@@ -163,7 +163,7 @@ namespace ElreTro.Desktop.ViewModels
             {
                 _positionenVerglichen = false;
                 _positionenStand = null;
-                _hakenSchritte.RemoveAll(s => s.Feld == nameof(PositionenVerglichen));
+                _hakenSchritte.RemoveAll(s => s.Hinweis == nameof(PositionenVerglichen));
                 geaendert.Add("Positionen");
                 Melde(nameof(PositionenVerglichen));
             }
@@ -390,11 +390,11 @@ namespace ElreTro.Desktop.ViewModels
             {
                 // Sonst findet der Klick das Feld oder die Position, zu der die Stelle gehört.
                 FeldZeile an = Felder.FirstOrDefault(f => f.Feld.Stelle is { } st
-                                                       && Trifft(st, Seite, x, y));
+                                                       && TrifftMarkierung(st, Seite, x, y));
                 // Fields win over line items: items are searched only when no field place was hit.
                 PositionsZeileAnzeige aufPosition = an is not null ? null
                     : Positionen.FirstOrDefault(p => p.Position.Stellen
-                          .Any(st => Trifft(st, Seite, x, y)));
+                          .Any(st => TrifftMarkierung(st, Seite, x, y)));
                 if (an is null && aufPosition is null)
                 {
                     return;
@@ -509,8 +509,8 @@ namespace ElreTro.Desktop.ViewModels
                 }
                 string bezeichnung = aktion switch
                 {
-                    PositionsKorrekturAktion.ZurVorgaengerin => "Zur Position darüber",
-                    PositionsKorrekturAktion.WirdGelassen    => "Position weggelassen",
+                    PositionsKorrekturAktion.LangtextNachOben => "Zur Position darüber",
+                    PositionsKorrekturAktion.KeinePosition    => "Position weggelassen",
                     _                                        => "Als Rabatt/Zuschlag",
                 };
                 LadeNeuOhneFeld(bezeichnung + " gespeichert – gilt nur für diesen Beleg."
@@ -531,10 +531,10 @@ namespace ElreTro.Desktop.ViewModels
             string nr = position.IstNeu
                 ? _ansicht.PositionsAenderungen
                     .FirstOrDefault(a => (a.Id == position.Position.Id
-                                          && a.Operation is PositionsOperation.Anlegen
-                                              or PositionsOperation.MarkeEinfuegen)
+                                          && a.Operation is PositionsOperation.LegeAn
+                                              or PositionsOperation.AlsLangtext)
                                          || (a.Id2 == position.Position.Id
-                                             && a.Operation == PositionsOperation.MarkeTrennen))?.Nr
+                                             && a.Operation == PositionsOperation.Teile))?.Nr
                 : null;
             Starte(() =>
             {
@@ -578,14 +578,14 @@ namespace ElreTro.Desktop.ViewModels
             // values.
             switch (a.Art)
             {
-                case AenderungsArt.Wert:
+                case AenderungsArt.Feld:
                     ((ILayoutwerkzeugQuelle)_dienst).NimmZurueck(beleg, a.Feld);
                     break;
-                case AenderungsArt.PositionsKorrektur:
+                case AenderungsArt.PositionsAktion:
                     _dienst.NimmPositionsAktionZurueck(beleg, a.Nummer);
                     break;
-                case AenderungsArt.PositionsAenderung:
-                case AenderungsArt.PositionsTrennung:
+                case AenderungsArt.PositionsStruktur:
+                case AenderungsArt.PositionsVerwaist:
                     _dienst.NimmPositionsAenderungZurueck(beleg, a.Nr);
                     break;
                 default:
@@ -733,7 +733,7 @@ namespace ElreTro.Desktop.ViewModels
 
         // Ein gewählter Ablage-Eintrag mit diesem Wert nimmt die Stelle mit.
         private bool AblageMitStelle(string wert)
-            => _ablage.Eintraege.Any(e => e.Art == AblageArt.Wert
+            => _ablage.Eintraege.Any(e => e.Art == AblageArt.Stelle
                                           && e.Wert.Trim() == wert.Trim() && _ablage.Gewaehlt(e));
     }
 }
