@@ -193,7 +193,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 return;
             }
             // Totals that were neither read nor compared with print say so instead of "not found".
-            if (betrag && stelle is null && !SummeGedrucktVerglichen(ergebnis))
+            if (betrag && rolle is not null && stelle is null && !SummeGedrucktVerglichen(ergebnis))
             {
                 felder.Add(new PruefFeld(schluessel, bezeichnung, wert, Ampel.Gelb, SummenNichtVerglichen, null!, FeldHerkunft.Beleg, bt));
                 return;
@@ -229,6 +229,27 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         Feld("NettoSumme", RegionRolle.NettoSumme, "Summe netto", Geld(r.NettoGesamt), "BT-109", true, betrag: true);
         Feld("SteuerSumme", RegionRolle.SteuerSumme, "Umsatzsteuer", Geld(r.SteuerGesamt), "BT-110", true, betrag: true);
         Feld("BruttoSumme", RegionRolle.BruttoSumme, "Gesamtbetrag", Geld(r.BruttoGesamt), "BT-112", true, betrag: true);
+        if (r.Steuerkategorie != Steuerkategorie.Standard)
+            Feld("Steuerart", null, "Steuerart", SteuerkategorieText.Anzeige(r.Steuerkategorie), "BT-118", false, abgeleitet: true);
+        if (r.LieferanschriftWeichtAb && r.Lieferanschrift is { } liefer)
+            Feld("Lieferanschrift", null, "Lieferanschrift",
+                string.Join(" · ", new[] { liefer.Name, liefer.Strasse, (liefer.Plz + " " + liefer.Ort).Trim() }.Where(t => t.Length > 0)), "BG-15", false);
+        // Advance payments, rounding and the remaining amount follow the total, each at its
+        // printed amount; an advance payment is named after its reference.
+        var nummer = 0;
+        foreach (var vorauszahlung in r.Vorauszahlungen)
+        {
+            nummer++;
+            var name = AbschlagsBezeichnung(vorauszahlung.ReferenzNummer.Trim(), r.Vorauszahlungen.Count == 1 ? string.Empty : " " + nummer);
+            Feld("Vorauszahlung", null, name, Geld(vorauszahlung.Betrag), "BT-113", false, betrag: true,
+                gefunden: Betragsstelle(woerter, vorauszahlung.Betrag, 0m));
+        }
+        if (r.Rundungsbetrag != 0)
+            Feld("Rundung", null, "Rundung", Geld(r.Rundungsbetrag), "BT-114", false, betrag: true,
+                gefunden: Betragsstelle(woerter, r.Rundungsbetrag, 0m));
+        if (r.Vorauszahlungen.Count > 0 || r.Rundungsbetrag != 0)
+            Feld("Restbetrag", null, "Zu zahlen", Geld(r.FaelligerBetrag), "BT-115", true, betrag: true,
+                gefunden: Betragsstelle(woerter, r.FaelligerBetrag, 0m));
         return felder;
     }
 
