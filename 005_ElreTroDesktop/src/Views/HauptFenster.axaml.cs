@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -24,16 +25,18 @@ public partial class HauptFenster : Window
     private Window? _protokollFenster;
     private Window? _ueberFenster;
 
-    internal const double ProtokollMindestBreite = 600;
-    internal const double ProtokollMindestHoehe = 400;
-    internal const double UeberMindestBreite = 480;
-    internal const double UeberMindestHoehe = 360;
+    public const double ProtokollMindestBreite = 600;
+    public const double ProtokollMindestHoehe = 400;
+    public const double UeberMindestBreite = 480;
+    public const double UeberMindestHoehe = 360;
 
     private PruefFenster? _pruefFenster;
 
     public HauptFenster()
     {
         InitializeComponent();
+        // The navigation entry is built in code (MainWindow.xaml.cs).
+        Navigation.ItemTemplate = new FuncDataTemplate<Seite>((_, _) => BaueRegisterEintrag());
 
         // E-Rechnungen lassen sich auf das Fenster ziehen und werden dann angezeigt.
         DragDrop.SetAllowDrop(this, true);
