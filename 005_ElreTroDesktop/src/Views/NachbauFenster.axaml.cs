@@ -23,6 +23,11 @@ public partial class NachbauFenster : Window
     public NachbauFenster(NachbauViewModel vm) : this()
     {
         DataContext = vm;
+        // The pages come with each build of the copy, and the marks follow the switch, so both redraw.
+        vm.Seiten.CollectionChanged += (_, _) => ZeichneSeiten(vm);
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(NachbauViewModel.ErsetztesMarkieren)) ZeichneSeiten(vm); };
+        vm.SpeichernGewuenscht += () => Sicher.Lauf(() => SpeichereAsync(vm), "Nachbau speichern");
+        Opened += (_, _) => Sicher.Lauf(vm.LadeAsync, "Nachbau bauen");
         ZeichneSeiten(vm);
     }
 
