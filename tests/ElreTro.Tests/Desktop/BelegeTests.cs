@@ -46,6 +46,39 @@ public class BelegeTests
     }
 
     [Fact]
+    public void D21_erneut_pruefen_holt_einen_nicht_verarbeiteten_beleg_zur_pruefung_zurueck()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            var betrieb = d.Betrieb;
+            Directory.CreateDirectory(betrieb.Hotfolder);
+            var kaputt = Path.Combine(betrieb.Hotfolder, "Kaputt.pdf");
+            File.WriteAllText(kaputt, "kein PDF");
+            using (var watcher = new HotfolderWatcher([betrieb], _ => d.Dienst()))
+                watcher.VerarbeiteEreignis(betrieb, kaputt);
+            var vm = Oberflaeche.Haupt(d);
+            var angefordert = new List<ElreTro.Betrieb.WartenderBeleg>();
+            vm.Belege.PruefenAngefordert += angefordert.Add;
+
+            // An unreadable file is not offered again; once it reads, it is.
+            var zeile = Assert.Single(vm.Belege.Belege);
+            Assert.Equal(BelegStatus.Fehler, zeile.Eintrag.Status);
+            Assert.False(zeile.KannErneutPruefen);
+            var abgelegt = Directory.EnumerateFiles(d.Basis, "Kaputt*.pdf", SearchOption.AllDirectories).Single();
+            File.WriteAllBytes(abgelegt, Datenordner.Rechnung());
+            vm.Belege.Aktualisiere();
+            zeile = Assert.Single(vm.Belege.Belege);
+            Assert.True(zeile.KannErneutPruefen);
+            zeile.ErneutPruefenBefehl.Execute(null);
+
+            var beleg = Assert.Single(angefordert);
+            Assert.Equal(betrieb.ZuPruefenOrdner, Path.GetDirectoryName(beleg.PdfPfad));
+            Assert.True(File.Exists(beleg.PdfPfad));
+        });
+    }
+
+    [Fact]
     public void D22_die_belegliste_wird_als_csv_gespeichert()
     {
         Oberflaeche.Lauf(() =>
