@@ -60,7 +60,6 @@ public enum RegionRolle
     NettoSumme, SteuerSumme, Steuersatz, BruttoSumme,
     // Appended: templates store the role by number.
     Einzelpreis, Gesamtpreis,
-    Zuschlaege, Abzug,
     Wechselnd, Kernlabel, Kernwert, Stammdaten, Seitenfuß,
     // Used by ElreTro.Betrieb (click correction).
     Kundennummer,
@@ -69,13 +68,12 @@ public enum RegionRolle
 
 public enum RegionTyp
 {
+    /// <summary>Der Wert steht rechts neben dem Label in derselben Zeile.</summary>
     LabelWert,
     AnkerZeilenOffset,
     RegexZeile,
     LabelSpalte,
     Stelle,
-    /// <summary>Der Wert steht rechts neben dem Label in derselben Zeile.</summary>
-    LabelRechts,
     // Used by ElreTro.Betrieb (click correction).
     Abschnitt,
 }

@@ -7,9 +7,13 @@ namespace ElreTro.Betrieb;
 /// <summary>Ein Kopftitel mit seiner Spanne (Von/Bis) und seinem Text.</summary>
 public sealed record KopfTitel(double Von, double Bis, string Titel)
 {
-    /// <summary>Die Kopftitel, deren Mitte zwischen <paramref name="von"/> und <paramref name="bis"/> liegt, als ein Text; leer ohne solche.</summary>
-    public static string Aufspalten(double von, double bis, IReadOnlyList<KopfTitel>? kopf) =>
-        string.Join(" ", (kopf ?? []).Where(k => (k.Von + k.Bis) / 2 > von && (k.Von + k.Bis) / 2 < bis).Select(k => k.Titel));
+  /// <summary>Der Kopftext über dem Bereich von <paramref name="von"/> bis <paramref name="bis"/>:
+  /// die Titel, deren Mitte darin liegt, in Leserichtung; leer ohne Titel.</summary>
+  public static string Aufspalten(double von, double bis, IReadOnlyList<KopfTitel>? kopf) =>
+    kopf is null
+      ? string.Empty
+      : string.Join(" ", kopf.Where(k => (k.Von + k.Bis) / 2 >= von && (k.Von + k.Bis) / 2 < bis)
+          .OrderBy(k => k.Von).Select(k => k.Titel.Trim()).Where(t => t.Length > 0));
 }
 
 /// <summary>Eine Spaltengrenze: Name, linke und rechte Kante (Von/Bis), dazu optional

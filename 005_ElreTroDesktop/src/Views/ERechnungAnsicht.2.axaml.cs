@@ -50,7 +50,7 @@ public partial class ERechnungAnsicht : Window
         meldung.TextWrapping = TextWrapping.Wrap;
 
         var code = new Run();
-        code.Bind(Run.TextProperty, new Binding("Regel"));
+        code.Bind(Run.TextProperty, new Binding("Art"));
         code.FontWeight = FontWeight.SemiBold;
         meldung.Inlines!.Add(code);
 
@@ -135,5 +135,59 @@ public partial class ERechnungAnsicht : Window
         rahmen.Child = bild;
 
         return rahmen;
+    }
+
+    /// <summary>
+    /// Eine Positionszeile im Blatt; die Spalten stimmen mit der Kopfzeile überein.
+    /// </summary>
+    private static Control PositionVorlage()
+    {
+        // Same column widths as the header row in PapierAufbauen, so values sit under their
+        // headings.
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("36,*,90,100,70,100"),
+            Margin = new Thickness(0, 4, 0, 4)
+        };
+
+        var nr = new TextBlock();
+        nr.Bind(TextBlock.TextProperty, new Binding("Nr"));
+        grid.Children.Add(nr);
+
+        var bezeichnung = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap
+        };
+        bezeichnung.Bind(TextBlock.TextProperty, new Binding("Bezeichnung"));
+
+        var zusatz = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap
+        };
+        zusatz.Classes.Add("Blass");
+        zusatz.Bind(TextBlock.TextProperty, new Binding("Zusatz"));
+        zusatz.Bind(IsVisibleProperty, new Binding("HatZusatz"));
+
+        var beschreibung = new StackPanel
+        {
+            Margin = new Thickness(0, 0, 8, 0),
+            Children = { bezeichnung, zusatz }
+        };
+        Grid.SetColumn(beschreibung, 1);
+        grid.Children.Add(beschreibung);
+
+        string[] zahlen = ["Menge", "Einzelpreis", "Steuer", "Betrag"];
+        for (var i = 0; i < zahlen.Length; i++)
+        {
+            var zelle = new TextBlock
+            {
+                TextAlignment = TextAlignment.Right
+            };
+            zelle.Bind(TextBlock.TextProperty, new Binding(zahlen[i]));
+            Grid.SetColumn(zelle, i + 2);
+            grid.Children.Add(zelle);
+        }
+
+        return grid;
     }
 }
