@@ -12,9 +12,13 @@ public class BelegeTests
         Oberflaeche.Lauf(() =>
         {
             using var d = Oberflaeche.MitWartendemBeleg();
+            // Another PC of the data folder already runs a newer version.
+            Directory.CreateDirectory(Path.Combine(d.Basis, "Angemeldete PCs"));
+            File.WriteAllText(Path.Combine(d.Basis, "Angemeldete PCs", "BUERO-2.json"),
+                $$"""{"Pc":"BUERO-2","Version":"9.0.0","FormatVersion":12,"ZuletztGesehenUtc":"{{DateTime.UtcNow:O}}","Rolle":"Oberfläche"}""");
             var start = Oberflaeche.Haupt(d).Start;
 
-            start.Aktualisiere(vollstaendig: true);
+            start.Aktualisiere(vollstaendig: true, dienstWarten: true);
 
             Assert.Equal(1, start.AnzahlWartend);
             Assert.Equal(Datenordner.Firma, Assert.Single(start.Wartend).ProfilName);
@@ -23,6 +27,7 @@ public class BelegeTests
             Assert.StartsWith("Der Hintergrunddienst läuft nicht", start.ZustandsSatz);
             Assert.Equal("tray-wartet.ico", start.TrayDatei);
             Assert.True(start.JetztPruefenBefehl.CanExecute(null));
+            Assert.Contains("9.0.0", start.VersionsHinweis);
         });
     }
 
