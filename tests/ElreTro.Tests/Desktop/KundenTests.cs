@@ -34,6 +34,26 @@ public class KundenTests
         });
     }
 
+    [Fact]
+    public void D24_ein_unlesbares_mandatsdatum_wird_nicht_gespeichert()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            var kunden = Oberflaeche.Haupt(d).Kunden;
+
+            kunden.NeuBefehl.Execute(null);
+            kunden.Name = "Kunde AG";
+            kunden.MandatsDatum = "31.02.";
+            kunden.SpeichernBefehl.Execute(null);
+
+            Assert.True(kunden.MeldungIstFehler);
+            Assert.Equal("Das Mandatsdatum bitte als TT.MM.JJJJ eingeben.", kunden.Meldung);
+            Assert.Empty(kunden.Kunden);
+            Assert.True(kunden.Leiste.HatAenderungen);
+        });
+    }
+
     [Theory]
     [InlineData("Name;Kundennummer\nKunde AG;K-1\nMuster KG;K-2\n", 2, false)]
     [InlineData("Name;Ort\n;Berlin\n", 0, false)]
