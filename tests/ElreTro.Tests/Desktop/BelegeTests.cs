@@ -12,9 +12,13 @@ public class BelegeTests
         Oberflaeche.Lauf(() =>
         {
             using var d = Oberflaeche.MitWartendemBeleg();
+            // Another PC of the data folder already runs a newer version.
+            Directory.CreateDirectory(Path.Combine(d.Basis, "Angemeldete PCs"));
+            File.WriteAllText(Path.Combine(d.Basis, "Angemeldete PCs", "BUERO-2.json"),
+                $$"""{"Pc":"BUERO-2","Version":"9.0.0","FormatVersion":12,"ZuletztGesehenUtc":"{{DateTime.UtcNow:O}}","Rolle":"Oberfläche"}""");
             var start = Oberflaeche.Haupt(d).Start;
 
-            start.Aktualisiere(vollstaendig: true);
+            start.Aktualisiere(vollstaendig: true, dienstWarten: true);
 
             Assert.Equal(1, start.AnzahlWartend);
             Assert.Equal(Datenordner.Firma, Assert.Single(start.Wartend).ProfilName);
@@ -23,6 +27,7 @@ public class BelegeTests
             Assert.StartsWith("Der Hintergrunddienst läuft nicht", start.ZustandsSatz);
             Assert.Equal("tray-wartet.ico", start.TrayDatei);
             Assert.True(start.JetztPruefenBefehl.CanExecute(null));
+            Assert.Contains("9.0.0", start.VersionsHinweis);
         });
     }
 
@@ -42,6 +47,39 @@ public class BelegeTests
             Assert.Empty(belege.Belege);
             belege.Status = belege.StatusFilter.First(f => f.Wert == BelegStatus.Wartet);
             Assert.Single(belege.Belege);
+        });
+    }
+
+    [Fact]
+    public void D21_erneut_pruefen_holt_einen_nicht_verarbeiteten_beleg_zur_pruefung_zurueck()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            var betrieb = d.Betrieb;
+            Directory.CreateDirectory(betrieb.Hotfolder);
+            var kaputt = Path.Combine(betrieb.Hotfolder, "Kaputt.pdf");
+            File.WriteAllText(kaputt, "kein PDF");
+            using (var watcher = new HotfolderWatcher([betrieb], _ => d.Dienst()))
+                watcher.VerarbeiteEreignis(betrieb, kaputt);
+            var vm = Oberflaeche.Haupt(d);
+            var angefordert = new List<ElreTro.Betrieb.WartenderBeleg>();
+            vm.Belege.PruefenAngefordert += angefordert.Add;
+
+            // An unreadable file is not offered again; once it reads, it is.
+            var zeile = Assert.Single(vm.Belege.Belege);
+            Assert.Equal(BelegStatus.Fehler, zeile.Eintrag.Status);
+            Assert.False(zeile.KannErneutPruefen);
+            var abgelegt = Directory.EnumerateFiles(d.Basis, "Kaputt*.pdf", SearchOption.AllDirectories).Single();
+            File.WriteAllBytes(abgelegt, Datenordner.Rechnung());
+            vm.Belege.Aktualisiere();
+            zeile = Assert.Single(vm.Belege.Belege);
+            Assert.True(zeile.KannErneutPruefen);
+            zeile.ErneutPruefenBefehl.Execute(null);
+
+            var beleg = Assert.Single(angefordert);
+            Assert.Equal(betrieb.ZuPruefenOrdner, Path.GetDirectoryName(beleg.PdfPfad));
+            Assert.True(File.Exists(beleg.PdfPfad));
         });
     }
 
