@@ -116,6 +116,21 @@ public sealed class NachbauEinsendungTests : IDisposable
     }
 
     [Fact]
+    public void Ohne_verbindung_raet_die_meldung_zum_speichern()
+    {
+        // A port that was just free and is closed again: the connection is refused.
+        var frei = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        frei.Start();
+        var port = ((System.Net.IPEndPoint)frei.LocalEndpoint).Port;
+        frei.Stop();
+        var versand = new HttpNachbauVersand(new HttpClient(), new Uri($"https://127.0.0.1:{port}/zugferd/einsenden/"));
+
+        var fehler = Assert.Throws<NachbauVersandException>(() => NachbauEinsendung.Sende(Paket(), versand));
+
+        Assert.Equal("Keine Verbindung zur Empfangsseite. Bitte speichern und auf anderem Weg schicken.", fehler.Message);
+    }
+
+    [Fact]
     public void Lange_beschreibung_wird_gekuerzt_gesendet()
     {
         NachbauEinsendung.Sende(Paket() with { Beschreibung = new string('x', 5000) }, Versand);
