@@ -28,12 +28,9 @@ public partial class NachbauFenster : Window
         vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(NachbauViewModel.ErsetztesMarkieren)) ZeichneSeiten(vm); };
         vm.SpeichernGewuenscht += () => Sicher.Lauf(() => SpeichereAsync(vm), "Nachbau speichern");
         Opened += (_, _) => Sicher.Lauf(vm.LadeAsync, "Nachbau bauen");
-        ZeichneSeiten(vm);
-        // The pages come from the background build, so they are drawn again whenever it delivers.
-        vm.Seiten.CollectionChanged += (_, _) => ZeichneSeiten(vm);
-        vm.SpeichernGewuenscht += () => Sicher.Lauf(() => SpeichereAsync(vm), "Nachbau speichern");
-        Opened += (_, _) => Sicher.Lauf(vm.LadeAsync, "Nachbau bauen");
+        // The temporary copy belongs to the window's session.
         Closed += (_, _) => vm.Aufraeumen();
+        ZeichneSeiten(vm);
     }
 
     // Zweispaltig je Seite: links der Beleg, rechts der Nachbau. Ein Klick auf
