@@ -1,5 +1,6 @@
 using Avalonia.Threading;
 using ElreTro.Betrieb;
+using ElreTro.Core;
 using ElreTro.Desktop.ViewModels;
 using ElreTro.Tests.Betrieb;
 using ElreTro.Tests.Desktop;
@@ -195,6 +196,35 @@ public class PruefenTests
             Assert.True(File.Exists(ziel));
             Assert.True(File.Exists(Path.ChangeExtension(ziel, ".txt")));
             nachbau.Aufraeumen();
+        });
+    }
+
+    [Fact]
+    public void D19_die_groesse_aus_der_bezahlcode_linse_steht_im_erstellten_pdf()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            d.Drucker.BezahlCode = true;
+            new ProfilVerwaltung(d.Umgebung).Speichere(d.Profil);
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            vm.BezahlCode.CodeGroesse40Befehl.Execute(null);
+            Assert.Contains("4,0 cm", vm.BezahlCode.BezahlCodeGroesseText);
+            vm.KopfVerglichen = true;
+            vm.PositionenVerglichen = true;
+            vm.HauptAktion!.Befehl.Execute(null);
+            Assert.True(vm.Erledigt, vm.Meldung);
+
+            var pdf = Directory.GetFiles(d.Drucker.Ausgabeordner.Pfad, "*.pdf", SearchOption.AllDirectories).Single();
+            using var dokument = UglyToad.PdfPig.PdfDocument.Open(pdf);
+            var woerter = dokument.GetPage(1).GetWords().ToList();
+            // The stamped card carries the amount and its reference line below the code; that line
+            // spans the 40 mm card (113 pt) less its margins.
+            Assert.Contains(woerter, w => w.Text == "EUR");
+            var zeile = woerter.SkipWhile(w => w.Text != "EUR").Skip(1).ToList();
+            Assert.InRange(zeile[^1].BoundingBox.Right - zeile[0].BoundingBox.Left, 90, 113.4);
         });
     }
 }
