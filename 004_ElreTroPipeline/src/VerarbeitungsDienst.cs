@@ -1655,9 +1655,11 @@ public sealed class VerarbeitungsDienst
         if (!ausgabe.MailAktiv || string.IsNullOrWhiteSpace(eRechnung)) return bericht;
         var anhaenge = new[] { eRechnung };
         string betreff = MailTexte.ErzeugeBetreff(ausgabe.MailBetreffMuster, rechnung, profilName, anhaenge.Select(d => Path.GetFileName(d) ?? string.Empty));
-        var versender = _mailVersender ?? ErzeugeMailVersender(ausgabe);
         try
         {
+            // Inside the try: a mail path that is not available on this system is a mail error,
+            // not a failed run, since the e-invoice is already written.
+            var versender = _mailVersender ?? ErzeugeMailVersender(ausgabe);
             // The customer's email wins. Otherwise the configured default recipient is used.
             string empfaenger = string.IsNullOrWhiteSpace(rechnung.KundenEmail) ? ausgabe.MailEmpfaenger : rechnung.KundenEmail;
             bool ueberOutlook = ausgabe.MailUeberOutlook;

@@ -142,6 +142,9 @@ public sealed partial class PruefViewModel : ViewModelBasis
         OffeneBestaetigung = null;
         _gespeichert = false;
         Erledigt = false;
+        // The finished card belongs to the receipt before; the next one starts without it.
+        _fertigText = string.Empty;
+        Melde(nameof(FertigSichtbar));
         Meldung = string.Empty;
         MeldungIstFehler = false;
         // Beleg has to be set before AktualisiereBelegliste runs below, because Index and the

@@ -64,12 +64,16 @@ public class PruefenTests
         });
     }
 
-    [Fact]
-    public void D13_e_rechnung_erstellen_legt_zugferd_pdf_ab_und_der_beleg_verlaesst_zu_pruefen()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void D13_e_rechnung_erstellen_legt_zugferd_pdf_ab_und_der_beleg_verlaesst_zu_pruefen(bool mail)
     {
         Oberflaeche.Lauf(() =>
         {
             using var d = new Datenordner();
+            d.Drucker.Mail = new MailEinstellungen { Aktiv = mail };
+            new ProfilVerwaltung(d.Umgebung).Speichere(d.Profil);
             var beleg = PruefAnsichtTests.ImDienstGehalten(d);
             var vm = Oeffne(d);
             var erledigt = new List<WartenderBeleg>();
@@ -82,6 +86,8 @@ public class PruefenTests
 
             Assert.True(vm.Erledigt, vm.Meldung);
             Assert.True(vm.FertigSichtbar);
+            // Off Windows the mail handover answers with the code's own message; the e-invoice stays made.
+            Assert.Equal(mail && !OperatingSystem.IsWindows(), vm.FertigHatMailFehler);
             Assert.Equal(beleg.PdfPfad, Assert.Single(erledigt).PdfPfad);
             Assert.False(File.Exists(beleg.PdfPfad));
             Assert.Single(Directory.GetFiles(d.Drucker.Ausgabeordner.Pfad, "*.pdf", SearchOption.AllDirectories));
