@@ -233,4 +233,27 @@ public class PruefenTests
             Assert.InRange(zeile[^1].BoundingBox.Right - zeile[0].BoundingBox.Left, 90, 113.4);
         });
     }
+
+    [Fact]
+    public void D16_das_beim_erstellen_angelernte_layout_liest_den_naechsten_beleg_ohne_punkte()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var erster = Oeffne(d);
+            Assert.True(erster.ZeigtHaken);
+            erster.KopfVerglichen = true;
+            erster.PositionenVerglichen = true;
+            erster.HauptAktion!.Befehl.Execute(null);
+            Assert.True(erster.Erledigt, erster.Meldung);
+
+            PruefAnsichtTests.ImDienstGehalten(d, "1002");
+            var zweiter = Oeffne(d);
+
+            Assert.False(zweiter.ZeigtHaken);
+            Assert.Empty(zweiter.Aufgaben);
+            Assert.Equal(2, zweiter.Positionen.Count);
+        });
+    }
 }
