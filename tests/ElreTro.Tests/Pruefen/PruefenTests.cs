@@ -2,6 +2,7 @@ using Avalonia.Threading;
 using ElreTro.Betrieb;
 using ElreTro.Core;
 using ElreTro.Desktop.ViewModels;
+using ElreTro.Pipeline;
 using ElreTro.Tests.Betrieb;
 using ElreTro.Tests.Desktop;
 using ElreTro.Tests.Pipeline;
@@ -254,6 +255,42 @@ public class PruefenTests
             Assert.False(zweiter.ZeigtHaken);
             Assert.Empty(zweiter.Aufgaben);
             Assert.Equal(2, zweiter.Positionen.Count);
+        });
+    }
+
+    [Fact]
+    public void D17_ein_beleg_der_anderen_firma_wird_an_sie_uebergeben()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            d.Drucker.Aktiv = true;
+            new ProfilVerwaltung(d.Umgebung).Speichere(d.Profil);
+            // A second company on this PC whose printer got the first company's invoice.
+            var drucker = new DruckerEinstellungen
+            {
+                Name = "Zweitdrucker", Aktiv = true, Zielformat = ZugferdFormat.ZugferdEn16931, Ausgabeform = AusgabeForm.ZugferdPdf,
+                Ausgabeordner = new ZielOrdner { Pfad = Path.Combine(d.Basis, "Ausgang2") },
+            };
+            var zweit = new ProfilDatei { Name = "Zweit GmbH", Drucker = { drucker } };
+            new ProfilVerwaltung(d.Umgebung).Speichere(zweit);
+            File.WriteAllText(d.Umgebung.StammdatenDateiFuer(zweit.Name), System.Text.Json.JsonSerializer.Serialize(new Stammdaten
+            {
+                AbsenderName = zweit.Name, AbsenderStrasse = "Nebenweg 2", AbsenderPlz = "20095", AbsenderOrt = "Hamburg",
+                UStIdNr = "DE811907980", Iban = "DE02120300000000202051", Steuernummer = "11/222/33333",
+            }));
+            var betrieb = new ProfilBetrieb(zweit, drucker, d.Umgebung);
+            using (var watcher = new HotfolderWatcher([betrieb], _ => d.Dienst()))
+                watcher.VerarbeiteEreignis(betrieb, d.LegeRechnung(betrieb.Hotfolder));
+            var beleg = WartendeBelege.Finde(d.Umgebung, [zweit]).Single();
+            var vm = new PruefViewModel(new PruefAnsichtDienst(d.Umgebung), beleg);
+
+            var uebergeben = vm.Aktionen.Single(a => a.Text == "An Muster GmbH übergeben");
+            uebergeben.Befehl.Execute(null);
+            vm.BestaetigenBefehl.Execute(null);
+
+            Assert.False(File.Exists(beleg.PdfPfad));
+            Assert.Single(Directory.GetFiles(d.Betrieb.ZuPruefenOrdner, "*.pdf"));
         });
     }
 }
