@@ -92,11 +92,6 @@ public enum BelegStatus
     Testdruck,
     /// <summary>Im Prüffenster verworfen oder an eine andere Firma übergeben.</summary>
     Verworfen,
-    // Used by ElreTro.Betrieb (check view, overview); stored by name.
-    Entwurf,
-    Bestaetigt,
-    Erwartet,
-    PassTNichtPruefbar,
 }
 
 /// <summary>Die Art einer Layout-Regel; gespeichert wird der Name.</summary>

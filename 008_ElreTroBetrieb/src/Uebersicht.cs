@@ -65,9 +65,9 @@ public static class Uebersicht
                 BelegJournal.Lese(umgebung, firma.Name, heute));
             // These counts cover only the entries Lese returns for "heute", which gives today's
             // totals across all companies.
-            neu += stand.Count(e => e.Status == BelegStatus.Entwurf);
+            neu += stand.Count(e => e.Status == BelegStatus.Erstellt);
             fehler += stand.Count(e => e.Status == BelegStatus.Fehler);
-            stempel += stand.Count(e => e.Status == BelegStatus.PassTNichtPruefbar);
+            stempel += stand.Count(e => e.Status == BelegStatus.Verworfen);
 
             hinweise.AddRange(FirmenHinweise(umgebung, firma, heute));
             hinweise.AddRange(ArchivHinweise(umgebung, firma));
@@ -174,7 +174,7 @@ public static class Uebersicht
         // Reads the journal from DateTime.MinValue, so one draft or confirmed document at any time
         // finishes this step.
         var belegeFertig = BelegJournal.Lese(umgebung, firma.Name, DateTime.MinValue)
-            .Any(e => e.Status == BelegStatus.Entwurf || e.Status == BelegStatus.Bestaetigt);
+            .Any(e => e.Status == BelegStatus.Erstellt || e.Status == BelegStatus.Testdruck);
 
         return
         [
@@ -320,10 +320,10 @@ public static class Uebersicht
         // entry is kept here, because drafts are also needed for the layout ratio.
         IReadOnlyList<BelegJournalEintrag> halteLog = BelegJournal.Lese(umgebung, firma.Name, tage);
 
-        // Only entries with status Erwartet are holds. Each is mapped once to its cause so the
+        // Only entries with status Wartet are holds. Each is mapped once to its cause so the
         // customer, company, date and layout checks all use the same mapping.
         var halte = halteLog
-            .Where(e => e.Status == BelegStatus.Erwartet)
+            .Where(e => e.Status == BelegStatus.Wartet)
             .Select(e => (Eintrag: e, Ursache: Ursache(e.Halt))).ToList();
 
         var stamm = new KundenStamm();
@@ -437,7 +437,7 @@ public static class Uebersicht
                 && geaendert > tage ? geaendert : tage;
             List<(BelegJournalEintrag Eintrag, HalteUrsache Ursache)> ws = gruppe
                 .Where(g => g.Eintrag.Zeit >= ab).ToList();
-            int freigegeben = halteLog.Count(e => e.Status == BelegStatus.Entwurf && e.Vorlage == gruppe.Key && e.Zeit >= ab);
+            int freigegeben = halteLog.Count(e => e.Status == BelegStatus.Erstellt && e.Vorlage == gruppe.Key && e.Zeit >= ab);
             // A layout is only flagged when it has at least AbHalten holds and its holds are at
             // least half its released drafts. Example: 4 holds against 8 drafts passes (4*2 = 8,
             // not below 8), 4 holds against 9 drafts does not.

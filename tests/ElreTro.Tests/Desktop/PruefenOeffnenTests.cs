@@ -108,4 +108,21 @@ public class PruefenOeffnenTests
             Assert.Equal([erstellt.Bericht.ZielPdf], gezeigt);
         });
     }
+
+    [Fact]
+    public void Die_startseite_zaehlt_die_im_prueffenster_erstellte_e_rechnung_und_hakt_die_einrichtung_ab()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = Oberflaeche.MitWartendemBeleg();
+            var gehalten = WartendeBelege.Finde(d.Umgebung, [d.Profil]).Single();
+            Assert.True(new PruefAnsichtDienst(d.Umgebung).Fuehre(gehalten, BelegAktion.ErneutVerarbeiten).Erledigt);
+            var start = Oberflaeche.Haupt(d).Start;
+
+            start.Aktualisiere(vollstaendig: true, dienstWarten: true);
+
+            Assert.Equal("Heute: 1 E-Rechnung(en) erstellt, 0 warten, 0 mit Fehler.", start.HeuteText);
+            Assert.True(start.Einrichtung.Single(s => s.Text.Contains("erste E-Rechnung")).Erledigt);
+        });
+    }
 }
