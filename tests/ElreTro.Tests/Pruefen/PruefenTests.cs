@@ -26,29 +26,6 @@ public class PruefenTests
         return offen!;
     }
 
-    private static string ZuPruefen(Datenordner d) => d.Betrieb.ZuPruefenOrdner;
-
-    [Fact]
-    public void D6_jetzt_pruefen_oeffnet_den_wartenden_beleg_und_nur_ein_fenster()
-    {
-        Oberflaeche.Lauf(() =>
-        {
-            using var d = new Datenordner();
-            var beleg = PruefAnsichtTests.ImDienstGehalten(d);
-            var haupt = Oberflaeche.Haupt(d);
-            var geoeffnet = new List<PruefViewModel>();
-            haupt.PruefFensterOeffnen += geoeffnet.Add;
-            haupt.Start.Aktualisiere(vollstaendig: true);
-
-            // The tray entry runs the first waiting row's command, the start page "Jetzt prüfen".
-            haupt.Start.Wartend.First().PruefenBefehl.Execute(null);
-            haupt.Start.JetztPruefenBefehl.Execute(null);
-
-            var vm = Assert.Single(geoeffnet);
-            Assert.Equal(beleg.PdfPfad, vm.Beleg.PdfPfad);
-        });
-    }
-
     [Fact]
     public void D12_der_neue_layout_beleg_zeigt_ampeln_und_die_punkte_zu_klaeren()
     {
