@@ -632,6 +632,7 @@ public sealed class EinrichtungsAssistentViewModel : ViewModelBasis
         var (rechtsform, strasse, plz, ort, land, ustIdNr, steuernummer, registernummer, iban) =
             (Stammdaten.Rechtsform, Stammdaten.Strasse, Stammdaten.Plz, Stammdaten.Ort, Stammdaten.Land,
              Stammdaten.UStIdNr, Stammdaten.Steuernummer, Stammdaten.Registernummer, Stammdaten.Iban);
+        var (ansprechpartner, email, telefon) = (Stammdaten.Ansprechpartner, Stammdaten.Email, Stammdaten.Telefon);
         try
         {
             _verwaltung.ProfilAnlegen(name);
@@ -660,6 +661,9 @@ public sealed class EinrichtungsAssistentViewModel : ViewModelBasis
         Stammdaten.Steuernummer = steuernummer;
         Stammdaten.Registernummer = registernummer;
         Stammdaten.Iban = iban;
+        Stammdaten.Ansprechpartner = ansprechpartner;
+        Stammdaten.Email = email;
+        Stammdaten.Telefon = telefon;
         return true;
     }
 
