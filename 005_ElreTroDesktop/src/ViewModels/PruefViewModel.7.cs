@@ -17,7 +17,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
         switch (punkt.Art)
         {
-            case PunktArt.Plausibilitaet:
+            case PunktArt.Feld:
                 // Every field of a summary point must be present in zeileVon, and there must be at
                 // least one, because gruppe[0] is read next.
                 gruppe = punkt.Felder.Select(f => zeileVon[f]).ToList();

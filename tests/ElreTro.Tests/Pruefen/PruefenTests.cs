@@ -96,6 +96,31 @@ public class PruefenTests
     }
 
     [Fact]
+    public void D14_ein_weggelassenes_kopffeld_wird_ein_feldpunkt_mit_stimmt_und_klaert_sich_durch_eintragen()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+            FeldZeile Faellig() => vm.Felder.Single(f => f.Feld.Schluessel == "Faelligkeit");
+
+            vm.Auswahl = Faellig();
+            vm.GibtEsNichtBefehl.Execute(null);
+            // The field point carries the field's own answers, not the table tool of other points.
+            var punkt = vm.Aufgaben.Single(a => a.Text.StartsWith("Fällig am"));
+            Assert.NotNull(punkt.StimmtBefehl);
+            Assert.Equal(string.Empty, punkt.WerkzeugText);
+
+            vm.Bearbeite(Faellig());
+            vm.FeldWertEingabe = "31.03.2026";
+            vm.FeldWertSpeichernBefehl.Execute(null);
+            Assert.Equal(Ampel.Gruen, Faellig().Feld.Ampel);
+            Assert.DoesNotContain(vm.Aufgaben, a => a.Text.StartsWith("Fällig am"));
+        });
+    }
+
+    [Fact]
     public void D15_position_bearbeiten_als_zuschlag_und_weglassen()
     {
         Oberflaeche.Lauf(() =>
