@@ -381,7 +381,7 @@ public sealed partial class PruefViewModel : ViewModelBasis {
         foreach (AktionsAngebot angebot in _ansicht.Aktionen) {
             // Only the first main action and the first skip action get their own buttons; any
             // later ones fall through to the general action list.
-            bool istHaupt = angebot.Aktion is BelegAktion.ErneutVerarbeiten or BelegAktion.LayoutBearbeitungBeenden;
+            bool istHaupt = angebot.Aktion is BelegAktion.ErneutVerarbeiten or BelegAktion.NeuLesen or BelegAktion.LayoutBearbeitungBeenden;
             if (istHaupt && HauptAktion is null) {
                 HauptAktion = new AktionsKnopf(angebot, Waehle);
             } else if (angebot.Aktion == BelegAktion.Verwerfen && VerwerfenAktion is null) {

@@ -161,6 +161,22 @@ public class PruefenTests
     }
 
     [Fact]
+    public void D17_neu_lesen_steht_beim_halt_mit_luecken_auf_dem_hauptknopf()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            // A receipt held for gaps offers "Neu lesen" as its main action (PruefAnsichtDienst.HauptAngebot).
+            var beleg = PruefAnsichtTests.ImDienstGehalten(d) with { Haltgrund = HaltGrund.Luecken(["Lieferdatum"]) };
+            var vm = new PruefViewModel(new PruefAnsichtDienst(d.Umgebung), beleg);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(BelegAktion.NeuLesen, vm.HauptAktion?.Angebot.Aktion);
+            Assert.Equal(PruefAnsichtDienst.NeuLesenText, vm.HauptAktion!.Text);
+        });
+    }
+
+    [Fact]
     public void D18_xml_ansehen_zeigt_die_rechnung_als_xml_ohne_regelbefund()
     {
         Oberflaeche.Lauf(() =>
