@@ -61,9 +61,9 @@ public static class LayoutUebersicht
     private static IEnumerable<string> Punkte(BelegJournalEintrag e)
     {
         HaltGrund? halt = e.Halt;
-        // Named fields are used only for a Prueffelder halt with at least one field; otherwise the
+        // Named fields are used only for an Unsicher halt with at least one field; otherwise the
         // shortened hint becomes the single point.
-        if (halt is { Art: HaltArt.Prueffelder, Felder: { Count: > 0 } felder })
+        if (halt is { Art: HaltArt.Unsicher, Felder: { Count: > 0 } felder })
             return felder;
         return new[] { Kurzgrund(e.Hinweis) };
     }

@@ -214,7 +214,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return new Behebung(
                 "Die Angaben Ihrer Firma sind unvollständig. Ergänzen Sie sie, danach „E-Rechnung erstellen“.",
                 UebersichtZiel.Stammdaten, "Firmen-Einstellungen öffnen");
-        if (halt.Art == HaltArt.KeinePositionstabelle)
+        if (halt.Art == HaltArt.NichtLesbar)
             // Im Fenster: unter „Layout bearbeiten“ einen Rahmen um die Tabelle ziehen.
             return new Behebung(TabelleZeigenText, UebersichtZiel.Layouts, "Tabelle zeigen") { ImFenster = true };
         // Handled before the cause switch, since a Leitweg-ID may be part of a combined halt.

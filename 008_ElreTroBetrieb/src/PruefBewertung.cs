@@ -202,7 +202,7 @@ public sealed class PruefBewertung
         ansicht.Aktionen.Any(a => a.Aktion is BelegAktion.IstEigenerBeleg or BelegAktion.AnAndereFirmaUebergeben)
         && ansicht.Aktionen.Any(a => a.Aktion == BelegAktion.Verwerfen)
         && !IstLayoutModus(ansicht)
-        && ansicht.Halt.Art != HaltArt.FremdkontaktKeineERechnung;
+        && ansicht.Halt.Art != HaltArt.FalscheFirma;
 
     /// <summary>
     /// Der grüne Haken wird nur in einem Halt gezeigt, in dem er auch
@@ -229,7 +229,7 @@ public sealed class PruefBewertung
         (!SummenProbeOk(ansicht) || ansicht.Positionen.Count == 0);
 
     public static bool LayoutNichtLesbar(PruefAnsicht ansicht) =>
-        !IstLayoutModus(ansicht) && ansicht.Halt.Art == HaltArt.KeinePositionstabelle;
+        !IstLayoutModus(ansicht) && ansicht.Halt.Art == HaltArt.NichtLesbar;
 
     /// <summary>
     /// Der grüne Hauptknopf sperrt das Erstellen, solange ein Feld rot ist.
@@ -335,8 +335,8 @@ public sealed class PruefBewertung
         {
             HaltArt.NeuesLayout => "Neues Layout",
             HaltArt.Lernphase => "Layout in der Lernphase",
-            HaltArt.FremdkontaktKeineERechnung => "Beleg einer anderen Firma",
-            HaltArt.KeinePositionstabelle => "Layout nicht lesbar",
+            HaltArt.FalscheFirma => "Beleg einer anderen Firma",
+            HaltArt.NichtLesbar => "Layout nicht lesbar",
             HaltArt.FremdkontaktRueckfrage or HaltArt.FremdkontaktUebergabe
                 or HaltArt.FremdkontaktBestaetigt or HaltArt.FremdkontaktEigenerBeleg => FremdFrageTitel,
             _ => null,
@@ -783,7 +783,7 @@ public sealed class PruefBewertung
                 (meldung.Length == 0 && begruendet.Length == 0 ? " · keine E-Rechnung, Änderungen gelten für das Layout" : string.Empty);
             return (text, stopp || meldung.Length > 0 ? Ampel.Gelb : Ampel.Gruen);
         }
-        if (halt.Art == HaltArt.FremdkontaktKeineERechnung)
+        if (halt.Art == HaltArt.FalscheFirma)
         {
             var firma = halt.Firma.Length > 0 ? halt.Firma : "einer anderen Firma";
             return ($"Beleg der Firma „{firma}“ – bitte übergeben, bestätigen oder „Keine E-Rechnung“ wählen", Ampel.Rot);
