@@ -63,7 +63,6 @@ public enum RegionRolle
     Wechselnd, Kernlabel, Kernwert, Stammdaten, Seitenfuß,
     // Used by ElreTro.Betrieb (click correction).
     Kundennummer,
-    Dienstleistungsempfaenger,
 }
 
 public enum RegionTyp
@@ -74,8 +73,6 @@ public enum RegionTyp
     RegexZeile,
     LabelSpalte,
     Stelle,
-    // Used by ElreTro.Betrieb (click correction).
-    Abschnitt,
 }
 
 public enum SeitenKantenArt

@@ -407,7 +407,7 @@ public static partial class KlickKorrektur
         var zeilen = PdfTextExtraktor.GruppiereNachZeilen(woerter, 2);
 
         // Der Name über der Straße: der Adressblock als Vorlage.
-        if (rolle == RegionRolle.Dienstleistungsempfaenger
+        if (rolle == RegionRolle.Kundenname
             && NamensAufbauKandidat(vorlage, zeilen, wert) is (var namensRegion, var aufbau))
         {
             var bereinigt = RechnungsExtraktor.NamensZeilenNurNachFormBereinigt(zeilen, namensRegion);
@@ -526,7 +526,7 @@ public static partial class KlickKorrektur
         RechnungTemplate vorlage, IReadOnlyList<List<TextWort>> zeilen, string wert)
     {
         var template = vorlage.Regionen.LastOrDefault(r =>
-            r.Rolle == RegionRolle.Dienstleistungsempfaenger && r.Typ == RegionTyp.Abschnitt);
+            r.Rolle == RegionRolle.Kundenname && r.Typ == RegionTyp.RegexZeile);
         if (template is null) return null;
         var aufbau = RechnungsExtraktor.LerneNamensAufbau(zeilen, template, wert);
         if (aufbau is null) return null;
