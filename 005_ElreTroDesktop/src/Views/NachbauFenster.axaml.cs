@@ -28,6 +28,8 @@ public partial class NachbauFenster : Window
         vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(NachbauViewModel.ErsetztesMarkieren)) ZeichneSeiten(vm); };
         vm.SpeichernGewuenscht += () => Sicher.Lauf(() => SpeichereAsync(vm), "Nachbau speichern");
         Opened += (_, _) => Sicher.Lauf(vm.LadeAsync, "Nachbau bauen");
+        // The temporary copy belongs to the window's session.
+        Closed += (_, _) => vm.Aufraeumen();
         ZeichneSeiten(vm);
     }
 

@@ -1,0 +1,273 @@
+using Avalonia.Threading;
+using ElreTro.Betrieb;
+using ElreTro.Core;
+using ElreTro.Desktop.ViewModels;
+using ElreTro.Pipeline;
+using ElreTro.Tests.Betrieb;
+using ElreTro.Tests.Desktop;
+using ElreTro.Tests.Pipeline;
+using Xunit;
+
+namespace ElreTro.Tests.Pruefen;
+
+/// <summary>Die Arbeit im Prüffenster über dem PruefViewModel, wie die App es zum gehaltenen Beleg baut.</summary>
+public class PruefenTests
+{
+    /// <summary>Das Modell des Prüffensters über dem ersten wartenden Beleg, so wie HauptViewModel es öffnet.</summary>
+    private static PruefViewModel Oeffne(Datenordner d)
+    {
+        var haupt = Oberflaeche.Haupt(d);
+        PruefViewModel? offen = null;
+        haupt.PruefFensterOeffnen += vm => offen = vm;
+        haupt.Start.Aktualisiere(vollstaendig: true);
+        haupt.Start.JetztPruefenBefehl.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.NotNull(offen);
+        return offen!;
+    }
+
+    [Fact]
+    public void D12_der_neue_layout_beleg_zeigt_ampeln_und_die_punkte_zu_klaeren()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            Assert.Equal(Ampel.Gruen, vm.Felder.Single(f => f.Feld.Schluessel == "Belegnummer").Feld.Ampel);
+            Assert.Equal(2, vm.Positionen.Count);
+            Assert.Contains(vm.Felder, f => f.Feld.Schluessel == "BruttoSumme" && f.Feld.Wert == "297,50");
+            Assert.NotEmpty(vm.Aufgaben);
+        });
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void D13_e_rechnung_erstellen_legt_zugferd_pdf_ab_und_der_beleg_verlaesst_zu_pruefen(bool mail)
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            d.Drucker.Mail = new MailEinstellungen { Aktiv = mail };
+            new ProfilVerwaltung(d.Umgebung).Speichere(d.Profil);
+            var beleg = PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+            var erledigt = new List<WartenderBeleg>();
+            vm.BelegErledigt += erledigt.Add;
+
+            vm.KopfVerglichen = true;
+            vm.PositionenVerglichen = true;
+            vm.HauptAktion!.Befehl.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(vm.Erledigt, vm.Meldung);
+            Assert.True(vm.FertigSichtbar);
+            // Off Windows the mail handover answers with the code's own message; the e-invoice stays made.
+            Assert.Equal(mail && !OperatingSystem.IsWindows(), vm.FertigHatMailFehler);
+            Assert.Equal(beleg.PdfPfad, Assert.Single(erledigt).PdfPfad);
+            Assert.False(File.Exists(beleg.PdfPfad));
+            Assert.Single(Directory.GetFiles(d.Drucker.Ausgabeordner.Pfad, "*.pdf", SearchOption.AllDirectories));
+            Assert.Contains("Erstellt", File.ReadAllText(Directory.GetFiles(Path.Combine(d.Basis, "Firmen"), "*.jsonl", SearchOption.AllDirectories).Single()));
+        });
+    }
+
+    [Fact]
+    public void D14_ein_eingetragener_kopfwert_bietet_wie_gelesen_und_nimmt_sich_zurueck()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+            FeldZeile Kundennummer() => vm.Felder.Single(f => f.Feld.Schluessel == "KundenNummer");
+
+            vm.Bearbeite(Kundennummer());
+            vm.FeldWertEingabe = "K-4712";
+            vm.FeldWertSpeichernBefehl.Execute(null);
+            Assert.Equal("K-4712", Kundennummer().Feld.Wert);
+
+            // An own correction is offered back "as read".
+            var wieGelesen = vm.WertMenue(Kundennummer()).Single(p => p.Text.Contains("Wie gelesen"));
+            wieGelesen.Aktion!();
+            Assert.Equal("K-4711", Kundennummer().Feld.Wert);
+        });
+    }
+
+    [Fact]
+    public void D15_position_bearbeiten_als_zuschlag_und_weglassen()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            vm.Bearbeite(vm.Positionen[0]);
+            vm.PositionWerteBezeichnung = "Beratung vor Ort";
+            vm.PositionWerteSpeichernBefehl.Execute(null);
+            Assert.Equal("Beratung vor Ort", vm.Positionen[0].Position.Bezeichnung);
+
+            vm.PositionZuschlagBefehl.Execute(vm.Positionen[1]);
+            Assert.Contains(vm.Aenderungen, a => a.Text.Contains("Rabatt/Zuschlag"));
+
+            vm.PositionWegBefehl.Execute(vm.Positionen[0]);
+            Assert.Contains(vm.Aenderungen, a => a.Text.Contains("weggelassen"));
+        });
+    }
+
+    [Fact]
+    public void D17_keine_e_rechnung_verwirft_den_beleg_nach_rueckfrage()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            var beleg = PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            vm.VerwerfenAktion!.Befehl.Execute(null);
+            Assert.True(File.Exists(beleg.PdfPfad));
+            vm.BestaetigenBefehl.Execute(null);
+
+            Assert.False(File.Exists(beleg.PdfPfad));
+            Assert.Contains("Verworfen", File.ReadAllText(Directory.GetFiles(Path.Combine(d.Basis, "Firmen"), "*.jsonl", SearchOption.AllDirectories).Single()));
+        });
+    }
+
+    [Fact]
+    public void D18_xml_ansehen_zeigt_die_rechnung_als_xml_ohne_regelbefund()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            vm.XmlAnsehenBefehl.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(vm.XmlSichtbar);
+            Assert.True(vm.IstXml, vm.XmlHinweis);
+            Assert.Contains("<ram:ID>1001</ram:ID>", vm.XmlText);
+            // The receipt's XML keeps every rule, so no findings are listed.
+            Assert.False(vm.HatXmlPruefregeln, vm.XmlPruefregeln);
+        });
+    }
+
+    [Fact]
+    public void D20_der_nachbau_schwaerzt_eine_stelle_und_speichert_pdf_und_notiz()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+            NachbauViewModel? nachbau = null;
+            vm.NachbauGewuenscht += n => nachbau = n;
+
+            vm.NachbauBefehl.Execute(null);
+            nachbau!.LadeAsync().GetAwaiter().GetResult();
+            var seite = Assert.Single(nachbau.Seiten);
+            var vorher = seite.Ersetzt.Count;
+            // A click on the printed label "Kundennummer" (baseline 644 pt from the bottom, kept by
+            // the rebuild) blacks it out; the window passes page units from the top edge.
+            Assert.True(nachbau.SchwaerzeAsync(1, 60, 842 - 644 - 4).GetAwaiter().GetResult());
+            Assert.True(nachbau.Seiten.Single().Ersetzt.Count > vorher);
+
+            var ziel = Path.Combine(d.Basis, "Anonymer Nachbau.pdf");
+            nachbau.Speichere(ziel);
+            Assert.True(File.Exists(ziel));
+            Assert.True(File.Exists(Path.ChangeExtension(ziel, ".txt")));
+            nachbau.Aufraeumen();
+        });
+    }
+
+    [Fact]
+    public void D19_die_groesse_aus_der_bezahlcode_linse_steht_im_erstellten_pdf()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            d.Drucker.BezahlCode = true;
+            new ProfilVerwaltung(d.Umgebung).Speichere(d.Profil);
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            vm.BezahlCode.CodeGroesse40Befehl.Execute(null);
+            Assert.Contains("4,0 cm", vm.BezahlCode.BezahlCodeGroesseText);
+            vm.KopfVerglichen = true;
+            vm.PositionenVerglichen = true;
+            vm.HauptAktion!.Befehl.Execute(null);
+            Assert.True(vm.Erledigt, vm.Meldung);
+
+            var pdf = Directory.GetFiles(d.Drucker.Ausgabeordner.Pfad, "*.pdf", SearchOption.AllDirectories).Single();
+            using var dokument = UglyToad.PdfPig.PdfDocument.Open(pdf);
+            var woerter = dokument.GetPage(1).GetWords().ToList();
+            // The stamped card carries the amount and its reference line below the code; that line
+            // spans the 40 mm card (113 pt) less its margins.
+            Assert.Contains(woerter, w => w.Text == "EUR");
+            var zeile = woerter.SkipWhile(w => w.Text != "EUR").Skip(1).ToList();
+            Assert.InRange(zeile[^1].BoundingBox.Right - zeile[0].BoundingBox.Left, 90, 113.4);
+        });
+    }
+
+    [Fact]
+    public void D16_das_beim_erstellen_angelernte_layout_liest_den_naechsten_beleg_ohne_punkte()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var erster = Oeffne(d);
+            Assert.True(erster.ZeigtHaken);
+            erster.KopfVerglichen = true;
+            erster.PositionenVerglichen = true;
+            erster.HauptAktion!.Befehl.Execute(null);
+            Assert.True(erster.Erledigt, erster.Meldung);
+
+            PruefAnsichtTests.ImDienstGehalten(d, "1002");
+            var zweiter = Oeffne(d);
+
+            Assert.False(zweiter.ZeigtHaken);
+            Assert.Empty(zweiter.Aufgaben);
+            Assert.Equal(2, zweiter.Positionen.Count);
+        });
+    }
+
+    [Fact]
+    public void D17_ein_beleg_der_anderen_firma_wird_an_sie_uebergeben()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            d.Drucker.Aktiv = true;
+            new ProfilVerwaltung(d.Umgebung).Speichere(d.Profil);
+            // A second company on this PC whose printer got the first company's invoice.
+            var drucker = new DruckerEinstellungen
+            {
+                Name = "Zweitdrucker", Aktiv = true, Zielformat = ZugferdFormat.ZugferdEn16931, Ausgabeform = AusgabeForm.ZugferdPdf,
+                Ausgabeordner = new ZielOrdner { Pfad = Path.Combine(d.Basis, "Ausgang2") },
+            };
+            var zweit = new ProfilDatei { Name = "Zweit GmbH", Drucker = { drucker } };
+            new ProfilVerwaltung(d.Umgebung).Speichere(zweit);
+            File.WriteAllText(d.Umgebung.StammdatenDateiFuer(zweit.Name), System.Text.Json.JsonSerializer.Serialize(new Stammdaten
+            {
+                AbsenderName = zweit.Name, AbsenderStrasse = "Nebenweg 2", AbsenderPlz = "20095", AbsenderOrt = "Hamburg",
+                UStIdNr = "DE811907980", Iban = "DE02120300000000202051", Steuernummer = "11/222/33333",
+            }));
+            var betrieb = new ProfilBetrieb(zweit, drucker, d.Umgebung);
+            using (var watcher = new HotfolderWatcher([betrieb], _ => d.Dienst()))
+                watcher.VerarbeiteEreignis(betrieb, d.LegeRechnung(betrieb.Hotfolder));
+            var beleg = WartendeBelege.Finde(d.Umgebung, [zweit]).Single();
+            var vm = new PruefViewModel(new PruefAnsichtDienst(d.Umgebung), beleg);
+
+            var uebergeben = vm.Aktionen.Single(a => a.Text == "An Muster GmbH übergeben");
+            uebergeben.Befehl.Execute(null);
+            vm.BestaetigenBefehl.Execute(null);
+
+            Assert.False(File.Exists(beleg.PdfPfad));
+            Assert.Single(Directory.GetFiles(d.Betrieb.ZuPruefenOrdner, "*.pdf"));
+        });
+    }
+}
