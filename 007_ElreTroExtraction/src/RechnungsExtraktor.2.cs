@@ -16,13 +16,23 @@ public static partial class RechnungsExtraktor
     /// </summary>
     internal static bool IstBezugVorLabel(List<TextWort> zeile, string label)
     {
+        var (woerter, index) = LabelStelle(zeile, label);
+        return index > 0 && BezugsWort.IsMatch(woerter[index - 1].Text.Trim().TrimEnd(':'));
+    }
+
+    /// <summary>
+    /// Die sichtbaren Wörter der Zeile von links nach rechts und die Stelle des ersten Labelworts
+    /// darin (Groß-/Kleinschreibung und ein Doppelpunkt zählen nicht); -1, wenn es fehlt.
+    /// </summary>
+    private static (List<TextWort> Woerter, int Index) LabelStelle(List<TextWort> zeile, string label)
+    {
         var woerter = zeile.Where(w => !string.IsNullOrWhiteSpace(w.Text))
                            .OrderBy(w => w.X).ToList();
         var erstes = (label.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries)
                            .FirstOrDefault() ?? string.Empty).TrimEnd(':');
         var index = woerter.FindIndex(w =>
             w.Text.Trim().TrimEnd(':').Equals(erstes, StringComparison.OrdinalIgnoreCase));
-        return index > 0 && BezugsWort.IsMatch(woerter[index - 1].Text.Trim().TrimEnd(':'));
+        return (woerter, index);
     }
 
     /// <summary>
@@ -31,12 +41,7 @@ public static partial class RechnungsExtraktor
     /// </summary>
     internal static bool IstSatzAmLabel(List<TextWort> zeile, string label)
     {
-        var woerter = zeile.Where(w => !string.IsNullOrWhiteSpace(w.Text))
-                           .OrderBy(w => w.X).ToList();
-        var erstes = (label.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                           .FirstOrDefault() ?? string.Empty).TrimEnd(':');
-        var index = woerter.FindIndex(w =>
-            w.Text.Trim().TrimEnd(':').Equals(erstes, StringComparison.OrdinalIgnoreCase));
+        var (woerter, index) = LabelStelle(zeile, label);
         // A label at the start of the line (or not found) is a heading, never part of a sentence.
         if (index <= 0 || woerter.Count < SatzWoerter) return false;
         var davor = woerter[index - 1].Text.Trim();

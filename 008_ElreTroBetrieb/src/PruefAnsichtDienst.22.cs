@@ -119,44 +119,6 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             : $"Zeilen ohne Betrag jetzt {anzahl}-mal von Hand übernommen. {MitHakenText}";
     }
 
-    /// <summary>Was die Regel „Zeilen ohne Betrag übernehmen“ bei den früheren Belegen des Layouts änderte.</summary>
-    private AblageAbgleich GleicheBetraglosAb(WartenderBeleg beleg)
-    {
-        var (vorlage, fehler) = LadeVorlage(beleg);
-        if (vorlage is null)
-            return AblageAbgleich.Unmoeglich(fehler);
-        if (vorlage.NurLesbar)
-            return AblageAbgleich.Unmoeglich("Layout stammt aus neuerer Version: Auf einem anderen PC läuft bereits eine neuere Version. Bitte diesen PC aktualisieren – sonst lassen sich neuere Layouts hier nur lesen.");
-        // As with the rule "without a position table", the copy gets the rule and the stored
-        // layout is the baseline.
-        var (bisher, _) = LadeVorlage(beleg);
-        if (!vorlage.PositionsRegeln.Any(r => r.Aktion == PositionsRegelAktion.BetragloseUebernehmen))
-            vorlage.PositionsRegeln.Add(new PositionsRegel { Aktion = PositionsRegelAktion.BetragloseUebernehmen });
-        return VergleicheMitFrueheren(beleg, bisher, vorlage);
-    }
-
-    /// <summary>Merkt die Regel „Zeilen ohne Betrag übernehmen“ im Layout.</summary>
-    private string? MerkeBetraglosFuersLayout(WartenderBeleg beleg, string layout)
-    {
-        var betrieb = FindeBetrieb(beleg);
-        if (betrieb == null || !File.Exists(betrieb.TemplateDbDatei))
-            return "Keine Layouts gefunden.";
-        using var vorlagen = betrieb.OeffneVorlagen();
-        var vorlage = vorlagen.Lade(layout);
-        if (vorlage == null)
-            return "Layout „" + layout + "“ gibt es nicht.";
-        if (vorlage.NurLesbar)
-            return "Layout stammt aus neuerer Version: Auf einem anderen PC läuft bereits eine neuere Version. Bitte diesen PC aktualisieren – sonst lassen sich neuere Layouts hier nur lesen.";
-        if (vorlage.PositionsRegeln.Any(r => r.Aktion == PositionsRegelAktion.BetragloseUebernehmen))
-            return null;
-        vorlage.PositionsRegeln.Add(new PositionsRegel { Aktion = PositionsRegelAktion.BetragloseUebernehmen });
-        var regelText = ZeilenRegelText(PositionsRegelAktion.BetragloseUebernehmen);
-        vorlagen.Speichere(vorlage, "Im Prüffenster: " + regelText, false);
-        using (Protokoll.FuerProfil(beleg.ProfilName))
-            Protokoll.Info($"Vorlage '{layout}' geändert: {regelText} (Prüffenster, beim Erstellen gemerkt).");
-        return null;
-    }
-
     // ══ Zeilenregeln: eine Tabellenzeile nach ihrem Anfang behandeln ═════════════════════════
 
     /// <summary>

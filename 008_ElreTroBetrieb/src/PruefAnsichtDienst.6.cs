@@ -231,9 +231,10 @@ public sealed partial class PruefAnsichtDienst
     }
 
     /// <summary>
-    /// Vergleicht das Layout mit der Regel „ohne Positionstabelle" gegen frühere Belege.
+    /// Vergleicht das Layout mit einer Tabellenregel („ohne Positionstabelle", „Zeilen ohne Betrag
+    /// übernehmen") gegen frühere Belege.
     /// </summary>
-    private AblageAbgleich GleicheOhnePositionstabelleAb(WartenderBeleg beleg)
+    private AblageAbgleich GleicheTabellenRegelAb(WartenderBeleg beleg, PositionsRegelAktion aktion)
     {
         var (vorlage, fehler) = LadeVorlage(beleg);
         if (vorlage == null)
@@ -244,15 +245,15 @@ public sealed partial class PruefAnsichtDienst
         // adding the rule; adding it to the first copy must not affect the second.
         var (bisher, _) = LadeVorlage(beleg);
         // The rule is added at most once, so repeated calls leave a single entry.
-        if (!vorlage.PositionsRegeln.Any(r => r.Aktion == PositionsRegelAktion.OhnePositionstabelle))
-            vorlage.PositionsRegeln.Add(new PositionsRegel { Aktion = PositionsRegelAktion.OhnePositionstabelle });
+        if (!vorlage.PositionsRegeln.Any(r => r.Aktion == aktion))
+            vorlage.PositionsRegeln.Add(new PositionsRegel { Aktion = aktion });
         return VergleicheMitFrueheren(beleg, bisher, vorlage);
     }
 
     /// <summary>
-    /// Merkt die Regel „ohne Positionstabelle" im Layout.
+    /// Merkt eine Tabellenregel („ohne Positionstabelle", „Zeilen ohne Betrag übernehmen") im Layout.
     /// </summary>
-    private string? MerkeOhnePositionstabelle(WartenderBeleg beleg, string layout)
+    private string? MerkeTabellenRegel(WartenderBeleg beleg, string layout, PositionsRegelAktion aktion)
     {
         var betrieb = FindeBetrieb(beleg);
         if (betrieb == null || !File.Exists(betrieb.TemplateDbDatei))
@@ -264,10 +265,10 @@ public sealed partial class PruefAnsichtDienst
         if (vorlage.NurLesbar)
             return "Layout stammt aus neuerer Version: Auf einem anderen PC läuft bereits eine neuere Version. Bitte diesen PC aktualisieren – sonst lassen sich neuere Layouts hier nur lesen.";
         // An existing rule means nothing to store, and the layout is not saved again.
-        if (vorlage.PositionsRegeln.Any(r => r.Aktion == PositionsRegelAktion.OhnePositionstabelle))
+        if (vorlage.PositionsRegeln.Any(r => r.Aktion == aktion))
             return null;
-        vorlage.PositionsRegeln.Add(new PositionsRegel { Aktion = PositionsRegelAktion.OhnePositionstabelle });
-        var regelText = ZeilenRegelText(PositionsRegelAktion.OhnePositionstabelle);
+        vorlage.PositionsRegeln.Add(new PositionsRegel { Aktion = aktion });
+        var regelText = ZeilenRegelText(aktion);
         vorlagen.Speichere(vorlage, "Im Prüffenster: " + regelText, false);
         using (Core.Protokoll.FuerProfil(beleg.ProfilName))
             Core.Protokoll.Info($"Vorlage '{layout}' geändert: {regelText} (Prüffenster, beim Erstellen gemerkt).");

@@ -65,13 +65,13 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return new AblageAbgleich(0, Array.Empty<GegentestAbweichung>(), null,
                 "Gilt für jede Zeile der Tabelle mit diesem Anfang, auf allen Belegen des Layouts.");
         if (eintrag.Art == AblageArt.OhnePositionstabelle)
-            return GleicheOhnePositionstabelleAb(beleg);
+            return GleicheTabellenRegelAb(beleg, PositionsRegelAktion.OhnePositionstabelle);
         if (eintrag.Art == AblageArt.Layoutregel)
             return eintrag.Regel is null
                 ? AblageAbgleich.Unmoeglich("Keine Regel.")
                 : GleicheRegelAb(beleg, eintrag.Regel);
         if (eintrag.Art == AblageArt.BetragloseUebernehmen)
-            return GleicheBetraglosAb(beleg);
+            return GleicheTabellenRegelAb(beleg, PositionsRegelAktion.BetragloseUebernehmen);
         if (eintrag.Art == AblageArt.BezahlCodePlatz)
             return new AblageAbgleich(0, Array.Empty<GegentestAbweichung>(), null,
                 "Ist der Platz auf einem Beleg belegt, weicht der Code zur nächsten freien Stelle aus.");
@@ -112,11 +112,11 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 ? UebernimmPositionsRegel(beleg, aktion, eintrag.Wert, layout)
                 : "Unbekannte Positions-Korrektur.";
         if (eintrag.Art == AblageArt.OhnePositionstabelle)
-            return MerkeOhnePositionstabelle(beleg, layout);
+            return MerkeTabellenRegel(beleg, layout, PositionsRegelAktion.OhnePositionstabelle);
         if (eintrag.Art == AblageArt.Layoutregel)
             return eintrag.Regel is null ? "Keine Regel." : MerkeRegelFuersLayout(beleg, eintrag.Regel, layout);
         if (eintrag.Art == AblageArt.BetragloseUebernehmen)
-            return MerkeBetraglosFuersLayout(beleg, layout);
+            return MerkeTabellenRegel(beleg, layout, PositionsRegelAktion.BetragloseUebernehmen);
         if (eintrag.Art == AblageArt.BezahlCodePlatz)
             return MerkeBezahlCodePlatzFuersLayout(beleg, eintrag, layout);
 
