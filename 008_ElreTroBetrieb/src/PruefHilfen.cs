@@ -26,15 +26,3 @@ internal static class ReferenzFremd
         (stelle.Seite == hier.Seite && Math.Abs(stelle.Y - hier.Y) < 2.5)
         || (baender.TryGetValue(hier.Seite, out var band) && hier.Y >= band.Oben && hier.Y <= band.Unten);
 }
-
-/// <summary>Was ein Verarbeitungsergebnis über eine Angabe im Kopf weiß.</summary>
-internal static class ErgebnisAngaben
-{
-    /// <summary>
-    /// Die Angabe ist schon ein gelesener Wert des Ergebnisses (auf derselben Zeile, mit demselben
-    /// Text) – sie lässt sich über dessen Korrektur zurücknehmen und wird nicht noch einmal angeboten.
-    /// </summary>
-    public static bool KannRueckgaengig(this ElreTro.Extraction.VerarbeitungsErgebnis ergebnis, ElreTro.Extraction.KopfAngabe angabe) =>
-        ergebnis.ExtrahierteWerte.Values.Any(w => w.Seite == angabe.Seite && Math.Abs(w.Y - angabe.Y) < 2.5
-            && Fundstellen.Norm(w.Wert) == Fundstellen.Norm(angabe.Wert));
-}
