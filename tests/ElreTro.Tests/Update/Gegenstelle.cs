@@ -3,12 +3,12 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using ElreTro.Stubs;
 
 namespace ElreTro.Tests.Update;
 
@@ -71,16 +71,9 @@ internal sealed class Gegenstelle : IDisposable
     [SuppressMessage("Usage", "CA2255", Justification = "Must run before the first TLS use in the test process.")]
     internal static void Vertraue()
     {
-        using var schluessel = RSA.Create(2048);
-        var anfrage = new CertificateRequest("CN=ElreTro.Tests Gegenstelle", schluessel,
-            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var san = new SubjectAlternativeNameBuilder();
-        san.AddDnsName("localhost");
-        san.AddIpAddress(IPAddress.Loopback);
-        anfrage.CertificateExtensions.Add(san.Build());
-        anfrage.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        using var erzeugt = anfrage.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-        Zertifikat = X509CertificateLoader.LoadPkcs12(erzeugt.Export(X509ContentType.Pfx), null);
+        var pem = Path.Combine(Path.GetTempPath(), $"elretro-tests-{Environment.ProcessId}.pem");
+        Zertifikat = SelbstZertifikat.Erzeuge(["localhost"], pem);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(pem);
         if (!OperatingSystem.IsLinux())
         {
             return;
@@ -88,10 +81,7 @@ internal sealed class Gegenstelle : IDisposable
         // The program's own HTTP clients check against the process's trust list. OpenSSL reads
         // SSL_CERT_FILE from the native environment once, at the first chain build, so it is set
         // there and only for this process; the system's certificate directory still counts.
-        var pem = Path.Combine(Path.GetTempPath(), $"elretro-tests-{Environment.ProcessId}.pem");
-        File.WriteAllText(pem, Zertifikat.ExportCertificatePem() + "\n");
         _ = SetzeUmgebung("SSL_CERT_FILE", pem, 1);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(pem);
     }
 
     [DllImport("libc", EntryPoint = "setenv", CharSet = CharSet.Ansi)]
