@@ -438,8 +438,8 @@ public sealed class VerarbeitungsDienst
         var warnungen = lauf.NachgangWarnungen;
         string zielPdf = lauf.ZielPdf;
         // The training copy takes the XML from the working folder, because that folder is still
-        // there until the storage area is disposed.
-        string? lernkopie = Lernbelege.Kopiere(lauf.Umgebung, lauf.ProfilName ?? string.Empty, lauf.Vorlage?.Name,
+        // there until the storage area is disposed. Preview makes no training copy.
+        string? lernkopie = ausnahmen.Vorschau ? null : Lernbelege.Kopiere(lauf.Umgebung, lauf.ProfilName ?? string.Empty, lauf.Vorlage?.Name,
             lauf.EingangsPdf, lauf.Ablage.Arbeit(lauf.Zielformat == ZugferdFormat.ZugferdEn16931 ? lauf.PdfXmlPfad : lauf.XmlPfad));
         string archivdatei2 = string.Empty;
         int archivversion2 = 0;

@@ -104,6 +104,18 @@ public class PruefAnsichtTests
     }
 
     [Fact]
+    public void Xml_vorschau_im_pruefenster_legt_keinen_lernbeleg_ab()
+    {
+        using var d = new Datenordner();
+        var beleg = ImDienstGehalten(d);
+
+        Assert.StartsWith("<?xml", new PruefAnsichtDienst(d.Umgebung).XmlVorschau(beleg));
+
+        var lernbelege = d.Umgebung.LernbelegeOrdner(Datenordner.Firma);
+        Assert.False(Directory.Exists(lernbelege) && Directory.EnumerateFiles(lernbelege, "*", SearchOption.AllDirectories).Any());
+    }
+
+    [Fact]
     public void Unlesbares_pdf_bekommt_die_notansicht_mit_verwerfen()
     {
         using var d = new Datenordner();
