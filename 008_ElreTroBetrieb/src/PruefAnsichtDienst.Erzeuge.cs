@@ -218,6 +218,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         if (r.KundenUStIdNr.Length > 0)
             Feld("KundenUStIdNr", null, "USt-IdNr. des Kunden", r.KundenUStIdNr, "BT-48", false, gefunden: UStIdStelle(woerter, r.KundenUStIdNr));
         Feld("Faelligkeit", null, "Fällig am", Datum(r.FaelligkeitsDatum), "BT-9", false,
+            abgeleitet: Fundstellen.Finde(woerter, Datum(r.FaelligkeitsDatum)) is null,
             gefunden: GelernteStelle(ergebnis, LexikonRolle.Faelligkeit, r.FaelligkeitsDatum));
         bool zeitraum = r.LeistungVon != default && r.LeistungBis != default && r.LeistungVon != r.LeistungBis;
         Feld("Leistungsdatum", null, "Liefer-/Leistungsdatum",

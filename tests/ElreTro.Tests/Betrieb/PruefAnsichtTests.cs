@@ -10,9 +10,10 @@ namespace ElreTro.Tests.Betrieb;
 public class PruefAnsichtTests
 {
     /// <summary>Der Lauf des Dienstes: der Beleg wartet danach in „Zu prüfen“, wie ihn das Prüffenster findet.</summary>
-    internal static WartenderBeleg ImDienstGehalten(Datenordner d, string nummer = "1001")
+    internal static WartenderBeleg ImDienstGehalten(Datenordner d, string nummer = "1001",
+        string zahlung = "Zahlbar bis 24.03.2026 ohne Abzug.")
     {
-        var pdf = d.LegeRechnung(d.Betrieb.Hotfolder, $"Rechnung {nummer}.pdf", nummer);
+        var pdf = d.LegeRechnung(d.Betrieb.Hotfolder, $"Rechnung {nummer}.pdf", nummer, zahlung);
         using var watcher = new HotfolderWatcher([d.Betrieb], _ => d.Dienst());
         var bericht = watcher.VerarbeiteEreignis(d.Betrieb, pdf);
         Assert.True(bericht?.WartetAufPruefung);

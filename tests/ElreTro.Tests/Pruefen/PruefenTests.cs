@@ -74,6 +74,26 @@ public class PruefenTests
     }
 
     [Fact]
+    public void D13_eine_aus_dem_zahlungsziel_errechnete_faelligkeit_haelt_das_erstellen_nicht_auf()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d, zahlung: "Zahlbar innerhalb 14 Tagen ohne Abzug.");
+            var vm = Oeffne(d);
+
+            vm.KopfVerglichen = true;
+            vm.PositionenVerglichen = true;
+            vm.HauptAktion!.Befehl.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(vm.Erledigt, vm.Meldung);
+            var pdf = Directory.GetFiles(d.Drucker.Ausgabeordner.Pfad, "*.pdf", SearchOption.AllDirectories).Single();
+            Assert.Contains("20260324", System.Text.Encoding.UTF8.GetString(ElreTro.Extraction.EingebetteteDateien.ErstesXml(pdf)!));
+        });
+    }
+
+    [Fact]
     public void D14_ein_eingetragener_kopfwert_bietet_wie_gelesen_und_nimmt_sich_zurueck()
     {
         Oberflaeche.Lauf(() =>
