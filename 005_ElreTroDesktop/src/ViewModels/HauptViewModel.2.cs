@@ -560,6 +560,7 @@ public sealed class HauptViewModel : ViewModelBasis
                     Seiten.First(s => s.Inhalt is EinstellungenViewModel);
                 Einstellungen.Reiter = 3;
                 break;
+            case UebersichtZiel.Diagnose:
             case UebersichtZiel.Programm:
                 AktuelleSeite =
                     Seiten.First(s => s.Inhalt is EinstellungenViewModel);

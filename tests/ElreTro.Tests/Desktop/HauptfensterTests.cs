@@ -69,6 +69,25 @@ public class HauptfensterTests
     }
 
     [Fact]
+    public void D11_ansehen_am_konfigurationshinweis_oeffnet_einstellungen_programm()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            // A printer without a name is a configuration problem of the profile.
+            d.Drucker.Name = "";
+            new ElreTro.Core.ProfilVerwaltung(d.Umgebung).Speichere(d.Profil);
+            var vm = Oberflaeche.Haupt(d);
+            vm.Start.Aktualisiere(vollstaendig: true);
+
+            vm.Start.Hinweise.Single(h => h.Text.StartsWith("Die Konfiguration hat")).GeheBefehl.Execute(null);
+
+            Assert.Same(vm.Einstellungen, vm.AktuelleSeite.Inhalt);
+            Assert.Equal(EinstellungenViewModel.ProgrammReiter, vm.Einstellungen.Reiter);
+        });
+    }
+
+    [Fact]
     public void D40_das_dunkle_design_bleibt_in_oberflaeche_json()
     {
         Oberflaeche.Lauf(() =>
