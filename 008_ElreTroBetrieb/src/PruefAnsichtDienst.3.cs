@@ -182,16 +182,20 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         }
 
         // ── ZUGFeRD XRechnung-Profil ────────────────────────────────────────
-        if (halt.Enthaelt(HaltArt.LeitwegId))
+        // The hold stays as printed, but the run takes these values from the customer's stored
+        // data: a request that data now answers is no longer open (as with the mandate above).
+        var gespeichert = KundenStamm.LadeNebenStammdaten(betrieb.StammdatenDatei).Finde(rechnung.Kunde.Name, rechnung.KundenNummer);
+        if (halt.Enthaelt(HaltArt.LeitwegId) && string.IsNullOrWhiteSpace(gespeichert?.LeitwegId))
             felder.Add(new EingabeAnfrage("LeitwegId", "Leitweg-ID des Kunden", "Vom öffentlichen Auftraggeber mitgeteilt, z. B. 04011000-1234512345-06."));
-        if (halt.Enthaelt(HaltArt.KundenUStId))
+        if (halt.Enthaelt(HaltArt.KundenUStId) && string.IsNullOrWhiteSpace(gespeichert?.UStIdNr))
             felder.Add(new EingabeAnfrage("KundenUStIdNr", "Umsatzsteuer-ID (USt-IdNr.) des Kunden", "Mit Ländercode, z. B. ATU12345678."));
 
         // ── Land des Kunden ─────────────────────────────────────────────────
         var innergemeinschaftlich = SteuerkategorieRegeln.IstInnergemeinschaftlich(rechnung);
         // For an intra-community delivery the country is requested even without a hold, as soon as
         // no delivery country can be determined from the invoice and the sender country.
-        if (halt.Enthaelt(HaltArt.Lieferland) || (innergemeinschaftlich && SteuerkategorieRegeln.Lieferland(rechnung, LadeFirma(betrieb)?.AbsenderLand) == null))
+        if ((halt.Enthaelt(HaltArt.Lieferland) || (innergemeinschaftlich && SteuerkategorieRegeln.Lieferland(rechnung, LadeFirma(betrieb)?.AbsenderLand) == null))
+            && string.IsNullOrWhiteSpace(gespeichert?.Land))
         {
             // The country derived from the customer's VAT ID is only shown as a hint. The user
             // still has to enter it.
@@ -201,18 +205,20 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                     ? "Ländercode, z. B. AT – bei EU-Lieferung Pflicht."
                     : $"Ländercode, laut USt-IdNr. des Kunden {gesehen}" + " – bei EU-Lieferung Pflicht."));
         }
-        else if (halt.Enthaelt(HaltArt.AusfuhrLand) || SteuerkategorieRegeln.AusfuhrOhneDrittland(rechnung, LadeFirma(betrieb)?.AbsenderLand))
+        else if ((halt.Enthaelt(HaltArt.AusfuhrLand) || SteuerkategorieRegeln.AusfuhrOhneDrittland(rechnung, LadeFirma(betrieb)?.AbsenderLand))
+            && string.IsNullOrWhiteSpace(gespeichert?.Land))
             felder.Add(new EingabeAnfrage("KundenLand", "Land des Kunden", "Ländercode außerhalb der EU, z. B. CH – bei Ausfuhr Pflicht."));
 
         // The field is also requested when the seller identification check reports a finding, even
         // if no matching hold was raised.
-        if (halt.Enthaelt(HaltArt.VerkaeuferKennung)
+        if ((halt.Enthaelt(HaltArt.VerkaeuferKennung)
             || (LadeFirma(betrieb) is { } eigeneFirma && StammdatenValidator.PruefeVerkaeuferKennung(eigeneFirma, rechnung) != null))
+            && string.IsNullOrWhiteSpace(gespeichert?.Lieferantennummer))
             felder.Add(new EingabeAnfrage("Lieferantennummer", "Unsere Lieferantennr. beim Kunden",
                 "Ohne USt-IdNr. Pflicht, wenn die Firma keine Registernummer hat (Einstellungen → Firma)."));
 
         // ── Prüfliste: die Straßenanschrift ohne PLZ/Ort ────────────────────
-        if (halt.Enthaelt(HaltArt.Anschrift))
+        if (halt.Enthaelt(HaltArt.Anschrift) && (string.IsNullOrWhiteSpace(gespeichert?.Plz) || string.IsNullOrWhiteSpace(gespeichert?.Ort)))
         {
             felder.Add(new EingabeAnfrage("KundenStrasse", "Straße und Hausnummer des Kunden", "Optional.", kannLeer: true));
             felder.Add(new EingabeAnfrage("KundenPlz", "Postleitzahl des Kunden", "z. B. 04109"));

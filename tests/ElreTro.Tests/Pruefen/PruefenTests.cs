@@ -74,6 +74,31 @@ public class PruefenTests
     }
 
     [Fact]
+    public void D13_die_im_prueffenster_eingetragene_leitweg_id_erstellt_die_xrechnung()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            d.Drucker.Zielformat = ZugferdFormat.XRechnungCii;
+            d.Drucker.Ausgabeform = AusgabeForm.NurXml;
+            new ProfilVerwaltung(d.Umgebung).Speichere(d.Profil);
+            var beleg = PruefAnsichtTests.ImDienstGehalten(d);
+            Assert.True(beleg.Halt.Enthaelt(HaltArt.LeitwegId));
+            var vm = Oeffne(d);
+
+            vm.Eingaben.Single(e => e.Anfrage.Schluessel == "LeitwegId").Wert = "04011000-1234512345-06";
+            vm.KopfVerglichen = true;
+            vm.PositionenVerglichen = true;
+            vm.HauptAktion!.Befehl.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(vm.Erledigt, vm.Meldung);
+            var xml = Directory.GetFiles(d.Drucker.Ausgabeordner.Pfad, "*.xml", SearchOption.AllDirectories).Single();
+            Assert.Contains("<ram:BuyerReference>04011000-1234512345-06</ram:BuyerReference>", File.ReadAllText(xml));
+        });
+    }
+
+    [Fact]
     public void D14_ein_eingetragener_kopfwert_bietet_wie_gelesen_und_nimmt_sich_zurueck()
     {
         Oberflaeche.Lauf(() =>
