@@ -225,9 +225,9 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var neu = new List<PruefPosition>();
         foreach (var id in anwendung.NeueIds)
         {
-            // Ids without a line, or already added, are skipped.
+            // Ids without a line, merged into another, or already added, are skipped.
             if (!anwendung.Linien.TryGetValue(id, out var linie)
-                || neu.Any(p => p.Id == id))
+                || anwendung.Ersetzt.Contains(id) || neu.Any(p => p.Id == id))
                 continue;
             var eintrag = protokoll.FirstOrDefault(a =>
                 a.Operation == PositionsOperation.LegeAn && a.Id == id);

@@ -143,6 +143,26 @@ public class PruefenTests
     }
 
     [Fact]
+    public void D15_geteilt_und_wieder_zusammengefuehrt_steht_die_position_einmal_da()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            vm.OeffneTeilen(vm.Positionen[0]);
+            vm.TeilenWert = "1";
+            vm.TeilenBefehl.Execute(null);
+            Assert.Equal(3, vm.Positionen.Count);
+            vm.PositionsMenue(vm.Positionen[0]).Single(p => p.Text.EndsWith("Mit der nächsten zusammenführen")).Aktion!();
+
+            Assert.Equal([200m, 50m], vm.Positionen.Select(p => p.Position.Gesamt));
+            Assert.DoesNotContain("Unterschied", vm.SummenProbeText);
+        });
+    }
+
+    [Fact]
     public void D17_keine_e_rechnung_verwirft_den_beleg_nach_rueckfrage()
     {
         Oberflaeche.Lauf(() =>
