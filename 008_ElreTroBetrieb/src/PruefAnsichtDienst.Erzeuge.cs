@@ -148,7 +148,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             KundeName = r.Kunde.Name,
             KundenNummer = r.KundenNummer,
             AnEigeneFirma = EmpfaengerIstEigeneFirma(r, stammdaten),
-            BezahlCode = BezahlCodeVorschau(beleg, betrieb, r, stammdaten, kunde, vorlage, wunsch),
+            BezahlCode = BezahlCodeGestaltung.An(betrieb.Drucker, stammdaten!) ? BezahlCodeVorschau(beleg, betrieb, r, stammdaten, kunde, vorlage, wunsch) : null,
             Behebung = BehebungFuer(halt, vorlagenName),
             FruehereFassung = FruehereFassungHinweis(_umgebung, beleg.ProfilName, r, betrieb),
         };

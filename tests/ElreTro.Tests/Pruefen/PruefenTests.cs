@@ -274,6 +274,19 @@ public class PruefenTests
     }
 
     [Fact]
+    public void D19_ohne_eingeschalteten_bezahlcode_zeigt_das_prueffenster_keinen()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d);
+            var vm = Oeffne(d);
+
+            Assert.False(vm.BezahlCode.BezahlCodeKommt);
+        });
+    }
+
+    [Fact]
     public void D16_das_beim_erstellen_angelernte_layout_liest_den_naechsten_beleg_ohne_punkte()
     {
         Oberflaeche.Lauf(() =>
