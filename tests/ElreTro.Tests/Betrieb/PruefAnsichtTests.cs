@@ -10,9 +10,9 @@ namespace ElreTro.Tests.Betrieb;
 public class PruefAnsichtTests
 {
     /// <summary>Der Lauf des Dienstes: der Beleg wartet danach in „Zu prüfen“, wie ihn das Prüffenster findet.</summary>
-    internal static WartenderBeleg ImDienstGehalten(Datenordner d, string nummer = "1001")
+    internal static WartenderBeleg ImDienstGehalten(Datenordner d, string nummer = "1001", string zahlung = "Zahlbar bis 24.03.2026 ohne Abzug.")
     {
-        var pdf = d.LegeRechnung(d.Betrieb.Hotfolder, $"Rechnung {nummer}.pdf", nummer);
+        var pdf = d.LegeRechnung(d.Betrieb.Hotfolder, $"Rechnung {nummer}.pdf", nummer, zahlung);
         using var watcher = new HotfolderWatcher([d.Betrieb], _ => d.Dienst());
         var bericht = watcher.VerarbeiteEreignis(d.Betrieb, pdf);
         Assert.True(bericht?.WartetAufPruefung);
@@ -101,6 +101,19 @@ public class PruefAnsichtTests
         var ansicht = new PruefAnsichtDienst(d.Umgebung).Erzeuge(zweiter);
         Assert.False(ansicht.LayoutLernt);
         Assert.Equal(2, ansicht.Positionen.Count);
+    }
+
+    [Fact]
+    public void Lastschrift_ohne_mandatsdaten_entsteht_aus_dem_prueffenster_mit_zahlungsmittel_59()
+    {
+        using var d = new Datenordner();
+        var beleg = ImDienstGehalten(d, zahlung: "Der Betrag wird per SEPA-Lastschrift eingezogen.");
+        Assert.True(beleg.Halt.Enthaelt(HaltArt.Mandat));
+
+        var ergebnis = new PruefAnsichtDienst(d.Umgebung).Fuehre(beleg, BelegAktion.OhneMandatsdaten);
+
+        Assert.True(ergebnis.Erledigt, ergebnis.Bericht.Fehler);
+        Assert.Contains("<ram:TypeCode>59</ram:TypeCode>", System.Text.Encoding.UTF8.GetString(EingebetteteDateien.ErstesXml(ergebnis.Bericht.ZielPdf)!));
     }
 
     [Fact]

@@ -53,7 +53,7 @@ internal sealed class Datenordner : IDisposable
         => new(Umgebung, db => new SqliteTemplateStore(db, umgebung: Umgebung), () => new PdfPigZugferdWriter());
 
     /// <summary>Eine einseitige Textrechnung der Firma, wie sie die Warenwirtschaft druckt.</summary>
-    public static byte[] Rechnung(string nummer = "1001")
+    public static byte[] Rechnung(string nummer = "1001", string zahlung = "Zahlbar bis 24.03.2026 ohne Abzug.")
     {
         var builder = new PdfDocumentBuilder();
         var seite = builder.AddPage(PageSize.A4);
@@ -78,17 +78,17 @@ internal sealed class Datenordner : IDisposable
         Zeile(330, "Nettobetrag"); Zeile(490, "250,00", 14);
         Zeile(330, "USt 19%"); Zeile(490, "47,50", 14);
         Zeile(330, "Gesamtbetrag"); Zeile(490, "297,50", 40);
-        Zeile(50, "Zahlbar bis 24.03.2026 ohne Abzug.", 14);
+        Zeile(50, zahlung, 14);
         Zeile(50, "USt-IdNr.: DE123456789 - Steuernummer: 27/123/45678", 14);
         Zeile(50, "IBAN: DE89 3704 0044 0532 0130 00 - BIC: COBADEFFXXX", 14);
         return builder.Build();
     }
 
-    public string LegeRechnung(string ordner, string name = "Rechnung 1001.pdf", string nummer = "1001")
+    public string LegeRechnung(string ordner, string name = "Rechnung 1001.pdf", string nummer = "1001", string zahlung = "Zahlbar bis 24.03.2026 ohne Abzug.")
     {
         Directory.CreateDirectory(ordner);
         var pfad = Path.Combine(ordner, name);
-        File.WriteAllBytes(pfad, Rechnung(nummer));
+        File.WriteAllBytes(pfad, Rechnung(nummer, zahlung));
         return pfad;
     }
 
