@@ -152,7 +152,10 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var firma = LadeFirma(betrieb);
 
         // ── SEPA-Lastschrift ────────────────────────────────────────────────
-        var mandatFehlt = halt.Enthaelt(HaltArt.Mandat) || FehltMandat(rechnung, betrieb, firma);
+        // "Ohne Mandatsdaten" chosen for this document answers the mandate question, so it is not
+        // asked again.
+        var mandatFehlt = halt.Enthaelt(HaltArt.Mandat) || FehltMandat(rechnung, betrieb, firma)
+            && !BelegKorrekturen.Lade(pdfPfad).Any(k => k.Feld == VerarbeitungsDienst.OhneMandatFeld);
         // The creditor ID is checked on company data only. It does not depend on the customer
         // lookup in the next block.
         if (mandatFehlt)

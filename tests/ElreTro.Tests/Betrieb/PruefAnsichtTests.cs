@@ -104,19 +104,6 @@ public class PruefAnsichtTests
     }
 
     [Fact]
-    public void Lastschrift_ohne_mandatsdaten_entsteht_aus_dem_prueffenster_mit_zahlungsmittel_59()
-    {
-        using var d = new Datenordner();
-        var beleg = ImDienstGehalten(d, zahlung: "Der Betrag wird per SEPA-Lastschrift eingezogen.");
-        Assert.True(beleg.Halt.Enthaelt(HaltArt.Mandat));
-
-        var ergebnis = new PruefAnsichtDienst(d.Umgebung).Fuehre(beleg, BelegAktion.OhneMandatsdaten);
-
-        Assert.True(ergebnis.Erledigt, ergebnis.Bericht.Fehler);
-        Assert.Contains("<ram:TypeCode>59</ram:TypeCode>", System.Text.Encoding.UTF8.GetString(EingebetteteDateien.ErstesXml(ergebnis.Bericht.ZielPdf)!));
-    }
-
-    [Fact]
     public void Unlesbares_pdf_bekommt_die_notansicht_mit_verwerfen()
     {
         using var d = new Datenordner();

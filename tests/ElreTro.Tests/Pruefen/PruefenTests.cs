@@ -2,6 +2,7 @@ using Avalonia.Threading;
 using ElreTro.Betrieb;
 using ElreTro.Core;
 using ElreTro.Desktop.ViewModels;
+using ElreTro.Extraction;
 using ElreTro.Pipeline;
 using ElreTro.Tests.Betrieb;
 using ElreTro.Tests.Desktop;
@@ -70,6 +71,29 @@ public class PruefenTests
             Assert.False(File.Exists(beleg.PdfPfad));
             Assert.Single(Directory.GetFiles(d.Drucker.Ausgabeordner.Pfad, "*.pdf", SearchOption.AllDirectories));
             Assert.Contains("Erstellt", File.ReadAllText(Directory.GetFiles(Path.Combine(d.Basis, "Firmen"), "*.jsonl", SearchOption.AllDirectories).Single()));
+        });
+    }
+
+    [Fact]
+    public void D13_eine_lastschrift_ohne_mandatsdaten_entsteht_mit_zahlungsmittel_59()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            PruefAnsichtTests.ImDienstGehalten(d, zahlung: "Der Betrag wird per SEPA-Lastschrift eingezogen.");
+            var vm = Oeffne(d);
+
+            vm.EigenerBelegAktionen.Single(a => a.Angebot.Aktion == BelegAktion.OhneMandatsdaten).Befehl.Execute(null);
+            vm.BestaetigenBefehl.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            vm.KopfVerglichen = true;
+            vm.PositionenVerglichen = true;
+            vm.HauptAktion!.Befehl.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.True(vm.Erledigt, vm.Meldung);
+            var pdf = Assert.Single(Directory.GetFiles(d.Drucker.Ausgabeordner.Pfad, "*.pdf", SearchOption.AllDirectories));
+            Assert.Contains("<ram:TypeCode>59</ram:TypeCode>", System.Text.Encoding.UTF8.GetString(EingebetteteDateien.ErstesXml(pdf)!));
         });
     }
 
