@@ -176,12 +176,12 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // up as printed text; amounts are not, since the same amount may stand several times.
             stelle ??= !betrag && wert.Length > 0 ? Fundstellen.Finde(woerter, wert) : null;
             var korrektur = korrekturen.FirstOrDefault(k => k.Feld == schluessel);
-            // A value set by hand counts as checked; the marked place is the one shown.
+            // A value set or left out by hand counts as checked; the place shown is marked, an omission has none.
             if (korrektur is not null)
             {
-                felder.Add(new PruefFeld(schluessel, bezeichnung, wert, korrektur.GibtEsNicht ? Ampel.Gelb : Ampel.Gruen,
+                felder.Add(new PruefFeld(schluessel, bezeichnung, wert, Ampel.Gruen,
                     korrektur.GibtEsNicht ? "steht nicht auf diesem Beleg" : korrektur.Seite == 0 ? "eingetragen (nur dieser Beleg)" : "im Beleg gezeigt (nur dieser Beleg)",
-                    korrektur.Seite > 0 ? new Markierung(korrektur.Seite, korrektur.X, korrektur.Y, Math.Max(wert.Length * 5d, 20d), 10d) : stelle,
+                    korrektur.Seite > 0 && !korrektur.GibtEsNicht ? new Markierung(korrektur.Seite, korrektur.X, korrektur.Y, Math.Max(wert.Length * 5d, 20d), 10d) : stelle,
                     FeldHerkunft.Beleg, bt));
                 return;
             }

@@ -141,27 +141,26 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D14_ein_weggelassenes_kopffeld_wird_ein_feldpunkt_mit_stimmt_und_klaert_sich_durch_eintragen()
+    public void D14_ein_weggelassenes_kopffeld_ist_beantwortet_und_haelt_das_erstellen_nicht_auf()
     {
         Oberflaeche.Lauf(() =>
         {
             using var d = new Datenordner();
             PruefAnsichtTests.ImDienstGehalten(d);
             var vm = Oeffne(d);
-            FeldZeile Faellig() => vm.Felder.Single(f => f.Feld.Schluessel == "Faelligkeit");
+            FeldZeile Kundennummer() => vm.Felder.Single(f => f.Feld.Schluessel == "KundenNummer");
 
-            vm.Auswahl = Faellig();
-            vm.GibtEsNichtBefehl.Execute(null);
-            // The field point carries the field's own answers, not the table tool of other points.
-            var punkt = vm.Aufgaben.Single(a => a.Text.StartsWith("Fällig am"));
-            Assert.NotNull(punkt.StimmtBefehl);
-            Assert.Equal(string.Empty, punkt.WerkzeugText);
+            vm.WertMenue(Kundennummer()).Single(p => p.Text.Contains("Weglassen")).Aktion!();
+            // The omission is the answer for this receipt: no place to confirm, no point left open.
+            Assert.DoesNotContain(vm.WertMenue(Kundennummer()), p => p.Text.Contains("Stimmt"));
+            Assert.DoesNotContain(vm.Aufgaben, a => a.Text.StartsWith("Kundennummer"));
 
-            vm.Bearbeite(Faellig());
-            vm.FeldWertEingabe = "31.03.2026";
-            vm.FeldWertSpeichernBefehl.Execute(null);
-            Assert.Equal(Ampel.Gruen, Faellig().Feld.Ampel);
-            Assert.DoesNotContain(vm.Aufgaben, a => a.Text.StartsWith("Fällig am"));
+            vm.KopfVerglichen = true;
+            vm.PositionenVerglichen = true;
+            vm.HauptAktion!.Befehl.Execute(null);
+            Assert.True(vm.Erledigt, vm.Meldung);
+            var pdf = Directory.GetFiles(d.Drucker.Ausgabeordner.Pfad, "*.pdf", SearchOption.AllDirectories).Single();
+            Assert.DoesNotContain("K-4711", System.Text.Encoding.UTF8.GetString(ElreTro.Extraction.EingebetteteDateien.ErstesXml(pdf)!));
         });
     }
 
