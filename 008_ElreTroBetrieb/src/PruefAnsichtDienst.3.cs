@@ -150,14 +150,17 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // Without an invoice or profile, no fields can be determined, so the hint stays empty.
         if (rechnung == null || betrieb == null) return felder;
         var firma = LadeFirma(betrieb);
+        var kunde = KundenStamm.LadeNebenStammdaten(betrieb.StammdatenDatei).Finde(rechnung.Kunde.Name, rechnung.KundenNummer);
+        var schonBestaetigt = BelegKorrekturen.Lade(pdfPfad).Select(k => k.Feld)
+            .ToHashSet(StringComparer.Ordinal);
 
         // ── SEPA-Lastschrift ────────────────────────────────────────────────
         // "Ohne Mandatsdaten" chosen for this document answers the mandate question, so it is not
         // asked again.
         var mandatFehlt = halt.Enthaelt(HaltArt.Mandat) || FehltMandat(rechnung, betrieb, firma)
-            && !BelegKorrekturen.Lade(pdfPfad).Any(k => k.Feld == VerarbeitungsDienst.OhneMandatFeld);
+            && !schonBestaetigt.Contains(VerarbeitungsDienst.OhneMandatFeld);
         // The creditor ID is checked on company data only. It does not depend on the customer
-        // lookup in the next block.
+        // lookup.
         if (mandatFehlt)
         {
             // Die Gläubiger-ID ist eine Angabe über Ihr Unternehmen, die Mandatsreferenz gehört zum Kunden.
@@ -166,7 +169,6 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         }
         if (mandatFehlt)
         {
-            var kunde = KundenStamm.LadeNebenStammdaten(betrieb.StammdatenDatei).Finde(rechnung.Kunde.Name, rechnung.KundenNummer);
             // The customer number counts as the mandate reference only if the company has opted in
             // and the trimmed number passes the reference validator. An invalid number still
             // triggers a request for the reference.
@@ -187,10 +189,9 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // ── ZUGFeRD XRechnung-Profil ────────────────────────────────────────
         // The hold stays as printed, but the run takes these values from the customer's stored
         // data: a request that data now answers is no longer open (as with the mandate above).
-        var gespeichert = KundenStamm.LadeNebenStammdaten(betrieb.StammdatenDatei).Finde(rechnung.Kunde.Name, rechnung.KundenNummer);
-        if (halt.Enthaelt(HaltArt.LeitwegId) && string.IsNullOrWhiteSpace(gespeichert?.LeitwegId))
+        if (halt.Enthaelt(HaltArt.LeitwegId) && string.IsNullOrWhiteSpace(kunde?.LeitwegId))
             felder.Add(new EingabeAnfrage("LeitwegId", "Leitweg-ID des Kunden", "Vom öffentlichen Auftraggeber mitgeteilt, z. B. 04011000-1234512345-06."));
-        if (halt.Enthaelt(HaltArt.KundenUStId) && string.IsNullOrWhiteSpace(gespeichert?.UStIdNr))
+        if (halt.Enthaelt(HaltArt.KundenUStId) && string.IsNullOrWhiteSpace(kunde?.UStIdNr))
             felder.Add(new EingabeAnfrage("KundenUStIdNr", "Umsatzsteuer-ID (USt-IdNr.) des Kunden", "Mit Ländercode, z. B. ATU12345678."));
 
         // ── Land des Kunden ─────────────────────────────────────────────────
@@ -198,7 +199,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // For an intra-community delivery the country is requested even without a hold, as soon as
         // no delivery country can be determined from the invoice and the sender country.
         if ((halt.Enthaelt(HaltArt.Lieferland) || (innergemeinschaftlich && SteuerkategorieRegeln.Lieferland(rechnung, LadeFirma(betrieb)?.AbsenderLand) == null))
-            && string.IsNullOrWhiteSpace(gespeichert?.Land))
+            && string.IsNullOrWhiteSpace(kunde?.Land))
         {
             // The country derived from the customer's VAT ID is only shown as a hint. The user
             // still has to enter it.
@@ -209,19 +210,19 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                     : $"Ländercode, laut USt-IdNr. des Kunden {gesehen}" + " – bei EU-Lieferung Pflicht."));
         }
         else if ((halt.Enthaelt(HaltArt.AusfuhrLand) || SteuerkategorieRegeln.AusfuhrOhneDrittland(rechnung, LadeFirma(betrieb)?.AbsenderLand))
-            && string.IsNullOrWhiteSpace(gespeichert?.Land))
+            && string.IsNullOrWhiteSpace(kunde?.Land))
             felder.Add(new EingabeAnfrage("KundenLand", "Land des Kunden", "Ländercode außerhalb der EU, z. B. CH – bei Ausfuhr Pflicht."));
 
         // The field is also requested when the seller identification check reports a finding, even
         // if no matching hold was raised.
         if ((halt.Enthaelt(HaltArt.VerkaeuferKennung)
             || (LadeFirma(betrieb) is { } eigeneFirma && StammdatenValidator.PruefeVerkaeuferKennung(eigeneFirma, rechnung) != null))
-            && string.IsNullOrWhiteSpace(gespeichert?.Lieferantennummer))
+            && string.IsNullOrWhiteSpace(kunde?.Lieferantennummer))
             felder.Add(new EingabeAnfrage("Lieferantennummer", "Unsere Lieferantennr. beim Kunden",
                 "Ohne USt-IdNr. Pflicht, wenn die Firma keine Registernummer hat (Einstellungen → Firma)."));
 
         // ── Prüfliste: die Straßenanschrift ohne PLZ/Ort ────────────────────
-        if (halt.Enthaelt(HaltArt.Anschrift) && (string.IsNullOrWhiteSpace(gespeichert?.Plz) || string.IsNullOrWhiteSpace(gespeichert?.Ort)))
+        if (halt.Enthaelt(HaltArt.Anschrift) && (string.IsNullOrWhiteSpace(kunde?.Plz) || string.IsNullOrWhiteSpace(kunde?.Ort)))
         {
             felder.Add(new EingabeAnfrage("KundenStrasse", "Straße und Hausnummer des Kunden", "Optional.", kannLeer: true));
             felder.Add(new EingabeAnfrage("KundenPlz", "Postleitzahl des Kunden", "z. B. 04109"));
@@ -229,8 +230,6 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         }
 
         // ── Termine und Benachrichtigungsmail ───────────────────────────────
-        var schonBestaetigt = BelegKorrekturen.Lade(pdfPfad).Select(k => k.Feld)
-            .ToHashSet(StringComparer.Ordinal);
         if (halt.Enthaelt(HaltArt.Leistungsdatum) || halt.Enthaelt(HaltArt.EuLieferdatum)
             || (innergemeinschaftlich && !SteuerkategorieRegeln.HatLieferdatum(rechnung)))
         {
@@ -251,7 +250,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         if (!string.IsNullOrWhiteSpace(rechnung.Kunde.Name))
         {
             var mail = betrieb.Drucker.Mail;
-            if (mail is { Aktiv: true } && string.IsNullOrWhiteSpace(KundenStamm.LadeNebenStammdaten(betrieb.StammdatenDatei).Finde(rechnung.Kunde.Name, rechnung.KundenNummer)?.Email))
+            if (mail is { Aktiv: true } && string.IsNullOrWhiteSpace(kunde?.Email))
                 felder.Add(new EingabeAnfrage("KundenEmail", "An welche E-Mail-Adresse geht die Rechnung?",
                     "Wird beim Kunden gespeichert. " + (string.IsNullOrWhiteSpace(mail.Empfaenger) ? "Leer lassen = Empfänger im Mailprogramm wählen." : $"Leer lassen = {mail.Empfaenger}."), kannLeer: true));
         }
