@@ -66,6 +66,15 @@ public sealed class EinstellungenViewModel : ViewModelBasis, IFirmenSeite
 
     public AllgemeinViewModel Allgemein { get; }
 
+    private bool _diagnoseZeigen;
+
+    /// <summary>Ein Sprung zur Diagnose steht an; die Ansicht holt den Block ins Bild und setzt es zurück.</summary>
+    public bool DiagnoseZeigen
+    {
+        get => _diagnoseZeigen;
+        set => Setze(ref _diagnoseZeigen, value);
+    }
+
     /// <summary>Diagnose-Block des Programm-Reiters (wird nachträglich gesetzt).</summary>
     public DiagnoseViewModel? Diagnose { get; set; }
 

@@ -565,6 +565,7 @@ public sealed class HauptViewModel : ViewModelBasis
                 AktuelleSeite =
                     Seiten.First(s => s.Inhalt is EinstellungenViewModel);
                 Einstellungen.Reiter = 3;
+                Einstellungen.DiagnoseZeigen = ziel == UebersichtZiel.Diagnose;
                 break;
             case UebersichtZiel.Belege:
                 ZeigeBelege();

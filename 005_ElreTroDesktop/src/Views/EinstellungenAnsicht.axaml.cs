@@ -14,7 +14,29 @@ namespace ElreTro.Desktop.Views {
     /// </summary>
     TextBox? _platzhalterZiel;
 
+    EinstellungenViewModel? _vm;
+
     public EinstellungenAnsicht() => InitializeComponent();
+
+    protected override void OnDataContextChanged(EventArgs e) {
+      base.OnDataContextChanged(e);
+      if (_vm != null) _vm.PropertyChanged -= Geaendert;
+      _vm = DataContext as EinstellungenViewModel;
+      if (_vm != null) _vm.PropertyChanged += Geaendert;
+      HoleDiagnoseInsBild();
+    }
+
+    void Geaendert(object? sender, System.ComponentModel.PropertyChangedEventArgs e) {
+      if (e.PropertyName == nameof(EinstellungenViewModel.DiagnoseZeigen)) HoleDiagnoseInsBild();
+    }
+
+    // Ein Sprung zur Diagnose holt den Block ins Bild, sobald der Programm-Reiter aufgebaut ist.
+    void HoleDiagnoseInsBild() {
+      if (_vm is not { DiagnoseZeigen: true } vm) return;
+      vm.DiagnoseZeigen = false;
+      Avalonia.Threading.Dispatcher.UIThread.Post(
+        () => this.FindControl<Border>("AbschnittDiagnose")?.BringIntoView(), Avalonia.Threading.DispatcherPriority.Background);
+    }
     // Merkt sich das zuletzt angesteuerte Feld eines Platzhalter-Bandes
     // — unabhängig davon, welchen der Knöpfe man zuletzt angetippt hat.
     void PlatzhalterZiel_GotFocus(object? sender, FocusChangedEventArgs e) {

@@ -69,13 +69,14 @@ public class HauptfensterTests
     }
 
     [Fact]
-    public void D11_ansehen_am_konfigurationshinweis_oeffnet_einstellungen_programm()
+    public void D11_ansehen_am_konfigurationshinweis_zeigt_den_diagnoseblock_mit_dem_problem()
     {
         Oberflaeche.Lauf(() =>
         {
             using var d = new Datenordner();
-            // A printer without a name is a configuration problem of the profile.
-            d.Drucker.Name = "";
+            // A second, inactive printer on the same port is a configuration problem of the profile.
+            d.Drucker.Port = 9123;
+            d.Profil.Drucker.Add(new ElreTro.Core.DruckerEinstellungen { Name = "Zweitdrucker", Port = 9123, Aktiv = false });
             new ElreTro.Core.ProfilVerwaltung(d.Umgebung).Speichere(d.Profil);
             var vm = Oberflaeche.Haupt(d);
             vm.Start.Aktualisiere(vollstaendig: true);
@@ -84,6 +85,8 @@ public class HauptfensterTests
 
             Assert.Same(vm.Einstellungen, vm.AktuelleSeite.Inhalt);
             Assert.Equal(EinstellungenViewModel.ProgrammReiter, vm.Einstellungen.Reiter);
+            Assert.True(vm.Einstellungen.DiagnoseZeigen);
+            Assert.StartsWith("✗ Port 9123 von Drucker 'Zweitdrucker'", vm.Einstellungen.Diagnose!.KonfigurationText);
         });
     }
 
