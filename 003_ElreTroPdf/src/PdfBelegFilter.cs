@@ -285,9 +285,8 @@ internal static class PdfBelegFilter
                     break;
 
                 case "k" when Zahlen.Count >= 4:
-                    // For CMYK, the first three components stand in for RGB when testing for
-                    // white.
-                    _fill = (Zahlen[^4], Zahlen[^3], Zahlen[^2]);
+                    // For CMYK, the components are converted to RGB when testing for white.
+                    _fill = ((1 - Zahlen[^4]) * (1 - Zahlen[^1]), (1 - Zahlen[^3]) * (1 - Zahlen[^1]), (1 - Zahlen[^2]) * (1 - Zahlen[^1]));
                     break;
 
                 case "sc" or "scn" when Zahlen.Count >= 3:
