@@ -29,6 +29,11 @@ internal static class ZugferdNachtrag
         using PdfDocument dokument = PdfDocument.Open(pdf);
         TrailerDictionary trailer = dokument.Structure.Trailer;
         DictionaryToken katalogAlt = dokument.Structure.Catalog.CatalogDictionary;
+        if (katalogAlt.TryGet(NameToken.Names, out IndirectReferenceToken namesRef)
+            && dokument.Structure.GetObject(namesRef.Data).Data is DictionaryToken namesDirekt)
+        {
+            katalogAlt = katalogAlt.With(NameToken.Names, namesDirekt);
+        }
         IndirectReference rootAlt = trailer.Root;
         IToken? infoAlt = trailer.Info;
         int size = trailer.Size;
