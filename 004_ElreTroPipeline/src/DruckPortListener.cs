@@ -87,14 +87,16 @@ public sealed class DruckPortListener : IDisposable
         while (!token.IsCancellationRequested && _listener != null)
         {
             TcpClient klient;
+            bool platzBelegt = false;
             try
             {
                 // A slot is taken before accepting and given back only when that connection's task
                 // ends, so at most the configured number of jobs run at once.
                 await _gleichzeitig.WaitAsync(token);
+                platzBelegt = true;
                 klient = await _listener.AcceptTcpClientAsync(token);
             }
-            catch (Exception) { return; } // Listener gestoppt oder Token gecancelt
+            catch (Exception) { if (platzBelegt) _gleichzeitig.Release(); return; } // Listener gestoppt oder Token gecancelt
 
             _ = Task.Run(async () =>
             {

@@ -61,6 +61,31 @@ public class DienstTests
     }
 
     [Fact]
+    public void Druckjob_kommt_nach_stopp_und_neustart_des_listeners_an()
+    {
+        using var d = new Datenordner();
+        var eingang = d.Betrieb.Hotfolder;
+        var berichte = new ConcurrentQueue<DruckJobBericht>();
+        var port = BetriebTests.FreierPort();
+        using var listener = new DruckPortListener(port, eingang, Datenordner.Firma, basis: d.Basis, maxVerbindungen: 1);
+        listener.JobVerarbeitet += berichte.Enqueue;
+
+        // Each stop hits the loop while it waits in accept with the only slot taken.
+        for (int i = 0; i < 3; i++)
+        {
+            listener.Starte();
+            Thread.Sleep(200);
+            listener.Stoppe();
+        }
+        listener.Starte();
+
+        // Without a free slot the job is never accepted, so the send itself is bounded.
+        Assert.True(Task.Run(() => Drucke(port, Datenordner.Rechnung())).Wait(TimeSpan.FromSeconds(15)));
+        Assert.True(Warte(() => berichte.Count == 1));
+        Assert.True(berichte.Single().Erfolgreich);
+    }
+
+    [Fact]
     public void Unlesbare_datei_im_eingang_endet_in_nicht_verarbeitet()
     {
         using var d = new Datenordner();
