@@ -123,7 +123,7 @@ public sealed class HotfolderWatcher : IDisposable
                 {
                     foreach (var betrieb in alleDrucker)
                         foreach (var pdf in Directory.GetFiles(betrieb.Hotfolder, "*.pdf"))
-                            VerarbeiteEreignis(betrieb, pdf);
+                            VerarbeiteEreignisGesichert(betrieb, pdf);
 
                     // Sweeps only catch up on archive submissions; the due check runs only on the
                     // 24-hour maintenance timer.
