@@ -413,8 +413,8 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
       PooledConnectionLifetime = TimeSpan.FromMinutes(10)
     })
     {
-      // Covers the whole request including the body read, so a large setup must arrive within 30
-      // minutes.
+      // Covers the request up to the headers only; HoleText and HoleDatei apply it again to the
+      // body read, so a large setup must arrive within 30 minutes.
       Timeout = TimeSpan.FromMinutes(30)
     };
     client.DefaultRequestHeaders.UserAgent.ParseAdd(
@@ -471,7 +471,10 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
     if (antwort.Content.Headers.ContentLength is { } laenge && laenge > hoechstens)
       throw new UpdateAbgelehntException("Das Setup ist größer als angekündigt.");
 
-    using var quelle = antwort.Content.ReadAsStream(abbruch);
+    // Der Client-Timeout endet mit den Kopfzeilen; für den Inhalt gilt dieselbe Frist erneut.
+    using var zeit = CancellationTokenSource.CreateLinkedTokenSource(abbruch);
+    zeit.CancelAfter(Client.Timeout);
+    using var quelle = antwort.Content.ReadAsStream(zeit.Token);
     // FileMode.Create truncates a leftover from an earlier attempt.
     using var datei = new FileStream(ziel, FileMode.Create, FileAccess.Write, FileShare.None);
 
@@ -479,7 +482,7 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
     long gelesen = 0;
     long gemeldet = 0;
     int anzahl;
-    while ((anzahl = quelle.Read(puffer, 0, puffer.Length)) > 0)
+    while ((anzahl = quelle.ReadAsync(puffer, 0, puffer.Length, zeit.Token).GetAwaiter().GetResult()) > 0)
     {
       // Ohne Content-Length begrenzt der laufende Zähler die Menge. Wird die Grenze
       // überschritten, bleibt eine angefangene Datei zurück; der Download-Ordner
@@ -496,8 +499,8 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
         geladen(gelesen);
       }
 
-      // Cancellation is checked between blocks, so a stalled Read only ends through the client
-      // timeout.
+      // Cancellation is also checked between blocks; a stalled read ends through the token
+      // passed to ReadAsync.
       abbruch.ThrowIfCancellationRequested();
     }
   }

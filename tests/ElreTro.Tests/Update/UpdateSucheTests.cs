@@ -188,6 +188,26 @@ public sealed class UpdateSucheTests : IDisposable
     }
 
     [Fact]
+    public void Stockendes_setup_endet_mit_dem_abbruch()
+    {
+        // The server sends the headers and a first block, then nothing more.
+        using var stockend = Gegenstelle.Starte(async kontext =>
+        {
+            kontext.Response.ContentLength = 1000;
+            await kontext.Response.Body.WriteAsync(new byte[10]);
+            await kontext.Response.Body.FlushAsync();
+            await Task.Delay(Timeout.Infinite, kontext.RequestAborted);
+        });
+        using var abbruch = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        var ziel = Path.Combine(_wurzel, "Setup.exe");
+
+        var laden = Task.Run(() => new HttpUpdateAbruf().HoleDatei(new Uri(stockend.Adresse, "Setup.exe"), ziel, 1000, null, abbruch.Token));
+
+        Assert.True(((IAsyncResult)laden).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(20)), "Der Download hängt trotz Abbruch.");
+        Assert.IsAssignableFrom<OperationCanceledException>(laden.Exception?.InnerException);
+    }
+
+    [Fact]
     public void Weiterleitung_auf_http_wird_abgelehnt()
     {
         using var umleitung = Gegenstelle.Starte(kontext =>
