@@ -437,6 +437,11 @@ public sealed class PositionsLauf
         // Angelegte Positionen, die Zuschlag werden sollen, werden es erst nach der Berechnung.
         foreach (var (eintrag, aenderung) in zuschlagAnkündigungen)
         {
+            if (!arbeit.Contains(eintrag))
+            {
+                _verwaist.Add(new VerwaisteAenderung(aenderung, "Position ist nicht mehr da"));
+                continue;
+            }
             rechnung.Zuschlaege.Add(new Zuschlag
             {
                 Bezeichnung = string.IsNullOrWhiteSpace(eintrag.Linie.Bezeichnung) ? "Zuschlag" : eintrag.Linie.Bezeichnung,

@@ -85,6 +85,24 @@ public class PruefAnsichtTests
     }
 
     [Fact]
+    public void Angelegter_zuschlag_der_danach_geloescht_wird_zaehlt_nicht_mehr()
+    {
+        using var d = new Datenordner();
+        var beleg = ImDienstGehalten(d);
+        var dienst = new PruefAnsichtDienst(d.Umgebung);
+        Assert.Null(dienst.LegePositionMitWerten(beleg, 2, NeuePositionArt.Zuschlag,
+            new Dictionary<string, string> { ["Bezeichnung"] = "Fracht", ["Betrag"] = "10" }));
+        var neueId = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad)[0].Id;
+        // The log deletes the created line after it was turned into a surcharge.
+        BelegKorrekturen.FuegePositionsAenderungHinzu(beleg.PdfPfad,
+            new PositionsAenderung { Operation = PositionsOperation.Loesche, Id = neueId });
+
+        var ansicht = dienst.Erzeuge(beleg);
+
+        Assert.Empty(ansicht.ZuUndAbschlaege);
+    }
+
+    [Fact]
     public void Erstellen_aus_dem_pruefenster_schreibt_zugferd_und_das_layout_liest_den_naechsten_beleg_ohne_halt()
     {
         using var d = new Datenordner();
