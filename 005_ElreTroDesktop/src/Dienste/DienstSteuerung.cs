@@ -76,9 +76,10 @@ public sealed class ScDienstSteuerung : IDienstSteuerung
                 { UseShellExecute = false, CreateNoWindow = true };
             using (var lauf = Process.Start(vorhanden))
             {
-                // After 60 seconds a process that has not finished has no readable ExitCode. That
-                // exception is not caught here.
-                lauf?.WaitForExit(60_000);
+                // After 60 seconds a process that has not finished has no readable ExitCode. Such a
+                // process is reported as not restarted.
+                if (lauf != null && !lauf.WaitForExit(60_000))
+                    return "Der Hintergrunddienst konnte nicht neu gestartet werden.";
                 if (lauf?.ExitCode == 0) return null;
             }
 
@@ -87,7 +88,8 @@ public sealed class ScDienstSteuerung : IDienstSteuerung
             {
                 UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden
             });
-            erhoehung?.WaitForExit(60_000);
+            if (erhoehung != null && !erhoehung.WaitForExit(60_000))
+                return "Der Hintergrunddienst konnte nicht neu gestartet werden.";
             // A null process, meaning the shell started nothing of its own, counts as success.
             return erhoehung?.ExitCode is null or 0 ? null : "Der Hintergrunddienst konnte nicht neu gestartet werden.";
         }
