@@ -948,10 +948,9 @@ namespace ElreTro.Desktop.ViewModels
                     return;
                 }
                 MailVorlage = true;
-                // The save is started and not awaited. Its failure message can land after this
-                // method has finished, so the MeldungIstFehler check below only sees errors raised
-                // before the first await.
-                _ = SpeichernAsync();
+                // The save is awaited, so the MeldungIstFehler check below sees its failure
+                // message, and an exception from it reaches the catch below.
+                await SpeichernAsync();
                 Melde(nameof(VorlageStand));
                 if (!MeldungIstFehler) { ZeigeMeldung("Vorlage übernommen und gespeichert.", fehler: false); }
             }
