@@ -297,8 +297,9 @@ public sealed class HauptViewModel : ViewModelBasis
     public bool DarfProgrammVerlassen(string wohin, Action weiter)
     {
         // Unsaved changes are checked first; only after they are cleared does the open work in the
-        // check window get asked, and both paths hand on the same continuation.
-        if (!DarfVerlassen(wohin, weiter)) return false;
+        // check window get asked, so a continuation from the bars comes back here before weiter.
+        if (!DarfVerlassen(wohin, () => { if (DarfProgrammVerlassen(wohin, weiter)) weiter(); }))
+            return false;
         var offen = _offen;
         if (offen != null && offen.HatOffeneArbeit)
         {
@@ -591,8 +592,13 @@ public sealed class HauptViewModel : ViewModelBasis
     private void OeffnePruefung(WartenderBeleg beleg)
     {
         // A file that has vanished is treated like a finished check, so the state and lists are
-        // refreshed instead of opening a window.
-        if (!File.Exists(beleg.PdfPfad)) { NachPruefung(); return; }
+        // refreshed instead of opening a window; an open window keeps its state.
+        if (!File.Exists(beleg.PdfPfad))
+        {
+            if (!PruefungOffen) NachPruefung();
+            else { Start.Aktualisiere(vollstaendig: true); Belege.Aktualisiere(); }
+            return;
+        }
         // Marked as shown before opening, so the automatic opening never offers the same path
         // again; the set compares paths case-insensitively.
         _schonGezeigt.Add(beleg.PdfPfad);

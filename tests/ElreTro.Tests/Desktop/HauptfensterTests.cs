@@ -69,6 +69,35 @@ public class HauptfensterTests
     }
 
     [Fact]
+    public void D10_beenden_fragt_nach_den_ungespeicherten_kunden_auch_nach_der_offenen_pruefarbeit()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = Oberflaeche.MitWartendemBeleg();
+            var vm = Oberflaeche.Haupt(d);
+            var geoeffnet = new List<PruefViewModel>();
+            vm.PruefFensterOeffnen += geoeffnet.Add;
+            vm.Start.Aktualisiere(vollstaendig: true, dienstWarten: true);
+            vm.Start.JetztPruefenBefehl.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            var pruefung = Assert.Single(geoeffnet);
+            var zeile = pruefung.Ablage.First(z => z.KannWaehlen);
+            zeile.Gewaehlt = !zeile.Gewaehlt;
+            Assert.True(vm.HatOffenePruefarbeit);
+            vm.Kunden.NeuBefehl.Execute(null);
+            vm.Kunden.Name = "Neukunde GmbH";
+
+            var beendet = false;
+            Assert.False(vm.DarfProgrammVerlassen("das Programm beenden", () => beendet = true));
+            vm.Kunden.Leiste.VerwerfenBefehl.Execute(null);
+
+            // The open ticks in the check window are asked about before the program ends.
+            Assert.False(beendet);
+            Assert.NotNull(pruefung.OffeneBestaetigung);
+        });
+    }
+
+    [Fact]
     public void D11_ansehen_am_konfigurationshinweis_zeigt_den_diagnoseblock_mit_dem_problem()
     {
         Oberflaeche.Lauf(() =>

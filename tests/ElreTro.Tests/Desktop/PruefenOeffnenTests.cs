@@ -72,6 +72,33 @@ public class PruefenOeffnenTests
     }
 
     [Fact]
+    public void D6_ein_verschwundener_beleg_laesst_das_offene_prueffenster_das_einzige()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = Oberflaeche.MitWartendemBeleg();
+            var betrieb = d.Betrieb;
+            using (var watcher = new HotfolderWatcher([betrieb], _ => d.Dienst()))
+                watcher.VerarbeiteEreignis(betrieb, d.LegeRechnung(betrieb.Hotfolder, "Rechnung 1002.pdf", "1002"));
+            var vm = Oberflaeche.Haupt(d);
+            var geoeffnet = new List<PruefViewModel>();
+            vm.PruefFensterOeffnen += geoeffnet.Add;
+            vm.Start.Aktualisiere(vollstaendig: true, dienstWarten: true);
+            var erster = vm.Start.Wartend[0];
+            var zweiter = vm.Start.Wartend[1];
+            erster.PruefenBefehl.Execute(null);
+
+            // The second receipt vanishes before the user asks for it; the open window stays the only one.
+            File.Delete(zweiter.Beleg.PdfPfad);
+            zweiter.PruefenBefehl.Execute(null);
+            erster.PruefenBefehl.Execute(null);
+
+            Assert.True(vm.PruefungOffen);
+            Assert.Single(geoeffnet);
+        });
+    }
+
+    [Fact]
     public void D21_erneut_pruefen_oeffnet_das_prueffenster_und_im_ordner_zeigen_nimmt_die_erstellte_datei()
     {
         Oberflaeche.Lauf(() =>
