@@ -507,7 +507,7 @@ public sealed class KundenViewModel : PruefendesViewModel, IFirmenSeite
             // values.
             _auswahl = Kunden.FirstOrDefault(k => k.Index == index);
             Melde(nameof(Auswahl));
-            if (_auswahl is not null) Uebernehme(_auswahl.Kunde, _auswahl.Index);
+            if ((_auswahl ?? _alle.FirstOrDefault(k => k.Index == index)) is { } eintrag) Uebernehme(eintrag.Kunde, eintrag.Index);
             Meldung = "Gespeichert.";
             MeldungIstFehler = false;
         }

@@ -35,6 +35,27 @@ public class KundenTests
     }
 
     [Fact]
+    public void D24_ein_neuer_kunde_den_die_suche_ausblendet_bleibt_beim_zweiten_speichern_derselbe()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            var kunden = Oberflaeche.Haupt(d).Kunden;
+            kunden.Suche = "Niemand";
+
+            kunden.NeuBefehl.Execute(null);
+            kunden.Name = "Kunde AG";
+            kunden.SpeichernBefehl.Execute(null);
+            kunden.Kundennummer = "K-4711";
+            kunden.SpeichernBefehl.Execute(null);
+
+            Assert.Equal("Gespeichert.", kunden.Meldung);
+            kunden.Suche = string.Empty;
+            Assert.Equal("K-4711", Assert.Single(kunden.Kunden).Kunde.Kundennummer);
+        });
+    }
+
+    [Fact]
     public void D24_ein_unlesbares_mandatsdatum_wird_nicht_gespeichert()
     {
         Oberflaeche.Lauf(() =>
