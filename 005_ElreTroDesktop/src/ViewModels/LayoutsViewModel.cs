@@ -399,11 +399,11 @@ public sealed class LayoutsViewModel : ViewModelBasis, IFirmenSeite
         if (_firma is null || AusgewaehlteVorlage is null || AusgewaehlteVersion is null) return;
         var name = AusgewaehlteVorlage.Name;
         var nummer = AusgewaehlteVersion.Version.Version;
-        // A reset is stored as a new version, so the version list is reloaded. When it fails and
-        // no reason is returned, no message is shown.
+        // A reset is stored as a new version, so the layout list, versions and settings are
+        // reloaded. When it fails and no reason is returned, no message is shown.
         if (AnlernDienst.SetzeZurueck(_verwaltung.Umgebung, DbPfad, name, nummer))
         {
-            LadeVersionen();
+            Aktualisiere();
             VorlagenMeldung = $"Layout „{name}“ auf Version {nummer} zurückgesetzt (als neue Version gespeichert).";
             return;
         }
