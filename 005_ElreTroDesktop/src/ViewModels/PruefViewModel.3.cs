@@ -141,6 +141,13 @@ public sealed partial class PruefViewModel : ViewModelBasis {
             // The page leaves the in-progress set before the bitmap is stored, so a later LadeBild
             // for the same page can start again if this one fails.
             _bildLaeuft.Remove(seite);
+            // A render for a document that is no longer shown is dropped; the page is asked for
+            // again through the page list, whose LadeBild the in-progress entry may have turned
+            // away, so the current document loads its own image.
+            if (!ReferenceEquals(beleg, Beleg)) {
+                LadeSeitenbild(seite);
+                return;
+            }
             // A null path is stored as null on purpose: the key exists, so BildLaedt turns false
             // and KeinBild turns true instead of the load being retried without end.
             _bilder[seite] = pfad is null ? null : new Bitmap(pfad);
