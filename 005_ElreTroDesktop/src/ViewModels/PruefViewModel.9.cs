@@ -130,6 +130,10 @@ public sealed partial class PruefViewModel : ViewModelBasis
         if (zeigen is null)
             return "Die Stelle im Beleg ließ sich nicht lesen – bitte den Wert im Beleg zeigen.";
         var korrigiert = KlickKorrektur.StimmtWert(zeigen, feld.Wert);
+        if (feld.Schluessel == "Leistungszeitraum"
+            && KlickKorrektur.PruefeWert(zeigen, korrigiert) is not null
+            && ElreTro.Extraction.KopfDatenErkenner.LeseZeitraum(korrigiert).HasValue)
+            return _dienst.SetzeFeldWert(beleg, feld.Schluessel, korrigiert);
         return KlickKorrektur.PruefeWert(zeigen, korrigiert)
             ?? _dienst.Zeige(beleg, zeigen, korrigiert);
     }
