@@ -418,9 +418,9 @@ public sealed partial class PruefViewModel : ViewModelBasis
     {
         if (_entwurf is not { Spalten: { } spalten } entwurf)
             return;
-        // Only a column name absent from every column in the draft leads on; a name that is
-        // present returns here, so the tax rate is never set through this path.
-        if (!spalten.All(s => s.Name != zeile.Spalte.Name))
+        // A column name absent from every column in the draft returns here; a name that is
+        // present leads on, and the tax rate is set through this path.
+        if (spalten.All(s => s.Name != zeile.Spalte.Name))
             return;
         _spaltenHinweis = null;
         ZeigeVorschau(entwurf with
