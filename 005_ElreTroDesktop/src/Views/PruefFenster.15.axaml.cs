@@ -18,6 +18,8 @@ namespace ElreTro.Desktop.Views;
 /// </summary>
 public partial class PruefFenster : Window
 {
+    private PruefFensterErgebnis? _ergebnis;
+
     private PruefFenster(
         FinalisierungsVorschauViewModel vorschau,
         IUebersetzungsDienst? uebersetzung)
@@ -34,11 +36,16 @@ public partial class PruefFenster : Window
         Window? eltern)
     {
         var fenster = new PruefFenster(vorschau, uebersetzung);
-        // Without an owner the dialog is shown with a null parent; otherwise it is modal to
-        // eltern.
-        return eltern is null
-            ? await fenster.ShowDialog<PruefFensterErgebnis?>(null!)
-            : await fenster.ShowDialog<PruefFensterErgebnis?>(eltern);
+        // Without an owner the window is shown on its own and awaited until closed; otherwise
+        // it is modal to eltern.
+        if (eltern is null)
+        {
+            var tcs = new TaskCompletionSource<PruefFensterErgebnis?>();
+            fenster.Closed += (_, _) => tcs.TrySetResult(fenster._ergebnis);
+            fenster.Show();
+            return await tcs.Task;
+        }
+        return await fenster.ShowDialog<PruefFensterErgebnis?>(eltern);
     }
 
     /// <summary>
@@ -48,7 +55,10 @@ public partial class PruefFenster : Window
     private void Akzeptieren_Click(object? sender, RoutedEventArgs e)
     {
         if (DataContext is PruefFensterViewModel vm)
-            Close(vm.ErzeugeErgebnis());
+        {
+            _ergebnis = vm.ErzeugeErgebnis();
+            Close(_ergebnis);
+        }
     }
 
     /// <summary>
