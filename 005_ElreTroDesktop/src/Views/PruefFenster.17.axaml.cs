@@ -77,11 +77,11 @@ public partial class PruefFenster : Window
         // throws here rather than checking against nothing.
         Job aktuellerJob = this.FindResource("AktuellerJobImPruefungFenster") as Job ?? throw new ArgumentNullException();
 
-        // All three conditions must match; profile name and line code are compared
-        // case-sensitively, so "I50S" or "ueberblick" finds no profile and null is passed on.
+        // All three conditions must match; profile name is compared ignoring case and line code
+        // case-sensitively, so "ueberblick" finds no profile and null is passed on.
         RechnungsProfil? gleicher = aktuellerJob.Rechnungsprofile
                                              .FirstOrDefault(r => r.VorlageDokumentenart == CehadeVorlageErkenner.DokumentenartBerater
-                                                && r.AbteilungsnummerProfilname == "i50s"
+                                                && string.Equals(r.AbteilungsnummerProfilname, "i50s", StringComparison.OrdinalIgnoreCase)
                                                 && r.Stammliniekuerzel == "Ueberblick");
 
         // The chosen profile may be null when no profile of the job matches.
