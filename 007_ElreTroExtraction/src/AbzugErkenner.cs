@@ -191,10 +191,10 @@ public static class AbzugErkenner
         if (teile.Count < 2) return false;
 
         var letztes = teile[^1];
-        // The three negative forms: minus attached in front, a separate minus before the amount,
-        // or a separate minus after it; a trailing minus attached to the amount is covered by Geld
-        // together with a separate "-".
+        // The four negative forms: minus attached in front or behind, a separate minus before the
+        // amount, or a separate minus after it.
         var istMinusBetrag = MinusGeld.IsMatch(letztes)
+            || (letztes.EndsWith('-') && Geld.IsMatch(letztes))
             || (teile.Count >= 2 && teile[^2] == "-" && Geld.IsMatch(letztes))
             || (teile.Count >= 2 && letztes == "-" && Geld.IsMatch(teile[^2]));
         if (!istMinusBetrag) return false;

@@ -119,4 +119,20 @@ public sealed class BelegVerarbeiterTests : IDisposable
         Assert.True(verarbeiter.OhneEigeneKennung);
         Assert.Contains(verarbeiter.FremdeKennungen, k => k.Contains("DE123456789"));
     }
+
+    [Fact]
+    public void Abzug_mit_angehaengtem_minus_wird_abgezogen()
+    {
+        var pdf = Pdf("abzugminus.pdf", RechnungsPdf.Erste with
+        {
+            Netto = "71,25", Steuer = "13,54", Brutto = "84,79", Abzug = ("Nachlass", "3,75-"),
+        });
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma(), null);
+        var (_, vorschlag) = verarbeiter.Verarbeite(pdf, "Standardlayout");
+
+        var r = verarbeiter.VerarbeiteMitVorlage(pdf, vorschlag).Rechnung;
+
+        Assert.Equal([3.75m], r.Abzuege.Select(a => a.Betrag));
+        Assert.Equal((71.25m, 84.79m), (r.NettoGesamt, r.BruttoGesamt));
+    }
 }

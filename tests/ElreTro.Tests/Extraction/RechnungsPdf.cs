@@ -11,7 +11,17 @@ internal static class RechnungsPdf
     public sealed record Position(string Nr, string Bezeichnung, string Menge, string Preis, string Gesamt);
 
     public sealed record Angaben(string Nummer, string Datum, string Kunde, string Strasse, string PlzOrt,
-        IReadOnlyList<Position> Positionen, string Netto, string Steuer, string Brutto);
+        IReadOnlyList<Position> Positionen, string Netto, string Steuer, string Brutto)
+    {
+        /// <summary>Der Titel über der Tabelle, z. B. eine Zeile mit Auswahlkästchen.</summary>
+        public string Titel { get; init; } = "Rechnung";
+
+        /// <summary>Der gedruckte Steuersatz der Summenzeile.</summary>
+        public string Satz { get; init; } = "19";
+
+        /// <summary>Eine Abzugszeile (Label, Betrag) zwischen Tabelle und Nettobetrag, oder keine.</summary>
+        public (string Label, string Betrag)? Abzug { get; init; }
+    }
 
     public static Angaben Erste => new("RE-2026-0417", "12.03.2026", "Beispiel Bau AG", "Kundenweg 5", "80331 Muenchen",
         [new("1", "Schrauben verzinkt", "10", "2,50", "25,00"), new("2", "Muttern M8", "4", "12,50", "50,00")],
@@ -44,7 +54,7 @@ internal static class RechnungsPdf
         Links(a.Kunde, 56, 710);
         Links(a.Strasse, 56, 696);
         Links(a.PlzOrt, 56, 682);
-        Links("Rechnung", 56, 620, 16, fett);
+        Links(a.Titel, 56, 620, 16, fett);
         Links(nummernLabel, 340, 650);
         Links(a.Nummer, 440, 650);
         Links("Datum:", 340, 636);
@@ -67,9 +77,15 @@ internal static class RechnungsPdf
         }
 
         y -= 20;
+        if (a.Abzug is { } abzug)
+        {
+            Links(abzug.Label, 300, y);
+            Rechts(abzug.Betrag, 535, y);
+            y -= 16;
+        }
         Links("Nettobetrag", 390, y);
         Rechts(a.Netto, 535, y);
-        Links("zzgl. 19 % MwSt.", 390, y - 16);
+        Links($"zzgl. {a.Satz} % MwSt.", 390, y - 16);
         Rechts(a.Steuer, 535, y - 16);
         Links("Gesamtbetrag", 390, y - 32, 10, fett);
         Rechts(a.Brutto, 535, y - 32);
