@@ -1106,6 +1106,7 @@ public static class AnlernAssistent
             // The name block grows upward while the row spacing stays within 1.6 × the normal
             // spacing plus 2. It stops at a return line or a sender row.
             while (nameStart - 1 >= 0
+                   && zeilen[nameStart - 1].Count > 0
                    && zeilen[nameStart - 1][0].Y - zeilen[nameStart][0].Y <= zeilenAbstand * 1.6 + 2
                    && !RechnungsExtraktor.IstRuecksendezeile(zeilen[nameStart - 1])
                    && !IstAbsenderZeile(zeilen[nameStart - 1], spaltenX, absenderText))
@@ -1455,7 +1456,7 @@ public static class AnlernAssistent
             return null;
         block = ergebnisse;
         // The topmost summary row of the block bounds the table.
-        int start = ergebnisse.Min(b => b.ZeilenIndex);
+        int start = Math.Clamp(ergebnisse.Min(b => b.ZeilenIndex), 0, zeilen.Count - 1);
         // If the top summary row has no text label, the label is taken from the row above.
         if (ErstesLabelWort(zeilen[start]) is null && start > 0)
             start--;
