@@ -178,10 +178,10 @@ public static class AnlernSammlung
         return SelbsttestMitRechnungen(cluster, template).ToDictionary(k => k.Key, v => v.Value.Probleme);
     }
 
-    // Wie Selbsttest, plus die je Beleg erzeugte Rechnung.
-    public static Dictionary<Beleg, (Core.Invoice Rechnung, List<string> Probleme)> SelbsttestMitRechnungen(Cluster cluster, RechnungTemplate template)
+    // Wie Selbsttest, plus die je Beleg erzeugte Rechnung (null, wenn der Beleg nicht lesbar war).
+    public static Dictionary<Beleg, (Core.Invoice? Rechnung, List<string> Probleme)> SelbsttestMitRechnungen(Cluster cluster, RechnungTemplate template)
     {
-        var ergebnis = new Dictionary<Beleg, (Core.Invoice, List<string>)>();
+        var ergebnis = new Dictionary<Beleg, (Core.Invoice?, List<string>)>();
         foreach (var beleg in cluster.Belege)
         {
             var probleme = new List<string>();
@@ -204,9 +204,9 @@ public static class AnlernSammlung
             {
                 probleme.Add("Beleg nicht lesbar: " + ex.Message);
             }
-            // Samples that threw before the invoice was built are left out of the result, so their
-            // "Beleg nicht lesbar" problem is lost.
-            if (rechnung is not null) ergebnis[beleg] = (rechnung, probleme);
+            // Samples that threw before the invoice was built stay in the result with Rechnung null,
+            // so their "Beleg nicht lesbar" problem is reported.
+            ergebnis[beleg] = (rechnung, probleme);
         }
         return ergebnis;
     }

@@ -176,8 +176,9 @@ namespace ElreTro.Betrieb
                     : AnlernSammlung.SelbsttestMitRechnungen(c, template);
                 if (selbsttestBelege != null)
                 {
-                    kalibrierBelege.AddRange(selbsttestBelege.Select(kv =>
-                        (kv.Value.Rechnung, kv.Key.Seitenzahl)));
+                    // Unreadable samples have no invoice to count.
+                    kalibrierBelege.AddRange(selbsttestBelege.Where(kv => kv.Value.Rechnung is not null).Select(kv =>
+                        (kv.Value.Rechnung!, kv.Key.Seitenzahl)));
                 }
 
                 if (template == null)
@@ -211,17 +212,19 @@ namespace ElreTro.Betrieb
                     vorlage.StrukturHinweise.AddRange(LernStand.Vergleiche(
                         stand, LernStand.Fingerabdruck(template)));
                 }
-                // Spot-Check-Rechnung: berechnet wird der Beleg des
+                // Spot-Check-Rechnung: berechnet wird der lesbare Beleg des
                 // Clusters mit den meisten Woertern im Text-Layer
-                var repraesentant = c.Belege.OrderByDescending(b => b.Woerter.Count).First();
                 // Every cluster that reaches this point got a template, so the self-test ran on
-                // all of its documents. The representative is one of them, which makes both the
-                // dictionary lookup and the null-forgiving Rechnung hold.
-                var rechnung =
-                    selbsttest[repraesentant]
-                        .Rechnung!;
-                FuelleSpotCheck(vorlage, rechnung);
-                PruefeXmlProbe(vorlage, rechnung, repraesentant, stammdaten);
+                // all of its documents and the dictionary lookup holds. A sample that threw has
+                // no invoice; its problem is already in the self-test.
+                var repraesentant = c.Belege.Where(b => selbsttest[b].Rechnung is not null)
+                    .OrderByDescending(b => b.Woerter.Count).FirstOrDefault();
+                if (repraesentant is not null)
+                {
+                    var rechnung = selbsttest[repraesentant].Rechnung!;
+                    FuelleSpotCheck(vorlage, rechnung);
+                    PruefeXmlProbe(vorlage, rechnung, repraesentant, stammdaten);
+                }
                 ergebnis.Vorlagen.Add(vorlage);
                 // Roadmap 10.2: Belegart-Muster je Cluster ueber alle Belege
                 ergebnis.BedeutungsVorschlaege.AddRange(
