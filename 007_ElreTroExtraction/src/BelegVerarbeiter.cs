@@ -138,6 +138,7 @@ namespace ElreTro.Extraction
             var (besterName, besteAehnlichkeit) = TemplateMatcher.Beste(fingerprint, alleVorlagen, false);
             BesteVorlage = besterName is null ? null : (besterName, besteAehnlichkeit);
             AbgewieseneVorlage = null;
+            AndereFormVon = null;
             // A layout that matches by shape but lacks the sender feature is replaced by the best
             // one among templates whose sender is backed by IDs or found features. Only if none
             // remains is its name reported as rejected.
