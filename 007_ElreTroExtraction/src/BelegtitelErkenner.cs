@@ -189,8 +189,9 @@ public static class BelegtitelErkenner
         foreach (var z in kopf)
         {
             // Leading box symbols are split off ("☒Kopie" becomes "☒" and "kopie") and punctuation
-            // trimmed so every part can be classified.
-            var teile = z.SelectMany(w => w.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            // trimmed so every part can be classified. An empty box written with a space inside
+            // ("[ ]", often two words "[" and "]") is joined to "[]" first.
+            var teile = Regex.Replace(string.Join(" ", z.Select(w => w.Text)), @"\[\s*\]|\(\s*\)", "[]").Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .SelectMany(TrenneKaestchen).Select(t => t.ToLowerInvariant().Trim(':', ',', '.')).Where(t => t.Length > 0).ToList();
             // Only lines made entirely of document types and boxes are used; one unknown word
             // drops the whole line.
@@ -281,6 +282,6 @@ public static class BelegtitelErkenner
         var text = string.Join(" ", zeile.Select(w => w.Text));
         // Needs both a date and a word like "vom" or "dated", e.g. "Angebot vom 3.4.2024"; a date
         // alone is no reference.
-        return Datum.IsMatch(text) && Regex.IsMatch(text, @"(?i)\b(vom|von|v\.|from|du|dated)\b");
+        return Datum.IsMatch(text) && Regex.IsMatch(text, @"(?i)\b(vom|von|from|du|dated)\b|\bv\.");
     }
 }

@@ -135,4 +135,15 @@ public sealed class BelegVerarbeiterTests : IDisposable
         Assert.Equal([3.75m], r.Abzuege.Select(a => a.Betrag));
         Assert.Equal((71.25m, 84.79m), (r.NettoGesamt, r.BruttoGesamt));
     }
+
+    [Fact]
+    public void Angekreuzte_rechnung_mit_leerem_kopie_kaestchen_bleibt_rechnung()
+    {
+        var pdf = Pdf("kaestchen.pdf", RechnungsPdf.Erste with { Titel = "[x] Rechnung [ ] Kopie" });
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma(), null);
+
+        verarbeiter.Verarbeite(pdf, "Standardlayout");
+
+        Assert.Null(verarbeiter.LetzterAusschluss);
+    }
 }
