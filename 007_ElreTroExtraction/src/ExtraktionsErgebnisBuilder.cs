@@ -446,7 +446,7 @@ public static class ExtraktionsErgebnisBuilder
                 // Deductions are searched against lines plus surcharges, so surcharges must be
                 // added first. When a net base before deductions was found, NettoSumme is replaced
                 // by it so the later comparison uses the same basis.
-                AbzugErgebnis abzug = AbzugErkenner.Erkenne(zeilen, nettoWertA, rechnung.PositionenGesamt + rechnung.ZuschlaegeGesamt, 19m);
+                AbzugErgebnis abzug = AbzugErkenner.Erkenne(zeilen, nettoWertA, rechnung.PositionenGesamt + rechnung.ZuschlaegeGesamt, rechnung.Positionen.Select(p => p.Steuersatz).Distinct().Count() == 1 ? rechnung.Positionen[0].Steuersatz : steuerSatz ?? 19m);
                 rechnung.Abzuege.AddRange(TeileJeSatz(abzug.Abzuege, rechnung.Positionen));
                 if (abzug.Abzuege.Count > 0 && abzug.NettoBasis is decimal basis)
                 {

@@ -146,4 +146,21 @@ public sealed class BelegVerarbeiterTests : IDisposable
 
         Assert.Null(verarbeiter.LetzterAusschluss);
     }
+
+    [Fact]
+    public void Abzug_unter_der_tabelle_traegt_den_ermaessigten_satz_der_positionen()
+    {
+        // All lines at 7 %; the deduction printed below the table must carry 7 %, not 19 %.
+        var pdf = Pdf("abzug7.pdf", RechnungsPdf.Erste with
+        {
+            Netto = "71,25", Steuer = "4,99", Brutto = "76,24", Satz = "7", Abzug = ("Nachlass", "3,75 -"),
+        });
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma(), null);
+        var (_, vorschlag) = verarbeiter.Verarbeite(pdf, "Standardlayout");
+
+        var r = verarbeiter.VerarbeiteMitVorlage(pdf, vorschlag).Rechnung;
+
+        Assert.Equal([(3.75m, 7m)], r.Abzuege.Select(a => (a.Betrag, a.Steuersatz)));
+        Assert.Equal((71.25m, 4.99m, 76.24m), (r.NettoGesamt, r.SteuerGesamt, r.BruttoGesamt));
+    }
 }
