@@ -98,7 +98,9 @@ public static class LernStand
         {
             var teile = eintrag.Split('|');
             if (teile.Length >= 4 && teile[0] == "Band")
-                yield return $"{teile[1]} {teile[2]}–{teile[3]}";
+                yield return teile.Length >= 5
+                    ? $"{teile[1]} {teile[2]} {teile[3]}–{teile[4]}"
+                    : $"{teile[1]} {teile[2]}–{teile[3]}";
         }
     }
 }
