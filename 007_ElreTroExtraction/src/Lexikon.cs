@@ -402,7 +402,7 @@ namespace ElreTro.Extraction
                 yield return new LexikonEintrag { Label = m, Rolle = LexikonRolle.Menge, Gruppen = { LexikonGruppen.SpaltenTitel }, NurExakt = true };
             foreach (string m in new[] { "geliefert", "liefermenge" })
                 yield return new LexikonEintrag { Label = m, Rolle = LexikonRolle.Menge, Gruppen = { LexikonGruppen.SpaltenTitel } };
-            yield return new LexikonEintrag { Label = "einheit", Rolle = LexikonRolle.Einheit, Gruppen = { LexikonGruppen.SpaltenTitel } };
+            yield return new LexikonEintrag { Label = "einheit", Rolle = LexikonRolle.Einheit, Gruppen = { LexikonGruppen.SpaltenTitel }, Ausschluss = { "preis" } };
             // Exact, because "summe" contains "me" and would otherwise become Einheit before
             // reaching the "gesamt" entry.
             yield return new LexikonEintrag { Label = "me", Rolle = LexikonRolle.Einheit, Gruppen = { LexikonGruppen.SpaltenTitel }, NurExakt = true };
