@@ -37,12 +37,22 @@ public static class PositionsRegeln
         if (string.IsNullOrWhiteSpace(regel.Beginnt))
             return false;
         // The comparison is case-sensitive. It matches because Anfang also produces lowercase text
-        // with single spaces.
-        var text = Regex.Replace(bezeichnung.Trim().ToLowerInvariant(), @"\s+", " ");
+        // with single spaces. Both sides lose the word-edge punctuation that Anfang strips, so a
+        // stored start that kept it (a raw first word like "zzgl.") still matches.
+        var text = OhnePunkte(bezeichnung.ToLowerInvariant());
+        var beginnt = OhnePunkte(regel.Beginnt);
+        if (beginnt.Length == 0)
+            return false;
         // Direkt hinter dem Anfang darf kein Buchstabe folgen, sonst geht das Wort weiter.
-        return text.StartsWith(regel.Beginnt, StringComparison.Ordinal)
-            && (text.Length == regel.Beginnt.Length || !char.IsLetter(text[regel.Beginnt.Length]));
+        return text.StartsWith(beginnt, StringComparison.Ordinal)
+            && (text.Length == beginnt.Length || !char.IsLetter(text[beginnt.Length]));
     }
+
+    // Single spaces between words, each word trimmed of the punctuation that Anfang strips.
+    private static string OhnePunkte(string text) =>
+        string.Join(' ', Regex.Split(text.Trim(), @"\s+")
+            .Select(w => w.Trim(':', '.', ',', ';', '(', ')'))
+            .Where(w => w.Length > 0));
 
     public static List<RechnungsExtraktor.PositionsZeile> Wende(
         List<RechnungsExtraktor.PositionsZeile> positionen, RechnungTemplate vorlage)
