@@ -113,18 +113,18 @@ public static partial class RechnungsExtraktor
 			// Das Belegende zählt erst, wenn die Seite eine Position trägt.
 			var erste = ErstePositionDerSeite(zeilen, block, start);
 			var endZeile = int.MaxValue;
-			// Without a position on the page, an end word in a preamble or carry-over line must
-			// not cut off the table.
+			// The end word counts only below the first position, as SetzeSeitenKante learns it, so an
+			// end word in a preamble or carry-over line does not cut off the table.
 			if (raender.SeitenEnde is { } ende2 && erste >= 0)
 			{
-				if (block.FirstOrDefault(i => HatRandWort(zeilen[i], ende2), -1) is >= 0 and var iEnde)
+				if (block.FirstOrDefault(i => i > erste && HatRandWort(zeilen[i], ende2), -1) is >= 0 and var iEnde)
 				{
 					endZeile = iEnde;
 				}
 			}
 			if (raender.FusszeileOben is { } fuss)
 			{
-				if (block.FirstOrDefault(i => ZeilenOben(zeilen[i]) >= fuss, -1) is >= 0 and var iFuss)
+				if (block.FirstOrDefault(i => ZeilenOben(zeilen[i]) <= fuss, -1) is >= 0 and var iFuss)
 				{
 					// Whichever comes first, the end marker or the footer, ends the page.
 					endZeile = Math.Min(endZeile, iFuss);

@@ -95,6 +95,20 @@ public sealed class BelegVerarbeiterTests : IDisposable
     }
 
     [Fact]
+    public void Gelernte_fusszeile_schneidet_die_positionen_darueber_nicht_ab()
+    {
+        var pdf = Pdf("fuss.pdf", RechnungsPdf.Erste);
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma(), null);
+        var (_, vorschlag) = verarbeiter.Verarbeite(pdf, "Standardlayout");
+        // The footer line at y = 60 ends below this edge; everything of the table lies above it.
+        vorschlag.FusszeileOben = 75;
+
+        var r = verarbeiter.VerarbeiteMitVorlage(pdf, vorschlag).Rechnung;
+
+        Assert.Equal(["Schrauben verzinkt", "Muttern M8"], r.Positionen.Select(p => p.Bezeichnung));
+    }
+
+    [Fact]
     public void Pdf_ohne_text_ergibt_weder_ergebnis_noch_vorschlag()
     {
         var pdf = RechnungsPdf.SchreibeOhneText(Path.Combine(_ordner, "bild.pdf"));
