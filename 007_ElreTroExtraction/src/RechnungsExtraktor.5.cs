@@ -419,9 +419,11 @@ public static partial class RechnungsExtraktor
             else
             {
                 // Before anything has been collected, the gap is measured against the starting
-                // line; after that, against the line directly below.
+                // line; after that, against the nearest line below that has words.
                 int bezug = obereTeile.Count == 0 ? index : -1;
-                double gap = bezug >= 0 ? zeilen[j][0].Y - zeilen[bezug][0].Y : zeilen[j][0].Y - zeilen[j + 1][0].Y;
+                int unten = j + 1;
+                while (zeilen[unten].Count == 0) unten++;
+                double gap = bezug >= 0 ? zeilen[j][0].Y - zeilen[bezug][0].Y : zeilen[j][0].Y - zeilen[unten][0].Y;
                 double gapMax = Math.Max(zeilen[j].Max(w => w.Hoehe), 7);
                 double schriftHoehe = zeilen[j][0].Y - zeilen[index][0].Y;
                 bool seitenwechsel = ueberSeitenrahmen && zeilen[j][0].Seite < seite;
