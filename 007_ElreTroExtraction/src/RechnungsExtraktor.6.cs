@@ -469,7 +469,7 @@ public static partial class RechnungsExtraktor
             // Kennung, so purely numeric lists are rejected there.
             return !artikelSpalte
                 && zahlen.Count >= 2
-                && zahlen.All(z => z > 0 && z % MarkerBetragsFenster == 0)
+                && zahlen.All(z => z > 0 && z % 10 == 0)
                 && zahlen.Zip(zahlen.Skip(1)).All(t => t.Second > t.First);
         }
 
