@@ -36,7 +36,7 @@ public static partial class RechnungsExtraktor
                 && Regex.IsMatch(zwischen[i + 1], "^(?:/|je|pro|per)$", RegexOptions.IgnoreCase)
                 ? i + 2 : i + 1;
             if (IstGeldwertPosition(zwischen[i])
-                && decimal.TryParse(zwischen[idx].TrimStart('/').Replace(".", string.Empty), NumberStyles.None, CultureInfo.InvariantCulture, out var faktor)
+                && decimal.TryParse(Regex.Match(zwischen[idx].TrimStart('/').TrimStart(), @"^\d[\d.]*(?=\s|$)").Value.Replace(".", string.Empty), NumberStyles.None, CultureInfo.InvariantCulture, out var faktor)
                 && Preiseinheiten.Contains(faktor))
             {
                 var einzelpreis = ParseGeldPosition(zwischen[i]);
