@@ -277,7 +277,7 @@ public static partial class RechnungsExtraktor
                     while (n < text.Count && (Regex.IsMatch(text[n], @"^Pos\.?$", RegexOptions.IgnoreCase) || PositionsPraefixNummer.IsMatch(text[n]))) n++;
                     if (n > 0 && n < text.Count)
                     {
-                        if (!posGueltig) { posNr = text.Take(n).Last(t => PositionsPraefixNummer.IsMatch(t)).TrimEnd('.'); posGueltig = true; }
+                        if (!posGueltig && text.Take(n).LastOrDefault(t => PositionsPraefixNummer.IsMatch(t)) is { Length: > 0 } zN) { posNr = zN.TrimEnd('.'); posGueltig = true; }
                         bezeichnung = text.Skip(n).ToList();
                     }
                 }
