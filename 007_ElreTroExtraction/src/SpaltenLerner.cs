@@ -189,7 +189,9 @@ public static class SpaltenLerner
                 gesamtWort = numerisch[^1];
                 gesamt.Add(Mitte(gesamtWort));
                 menge.Add(Mitte(mengenWort));
-                var bezVorAbbinder = sauber.TakeWhile(w => w.X < mengenWort.X).ToList();
+                var bezVorAbbinder = sauber
+                    .SkipWhile((w, idx) => idx == 0 && IstPositionsNummer(w.Text.Trim()))
+                    .TakeWhile(w => w.X < mengenWort.X).ToList();
                 if (bezVorAbbinder.Count > 0)
                 {
                     bezeichnung.AddRange(bezVorAbbinder.Select(Mitte));
