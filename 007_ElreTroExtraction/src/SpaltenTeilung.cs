@@ -27,7 +27,7 @@ public sealed record GedruckterSpaltenEntwurf(
             if (i < 0) { continue; }
 
             var vorher = baender[i];
-            var neu = new SpaltenBand { Von = Math.Round(t.Bei, 1), Bis = vorher.Bis, Titel = t.TitelRechts ?? vorher.Titel };
+            var neu = new SpaltenBand { Name = vorher.Name, Von = Math.Round(t.Bei, 1), Bis = vorher.Bis, Titel = t.TitelRechts ?? vorher.Titel };
             vorher.Bis = Math.Round(t.Bei, 1);
             vorher.Titel = t.TitelLinks ?? vorher.Titel;
             baender.Insert(i + 1, neu);
