@@ -103,7 +103,16 @@ namespace ElreTro.Betrieb
             var gesehenSha = new HashSet<string>();
             foreach (var pdf in pdfs)
             {
-                string sha = BerechneSha256(pdf);
+                string sha;
+                try
+                {
+                    sha = BerechneSha256(pdf);
+                }
+                catch (Exception ex)
+                {
+                    ergebnis.FehlerhaftePdf.Add($"{Path.GetFileName(pdf)}: {ex.Message}");
+                    continue;
+                }
                 // The hash is taken before extraction so that a byte-identical copy under another
                 // name is reported as a duplicate and never read twice. Because the list is sorted
                 // first, the alphabetically first copy is the one that counts.
