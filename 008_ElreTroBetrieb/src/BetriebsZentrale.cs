@@ -111,11 +111,23 @@ public sealed class BetriebsZentrale : IDisposable
 
             // The watcher is assigned inside the lock, and that assignment is what makes Laufend
             // true and what makes a repeated call to Starte return at once.
-            _watcher = new HotfolderWatcher(betriebe, ErzeugeDienst);
-            _watcher.BelegVerarbeitet += WatcherBeleg;
-            _watcher.BelegWartet += BewerteFuerListe;
-            _watcher.VerschiebenFehlgeschlagen += WatcherVerschiebenFehlgeschlagen;
-            _watcher.Starte();
+            try
+            {
+                _watcher = new HotfolderWatcher(betriebe, ErzeugeDienst);
+                _watcher.BelegVerarbeitet += WatcherBeleg;
+                _watcher.BelegWartet += BewerteFuerListe;
+                _watcher.VerschiebenFehlgeschlagen += WatcherVerschiebenFehlgeschlagen;
+                _watcher.Starte();
+            }
+            catch
+            {
+                // A half-started watcher is undone and the lock file released, so Laufend stays
+                // false and a later start runs again instead of returning at once.
+                _watcher?.Dispose();
+                _watcher = null;
+                GibSperreFrei();
+                throw;
+            }
             // Runs after the watcher has started, so preparing the validator does not hold back
             // the handling of the folders.
             ERechnungValidator.VorbereitenImHintergrund();

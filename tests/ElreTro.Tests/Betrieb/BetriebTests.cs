@@ -40,6 +40,28 @@ public class BetriebTests
     }
 
     [Fact]
+    public void Fehlgeschlagener_start_gibt_die_sperre_frei_fuer_den_naechsten_start()
+    {
+        using var d = new Datenordner();
+        d.Drucker.Port = FreierPort();
+        new ProfilVerwaltung(d.Umgebung).Speichere(d.Profil);
+        // A file where the input folder belongs makes the folder watcher fail to start.
+        Directory.CreateDirectory(Path.GetDirectoryName(d.Betrieb.Hotfolder)!);
+        File.WriteAllText(d.Betrieb.Hotfolder, string.Empty);
+        using var zentrale = new BetriebsZentrale(d.Umgebung) { UpdatePruefungAktiv = false };
+        Assert.ThrowsAny<IOException>(zentrale.Starte);
+
+        Assert.False(zentrale.Laufend);
+
+        File.Delete(d.Betrieb.Hotfolder);
+        zentrale.Starte();
+
+        // The second start really starts the watcher, which creates the input folder.
+        Assert.True(zentrale.Laufend);
+        Assert.True(Directory.Exists(d.Betrieb.Hotfolder));
+    }
+
+    [Fact]
     public void Testdruck_ohne_laufenden_dienst_meldet_dass_der_port_nicht_antwortet()
     {
         using var d = new Datenordner();
