@@ -98,6 +98,15 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     /// </summary>
     public void NimmPositionsAenderungZurueck(WartenderBeleg beleg, string nr)
     {
+        // The ids made by changes before the removal, so the later passes know which ids are gone.
+        var bisherige = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad);
+        var bisher = bisherige
+            .Where(a => a.Operation is PositionsOperation.FuehreZusammen or PositionsOperation.LegeAn)
+            .Select(a => a.Id)
+            .Concat(bisherige
+                .Where(a => a.Operation == PositionsOperation.AlsLangtext && a.Id2 != null)
+                .Select(a => a.Id2))
+            .ToHashSet(StringComparer.Ordinal);
         // Stops right away when no change has that number, so unknown or already removed numbers
         // touch nothing else.
         if (BelegKorrekturen.EntfernePositionsAenderungen(beleg.PdfPfad, a => a.Nr == nr) == 0)
@@ -106,9 +115,9 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         }
         HashSet<string> vorhanden;
         // Each pass collects the ids still made by a Verschlungen or Neu change or named as Id2 of
-        // an Anhalt change, then removes every Ersatz or Anhalt change whose Id is among them. The
-        // loop repeats as long as something was removed, because one removal can leave further
-        // changes depending on ids that are gone.
+        // an Anhalt change, then removes every Ersatz or Anhalt change whose Id was made before
+        // but is no longer among them. The loop repeats as long as something was removed, because
+        // one removal can leave further changes depending on ids that are gone.
         do
         {
             var aenderungen = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad);
@@ -122,7 +131,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         } while (BelegKorrekturen.EntfernePositionsAenderungen(
             beleg.PdfPfad,
             a => a.Operation is PositionsOperation.SetzeWert or PositionsOperation.AlsLangtext
-                && a.Id is { } was && vorhanden.Contains(was)) > 0);
+                && a.Id is { } was && bisher.Contains(was) && !vorhanden.Contains(was)) > 0);
     }
 
     /// <summary>

@@ -85,6 +85,29 @@ public class PruefAnsichtTests
     }
 
     [Fact]
+    public void Zuruecknehmen_einer_angelegten_position_laesst_die_werte_der_anderen_stehen()
+    {
+        using var d = new Datenordner();
+        var beleg = ImDienstGehalten(d);
+        var dienst = new PruefAnsichtDienst(d.Umgebung);
+        Assert.Null(dienst.LegePositionMitWerten(beleg, 1, NeuePositionArt.Leer,
+            new Dictionary<string, string> { ["Bezeichnung"] = "Anfahrt", ["Betrag"] = "10" }));
+        Assert.Null(dienst.LegePositionMitWerten(beleg, 2, NeuePositionArt.Leer,
+            new Dictionary<string, string> { ["Bezeichnung"] = "Parken", ["Betrag"] = "5" }));
+        var parken = dienst.Erzeuge(beleg).Positionen.Single(p => p.Bezeichnung == "Parken");
+        Assert.Null(dienst.SetzePositionsWerte(beleg, parken.Nummer, "Parkhaus", "", "", ""));
+
+        // Taking back the first added line leaves the value set by hand on the second one.
+        var anfahrt = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad)
+            .Single(a => a.Operation == PositionsOperation.LegeAn && a.Anzeige == "Anfahrt");
+        dienst.NimmPositionsAenderungZurueck(beleg, anfahrt.Nr);
+
+        var bezeichnungen = dienst.Erzeuge(beleg).Positionen.Select(p => p.Bezeichnung).ToList();
+        Assert.Contains("Parkhaus", bezeichnungen);
+        Assert.DoesNotContain("Anfahrt", bezeichnungen);
+    }
+
+    [Fact]
     public void Angelegter_zuschlag_der_danach_geloescht_wird_zaehlt_nicht_mehr()
     {
         using var d = new Datenordner();
