@@ -292,6 +292,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         "KundenEmail" => "KundenEmail",
         "KundenUStIdNr" => "KundenUStIdNr",
         "KundenLeitwegId" => "LeitwegId",
+        "LeitwegId" => "LeitwegId",
         "KundenIban" => "KundenIban",
         _ => null
     };
