@@ -300,6 +300,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                     "hier nur lesen.";
             }
 
+            bool gespeichert;
             if (vorschlag.Ursache == KorrekturUrsache.AnderesLabel && vorschlag.LexikonLabel is { } label)
             {
                 // Das Feld steckt hinter einem Label, das die Vorlage noch nicht kennt: Das
@@ -322,15 +323,24 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                     start.AlternativeLabels.Add(label);
                 }
 
-                vorlagen.Speichere(vorlage, "Im Prüffenster gezeigt: " + vorschlag.Beschreibung);
+                gespeichert = vorlagen.Speichere(vorlage, "Im Prüffenster gezeigt: " + vorschlag.Beschreibung);
             }
             else
             {
                 // Every case other than a missing label uses the suggested region; a possible
                 // suggestion is assumed to carry one.
-                vorlagen.Speichere(KlickKorrektur.MitRegion(
+                gespeichert = vorlagen.Speichere(KlickKorrektur.MitRegion(
                     vorlage, vorschlag.Region!, vorschlag.MitVarianten),
                     "Im Prüffenster gezeigt: " + vorschlag.Beschreibung);
+            }
+
+            if (!gespeichert)
+            {
+                return
+                    "Layout stammt aus neuerer Version: " +
+                    "Auf einem anderen PC läuft bereits eine neuere Version. " +
+                    "Bitte diesen PC aktualisieren – sonst lassen sich neuere Layouts " +
+                    "hier nur lesen.";
             }
 
             // Die gespeicherten Korrekturen dieses Feldes verfallen: Die Regel liest das Feld
@@ -340,7 +350,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // Die Korrektur am Beleg selbst entfällt, außer die Region ist nur vorläufig.
             if (vorschlag.Region is not { Vorlaeufig: true })
             {
-                BelegKorrekturen.Entferne(beleg.PdfPfad, vorschlag.Feld);
+                BelegKorrekturen.Entferne(beleg.PdfPfad, KlickKorrektur.KorrekturSchluessel(vorschlag.Feld));
             }
 
             using var _ = Protokoll.FuerProfil(beleg.ProfilName);
