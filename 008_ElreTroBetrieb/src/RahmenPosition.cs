@@ -225,7 +225,10 @@ public static class RahmenPosition
         }
         // Only the part before a slash is parsed, so "5/Stk" gives quantity 5; "0.####" keeps up
         // to four decimals, e.g. 2,5 stays "2,5".
-        if (menge.Length > 0 && RechnungsExtraktor.TryParseDezimal(menge.Split('/')[0].Trim(), out var mengeD))
+        // A short unit attached directly, as in "5Stk", is split off the number the same way.
+        var mengeTeile = Regex.Match(menge.Split('/')[0].Trim(), @"^(-?(?:\d{1,6}|\d{1,3}(?:\.\d{3})+)(?:,\d{1,4})?)([A-Za-z.]*)$");
+        var mengeZahl = mengeTeile.Success ? mengeTeile.Groups[1].Value : menge.Split('/')[0].Trim();
+        if (menge.Length > 0 && RechnungsExtraktor.TryParseDezimal(mengeZahl, out var mengeD))
             gefunden["Menge"] = mengeD.ToString("0.####", CultureInfo.GetCultureInfo("de-DE"));
         if (einheit.Length > 0)
             gefunden["Einheit"] = einheit.TrimEnd('.', ',');
@@ -237,6 +240,8 @@ public static class RahmenPosition
             if (nachSlash.Length > 0)
                 gefunden["Einheit"] = nachSlash;
         }
+        else if (mengeTeile.Success && mengeTeile.Groups[2].Value.TrimEnd('.').Length > 0)
+            gefunden["Einheit"] = mengeTeile.Groups[2].Value.TrimEnd('.');
         if (einzelpreis.Length > 0)
         {
             var preis = Geld(einzelpreis);
