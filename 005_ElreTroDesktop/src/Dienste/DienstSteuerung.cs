@@ -159,7 +159,9 @@ public sealed class ScDienstSteuerung : IDienstSteuerung
                 Verb = "runas",
                 WindowStyle = ProcessWindowStyle.Hidden,
             });
-            erhoehung?.WaitForExit(15_000);
+            // A process still running after 15 seconds has no readable ExitCode either.
+            if (erhoehung != null && !erhoehung.WaitForExit(15_000))
+                return "Der Befehl für den Hintergrunddienst wurde nicht ausgeführt.";
             return erhoehung?.ExitCode is null or 0 ? null : "Der Befehl für den Hintergrunddienst wurde nicht ausgeführt.";
         }
         catch (System.ComponentModel.Win32Exception)
