@@ -80,8 +80,13 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         try
         {
             // This save can still fail when another PC writes between the check above and here.
-            // The exception is turned into a failure message instead of being passed on.
-            store.Speichere(vorlage, $"Im Prüffenster: {beschreibung}", true);
+            // The exception is turned into a failure message instead of being passed on; a store
+            // that refuses the save (a newer version holds the layout) is reported the same way.
+            if (!store.Speichere(vorlage, $"Im Prüffenster: {beschreibung}", true))
+                return VorlagenAenderung.Fehlschlag(
+                    "Layout stammt aus neuerer Version: Auf einem anderen PC läuft bereits eine neuere " +
+                    "Version. Bitte diesen PC aktualisieren – sonst lassen sich neuere Layouts hier nur " +
+                    "lesen.");
         }
         catch (VorlageGeaendertException e)
         {
