@@ -269,7 +269,10 @@ public sealed partial class PruefAnsichtDienst
             return null;
         vorlage.PositionsRegeln.Add(new PositionsRegel { Aktion = aktion });
         var regelText = ZeilenRegelText(aktion);
-        vorlagen.Speichere(vorlage, "Im Prüffenster: " + regelText, false);
+        // A store that refuses the save (a newer version holds the layout) is not reported as
+        // success.
+        if (!vorlagen.Speichere(vorlage, "Im Prüffenster: " + regelText, false))
+            return "Layout stammt aus neuerer Version: Auf einem anderen PC läuft bereits eine neuere Version. Bitte diesen PC aktualisieren – sonst lassen sich neuere Layouts hier nur lesen.";
         using (Core.Protokoll.FuerProfil(beleg.ProfilName))
             Core.Protokoll.Info($"Vorlage '{layout}' geändert: {regelText} (Prüffenster, beim Erstellen gemerkt).");
         return null;
