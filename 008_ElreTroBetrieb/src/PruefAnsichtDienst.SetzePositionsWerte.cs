@@ -57,10 +57,14 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 _ => PositionsRegelAktion.ZeileAlsZuschlag,
             },
         });
-        // The rule is saved with a readable description of the change.
-        store.Speichere(vorlage,
+        // The rule is saved with a readable description of the change; a store that refuses the
+        // save (a newer version holds the layout) is not reported as success.
+        if (!store.Speichere(vorlage,
             $"Positionsregel: Zeilen mit „{anfang}“ → "
-            + PositionsAktionText(aktion), false);
+            + PositionsAktionText(aktion), false))
+            return "Layout stammt aus neuerer Version: Auf einem anderen PC läuft "
+                 + "bereits eine neuere Version. Bitte diesen PC aktualisieren – "
+                 + "sonst lassen sich neuere Layouts hier nur lesen.";
         using var _ = Protokoll.FuerProfil(beleg.ProfilName);
         Protokoll.Info($"Vorlage '{name}': Positionsregel "
                      + $"„{anfang}“ → {aktion} übernommen.");
