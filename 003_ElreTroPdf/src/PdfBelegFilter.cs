@@ -289,6 +289,11 @@ internal static class PdfBelegFilter
                     _fill = ((1 - Zahlen[^4]) * (1 - Zahlen[^1]), (1 - Zahlen[^3]) * (1 - Zahlen[^1]), (1 - Zahlen[^2]) * (1 - Zahlen[^1]));
                     break;
 
+                // Four operands are CMYK components and are converted like "k".
+                case "sc" or "scn" when Zahlen.Count == 4:
+                    _fill = ((1 - Zahlen[^4]) * (1 - Zahlen[^1]), (1 - Zahlen[^3]) * (1 - Zahlen[^1]), (1 - Zahlen[^2]) * (1 - Zahlen[^1]));
+                    break;
+
                 case "sc" or "scn" when Zahlen.Count >= 3:
                     _fill = (Zahlen[^3], Zahlen[^2], Zahlen[^1]);
                     break;
