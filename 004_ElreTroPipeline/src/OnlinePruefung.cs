@@ -434,8 +434,11 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
       throw new UpdateAbgelehntException("Die Versionsdatei ist zu groß.");
 
     // Obergrenze, die sich nicht auf den angegebenen Wert verlässt.
-    using var strom = antwort.Content.ReadAsStream(abbruch);
-    return LiesText(strom, MaxVersionsdatei);
+    // The client timeout ends with the headers, so the body read gets the same deadline again.
+    using var zeit = CancellationTokenSource.CreateLinkedTokenSource(abbruch);
+    zeit.CancelAfter(Client.Timeout);
+    using var strom = antwort.Content.ReadAsStream(zeit.Token);
+    return LiesText(strom, MaxVersionsdatei, zeit.Token);
   }
 
   /// <summary>
@@ -443,13 +446,13 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
   /// Bei einem Strom der auf Groesse+1 haelt, wird nie mehr gelesen als
   /// bis dahin gebraucht.
   /// </summary>
-  internal static string LiesText(Stream quelle, int hoechstens)
+  internal static string LiesText(Stream quelle, int hoechstens, CancellationToken abbruch = default)
   {
     // One byte beyond the limit is read to tell "exactly at the limit" from "too large".
     byte[] puffer = new byte[hoechstens + 1];
     int gelesen = 0;
     int n;
-    while (gelesen < puffer.Length && (n = quelle.Read(puffer, gelesen, puffer.Length - gelesen)) > 0)
+    while (gelesen < puffer.Length && (n = quelle.ReadAsync(puffer, gelesen, puffer.Length - gelesen, abbruch).GetAwaiter().GetResult()) > 0)
       gelesen += n;
 
     if (gelesen > hoechstens)
