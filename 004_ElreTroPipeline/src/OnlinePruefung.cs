@@ -413,8 +413,8 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
       PooledConnectionLifetime = TimeSpan.FromMinutes(10)
     })
     {
-      // Covers the whole request including the body read, so a large setup must arrive within 30
-      // minutes.
+      // Covers the request up to the headers only; HoleText and HoleDatei apply it again to the
+      // body read, so a large setup must arrive within 30 minutes.
       Timeout = TimeSpan.FromMinutes(30)
     };
     client.DefaultRequestHeaders.UserAgent.ParseAdd(
@@ -434,8 +434,11 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
       throw new UpdateAbgelehntException("Die Versionsdatei ist zu groß.");
 
     // Obergrenze, die sich nicht auf den angegebenen Wert verlässt.
-    using var strom = antwort.Content.ReadAsStream(abbruch);
-    return LiesText(strom, MaxVersionsdatei);
+    // The client timeout ends with the headers, so the body read gets the same deadline again.
+    using var zeit = CancellationTokenSource.CreateLinkedTokenSource(abbruch);
+    zeit.CancelAfter(Client.Timeout);
+    using var strom = antwort.Content.ReadAsStream(zeit.Token);
+    return LiesText(strom, MaxVersionsdatei, zeit.Token);
   }
 
   /// <summary>
@@ -443,13 +446,13 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
   /// Bei einem Strom der auf Groesse+1 haelt, wird nie mehr gelesen als
   /// bis dahin gebraucht.
   /// </summary>
-  internal static string LiesText(Stream quelle, int hoechstens)
+  internal static string LiesText(Stream quelle, int hoechstens, CancellationToken abbruch = default)
   {
     // One byte beyond the limit is read to tell "exactly at the limit" from "too large".
     byte[] puffer = new byte[hoechstens + 1];
     int gelesen = 0;
     int n;
-    while (gelesen < puffer.Length && (n = quelle.Read(puffer, gelesen, puffer.Length - gelesen)) > 0)
+    while (gelesen < puffer.Length && (n = quelle.ReadAsync(puffer, gelesen, puffer.Length - gelesen, abbruch).GetAwaiter().GetResult()) > 0)
       gelesen += n;
 
     if (gelesen > hoechstens)
@@ -471,7 +474,10 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
     if (antwort.Content.Headers.ContentLength is { } laenge && laenge > hoechstens)
       throw new UpdateAbgelehntException("Das Setup ist größer als angekündigt.");
 
-    using var quelle = antwort.Content.ReadAsStream(abbruch);
+    // Der Client-Timeout endet mit den Kopfzeilen; für den Inhalt gilt dieselbe Frist erneut.
+    using var zeit = CancellationTokenSource.CreateLinkedTokenSource(abbruch);
+    zeit.CancelAfter(Client.Timeout);
+    using var quelle = antwort.Content.ReadAsStream(zeit.Token);
     // FileMode.Create truncates a leftover from an earlier attempt.
     using var datei = new FileStream(ziel, FileMode.Create, FileAccess.Write, FileShare.None);
 
@@ -479,7 +485,7 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
     long gelesen = 0;
     long gemeldet = 0;
     int anzahl;
-    while ((anzahl = quelle.Read(puffer, 0, puffer.Length)) > 0)
+    while ((anzahl = quelle.ReadAsync(puffer, 0, puffer.Length, zeit.Token).GetAwaiter().GetResult()) > 0)
     {
       // Ohne Content-Length begrenzt der laufende Zähler die Menge. Wird die Grenze
       // überschritten, bleibt eine angefangene Datei zurück; der Download-Ordner
@@ -496,8 +502,8 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
         geladen(gelesen);
       }
 
-      // Cancellation is checked between blocks, so a stalled Read only ends through the client
-      // timeout.
+      // Cancellation is also checked between blocks; a stalled read ends through the token
+      // passed to ReadAsync.
       abbruch.ThrowIfCancellationRequested();
     }
   }

@@ -95,6 +95,20 @@ public sealed class BelegVerarbeiterTests : IDisposable
     }
 
     [Fact]
+    public void Gelernte_fusszeile_schneidet_die_positionen_darueber_nicht_ab()
+    {
+        var pdf = Pdf("fuss.pdf", RechnungsPdf.Erste);
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma(), null);
+        var (_, vorschlag) = verarbeiter.Verarbeite(pdf, "Standardlayout");
+        // The footer line at y = 60 ends below this edge; everything of the table lies above it.
+        vorschlag.FusszeileOben = 75;
+
+        var r = verarbeiter.VerarbeiteMitVorlage(pdf, vorschlag).Rechnung;
+
+        Assert.Equal(["Schrauben verzinkt", "Muttern M8"], r.Positionen.Select(p => p.Bezeichnung));
+    }
+
+    [Fact]
     public void Pdf_ohne_text_ergibt_weder_ergebnis_noch_vorschlag()
     {
         var pdf = RechnungsPdf.SchreibeOhneText(Path.Combine(_ordner, "bild.pdf"));
@@ -118,5 +132,49 @@ public sealed class BelegVerarbeiterTests : IDisposable
 
         Assert.True(verarbeiter.OhneEigeneKennung);
         Assert.Contains(verarbeiter.FremdeKennungen, k => k.Contains("DE123456789"));
+    }
+
+    [Fact]
+    public void Abzug_mit_angehaengtem_minus_wird_abgezogen()
+    {
+        var pdf = Pdf("abzugminus.pdf", RechnungsPdf.Erste with
+        {
+            Netto = "71,25", Steuer = "13,54", Brutto = "84,79", Abzug = ("Nachlass", "3,75-"),
+        });
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma(), null);
+        var (_, vorschlag) = verarbeiter.Verarbeite(pdf, "Standardlayout");
+
+        var r = verarbeiter.VerarbeiteMitVorlage(pdf, vorschlag).Rechnung;
+
+        Assert.Equal([3.75m], r.Abzuege.Select(a => a.Betrag));
+        Assert.Equal((71.25m, 84.79m), (r.NettoGesamt, r.BruttoGesamt));
+    }
+
+    [Fact]
+    public void Angekreuzte_rechnung_mit_leerem_kopie_kaestchen_bleibt_rechnung()
+    {
+        var pdf = Pdf("kaestchen.pdf", RechnungsPdf.Erste with { Titel = "[x] Rechnung [ ] Kopie" });
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma(), null);
+
+        verarbeiter.Verarbeite(pdf, "Standardlayout");
+
+        Assert.Null(verarbeiter.LetzterAusschluss);
+    }
+
+    [Fact]
+    public void Abzug_unter_der_tabelle_traegt_den_ermaessigten_satz_der_positionen()
+    {
+        // All lines at 7 %; the deduction printed below the table must carry 7 %, not 19 %.
+        var pdf = Pdf("abzug7.pdf", RechnungsPdf.Erste with
+        {
+            Netto = "71,25", Steuer = "4,99", Brutto = "76,24", Satz = "7", Abzug = ("Nachlass", "3,75 -"),
+        });
+        var verarbeiter = new BelegVerarbeiter(null, null, false, EigeneFirma(), null);
+        var (_, vorschlag) = verarbeiter.Verarbeite(pdf, "Standardlayout");
+
+        var r = verarbeiter.VerarbeiteMitVorlage(pdf, vorschlag).Rechnung;
+
+        Assert.Equal([(3.75m, 7m)], r.Abzuege.Select(a => (a.Betrag, a.Steuersatz)));
+        Assert.Equal((71.25m, 4.99m, 76.24m), (r.NettoGesamt, r.SteuerGesamt, r.BruttoGesamt));
     }
 }
