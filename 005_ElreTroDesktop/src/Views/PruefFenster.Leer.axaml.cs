@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace ElreTro.Desktop.Views;
-
-public partial class PruefFenster : Window
-{
-}

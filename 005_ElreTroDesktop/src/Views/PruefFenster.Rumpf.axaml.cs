@@ -1,9 +1,0 @@
-namespace ElreTro.Desktop.Views;
-
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Threading;
-
-public partial class PruefFenster : Window
-{
-}
