@@ -1,49 +1,95 @@
-using System.Collections.Generic;
-using System.Linq;
-using System.Security.Cryptography;
-using Avalonia;
-using Avalonia.Data.Converters;
-using Avalonia.Media;
-using Avalonia.Controls;
-using Avalonia.Layout;
-using Avalonia.Media.Imaging;
-using Avalonia.Controls.Shapes;
 using ElreTro.Core;
-using ElreTro.Pipeline;
 
 namespace ElreTro.Desktop.ViewModels;
 
 /// <summary>
-/// Display wrapper for one printer card; all text is recomputed from the wrapped settings on each
-/// read, so it reflects the current state.
+/// Kombinierte Einstellungsseite (Reiter Stammdaten · Drucker · Layouts ·
+/// Programm). Delegiert an die unabhängigen ViewModels, hält deren Zustand
+/// zwischen Seitenwechseln aber am Leben.
 /// </summary>
-public sealed record DruckerKarte(DruckerEinstellungen Drucker)
+public sealed class EinstellungenViewModel : ViewModelBasis, IFirmenSeite
 {
-    public string Name => Drucker.Name;
-    public string Beschreibung
+    private int _reiter;
+
+    public const int FirmaReiter = 0;
+
+    public const int DruckerReiter = 1;
+
+    public const int LayoutsReiter = 2;
+    public const int ProgrammReiter = 3;
+
+    public EinstellungenViewModel(StammdatenViewModel stammdaten,
+        DruckerViewModel drucker, AllgemeinViewModel allgemein,
+        FirmenVerwaltungViewModel firmen, LayoutsViewModel layouts)
     {
-        get
+        Layouts = layouts;
+        Stammdaten = stammdaten;
+        Drucker = drucker;
+        Allgemein = allgemein;
+        Firmen = firmen;
+    }
+
+    public StammdatenViewModel Stammdaten { get; }
+
+    /// <summary>Aktiver Reiter (Index).</summary>
+    public int Reiter
+    {
+        get => _reiter;
+        set
         {
-            var ziele = new System.Collections.Generic.List<string>();
-            if (Drucker.Ausgabeordner is not null) ziele.Add("Ausgabe");
-            if (Drucker.Archiv is not null) ziele.Add("Archiv");
-            if (Drucker.Mail?.Aktiv == true) ziele.Add("Mail");
-            if (!string.IsNullOrWhiteSpace(Drucker.LastschriftOrdner)) ziele.Add("Lastschrift-Ordner");
-            // With no destination at all the card shows "KEIN ZIEL" instead of an empty segment.
-            // Mail only counts when its Aktiv flag is true, not merely configured.
-            string ziel = ziele.Count == 0 ? "KEIN ZIEL" : string.Join(", ", ziele);
-            // Example: "Port 9100  ·  format  ·  Ausgabe, Mail  ·  inaktiv"; the suffix appears
-            // only for inactive printers.
-            return $"Port {Drucker.Port}  ·  {DruckerViewModel.FormatText(Drucker.Zielformat)}  ·  {ziel}" + (Drucker.Aktiv ? "" : "  ·  inaktiv");
+            // Setze returns false when the tab index is unchanged; the early return keeps
+            // re-selecting the same tab from reloading its data.
+            if (!Setze(ref _reiter, value))
+                return;
+            // Only the company, layouts and program tabs reload on opening; the printer tab
+            // refreshes nothing here.
+            if (value == FirmaReiter)
+                Stammdaten.AktualisierePflichten();
+            else if (value == LayoutsReiter)
+                Layouts.Aktualisiere();
+            else if (value == ProgrammReiter)
+                Allgemein.AktualisiereUpdateStand();
+            // Im Programm-Reiter auch den Diagnose-Block live auffrischen
+            if (value == ProgrammReiter && Diagnose != null)
+            {
+                // The configuration is checked before the refresh so that the refreshed block
+                // shows current paths.
+                Diagnose.PruefeKonfiguration();   // Pfade jederzeit aktuell
+                Diagnose.Aktualisiere();
+            }
         }
     }
-}
 
-public sealed record Auswahl<T>(T Wert, string Text)
-{
+    public DruckerViewModel Drucker { get; }
+
+    public LayoutsViewModel Layouts { get; }
+
+    public AllgemeinViewModel Allgemein { get; }
+
+    private bool _diagnoseZeigen;
+
+    /// <summary>Ein Sprung zur Diagnose steht an; die Ansicht holt den Block ins Bild und setzt es zurück.</summary>
+    public bool DiagnoseZeigen
+    {
+        get => _diagnoseZeigen;
+        set => Setze(ref _diagnoseZeigen, value);
+    }
+
+    /// <summary>Diagnose-Block des Programm-Reiters (wird nachträglich gesetzt).</summary>
+    public DiagnoseViewModel? Diagnose { get; set; }
+
+    /// <summary>Firmen-Verwaltung.</summary>
+    public FirmenVerwaltungViewModel Firmen { get; }
+
     /// <summary>
-    /// Selection controls display items via ToString, so this returns the display text rather than
-    /// the record's default member listing.
+    /// Wird von der Host-Seite gerufen, wenn die bearbeitete Firma wechselt.
     /// </summary>
-    public override string ToString() => Text;
+    public void FirmaGewechselt(ProfilDatei firma)
+    {
+        // Only master data, printers and layouts follow the company; Allgemein, Firmen and
+        // Diagnose are not told about the switch.
+        Stammdaten.FirmaGewechselt(firma);
+        Drucker.FirmaGewechselt(firma);
+        Layouts.FirmaGewechselt(firma);
+    }
 }
