@@ -66,7 +66,7 @@ public class ArchivSeiteTests
     }
 
     [Fact]
-    public void D26_suche_datum_betrag_ansicht_vergleich_speichern_unter_und_ordner()
+    public void Suche_datum_betrag_ansicht_vergleich_speichern_unter_und_ordner()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -114,7 +114,7 @@ public class ArchivSeiteTests
     }
 
     [Fact]
-    public void D27_sperre_und_freigabe_von_beleg_und_archiv_und_loeschen_nach_der_frist_mit_bestaetigung()
+    public void Sperre_und_freigabe_von_beleg_und_archiv_und_loeschen_nach_der_frist_mit_bestaetigung()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -163,7 +163,7 @@ public class ArchivSeiteTests
     }
 
     [Fact]
-    public void D28_pruefung_meldet_eine_geaenderte_datei_uebernahme_und_aufbewahrung()
+    public void Pruefung_meldet_eine_geaenderte_datei_uebernahme_und_aufbewahrung()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -207,7 +207,7 @@ public class ArchivSeiteTests
     }
 
     [Fact]
-    public void D29_export_fuer_die_betriebspruefung_und_vorlage_der_verfahrensdokumentation()
+    public void Export_fuer_die_betriebspruefung_und_vorlage_der_verfahrensdokumentation()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -242,7 +242,7 @@ public class ArchivSeiteTests
     }
 
     [Fact]
-    public void S9_der_dienst_reicht_beim_start_nach_und_prueft_das_archiv()
+    public void Der_dienst_reicht_beim_start_nach_und_prueft_das_archiv()
     {
         using var d = new Datenordner();
         // A file stands where the archive folder should be: the entry waits on this PC.
@@ -264,7 +264,7 @@ public class ArchivSeiteTests
     }
 
     [Fact]
-    public void D45_die_app_pflegt_nur_archive_die_der_dienst_nicht_sieht()
+    public void Die_app_pflegt_nur_archive_die_der_dienst_nicht_sieht()
     {
         using var d = new Datenordner();
         // A second printer files into a OneDrive folder, which the service can't see.

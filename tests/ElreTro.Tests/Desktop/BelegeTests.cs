@@ -7,7 +7,7 @@ namespace ElreTro.Tests.Desktop;
 public class BelegeTests
 {
     [Fact]
-    public void D11_die_startseite_zeigt_den_wartenden_beleg_der_firma()
+    public void Die_startseite_zeigt_den_wartenden_beleg_der_firma()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -32,7 +32,7 @@ public class BelegeTests
     }
 
     [Fact]
-    public void D21_die_belegliste_filtert_nach_status()
+    public void Die_belegliste_filtert_nach_status()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -51,7 +51,7 @@ public class BelegeTests
     }
 
     [Fact]
-    public void D21_erneut_pruefen_holt_einen_nicht_verarbeiteten_beleg_zur_pruefung_zurueck()
+    public void Erneut_pruefen_holt_einen_nicht_verarbeiteten_beleg_zur_pruefung_zurueck()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -84,7 +84,7 @@ public class BelegeTests
     }
 
     [Fact]
-    public void D22_die_belegliste_wird_als_csv_gespeichert()
+    public void Die_belegliste_wird_als_csv_gespeichert()
     {
         Oberflaeche.Lauf(() =>
         {

@@ -12,7 +12,7 @@ namespace ElreTro.Tests.Desktop;
 public class HauptfensterTests
 {
     [Fact]
-    public void D1_das_hauptfenster_oeffnet_auf_belege()
+    public void Das_hauptfenster_oeffnet_auf_belege()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -32,7 +32,7 @@ public class HauptfensterTests
     }
 
     [Fact]
-    public void D1_ein_zweiter_start_gibt_an_die_laufende_oberflaeche_ab_und_endet()
+    public void Ein_zweiter_start_gibt_an_die_laufende_oberflaeche_ab_und_endet()
     {
         var basis = Path.Combine(Path.GetTempPath(), "elretro-test-" + Guid.NewGuid().ToString("N"));
         // This test holds the place of the running app; the second start is the real program.
@@ -50,7 +50,7 @@ public class HauptfensterTests
     }
 
     [Fact]
-    public void D10_beenden_fragt_bei_ungespeicherten_kunden_erst_nach()
+    public void Beenden_fragt_bei_ungespeicherten_kunden_erst_nach()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -69,7 +69,7 @@ public class HauptfensterTests
     }
 
     [Fact]
-    public void D10_beenden_fragt_nach_den_ungespeicherten_kunden_auch_nach_der_offenen_pruefarbeit()
+    public void Beenden_fragt_nach_den_ungespeicherten_kunden_auch_nach_der_offenen_pruefarbeit()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -98,7 +98,7 @@ public class HauptfensterTests
     }
 
     [Fact]
-    public void D11_ansehen_am_konfigurationshinweis_zeigt_den_diagnoseblock_mit_dem_problem()
+    public void Ansehen_am_konfigurationshinweis_zeigt_den_diagnoseblock_mit_dem_problem()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -120,7 +120,7 @@ public class HauptfensterTests
     }
 
     [Fact]
-    public void D40_das_dunkle_design_bleibt_in_oberflaeche_json()
+    public void Das_dunkle_design_bleibt_in_oberflaeche_json()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -137,7 +137,7 @@ public class HauptfensterTests
     }
 
     [Fact]
-    public void D43_hilfemenue_protokoll_ueber_support_und_fehlendes_handbuch()
+    public void Hilfemenue_protokoll_ueber_support_und_fehlendes_handbuch()
     {
         Oberflaeche.Lauf(() =>
         {

@@ -6,7 +6,7 @@ namespace ElreTro.Tests.Desktop;
 public class KundenTests
 {
     [Fact]
-    public void D24_kunde_anlegen_speichern_suchen_entfernen()
+    public void Kunde_anlegen_speichern_suchen_entfernen()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -35,7 +35,7 @@ public class KundenTests
     }
 
     [Fact]
-    public void D24_ein_neuer_kunde_den_die_suche_ausblendet_bleibt_beim_zweiten_speichern_derselbe()
+    public void Ein_neuer_kunde_den_die_suche_ausblendet_bleibt_beim_zweiten_speichern_derselbe()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -56,7 +56,7 @@ public class KundenTests
     }
 
     [Fact]
-    public void D24_ein_unlesbares_mandatsdatum_wird_nicht_gespeichert()
+    public void Ein_unlesbares_mandatsdatum_wird_nicht_gespeichert()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -79,7 +79,7 @@ public class KundenTests
     [InlineData("Name;Kundennummer\nKunde AG;K-1\nMuster KG;K-2\n", 2, false)]
     [InlineData("Name;Ort\n;Berlin\n", 0, false)]
     [InlineData("Ort;Plz\nBerlin;10115\n", 0, true)]
-    public void D25_csv_import_nimmt_kunden_auf_und_verweigert_zeilen_ohne_namen(string csv, int anzahl, bool fehler)
+    public void Csv_import_nimmt_kunden_auf_und_verweigert_zeilen_ohne_namen(string csv, int anzahl, bool fehler)
     {
         Oberflaeche.Lauf(() =>
         {

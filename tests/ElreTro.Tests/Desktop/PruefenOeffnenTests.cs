@@ -17,7 +17,7 @@ public class PruefenOeffnenTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void D45_der_takt_oeffnet_einen_neu_gehaltenen_beleg_nur_mit_der_einstellung(bool automatisch)
+    public void Der_takt_oeffnet_einen_neu_gehaltenen_beleg_nur_mit_der_einstellung(bool automatisch)
     {
         Lauf(async () =>
         {
@@ -41,7 +41,7 @@ public class PruefenOeffnenTests
     }
 
     [Fact]
-    public void D6_jetzt_pruefen_oeffnet_den_ersten_wartenden_und_der_tray_holt_dasselbe_fenster_nach_vorn()
+    public void Jetzt_pruefen_oeffnet_den_ersten_wartenden_und_der_tray_holt_dasselbe_fenster_nach_vorn()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -72,7 +72,7 @@ public class PruefenOeffnenTests
     }
 
     [Fact]
-    public void D6_ein_verschwundener_beleg_laesst_das_offene_prueffenster_das_einzige()
+    public void Ein_verschwundener_beleg_laesst_das_offene_prueffenster_das_einzige()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -99,7 +99,7 @@ public class PruefenOeffnenTests
     }
 
     [Fact]
-    public void D21_erneut_pruefen_oeffnet_das_prueffenster_und_im_ordner_zeigen_nimmt_die_erstellte_datei()
+    public void Erneut_pruefen_oeffnet_das_prueffenster_und_im_ordner_zeigen_nimmt_die_erstellte_datei()
     {
         Oberflaeche.Lauf(() =>
         {

@@ -40,7 +40,7 @@ public class EinstellungenTests
     private static string Firmenordner(Datenordner d, string firma) => Path.Combine(d.Basis, "Firmen", firma);
 
     [Fact]
-    public void D42_der_assistent_legt_auf_leerem_datenordner_firma_und_drucker_an()
+    public void Der_assistent_legt_auf_leerem_datenordner_firma_und_drucker_an()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -90,7 +90,7 @@ public class EinstellungenTests
     [Theory]
     [InlineData("DE89370400440532013001", "DE123456789", "IBAN ungültig")]
     [InlineData("DE89370400440532013000", "DE12345678", "USt-IdNr.")]
-    public void D30_stammdaten_werden_gespeichert_falsche_iban_oder_ustidnr_nicht(string iban, string ustId, string grund)
+    public void Stammdaten_werden_gespeichert_falsche_iban_oder_ustidnr_nicht(string iban, string ustId, string grund)
     {
         Oberflaeche.Lauf(() =>
         {
@@ -114,7 +114,7 @@ public class EinstellungenTests
     }
 
     [Fact]
-    public void D31_drucker_anlegen_speichern_entfernen_und_der_dienst_folgt()
+    public void Drucker_anlegen_speichern_entfernen_und_der_dienst_folgt()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -156,7 +156,7 @@ public class EinstellungenTests
     }
 
     [Fact]
-    public void D33_testdruck_von_der_druckerseite_kommt_beim_laufenden_dienst_an()
+    public void Testdruck_von_der_druckerseite_kommt_beim_laufenden_dienst_an()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -178,7 +178,7 @@ public class EinstellungenTests
     }
 
     [Fact]
-    public void D35_briefpapier_wird_eingelesen_und_einer_seite_zugeordnet()
+    public void Briefpapier_wird_eingelesen_und_einer_seite_zugeordnet()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -205,7 +205,7 @@ public class EinstellungenTests
     }
 
     [Fact]
-    public void D19_bezahlcode_je_drucker_und_probe_code_der_stammdaten()
+    public void Bezahlcode_je_drucker_und_probe_code_der_stammdaten()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -238,7 +238,7 @@ public class EinstellungenTests
     }
 
     [Fact]
-    public void D36_layouts_umbenennen_beispiel_versionen_zuruecksetzen_loeschen()
+    public void Layouts_umbenennen_beispiel_versionen_zuruecksetzen_loeschen()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -279,7 +279,7 @@ public class EinstellungenTests
     }
 
     [Fact]
-    public void D37_datenordner_wechseln_und_zurueck_auf_lokal()
+    public void Datenordner_wechseln_und_zurueck_auf_lokal()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -301,7 +301,7 @@ public class EinstellungenTests
     }
 
     [Fact]
-    public void D38_ein_ungueltiger_lizenzschluessel_wird_mit_der_meldung_des_codes_abgewiesen()
+    public void Ein_ungueltiger_lizenzschluessel_wird_mit_der_meldung_des_codes_abgewiesen()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -318,7 +318,7 @@ public class EinstellungenTests
     }
 
     [Fact]
-    public void D39_alles_sichern_und_die_sicherung_zurueckholen()
+    public void Alles_sichern_und_die_sicherung_zurueckholen()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -339,7 +339,7 @@ public class EinstellungenTests
     }
 
     [Fact]
-    public void D41_firma_neu_exportieren_importieren_entfernen()
+    public void Firma_neu_exportieren_importieren_entfernen()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -371,7 +371,7 @@ public class EinstellungenTests
     }
 
     [Fact]
-    public void D2_D32_D34_windows_schritte_antworten_ausserhalb_von_windows_mit_dem_hinweis_des_codes()
+    public void Windows_schritte_antworten_ausserhalb_von_windows_mit_dem_hinweis_des_codes()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -380,17 +380,17 @@ public class EinstellungenTests
             var p = e.Drucker;
             p.Auswahl = p.Drucker[0];
 
-            // D2: off Windows the switch is held in memory only (no registry).
+            // off Windows the switch is held in memory only (no registry).
             e.Allgemein.MitWindowsStarten = true;
             Assert.True(e.Allgemein.MitWindowsStarten);
 
-            // D32: the Windows printer cannot be created here; the code says so.
+            // the Windows printer cannot be created here; the code says so.
             Assert.True(p.WindowsDruckerFehlt);
             p.WindowsDruckerBefehl.Execute(null);
             Bis(() => !p.WindowsSchrittLaeuft && p.Meldung.Length > 0);
             Assert.Equal("Gespeichert. Den Windows-Drucker bitte auf dem Windows-Rechner anlegen.", p.Meldung);
 
-            // D34: Outlook templates need classic Outlook on Windows.
+            // Outlook templates need classic Outlook on Windows.
             Warte(p.VorlageBearbeitenAsync());
             Assert.Equal("Outlook-Vorlagen gibt es nur unter Windows mit Outlook (klassisch).", p.Meldung);
         });

@@ -35,7 +35,7 @@ public class AnsichtenTests
     }
 
     [Fact]
-    public void D12_das_pruefFenster_zeigt_seite_felder_und_positionen_des_gehaltenen_belegs()
+    public void Das_pruefFenster_zeigt_seite_felder_und_positionen_des_gehaltenen_belegs()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -70,7 +70,7 @@ public class AnsichtenTests
     }
 
     [Fact]
-    public void D31_ein_platzhalter_knopf_fuegt_sein_zeichen_in_das_dateimuster_des_druckers()
+    public void Ein_platzhalter_knopf_fuegt_sein_zeichen_in_das_dateimuster_des_druckers()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -97,7 +97,7 @@ public class AnsichtenTests
     }
 
     [Fact]
-    public void D42_der_assistent_zeigt_genau_den_schritt_des_modells()
+    public void Der_assistent_zeigt_genau_den_schritt_des_modells()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -117,7 +117,7 @@ public class AnsichtenTests
     }
 
     [Fact]
-    public void D26_die_archivseite_zeigt_liste_oder_hinweis_wie_das_modell()
+    public void Die_archivseite_zeigt_liste_oder_hinweis_wie_das_modell()
     {
         Oberflaeche.Lauf(() =>
         {

@@ -28,7 +28,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D12_der_neue_layout_beleg_zeigt_ampeln_und_die_punkte_zu_klaeren()
+    public void Der_neue_layout_beleg_zeigt_ampeln_und_die_punkte_zu_klaeren()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -46,7 +46,7 @@ public class PruefenTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void D13_e_rechnung_erstellen_legt_zugferd_pdf_ab_und_der_beleg_verlaesst_zu_pruefen(bool mail)
+    public void E_rechnung_erstellen_legt_zugferd_pdf_ab_und_der_beleg_verlaesst_zu_pruefen(bool mail)
     {
         Oberflaeche.Lauf(() =>
         {
@@ -75,7 +75,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D13_eine_aus_dem_zahlungsziel_errechnete_faelligkeit_haelt_das_erstellen_nicht_auf()
+    public void Eine_aus_dem_zahlungsziel_errechnete_faelligkeit_haelt_das_erstellen_nicht_auf()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -95,7 +95,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D13_die_im_prueffenster_eingetragene_leitweg_id_erstellt_die_xrechnung()
+    public void Die_im_prueffenster_eingetragene_leitweg_id_erstellt_die_xrechnung()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -120,7 +120,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D13_eine_lastschrift_ohne_mandatsdaten_entsteht_mit_zahlungsmittel_59()
+    public void Eine_lastschrift_ohne_mandatsdaten_entsteht_mit_zahlungsmittel_59()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -143,7 +143,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D14_ein_eingetragener_kopfwert_bietet_wie_gelesen_und_nimmt_sich_zurueck()
+    public void Ein_eingetragener_kopfwert_bietet_wie_gelesen_und_nimmt_sich_zurueck()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -165,7 +165,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D14_ein_weggelassenes_kopffeld_ist_beantwortet_und_haelt_das_erstellen_nicht_auf()
+    public void Ein_weggelassenes_kopffeld_ist_beantwortet_und_haelt_das_erstellen_nicht_auf()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -189,7 +189,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D15_position_bearbeiten_als_zuschlag_und_weglassen()
+    public void Position_bearbeiten_als_zuschlag_und_weglassen()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -211,7 +211,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D15_geteilt_und_wieder_zusammengefuehrt_steht_die_position_einmal_da()
+    public void Geteilt_und_wieder_zusammengefuehrt_steht_die_position_einmal_da()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -231,7 +231,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D17_keine_e_rechnung_verwirft_den_beleg_nach_rueckfrage()
+    public void Keine_e_rechnung_verwirft_den_beleg_nach_rueckfrage()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -249,7 +249,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D17_neu_lesen_steht_beim_halt_mit_luecken_auf_dem_hauptknopf()
+    public void Neu_lesen_steht_beim_halt_mit_luecken_auf_dem_hauptknopf()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -265,7 +265,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D18_xml_ansehen_zeigt_die_rechnung_als_xml_ohne_regelbefund()
+    public void Xml_ansehen_zeigt_die_rechnung_als_xml_ohne_regelbefund()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -285,7 +285,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D20_der_nachbau_schwaerzt_eine_stelle_und_speichert_pdf_und_notiz()
+    public void Der_nachbau_schwaerzt_eine_stelle_und_speichert_pdf_und_notiz()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -313,7 +313,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D19_die_groesse_aus_der_bezahlcode_linse_steht_im_erstellten_pdf()
+    public void Die_groesse_aus_der_bezahlcode_linse_steht_im_erstellten_pdf()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -342,7 +342,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D19_ohne_eingeschalteten_bezahlcode_zeigt_das_prueffenster_keinen()
+    public void Ohne_eingeschalteten_bezahlcode_zeigt_das_prueffenster_keinen()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -355,7 +355,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D16_das_beim_erstellen_angelernte_layout_liest_den_naechsten_beleg_ohne_punkte()
+    public void Das_beim_erstellen_angelernte_layout_liest_den_naechsten_beleg_ohne_punkte()
     {
         Oberflaeche.Lauf(() =>
         {
@@ -378,7 +378,7 @@ public class PruefenTests
     }
 
     [Fact]
-    public void D17_ein_beleg_der_anderen_firma_wird_an_sie_uebergeben()
+    public void Ein_beleg_der_anderen_firma_wird_an_sie_uebergeben()
     {
         Oberflaeche.Lauf(() =>
         {

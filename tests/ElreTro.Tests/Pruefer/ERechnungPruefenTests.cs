@@ -12,7 +12,7 @@ namespace ElreTro.Tests.Pruefer;
 
 public class ERechnungPruefenTests
 {
-    /// <summary>D3: Eine korrekte XRechnung ist grün, ohne Befund und ohne Rückfrage; XML hat keine Seitenansicht.</summary>
+    /// <summary>Eine korrekte XRechnung ist grün, ohne Befund und ohne Rückfrage; XML hat keine Seitenansicht.</summary>
     [Fact]
     public async Task KorrekteXRechnungIstGruen()
     {
@@ -30,7 +30,7 @@ public class ERechnungPruefenTests
         Assert.Equal(ERechnungSicht.Daten, ansicht.Sicht);
     }
 
-    /// <summary>D3: Eine XRechnung ohne Leitweg-ID ist rot; der Befund steht mit Regel und deutschem Text da.</summary>
+    /// <summary>Eine XRechnung ohne Leitweg-ID ist rot; der Befund steht mit Regel und deutschem Text da.</summary>
     [Fact]
     public async Task VerletzteRegelZeigtDenBefundMitDeutschemText()
     {
@@ -45,7 +45,7 @@ public class ERechnungPruefenTests
     }
 
     /// <summary>
-    /// D3: Die ZUGFeRD-PDF des Programms öffnet nebeneinander; Nummer, Datum, Betrag und IBAN der Daten stehen auch in
+    ///  Die ZUGFeRD-PDF des Programms öffnet nebeneinander; Nummer, Datum, Betrag und IBAN der Daten stehen auch in
     /// der PDF. Zeigt die PDF eine andere IBAN, ist das eine Abweichung: gelb, mit Rückfrage.
     /// </summary>
     [Theory]
@@ -64,7 +64,7 @@ public class ERechnungPruefenTests
         Assert.Equal(rueckfrage ? "!" : "✓", ansicht.Abgleich[3].Zeichen);
     }
 
-    /// <summary>D3: Was keine E-Rechnung ist, lässt sich nicht öffnen; die Meldung sagt, warum.</summary>
+    /// <summary>Was keine E-Rechnung ist, lässt sich nicht öffnen; die Meldung sagt, warum.</summary>
     [Theory]
     [InlineData("beleg.pdf", "keine E-Rechnung eingebettet")]
     [InlineData("rechnung.txt", "kann nicht geöffnet werden")]
@@ -82,7 +82,7 @@ public class ERechnungPruefenTests
         Assert.Contains(grund, fehler.Message);
     }
 
-    /// <summary>D3a: Die lesbare PDF einer XRechnung wird gespeichert; ein fehlender Ordner gibt eine Fehlermeldung.</summary>
+    /// <summary>Die lesbare PDF einer XRechnung wird gespeichert; ein fehlender Ordner gibt eine Fehlermeldung.</summary>
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -108,7 +108,7 @@ public class ERechnungPruefenTests
     }
 
     /// <summary>
-    /// D3b: Die Rückfrage öffnet eine mailto-Adresse an den Absender mit dem Befund; eine eigene E-Rechnung im
+    ///  Die Rückfrage öffnet eine mailto-Adresse an den Absender mit dem Befund; eine eigene E-Rechnung im
     /// Tester bietet keine Rückfrage.
     /// </summary>
     [Theory]
@@ -133,7 +133,7 @@ public class ERechnungPruefenTests
     }
 
     /// <summary>
-    /// D3: „Zuletzt geprüft“ merkt jede Prüfung einmal je Datei, auch über einen Neustart; erneut prüfen geht nur,
+    ///  „Zuletzt geprüft“ merkt jede Prüfung einmal je Datei, auch über einen Neustart; erneut prüfen geht nur,
     /// solange die Datei da ist; Entfernen und Leeren räumen die Liste.
     /// </summary>
     [Fact]
@@ -170,7 +170,7 @@ public class ERechnungPruefenTests
         Assert.Empty(ZuletztGeprueft.Lade(umgebung));
     }
 
-    /// <summary>D23: „Alle angezeigten E-Rechnungen erneut prüfen“ setzt je Zeile das Ergebnis und zählt die ungültigen.</summary>
+    /// <summary>„Alle angezeigten E-Rechnungen erneut prüfen“ setzt je Zeile das Ergebnis und zählt die ungültigen.</summary>
     [Fact]
     public async Task AlleAngezeigtenERechnungenWerdenErneutGeprueft()
     {

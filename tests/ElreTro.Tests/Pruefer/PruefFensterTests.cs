@@ -14,7 +14,7 @@ namespace ElreTro.Tests.Pruefer;
 public class PruefFensterTests
 {
     /// <summary>
-    /// D3 `--pruefen`: das Prüffenster zeigt Urteil, Befund und Rückfrage aus den Daten; gemeldet wird die Prüfung mit
+    ///  `--pruefen`: das Prüffenster zeigt Urteil, Befund und Rückfrage aus den Daten; gemeldet wird die Prüfung mit
     /// Ergebnis. Eine Datei ohne E-Rechnung bekommt statt dessen den Hinweis mit dem Grund.
     /// </summary>
     [Fact]

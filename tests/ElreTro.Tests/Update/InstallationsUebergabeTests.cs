@@ -9,7 +9,7 @@ using Xunit;
 namespace ElreTro.Tests.Update;
 
 /// <summary>
-/// D8: Installation des bereitgelegten Stands – die Übergabe an die Windows-Aufgabe, dahinter der
+///  Installation des bereitgelegten Stands – die Übergabe an die Windows-Aufgabe, dahinter der
 /// Updater, der denselben Ordner liest und seinen Stand in die Statusdatei schreibt.
 /// </summary>
 public sealed class InstallationsUebergabeTests : IDisposable
@@ -19,9 +19,9 @@ public sealed class InstallationsUebergabeTests : IDisposable
     public void Dispose() => Directory.Delete(_wurzel, recursive: true);
 
     [Fact]
-    public void D8_der_bereitgelegte_stand_geht_ueber_die_aufgabe_an_den_updater()
+    public void Der_bereitgelegte_stand_geht_ueber_die_aufgabe_an_den_updater()
     {
-        // D9 stages a managed assembly as the setup: it carries a file version on Linux too.
+        // The server offers a managed assembly as the setup: it carries a file version on Linux too.
         var setup = typeof(object).Assembly.Location;
         var server = Directory.CreateDirectory(Path.Combine(_wurzel, "Server", "alle")).FullName;
         File.Copy(setup, Path.Combine(server, "Setup.exe"));
@@ -37,7 +37,7 @@ public sealed class InstallationsUebergabeTests : IDisposable
         // The hand-over is the scheduled task, a Windows host; here the code answers with its reason.
         Assert.Equal("Das Update geht nur unter Windows.", ProgrammVerteilung.StarteUpdate("BRARITO-ZUGFeRD.exe"));
 
-        // The task runs BRARITO-Update, which takes the very file D9 staged and reports into the status
+        // The task runs BRARITO-Update, which takes the very file the update search staged and reports into the status
         // file the program reads back.
         var programm = Path.Combine(_wurzel, "Programm");
         var gestartet = new List<string>();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ElreTro.Tests.Update;
 
-/// <summary>D20 „Senden“: die Einsendung des anonymen Nachbaus an eine lokale Empfangsseite.</summary>
+/// <summary>„Senden“: die Einsendung des anonymen Nachbaus an eine lokale Empfangsseite.</summary>
 public sealed class NachbauEinsendungTests : IDisposable
 {
     private readonly Dictionary<string, string> _empfangen = new();
@@ -38,7 +38,7 @@ public sealed class NachbauEinsendungTests : IDisposable
         "Die Summe wird nicht gefunden.", "Seiten: 1, ersetzte Bilder: 0", "1.4.2", kontakt);
 
     [Fact]
-    public void D20_senden_liefert_pdf_beschreibung_und_bericht_an_die_empfangsseite()
+    public void Senden_liefert_pdf_beschreibung_und_bericht_an_die_empfangsseite()
     {
         Assert.Equal("N00042", NachbauEinsendung.Sende(Paket(" kunde@beispiel.de "), Versand));
 

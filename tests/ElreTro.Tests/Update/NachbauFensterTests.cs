@@ -8,11 +8,11 @@ using Xunit;
 
 namespace ElreTro.Tests.Update;
 
-/// <summary>D20: das Nachbau-Fenster zu einem gehaltenen Beleg, bis „Senden“ möglich ist.</summary>
+/// <summary>das Nachbau-Fenster zu einem gehaltenen Beleg, bis „Senden“ möglich ist.</summary>
 public sealed class NachbauFensterTests
 {
     [Fact]
-    public void D20_das_fenster_baut_den_nachbau_und_sendet_nur_mit_gueltiger_adresse()
+    public void Das_fenster_baut_den_nachbau_und_sendet_nur_mit_gueltiger_adresse()
     {
         Oberflaeche.Lauf(() =>
         {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ElreTro.Tests.Update;
 
-/// <summary>S5: Verteilung des Programms über den gemeinsamen Datenordner, von PC A zu PC B.</summary>
+/// <summary>Verteilung des Programms über den gemeinsamen Datenordner, von PC A zu PC B.</summary>
 public sealed class ProgrammVerteilungTests : IDisposable
 {
     private readonly string _wurzel = Directory.CreateTempSubdirectory("brarito-verteilung-").FullName;
@@ -35,7 +35,7 @@ public sealed class ProgrammVerteilungTests : IDisposable
     }
 
     [Fact]
-    public void S5_neueres_setup_wird_veroeffentlicht_und_auf_dem_naechsten_pc_geprueft()
+    public void Neueres_setup_wird_veroeffentlicht_und_auf_dem_naechsten_pc_geprueft()
     {
         var a = Pc("A", setup: "MZ Setup 2.0.0");
         var b = Pc("B");

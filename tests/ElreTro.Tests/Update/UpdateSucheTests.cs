@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ElreTro.Tests.Update;
 
-/// <summary>D9 „Jetzt suchen“ und S6, die tägliche Suche des Dienstes, gegen eine lokale HTTPS-Gegenstelle.</summary>
+/// <summary>„Jetzt suchen“ und die tägliche Suche des Dienstes, gegen eine lokale HTTPS-Gegenstelle.</summary>
 public sealed class UpdateSucheTests : IDisposable
 {
     private readonly string _wurzel = Directory.CreateTempSubdirectory("brarito-suche-").FullName;
@@ -53,7 +53,7 @@ public sealed class UpdateSucheTests : IDisposable
         => OnlineUpdate.Suchen(Pc, signaturPruefen: _ => null, eigeneVersion: "1.0.0", jetztUtc: jetzt, sofort: sofort);
 
     [Fact]
-    public void D9_neuere_version_wird_geladen_geprueft_und_bereitgelegt()
+    public void Neuere_version_wird_geladen_geprueft_und_bereitgelegt()
     {
         Veroeffentliche("alle", "2.0.0");
         Einstellen(aktiv: false);
@@ -92,7 +92,7 @@ public sealed class UpdateSucheTests : IDisposable
     }
 
     [Fact]
-    public void D9_aus_den_einstellungen_endet_auf_linux_an_der_signaturpruefung()
+    public void Aus_den_einstellungen_endet_auf_linux_an_der_signaturpruefung()
     {
         Veroeffentliche("alle", "99.0.0");
         Einstellen();
@@ -112,7 +112,7 @@ public sealed class UpdateSucheTests : IDisposable
     }
 
     [Fact]
-    public void S6_sucht_hoechstens_einmal_am_tag()
+    public void Sucht_hoechstens_einmal_am_tag()
     {
         Veroeffentliche("alle", "1.0.0");
         Einstellen();
@@ -136,7 +136,7 @@ public sealed class UpdateSucheTests : IDisposable
     [InlineData(true, 3, false)]    // after an error the wait is 4 hours instead of a day
     [InlineData(true, 5, true)]
     [InlineData(false, -2, true)]   // a time in the future (clock set back) does not block
-    public void S6_wartet_nach_einem_fehler_vier_stunden(bool fehler, int stundenSpaeter, bool sucht)
+    public void Wartet_nach_einem_fehler_vier_stunden(bool fehler, int stundenSpaeter, bool sucht)
     {
         Veroeffentliche("alle", "1.0.0");
         Einstellen();

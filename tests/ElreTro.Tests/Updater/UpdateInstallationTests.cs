@@ -37,7 +37,7 @@ public sealed class UpdateInstallationTests : IDisposable
     }
 
     [Fact]
-    public void U2_ohne_bereitgelegten_stand_meldet_fehler()
+    public void Ohne_bereitgelegten_stand_meldet_fehler()
     {
         var aufrufe = new List<string>();
         var installation = Installation(aufrufe);
@@ -158,7 +158,7 @@ public sealed class UpdateInstallationTests : IDisposable
         Assert.Equal(Version.Parse(erwartet), UpdateInstallation.Version4(text));
 
     [Fact]
-    public void U1_uebergibt_an_die_geschuetzte_kopie()
+    public void Uebergibt_an_die_geschuetzte_kopie()
     {
         var geschuetzt = new List<string>();
         var installation = new UpdateInstallation(Programm, Basis) { OrdnerSchuetzen = geschuetzt.Add };
