@@ -53,8 +53,8 @@ public sealed record BezahlCodeBeleg(bool Aus, BezahlCodePlatz? Platz)
         var stuecke = (wert ?? string.Empty).Split(';')
             .Select(t => double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out var z) ? (double?)z : null).ToList();
         // Exactly three numbers are required; "z is not >= 0" rejects both failed parses (null)
-        // and negatives, and NaN, since it is not >= 0. Example: "12,5;3;20" splits into four
-        // pieces and is rejected.
+        // and negatives, and NaN, since it is not >= 0. Example: "12,5;3;20" is rejected because
+        // "12,5" does not parse with the invariant culture.
         return stuecke.Count != 3 || stuecke.Any(z => z is not >= 0)
             ? null
             : new BezahlCodeBeleg(Aus: false, new BezahlCodePlatz(stuecke[0]!.Value, stuecke[1]!.Value, stuecke[2]!.Value));

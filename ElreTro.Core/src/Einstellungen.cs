@@ -170,7 +170,8 @@ public sealed class BriefpapierSeitenJsonConverter : JsonConverter<List<Briefpap
             else if (reader.TokenType == JsonTokenType.StartObject)
             {
                 // Deserialize leaves the reader on the object's EndObject, so the next Read moves
-                // to the following element. A JSON null object yields a default entry.
+                // to the following element. A JSON null element is no object and is rejected
+                // below.
                 liste.Add(JsonSerializer.Deserialize<BriefpapierSeiteEinstellungen>(ref reader, options)
                     ?? new BriefpapierSeiteEinstellungen());
             }

@@ -1,7 +1,7 @@
 namespace ElreTro.Core;
 
 /// <summary>
-/// Prüft Firmen- und Bankdaten — getrennt von der Rechnung (<see cref="RechnungValidator"/>), denn diese Daten
+/// Prüft Firmen- und Bankdaten — getrennt von der Rechnung (<see cref="RechnungsValidator"/>), denn diese Daten
 /// stehen in den Einstellungen und prüfen sich beim Speichern der Stammdaten, beim Senden in die Warteschlange und
 /// beim Senden vom Telefon.
 /// </summary>

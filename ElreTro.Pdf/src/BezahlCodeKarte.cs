@@ -9,16 +9,16 @@ using UglyToad.PdfPig.Writer;
 namespace ElreTro.Pdf;
 
 /// <summary>
-/// Karte der Seitenfläche für den Bezahl-Code: Williams-Summentafel in 2-pt-Zellen, aus den gezeichneten
-/// Objekten des Seiteninhalts gebildet (KOORDINATENTAFEL.md §7). Der Code gehört der letzten Seite und ihr
+/// Karte der Seitenfläche für den Bezahl-Code: Summentafel in 2-pt-Zellen, aus den gezeichneten
+/// Objekten des Seiteninhalts gebildet. Der Code gehört der letzten Seite und ihr
 /// allein; fremde Schriften und Bilder zählen ebenso wie unsere Zeichnung, weil die Prüfung nur die Fläche fragt.
 /// </summary>
 public sealed partial class BezahlCodeKarte
 {
-    /// <summary>
-    /// Rand is 1 cm in PDF points (72 / 2.54 × 10 ≈ 28.35), the margin no placement may cross.
-    /// </summary>
     private const double Zelle = 2.0, Luft = 3.0;
+    /// <summary>
+    /// Rand is 1 cm in PDF points (72 / 2.54 ≈ 28.35), the margin no placement may cross.
+    /// </summary>
     private const double Rand = 28.34645669291339;
 
     private readonly PdfRectangle _box;

@@ -1,6 +1,6 @@
 namespace ElreTro.Pdf;
 
-/// <summary>Ergebnis einer Briefpapier-Anwendung – nie null, mit allen nicht-fatalen Hinweisen (KOORDINATENTAFEL.md).</summary>
+/// <summary>Ergebnis einer Briefpapier-Anwendung – nie null, mit allen nicht-fatalen Hinweisen.</summary>
 public sealed class BriefpapierErgebnis
 {
     /// <summary>

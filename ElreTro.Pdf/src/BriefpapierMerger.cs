@@ -163,7 +163,7 @@ public static class BriefpapierMerger
             Messzaehler.PdfGeoeffnet();
             using var eingang = PdfDocument.Open( eingangsPdf );
             using var montage = new PdfSeitenMontage();
-            // Formate cachen, damit Seiten desselben Briefpapiers dieselbe Form wiederverwenden
+            // Formen cachen, damit Seiten desselben Briefpapiers dieselbe Form wiederverwenden
             var formvorlagen = new Dictionary<(int Doc, int Seite), PdfSeitenMontage.Form>();
             var letzteBelegseite = eingang.NumberOfPages;
 
