@@ -26,10 +26,10 @@ public static class MandatsReferenzValidator
         }
         // Only ASCII letters and digits pass, so umlauts and ß are reported; Distinct lists each
         // bad character once, in order of first appearance.
-        char[] array = value.Where((char c) => !((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9')) && !Sonderzeichen.Contains(c)).Distinct().ToArray();
-        if (array.Length != 0)
+        char[] unerlaubt = value.Where((char c) => !((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9')) && !Sonderzeichen.Contains(c)).Distinct().ToArray();
+        if (unerlaubt.Length != 0)
         {
-            return "Nicht erlaubte Zeichen in der Mandatsreferenz: " + string.Join(" ", array) + " (erlaubt: A–Z, a–z, 0–9 und / - ? : ( ) . , ' +, keine Umlaute).";
+            return "Nicht erlaubte Zeichen in der Mandatsreferenz: " + string.Join(" ", unerlaubt) + " (erlaubt: A–Z, a–z, 0–9 und / - ? : ( ) . , ' +, keine Umlaute).";
         }
         // Runs after the character check, so "/" is known to be allowed at this point.
         if (value.StartsWith('/') || value.EndsWith('/') || value.Contains("//"))

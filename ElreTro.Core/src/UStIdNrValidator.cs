@@ -13,12 +13,12 @@ public static class UStIdNrValidator
         }
         // Only spaces are removed here, not dots or hyphens, so "DE 123456789" passes and
         // "DE-123456789" fails.
-        string str = ustIdNr.Trim().ToUpperInvariant().Replace(" ", string.Empty);
+        string normalisiert = ustIdNr.Trim().ToUpperInvariant().Replace(" ", string.Empty);
         // Accepts any two letters followed by nine digits (11 characters), with no
         // country-specific rules.
-        if (str.Length == 11 && str.Substring(0, 2).All(char.IsLetter))
+        if (normalisiert.Length == 11 && normalisiert.Substring(0, 2).All(char.IsLetter))
         {
-            return str.Substring(2).All(char.IsDigit);
+            return normalisiert.Substring(2).All(char.IsDigit);
         }
         return false;
     }
@@ -53,16 +53,16 @@ public static class UStIdNrValidator
         // Example: CHE123456788 gives a sum of 168, 168 % 11 = 3, 11 - 3 = 8, which equals the
         // ninth digit.
         int sum = new int[] { 5, 4, 3, 2, 7, 6, 5, 4 }.Select((int g, int i) => g * (value[i] - 48)).Sum();
-        int num2 = 11 - (sum % 11);
-        if (num2 == 11)
+        int pruefziffer = 11 - (sum % 11);
+        if (pruefziffer == 11)
         {
-            num2 = 0;
+            pruefziffer = 0;
         }
         // A remainder of 1 yields 10, which cannot be a digit, so such numbers are always
         // rejected.
-        if (num2 != 10)
+        if (pruefziffer != 10)
         {
-            return num2 == value[8] - 48;
+            return pruefziffer == value[8] - 48;
         }
         return false;
     }

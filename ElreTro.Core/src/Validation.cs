@@ -63,13 +63,13 @@ public static class RechnungsValidator
     /// Position, Zuschlag und Abzug mit diesem Satz, mindestens 1 ct, höchstens 1 €.</summary>
     public static decimal SteuerRundungFuer(Invoice rechnung, decimal satz)
     {
-        var verwendungszweisen =
+        var zeilenMitSatz =
             rechnung.Positionen.Count(p => p.Steuersatz == satz) +
             rechnung.Zuschlaege.Count(z => z.Steuersatz == satz) +
             rechnung.Abzuege.Count(a => a.Steuersatz == satz);
         // Example: 3 lines at this rate give 3 × 0.005 = 0.015; one line gives 0.005, raised to
         // 0.01; 300 lines give 1.50, capped at 1.00.
-        return Math.Clamp(verwendungszweisen * SteuerRundungJeZeile,
+        return Math.Clamp(zeilenMitSatz * SteuerRundungJeZeile,
             0.01m, SteuerRundungHoechstens);
     }
 

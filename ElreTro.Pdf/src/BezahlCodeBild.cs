@@ -156,9 +156,9 @@ public sealed class BezahlCodeBild
         var zeilen = Umbruch(Gestaltung.Text, 7, true, innen, 2);
 
         var balken = 4 + zeilen.Count * SchlichtZeile;
-        var text = balken + 1;
+        var codeOben = balken + 1;
         var links = (innenBreit - g) / 2;
-        var ht = text;
+        var ht = codeOben;
 
         var texte = new List<BezahlCodeTeil>();
         for (var z = 0; z < zeilen.Count; z++)
@@ -186,10 +186,10 @@ public sealed class BezahlCodeBild
             // This strip squares off the lower corners of the rounded header bar so it meets the
             // white body edge to edge.
             teile.Add(new BezahlCodeFlaeche(0, balken - Innen, innenBreit, Innen, 0, BezahlCodeFarbe.Schwarz, 0));
-            teile.Add(new BezahlCodeMuster(links, text, g));
+            teile.Add(new BezahlCodeMuster(links, codeOben, g));
             teile.AddRange(texte);
         }
-        return new BezahlCodeMasse(innenBreit, hoehe, links, text);
+        return new BezahlCodeMasse(innenBreit, hoehe, links, codeOben);
     }
 
     /// <summary>Zweispaltig: links der Sepa-Code, rechts Wortlaut, Betrag und Zweck.</summary>
@@ -279,15 +279,15 @@ public sealed class BezahlCodeBild
         teile.Add(Wort("Überweisung", 7, 21.5, 46, 5.6, true, BezahlCodeFarbe.Weiss, true));
 
         var iban = GiroCode.Kompakt(Inhalt.Iban);
-        (string Name, string Wert)[] zeilch = [("Empfänger", Inhalt.Empfaenger), ("IBAN", iban.Length >= 8 ? $"{iban[..4]} {iban[4..8]} …" : iban), ("Betrag", Inhalt.BetragText.Replace(" EUR", " €", StringComparison.Ordinal)), ("Zweck", Inhalt.Verwendungszweck)];
-        for (var i = 0; i < zeilch.Length; i++)
+        (string Name, string Wert)[] felder = [("Empfänger", Inhalt.Empfaenger), ("IBAN", iban.Length >= 8 ? $"{iban[..4]} {iban[4..8]} …" : iban), ("Betrag", Inhalt.BetragText.Replace(" EUR", " €", StringComparison.Ordinal)), ("Zweck", Inhalt.Verwendungszweck)];
+        for (var i = 0; i < felder.Length; i++)
         {
             var ob = 31 + i * 12;
-            teile.Add(Wort(zeilch[i].Name, 10, ob - 0.6, 40, 4.6, false, BezahlCodeFarbe.Grau, false));
+            teile.Add(Wort(felder[i].Name, 10, ob - 0.6, 40, 4.6, false, BezahlCodeFarbe.Grau, false));
             teile.Add(Kasten(9, ob + 1.5, 42, 7, 1.2, BezahlCodeFarbe.Weiss, 0.7));
             // Values are shortened with the scaled font and width so they fit the drawn input
             // field.
-            teile.Add(Wort(Kuerze(zeilch[i].Wert, 4.8 * faktor, true, 38 * faktor), 11, ob + 6.6, 38, 4.8, true, BezahlCodeFarbe.Schwarz, false));
+            teile.Add(Wort(Kuerze(felder[i].Wert, 4.8 * faktor, true, 38 * faktor), 11, ob + 6.6, 38, 4.8, true, BezahlCodeFarbe.Schwarz, false));
         }
         teile.Add(Kasten(11, 83, 38, 9, 4.5, BezahlCodeFarbe.Schwarz));
         teile.Add(Wort("Senden", 11, 89.2, 38, 5.2, true, BezahlCodeFarbe.Weiss, true));

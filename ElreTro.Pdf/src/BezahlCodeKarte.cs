@@ -34,9 +34,9 @@ public sealed partial class BezahlCodeKarte
     {
         // Every cell starts free; only the areas returned for the page are marked.
         var karte = new BezahlCodeKarte(seite.MediaBox.Bounds);
-        foreach (var id in BezahlCodePlaner.Belegt(seite))
+        foreach (var flaeche in BezahlCodePlaner.Belegt(seite))
         {
-            karte.Markiere(id);
+            karte.Markiere(flaeche);
         }
         // Fertig must run after all marking and before any Frei call, because the sums are not
         // updated by later marking.

@@ -19,10 +19,10 @@ public static class BezahlCodeStempel
     {
         Messzaehler.PdfGeoeffnet();
         using var quelle = PdfDocument.Open(quellPdf);
-        var chrome = lage.Zeichnung;
+        var zeichnung = lage.Zeichnung;
         // Caption text is set up once against the last page's box, because only that page receives
         // the overlay.
-        using var texte = Texte(quelle.GetPage(quelle.NumberOfPages).MediaBox.Bounds, chrome.OfType<BezahlCodeSchrift>().ToList());
+        using var texte = Texte(quelle.GetPage(quelle.NumberOfPages).MediaBox.Bounds, zeichnung.OfType<BezahlCodeSchrift>().ToList());
         using var ausgabe = new PdfSeitenMontage();
         for (var nummer = 1; nummer <= quelle.NumberOfPages; nummer++)
         {
@@ -39,7 +39,7 @@ public static class BezahlCodeStempel
                 // Vector drawing first, then the text page on top of it.
                 teile.Add((ausgabe.FormAusInhalt(
                     new PdfRectangle(0, 0, box.Width, box.Height),
-                    Grafik(chrome, lage.Bild.Inhalt.GiroCodeText, box.Height)), 1, 0, 0));
+                    Grafik(zeichnung, lage.Bild.Inhalt.GiroCodeText, box.Height)), 1, 0, 0));
                 if (texte != null)
                 {
                     teile.Add((ausgabe.FormAusSeite(texte, 1), 1, 0, 0));
@@ -117,13 +117,13 @@ public static class BezahlCodeStempel
                 }
                 // Each run of dark modules in a row becomes one rectangle. This keeps the stream
                 // short, and a single f at the end fills them all.
-                var e = s0;
+                var anfang = s0;
                 while (s0 < groesse && code.GetModule(s0, z))
                 {
                     s0++;
                 }
                 s.Append(CultureInfo.InvariantCulture,
-                         $"{Z(x + e * q)} {Z(y - (z + 1) * q)} {Z((s0 - e) * q)} {Z(q)} re\n");
+                         $"{Z(x + anfang * q)} {Z(y - (z + 1) * q)} {Z((s0 - anfang) * q)} {Z(q)} re\n");
             }
         }
         s.Append("f\n");

@@ -57,16 +57,15 @@ public static class BriefpapierMerger
                 }
 
                 var box = doc.GetPage( 1 ).MediaBox.Bounds;
-                double breiteMm = box.Width, hoeheMm = box.Height;
-                // The page size is in PDF points even though the variable names say millimetres;
-                // A4 is about 595 x 842 pt, and a tolerance of 3 pt absorbs rounding from
-                // different PDF producers.
-                bool a4 = Math.Abs( breiteMm - 595 ) < 3 && Math.Abs( hoeheMm - 842 ) < 3;
+                double breite = box.Width, hoehe = box.Height;
+                // The page size is in PDF points; A4 is about 595 x 842 pt, and a tolerance of 3 pt
+                // absorbs rounding from different PDF producers.
+                bool a4 = Math.Abs( breite - 595 ) < 3 && Math.Abs( hoehe - 842 ) < 3;
                 var hinweise = new List<string>();
                 // If a page box has zero or negative size, no format note is added, because such a
                 // box cannot be scaled.
-                if ( !a4 && Math.Min( breiteMm, hoeheMm ) > 0 )
-                    hinweise.Add( $"Seitenformat ist nicht A4 ({breiteMm:N0}x{hoeheMm:N0} pt): {anzeige} - " +
+                if ( !a4 && Math.Min( breite, hoehe ) > 0 )
+                    hinweise.Add( $"Seitenformat ist nicht A4 ({breite:N0}x{hoehe:N0} pt): {anzeige} - " +
                         "wird beim Merge proportional skaliert." );
                 // Type3 fonts are left out of this check, so only other fonts with missing glyphs
                 // produce the note.
@@ -171,7 +170,7 @@ public static class BriefpapierMerger
             {
                 var belegseite = eingang.GetPage( r + 1 );
                 var box = belegseite.MediaBox.Bounds;
-                double breiteMm = box.Width, hoeheMm = box.Height;
+                double breite = box.Width, hoehe = box.Height;
 
                 int treffer = TrefferFuer( briefpapier, r + 1, letzteBelegseite, warnungen );
                 PdfDocument? briefpapierDoc = treffer >= 0 ? quellen[treffer] : null;
@@ -194,10 +193,10 @@ public static class BriefpapierMerger
                     // A relative deviation above 0.5 % in either dimension triggers a warning; for
                     // example, 612 pt against 595 pt is about 2.9 %.
                     if ( bpBreite > 0 && bpHoehe > 0 &&
-                         ( Math.Abs( breiteMm - bpBreite ) / bpBreite > 0.005 ||
-                           Math.Abs( hoeheMm - bpHoehe ) / bpHoehe > 0.005 ) )
+                         ( Math.Abs( breite - bpBreite ) / bpBreite > 0.005 ||
+                           Math.Abs( hoehe - bpHoehe ) / bpHoehe > 0.005 ) )
                         warnungen.Add( $"Seite {r + 1}: Briefpapierformat weicht vom Belegformat ab " +
-                            $"({bpBreite:N0}x{bpHoehe:N0} pt statt {breiteMm:N0}x{hoeheMm:N0} pt) - das Briefpapier " +
+                            $"({bpBreite:N0}x{bpHoehe:N0} pt statt {breite:N0}x{hoehe:N0} pt) - das Briefpapier " +
                             "wird proportional auf das Belegformat skaliert, damit Logo und Footer " +
                             "vollständig sichtbar bleiben." );
                 }
@@ -211,15 +210,15 @@ public static class BriefpapierMerger
                 // first, so the receipt page covers it.
                 if ( !briefpapier.ImVordergrund )
                 {
-                    ZeichneBriefpapier( zeichnung, briefpapierForm, breiteMm, hoeheMm );
+                    ZeichneBriefpapier( zeichnung, briefpapierForm, breite, hoehe );
                     zeichnung.Add( belegzeichnung );
                 }
                 else
                 {
                     zeichnung.Add( belegzeichnung );
-                    ZeichneBriefpapier( zeichnung, briefpapierForm, breiteMm, hoeheMm );
+                    ZeichneBriefpapier( zeichnung, briefpapierForm, breite, hoehe );
                 }
-                montage.Seite( breiteMm, hoeheMm, belegseite.Rotation.Value, zeichnung );
+                montage.Seite( breite, hoehe, belegseite.Rotation.Value, zeichnung );
             }
 
             filter.Melde( warnungen );
@@ -317,10 +316,10 @@ public static class BriefpapierMerger
         // The PDF y axis grows upward, so a graphic whose bottom edge lies at 75 % of the height
         // or above sits entirely in the top quarter. The 0.5 pt tolerance lets graphics lying
         // exactly on the boundary still count.
-        bool unten = bild.Bottom >= seite.Bottom + seite.Height * 0.75 - 0.5;
+        bool imKopf = bild.Bottom >= seite.Bottom + seite.Height * 0.75 - 0.5;
         // A top edge at or below 15 % of the height means the graphic lies entirely within the
         // bottom band.
-        bool oben = bild.Top <= seite.Bottom + seite.Height * 0.15 + 0.5;
+        bool imFuss = bild.Top <= seite.Bottom + seite.Height * 0.15 + 0.5;
         // ix and iy are the width and height of the overlap with the page; if either is zero or
         // negative, there is no overlap.
         double ix = Math.Min( bild.Right, seite.Right ) - Math.Max( bild.Left, seite.Left );
@@ -328,7 +327,7 @@ public static class BriefpapierMerger
         // For example, on A4 the area 595*842 is about 501,000 pt², so the graphic's visible part
         // must cover at least about 250,500 pt².
         bool ueberwiegend = ix > 0 && iy > 0 && ix * iy >= seite.Width * seite.Height * 0.5;
-        return unten || oben || ueberwiegend;
+        return imKopf || imFuss || ueberwiegend;
     }
 
     /// <summary>

@@ -138,10 +138,10 @@ public static class ERechnungValidator
             }
 
             MerkIndex[schluessel] = MerkReihenfolge.AddFirst((schluessel, bericht));
-            while (MerkIndex.Count > MerkKapazitaet && MerkReihenfolge.Last is { } linkes)
+            while (MerkIndex.Count > MerkKapazitaet && MerkReihenfolge.Last is { } aeltester)
             {
                 MerkReihenfolge.RemoveLast();
-                MerkIndex.Remove(linkes.Value.Schluessel);
+                MerkIndex.Remove(aeltester.Value.Schluessel);
             }
         }
     }
@@ -343,14 +343,14 @@ public static class ERechnungValidator
 
     private static string Text(string? text, string regel)
     {
-        var text2 = Leerraum.Replace(text ?? string.Empty, " ").Trim();
+        var bereinigt = Leerraum.Replace(text ?? string.Empty, " ").Trim();
         var kennung = "[" + regel + "]";
-        if (regel.Length > 0 && text2.StartsWith(kennung, StringComparison.Ordinal))
+        if (regel.Length > 0 && bereinigt.StartsWith(kennung, StringComparison.Ordinal))
         {
-            text2 = text2[kennung.Length..].TrimStart(' ', '-').Trim();
+            bereinigt = bereinigt[kennung.Length..].TrimStart(' ', '-').Trim();
         }
 
-        return text2;
+        return bereinigt;
     }
 
     /// <summary>Kompiliert ein mitgeliefertes Regelwerk beim ersten Zugriff.</summary>
