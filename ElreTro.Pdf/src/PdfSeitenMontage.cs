@@ -36,11 +36,11 @@ internal sealed class PdfSeitenMontage : IDisposable
     public void Dispose() => _aus.Dispose();
 
     /// <summary>
-    /// Eine Form aus einer Seite (0-basiert) eines Quelldokuments.
+    /// Eine Form aus einer Seite (1-basiert) eines Quelldokuments.
     /// </summary>
     /// <param name="quelle">Das Dokument, aus dem die Seite kommt — <b>nicht</b> dieses Montagedokument;
     /// seine Objekte gelangen nur über <see cref="Kopiere"/> in die Ausgabe.</param>
-    /// <param name="seitenNummer">0-basiert.</param>
+    /// <param name="seitenNummer">1-basiert.</param>
     /// <param name="filter">Optionale Bearbeitung des dekodierten Inhaltsstroms.</param>
     public Form FormAusSeite(PdfDocument quelle, int seitenNummer, System.Func<byte[], byte[]>? filter = null)
     {

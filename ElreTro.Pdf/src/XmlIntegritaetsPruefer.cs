@@ -131,8 +131,8 @@ public static class XmlIntegritaetsPruefer
             }
         }
 
-        // An empty master-data IBAN or a cash payment disables the check, since no bank account is
-        // then required; so does a direct debit, for which the writer sets no payee account.
+        // An empty master-data IBAN or an invoice already paid disables the check, since no bank
+        // account is then required; so does a direct debit, for which the writer sets no payee account.
         if (!ibanPasst && !string.IsNullOrWhiteSpace(stammdaten.Iban) && rechnung.Zahlungsart is not (Zahlungsart.BereitsBezahlt or Zahlungsart.Lastschrift))
         {
             throw new InvalidOperationException("XML-Rücklese-Prüfung: IBAN aus dem Stammdatenprofil fehlt im XML.");
