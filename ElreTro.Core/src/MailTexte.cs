@@ -44,8 +44,7 @@ public static class MailTexte
     public static string TextAlsHtml( string text )
     {
         // First escape, then insert br, otherwise the br would itself be escaped.
-        var zeilig = MailTexte.MaskiereHtml( text ).Replace( "\r\n", "\n" ).Replace( "\n", "<br>\n" );
-        return zeilig;
+        return MailTexte.MaskiereHtml( text ).Replace( "\r\n", "\n" ).Replace( "\n", "<br>\n" );
     }
 
     /// <summary>Maskiert die HTML-Sonderzeichen.</summary>

@@ -70,7 +70,7 @@ public static class RechnungsValidator
         // Example: 3 lines at this rate give 3 × 0.005 = 0.015; one line gives 0.005, raised to
         // 0.01; 300 lines give 1.50, capped at 1.00.
         return Math.Clamp(zeilenMitSatz * SteuerRundungJeZeile,
-            0.01m, SteuerRundungHoechstens);
+            Toleranz, SteuerRundungHoechstens);
     }
 
     public static ValidierungsErgebnis Validiere(Invoice rechnung, Stammdaten stammdaten)

@@ -321,7 +321,7 @@ public sealed class BezahlCodeBild
         var b = Breite(text, groesse, fett);
         // An overlong line shrinks proportionally but never below 5, or below its own size if that
         // is already smaller than 5; at 5 the text may still overflow.
-        var g = b > breite && b > 0 ? Math.Max(Math.Min(5, groesse), groesse * breite / b) : groesse;
+        var g = b > breite && b > 0 ? Math.Max(Math.Min(MindestSchrift, groesse), groesse * breite / b) : groesse;
         // The baseline is the top plus 0.8 times the font size plus 0.5.
         return new BezahlCodeSchrift(text, links, oben + groesse * Strich + 0.5, breite, g, fett, farbe, mitte);
     }

@@ -102,9 +102,9 @@ public static class BezahlCodeStempel
         var groesse = code.Size;
         // A 4-module quiet zone on each side, so the square spans size + 8 modules. For example, a
         // 25-module code in a 66 pt square gives q = 2 pt.
-        var q = muster.Groesse / (groesse + 8);
-        var x = muster.Links + 4 * q;
-        var y = seitenHoehe - muster.Oben - 4 * q;
+        var q = muster.Groesse / (groesse + 2 * BezahlCodePlaner.Ruhezone);
+        var x = muster.Links + BezahlCodePlaner.Ruhezone * q;
+        var y = seitenHoehe - muster.Oben - BezahlCodePlaner.Ruhezone * q;
         s.Append(CultureInfo.InvariantCulture,
                  $"1 1 1 rg {Z(muster.Links)} {Z(seitenHoehe - muster.Oben - muster.Groesse)} {Z(muster.Groesse)} {Z(muster.Groesse)} re f\n0 0 0 rg\n");
         for (var z = 0; z < groesse; z++)

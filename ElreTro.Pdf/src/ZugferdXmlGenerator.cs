@@ -13,8 +13,7 @@ public sealed class ZugferdXmlGenerator
 
     public static void SchreibeXml(Invoice rechnung, Stammdaten stammdaten, string zielPfad, ZugferdFormat format)
     {
-        byte[] daten = ErzeugeXmlBytes(rechnung, stammdaten, format);
-        DateiSicher.SchreibeBytes(zielPfad, daten);
+        DateiSicher.SchreibeBytes(zielPfad, ErzeugeXmlBytes(rechnung, stammdaten, format));
     }
 
     public static byte[] ErzeugeXmlBytes(Invoice rechnung, Stammdaten stammdaten) =>
