@@ -166,7 +166,7 @@ public sealed class RechnungTemplate
     /// </summary>
     internal RechnungTemplate FlacheKopie() => (RechnungTemplate)MemberwiseClone();
 
-    /// <summary>Die Formularart, aus der die Vorlage gelernt wurde (siehe FormularArt).</summary>
+    /// <summary>Die Formularart, aus der die Vorlage gelernt wurde (siehe <see cref="FormularTyp"/>).</summary>
     public FormularTyp Formular { get; set; }
 
     /// <summary>Welche Art Rechnung diese Vorlage abbildet.</summary>

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace ElreTro.Extraction;
 
 /// <summary>
-/// Extrahiert Rechnungsdaten aus einem PDF mithilfe eines einstellbaren <see cref="InvoiceTemplate"/>.
+/// Extrahiert Rechnungsdaten aus einem PDF mithilfe eines einstellbaren <see cref="RechnungTemplate"/>.
 /// </summary>
 public static partial class RechnungsExtraktor
 {

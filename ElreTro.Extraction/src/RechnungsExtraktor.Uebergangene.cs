@@ -3,7 +3,7 @@ using Pdfpig = UglyToad.PdfPig;
 
 namespace ElreTro.Extraction;
 
-/// <summary>Baut eine <see cref="RechnungFormular"/> aus einem PDF, gesteuert per Template.</summary>
+/// <summary>Baut ein <see cref="ExtraktionsErgebnis"/> aus einem PDF, gesteuert per Template.</summary>
 public static partial class RechnungsExtraktor
 {
     /// <summary>Die <c>nummer</c>-te Betragszeile unterhalb der letzten Positionszeile: das Zahlwort am
