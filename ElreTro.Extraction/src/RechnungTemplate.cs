@@ -7,7 +7,7 @@ namespace ElreTro.Extraction;
 /// Ein gelerntes Rechnungs-Layout: die Regionen inkl. Anker, damit die Werte in einer
 /// neuen Rechnung gleicher Vorlage automatisch an die richtige Stelle kommen.
 /// Das Feld <see cref="Name"/> ist der Bezug zwischen Regionen und den Tags des
-/// Rechnungsdeckblatts (siehe docs/offene-punkte/extraktion.md).
+/// Rechnungsdeckblatts.
 /// </summary>
 public sealed class RechnungTemplate
 {
