@@ -127,14 +127,14 @@ public static class BelegtitelErkenner
             }
             // A leading short number such as "1." or "12" moves the title test to the second word,
             // but only if another word follows.
-            var twn = System.Text.RegularExpressions.Regex.IsMatch(wo[0], @"^\d{1,2}\.?$")
+            var titelIndex = System.Text.RegularExpressions.Regex.IsMatch(wo[0], @"^\d{1,2}\.?$")
                 && wo.Count > 1 ? 1 : 0;
-            var testwort = wo[twn];
-            var folgewort = wo.Count > twn + 1 ? wo[twn + 1] : null;
+            var testwort = wo[titelIndex];
+            var folgewort = wo.Count > titelIndex + 1 ? wo[titelIndex + 1] : null;
             // True when at least three words remain and the word after the title is neither a
             // number word nor holds a digit, unless the line refers to an earlier document by
             // date.
-            var ohneNummer = wo.Count - twn > 2
+            var ohneNummer = wo.Count - titelIndex > 2
                 && (folgewort == null || !NummernWoerter.Contains(folgewort))
                 && (folgewort == null || !System.Text.RegularExpressions.Regex.IsMatch(folgewort, @"\d") || IstBezug(z));
             if (ohneNummer)
@@ -145,7 +145,7 @@ public static class BelegtitelErkenner
                 {
                     // Checks up to three words after the foreign title, so "Angebot zur Rechnung"
                     // stays an invoice.
-                    if (wo.Skip(twn + 1).Take(3).Any(RechnungsTitel.Contains))
+                    if (wo.Skip(titelIndex + 1).Take(3).Any(RechnungsTitel.Contains))
                     {
                         return null;
                     }

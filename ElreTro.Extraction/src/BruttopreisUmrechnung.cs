@@ -91,7 +91,7 @@ public static class BruttopreisUmrechnung
 
         // Snapshot of the read values so every position can be restored exactly if the check
         // fails; the list order must match Positionen for the index-based restore below.
-        var gebuehrteBetraege = rechnung.Positionen.Select(p => (p.Einzelpreis, p.GelesenesNetto)).ToList();
+        var geleseneBetraege = rechnung.Positionen.Select(p => (p.Einzelpreis, p.GelesenesNetto)).ToList();
         foreach (var position in rechnung.Positionen)
         {
             var faktor = 1m + position.Steuersatz / 100m;
@@ -121,10 +121,10 @@ public static class BruttopreisUmrechnung
             return true;
 
         // Restore in the same order as the snapshot.
-        for (var i = 0; i < gebuehrteBetraege.Count; i++)
+        for (var i = 0; i < geleseneBetraege.Count; i++)
         {
-            rechnung.Positionen[i].Einzelpreis = gebuehrteBetraege[i].Einzelpreis;
-            rechnung.Positionen[i].GelesenesNetto = gebuehrteBetraege[i].GelesenesNetto;
+            rechnung.Positionen[i].Einzelpreis = geleseneBetraege[i].Einzelpreis;
+            rechnung.Positionen[i].GelesenesNetto = geleseneBetraege[i].GelesenesNetto;
         }
 
         // Remove the proposed surcharge too, so a failed attempt leaves the invoice exactly as it
@@ -154,11 +154,11 @@ public static class BruttopreisUmrechnung
         }
 
         // Printed gross is optional when forced; without it only the net is checked.
-        decimal? druckterSummesumme = extraktion.Werte.TryGetValue(RegionRolle.BruttoSumme, out var bruttoSrc) &&
+        decimal? gedrucktesBrutto = extraktion.Werte.TryGetValue(RegionRolle.BruttoSumme, out var bruttoSrc) &&
                                       RechnungsExtraktor.TryParseDezimal(bruttoSrc.Wert, out var d)
                                           ? d
                                           : null;
-        var gebuehrteBetraege = rechnung.Positionen.Select(p => (p.Einzelpreis, p.GelesenesNetto)).ToList();
+        var geleseneBetraege = rechnung.Positionen.Select(p => (p.Einzelpreis, p.GelesenesNetto)).ToList();
         foreach (var position in rechnung.Positionen)
         {
             var faktor = 1m + position.Steuersatz / 100m;
@@ -178,17 +178,17 @@ public static class BruttopreisUmrechnung
         {
             // Gross may deviate by the invoice's tax rounding on top of one cent, because here
             // gross pricing is forced and not derived from matching totals.
-            var bruttoStimmt = !druckterSummesumme.HasValue
-                               || Math.Abs(rechnung.BruttoGesamt - druckterSummesumme.Value)
+            var bruttoStimmt = !gedrucktesBrutto.HasValue
+                               || Math.Abs(rechnung.BruttoGesamt - gedrucktesBrutto.Value)
                                <= rundungsToleranz + RechnungsValidator.SteuerRundungFuer(rechnung);
             if (bruttoStimmt)
                 return true;
         }
 
-        for (var i = 0; i < gebuehrteBetraege.Count; i++)
+        for (var i = 0; i < geleseneBetraege.Count; i++)
         {
-            rechnung.Positionen[i].Einzelpreis = gebuehrteBetraege[i].Einzelpreis;
-            rechnung.Positionen[i].GelesenesNetto = gebuehrteBetraege[i].GelesenesNetto;
+            rechnung.Positionen[i].Einzelpreis = geleseneBetraege[i].Einzelpreis;
+            rechnung.Positionen[i].GelesenesNetto = geleseneBetraege[i].GelesenesNetto;
         }
 
         // Unlike the automatic path, a forced conversion that fails is reported as a problem.

@@ -405,15 +405,15 @@ public static class ExtraktionsErgebnisBuilder
         {
             foreach (RechnungsExtraktor.PositionsZeile p in positionen)
             {
-                List<TextWort>? wilde = zeilen?.Where(z => z.Count > 0 && z[0].Seite == p.Seite && Math.Abs(z[0].Y - p.Y) < 3).SelectMany(z => z).ToList();
+                List<TextWort>? zeilenWoerter = zeilen?.Where(z => z.Count > 0 && z[0].Seite == p.Seite && Math.Abs(z[0].Y - p.Y) < 3).SelectMany(z => z).ToList();
                 string einheit = p.Einheit.Length > 0
                     ? p.Einheit
-                    : wilde == null
+                    : zeilenWoerter == null
                         ? "Stk"
-                        : EinheitErkenner.Erkenne(wilde, p.Menge, p.Position);
+                        : EinheitErkenner.Erkenne(zeilenWoerter, p.Menge, p.Position);
                 // If the unit word appears more than once on the row it is not stripped from the
                 // name, since it is then part of the text.
-                bool häufig = wilde != null && wilde.Count(w => string.Equals(w.Text.Trim().TrimEnd('.', ','), einheit.TrimEnd('.', ','), StringComparison.OrdinalIgnoreCase)) > 1;
+                bool häufig = zeilenWoerter != null && zeilenWoerter.Count(w => string.Equals(w.Text.Trim().TrimEnd('.', ','), einheit.TrimEnd('.', ','), StringComparison.OrdinalIgnoreCase)) > 1;
                 rechnung.Positionen.Add(new InvoiceLine
                 {
                     Position = p.Position,

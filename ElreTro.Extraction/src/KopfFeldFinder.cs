@@ -206,7 +206,7 @@ public static class KopfFeldFinder
         // they hold a digit.
         if (!NummerWert.IsMatch(t) || RechnungsExtraktor.ParseDatum(t) != null ||
             RechnungsExtraktor.IstGeldwertPosition(t) || Fremdlabel.IsMatch(t)) return null;
-        var sam = t;
+        var wert = t;
         // Only a value of one to four digits gets following groups glued on, and each group needs
         // three or four digits and a gap of at most 8 points, so "12 345" becomes one number while
         // a separate column value stays out.
@@ -215,10 +215,10 @@ public static class KopfFeldFinder
             var n = woerter[j].Text.Trim();
             if (!Regex.IsMatch(n, @"^\d{3,4}$") || woerter[j].X - (woerter[j - 1].X + woerter[j - 1].Breite) > 8)
                 break; // Tausendergruppe muss direkt anschließen
-            sam += " " + n;
+            wert += " " + n;
         }
 
-        return (sam, woerter[i]);
+        return (wert, woerter[i]);
     }
 
     internal static (string wert, TextWort wort)? DatumAb(List<TextWort> woerter, int i)

@@ -396,11 +396,11 @@ public static class KopfSpalten
                 // Each title from another row joins the leading-row title it overlaps most.
                 // Overlap > -1 also accepts a gap of under one unit. With no overlap, it starts a
                 // column of its own.
-                var emp = System.Linq.Enumerable.Range(0, teile.Count).Select(i => (i, Math.Min(an.Bis, teile[i][0].An.Bis) - Math.Max(an.Von, teile[i][0].An.Von)))
+                var zielIndex = System.Linq.Enumerable.Range(0, teile.Count).Select(i => (i, Math.Min(an.Bis, teile[i][0].An.Bis) - Math.Max(an.Von, teile[i][0].An.Von)))
                     .Where(t => t.Item2 > -1).OrderByDescending(t => t.Item2).Select(t => t.Item1).DefaultIfEmpty(-1).First();
-                if (emp >= 0)
+                if (zielIndex >= 0)
                 {
-                    teile[emp].Add((r, an));
+                    teile[zielIndex].Add((r, an));
                 }
                 else
                 {

@@ -76,7 +76,7 @@ public static partial class RechnungsExtraktor
 
         var rows = block.Zeilen.Select(z => z.Text).ToList();
         var bereinigt = rows.ToList();
-        var bereinigt_ = BereinigeNamensZeilen(bereinigt);
+        var zielpersonVorFirma = BereinigeNamensZeilen(bereinigt);
         var namensZeilenNeu = namenszeilen.Select(z => z.Text).ToList();
         // A name line that looks like an additional line is refused unless it also carries a legal
         // form.
@@ -85,7 +85,7 @@ public static partial class RechnungsExtraktor
             return null;
         }
 
-        var loescher = bereinigt.SequenceEqual(namensZeilenNeu, StringComparer.Ordinal);
+        var gleichBereinigt = bereinigt.SequenceEqual(namensZeilenNeu, StringComparer.Ordinal);
         var von = aufbau.ErsteZeile;
         var bis = aufbau.ErsteZeile + aufbau.Zeilen - 1;
         // The span counts as continued when the line just before it or just after it could carry
@@ -97,10 +97,10 @@ public static partial class RechnungsExtraktor
         // This case accepts a learned span that is longer than the cleaned lines but ends with
         // exactly those lines. It is reported with lower confidence, 0.45 instead of 0.8, and with
         // a reason.
-        var statischLoeschtZwei = !loescher && !exakt && bereinigt_
+        var endetMitBereinigten = !gleichBereinigt && !exakt && zielpersonVorFirma
             && namensZeilenNeu.Count > bereinigt.Count
             && namensZeilenNeu.Skip(namensZeilenNeu.Count - bereinigt.Count).SequenceEqual(bereinigt, StringComparer.Ordinal);
-        if (!loescher && !exakt && !statischLoeschtZwei)
+        if (!gleichBereinigt && !exakt && !endetMitBereinigten)
         {
             return null;
         }
@@ -118,9 +118,9 @@ public static partial class RechnungsExtraktor
             ?? zeilen[namenszeilen[0].Index].FirstOrDefault();
         return anker is null ? null : new ExtrahierterWert(
             string.Join(" ", namenszeilen.Select(z => z.Text)),
-            anker.Seite, anker.X, anker.Y, statischLoeschtZwei ? 0.45 : 0.8)
+            anker.Seite, anker.X, anker.Y, endetMitBereinigten ? 0.45 : 0.8)
         {
-            Grund = statischLoeschtZwei ? MehrereNamenszeilenGrund : string.Empty,
+            Grund = endetMitBereinigten ? MehrereNamenszeilenGrund : string.Empty,
         };
     }
 
@@ -138,12 +138,12 @@ public static partial class RechnungsExtraktor
             return false;
         }
 
-        var unfassbar = new List<string>();
+        var probleme = new List<string>();
         int indexPlz, anfang;
         // The search starts from the regex anchor. The lines above `anfang` are never read into
         // the block.
-        indexPlz = FindeRegexAnker(zeilen, region, unfassbar, out anfang);
-        var block = indexPlz < 0 ? null : LeseAdressblock(zeilen, indexPlz, unfassbar, anfang);
+        indexPlz = FindeRegexAnker(zeilen, region, probleme, out anfang);
+        var block = indexPlz < 0 ? null : LeseAdressblock(zeilen, indexPlz, probleme, anfang);
         return block is not null
             && BereinigeNamensZeilen(block.Zeilen.Select(z => z.Text).ToList());
     }
@@ -164,10 +164,10 @@ public static partial class RechnungsExtraktor
         {
             return null;
         }
-        var unfassbar = new List<string>();
+        var probleme = new List<string>();
         int indexPlz, anfang;
-        indexPlz = FindeRegexAnker(zeilen, region, unfassbar, out anfang);
-        var block = indexPlz < 0 ? null : LeseAdressblock(zeilen, indexPlz, unfassbar, anfang);
+        indexPlz = FindeRegexAnker(zeilen, region, probleme, out anfang);
+        var block = indexPlz < 0 ? null : LeseAdressblock(zeilen, indexPlz, probleme, anfang);
         if (block is null)
         {
             return null;

@@ -146,8 +146,8 @@ public static partial class RechnungsExtraktor
 	{
 		const decimal Toleranz = 0.02m; // Rundungsunterschiede bei Einzelpreisen
 		var zeilenmerkmal = template.TabellenKopfLabel?.Trim() == "(Zeilen mit Positionsnummer)";
-		var autonomesSummenende = template.TabellenEndeLabel?.Trim() == "(Betragszeile ohne Beschriftung)";
-		if (!zeilenmerkmal && !autonomesSummenende)
+		var endeOhneBeschriftung = template.TabellenEndeLabel?.Trim() == "(Betragszeile ohne Beschriftung)";
+		if (!zeilenmerkmal && !endeOhneBeschriftung)
 		{
 			// Templates without either quality marker always pass this check.
 			return true;
@@ -163,7 +163,7 @@ public static partial class RechnungsExtraktor
 			return false;
 		}
 
-		if (!autonomesSummenende)
+		if (!endeOhneBeschriftung)
 		{
 			return true;
 		}

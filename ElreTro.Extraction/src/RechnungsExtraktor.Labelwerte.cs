@@ -345,12 +345,12 @@ public static partial class RechnungsExtraktor
         }
         // A date here may contain at most three space-separated parts. Numbers must be a single
         // token containing a digit. Without a role, either kind is accepted.
-        var datumsmixed = ParseDatum(wert) is not null
+        var passtAlsDatum = ParseDatum(wert) is not null
                           && wert.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length <= 3;
-        var zahlmixed = wert.Any(char.IsDigit) && !wert.Any(char.IsWhiteSpace);
+        var passtAlsZahl = wert.Any(char.IsDigit) && !wert.Any(char.IsWhiteSpace);
         return rolle is null
-            ? datumsmixed || zahlmixed
-            : rolle == RegionRolle.Belegdatum ? datumsmixed : zahlmixed;
+            ? passtAlsDatum || passtAlsZahl
+            : rolle == RegionRolle.Belegdatum ? passtAlsDatum : passtAlsZahl;
     }
 
     private static ExtrahierterWert LeseZeileMitOffset(

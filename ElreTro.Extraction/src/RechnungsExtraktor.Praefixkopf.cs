@@ -56,8 +56,8 @@ public static partial class RechnungsExtraktor
         }
         // Indices are removed in descending order so that each removal leaves the lower indices
         // still pointing at the right entries.
-        foreach (int verworfe in lauf.Optionale.OrderByDescending(i => i))
-            lauf.Positionen.RemoveAt(verworfe);
+        foreach (int verworfen in lauf.Optionale.OrderByDescending(i => i))
+            lauf.Positionen.RemoveAt(verworfen);
         // Betragslose Position vor einer betragstragenden Position mit derselben Nummer verwerfen.
         for (int p = lauf.Positionen.Count - 2; p >= 0; p--)
             if (lauf.Positionen[p].Gesamt == 0 && lauf.Positionen[p].Einzelpreis == 0 && lauf.Positionen[p].Position.Length > 0
@@ -376,10 +376,10 @@ public static partial class RechnungsExtraktor
             }
             else if (pfadkopf)
             {
-                int parti = 0;
-                while (parti < worte.Count && IstPraefixKopfToken(worte[parti])) parti++;
-                pfadpraefix = PraefixKopfNummer(worte.Take(parti).ToList());
-                List<string> teil = worte.Skip(parti).ToList();
+                int praefixLaenge = 0;
+                while (praefixLaenge < worte.Count && IstPraefixKopfToken(worte[praefixLaenge])) praefixLaenge++;
+                pfadpraefix = PraefixKopfNummer(worte.Take(praefixLaenge).ToList());
+                List<string> teil = worte.Skip(praefixLaenge).ToList();
                 // Datumszeile unter einer Nachtrags-Kopfzeile: Kennung und Datum bilden die Nummer.
                 int nachtragKopf = NachtragsKopfUeberDatum(zeilen, j, schleifenStart);
                 if (nachtragKopf >= 0)

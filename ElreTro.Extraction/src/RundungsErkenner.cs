@@ -47,17 +47,17 @@ public static class RundungsErkenner
             if (geld.Count != 1) continue;
             // Only words ending left of the amount form the label, so the rounding word must
             // precede the amount.
-            var labelt = string.Join(" ", woerter.Where(w => w.X + w.Breite <= geld[0].X).Select(w => w.Text.Trim()));
+            var labelText = string.Join(" ", woerter.Where(w => w.X + w.Breite <= geld[0].X).Select(w => w.Text.Trim()));
             // A label that is also a known totals label is excluded, so that line is not counted
             // as rounding.
-            if (!RundungsWort.IsMatch(labelt) || SummenBlockErkenner.ErkenneLabel(labelt, out _)) continue;
+            if (!RundungsWort.IsMatch(labelText) || SummenBlockErkenner.ErkenneLabel(labelText, out _)) continue;
             // Rounding is assumed to be under one currency unit; zero or larger values are
             // rejected.
             if (!SummenBlockErkenner.TryParseGeld(SummenBlockErkenner.OhneWaehrung(geld[0].Text.Trim()), out var b) || b == 0m || Math.Abs(b) >= 1.00m) continue;
             // A negative amount, a trailing minus or dash, or a word for rounding down all fix the
             // sign as negative, e.g. "Abrundung 0,03" gives -0.03.
-            var mitVorzeichen = b < 0m || Regex.IsMatch(labelt, "[-−–]\\s*$") || Abrundung.IsMatch(labelt);
-            var aufrunden = Regex.IsMatch(labelt, "\\+\\s*$") || Aufrundung.IsMatch(labelt);
+            var mitVorzeichen = b < 0m || Regex.IsMatch(labelText, "[-−–]\\s*$") || Abrundung.IsMatch(labelText);
+            var aufrunden = Regex.IsMatch(labelText, "\\+\\s*$") || Aufrundung.IsMatch(labelText);
             var vorzeichenBetrag = mitVorzeichen ? -Math.Abs(b) : Math.Abs(b);
             // The sign is also counted as known when the label says round up, and then the amount
             // stays positive.
@@ -107,12 +107,12 @@ public static class RundungsErkenner
         {
             var geld = SummenBlockErkenner.GeldWorte(zeilen[i]);
             if (geld.Count == 0) continue;
-            var bauch = string.Join(" ", zeilen[i]
+            var labelText = string.Join(" ", zeilen[i]
                 .Where(w => w.X + w.Breite <= geld[0].X)
                 .OrderBy(w => w.X)
                 .Select(w => w.Text.Trim()));
-            if (SummenBlockErkenner.ErkenneLabel(bauch, out var rolle) && rolle == RegionRolle.BruttoSumme
-                || ZahlbetragWort.IsMatch(bauch))
+            if (SummenBlockErkenner.ErkenneLabel(labelText, out var rolle) && rolle == RegionRolle.BruttoSumme
+                || ZahlbetragWort.IsMatch(labelText))
                 foreach (var g in geld)
                     if (SummenBlockErkenner.TryParseGeld(SummenBlockErkenner.OhneWaehrung(g.Text.Trim()), out var b))
                         yield return b;

@@ -131,7 +131,7 @@ public static class SpaltenLerner
         // If any row in the block forms a full quantity × price = total chain, rows without one
         // are skipped rather than read by position. That keeps subtotal or note rows in such
         // tables from adding wrong band centres.
-        bool tabellenbreitesRechenZuschlagsfrei = Enumerable.Range(von, ende - von)
+        bool tabelleMitRechenkette = Enumerable.Range(von, ende - von)
             .Any(i =>
             {
                 var zahlen = zeilen[i]
@@ -203,7 +203,7 @@ public static class SpaltenLerner
 
                 continue;
             }
-            else if (tabellenbreitesRechenZuschlagsfrei || !IstGeldwert(numerisch[^1].Text.Trim()))
+            else if (tabelleMitRechenkette || !IstGeldwert(numerisch[^1].Text.Trim()))
             {
                 continue;
             }

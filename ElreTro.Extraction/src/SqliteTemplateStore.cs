@@ -276,7 +276,7 @@ public sealed partial class SqliteTemplateStore : IDisposable
             // Versionshistorie: neuer Eintrag nur, wenn sich der Inhalt geändert hat; davor je
             // Formatstufe ein Stand für ältere Programmversionen, solange es noch keinen gibt.
             int letzte;
-            string? vorstandsgehaben;
+            string? letzterJson;
             using (var cmd = _verbindung.CreateCommand())
             {
                 cmd.Transaction = transaktion;
@@ -286,13 +286,13 @@ public sealed partial class SqliteTemplateStore : IDisposable
                     """;
                 cmd.Parameters.AddWithValue("$name", template.Name);
                 letzte = 0;
-                vorstandsgehaben = null;
+                letzterJson = null;
                 using (var reader = cmd.ExecuteReader())
                 {
                     if (reader.Read())
                     {
                         letzte = reader.GetInt32(0);
-                        vorstandsgehaben = reader.GetString(1);
+                        letzterJson = reader.GetString(1);
                     }
                 }
             }
@@ -304,7 +304,7 @@ public sealed partial class SqliteTemplateStore : IDisposable
                 // A fallback stand for older programs is written only when the content changed,
                 // the template needs this level, there is no older stand yet, and OhneFormat can
                 // produce one.
-                if (vorstandsgehaben == json || template.FormatVersion < stufe.Version
+                if (letzterJson == json || template.FormatVersion < stufe.Version
                     || !hat[stufe.Version] || template.OhneFormat(stufe.Version, JsonOptionen) is not { } alterStand)
                 {
                     continue;
@@ -329,7 +329,7 @@ public sealed partial class SqliteTemplateStore : IDisposable
 
             // Comparing with the latest stored JSON string avoids empty versions when nothing
             // changed. Any serialization difference counts as a change.
-            if (vorstandsgehaben != json)
+            if (letzterJson != json)
             {
                 using var vor = _verbindung.CreateCommand();
                 vor.Transaction = transaktion;
@@ -350,7 +350,7 @@ public sealed partial class SqliteTemplateStore : IDisposable
             // After the commit, the template carries the number that is now current. A further
             // save with nurUnveraendert therefore goes through, as long as no one else has saved
             // in between.
-            template.GeleseneVersion = vorstandsgehaben != json ? letzte + 1 : letzte;
+            template.GeleseneVersion = letzterJson != json ? letzte + 1 : letzte;
             return true;
         });
     }
@@ -996,8 +996,8 @@ public sealed partial class SqliteTemplateStore : IDisposable
         // shares apart. Upper-casing maps different spellings of the same path to one copy.
         var zeichen = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(freigabe.ToUpperInvariant())))[..12];
         // Den Namen des übergeordneten Ordners mitführen, damit die Kopien lesbar unterscheidbar bleiben.
-        var gemeinwesen = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(freigabe)) ?? string.Empty);
-        var name = string.IsNullOrWhiteSpace(gemeinwesen) ? zeichen : OrdnerKonventionen.Bereinige(gemeinwesen) + "-" + zeichen;
+        var oberordner = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(freigabe)) ?? string.Empty);
+        var name = string.IsNullOrWhiteSpace(oberordner) ? zeichen : OrdnerKonventionen.Bereinige(oberordner) + "-" + zeichen;
         return Path.Combine(ordner, name + ".db");
     }
 

@@ -718,11 +718,11 @@ private static bool ErkenneLabelMitEnde(string labelText, out RegionRolle rolle,
     /// </summary>
     internal static bool TryParseGeld(string text, out decimal wert)
     {
-        var researched = OhneWaehrung(text.Trim());
+        var bereinigt = OhneWaehrung(text.Trim());
         // A trailing minus counts as a deduction only when there is no leading minus as well; a
         // lone "-" is no value.
-        var abzug = researched.Length > 1 && researched.EndsWith('-') && !researched.StartsWith('-');
-        var ok = RechnungsExtraktor.TryParseDezimal(researched, out wert);
+        var abzug = bereinigt.Length > 1 && bereinigt.EndsWith('-') && !bereinigt.StartsWith('-');
+        var ok = RechnungsExtraktor.TryParseDezimal(bereinigt, out wert);
         if (abzug)
         {
             wert = -wert;

@@ -600,14 +600,14 @@ public static class ZaehlerPositionsExtraktor
             case 4:
             {
                 // Alt, Anzahl, Preis, Netto - sofern eine Folgezeile Neu = Alt + Anzahl nicht widerlegt.
-                var hil = new List<ZaehlerSpalte> { ZaehlerSpalte.ZaehlerAlt, ZaehlerSpalte.Kopien, ZaehlerSpalte.Preis, ZaehlerSpalte.Netto };
+                var spalten = new List<ZaehlerSpalte> { ZaehlerSpalte.ZaehlerAlt, ZaehlerSpalte.Kopien, ZaehlerSpalte.Preis, ZaehlerSpalte.Netto };
                 decimal alt = RechnungsExtraktor.ParseDezimal(zahlen[0].Text);
                 decimal anzahl = RechnungsExtraktor.ParseDezimal(zahlen[1].Text);
                 // This check scans to the end of all lines, not to buchBis, so a new reading just
                 // above the totals block is still considered.
                 var neu = LiesZaehlerNeu(zeilen, zeilenIndex + 1, zeilen.Count);
                 return neu == null || Math.Abs(neu.Value - alt - anzahl) <= 0.0001m
-                    ? hil
+                    ? spalten
                     : null;
             }
             // Five numbers are taken as this layout without any cross-check. The format check in
