@@ -83,7 +83,7 @@ public static class BedeutungsFinder
     public static List<BedeutungsVorschlag> Finde(
         IReadOnlyList<List<TextWort>> zeilen,
         RechnungTemplate? template,
-        IReadOnlyList<(RegionRolle Rolie, decimal Betrag)> erwarteteSummen)
+        IReadOnlyList<(RegionRolle Rolle, decimal Betrag)> erwarteteSummen)
     {
         var vorschlaege = new List<BedeutungsVorschlag>();
         if (zeilen.Count == 0 || erwarteteSummen.Count == 0)
@@ -124,7 +124,7 @@ public static class BedeutungsFinder
     }
 
     /// <summary>Erwartete Positionssummen je Rolle - leer bei Belegen ohne Positionen oder mit misslungener Rechenprobe</summary>
-    public static List<(RegionRolle Rolie, decimal Betrag)> ErwarteteSummen(Core.Invoice rechnung)
+    public static List<(RegionRolle Rolle, decimal Betrag)> ErwarteteSummen(Core.Invoice rechnung)
     {
         var liste = new List<(RegionRolle, decimal)>();
         if (rechnung.Positionen.Count == 0) return liste;
@@ -276,7 +276,7 @@ public static class BedeutungsFinder
 
     /// <summary>Liefert die Rolle, deren erwarteter Betrag exakt mit dem Wert uebereinstimmt (eindeutig)</summary>
     private static (RegionRolle Rolle, string Text)? EindeutigeRolle(
-        decimal wert, IReadOnlyList<(RegionRolle Rolie, decimal Betrag)> erwarteteSummen)
+        decimal wert, IReadOnlyList<(RegionRolle Rolle, decimal Betrag)> erwarteteSummen)
     {
         (RegionRolle Rolle, string Text)? treffer = null;
         foreach (var (rolle, betrag) in erwarteteSummen)
