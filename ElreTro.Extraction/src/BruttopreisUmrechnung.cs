@@ -167,8 +167,7 @@ public static class BruttopreisUmrechnung
         }
 
         var ausgleich = netto - rechnung.NettoGesamt;
-        // Same 5-cent limit as MaxRundungsausgleich.
-        if (ausgleich != decimal.Zero && Math.Abs(ausgleich) <= 0.05M)
+        if (ausgleich != decimal.Zero && Math.Abs(ausgleich) <= MaxRundungsausgleich)
             rechnung.Positionen.OrderByDescending(p => Math.Abs(p.PositionsNetto)).First().GelesenesNetto +=
                 ausgleich;
 
