@@ -291,7 +291,7 @@ public static class KopfSpalten
         // words and still count.
         var links = System.Linq.Enumerable.Min(rand, w => w.X) - 20;
         var rechts = System.Linq.Enumerable.Max(rand, w => w.X + w.Breite) + 20;
-        var bezugY = System.Linq.Enumerable.Average(zeile, w => (double)w.Y);
+        var bezugY = System.Linq.Enumerable.Average(zeile, w => w.Y);
         bool Eintrag(int i, double bezugY)
         {
             if (i < 0 || i >= ende)
@@ -300,7 +300,7 @@ public static class KopfSpalten
             }
             var w = Sauber(zeilen[i]);
             return w.Count > 0 && w.All(t => t.Seite == seite && t.X >= links && t.X + t.Breite <= rechts)
-                && System.Math.Abs(System.Linq.Enumerable.Average(w, t => (double)t.Y) - bezugY) <= 1.8 * höhe
+                && System.Math.Abs(System.Linq.Enumerable.Average(w, t => t.Y) - bezugY) <= 1.8 * höhe
                 && w.All(t => !t.Text.Any(char.IsDigit) || t.Text.Contains('%'));
         }
         // Only the rows directly above and below are checked, so a header spans at most three
@@ -350,7 +350,7 @@ public static class KopfSpalten
             }
             // Average Y above minus below is positive under the bottom-left origin. Gaps larger
             // than the threshold end the search.
-            if (System.Linq.Enumerable.Average(t, w => (double)w.Y) - System.Linq.Enumerable.Average(u, w => (double)w.Y) > 1.8 * höhe)
+            if (System.Linq.Enumerable.Average(t, w => w.Y) - System.Linq.Enumerable.Average(u, w => w.Y) > 1.8 * höhe)
             {
                 break;
             }
@@ -374,7 +374,7 @@ public static class KopfSpalten
     {
         // Rows are ordered by descending Y. Under PdfPig's bottom-left origin, the top row comes
         // first.
-        var jeReihe = reihen.Where(r => r.Count > 0).OrderByDescending(r => r.Average(w => (double)w.Y))
+        var jeReihe = reihen.Where(r => r.Count > 0).OrderByDescending(r => r.Average(w => w.Y))
             .Select(ZeilenGruppen).ToList();
         if (jeReihe.Count == 0)
         {

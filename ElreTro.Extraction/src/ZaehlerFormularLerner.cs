@@ -65,7 +65,7 @@ public static class ZaehlerFormularLerner
         vorlage.Fingerprint.Add(new FingerprintEintrag
         {
             Label = "Netto",
-            RelativeY = 1.0 - (double)zeilen[summenIdx][0].Y / Math.Max(seitenHoehe, 1),
+            RelativeY = 1.0 - zeilen[summenIdx][0].Y / Math.Max(seitenHoehe, 1),
         });
 
         // Belegnummer: Zeile mit „RECHNUNG" + „Nr."-Label; Muster direkt
@@ -90,7 +90,7 @@ public static class ZaehlerFormularLerner
             vorlage.Fingerprint.Add(new FingerprintEintrag
             {
                 Label = "RECHNUNG",
-                RelativeY = 1.0 - (double)zeilen[rechnungsZeile][0].Y / Math.Max(seitenHoehe, 1),
+                RelativeY = 1.0 - zeilen[rechnungsZeile][0].Y / Math.Max(seitenHoehe, 1),
             });
         }
 
@@ -106,7 +106,7 @@ public static class ZaehlerFormularLerner
             vorlage.Fingerprint.Add(new FingerprintEintrag
             {
                 Label = "Auftrag",
-                RelativeY = 1.0 - (double)zeilen[auftragZeile][0].Y / Math.Max(seitenHoehe, 1),
+                RelativeY = 1.0 - zeilen[auftragZeile][0].Y / Math.Max(seitenHoehe, 1),
             });
         }
 
