@@ -114,10 +114,10 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return;
         }
         HashSet<string> vorhanden;
-        // Each pass collects the ids still made by a Verschlungen or Neu change or named as Id2 of
-        // an Anhalt change, then removes every Ersatz or Anhalt change whose Id was made before
-        // but is no longer among them. The loop repeats as long as something was removed, because
-        // one removal can leave further changes depending on ids that are gone.
+        // Each pass collects the ids still made by a FuehreZusammen or LegeAn change or named as Id2
+        // of an AlsLangtext change, then removes every SetzeWert or AlsLangtext change whose Id was
+        // made before but is no longer among them. The loop repeats as long as something was
+        // removed, because one removal can leave further changes depending on ids that are gone.
         do
         {
             var aenderungen = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad);
@@ -304,8 +304,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 Werte = werte,
                 Anzeige = anzeige,
             });
-        // A discount or surcharge line is stored as a Neu change followed by a Rabatt change for
-        // the same id; the Neu change is stored first.
+        // A discount or surcharge line is stored as a LegeAn change followed by an AlsZuschlag change
+        // for the same id; the LegeAn change is stored first.
         if (art == NeuePositionArt.Zuschlag)
         {
             BelegKorrekturen.FuegePositionsAenderungHinzu(
@@ -522,7 +522,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         }
         foreach (var (feld, wert) in aenderungen)
         {
-            // Each changed field replaces an earlier Ersatz change of the same field on the same
+            // Each changed field replaces an earlier SetzeWert change of the same field on the same
             // line.
             BelegKorrekturen.FuegePositionsAenderungHinzu(
                 beleg.PdfPfad,
