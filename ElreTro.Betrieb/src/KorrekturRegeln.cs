@@ -8,7 +8,7 @@ namespace ElreTro.Betrieb;
 /// welche Aktionen je Feld angeboten werden, welche Reichweiten gerade geben,
 /// wie oft aufgefangene Klicks vor Kurzform-Hinweis und Schalt-Hinweis stehen,
 /// und die Worttexte der Hinweise. Der Abgleich „merken reicht nicht" ist
-/// <see cref="KorrekturGegentest"/> – hier ist nur die Orchestrierung daneben.
+/// <see cref="VorlagenPruefDienst.Gegentest"/> – hier ist nur die Orchestrierung daneben.
 /// Kein COM, kein WPF – vollständig headless testbar.
 /// </summary>
 public static class KorrekturRegeln

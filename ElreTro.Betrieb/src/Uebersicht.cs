@@ -374,8 +374,8 @@ public static class Uebersicht
                 UebersichtZiel.Kunden, firma.Name, "Kunden ergänzen", false, gruppen.Select(k => k.Kunde).ToList());
         }
 
-        // SepaFehlt counts against the company, not the customer, when the hold came from the
-        // settings; see Ursache.
+        // A missing direct-debit mandate counts against the company, not the customer, when the
+        // hold came from the settings (HalteUrsache.Firma); see Ursache.
         if (halte.Any(g => g.Ursache == HalteUrsache.Firma))
         {
             yield return new UebersichtHinweis(

@@ -24,7 +24,7 @@ public sealed record UpdatePruefVorlage(
 /// an wie bei einer frischen Abweichung.
 /// Die Datenbank ist räumlich begrenzt (je Layout nur die neuesten Belege), und jeder
 /// Update-Lauf schiebt den Stand nach sich. Der Stand steht deshalb zusätzlich pro Profil
-/// in 090_Updates: Was beim letzten Lauf geprüft wurde und welche Abweichungen schon
+/// im Ordner „Update-Prüfung“: Was beim letzten Lauf geprüft wurde und welche Abweichungen schon
 /// bekannt sind, gilt als durchgesehen. Nur Abweichungen, die dem letzten Lauf nicht
 /// bekannt waren, melden sich wieder.
 /// Die Regeln und Fälle entstehen lokal und bleiben beim Kunden – deshalb prüft die lokale
@@ -45,7 +45,7 @@ public static class UpdatePruefung
     /// </summary>
     public const int KontrolleNachAbweichung = 3;
 
-    /// <summary>Pfad des Stands je Profil im 090_Updates-Ordner.</summary>
+    /// <summary>Pfad des Stands je Profil im Ordner „Update-Prüfung“.</summary>
     public static string StandDatei(Arbeitsumgebung umgebung, string profilName)
         => Path.Combine(umgebung.UpdatePruefungOrdner(),
             OrdnerKonventionen.Bereinige(profilName) + ".json");
@@ -56,8 +56,8 @@ public static class UpdatePruefung
             OrdnerKonventionen.Bereinige(profilName) + ".txt");
 
     /// <summary>
-    /// Der Stand liegt unter 090_Updates – außerhalb von 900_Temp, das
-    /// KundenDatenReparieren nach dem Update leert.
+    /// Der Stand liegt im Ordner „Update-Prüfung“ – außerhalb des Temp-Speichers, den
+    /// <see cref="TempOrdnung.RaeumeAuf"/> leert.
     /// </summary>
     private static string StandPfad(Arbeitsumgebung umgebung, string profilName)
         => StandDatei(umgebung, profilName);
@@ -95,7 +95,8 @@ public static class UpdatePruefung
     /// </summary>
     /// <param name="version">Die Programmversion dieser Prüfung.</param>
     /// <param name="fruehereBelege">
-    /// Speicherort der früheren Belege eines Layouts; Voreinstellung tageweise je 100_Eingang.
+    /// Speicherort der früheren Belege eines Layouts; Voreinstellung
+    /// <see cref="VorlagenPruefDienst.FruehereBelege"/> der letzten 730 Tage.
     /// Die zentrale Prüf-Datenbank wird nie ausgewertet - sie sammelt regulär auch
     /// Fehleinlesungen, die bei Änderungen am Kern künstlich wieder als Abweichungen auftauchen.
     /// </param>

@@ -173,8 +173,8 @@ public sealed class VerwaltungsFassade : IDisposable
         if (drucker.Port <= 0) drucker.Port = _verwaltung.FreierPort(9610);
         if (!ProfilVerwaltung.HatZiel(drucker))
         {
-            // Ohne Ziel speichert IProzessor.VerarbeiteAsync jedes Druckat wie einen
-            // Vorschub und vernichtet die Vorlage, nachdem Warteschlange, KonsolenProtokoll
+            // Ohne Ziel speichert die Verarbeitung jedes Druckat wie einen
+            // Vorschub und vernichtet die Vorlage, nachdem Warteschlange, Protokoll
             // und Benachrichtigung einen Auftrag gemeldet haben - ein Beleg verschwindet
             // spurlos.
             meldungen.Add($"Drucker '{drucker.Name}': Kein aktives Ziel - Rechnungsordner, " +

@@ -77,7 +77,7 @@ public static class BelegRegeln
             // Rules act on a copy, so the template passed in is never changed by applying them.
             var kopie = Kopie(vorlage);
             // Order matters: a later Steuer, Preise or Zahlformat rule overwrites an earlier one,
-            // and a WiederLesen rule removes only areas added before it.
+            // and a BereichWiederLesen rule removes only areas added before it.
             foreach (var regel in regeln) WendeAn(kopie, regel);
             return kopie;
         };
