@@ -49,10 +49,10 @@ public static class PositionsAbgleich
         {
             var p = zeilen[z];
             var nr = z + 1;
-            var bez0 = (p.Bezeichnung ?? string.Empty).Trim();
-            var anzeige = bez0.Length > 0 ? $"Position {nr} („{Kuerze(bez0)}“)" : $"Position {nr}";
+            var bezeichnung = (p.Bezeichnung ?? string.Empty).Trim();
+            var anzeige = bezeichnung.Length > 0 ? $"Position {nr} („{Kuerze(bezeichnung)}“)" : $"Position {nr}";
             // Summary lines get only this warning, and further number checks are skipped for them.
-            if (IstSummenzeile(bez0))
+            if (IstSummenzeile(bezeichnung))
             {
                 warnungen.Add(new PositionsWarnung(nr, "Summenzeile",
                     $"{anzeige}: sieht wie eine Summen-, Titel- oder Übertragszeile aus, nicht wie eine Leistung – richtig gelesen?"));
@@ -65,7 +65,7 @@ public static class PositionsAbgleich
             if (gelesenZ is null) continue;
             // Words already read as description, article number or position are excluded so
             // numbers inside them do not count as unexplained.
-            var zahlenDerZeile = ZahlenDerZeile(gelesenZ, vorlage, bez0 + " " + p.ArtikelNummer + " " + p.Position);
+            var zahlenDerZeile = ZahlenDerZeile(gelesenZ, vorlage, bezeichnung + " " + p.ArtikelNummer + " " + p.Position);
             // Ohne Preis und Betrag muss die Menge als Zahl in der Zeile stehen.
             if (p.Gesamt == decimal.Zero && p.Einzelpreis == decimal.Zero && p.Menge > decimal.One
                 && !zahlenDerZeile.Any(z => Gleich(z, p.Menge)))
@@ -77,10 +77,10 @@ public static class PositionsAbgleich
             var ganzeZeile = gelesenZ.Select(w => Wert(w.Text)).Where(z => z.HasValue).Select(z => z!.Value).ToList();
             // Only comma decimals standing alone in the description are taken, e.g. "2,5" in
             // "Kabel 2,5 mm", not digits inside larger numbers.
-            var textZahlen = Regex.Matches(bez0, @"(?<![\d,.])\d+,\d+(?![\d,])").Select(m => Wert(m.Value)).Where(z => z.HasValue).Select(z => z!.Value).ToList();
+            var textZahlen = Regex.Matches(bezeichnung, @"(?<![\d,.])\d+,\d+(?![\d,])").Select(m => Wert(m.Value)).Where(z => z.HasValue).Select(z => z!.Value).ToList();
             // Each line gets at most one warning; the checks are ordered so that the most specific
             // finding wins.
-            var fremd = Zahlenprobe(p, zahlenDerZeile, bez0, ganzeZeile);
+            var fremd = Zahlenprobe(p, zahlenDerZeile, bezeichnung, ganzeZeile);
             if (fremd.Length > 0)
             {
                 warnungen.Add(new PositionsWarnung(nr, "Zahlen", $"{anzeige}: {fremd} – richtig gelesen?"));

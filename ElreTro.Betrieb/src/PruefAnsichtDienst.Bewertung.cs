@@ -15,10 +15,10 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     /// </summary>
     private static bool LiestAnders(PruefAnsicht a, PruefAnsicht b)
     {
-        var cs = a.Positionen.Where(p => p.Herkunft != PositionsHerkunft.Ersatz).ToList();
-        var ms = b.Positionen.Where(p => p.Herkunft != PositionsHerkunft.Ersatz).ToList();
-        if (cs.Count != ms.Count) return true;
-        return cs.Zip(ms).Any(t =>
+        var echteA = a.Positionen.Where(p => p.Herkunft != PositionsHerkunft.Ersatz).ToList();
+        var echteB = b.Positionen.Where(p => p.Herkunft != PositionsHerkunft.Ersatz).ToList();
+        if (echteA.Count != echteB.Count) return true;
+        return echteA.Zip(echteB).Any(t =>
             (t.First.Gesamt, t.First.Menge, t.First.Einzelpreis) !=
             (t.Second.Gesamt, t.Second.Menge, t.Second.Einzelpreis)
             || t.First.Bezeichnung.Trim() != t.Second.Bezeichnung.Trim()
@@ -42,9 +42,9 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         {
             // A printed discount amount may be meant for the whole line or per unit. Both readings
             // are tried: 3 × 10.00 − 2.00 = 28.00, or 3 × (10.00 − 2.00) = 24.00.
-            if (p.RabattBetrag is { } bt0 && bt0 != 0)
-                return Math.Abs(p.Menge * roh - Math.Abs(bt0) - p.Gesamt) <= tol
-                    || Math.Abs(p.Menge * (roh - Math.Abs(bt0)) - p.Gesamt) <= tol;
+            if (p.RabattBetrag is { } rabattBetrag && rabattBetrag != 0)
+                return Math.Abs(p.Menge * roh - Math.Abs(rabattBetrag) - p.Gesamt) <= tol
+                    || Math.Abs(p.Menge * (roh - Math.Abs(rabattBetrag)) - p.Gesamt) <= tol;
             // A printed price without a discount amount never counts as a match here, even if
             // quantity × price would fit.
             return false;

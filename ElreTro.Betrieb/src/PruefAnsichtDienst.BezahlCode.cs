@@ -126,9 +126,9 @@ public sealed partial class PruefAnsichtDienst :
     private string MerkeBezahlCodePlatzFuersLayout(
         WartenderBeleg beleg, AblageEintrag eintrag, string layout)
     {
-        BezahlCodeBeleg? beleg2 = BezahlCodeBeleg.Lies(eintrag.Wert);
+        BezahlCodeBeleg? codeBeleg = BezahlCodeBeleg.Lies(eintrag.Wert);
         // A placement that is switched off (Aus) counts as no placement at all.
-        BezahlCodePlatz? platz = beleg2 is { Aus: false } ? beleg2.Platz : null;
+        BezahlCodePlatz? platz = codeBeleg is { Aus: false } ? codeBeleg.Platz : null;
         if (platz is null)
         {
             return "Kein Platz.";

@@ -412,18 +412,18 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         {
             // The last 12 characters of the label show whether its end is already inside the found
             // description lines. For a label of 30 characters, characters 18 to 29 are compared.
-            string k12;
+            string bezEnde;
             if (bez.Length > 12)
             {
                 var v = bez;
-                k12 = v.Substring(v.Length - 12);
+                bezEnde = v.Substring(v.Length - 12);
             }
             else
             {
-                k12 = bez;
+                bezEnde = bez;
             }
 
-            if (!verworfen.Contains(k12, StringComparison.Ordinal))
+            if (!verworfen.Contains(bezEnde, StringComparison.Ordinal))
             {
                 var zeile = MusterWort(string.Concat(textZeilen[folgeIndex].Select(w => w.Text)));
                 // The next line is added only if it has at least 6 characters and the label ends

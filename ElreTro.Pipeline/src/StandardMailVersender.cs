@@ -175,9 +175,9 @@ public sealed class StandardMailVersender : IMailVersender
             var name = Path.GetFileName(anhang);
             // Only a ".pdf" ending (any case) yields application/pdf; every other attachment is
             // declared application/xml.
-            var typ2 = anhang.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)
+            var anhangTyp = anhang.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)
                 ? "application/pdf" : "application/xml";
-            inhalt.Append($"--{grenze}\r\nContent-Type: {typ2}; name=\"{name}\"\r\n");
+            inhalt.Append($"--{grenze}\r\nContent-Type: {anhangTyp}; name=\"{name}\"\r\n");
             inhalt.Append("Content-Transfer-Encoding: base64\r\n");
             inhalt.Append($"Content-Disposition: attachment; filename=\"{name}\"\r\n\r\n");
             inhalt.Append(Convert.ToBase64String(File.ReadAllBytes(anhang), Base64FormattingOptions.InsertLineBreaks));
