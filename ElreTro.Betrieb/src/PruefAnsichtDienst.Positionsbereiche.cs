@@ -415,8 +415,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             string bezEnde;
             if (bez.Length > 12)
             {
-                var v = bez;
-                bezEnde = v.Substring(v.Length - 12);
+                bezEnde = bez.Substring(bez.Length - 12);
             }
             else
             {
