@@ -401,7 +401,7 @@ public sealed class BetriebsZentrale : IDisposable
     private static VerarbeitungsDienst ErzeugeDienst(ProfilBetrieb betrieb)
         => new(
             betrieb.Umgebung,
-            db => new SqliteTemplateStore(db, 12, null, null, betrieb.Umgebung),
+            db => new SqliteTemplateStore(db, RechnungTemplate.BekannteFormatVersion, null, null, betrieb.Umgebung),
             () => new PdfPigZugferdWriter());
 
     private void WatcherBeleg(ProfilBetrieb betrieb, string datei, VerarbeitungsBericht bericht)

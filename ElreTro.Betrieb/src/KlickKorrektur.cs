@@ -478,7 +478,7 @@ public static partial class KlickKorrektur
             // Die Regel muss den Wert auf diesem Beleg selbst wieder lesen.
             if (ergebnis.AusGenerischemFallback.Contains(rolle)
                 || !ergebnis.ExtrahierteWerte.TryGetValue(rolle, out var gelesen)
-                || gelesen.Konfidenz < 0.7 && !gelbErlaubt
+                || gelesen.Konfidenz < KonfidenzBewerter.Schwelle && !gelbErlaubt
                 || !string.Equals(Normal(gelesen.Wert), wert, StringComparison.Ordinal))
                 return null;
 

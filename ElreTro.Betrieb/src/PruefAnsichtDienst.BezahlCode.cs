@@ -156,7 +156,7 @@ public sealed partial class PruefAnsichtDienst :
         }
 
         // The value 12 and the two nulls are fixed arguments for a read-only load.
-        using var store = new SqliteTemplateStore(betrieb.TemplateDbDatei, 12, null, null, _umgebung);
+        using var store = new SqliteTemplateStore(betrieb.TemplateDbDatei, RechnungTemplate.BekannteFormatVersion, null, null, _umgebung);
         return store.Lade(name);
     }
 

@@ -35,7 +35,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         double breite, hoehe;
         try
         {
-            using var store = vorlagenDb is null ? betrieb.OeffneVorlagen() : new SqliteTemplateStore(vorlagenDb, 12);
+            using var store = vorlagenDb is null ? betrieb.OeffneVorlagen() : new SqliteTemplateStore(vorlagenDb, RechnungTemplate.BekannteFormatVersion);
             using var sitzung = LabelLexikon.AusStore(store).Gilt();
             var verarbeiter = NeuerVerarbeiter(betrieb, store, stammdaten, unserBeleg, korrekturen);
             var gewaehlt = layoutName is null ? null : store.Lade(layoutName);

@@ -272,7 +272,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             ? new HintergrundMailVersender(betrieb.AusgabeOptionen().MailUeberOutlook)
             : null;
         VerarbeitungsDienst dienst = new(betrieb.Umgebung,
-            db => new SqliteTemplateStore(db, 12, null, null, betrieb.Umgebung), () => new PdfPigZugferdWriter(), mail);
+            db => new SqliteTemplateStore(db, RechnungTemplate.BekannteFormatVersion, null, null, betrieb.Umgebung), () => new PdfPigZugferdWriter(), mail);
         NacharbeitErgebnis ergebnis = Nacharbeit.Erledige(betrieb.Umgebung, beleg,
             pdf => HotfolderWatcher.VerarbeiteFuerDrucker(dienst, betrieb, pdf, ausnahmen), true);
         // The direct debit documents are copied only when the follow-up work has completed.

@@ -237,7 +237,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
             // The draft is saved only into the copy, so the live store stays untouched even if
             // Erzeuge fails.
-            using (var store = new SqliteTemplateStore(kopie, 12))
+            using (var store = new SqliteTemplateStore(kopie, RechnungTemplate.BekannteFormatVersion))
                 store.Speichere(vorlage, "Vorschau", false);
             // Ein neues Layout wird unter seinem Namen erzeugt.
             var vorschau = Erzeuge(beleg, kopie, neu ? vorlage.Name : null,

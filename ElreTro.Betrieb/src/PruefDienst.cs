@@ -46,7 +46,7 @@ public sealed class PruefDienst
     /// </summary>
     public static PruefErgebnis Pruefe(Arbeitsumgebung umgebung, string pdf, string dbPfad, bool langtext = false, Absender? absender = null)
     {
-        using var store = new SqliteTemplateStore(dbPfad, 12, null, null, umgebung);
+        using var store = new SqliteTemplateStore(dbPfad, RechnungTemplate.BekannteFormatVersion, null, null, umgebung);
         // Keeps the store's label lexicon in force while the receipt is processed; disposing the
         // handle ends it.
         using var _ = LabelLexikon.AusStore(store).Gilt();

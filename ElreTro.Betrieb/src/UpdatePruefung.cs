@@ -128,7 +128,7 @@ public static class UpdatePruefung
 #pragma warning disable LearningPipeline001 // Update-Pruefung haertet das Layout selbst
         new VorlagenPruefDienst();
 #pragma warning restore LearningPipeline001
-        using var store = new SqliteTemplateStore(dbPfad, 12,
+        using var store = new SqliteTemplateStore(dbPfad, RechnungTemplate.BekannteFormatVersion,
             umgebung: umgebung);
         foreach (var vorlage in store.LadeAlle())
         {

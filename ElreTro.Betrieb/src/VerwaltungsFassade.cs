@@ -1,4 +1,5 @@
 using ElreTro.Core;
+using ElreTro.Pipeline;
 
 namespace ElreTro.Betrieb;
 
@@ -76,7 +77,7 @@ public sealed class VerwaltungsFassade : IDisposable
     }
 
     /// <summary>Der nächste freie Port: 9610, 9611, ... Der Drucker spricht immer auf 127.0.0.1.</summary>
-    public int FreierPort() => _verwaltung.FreierPort(9610);
+    public int FreierPort() => _verwaltung.FreierPort(WindowsDruckerVerwaltung.StandardPort);
 
     /// <summary>Ob der Drucker mindestens einen Ausgabe-Kanal eingeschaltet hat.</summary>
     public static bool HatZiel(DruckerEinstellungen drucker)
@@ -170,7 +171,7 @@ public sealed class VerwaltungsFassade : IDisposable
         }
         // Jeder Drucker braucht einen eigenen Port - ohne Angabe vergibt das Programm
         // den nächsten freien.
-        if (drucker.Port <= 0) drucker.Port = _verwaltung.FreierPort(9610);
+        if (drucker.Port <= 0) drucker.Port = _verwaltung.FreierPort(WindowsDruckerVerwaltung.StandardPort);
         if (!ProfilVerwaltung.HatZiel(drucker))
         {
             // Ohne Ziel speichert die Verarbeitung jedes Druckat wie einen

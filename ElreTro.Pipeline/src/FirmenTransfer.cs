@@ -173,7 +173,7 @@ public static class FirmenTransfer
             {
                 var alterPort = drucker.Port;
                 // Search for a free port starts at 9610.
-                var neuerPort = verwaltung.FreierPort(9610);
+                var neuerPort = verwaltung.FreierPort(WindowsDruckerVerwaltung.StandardPort);
                 while (belegtePorts.Contains(neuerPort)) neuerPort = verwaltung.FreierPort(neuerPort + 1);
                 drucker.Port = neuerPort;
                 hinweise.Add($"Drucker '{drucker.Name}': Port {alterPort} war belegt, neu: {drucker.Port}.");
