@@ -12,7 +12,7 @@ using ElreTro.Pipeline;
 namespace ElreTro.Betrieb
 {
     /// <summary>
-    /// Schritt 4 der Roadmap: Lernlauf. Liest ein einzelnes PDF oder einen
+    /// Lernlauf. Liest ein einzelnes PDF oder einen
     /// Ordner nacheinander, ordnet gleichartige Rechnungen je Layout, schlaegt
     /// je Gruppe ein <see cref="RechnungTemplate"/> mit Spot-Check vor; der
     /// Mensch entscheidet bzw. verwirft, und die genehmigten Vorlagen kommen
@@ -75,7 +75,7 @@ namespace ElreTro.Betrieb
             vorlage.Dateinamen.Add(Path.GetFileName(pdf));
             FuelleSpotCheck(vorlage, BaueRechnung(zeilen, template));
             ergebnis.Vorlagen.Add(vorlage);
-            // Roadmap 10.2: Finder-Belegarten-Muster werden vorgeschlagen
+            // Finder-Belegarten-Muster werden vorgeschlagen
             ergebnis.BedeutungsVorschlaege.AddRange(
                 BedeutungsFinder.FindeFuerBeleg(zeilen, template));
             return ergebnis;
@@ -151,7 +151,7 @@ namespace ElreTro.Betrieb
             // Each public operation opens and disposes its own store. Nothing stays open between
             // the learning run and the later save.
             using var store = new SqliteTemplateStore(dbPfad, 12, null, null, umgebung);
-            // Roadmap 10.1: die gelernte Sprachdatei ist fuer Gruppierung,
+            // Die gelernte Sprachdatei ist fuer Gruppierung,
             // Selbsttest und Bewertung aktiv
             using var lexikon = LabelLexikon.AusStore(store).Gilt();
             var bestehend = store.LadeAlle();
@@ -161,7 +161,7 @@ namespace ElreTro.Betrieb
             // Example: 10 readable, clusters total 7, so 3 are already known.
             ergebnis.BereitsBekannt =
                 belege.Count - cluster.Sum(c => c.Belege.Count);
-            // SHA-256 je Beleg aus dem wirklich gelesenen PDF (Roadmap 12.4)
+            // SHA-256 je Beleg aus dem wirklich gelesenen PDF
             var shaJeBeleg = belege.ToDictionary(b => b.Beleg, b => b.Sha);
 
             // Names of stored templates and of templates proposed earlier in this run are
@@ -235,12 +235,12 @@ namespace ElreTro.Betrieb
                     PruefeXmlProbe(vorlage, rechnung, repraesentant, stammdaten);
                 }
                 ergebnis.Vorlagen.Add(vorlage);
-                // Roadmap 10.2: Belegart-Muster je Cluster ueber alle Belege
+                // Belegart-Muster je Cluster ueber alle Belege
                 ergebnis.BedeutungsVorschlaege.AddRange(
                     BedeutungsFinder.FindeFuerBelege(
                         c.Belege.Select(b => b.Zeilen).ToList(), template));
             }
-            // Roadmap 12.2: Abdeckung je Belegart-Kategorie der kalibrierten
+            // Abdeckung je Belegart-Kategorie der kalibrierten
             // Rechnungen
             if (kalibrierBelege.Count > 0)
             {
@@ -248,7 +248,7 @@ namespace ElreTro.Betrieb
                     Abdeckung.Bewerte(kalibrierBelege));
             }
 
-            // Vollstaendigkeits-Bilanz (Roadmap 11): jeder eingelesene Beleg
+            // Vollstaendigkeits-Bilanz: jeder eingelesene Beleg
             // erscheint genau einmal - in einer Vorlage, als Bestand oder als
             // Meldung; hier wird die Bilanz protokolliert
             string bilanz = $"Vollstaendigkeit - Bilanz: {pdfs.Count} PDFs gefunden = " +
@@ -334,7 +334,7 @@ namespace ElreTro.Betrieb
             return ergebnis;
         }
 
-        /// <summary>Roadmap 11.5: mit Stammdaten wird das erzeugte ZUGFeRD-XML
+        /// <summary>Mit Stammdaten wird das erzeugte ZUGFeRD-XML
         /// des repraesentativen Belegs gegen die Integritaetspruefung
         /// geprueft.</summary>
         private static void PruefeXmlProbe(
@@ -434,7 +434,7 @@ namespace ElreTro.Betrieb
             => LernergebnisSpeichern(umgebung, dbPfad, ergebnis, null);
 
         /// <summary>
-        /// Roadmap 12.2: speichert nur die gewaehlten Vorlagen
+        /// Speichert nur die gewaehlten Vorlagen
         /// (<c>null</c> = alle), sofern sie speicherbar sind.
         /// </summary>
         public static int LernergebnisSpeichern(
@@ -450,7 +450,7 @@ namespace ElreTro.Betrieb
                 .Where(IstSpeicherbar).ToList();
             int anzahl = SpeichereVorlagen(
                 umgebung, dbPfad, speicherfaehig.Select(v => v.Template));
-            // Roadmap 11.5: pro gespeicherter Vorlage den Label-Fingerabdruck
+            // Pro gespeicherter Vorlage den Label-Fingerabdruck
             // und den Pruefstatus je Datei merken, damit das naechste
             // Wiederanlernen Layout-Aenderungen vergleicht
             using var nachTrag = new SqliteTemplateStore(dbPfad, 12, null, null, umgebung);
@@ -509,7 +509,7 @@ namespace ElreTro.Betrieb
             return store.SetzeZurueck(name, version);
         }
 
-        /// <summary>Warum ein Zuruecksetzen scheitert, in Worten (Roadmap 10).</summary>
+        /// <summary>Warum ein Zuruecksetzen scheitert, in Worten.</summary>
         public static string? ZuruecksetzenGehtNicht(
             Arbeitsumgebung umgebung, string dbPfad, string name, int version)
         {
@@ -519,7 +519,7 @@ namespace ElreTro.Betrieb
 
         /// <summary>
         /// Benennt eine Vorlage um UND zieht die Lernbelege, die unter ihrem
-        /// <b>Namen</b> liegen, mit (Roadmap 12.5): die Beispielbelege und den
+        /// <b>Namen</b> liegen, mit: die Beispielbelege und den
         /// Lernbelege-Ordner des Profils.
         ///
         /// Verschieben statt kopieren. Scheitert die Datenbank am Namen,
@@ -538,7 +538,7 @@ namespace ElreTro.Betrieb
             if (fehler != null || string.Equals(alt, neu.Trim(), StringComparison.Ordinal))
                 return fehler;
             BeispielBelege.Benenne(dbPfad, alt, neu.Trim());
-            // Roadmap 14.2: der Lernbelege-Ordner traegt den Namen der
+            // Der Lernbelege-Ordner traegt den Namen der
             // Vorlage und zieht mit um
             try
             {
@@ -569,7 +569,7 @@ namespace ElreTro.Betrieb
             bool ok;
             using (var store = new SqliteTemplateStore(dbPfad, 12, null, null, umgebung))
                 ok = store.Loesche(name);
-            // Roadmap 10.5: die Gruppe zieht ihre Lernbelege im SELBEN
+            // Die Gruppe zieht ihre Lernbelege im SELBEN
             // Arbeitsgang mit
             if (ok)
                 BeispielBelege.Loesche(dbPfad, name);

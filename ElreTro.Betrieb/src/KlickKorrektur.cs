@@ -7,12 +7,12 @@ using ElreTro.Extraction;
 namespace ElreTro.Betrieb;
 
 /// <summary>
-/// „Klick mich“ (v6-Vorplanung §4.5): ein Klick aufs gezeigte Stück Beleg füllt
+/// „Klick mich“: ein Klick aufs gezeigte Stück Beleg füllt
 /// das Korrekturblatt vor, <i>„Fürs Layout merken“</i> macht daraus eine
 /// Vorlagen-Regel. Die Darstellung wird in der Oberfläche gezeichnet; hier
 /// stehen die <i>testbaren Entscheidungen</i>: welche Art der Hinweis bekommt,
 /// was in die Regel kommt, und wann eine Regel <i>sicher</i> genug für einen
-/// Einklick ist – sonst bleibt das ausdrückliche Bestätigen (§4.3.2).
+/// Einklick ist – sonst bleibt das ausdrückliche Bestätigen.
 /// </summary>
 public static partial class KlickKorrektur
 {
@@ -59,7 +59,7 @@ public static partial class KlickKorrektur
         : "Kundenstrasse";
 
     /// <summary>
-    /// Mit welcher Lesart eine gezeigte Zelle (§4.3.2) gelesen wird: Menge und
+    /// Mit welcher Lesart eine gezeigte Zelle gelesen wird: Menge und
     /// Einheit wie die Belegnummer, der Steuersatz eigen, die Bezeichnung wie
     /// die Kundenstraße, der Rest als Betrag.
     /// </summary>
@@ -92,7 +92,7 @@ public static partial class KlickKorrektur
     }
 
     /// <summary>
-    /// Der Wert für eine Eingabezeile (§6.4) aus der Auswahl: bei einer Datumszeile
+    /// Der Wert für eine Eingabezeile aus der Auswahl: bei einer Datumszeile
     /// das <i>Datum selbst</i> – aus dem Angeklickten oder, wenn dort keines steht,
     /// das einzige Datum der Zeile – sonst das Angeklickte.
     /// Formatiert <c>TT.MM.JJJJ</c>; <c>null</c> heißt: nicht aus der Auswahl
@@ -327,7 +327,7 @@ public static partial class KlickKorrektur
     }
 
     /// <summary>
-    /// Prüft den vom Benutzer übernommenen Wert gegen die Zeile (v6.0.1 §15.3 Schritt 4):
+    /// Prüft den vom Benutzer übernommenen Wert gegen die Zeile:
     /// darf nur Text, nie erfundene Inhalte enthalten. <c>null</c> heißt: die Regel
     /// darf aus der Auswahl entstehen; sonst der Grund, der dem Benutzer gezeigt wird.
     /// </summary>

@@ -18,7 +18,7 @@ public static class KorrekturRegeln
 
     /// <summary>
     /// Pflichtfelder (Feldkatalog), Steuerart und Zahlungsart sind nicht "nicht vorhanden"
-    /// anzuklicken (spec B-3). <c>lastschrift</c> bezieht den dortigen Fallback-Zusatz ein.
+    /// anzuklicken. <c>lastschrift</c> bezieht den dortigen Fallback-Zusatz ein.
     /// </summary>
     public static bool IstPflicht(string feld, bool lastschrift = false)
     {
@@ -52,7 +52,7 @@ public static class KorrekturRegeln
     /// <summary>
     /// "Gibt es nicht" für die ganze Vorlage ist nur für optionale Felder
     /// anzubieten (Pflichtfelder, Steuer-/Zahlungsart; bei Lastschrift auch
-    /// das Mandat). "Nur diesen Beleg" gilt immer – spec B-3.
+    /// das Mandat). "Nur diesen Beleg" gilt immer.
     /// </summary>
     public static bool GibtEsNichtFuerVorlageErlaubt(string feld, bool lastschrift = false)
         => !IstPflicht(feld, lastschrift);

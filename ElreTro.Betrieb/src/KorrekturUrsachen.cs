@@ -1,7 +1,7 @@
 namespace ElreTro.Betrieb;
 
 /// <summary>
-/// Worttexte der Ursachen-Wahl, festen Wortlauts (spec B-3),
+/// Worttexte der Ursachen-Wahl, festen Wortlauts,
 /// feldspezifisch: "die Erkennung von {Feld} unsicher ist" / "das Label für
 /// {Feld} auf diesen Belegen fehlt oder unerkannt ist" / "der Wert für
 /// {Feld} an einer anderen Stelle steht als gelernt" / "das Label für

@@ -192,8 +192,8 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
     /// <summary>
     /// Eine Tabellenzeile, die ihre Betragsspalte gelesen hat, aber keine Position wurde:
-    /// die Basis für den Hinweis „Zeile N ließ sich nicht als Position lesen" (löst
-    /// BACKLOG §2). Wörter allein aus Summenbeschriftungen zählen nicht – SKONTO, PORTO,
+    /// die Basis für den Hinweis „Zeile N ließ sich nicht als Position lesen".
+    /// Wörter allein aus Summenbeschriftungen zählen nicht – SKONTO, PORTO,
     /// ZBETR bleiben hier still (BRARITO.TechStack §3.5a.18).
     /// </summary>
     internal static bool IstSummenBeschriftung(string zeile)
@@ -207,7 +207,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 || PositionsAbgleich.IstSummenzeile(wort));
     }
 
-    // --- Listen-Ampel (BACKLOG §1) ---
+    // --- Listen-Ampel ---
 
     /// <summary>
     /// Die Ampel für eine Zeile der Wartenden Belege: Lesart plus Abgleich mit der

@@ -83,7 +83,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             Hinweise: spalten.Hinweise, Vorschau: null);
     }
 
-    // ── Sperrbereiche (#120) ─────────────────────────────────
+    // ── Sperrbereiche ────────────────────────────────────────
     public IReadOnlyList<SperrBereich> Sperrbereiche(WartenderBeleg beleg)
         => LadeVorlageWieGelesen(beleg).Vorlage?.Sperrbereiche ?? [];
 
@@ -113,7 +113,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         return Wirke(beleg, amBeleg, regel, gegentestStreng: Streng(regel), aenderung: (vorlage, zeilen) =>
         {
             // Enthält nur der Ausschnitt nichts (leere Spalte, leere Seite), greift die Regel ins Leere –
-            // statt einen Bereich zu behalten, der nichts bewirkt (#120 r5).
+            // statt einen Bereich zu behalten, der nichts bewirkt.
             if (!zeilen.SelectMany(z => z).Any(w => w.Seite == seite
                     && !string.IsNullOrWhiteSpace(w.Text) && bereich.Enthaelt(w)))
                 return "Im Rahmen steht kein Text – nichts auszublenden.";
@@ -170,7 +170,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             Text = "Bereich wieder lesen: " + bereich.Anzeige,
             Bereich = bereich
         };
-        // Nur am Beleg (#251): das Layout behält sein Sperrgebiet.
+        // Nur am Beleg: das Layout behält sein Sperrgebiet.
         return Wirke(beleg, amBeleg: true, regel, gegentestStreng: Streng(regel), aenderung:
             (vorlage, _) => { BelegRegeln.WendeAn(vorlage, regel); return null; });
     }
@@ -183,7 +183,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         return PdfTextExtraktor.GruppiereNachZeilen(extraktor.ExtrahiereAlleWoerter());
     }
 
-    // ── die gelernte Tabelle (#235) ──────────────────────────
+    // ── die gelernte Tabelle ─────────────────────────────────
     public TabellenStand Tabelle(WartenderBeleg beleg)
     {
         static TabellenStand Ohne(string fehler) => new(string.Empty, string.Empty,
@@ -225,7 +225,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             beleg.PdfPfad, Rahmen(entwurf), out var fehler, "Standardlayout");
         if (vorlage is null)
             return (null, fehler ?? "Aus dem Rahmen ließ sich keine Tabelle ableiten.");
-        // Ein Klick in einen Spaltentitel (#391) setzt danach die Spalte.
+        // Ein Klick in einen Spaltentitel setzt danach die Spalte.
         if (entwurf.Klick is var (titel, seite, x, y)
             && TabellenAnpassung.SetzeSpalte(vorlage, zeilen, titel, seite, x, y) is { } klickFehler)
             return (null, klickFehler);
@@ -240,7 +240,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     }
 
     /// <summary>
-    /// Eine neue Skizze aus dem im Prüffenster gezeigten Tabellenrahmen (#235): der Mensch zeigt, wo der
+    /// Eine neue Skizze aus dem im Prüffenster gezeigten Tabellenrahmen: der Mensch zeigt, wo der
     /// Artikel steht, das Programm lernt daraus eine Vorlage und prüft den Beleg erneut – liest er jetzt
     /// zum Schema, ist automatisch ein neues Layout entstanden.
     /// </summary>

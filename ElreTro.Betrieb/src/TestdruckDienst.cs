@@ -4,11 +4,11 @@ using ElreTro.Pipeline;
 
 namespace ElreTro.Betrieb;
 
-/// <summary>Ergebnis des Zustellungstests (ABC.179, Abnahme 14.02): kam der Testdruck durchs System?</summary>
+/// <summary>Ergebnis des Zustellungstests: kam der Testdruck durchs System?</summary>
 public sealed record TestdruckErgebnis(bool Angekommen, string Meldung);
 
 /// <summary>
-/// Verifiziert den Testdruck (ABC.179): schickt einen Testjob an den Druckerport und wartet darauf,
+/// Verifiziert den Testdruck: schickt einen Testjob an den Druckerport und wartet darauf,
 /// dass der Journaleintrag des Testdrucks für diesen Drucker binnen der Frist als erfolgreich
 /// protokolliert ist. Kommt innerhalb der Frist nichts, ist der zustellende Dienst nicht erreichbar
 /// bzw. blockiert.

@@ -4,9 +4,9 @@ namespace ElreTro.Betrieb;
 public sealed record EinrichtungsSchritt(string Text, bool Erledigt, UebersichtZiel Ziel);
 
 /// <summary>
-/// Ein Hinweis im Praxisnachweis (ABC.170, Anforderung 1): steht entweder nach der Einrichtung als
+/// Ein Hinweis im Praxisnachweis: steht entweder nach der Einrichtung als
 /// Aufgabe (roter Punkt) oder als Info (roter Punkt ohne Aktionskachel) im Abschnitt Hinweise. Der
-/// <paramref name="Layout"/> füttert das Layout-Bild im Hinweis-Popup (ABC.170).
+/// <paramref name="Layout"/> füttert das Layout-Bild im Hinweis-Popup.
 /// </summary>
 public sealed record UebersichtHinweis(
     string Text,

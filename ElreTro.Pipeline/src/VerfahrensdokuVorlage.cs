@@ -7,7 +7,7 @@ namespace ElreTro.Pipeline;
 /// Vorlage „Verfahrensdokumentation Ausgangsrechnungen" zur Übergabe an den Steuerberater.
 /// Automatisch befüllt werden alle Angaben, die das Programm wirklich kennt (Firma, Ordner,
 /// Versionen, Drucker, Fristen); gelb markiert bleiben die rein organisatorischen Entscheidungen,
-/// die nur die Anwenderseite treffen kann (WS-XPA.F6).
+/// die nur die Anwenderseite treffen kann.
 /// ACHTUNG: Die Dokumentation bescheinigt das Verfahren nicht, sie ersetzt keine
 /// Rechts- und keine Steuerberatung; ob das Verfahren steuerlich passt, prüft der Steuerberater.
 /// </summary>

@@ -5,7 +5,7 @@ using System.Security.Principal;
 namespace ElreTro.Pipeline;
 
 /// <summary>
-/// Virtuelle Windows-Drucker (WS-DATEV.F3): Für Druckprogramme wie WISO-Rechnungsdruck legen wir einen
+/// Virtuelle Windows-Drucker: Für Druckprogramme wie WISO-Rechnungsdruck legen wir einen
 /// Drucker mit TCP/IP-Port an, der auf 127.0.0.1 und den eingestellten Port zeigt.
 /// <para>
 /// Ausgeführt per PowerShell (Printing-Module), das als Administrator läuft. Namen werden vor dem Anlegen

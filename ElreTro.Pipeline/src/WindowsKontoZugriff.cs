@@ -7,7 +7,7 @@ using Microsoft.Win32.SafeHandles;
 namespace ElreTro.Pipeline;
 
 /// <summary>
-/// Anmeldung eines Windows-Kontos per LogonUser (WS-SETUP.F3): prüft Name und Kennwort und liefert
+/// Anmeldung eines Windows-Kontos per LogonUser: prüft Name und Kennwort und liefert
 /// einen Token, unter dem Einrichtungsarbeiten laufen können.
 /// </summary>
 [SupportedOSPlatform("windows")]
