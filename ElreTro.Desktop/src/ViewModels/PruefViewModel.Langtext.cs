@@ -9,8 +9,8 @@ namespace ElreTro.Desktop.ViewModels;
 public sealed partial class PruefViewModel : ViewModelBasis
 {
     /// <summary>
-    /// Schiebt die Umbruchmarke vom Ersteller herunter oder wieder hinauf: über die Positionen – oder, am Anfang der Beschreibung, über die Zeilen davor; von dort auch über ihre leeren Rahmen hin.
-    /// Schiebt sie über eine, kann die Zeile davor noch mit den Zeilen der Beschreibung zusammengehen – dann holt sie ihn gemeinsam ein.
+    /// Verschiebt die Endmarke der Position: Langtextzeilen unter der Marke (und auf späteren Seiten) gibt ihr Langtext ab;
+    /// freie Zeilen zwischen ihrem Ende und der Marke darunter nimmt er auf, dazu die Titelzeilen der Position darunter, die über der Marke liegen – dann ändern sich beide Positionen gemeinsam.
     /// </summary>
     private void AendereLangtextBis(int nummer, double y)
     {
@@ -21,31 +21,31 @@ public sealed partial class PruefViewModel : ViewModelBasis
             return;
         }
 
-        // Was aus dem Langtext weg muss und was aus den freien Zeilen oder der Position darüber hinzukommt.
+        // Was aus dem Langtext weg muss und was aus den freien Zeilen oder der Position darunter hinzukommt.
         var eigene = erster.Zeilen.Where(z => z.Seite == Seite).ToList();
-        // Upper limit of the region above this position on the current page: the highest top edge
-        // among its own lines, or its heading when that heading is on this page. With nothing on
-        // this page, double.MaxValue lets everything above count.
+        // Lower end of this position on the current page: the lowest bottom edge among its own
+        // lines here and its heading, when that heading is on this page. With neither on this
+        // page, double.MaxValue lets everything on the page count as below it.
         var ende = eigene.Select(z => z.Unten).Append(erster.Kopf.Seite == Seite ? erster.Kopf.Y : double.MaxValue).Min();
-        // Long-text lines leave the description when they are on a later page or sit above the
-        // drop point; a line counts by its midpoint, so a point crossing half of a line moves the
-        // whole line.
+        // Long-text lines leave the description when they are on a later page or sit below the
+        // drop point (page Y grows upward), i.e. the end mark was dragged up above them; a line
+        // counts by its midpoint, so a point crossing half of a line moves the whole line.
         var weg = erster.Zeilen.Where(z => z.Rolle == ZeilenRolle.Langtext && (z.Seite > Seite || (z.Seite == Seite && (z.Unten + z.Oben) / 2 < y))).ToList();
-        // Lower edge of whatever belongs to the positions above: the lowest line or heading bottom
+        // Upper edge of whatever belongs to the positions below: the highest line or heading top
         // among them. Without any, double.MinValue keeps every free line eligible.
         var naechste = tabellenbild.Positionen.Where(b => b.Kopf.Seite == Seite && b.Kopf.Y < ende).SelectMany(b => b.Zeilen.Where(z => z.Seite == Seite).Select(z => z.Oben).Append(b.Kopf.Y + b.Kopf.Hoehe)).DefaultIfEmpty(double.MinValue).Max();
-        // Free lines join only when their midpoint lies between the drop point and this position,
-        // and they sit below everything of the position above. Sorting by top edge, descending,
+        // Free lines join only when their midpoint lies between this position and the drop point
+        // below it, and they sit above everything of the positions below. Sorting by top edge, descending,
         // matches the order of the title lines appended after them.
         var frei = tabellenbild.Freie.Where(z => z.Seite == Seite && (z.Unten + z.Oben) / 2 < ende && (z.Unten + z.Oben) / 2 > y && z.Unten > naechste).OrderByDescending(z => z.Oben).ToList();
         var zweiter = tabellenbild.Positionen.Where(b => b.Nummer != nummer && b.Kopf.Seite == Seite && b.Kopf.Y < ende).OrderByDescending(b => b.Kopf.Y).FirstOrDefault();
-        // Title lines of the position directly above (the highest heading in the region) that lie
-        // below the drop point; these may go over into this description.
+        // Title lines of the position directly below (the highest heading in the region below)
+        // that lie above the drop point; these may go over into this description.
         var vorn = zweiter == null ? new List<ZeilenStueck>() : TitelZeilen(zweiter, Seite).Where(z => MitteVon(z) > y).ToList();
-        // Bliebe der Position darüber keine Bezeichnung, bleibt ihr die letzte dieser Zeilen.
+        // Bliebe der Position darunter keine Bezeichnung, bleibt ihr die letzte dieser Zeilen.
         var bezBisher = zweiter == null ? null : PositionNummer(zweiter.Nummer)?.Bezeichnung;
         var bezNeu = vorn.Count == 0 ? null : PositionsGrenze.OhneZeilenVorn(bezBisher, vorn.Select(z => z.Text));
-        // Removing every candidate line would leave the position above with an empty title. Keep
+        // Removing every candidate line would leave the position below with an empty title. Keep
         // its last line there and recompute, but only while at least one line still moves.
         if (bezNeu != null && bezNeu.Length == 0 && vorn.Count > 1)
         {
