@@ -5,7 +5,7 @@ using ElreTro.Betrieb;
 
 namespace ElreTro.Desktop.ViewModels;
 
-/// <summary>Das Datenprüfblatt zwischen den beiden Hälften eines zweiseitigen Drucks (Verwerfungsplan Teil 7).</summary>
+/// <summary>PruefViewModel – Langtext der Positionen, Speichern im Beleg und Übernahme der gezeigten Tabelle.</summary>
 public sealed partial class PruefViewModel : ViewModelBasis
 {
     /// <summary>
