@@ -282,7 +282,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     }
 
     /// <summary>
-    /// Übernimmt die gezeigte Tabelle für die Daten von heute (Teil 7) – bei einem Belegspeicher
+    /// Übernimmt die gezeigte Tabelle – bei einem Belegspeicher
     /// (<see cref="TabelleAmBelegOffen"/>) als Belegvorlage, die mit dem Beleg wegfällt.
     /// </summary>
     private void TabelleUebernehmen()
