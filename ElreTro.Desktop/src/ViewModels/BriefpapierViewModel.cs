@@ -84,7 +84,7 @@ public sealed class BriefpapierSeite : ViewModelBasis
     }
 
     /// <summary>
-    /// Only a page range can be invalid. For NurSeite and AbSeite the stored Bis is not used, so
+    /// Only a page range can be invalid. For GenauDieseSeite and AbDieserSeite the stored Bis is not used, so
     /// Bis below Von is allowed there.
     /// </summary>
     public bool ZuordnungUngueltig => Zuordnung == BriefpapierZuordnung.VonBis && Bis < Von;

@@ -329,7 +329,7 @@ namespace ElreTro.Desktop.ViewModels
         private static Auswahl<AusgabeForm> PassendeAusgabeform(ZugferdFormat format, AusgabeForm form)
         {
             var optionen = AusgabeformenFuer(format);
-            // The XRechnung lists have no PdfUndXml entry. It is mapped to Pdf, and any other
+            // The XRechnung lists have no ZugferdPdfMitXml entry. It is mapped to ZugferdPdf, and any other
             // value that is missing falls back to the first option.
             if (format != ZugferdFormat.ZugferdEn16931 && form == AusgabeForm.ZugferdPdfMitXml)
             {

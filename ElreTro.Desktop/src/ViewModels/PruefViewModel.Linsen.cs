@@ -44,7 +44,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         if (TabellenAenderungOffen)
         {
             // The continuation is parked until the user decides on the card above the document;
-            // the LinsenMerken and LinsenVerwerfen commands pick it up, and closing the question
+            // the LinsenMerkenBefehl and LinsenVerwerfenBefehl commands pick it up, and closing the question
             // clears it.
             _nachArbeit = () => MitOffenerArbeit(weiter);
             LinsenFrage = true;

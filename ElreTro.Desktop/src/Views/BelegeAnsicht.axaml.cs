@@ -33,7 +33,7 @@ public partial class BelegeAnsicht : UserControl
     /// Die Breite des Belegbereichs an die Karte melden, damit die Ampelzeile ihren Zusammenbruchpunkt daran messen kann.
     private void ListenKarte_SizeChanged(object? sender, SizeChangedEventArgs e)
     {
-        // Drives IstBreit, which swaps the Prüfung column for the narrow seal and folds the file
+        // Drives Breit, which swaps the Prüfung column for the narrow seal and folds the file
         // buttons into the ⋯ flyout.
         if (DataContext is BelegeViewModel viewModel) viewModel.SetzeBreite(e.NewSize.Width);
     }

@@ -356,7 +356,7 @@ public partial class ERechnungAnsicht : Window
         var speicherMeldung = Benennen(namen, "SpeicherMeldung", new TextBlock());
         speicherMeldung.Bind(TextBlock.TextProperty, new Binding("Meldung"));
         speicherMeldung.Classes.Add("Hinweis");
-        // The "Fehler" class is switched on and off by the SpeicherFehler flag, so a failed save
+        // The "Fehler" class is switched on and off by the MeldungIstFehler flag, so a failed save
         // is styled differently from a successful one.
         speicherMeldung.BindClass("Fehler", new Binding("MeldungIstFehler"), null!);
         // The message line takes no space while the message is null or empty.
