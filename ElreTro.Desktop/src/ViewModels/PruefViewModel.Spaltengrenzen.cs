@@ -212,8 +212,8 @@ public sealed partial class PruefViewModel : ViewModelBasis
         .Select(b => (b, Zeilen: b.Zeilen.Where(z => z.Seite == seite).ToList()))
         .Where(t => t.b.Kopf.Seite == seite || t.Zeilen.Count > 0)
         .Select(t => (t.b,
-            Unten: t.Zeilen.Select(z => z.Oben).Append(t.b.Kopf.Seite == seite ? t.b.Kopf.Y + t.b.Kopf.Hoehe : double.MinValue).Max(),
-            Oben: t.Zeilen.Select(z => z.Unten).Append(t.b.Kopf.Seite == seite ? t.b.Kopf.Y : double.MaxValue).Min()));
+            Oben: t.Zeilen.Select(z => z.Oben).Append(t.b.Kopf.Seite == seite ? t.b.Kopf.Y + t.b.Kopf.Hoehe : double.MinValue).Max(),
+            Unten: t.Zeilen.Select(z => z.Unten).Append(t.b.Kopf.Seite == seite ? t.b.Kopf.Y : double.MaxValue).Min()));
 
     /// <returns>Den anfaßbaren Griff am Punkt, aber nur auf der eigenen Seite.</returns>
     public TabellenGriff? GriffBei(double x, double y)
