@@ -112,7 +112,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
     static string PositionsZusammenfassung(PruefAnsicht ansicht)
     {
-        // Items whose origin is Nichts are not counted as read.
+        // Items whose origin is Ersatz are not counted as read.
         var n = ansicht.Positionen.Count(p => p.Herkunft != PositionsHerkunft.Ersatz);
         return n == 1
             ? "Dieser Beleg: 1 Position gelesen."
@@ -141,7 +141,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         if (_entwurf is not { } e || seite < e.KopfSeite || seite > e.EndeSeite)
             return null;
         var m = _tabelle?.Bereich?.FirstOrDefault(m => m.Seite == seite);
-        // Continuation pages start at the bottom of their measured range (Y plus height),
+        // Continuation pages start at the top of their measured range (Y plus height),
         // otherwise 40 points below the page top; pages before the end page run down to the
         // range's Y or 40.
         var oben = seite == e.KopfSeite ? e.Oben

@@ -24,8 +24,8 @@ public sealed partial class PruefViewModel : ViewModelBasis
         var bild = Tabellenbild;
         var kopf = seite == entwurf.KopfSeite;
 
-        // Coordinates grow upwards: the header tab strip sits just below the table top, and on the
-        // header page the columns start 12 points under that strip, otherwise 2 points under the
+        // Coordinates grow upwards: the header tab strip sits just above the table top, and on the
+        // header page the columns reach 12 points above that strip, otherwise 2 points above the
         // top.
         var kopfOben = oben + 1d;
         var kopfUnten = kopfOben + 8d;
