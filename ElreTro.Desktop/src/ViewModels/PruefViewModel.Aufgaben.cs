@@ -9,20 +9,20 @@ namespace ElreTro.Desktop.ViewModels;
 /// Belegprüfungs-Modell, aus dem die Prüfseite zeichnet.
 ///
 /// Jede Prüfstelle des Belegs ist eine Aufgabe (KlaerPunkt); das Sachgebiet legt
-/// fest, worüber entschieden wird. Aufträge: v0.24.0-auftrag.md V2, v0.31.1–.4.
+/// fest, worüber entschieden wird.
 /// </summary>
 public sealed partial class PruefViewModel : ViewModelBasis
 {
-    /// <summary>Der Sprung zur nächsten offenen Prüfstelle (v0.32.14).</summary>
+    /// <summary>Der Sprung zur nächsten offenen Prüfstelle.</summary>
     public Befehl NaechsterPunktBefehl => _naechsterPunktBefehl ??= new Befehl(
         () => SpringeZuPunkt(1));
 
-    /// <summary>True, wenn der Sprung anspringt; false am Ende der Kette (v0.48.11).</summary>
+    /// <summary>True, wenn der Sprung anspringt; false am Ende der Kette.</summary>
     public bool SpringeZuPunkt(int richtung) => ZuKlaeren.Springe(richtung);
 
     /// <summary>
     /// Die wartenden Belege des Prüfordners, von außen geliefert – das Prüffenster
-    /// wechselt dann von Beleg zu Beleg, solange welche offen sind (v0.31.16, v0.35.1).
+    /// wechselt dann von Beleg zu Beleg, solange welche offen sind.
     /// </summary>
     public Func<IReadOnlyList<WartenderBeleg>>? Belegliste
     {
@@ -30,7 +30,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         set { _belegliste = value; AktualisiereBelegliste(); }
     }
 
-    /// <summary>Nach dem Erkennen der Belegnummern neu lesen (v0.31.28).</summary>
+    /// <summary>Nach dem Erkennen der Belegnummern neu lesen.</summary>
     public void AktualisiereBelegliste() => AktualisiereBelegliste(null);
     public void AktualisiereBelegliste(IReadOnlyList<WartenderBeleg>? vorgelesen)
     {
@@ -55,14 +55,14 @@ public sealed partial class PruefViewModel : ViewModelBasis
     /// </summary>
     private int Index => _liste.FindIndex(b => string.Equals(b.PdfPfad, Beleg.PdfPfad, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>Die Nummer des geöffneten Belegs in der Liste, ab 1 (v0.31.28).</summary>
+    /// <summary>Die Nummer des geöffneten Belegs in der Liste, ab 1.</summary>
     public int BelegNummer => Index + 1;
-    /// <summary>Wie viele Belege gerade auf eine Prüfung warten (v0.34.13).</summary>
+    /// <summary>Wie viele Belege gerade auf eine Prüfung warten.</summary>
     public int BelegAnzahl => _liste.Count;
-    /// <summary>Ob mehr als ein Beleg wartet – erst dann zählt der Wechsel (v0.31.30).</summary>
+    /// <summary>Ob mehr als ein Beleg wartet – erst dann zählt der Wechsel.</summary>
     public bool MehrereBelege => _liste.Count > 1 || (_liste.Count == 1 && Index < 0);
 
-    /// <summary>„Beleg 1 von 4" (v0.31.28) beziehungsweise „3 weitere wartend" (v0.35.1).</summary>
+    /// <summary>„Beleg 1 von 4" beziehungsweise „3 weitere wartend".</summary>
     public string BelegNavText => Index >= 0
         ? $"Beleg {Index + 1} von {_liste.Count}"
         : $"{_liste.Count} weitere wartend";
@@ -70,7 +70,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
     /// <summary>Wie viele Belege außer dem geöffneten warten.</summary>
     public int WeitereWartend => _liste.Count(b => !string.Equals(b.PdfPfad, Beleg.PdfPfad, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>Zu dem vom Nutzer eingestellten Handbuch-Ziel, sonst zum gebauten (v0.48.14).</summary>
+    /// <summary>Zu dem vom Nutzer eingestellten Handbuch-Ziel, sonst zum gebauten.</summary>
     public void OeffneHandbuch()
     {
         HandbuchOeffner.Oeffne(
@@ -85,14 +85,14 @@ public sealed partial class PruefViewModel : ViewModelBasis
             });
     }
 
-    /// <summary>Die Stelle in den Ablagen des Nutzers (v0.48.14) – ein Dateiort.</summary>
+    /// <summary>Die Stelle in den Ablagen des Nutzers – ein Dateiort.</summary>
     public Func<string?> HandbuchPfad { get; set; } = HandbuchOeffner.StandardPfad;
-    /// <summary>Öffnet eine Datei oder Webseite mit dem Grundprogramm des Systems (v0.48.14).</summary>
+    /// <summary>Öffnet eine Datei oder Webseite mit dem Grundprogramm des Systems.</summary>
     public Action<string> OeffneDatei { get; set; } = HandbuchOeffner.OeffneMitWindows;
 
-    /// <summary>Blättert zum vorigen Beleg der Liste, am Anfang nicht (v0.31.30).</summary>
+    /// <summary>Blättert zum vorigen Beleg der Liste, am Anfang nicht.</summary>
     public Befehl VorigerBelegBefehl { get; private set; } = null!;
-    /// <summary>Blättert zum nächsten Beleg der Liste, am Ende nicht (v0.31.30).</summary>
+    /// <summary>Blättert zum nächsten Beleg der Liste, am Ende nicht.</summary>
     public Befehl NaechsterBelegBefehl { get; private set; } = null!;
 
     /// <summary>

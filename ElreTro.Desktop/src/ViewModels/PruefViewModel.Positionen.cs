@@ -25,11 +25,11 @@ public sealed partial class PruefViewModel : ViewModelBasis
             $"Position {NameVon(zeile)} und {NameVon(naechste)} zusammengeführt – gilt nur für diesen Beleg.", null);
     }
 
-    /// <summary>5.2: alle Angebote, die die Oberfläche zu teilen macht – die Listen der
+    /// <summary>Alle Angebote, die die Oberfläche zu teilen macht – die Listen der
     /// Oberfläche ordnen die Zahl der Reihenfolge von <see cref="PositionsTeilung"/> zu.</summary>
     public IReadOnlyList<string> TeilenArten { get; } = ["nach Menge", "nach Betrag", "ab Langtextzeile"];
 
-    /// <summary>5.2: das Angebot, mit dem geteilt wird – als Zahl, die Liste der Oberfläche.
+    /// <summary>Das Angebot, mit dem geteilt wird – als Zahl, die Liste der Oberfläche.
     /// Das Umschalten setzt den Kasten auf den Vorschlag des Angebots.</summary>
     public int TeilenArt
     {
@@ -48,7 +48,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         }
     }
 
-    /// <summary>5.2: der Wert des Angebots – die Mengenzahl, der Kostenbetrag in Euro oder
+    /// <summary>Der Wert des Angebots – die Mengenzahl, der Kostenbetrag in Euro oder
     /// die Nummer der Langtextzeile –, durch einen Klick auf „teilen“ wirksam.</summary>
     public string TeilenWert
     {
@@ -56,7 +56,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         set => Setze(ref _teilenWert, value);
     }
 
-    /// <summary>5.2: der begleitende Satz zum Angebot und der zu tragenden Zahl.</summary>
+    /// <summary>Der begleitende Satz zum Angebot und der zu tragenden Zahl.</summary>
     public string TeilenHinweis
     {
         get
@@ -70,20 +70,20 @@ public sealed partial class PruefViewModel : ViewModelBasis
         }
     }
 
-    /// <summary>5.2: der Befehl „teilen“ – prüft den Wert, teilt die Position und schließt den
+    /// <summary>Der Befehl „teilen“ – prüft den Wert, teilt die Position und schließt den
     /// Kasten; ein ungültiger Wert bleibt in der Zeile, der Kasten offen.</summary>
     public Befehl TeilenBefehl => _teilenBefehl ??= new Befehl(Teile);
 
-    /// <summary>5.2: der Befehl, der den Kasten zurücknimmt, ohne die Position anzurühren.</summary>
+    /// <summary>Der Befehl, der den Kasten zurücknimmt, ohne die Position anzurühren.</summary>
     public Befehl TeilenAbbrechenBefehl => _teilenAbbrechenBefehl ??= new Befehl(() => SchliesseTeilen());
 
-    /// <summary>5.2: die Zeilen des Langtextes; eine Position ohne Langtext hat keine.</summary>
+    /// <summary>Die Zeilen des Langtextes; eine Position ohne Langtext hat keine.</summary>
     private static string[] Langtextzeilen(PositionsZeileAnzeige zeile) =>
         string.IsNullOrWhiteSpace(zeile.Position.Beschreibung)
             ? []
             : zeile.Position.Beschreibung.Split(Umbrueche, StringSplitOptions.None);
 
-    /// <summary>5.2: öffnet den Kasten zum Teilen dieser Position. Die Position, die der Prüfer
+    /// <summary>Öffnet den Kasten zum Teilen dieser Position. Die Position, die der Prüfer
     /// wählt, wird zuerst die markierte: der Kasten zeigt sonst eine andere, als er trägt.
     /// Läuft gerade etwas oder lässt sich die Position nicht verschieben, geht kein Angebot auf.</summary>
     internal void OeffneTeilen(PositionsZeileAnzeige zeile)
@@ -111,7 +111,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         Melde(nameof(TeilenHinweis));
     }
 
-    /// <summary>5.2: der Wert, mit dem der Kasten aufgeht – die Hälfte der Menge oder des Betrags,
+    /// <summary>Der Wert, mit dem der Kasten aufgeht – die Hälfte der Menge oder des Betrags,
     /// sonst die erste Langtextzeile.</summary>
     private static string TeilenVorschlag(PositionsZeileAnzeige zeile, int art) => art switch
     {
@@ -123,7 +123,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         _ => "1",
     };
 
-    /// <summary>5.2: nimmt das Angebot zurück – die Zeile findet das Angebot wieder geschlossen.</summary>
+    /// <summary>Nimmt das Angebot zurück – die Zeile findet das Angebot wieder geschlossen.</summary>
     internal bool SchliesseTeilen()
     {
         if (_teilenZeile is null)
@@ -134,7 +134,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         return true;
     }
 
-    /// <summary>5.2: der Grund, aus dem der Wert nicht trägt – oder <see langword="null"/>, dann mit
+    /// <summary>Der Grund, aus dem der Wert nicht trägt – oder <see langword="null"/>, dann mit
     /// dem Parameter in invarianter Schreibweise. Ein ungültiger Wert fällt hier in der Zeile auf,
     /// neben dem Wert.</summary>
     private string? PruefeTeilung(PositionsZeileAnzeige zeile, out string parameter)
