@@ -154,7 +154,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         MeldeBearbeitung();
     }
 
-    // ── Wo die Tabelle zu Ende ist (0.66.24, Aufgabe 48) ───────────
+    // ── Wo die Tabelle zu Ende ist ───────────
 
     /// <summary>Die Regel des sichtbaren Bereichs – der Entwurf vor dem erkannten Stand.</summary>
     private TabellenBereichsRegel? BereichsRegel
@@ -302,10 +302,9 @@ public sealed partial class PruefViewModel : ViewModelBasis
                 s, SpaltenFarbe(s.Name), entwurf?.Spalten?.Any(g => g.Name == s.Name) == true,
                 ZeigeSpalteAn, EntferneSpalte,
                 bedeutung ? WaehleBedeutung : null,
-                // Zusammenlegen gilt für jede Spalte außer der letzten (0.66.6 Stufe 2,
-                // Aufgabe 32).
+                // Zusammenlegen gilt für jede Spalte außer der letzten.
                 bedeutung && s != stand!.Spalten[^1] ? FuehreMitRechterZusammen : null,
-                bedeutung ? WaehleSteuersatz : null));        // 0.66.24, Fehler 1031
+                bedeutung ? WaehleSteuersatz : null));
         }
         Layoutwerkzeuge.LadeKennzeichen();
         MeldeTabelle();
