@@ -224,10 +224,10 @@ public sealed partial class PruefViewModel : ViewModelBasis
         TabellenBild bild, PositionsBlock block, double oben, double y)
     {
         var fremde = bild.Positionen.Where(b => b.Nummer != block.Nummer).ToList();
-        // The boundary is the highest line of another item on this page that is not description
-        // text, or another item's heading, lying below the old start. Lines are taken only down to
-        // that boundary, so an item never jumps over a foreign item. The 1-point tolerance absorbs
-        // rounding of coordinates.
+        // The boundary is the lowest bottom edge of another item's line on this page that is not
+        // description text, or of another item's heading, lying above the old start. Lines are
+        // taken only up to that boundary, so an item never jumps over a foreign item. The 1-point
+        // tolerance absorbs rounding of coordinates.
         var grenze = fremde.SelectMany(b => b.Zeilen.Where(z => z.Seite == Seite
                 && z.Rolle != ZeilenRolle.Langtext)
                 .Select(z => z.Unten)
