@@ -19,7 +19,7 @@ public sealed class AllgemeinViewModel : ViewModelBasis
     private readonly IDienstSteuerung? _dienst;
 
     private bool _datenordnerMeldungIstFehler;
-    private bool _wechselLaeeuft;
+    private bool _wechselLaeuft;
     private bool _lizenzMeldungIstFehler;
     private readonly Arbeitsumgebung _umgebung;
     private bool _sucheLaeuft;
@@ -75,15 +75,15 @@ public sealed class AllgemeinViewModel : ViewModelBasis
         _dienst = dienst;
         DatenordnerUebernehmenBefehl = new AsyncBefehl(
             () => WechsleDatenordnerMitFrageAsync(NeuerDatenordner),
-            () => !_wechselLaeeuft && !string.IsNullOrWhiteSpace(NeuerDatenordner),
+            () => !_wechselLaeuft && !string.IsNullOrWhiteSpace(NeuerDatenordner),
             e => DatenordnerFehler("Der Wechsel des Datenordners", e));
         // Going back to local is only possible while a shared folder is selected and no switch is
         // running.
-        DatenordnerLokalBefehl = new Befehl(() => LokalFragen = true, () => !_wechselLaeeuft && IstGemeinsam);
+        DatenordnerLokalBefehl = new Befehl(() => LokalFragen = true, () => !_wechselLaeuft && IstGemeinsam);
         // The question is hidden before switching. null as the target means back to local data
         // storage.
         DatenordnerLokalJaBefehl = new AsyncBefehl(() => { LokalFragen = false; return WechsleDatenordnerMitFrageAsync(null); },
-            () => !_wechselLaeeuft,
+            () => !_wechselLaeuft,
             e => DatenordnerFehler("Das Zurückstellen auf lokal", e));
         DatenordnerLokalAbbrechenBefehl = new Befehl(() => LokalFragen = false);
         SchluesselEintragenBefehl = new Befehl(TrageSchluesselEin, () => !string.IsNullOrWhiteSpace(NeuerSchluessel));
@@ -139,12 +139,12 @@ public sealed class AllgemeinViewModel : ViewModelBasis
         get => Erscheinungsbild.IstDunkel;
         set
         {
-            string nenn = value ? "Dunkel" : "Hell";
+            string design = value ? "Dunkel" : "Hell";
             // The design is applied before saving. If saving throws, the new look is visible but
             // not persisted.
-            Erscheinungsbild.Anwenden(nenn); // sofort
+            Erscheinungsbild.Anwenden(design); // sofort
             OberflaechenEinstellungen e = OberflaechenEinstellungen.Lade(_umgebung);
-            e.Design = nenn;
+            e.Design = design;
             e.Speichere(_umgebung);
             Melde(nameof(DunklesDesign));
         }
@@ -402,13 +402,13 @@ public sealed class AllgemeinViewModel : ViewModelBasis
 
     internal async Task WechsleDatenordnerAsync(string? neu)
     {
-        if (_wechselLaeeuft)
+        if (_wechselLaeuft)
         {
             return;
         }
 
         // The flag is set before notifying, because both commands read it in their CanExecute.
-        _wechselLaeeuft = true;
+        _wechselLaeuft = true;
         DatenordnerUebernehmenBefehl.MeldeAenderung();
         DatenordnerLokalBefehl.MeldeAenderung();
 
@@ -457,7 +457,7 @@ public sealed class AllgemeinViewModel : ViewModelBasis
         {
             // The flag is reset even when Wechsle throws. The exception then reaches the error
             // handler given to the AsyncBefehl in the constructor.
-            _wechselLaeeuft = false;
+            _wechselLaeuft = false;
             DatenordnerUebernehmenBefehl.MeldeAenderung();
             DatenordnerLokalBefehl.MeldeAenderung();
         }

@@ -515,9 +515,9 @@ public sealed class HauptViewModel : ViewModelBasis
     {
         if (firma != null)
         {
-            var ziel2 = Firmen.FirstOrDefault(f =>
+            var zielFirma = Firmen.FirstOrDefault(f =>
                 string.Equals(f.Name, firma, StringComparison.OrdinalIgnoreCase));
-            if (ziel2 != null) Firma = ziel2;
+            if (zielFirma != null) Firma = zielFirma;
         }
 
         switch (ziel)

@@ -401,11 +401,11 @@ public sealed partial class PruefViewModel : ViewModelBasis
         // Another column that already has the chosen meaning loses it, and the hint names that
         // column by its printed title, or by its display name when it has no title. Choosing
         // "Ignorieren" never brings a hint.
-        var hinweisauf = spalten.FirstOrDefault(s => s.Name == typ && s.Name != abschnitt.Name
+        var andere = spalten.FirstOrDefault(s => s.Name == typ && s.Name != abschnitt.Name
                                                      && !IstNichtLesen(typ));
-        _spaltenHinweis = hinweisauf == null
+        _spaltenHinweis = andere == null
             ? null
-            : "„" + (string.IsNullOrWhiteSpace(hinweisauf.Titel) ? TabellenAnpassungAnzeige(hinweisauf.Name) : hinweisauf.Titel)
+            : "„" + (string.IsNullOrWhiteSpace(andere.Titel) ? TabellenAnpassungAnzeige(andere.Name) : andere.Titel)
               + "“ wird jetzt nicht gelesen.";
         ZeigeVorschau(entwurf with
         {
@@ -454,8 +454,8 @@ public sealed partial class PruefViewModel : ViewModelBasis
     public void TeileSpalteBei(double x, double y)
     {
         if (_entwurf?.Spalten is not { } spalten
-            || TabellenHoehe(Seite) is not (var oben, var untenW)
-            || y > oben + 8 + 2 || y < untenW)
+            || TabellenHoehe(Seite) is not (var oben, var unten)
+            || y > oben + 8 + 2 || y < unten)
             return;
         var bisher = spalten;
         var neue = TeileBand(spalten, x, _tabelle?.Kopf);
@@ -472,10 +472,10 @@ public sealed partial class PruefViewModel : ViewModelBasis
     {
         // While the payment code view is showing, nothing counts as inside the table.
         if (_tabelle is null || BezahlCode.BezahlCodeSicht
-            || TabellenHoehe(Seite) is not (var oben, var untenW))
+            || TabellenHoehe(Seite) is not (var oben, var unten))
             return false;
         var (links, rechts) = TabellenBreite(Seite);
-        return x >= links && x <= rechts && y <= oben && y >= untenW;
+        return x >= links && x <= rechts && y <= oben && y >= unten;
     }
 
     public ObservableCollection<TabellenForm> Formen { get; } = new();

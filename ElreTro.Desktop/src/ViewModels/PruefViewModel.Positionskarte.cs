@@ -40,11 +40,11 @@ public sealed partial class PruefViewModel : ViewModelBasis
         var aenderungen = new List<(int Position, string? Bezeichnung, string? Beschreibung)> { (nummer, bezeichnung, null) };
         // A target number without a matching position is ignored; the lines are then simply
         // dropped instead of moving to its long text.
-        if (anLangtext is { } ziel && _ansicht.Positionen.FirstOrDefault(p => p.Nummer == ziel) is { } ziel2)
+        if (anLangtext is { } ziel && _ansicht.Positionen.FirstOrDefault(p => p.Nummer == ziel) is { } zielPosition)
         {
             // The target keeps its name (null) and only gets a new long text, built from its
             // current description plus the handed-over lines.
-            aenderungen.Add((ziel, null, PositionsGrenze.Langtext(ziel2.Beschreibung, Array.Empty<string>(), abgegeben.Select(z => z.Text))));
+            aenderungen.Add((ziel, null, PositionsGrenze.Langtext(zielPosition.Beschreibung, Array.Empty<string>(), abgegeben.Select(z => z.Text))));
         }
         var zeilenText = abgegeben.Count == 1 ? "Eine Zeile" : $"{abgegeben.Count} Zeilen";
         AenderePositionen(aenderungen, anLangtext is { } h

@@ -150,10 +150,10 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
         foreach (var block in bild?.Positionen ?? [])
         {
-            var rein = block.Zeilen.Where(z => z.Seite == seite).ToList();
+            var zeilenAufSeite = block.Zeilen.Where(z => z.Seite == seite).ToList();
 
             // Fenster: Bezeichnung und Langtext, wie sie übernommen werden.
-            foreach (var abschnitt in Abschnitte(rein.Where(z => z.Rolle is ZeilenRolle.Bezeichnung or ZeilenRolle.Langtext).Select(z => (z.Links, z.Oben, z.Rechts, z.Unten)).ToList()))
+            foreach (var abschnitt in Abschnitte(zeilenAufSeite.Where(z => z.Rolle is ZeilenRolle.Bezeichnung or ZeilenRolle.Langtext).Select(z => (z.Links, z.Oben, z.Rechts, z.Unten)).ToList()))
                 Formen.Add(new TabellenForm
                 {
                     Geometrie = Geometry.Parse(Kontur(abschnitt, 2, 3)),
@@ -163,12 +163,12 @@ public sealed partial class PruefViewModel : ViewModelBasis
                     Tipp = $"Position {block.Nummer}: Bezeichnung und Langtext, wie sie übernommen werden",
                 });
 
-            foreach (var zeile in rein.Where(z => z.Rolle == ZeilenRolle.Artikelnummer))
+            foreach (var zeile in zeilenAufSeite.Where(z => z.Rolle == ZeilenRolle.Artikelnummer))
                 Fuege(Rechteck(zeile.Links - 2, zeile.Unten, zeile.Rechts + 2, zeile.Oben, 2.5),
                     SpaltenFarben["Pos"], 1.2, SpaltenFarben["Pos"], 0.08, tipp:
                     $"Artikelnummer der Position {block.Nummer}: {zeile.Text} – eigenes Feld der E-Rechnung, nicht Teil der Bezeichnung");
 
-            foreach (var zeile in rein.Where(z => z.Rolle == ZeilenRolle.Rabatt))
+            foreach (var zeile in zeilenAufSeite.Where(z => z.Rolle == ZeilenRolle.Rabatt))
                 Fuege(Rechteck(zeile.Links - 2, zeile.Unten, zeile.Rechts + 2, zeile.Oben, 2.5),
                     "#EA580C", 1.2, Aktiv, 0.08, tipp: $"Rabatt der Position {block.Nummer}: {zeile.Text}");
 
@@ -341,8 +341,8 @@ public sealed partial class PruefViewModel : ViewModelBasis
             // matches; the per-page handles match only when the handle index equals this page.
             var zeitweise = seite == Seite && _aktiverGriff is { } griff && griff.Art == art
                             && (art is TabellenGriffArt.Oben or TabellenGriffArt.Unten || griff.Index == seite);
-            var zeilenoben = art is TabellenGriffArt.Oben or TabellenGriffArt.FolgeAnfang;
-            var y = zeilenoben ? oben : unten;
+            var istAnfang = art is TabellenGriffArt.Oben or TabellenGriffArt.FolgeAnfang;
+            var y = istAnfang ? oben : unten;
             var farbe = zeitweise ? Aktiv : TabellenFarbe;
 
             Fuege(Linie(von, y, bis, y), farbe, zeitweise ? 2.5 : 1.2, gestrichelt: !zeitweise);
@@ -351,7 +351,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
 
             Markierungen.Add(MarkierungsRahmen.Reiter(
                 new Markierung(seite, rechts, y - 5.75, von - rechts - 1, 11.5),
-                SeitenHoehe, farbe, zeilenoben ? "Anfang ↕" : "Ende ↕",
+                SeitenHoehe, farbe, istAnfang ? "Anfang ↕" : "Ende ↕",
                 RandTipp(art)));
         }
     }

@@ -204,33 +204,33 @@ public sealed partial class PruefViewModel : ViewModelBasis
             enge.Add((alle[i].Links - rand, unten));
             enge.Add((alle[i].Links - rand, oben));
         }
-        var rand2 = new List<(double X, double Y)>();
+        var umriss = new List<(double X, double Y)>();
         foreach (var punkt in weite.Concat(enge.AsEnumerable().Reverse()))
         {
             // Points closer than .3 in both axes are dropped as duplicates, such as two rows
             // meeting exactly at the shared midline.
-            if (rand2.Count > 0 && Math.Abs(rand2[^1].X - punkt.X) < .3 && Math.Abs(rand2[^1].Y - punkt.Y) < .3)
+            if (umriss.Count > 0 && Math.Abs(umriss[^1].X - punkt.X) < .3 && Math.Abs(umriss[^1].Y - punkt.Y) < .3)
             {
                 continue;
             }
             // When three points in a row share the same X, the middle one adds nothing to a
             // vertical edge. It is replaced, so the edge runs straight and only real steps get a
             // rounded corner.
-            if (rand2.Count >= 2 && Math.Abs(rand2[^1].X - punkt.X) < .3 && Math.Abs(rand2[^2].X - punkt.X) < .3)
+            if (umriss.Count >= 2 && Math.Abs(umriss[^1].X - punkt.X) < .3 && Math.Abs(umriss[^2].X - punkt.X) < .3)
             {
-                rand2[^1] = punkt;
+                umriss[^1] = punkt;
                 continue;
             }
-            rand2.Add(punkt);
+            umriss.Add(punkt);
         }
         var pfad = new System.Text.StringBuilder();
-        for (var i = 0; i < rand2.Count; i++)
+        for (var i = 0; i < umriss.Count; i++)
         {
             // Indices wrap around, so the first and last points are also rounded as corners of the
             // closed path.
-            var davor = rand2[(i + rand2.Count - 1) % rand2.Count];
-            var ecke = rand2[i];
-            var danach = rand2[(i + 1) % rand2.Count];
+            var davor = umriss[(i + umriss.Count - 1) % umriss.Count];
+            var ecke = umriss[i];
+            var danach = umriss[(i + 1) % umriss.Count];
             var start = Eckpunkt(davor, ecke, radius);
             var ziel = Eckpunkt(danach, ecke, radius);
             // The invariant culture keeps the decimal point as '.', which path syntax requires.

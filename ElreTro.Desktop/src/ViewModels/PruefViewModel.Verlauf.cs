@@ -124,8 +124,8 @@ public sealed partial class PruefViewModel : ViewModelBasis
             string? konflikt = schritt.Beleg.Konflikt(korrektur, zurueck);
             if (konflikt is not null) return new SchrittErgebnis(null, konflikt, null, null);
         }
-        string? nichts = SetzeLayouts(_dienst, beleg, schritt.Layout, zurueck);
-        if (nichts is not null) return new SchrittErgebnis(nichts, null, null, null);
+        string? fehler = SetzeLayouts(_dienst, beleg, schritt.Layout, zurueck);
+        if (fehler is not null) return new SchrittErgebnis(fehler, null, null, null);
         // The receipt state is written only after all layouts are set, so a layout error does not
         // leave a changed receipt next to unchanged layouts.
         if (schritt.Beleg is not null && korrektur is not null)
@@ -143,8 +143,8 @@ public sealed partial class PruefViewModel : ViewModelBasis
         List<LayoutTeil> vorher = zurueck ? teile.Reverse().ToList() : teile.ToList();
         foreach (LayoutTeil teil in vorher)
         {
-            int? gewoll = zurueck ? teil.VersionVorher : teil.VersionNachher;
-            if (gewoll is null) return $"Die Änderung am Layout „{teil.Vorlage}“ lässt sich nicht wiederherstellen.";
+            int? gewollt = zurueck ? teil.VersionVorher : teil.VersionNachher;
+            if (gewollt is null) return $"Die Änderung am Layout „{teil.Vorlage}“ lässt sich nicht wiederherstellen.";
             if (teil.Erwartet is not null && quelle.LayoutVersion(beleg, teil.Vorlage) is { } hier && hier != teil.Erwartet)
                 return $"Das Layout „{teil.Vorlage}“ wurde inzwischen anderswo geändert (Hauptfenster, Dienst oder anderer PC) – nicht zurückgenommen. Ändern Sie es unter Einstellungen → Layouts.";
         }

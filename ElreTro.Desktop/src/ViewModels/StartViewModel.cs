@@ -645,14 +645,14 @@ public sealed class StartViewModel : ViewModelBasis
     /// </summary>
     internal static string UpdateAnzeige(string version, DateOnly? erstellt)
     {
-        var serial = Version.TryParse(version, out var lokal) && lokal.Revision > 0;
-        var text = serial ? $"{lokal!.Major}.{lokal.Minor}.{lokal.Build}" : version;
+        var mitLauf = Version.TryParse(version, out var lokal) && lokal.Revision > 0;
+        var text = mitLauf ? $"{lokal!.Major}.{lokal.Minor}.{lokal.Build}" : version;
         if (erstellt is { } t)
         {
             text += " · " + ProgrammStand.StandText(t);
         }
         // The run number is appended after the date, e.g. "2.3.4 · <date> (Lauf 17)".
-        return serial ? $"{text} (Lauf {lokal!.Revision})" : text;
+        return mitLauf ? $"{text} (Lauf {lokal!.Revision})" : text;
     }
 
     /// <summary>Startet die Installerroutine — das Programm beendet sich kurz. Liefert eine

@@ -219,11 +219,11 @@ public sealed class SteuerUndSummenViewModel : ViewModelBasis
         {
             // The hint appears only when a reason is entered and the category accepts an exemption
             // reason, matching when MerkeSteuer actually passes it.
-            string zustz = !string.IsNullOrWhiteSpace(SteuerMerkenGrund)
+            string zusatz = !string.IsNullOrWhiteSpace(SteuerMerkenGrund)
                 && SteuerkategorieText.MitBefreiungsgrund(kategorie)
                     ? " – mit eigenem Grund"
                     : string.Empty;
-            menue.Add(new(SteuerkategorieText.Anzeige(kategorie) + zustz,
+            menue.Add(new(SteuerkategorieText.Anzeige(kategorie) + zusatz,
                 () => MerkeSteuer(seite, y, kategorie, 0m)));
         }
         menue.Add(new(GiltFuerDiesenBelegHinweis, IstHinweis: true));
