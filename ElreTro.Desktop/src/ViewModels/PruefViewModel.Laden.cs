@@ -306,15 +306,10 @@ namespace ElreTro.Desktop.ViewModels
 			{
 				// Each of these commands is created on first access and then reused, so bindings
 				// always see the same instance.
-				Befehl befehl = _fertigOeffnenBefehl;
-				if (befehl == null)
+				return _fertigOeffnenBefehl ??= new Befehl(delegate
 				{
-					befehl = new Befehl(delegate
-					{
-						Oeffne(_fertigDatei);
-					}, () => FertigHatDatei);
-				}
-				return _fertigOeffnenBefehl = befehl;
+					Oeffne(_fertigDatei);
+				}, () => FertigHatDatei);
 			}
 		}
 
@@ -322,17 +317,12 @@ namespace ElreTro.Desktop.ViewModels
 		{
 			get
 			{
-				Befehl befehl = _fertigOrdnerBefehl;
-				if (befehl == null)
+				return _fertigOrdnerBefehl ??= new Befehl(delegate
 				{
-					befehl = new Befehl(delegate
-					{
-						// Turned into a full path first, so a relative file name still gives the
-						// folder to open.
-						Oeffne(Path.GetDirectoryName(Path.GetFullPath(_fertigDatei)));
-					}, () => FertigHatDatei);
-				}
-				return _fertigOrdnerBefehl = befehl;
+					// Turned into a full path first, so a relative file name still gives the
+					// folder to open.
+					Oeffne(Path.GetDirectoryName(Path.GetFullPath(_fertigDatei)));
+				}, () => FertigHatDatei);
 			}
 		}
 
@@ -340,15 +330,10 @@ namespace ElreTro.Desktop.ViewModels
 		{
 			get
 			{
-				Befehl befehl = _fertigSchliessenBefehl;
-				if (befehl == null)
+				return _fertigSchliessenBefehl ??= new Befehl(delegate
 				{
-					befehl = new Befehl(delegate
-					{
-						this.Geschlossen?.Invoke();
-					});
-				}
-				return _fertigSchliessenBefehl = befehl;
+					this.Geschlossen?.Invoke();
+				});
 			}
 		}
 
@@ -417,13 +402,7 @@ namespace ElreTro.Desktop.ViewModels
 			{
 				// Loaded once from the settings on first access and kept in memory after that; the
 				// setter writes both.
-				bool valueOrDefault = _seitenbreite.GetValueOrDefault();
-				if (!_seitenbreite.HasValue)
-				{
-					valueOrDefault = (_seitenbreite = OberflaechenEinstellungen.Lade(_dienst.Umgebung).PrueffensterSeitenbreite).Value;
-					return valueOrDefault;
-				}
-				return valueOrDefault;
+				return _seitenbreite ??= OberflaechenEinstellungen.Lade(_dienst.Umgebung).PrueffensterSeitenbreite;
 			}
 			set
 			{
@@ -446,13 +425,7 @@ namespace ElreTro.Desktop.ViewModels
 		{
 			get
 			{
-				bool valueOrDefault = _zweiSeiten.GetValueOrDefault();
-				if (!_zweiSeiten.HasValue)
-				{
-					valueOrDefault = (_zweiSeiten = OberflaechenEinstellungen.Lade(_dienst.Umgebung).PrueffensterZweiSeiten).Value;
-					return valueOrDefault;
-				}
-				return valueOrDefault;
+				return _zweiSeiten ??= OberflaechenEinstellungen.Lade(_dienst.Umgebung).PrueffensterZweiSeiten;
 			}
 			set
 			{
@@ -497,19 +470,14 @@ namespace ElreTro.Desktop.ViewModels
 		{
 			get
 			{
-				Befehl befehl = _ganzeSeiteBefehl;
-				if (befehl == null)
+				return _ganzeSeiteBefehl ??= new Befehl(delegate
 				{
-					befehl = new Befehl(delegate
-					{
-						// Both settings are reset so whole page is shown; GanzeSeite is true only
-						// when neither width filling nor two pages is active.
-						BreiteFuellen = false;
-						ZweiSeiten = false;
-						this.AnsichtVoreinstellungGewaehlt?.Invoke();
-					});
-				}
-				return _ganzeSeiteBefehl = befehl;
+					// Both settings are reset so whole page is shown; GanzeSeite is true only
+					// when neither width filling nor two pages is active.
+					BreiteFuellen = false;
+					ZweiSeiten = false;
+					this.AnsichtVoreinstellungGewaehlt?.Invoke();
+				});
 			}
 		}
 
@@ -517,16 +485,11 @@ namespace ElreTro.Desktop.ViewModels
 		{
 			get
 			{
-				Befehl befehl = _seitenbreiteBefehl;
-				if (befehl == null)
+				return _seitenbreiteBefehl ??= new Befehl(delegate
 				{
-					befehl = new Befehl(delegate
-					{
-						BreiteFuellen = true;
-						this.AnsichtVoreinstellungGewaehlt?.Invoke();
-					});
-				}
-				return _seitenbreiteBefehl = befehl;
+					BreiteFuellen = true;
+					this.AnsichtVoreinstellungGewaehlt?.Invoke();
+				});
 			}
 		}
 
@@ -534,19 +497,14 @@ namespace ElreTro.Desktop.ViewModels
 		{
 			get
 			{
-				Befehl befehl = _zweiSeitenBefehl;
-				if (befehl == null)
+				return _zweiSeitenBefehl ??= new Befehl(delegate
 				{
-					befehl = new Befehl(delegate
-					{
-						// Width filling is turned off first, because it would suppress the
-						// two-page view.
-						BreiteFuellen = false;
-						ZweiSeiten = true;
-						this.AnsichtVoreinstellungGewaehlt?.Invoke();
-					});
-				}
-				return _zweiSeitenBefehl = befehl;
+					// Width filling is turned off first, because it would suppress the
+					// two-page view.
+					BreiteFuellen = false;
+					ZweiSeiten = true;
+					this.AnsichtVoreinstellungGewaehlt?.Invoke();
+				});
 			}
 		}
 
@@ -554,13 +512,7 @@ namespace ElreTro.Desktop.ViewModels
 		{
 			get
 			{
-				bool valueOrDefault = _miniaturenOffen.GetValueOrDefault();
-				if (!_miniaturenOffen.HasValue)
-				{
-					valueOrDefault = (_miniaturenOffen = OberflaechenEinstellungen.Lade(_dienst.Umgebung).PrueffensterMiniaturen).Value;
-					return valueOrDefault;
-				}
-				return valueOrDefault;
+				return _miniaturenOffen ??= OberflaechenEinstellungen.Lade(_dienst.Umgebung).PrueffensterMiniaturen;
 			}
 			set
 			{
@@ -719,12 +671,7 @@ namespace ElreTro.Desktop.ViewModels
 		{
 			get
 			{
-				Befehl<object> befehl = _bearbeitenBefehl;
-				if (befehl == null)
-				{
-					befehl = new Befehl<object>(Bearbeite);
-				}
-				return _bearbeitenBefehl = befehl;
+				return _bearbeitenBefehl ??= new Befehl<object>(Bearbeite);
 			}
 		}
 		/// <summary>
@@ -843,24 +790,19 @@ namespace ElreTro.Desktop.ViewModels
 		{
 			get
 			{
-				Befehl befehl = _imBelegZeigenBefehl;
-				if (befehl == null)
+				return _imBelegZeigenBefehl ??= new Befehl(delegate
 				{
-					befehl = new Befehl(delegate
+					if (Auswahl != null)
 					{
-						if (Auswahl != null)
+						Markierung stelle = Auswahl.Feld.Stelle;
+						if (stelle != null)
 						{
-							Markierung stelle = Auswahl.Feld.Stelle;
-							if (stelle != null)
-							{
-								this.StelleAngefordert?.Invoke(stelle);
-							}
-							Meldung = "„" + Auswahl.Bezeichnung + "“: im Beleg links auf den richtigen Wert klicken oder einen Rahmen darum ziehen.";
-							MeldungIstFehler = false;
+							this.StelleAngefordert?.Invoke(stelle);
 						}
-					});
-				}
-				return _imBelegZeigenBefehl = befehl;
+						Meldung = "„" + Auswahl.Bezeichnung + "“: im Beleg links auf den richtigen Wert klicken oder einen Rahmen darum ziehen.";
+						MeldungIstFehler = false;
+					}
+				});
 			}
 		}
 
