@@ -295,7 +295,7 @@ public sealed partial class PruefViewModel : ViewModelBasis
         TabelleUebernehmen(false);
     }
 
-    /// <summary>Übernimmt die gezeigte Tabelle als Belegvorlage (<see cref="MusterVergabe.Belegbezogen"/>).</summary>
+    /// <summary>Übernimmt die gezeigte Tabelle nur für diesen Beleg (<see cref="IPruefQuelle.UebernimmTabelleAmBeleg"/>).</summary>
     private void UebernimmTabelleAmBeleg(bool schliessen, Action? danach = null, bool mitVorgemerktem = false)
     {
         if (_entwurf is not { } entwurf)
