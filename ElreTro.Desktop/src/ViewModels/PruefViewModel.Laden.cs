@@ -93,10 +93,9 @@ namespace ElreTro.Desktop.ViewModels
 			PositionWerteSpeichernBefehl = new Befehl(PositionWerteSpeichern, () => _positionBearbeiten != null);
 			PositionWerteAbbrechenBefehl = new Befehl(delegate
 			{
-				PositionsZeileAnzeige positionsAuswahl = PositionsAuswahl;
 				// A draft is also dropped from the selection on cancel, so no unsaved empty row
 				// stays selected.
-				if (positionsAuswahl != null && positionsAuswahl.IstEntwurf)
+				if (PositionsAuswahl is { IstEntwurf: true })
 				{
 					PositionsAuswahl = null;
 				}
@@ -633,10 +632,9 @@ namespace ElreTro.Desktop.ViewModels
 			{
 				return true;
 			}
-			PositionsZeileAnzeige positionBearbeiten = _positionBearbeiten;
 			// A draft position is not cancelled here, so Esc does not throw away a new position
 			// still being entered.
-			if (positionBearbeiten != null && !positionBearbeiten.IstEntwurf)
+			if (_positionBearbeiten is { IstEntwurf: false })
 			{
 				PositionWerteAbbrechen();
 				// Cancels only editing; the position stays selected until the next Esc.
@@ -724,8 +722,7 @@ namespace ElreTro.Desktop.ViewModels
 				Bearbeite(PositionsAuswahl);
 				return true;
 			}
-			FeldZeile auswahl = Auswahl;
-			if (auswahl != null && auswahl.KannBearbeiten && !_feldOffen)
+			if (Auswahl is { KannBearbeiten: true } && !_feldOffen)
 			{
 				Bearbeite(Auswahl);
 				return true;
@@ -871,9 +868,8 @@ namespace ElreTro.Desktop.ViewModels
 
 		public bool LasseGewaehltePositionWeg()
 		{
-			PositionsZeileAnzeige positionsAuswahl = PositionsAuswahl;
 			// Drafts and a running job are excluded; true tells the caller the key was used.
-			if (positionsAuswahl == null || positionsAuswahl.IstEntwurf || Laeuft)
+			if (PositionsAuswahl is not { IstEntwurf: false } || Laeuft)
 			{
 				return false;
 			}

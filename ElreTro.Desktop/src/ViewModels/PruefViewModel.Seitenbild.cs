@@ -151,8 +151,7 @@ public sealed partial class PruefViewModel : ViewModelBasis {
             // A null path is stored as null on purpose: the key exists, so BildLaedt turns false
             // and KeinBild turns true instead of the load being retried without end.
             _bilder[seite] = pfad is null ? null : new Bitmap(pfad);
-            SeitenAnsicht? sa = SeitenListe.FirstOrDefault(x => x.Nummer == seite);
-            sa?.SetzeBild(_bilder[seite]);
+            SeitenListe.FirstOrDefault(x => x.Nummer == seite)?.SetzeBild(_bilder[seite]);
             // The result may arrive after the user has switched pages; only the page still shown
             // raises the image notifications, while the page list gets its image either way.
             if (seite == Seite) {

@@ -883,8 +883,7 @@ public sealed class StartViewModel : ViewModelBasis
     {
         try
         {
-            var umgebung = _verwaltung.Umgebung;
-            return Uebersicht.Erzeuge(umgebung, profile, WindowsDruckerVorhanden, null, bevorzugteFirma);
+            return Uebersicht.Erzeuge(_verwaltung.Umgebung, profile, WindowsDruckerVorhanden, null, bevorzugteFirma);
         }
         catch (Exception ex) when(ex is IOException or UnauthorizedAccessException)
         {//Nicht lesbar: ein Hinweis statt der Übersicht.
