@@ -14,7 +14,7 @@ public interface IAutostart
     void Setze(bool aktiv);
 }
 
-/// <summary>Test-Kulisse: hält nur fest, ob der Schalter steht.</summary>
+/// <summary>Ohne Registry (außerhalb von Windows): hält nur fest, ob der Schalter steht.</summary>
 public sealed class SpeicherAutostart : IAutostart
 {
     public bool IstAktiv { get; private set; }

@@ -63,7 +63,7 @@ public static class Beispiel
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 240,
         };
-        // This class is how line 51 recognises the block as its own. Any other InnerRightContent
+        // This class is how the check above recognises the block as its own. Any other InnerRightContent
         // gets replaced by a new block.
         hinweis.Classes.Add(Klasse);
 

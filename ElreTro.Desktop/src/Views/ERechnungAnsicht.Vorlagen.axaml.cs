@@ -101,7 +101,7 @@ public partial class ERechnungAnsicht : Window
 
         var symbol = new TextBlock();
         symbol.Bind(TextBlock.TextProperty, new Binding("Zeichen"));
-        // Farbe must provide a brush.
+        // Farbe is a colour text such as "#2E9E44", which the binding turns into a brush.
         symbol.Bind(TextBlock.ForegroundProperty, new Binding("Farbe"));
         symbol.FontWeight = FontWeight.Bold;
         grid.Children.Add(symbol);

@@ -518,7 +518,7 @@ public partial class ERechnungAnsicht : Window
         belegTitel.Bind(TextBlock.TextProperty, new Binding("Titel"));
 
         // The column widths must match the position row template so that headings line up with the
-        // values. The first and second columns are fixed at 36 px and take the rest, and the
+        // values. The first column is fixed at 36 px, the second takes the rest, and the
         // amount columns are fixed width (90, 100, 70, 100).
         var kopfZeile = new Grid
         {

@@ -33,7 +33,7 @@ public partial class PruefFenster : Window
                     {
                         new TextBox
                         {
-                            // LostFocus writes the typed text back to EingabeWert only when the
+                            // LostFocus writes the typed text back to Wert only when the
                             // box loses focus, not on every keystroke.
                             Name = "EingabeWert",
                             [!TextBox.TextProperty] = new Binding(nameof(EingabeZeile.Wert)) { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus },

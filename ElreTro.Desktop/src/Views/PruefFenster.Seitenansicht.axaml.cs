@@ -234,7 +234,7 @@ public partial class PruefFenster : Window
         }
 
         // Fill width never goes below whole page. Two pages never go above it. Example: a
-        // 1000-pixel view, 500-unit pages and a gap of 20 give 1000 / 1020 ≈ 0.98 for two pages.
+        // 1000-pixel view, 500-unit pages and the gap of 12 give 1000 / 1012 ≈ 0.99 for two pages.
         double vorgabe = vm.BreiteFuellen
             ? Math.Max(ganzeSeite, Ausschnitt.Width / vm.SeitenBreite)
             : vm.ZweiSeitenAktiv
@@ -282,8 +282,8 @@ public partial class PruefFenster : Window
         }
 
         int seiten = vm.ZweiSeitenAktiv ? 2 : 1;
-        // Example: two 600-unit-wide, 800-unit-high pages with a gap of 20 at a height of 400 give
-        // (1200 + 20) × 400 / 800 = 610.
+        // Example: two 600-unit-wide, 800-unit-high pages with the gap of 12 at a height of 400 give
+        // (1200 + 12) × 400 / 800 = 606.
         double sichtbareBreite = (seiten * vm.SeitenBreite + (seiten - 1) * SeitenAbstand)
             * hoehe / vm.SeitenHoehe;
         DockPanel bereich = this.FindControl<DockPanel>("Belegbereich")!;
