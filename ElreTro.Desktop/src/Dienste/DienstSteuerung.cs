@@ -72,9 +72,9 @@ public sealed class ScDienstSteuerung : IDienstSteuerung
             + "\"Restart-Service -Name '" + DienstName + "' -Force -ErrorAction Stop\"";
         try
         {
-            var vorhanden = new ProcessStartInfo("powershell.exe", args)
+            var direkt = new ProcessStartInfo("powershell.exe", args)
                 { UseShellExecute = false, CreateNoWindow = true };
-            using (var lauf = Process.Start(vorhanden))
+            using (var lauf = Process.Start(direkt))
             {
                 // After 60 seconds a process that has not finished has no readable ExitCode. Such a
                 // process is reported as not restarted.

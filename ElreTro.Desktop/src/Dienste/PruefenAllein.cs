@@ -44,13 +44,13 @@ internal static class PruefenAllein
             // Only a read failure from opening the file is caught and shown as a notice; other
             // exceptions pass through.
             ERechnungAnsichtViewModel ansicht = new(ERechnungBetrachter.Oeffne(pfad), false);
-            ansicht.Geprueft += prüfung =>
+            ansicht.Geprueft += pruefung =>
             {
                 // Checks with an empty short result are not reported, so they never reach the
                 // recently-checked list.
-                if (prüfung.Kurzergebnis.Length > 0)
+                if (pruefung.Kurzergebnis.Length > 0)
                 {
-                    geprueft(prüfung);
+                    geprueft(pruefung);
                 }
             };
             fenster = new ERechnungAnsicht(ansicht);

@@ -40,21 +40,21 @@ public partial class ERechnungAnsicht : Window
         };
         panel.Children.Add(grid);
 
-        var symbol = new TextBlock();
-        symbol.Bind(TextBlock.TextProperty, new Binding("Nr"));
-        symbol.FontWeight = FontWeight.SemiBold;
-        grid.Children.Add(symbol);
+        var nr = new TextBlock();
+        nr.Bind(TextBlock.TextProperty, new Binding("Nr"));
+        nr.FontWeight = FontWeight.SemiBold;
+        grid.Children.Add(nr);
 
         var meldung = new TextBlock();
         Grid.SetColumn(meldung, 1);
         meldung.TextWrapping = TextWrapping.Wrap;
 
-        var code = new Run();
-        code.Bind(Run.TextProperty, new Binding("Art"));
-        code.FontWeight = FontWeight.SemiBold;
-        meldung.Inlines!.Add(code);
+        var art = new Run();
+        art.Bind(Run.TextProperty, new Binding("Art"));
+        art.FontWeight = FontWeight.SemiBold;
+        meldung.Inlines!.Add(art);
 
-        // A fixed separator keeps the code and message in one wrapping text flow.
+        // A fixed separator keeps the kind and message in one wrapping text flow.
         meldung.Inlines.Add(new Run(": "));
 
         var text = new Run();
@@ -65,7 +65,7 @@ public partial class ERechnungAnsicht : Window
 
         var hinweis = new TextBlock();
         hinweis.Classes.Add("Hinweis");
-        // The left margin equals the 26-pixel symbol column, so the raw output lines up under the
+        // The left margin equals the 26-pixel number column, so the raw output lines up under the
         // message text.
         hinweis.Margin = new Thickness(26, 0, 0, 0);
         hinweis.Bind(TextBlock.TextProperty, new Binding("Technik"));

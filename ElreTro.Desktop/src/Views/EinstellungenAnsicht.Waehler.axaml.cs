@@ -28,8 +28,8 @@ public partial class EinstellungenAnsicht : UserControl
 
         var drucker = modell.Drucker;
         // Without a TopLevel there is no StorageProvider to open a picker from.
-        var wahl = TopLevel.GetTopLevel(this);
-        if (wahl is null)
+        var oben = TopLevel.GetTopLevel(this);
+        if (oben is null)
         {
             return;
         }
@@ -39,7 +39,7 @@ public partial class EinstellungenAnsicht : UserControl
             return;
         }
 
-        var dateien = await wahl.StorageProvider.OpenFilePickerAsync(
+        var dateien = await oben.StorageProvider.OpenFilePickerAsync(
             new FilePickerOpenOptions
             {
                 Title = "Briefpapier-PDF wählen",
@@ -71,13 +71,13 @@ public partial class EinstellungenAnsicht : UserControl
         }
 
         var drucker = modell.Drucker;
-        var wahl = TopLevel.GetTopLevel(this);
-        if (wahl is null)
+        var oben = TopLevel.GetTopLevel(this);
+        if (oben is null)
         {
             return;
         }
 
-        var ordner = await wahl.StorageProvider.OpenFolderPickerAsync(
+        var ordner = await oben.StorageProvider.OpenFolderPickerAsync(
             new FolderPickerOpenOptions { Title = "Ordner wählen", AllowMultiple = false });
 
         // As with the file picker, cancelling or a non-local folder leaves the path null and

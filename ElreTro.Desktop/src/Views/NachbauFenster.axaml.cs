@@ -60,12 +60,12 @@ public partial class NachbauFenster : Window
             Background = Brushes.White,
             Cursor = new Cursor(StandardCursorType.Hand)
         };
-        var b = new Image { Width = seite.Breite, Height = seite.Hoehe, Stretch = Stretch.Fill };
+        var bild = new Image { Width = seite.Breite, Height = seite.Hoehe, Stretch = Stretch.Fill };
         // Binds to the page object rather than copying the image, so each side can refresh from
         // the page when its property changes; the left side shows Original, the right side
         // Nachbau.
-        b[!Image.SourceProperty] = new Avalonia.Data.Binding(nachbau ? nameof(NachbauSeite.Nachbau) : nameof(NachbauSeite.Original)) { Source = seite };
-        flaeche.Children.Add(b);
+        bild[!Image.SourceProperty] = new Avalonia.Data.Binding(nachbau ? nameof(NachbauSeite.Nachbau) : nameof(NachbauSeite.Original)) { Source = seite };
+        flaeche.Children.Add(bild);
         // The flag is read only while the page is built, so marks appear or disappear only when
         // the pages are redrawn.
         if (vm.ErsetztesMarkieren)

@@ -86,12 +86,12 @@ public partial class PruefFenster : Window
             }
 
             // Das Tag der getroffenen Zelle sagt, welche Spalte gemeint ist.
-            if (muster is null && quelle is Control control && control.Tag is string tupfer
-                && tupfer.StartsWith("Position", StringComparison.Ordinal))
+            if (muster is null && quelle is Control control && control.Tag is string tag
+                && tag.StartsWith("Position", StringComparison.Ordinal))
             {
                 // Only a tag found below or on the row element counts, because the walk returns as
                 // soon as the row is reached.
-                muster = tupfer;
+                muster = tag;
             }
 
             if (quelle.DataContext is FeldZeile or PositionsZeileAnzeige)
@@ -171,14 +171,14 @@ public partial class PruefFenster : Window
         // scrolled, not just the first one.
         foreach (string liste in Zeilenlisten)
         {
-            if (this.FindControl<ItemsControl>(liste) is not { } steuer)
+            if (this.FindControl<ItemsControl>(liste) is not { } listenElement)
             {
                 continue;
             }
 
             // Only lists that have already created a container for the item can bring it into
             // view; the others are skipped.
-            if (steuer.ContainerFromItem(ziel) is not { } zeile)
+            if (listenElement.ContainerFromItem(ziel) is not { } zeile)
             {
                 continue;
             }
@@ -614,7 +614,7 @@ public partial class PruefFenster : Window
         // Releasing always ends a drag-scroll, even if no press was recorded.
         _ziehenAb = null;
 
-        if (_gedruecktBei is not { } spitze || DataContext is not PruefViewModel vm)
+        if (_gedruecktBei is not { } druckpunkt || DataContext is not PruefViewModel vm)
         {
             return;
         }
@@ -622,7 +622,7 @@ public partial class PruefFenster : Window
         _gedruecktBei = null;
         Point ende = e.GetPosition(this);
         // Moving more than 4 pixels on either axis counts as dragging; less counts as a click.
-        bool gezogen = Math.Abs(ende.X - spitze.X) > 4 || Math.Abs(ende.Y - spitze.Y) > 4;
+        bool gezogen = Math.Abs(ende.X - druckpunkt.X) > 4 || Math.Abs(ende.Y - druckpunkt.Y) > 4;
 
         if (_griff is { } griff)
         {

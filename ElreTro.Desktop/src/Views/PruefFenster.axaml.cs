@@ -127,10 +127,10 @@ public partial class PruefFenster : Window
             if (!_manuell && DataContext is PruefViewModel pv) PasseBelegspalteAn(pv);
         };
 
-        ScrollViewer probe = Scroller;
+        ScrollViewer scroller = Scroller;
         // A manual view setting is not overwritten when the scroller is resized.
-        probe.SizeChanged += (_, _) => { if (!_manuell) WendeAnsichtAn(); };
-        probe.ScrollChanged += Gescrollt;
+        scroller.SizeChanged += (_, _) => { if (!_manuell) WendeAnsichtAn(); };
+        scroller.ScrollChanged += Gescrollt;
 
         rahmen.PointerExited += (_, _) =>
         {
@@ -235,14 +235,14 @@ public partial class PruefFenster : Window
     // „Verwerfen…“ steht neben „Speichern“ in der Leiste; bei schmaler Spalte rueckt es darunter.
     private void StelleNebenKnopf(bool darunter)
     {
-        Button b = this.FindControl<Button>("VerwerfenNebenKnopf")!;
-        Grid.SetRow(b, darunter ? 1 : 0);
-        Grid.SetColumn(b, darunter ? 0 : 1);
-        Grid.SetColumnSpan(b, darunter ? 2 : 1);
-        b.Margin = darunter ? new Thickness(0, 6, 0, 0) : new Thickness(6, 0, 0, 0);
-        b.HorizontalAlignment = darunter ? Avalonia.Layout.HorizontalAlignment.Stretch : Avalonia.Layout.HorizontalAlignment.Left;
-        b.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center;
-        b.Padding = darunter ? new Thickness(10, 4) : new Thickness(10);
+        Button knopf = this.FindControl<Button>("VerwerfenNebenKnopf")!;
+        Grid.SetRow(knopf, darunter ? 1 : 0);
+        Grid.SetColumn(knopf, darunter ? 0 : 1);
+        Grid.SetColumnSpan(knopf, darunter ? 2 : 1);
+        knopf.Margin = darunter ? new Thickness(0, 6, 0, 0) : new Thickness(6, 0, 0, 0);
+        knopf.HorizontalAlignment = darunter ? Avalonia.Layout.HorizontalAlignment.Stretch : Avalonia.Layout.HorizontalAlignment.Left;
+        knopf.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center;
+        knopf.Padding = darunter ? new Thickness(10, 4) : new Thickness(10);
     }
 
     private bool IstLeistenKnopf(object? quelle) =>
@@ -290,8 +290,8 @@ public partial class PruefFenster : Window
     private void PositionsStift(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (DataContext is not PruefViewModel vm) return;
-        if (sender is not Control cc || cc.DataContext is not PositionsZeileAnzeige z) return;
-        ZeigePositionsMenue(vm, z, cc);
+        if (sender is not Control stift || stift.DataContext is not PositionsZeileAnzeige zeile) return;
+        ZeigePositionsMenue(vm, zeile, stift);
     }
 
     internal MenuFlyout ZeigePositionsMenue(PruefViewModel vm, PositionsZeileAnzeige zeile, Control anker)
