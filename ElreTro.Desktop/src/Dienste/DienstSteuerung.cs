@@ -52,7 +52,7 @@ public sealed class ScDienstSteuerung : IDienstSteuerung
 
     public DienstZustand Zustand()
     {
-        var (code, ausgabe) = Fuehreaus("query", DienstName);
+        var (code, ausgabe) = FuehreAus("query", DienstName);
         return ScAusgabe.Zustand(code, ausgabe);
     }
 
@@ -136,13 +136,13 @@ public sealed class ScDienstSteuerung : IDienstSteuerung
 
     private static (DienstZustand Zustand, int? Prozess) Abfrage()
     {
-        var (code, ausgabe) = Fuehreaus("queryex", DienstName);
+        var (code, ausgabe) = FuehreAus("queryex", DienstName);
         return (ScAusgabe.Zustand(code, ausgabe), ScAusgabe.Prozessnummer(ausgabe));
     }
 
     private static string? Steuere(string befehl)
     {
-        var (code, _) = Fuehreaus(befehl, DienstName);
+        var (code, _) = FuehreAus(befehl, DienstName);
         if (code == 0) return null;
         // Only "access denied" (5) is retried with elevation. Every other code is reported
         // directly.
@@ -170,7 +170,7 @@ public sealed class ScDienstSteuerung : IDienstSteuerung
         }
     }
 
-    private static (int Code, string Ausgabe) Fuehreaus(string befehl, string dienst)
+    private static (int Code, string Ausgabe) FuehreAus(string befehl, string dienst)
     {
         var info = new ProcessStartInfo("sc.exe", $"{befehl} \"{dienst}\"")
             { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };

@@ -114,7 +114,7 @@ public static class Beispiel
         // The example is measured at 12, the block's FontSize, and capped at 240, the block's
         // MaxWidth, because trimming never lets it grow wider than that.
         double beispielBreite = Math.Min(Breite(beispiel, 12), BeispielMaximaleBreite);
-        double reserviert = beispielBreite + AbstandZurAbsenz;
+        double reserviert = beispielBreite + AussenabstandRechts;
 
         double text = Breite(box.Text ?? string.Empty, box.FontSize);
 
@@ -123,7 +123,7 @@ public static class Beispiel
     }
 
     /// <summary>Rechter Außenabstand des Beispiels.</summary>
-    private const double AbstandZurAbsenz = 8;
+    private const double AussenabstandRechts = 8;
 
     /// <summary>Zwischen Eingabetext und Beispiel.</summary>
     private const double PolsterText = 16;
