@@ -56,12 +56,12 @@ public static class Beispiel
         var hinweis = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(0, 0, 8, 0),
+            Margin = new Thickness(0, 0, AussenabstandRechts, 0),
             FontSize = 12,
             Opacity = 0.55,
             IsHitTestVisible = false,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            MaxWidth = 240,
+            MaxWidth = BeispielMaximaleBreite,
         };
         // This class is how the check above recognises the block as its own. Any other InnerRightContent
         // gets replaced by a new block.

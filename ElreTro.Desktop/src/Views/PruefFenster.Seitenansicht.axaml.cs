@@ -193,8 +193,8 @@ public partial class PruefFenster : Window
 
     /// <summary>Der nutzbare Ausschnitt des Scrollbereichs ohne Rand.</summary>
     private Size Ausschnitt => new(
-        Math.Max(0, Scroller.Bounds.Width - 2 * 8 - 1),
-        Math.Max(0, Scroller.Bounds.Height - 2 * 8 - 1));
+        Math.Max(0, Scroller.Bounds.Width - 2 * Rand - 1),
+        Math.Max(0, Scroller.Bounds.Height - 2 * Rand - 1));
 
     /// <summary>Der Ganze-Seite-Maßstab: die größte Seite, die der Ausschnitt faßt.</summary>
     private double GanzeSeiteMassstab(PruefViewModel vm)
@@ -275,7 +275,7 @@ public partial class PruefFenster : Window
 
         // Sizes the column so the page or pages fit the view height, with the same 8-pixel margin
         // used in Ausschnitt.
-        double hoehe = Scroller.Bounds.Height - 2 * 8;
+        double hoehe = Scroller.Bounds.Height - 2 * Rand;
         if (hoehe <= 0)
         {
             return;
@@ -295,7 +295,7 @@ public partial class PruefFenster : Window
         // The lower bound is capped at the maximum, because Math.Clamp throws when its minimum
         // exceeds its maximum.
         double breiteWollt = Math.Round(Math.Clamp(
-            sichtbareBreite + 2 * 8 + bereich.Margin.Left + bereich.Margin.Right,
+            sichtbareBreite + 2 * Rand + bereich.Margin.Left + bereich.Margin.Right,
             Math.Min(NebenKnopfDaneben, maximal), maximal));
         // Nur umstellen, wenn sich die Breite merklich ändert.
         if (!spalte.Width.IsAbsolute || Math.Abs(spalte.Width.Value - breiteWollt) >= 1)
@@ -366,7 +366,7 @@ public partial class PruefFenster : Window
 
         // Example: a whole-page scale of 0.5 allows at most 4.0. The lower limit is MinZoom times
         // 0.5.
-        massstab = Math.Clamp(massstab, ganzeSeite * MinZoom, ganzeSeite * 8);
+        massstab = Math.Clamp(massstab, ganzeSeite * MinZoom, ganzeSeite * MaxZoom);
         Point ziel = anker ?? new Point(Scroller.Bounds.Width / 2, Scroller.Bounds.Height / 2);
         // The anchor is converted to page-stack coordinates before the transform changes, so the
         // same page point can be found again afterwards.
