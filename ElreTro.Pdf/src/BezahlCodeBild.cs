@@ -253,7 +253,7 @@ public sealed class BezahlCodeBild
     {
         // Arrow gap is 16 % of the code size but never under 12.
         var breite = Math.Max(12, g * 0.16);
-        // Die Zeichnung des Telefons ist in Millimetern bei 110 mm Codegröße angelegt.
+        // Die Zeichnung des Telefons ist in Punkt bei 110 Punkt Codegröße angelegt.
         var faktor = g / 110;
         // Total width is code, arrow gap and the 60-unit phone scaled by the factor.
         var weiss = g + breite + 60 * faktor;
@@ -419,8 +419,8 @@ public sealed class BezahlCodeBild
     private static readonly object Messung = new();
     private static readonly ConcurrentDictionary<(string Text, bool Fett), double> Breiten = new();
 
-    public const double Abstand = 2;          // mm Luft rundum
-    private const double Strich = 0.8;        // Rahmenbreite, mm
+    public const double Abstand = 2;          // Luft, in Punkt
+    private const double Strich = 0.8;        // Rahmenbreite, in Punkt
     private const double Radius = 3;          // Ecken des Kastens
     private const double Innen = 3;           // Einzug des Inhalts
     private const double MindestSchrift = 5;  // kleinste Schriftgröße
