@@ -85,8 +85,8 @@ public static class RechnungsNachbau
         }
         // Seitenbilder werden nur gerendert, wenn eine Bildfläche sie braucht, und dann je Seite einmal.
         var seitenbilder = new Dictionary<int, (byte[] R, int B, int H)?>();
-        // Defaults in case the fallback is not reached; both are overwritten by a successful
-        // build.
+        // Initial values only: the build or, if it fails, the fallback overwrites both; an
+        // exception that neither catches leaves the method.
         var roh = Array.Empty<byte>();
         var abweichungen = 0;
         try
@@ -473,7 +473,7 @@ public static class RechnungsNachbau
         private static readonly decimal[] Grundsaetze = [19m, 7m, 16m, 5m];
         /// <summary>
         /// Range(70, 71) yields 70 to 140; dropping 90 to 110 leaves the factors 0.70–0.89 and
-        /// 1.11–1.40, 40 values in all. The scaled amounts therefore always differ from the
+        /// 1.11–1.40, 50 values in all. The scaled amounts therefore always differ from the
         /// originals by at least 10 %.
         /// </summary>
         private static readonly decimal[] Faktoren = Enumerable.Range(70, 71).Where(n => n < 90 || n > 110).Select(n => n / 100m).ToArray();
