@@ -84,25 +84,25 @@ public static class RechnungsNachbau
             eintrag.Neu = ersatz.Ersetze(eintrag, NaechstesWort(eintraege, eintrag));
         }
         // Seitenbilder werden nur gerendert, wenn eine Bildfläche sie braucht, und dann je Seite einmal.
-        var seitenbilder = new Dictionary<int, (byte[] R, int B, int H)?>();
+        var seitenbilder = new Dictionary<int, (byte[] Daten, int Breite, int Hoehe)?>();
         // Initial values only: the build or, if it fails, the fallback overwrites both; an
         // exception that neither catches leaves the method.
         var roh = Array.Empty<byte>();
-        var abweichungen = 0;
+        var platzhalter = 0;
         try
         {
-            (roh, abweichungen) = Aufbauen(optionen.NurStandardschriften);
+            (roh, platzhalter) = Aufbauen(optionen.NurStandardschriften);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException && !optionen.NurStandardschriften)
         {
             // Scheitert eine eingebettete Schrift, gilt der Weg mit den Standardschriften.
-            (roh, abweichungen) = Aufbauen(true);
+            (roh, platzhalter) = Aufbauen(true);
         }
         // Changed means a replacement exists that differs from the original text, compared by
         // ordinal.
         var woerter = eintraege.Select(e => new NachbauWort(e.Seite, e.Rahmen.Left, e.Rahmen.Bottom, e.Rahmen.Width, e.Rahmen.Height, e.Neu is not null && !string.Equals(e.Neu, e.Text, StringComparison.Ordinal))).ToList();
         var restrisiken = Selbstkontrolle(eintraege, roh, ersatz);
-        return new NachbauErgebnis(roh, woerter, restrisiken, abweichungen, seiten.Count)
+        return new NachbauErgebnis(roh, woerter, restrisiken, platzhalter, seiten.Count)
         {
             Faktor = betraege.Faktor,
             Tage = ersatz.Tage,
@@ -1103,7 +1103,7 @@ public static class RechnungsNachbau
             var buchstabenteile = Folgen(text).Where(t => char.IsLetter(t[0])).ToList();
             // A word mixing digits with a short letter part (three letters or fewer, not all
             // labels) looks like an ID, so its numbers are replaced even when short.
-            var kurzOcrBuchstabe = buchstabenteile.Count > 0
+            var wirktWieKennung = buchstabenteile.Count > 0
                 && text.Any(char.IsDigit)
                 && text.Count(char.IsLetterOrDigit) >= 4
                 && !buchstabenteile.All(t => t.Length >= 2 && IstBeschriftung(t.ToLowerInvariant()))
@@ -1159,7 +1159,7 @@ public static class RechnungsNachbau
                     // percentages stay, and longer numbers get a mapped replacement.
                     ergebnis.Append(e.Erzwingen
                         ? Ziffern(tr.Value)
-                        : ((kurzOcrBuchstabe || e.Rufnummer) && !IstJahr(tr.Value))
+                        : ((wirktWieKennung || e.Rufnummer) && !IstJahr(tr.Value))
                             ? Nummer(tr.Value)
                             : (prozent || tr.Length <= 3 || IstJahr(tr.Value))
                                 ? tr.Value
@@ -1463,7 +1463,7 @@ public static class RechnungsNachbau
         /// Übernimmt gefüllte Flächen als Farbflächen und setzt Platzhalter über Codes, Bilder und Zeichnungen.
         /// Gibt die Zahl der Platzhalter zurück.
         /// </summary>
-        public int Flaechen(Page seite, PdfPageBuilder neu, Func<(byte[] R, int B, int H)?> seitenbild)
+        public int Flaechen(Page seite, PdfPageBuilder neu, Func<(byte[] Daten, int Breite, int Hoehe)?> seitenbild)
         {
             var mitten = seite.Letters.Select(b => new PdfPoint((b.StartBaseLine.X + b.EndBaseLine.X) / 2,
                 b.StartBaseLine.Y + b.PointSize / 3)).ToList();
@@ -1543,26 +1543,26 @@ public static class RechnungsNachbau
             static bool Baustein(PdfRectangle r)
                 => (r.Height >= 2 * r.Width && r.Height <= 40) || (Math.Abs(r.Width - r.Height) <= 0.2 * Math.Max(r.Width, r.Height) && Math.Max(r.Width, r.Height) <= 6);
             var gruppen = new List<(PdfRectangle Rahmen, int Anzahl)>();
-            foreach (var r in gefuellt.Select(g => g.Item1).Where(Baustein))
+            foreach (var r in gefuellt.Select(g => g.Rahmen).Where(Baustein))
             {
                 var neu = (r, 1);
-                var treffer = gruppen.FindIndex(g => Nah(g.Item1, neu.Item1, 6));
+                var treffer = gruppen.FindIndex(g => Nah(g.Rahmen, neu.Item1, 6));
                 while (treffer >= 0)
                 {
                     // Merging can bring the group near another group, so the search repeats until
                     // no group is within 6 pt.
-                    neu = (Vereinige(gruppen[treffer].Item1, neu.Item1), gruppen[treffer].Item2 + neu.Item2);
+                    neu = (Vereinige(gruppen[treffer].Rahmen, neu.Item1), gruppen[treffer].Anzahl + neu.Item2);
                     gruppen.RemoveAt(treffer);
-                    treffer = gruppen.FindIndex(g => Nah(g.Item1, neu.Item1, 6));
+                    treffer = gruppen.FindIndex(g => Nah(g.Rahmen, neu.Item1, 6));
                 }
                 gruppen.Add(neu);
             }
             // Twelve or more elements make a code. The region then grows by every narrow area
             // nearby, including bars that were not counted.
-            var codes = gruppen.Where(g => g.Item2 >= 12).Select(g => g.Item1).ToList();
+            var codes = gruppen.Where(g => g.Anzahl >= 12).Select(g => g.Rahmen).ToList();
             for (var i = 0; i < codes.Count; i++)
             {
-                var zugehoerig = gefuellt.Select(g => g.Item1).Where(r => r.Width <= 12 && r.Height <= 40 && Nah(codes[i], r, 6)).ToList();
+                var zugehoerig = gefuellt.Select(g => g.Rahmen).Where(r => r.Width <= 12 && r.Height <= 40 && Nah(codes[i], r, 6)).ToList();
                 codes[i] = zugehoerig.Aggregate(codes[i], Vereinige);
             }
             return codes;
@@ -1759,10 +1759,10 @@ public static class RechnungsNachbau
         public void Schreibe(List<Letter> buchstaben, string? neuText, PdfPageBuilder seite, bool rechtsbuendig)
         {
             var text = neuText ?? string.Concat(buchstaben.Select(b => b.Value));
-            var erstens = buchstaben[0];
-            var schrift = Schrift(erstens);
-            var groesse = Groesse(erstens);
-            var wunschbreite = buchstaben[^1].EndBaseLine.X - erstens.StartBaseLine.X;
+            var erster = buchstaben[0];
+            var schrift = Schrift(erster);
+            var groesse = Groesse(erster);
+            var wunschbreite = buchstaben[^1].EndBaseLine.X - erster.StartBaseLine.X;
             var breite = Breite(seite, schrift, text) * groesse;
             // Text more than 2 % wider than the original gets a smaller font, but never below 60 %
             // of the size.
@@ -1773,16 +1773,16 @@ public static class RechnungsNachbau
             }
             // Numbers are aligned to the original right edge, so columns stay aligned when the
             // digit width changes.
-            var x = rechtsbuendig ? buchstaben[^1].EndBaseLine.X - breite : erstens.StartBaseLine.X;
-            Farbe(seite, erstens);
-            var unsichtbar = erstens.RenderingMode == TextRenderingMode.Neither;
+            var x = rechtsbuendig ? buchstaben[^1].EndBaseLine.X - breite : erster.StartBaseLine.X;
+            Farbe(seite, erster);
+            var unsichtbar = erster.RenderingMode == TextRenderingMode.Neither;
             if (unsichtbar)
             {
                 // Invisible text, e.g. an OCR layer, is written invisible again and the mode reset
                 // to fill afterwards.
                 seite.SetTextRenderingMode(TextRenderingMode.Neither);
             }
-            Setze(seite, text, groesse, new PdfPoint(x, erstens.StartBaseLine.Y), schrift);
+            Setze(seite, text, groesse, new PdfPoint(x, erster.StartBaseLine.Y), schrift);
             if (unsichtbar)
             {
                 seite.SetTextRenderingMode(TextRenderingMode.Fill);
@@ -2002,29 +2002,29 @@ public static class RechnungsNachbau
         /// <summary>
         /// Ein Bild ohne erkennbaren Inhalt auf hellem Grund.
         /// </summary>
-        public static bool Unsichtbar(PdfRectangle bild, Page seite, (byte[] R, int B, int H) render)
+        public static bool Unsichtbar(PdfRectangle bild, Page seite, (byte[] Daten, int Breite, int Hoehe) render)
             => Finde(bild, seite, render, out var hell).Count == 0 && hell;
 
         /// <summary>
         /// Die Inhaltsflächen innerhalb eines Bildes.
         /// </summary>
-        public static List<PdfRectangle> Finde(PdfRectangle bild, Page seite, (byte[] R, int B, int H) render)
+        public static List<PdfRectangle> Finde(PdfRectangle bild, Page seite, (byte[] Daten, int Breite, int Hoehe) render)
             => Finde(bild, seite, render, out _);
 
         /// <summary>
         /// Die Inhaltsflächen plus Hinweis, ob die Grundfarbe des Bildes hell ist.
         /// </summary>
-        private static List<PdfRectangle> Finde(PdfRectangle bild, Page seite, (byte[] R, int B, int H) render, out bool hell)
+        private static List<PdfRectangle> Finde(PdfRectangle bild, Page seite, (byte[] Daten, int Breite, int Hoehe) render, out bool hell)
         {
             hell = true;
-            var sx = render.B / seite.Width;
-            var sy = render.H / seite.Height;
+            var sx = render.Breite / seite.Width;
+            var sy = render.Hoehe / seite.Height;
             // Pixels covered by text or lines are excluded, so only image content counts as ink.
-            var frei = Freigabe(seite, render.B, render.H, sx, sy);
+            var frei = Freigabe(seite, render.Breite, render.Hoehe, sx, sy);
             var links = Math.Max(0, (int)Math.Floor(bild.Left * sx));
-            var rechts = Math.Min(render.B, (int)Math.Ceiling(bild.Right * sx));
+            var rechts = Math.Min(render.Breite, (int)Math.Ceiling(bild.Right * sx));
             var oben = Math.Max(0, (int)Math.Floor((seite.Height - bild.Top) * sy));
-            var unten = Math.Min(render.H, (int)Math.Ceiling((seite.Height - bild.Bottom) * sy));
+            var unten = Math.Min(render.Hoehe, (int)Math.Ceiling((seite.Height - bild.Bottom) * sy));
             if (rechts <= links || unten <= oben)
             {
                 return new List<PdfRectangle>();
@@ -2036,14 +2036,14 @@ public static class RechnungsNachbau
             {
                 for (var x = links; x < rechts; x += 2)
                 {
-                    if (!frei[y * render.B + x])
+                    if (!frei[y * render.Breite + x])
                     {
                         continue;
                     }
-                    var o = (y * render.B + x) * 4;
+                    var o = (y * render.Breite + x) * 4;
                     // The background key is 4 bits per channel, so slight noise still counts as
                     // the same colour.
-                    var schluessel = (render.R[o] >> 4) << 8 | (render.R[o + 1] >> 4) << 4 | (render.R[o + 2] >> 4);
+                    var schluessel = (render.Daten[o] >> 4) << 8 | (render.Daten[o + 1] >> 4) << 4 | (render.Daten[o + 2] >> 4);
                     haeufig[schluessel] = haeufig.GetValueOrDefault(schluessel) + 1;
                 }
             }
@@ -2063,16 +2063,16 @@ public static class RechnungsNachbau
             {
                 for (var x = links; x < rechts; x++)
                 {
-                    var o = (y * render.B + x) * 4;
+                    var o = (y * render.Breite + x) * 4;
                     // A pixel is coloured when any channel differs from the background by 16 or
                     // more.
-                    var weit = Math.Max(Math.Abs(render.R[o] - rot), Math.Max(Math.Abs(render.R[o + 1] - gruen), Math.Abs(render.R[o + 2] - blau)));
+                    var weit = Math.Max(Math.Abs(render.Daten[o] - rot), Math.Max(Math.Abs(render.Daten[o + 1] - gruen), Math.Abs(render.Daten[o + 2] - blau)));
                     farbig[(y - oben) * w + x - links] = weit >= Schwelle;
                 }
             }
             // Long thin lines are found in pixels and removed, so rules and table lines in an
             // image get no placeholder.
-            var horizont = Linien(farbig, w, h, (int)Math.Round(LinienLaenge * sx), (int)Math.Round(LinienLaenge * sy),
+            var linienPixel = Linien(farbig, w, h, (int)Math.Round(LinienLaenge * sx), (int)Math.Round(LinienLaenge * sy),
                 (int)Math.Round(LinienDicke * sx), (int)Math.Round(LinienDicke * sy));
             // Ink is counted in cells of 3 pt; one extra row and column take the rest.
             var spaltenZahl = (int)Math.Ceiling(bild.Width / Zelle) + 1;
@@ -2083,7 +2083,7 @@ public static class RechnungsNachbau
                 for (var x = links; x < rechts; x++)
                 {
                     var k = (y - oben) * w + x - links;
-                    if (!farbig[k] || horizont[k] || !frei[y * render.B + x])
+                    if (!farbig[k] || linienPixel[k] || !frei[y * render.Breite + x])
                     {
                         continue;
                     }
@@ -2170,8 +2170,8 @@ public static class RechnungsNachbau
                     }
                     var links = s;
                     var rechts = s;
-                    var oben = z;
                     var unten = z;
+                    var oben = z;
                     var treffer = 0;
                     var warteschlange = new Queue<(int, int)>();
                     besucht[s, z] = true;
@@ -2182,8 +2182,8 @@ public static class RechnungsNachbau
                         treffer++;
                         links = Math.Min(links, cs);
                         rechts = Math.Max(rechts, cs);
-                        oben = Math.Min(oben, cz);
-                        unten = Math.Max(unten, cz);
+                        unten = Math.Min(unten, cz);
+                        oben = Math.Max(oben, cz);
                         // Cells up to three apart (about 9 pt) join the same group.
                         for (var ds = -Naehe; ds <= Naehe; ds++)
                         {
@@ -2201,8 +2201,8 @@ public static class RechnungsNachbau
                         }
                     }
                     var rahmen = new PdfRectangle(
-                        Math.Max(bild.Left, bild.Left + links * Zelle - Zelle / 2), Math.Max(bild.Bottom, bild.Bottom + oben * Zelle - Zelle / 2),
-                        Math.Min(bild.Right, bild.Left + (rechts + 1) * Zelle + Zelle / 2), Math.Min(bild.Top, bild.Bottom + (unten + 1) * Zelle + Zelle / 2));
+                        Math.Max(bild.Left, bild.Left + links * Zelle - Zelle / 2), Math.Max(bild.Bottom, bild.Bottom + unten * Zelle - Zelle / 2),
+                        Math.Min(bild.Right, bild.Left + (rechts + 1) * Zelle + Zelle / 2), Math.Min(bild.Top, bild.Bottom + (oben + 1) * Zelle + Zelle / 2));
                     // A group needs three cells, at least 6 pt on each side, and 12 pt on the
                     // longer side.
                     if (treffer >= 3 && rahmen.Width >= 2 * Zelle && rahmen.Height >= 2 * Zelle && Math.Max(rahmen.Width, rahmen.Height) >= 4 * Zelle)
