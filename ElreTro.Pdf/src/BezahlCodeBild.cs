@@ -150,14 +150,14 @@ public sealed class BezahlCodeBild
         {
             Breite(Gestaltung.Text, 7, true) + Abstand * 3, Breite(Inhalt.BetragText, 7.5, true), Breite(Inhalt.Verwendungszweck, 6, false),
         }.Concat(Inhalt.Skonto.Select(z => Breite(z, 5.5, false))).Max(), g * 1.6));
-        var (innen, innenBreit) = (breite, breite + Innen * 2);
+        var (innen, kastenBreite) = (breite, breite + Innen * 2);
         // The heading wraps into at most two lines; the header bar height below depends on that
         // count.
         var zeilen = Umbruch(Gestaltung.Text, 7, true, innen, 2);
 
         var balken = 4 + zeilen.Count * SchlichtZeile;
         var codeOben = balken + 1;
-        var links = (innenBreit - g) / 2;
+        var links = (kastenBreite - g) / 2;
         var ht = codeOben;
 
         var texte = new List<BezahlCodeTeil>();
@@ -181,15 +181,15 @@ public sealed class BezahlCodeBild
 
         if (teile is not null)
         {
-            teile.Add(new BezahlCodeFlaeche(0, 0, innenBreit, hoehe, Innen, BezahlCodeFarbe.Weiss, Strich));
-            teile.Add(new BezahlCodeFlaeche(0, 0, innenBreit, balken, Innen, BezahlCodeFarbe.Schwarz, 0));
+            teile.Add(new BezahlCodeFlaeche(0, 0, kastenBreite, hoehe, Innen, BezahlCodeFarbe.Weiss, Strich));
+            teile.Add(new BezahlCodeFlaeche(0, 0, kastenBreite, balken, Innen, BezahlCodeFarbe.Schwarz, 0));
             // This strip squares off the lower corners of the rounded header bar so it meets the
             // white body edge to edge.
-            teile.Add(new BezahlCodeFlaeche(0, balken - Innen, innenBreit, Innen, 0, BezahlCodeFarbe.Schwarz, 0));
+            teile.Add(new BezahlCodeFlaeche(0, balken - Innen, kastenBreite, Innen, 0, BezahlCodeFarbe.Schwarz, 0));
             teile.Add(new BezahlCodeMuster(links, codeOben, g));
             teile.AddRange(texte);
         }
-        return new BezahlCodeMasse(innenBreit, hoehe, links, codeOben);
+        return new BezahlCodeMasse(kastenBreite, hoehe, links, codeOben);
     }
 
     /// <summary>Zweispaltig: links der Sepa-Code, rechts Wortlaut, Betrag und Zweck.</summary>
@@ -206,19 +206,19 @@ public sealed class BezahlCodeBild
         // label, 9 amount, 6 label, 8 per purpose line, and 2 plus 7 per discount line.
         var hoehe = kopf.Count * 9 + 3 + 6 + 9 + 6 + zweck.Count * 8 + (Inhalt.Skonto.Count > 0 ? 2 + Inhalt.Skonto.Count * 7 : 0);
         // The taller of code and text sets the card height; the shorter one is centred within it.
-        var codeHoehe = Math.Max(g, hoehe);
+        var innenHoehe = Math.Max(g, hoehe);
         var wortLinks = 3 + g + 5;
         var wortBreite = breite;
-        var bb = wortLinks + wortBreite + 3;
-        var hh = codeHoehe + 6;
-        var codeOben = 3 + (codeHoehe - g) / 2;
+        var kartenBreite = wortLinks + wortBreite + 3;
+        var kartenHoehe = innenHoehe + 6;
+        var codeOben = 3 + (innenHoehe - g) / 2;
         var textLinks = 3 + g + 5;
-        var oben = 3 + (codeHoehe - hoehe) / 2;
+        var oben = 3 + (innenHoehe - hoehe) / 2;
 
         if (teile is null)
-            return new BezahlCodeMasse(bb, hh, 3, codeOben);
+            return new BezahlCodeMasse(kartenBreite, kartenHoehe, 3, codeOben);
 
-        teile.Add(new BezahlCodeFlaeche(0, 0, bb, hh, Innen, BezahlCodeFarbe.Weiss, Strich));
+        teile.Add(new BezahlCodeFlaeche(0, 0, kartenBreite, kartenHoehe, Innen, BezahlCodeFarbe.Weiss, Strich));
         teile.Add(new BezahlCodeMuster(3, codeOben, g));
         foreach (var z in kopf)
         {
@@ -243,7 +243,7 @@ public sealed class BezahlCodeBild
             teile.Add(Zeile(z, textLinks, oben, wortBreite, 5.5, false, BezahlCodeFarbe.Schwarz, false));
             oben += 7;
         }
-        return new BezahlCodeMasse(bb, hh, 3, codeOben);
+        return new BezahlCodeMasse(kartenBreite, kartenHoehe, 3, codeOben);
     }
 
     /// <summary>
@@ -252,27 +252,27 @@ public sealed class BezahlCodeBild
     private BezahlCodeMasse Handy(double g, List<BezahlCodeTeil>? teile)
     {
         // Arrow gap is 16 % of the code size but never under 12.
-        var breite = Math.Max(12, g * 0.16);
+        var pfeilBreite = Math.Max(12, g * 0.16);
         // Die Zeichnung des Telefons ist in Punkt bei 110 Punkt Codegröße angelegt.
         var faktor = g / 110;
         // Total width is code, arrow gap and the 60-unit phone scaled by the factor.
-        var weiss = g + breite + 60 * faktor;
-        var zeilen = Umbruch(Gestaltung.Text, SchlichtGroesse, true, weiss, 3);
+        var gesamtBreite = g + pfeilBreite + 60 * faktor;
+        var zeilen = Umbruch(Gestaltung.Text, SchlichtGroesse, true, gesamtBreite, 3);
         var hoehe = g + 3 + zeilen.Count * 8 + Inhalt.Skonto.Count * 7 + 1;
 
         if (teile is null)
-            return new BezahlCodeMasse(weiss, hoehe, 0, 0);
+            return new BezahlCodeMasse(gesamtBreite, hoehe, 0, 0);
 
         teile.Add(new BezahlCodeMuster(0, 0, g));
 
         // Der Pfeil vom Code zum Telefon.
         var mitte = g / 2;
         var hx = g + 2;
-        var vx = g + breite - 2;
+        var vx = g + pfeilBreite - 2;
         teile.Add(new BezahlCodeLinie([(hx, mitte), (vx, mitte)], 1.4));
         teile.Add(new BezahlCodeLinie([(vx - 4, mitte - 4), (vx, mitte), (vx - 4, mitte + 4)], 1.4));
 
-        var handyLinks = g + breite;
+        var handyLinks = g + pfeilBreite;
         teile.Add(Kasten(2, 2, 56, 106, 9, BezahlCodeFarbe.Weiss, Innen));
         teile.Add(Kasten(23, 7, 14, 3, 1.5, BezahlCodeFarbe.Schwarz));
         teile.Add(Kasten(7, 14, 46, 11, 0, BezahlCodeFarbe.Schwarz));
@@ -297,15 +297,15 @@ public sealed class BezahlCodeBild
         var ht = g + 3;
         foreach (var z in zeilen)
         {
-            teile.Add(Zeile(z, 0, ht, weiss, SchlichtGroesse, true, BezahlCodeFarbe.Schwarz, true));
+            teile.Add(Zeile(z, 0, ht, gesamtBreite, SchlichtGroesse, true, BezahlCodeFarbe.Schwarz, true));
             ht += 8;
         }
         foreach (var z in Inhalt.Skonto)
         {
-            teile.Add(Zeile(z, 0, ht, weiss, 5.5, false, BezahlCodeFarbe.Schwarz, true));
+            teile.Add(Zeile(z, 0, ht, gesamtBreite, 5.5, false, BezahlCodeFarbe.Schwarz, true));
             ht += 7;
         }
-        return new BezahlCodeMasse(weiss, hoehe, 0, 0);
+        return new BezahlCodeMasse(gesamtBreite, hoehe, 0, 0);
 
         // Ein Feld der Telefonzeichnung, auf die Codegröße gerechnet.
         BezahlCodeFlaeche Kasten(double x, double y, double b, double hh, double r, BezahlCodeFarbe? f, double strich = 0) =>
@@ -387,20 +387,20 @@ public sealed class BezahlCodeBild
             {
                 try
                 {
-                    (PdfPageBuilder Seite, PdfDocumentBuilder.AddedFont Grob, PdfDocumentBuilder.AddedFont Fett) m;
+                    (PdfPageBuilder Seite, PdfDocumentBuilder.AddedFont Normal, PdfDocumentBuilder.AddedFont Fett) m;
                     // The measuring document and page are built on first use and reused; the lock
                     // above keeps two threads from building it twice.
                     if (_messer is null)
                     {
                         var dokument = new PdfDocumentBuilder();
-                        var grob = dokument.AddStandard14Font(Standard14Font.Helvetica);
+                        var normal = dokument.AddStandard14Font(Standard14Font.Helvetica);
                         var fett = dokument.AddStandard14Font(Standard14Font.HelveticaBold);
-                        _messer = m = (dokument.AddPage(100, 100), grob, fett);
+                        _messer = m = (dokument.AddPage(100, 100), normal, fett);
                     }
                     else m = _messer.Value;
                     // The width is the span from the leftmost to the rightmost glyph box, divided
                     // by 10 to get the width per point of size.
-                    var zeichen = m.Seite.MeasureText(schluessel.Text, 10, new PdfPoint(0, 0), schluessel.Fett ? m.Fett : m.Grob);
+                    var zeichen = m.Seite.MeasureText(schluessel.Text, 10, new PdfPoint(0, 0), schluessel.Fett ? m.Fett : m.Normal);
                     if (zeichen.Count > 0)
                         return (zeichen.Max(b => b.BoundingBox.Right) - zeichen.Min(b => b.BoundingBox.Left)) / 10;
                 }
@@ -415,7 +415,7 @@ public sealed class BezahlCodeBild
         });
     }
 
-    private static (PdfPageBuilder Seite, PdfDocumentBuilder.AddedFont Grob, PdfDocumentBuilder.AddedFont Fett)? _messer;
+    private static (PdfPageBuilder Seite, PdfDocumentBuilder.AddedFont Normal, PdfDocumentBuilder.AddedFont Fett)? _messer;
     private static readonly object Messung = new();
     private static readonly ConcurrentDictionary<(string Text, bool Fett), double> Breiten = new();
 
