@@ -244,7 +244,7 @@ public static class ERechnungBelegLeser
             Waehrung = EntferneLeer(T(abrechnung, "InvoiceCurrencyCode"), "EUR"),
             Verkaeufer = CiiPartei(K(abrede, "SellerTradeParty")),
             Kaeufer = CiiPartei(K(abrede, "BuyerTradeParty")),
-            Lieferanschrift = K(lieferung, "ShipToTradeParty") is { } ships ? CiiPartei(ships) : null,
+            Lieferanschrift = K(lieferung, "ShipToTradeParty") is { } warenempfaenger ? CiiPartei(warenempfaenger) : null,
             Positionen = Alle(transaktion, "IncludedSupplyChainTradeLineItem").Select(CiiPosition).ToList(),
             ZuAbschlaege = zuAbschlaege,
             Steuern = Alle(abrechnung, "ApplicableTradeTax").Select(t => new ERechnungBelegSteuer(

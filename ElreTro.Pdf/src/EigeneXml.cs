@@ -1875,14 +1875,14 @@ public sealed class EigeneXml : IERechnungXml
             // 4 places. Example: Bruttopreis 10.0000 and net 9.4567 give 10.00 − 9.4567 = 0.5433.
             // With a net of 9.50 the discount is 0.50, written as "0.50", and BaseAmount is
             // "10.00".
-            var gebinde = Math.Round(brutto - Math.Round(p.Nettopreis, 4,
+            var nachlass = Math.Round(brutto - Math.Round(p.Nettopreis, 4,
                 MidpointRounding.AwayFromZero), 4, MidpointRounding.AwayFromZero);
             w.Start("cac", "AllowanceCharge");
             w.Wert("cbc", "ChargeIndicator", "false");
             // A discount that is exact to the cent gets two places. Otherwise it gets up to four
             // places with trailing zeros dropped, e.g. "0.5433".
-            w.Wert("cbc", "Amount", gebinde == Math.Round(gebinde, 2)
-                ? Betrag(gebinde) : gebinde.ToString("0.####", Inv),
+            w.Wert("cbc", "Amount", nachlass == Math.Round(nachlass, 2)
+                ? Betrag(nachlass) : nachlass.ToString("0.####", Inv),
                 attribut: "currencyID", attributWert: "EUR");
             w.Wert("cbc", "BaseAmount", Betrag(brutto), attribut: "currencyID", attributWert: "EUR");
             w.Ende();

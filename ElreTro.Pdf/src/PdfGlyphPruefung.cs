@@ -90,9 +90,9 @@ public static class PdfGlyphPruefung
     public static string Text(IReadOnlyList<Fund> funde)
     {
         // This is the total number of uses over all findings.
-        int seitenanzahl = funde.Sum(f => f.Anzahl);
+        int verwendungen = funde.Sum(f => f.Anzahl);
         string schriften = string.Join(", ", funde.Select(f => $"{f.Schrift} (Seite {f.Seite})").Distinct());
-        return $"Die PDF benutzt {seitenanzahl} Mal das Ersatzzeichen „.notdef“ (Zeichen fehlt in der Schrift): {schriften}. " +
+        return $"Die PDF benutzt {verwendungen} Mal das Ersatzzeichen „.notdef“ (Zeichen fehlt in der Schrift): {schriften}. " +
                "Das verletzt PDF/A (Regel 6.2.11.8); strenge Prüfprogramme melden die PDF deshalb als nicht PDF/A-konform. " +
                "Die Rechnungsdaten (XML) sind davon nicht betroffen.";
     }
@@ -117,10 +117,10 @@ public static class PdfGlyphPruefung
 
         while (offen.Count > 0)
         {
-            IToken geerbt = PdfSeitenMontage.Aufloesen(dokument, offen.Pop());
+            IToken aufgeloest = PdfSeitenMontage.Aufloesen(dokument, offen.Pop());
             // Resource dictionaries reached again through shared forms are skipped, which also
             // breaks reference cycles.
-            if (geerbt is not DictionaryToken ressourcen || !besucht.Add(ressourcen))
+            if (aufgeloest is not DictionaryToken ressourcen || !besucht.Add(ressourcen))
             {
                 continue;
             }
