@@ -410,7 +410,7 @@ public sealed class EigeneXml : IERechnungXml
             beschreibung = (beschreibung == null ? string.Empty : beschreibung + "\n")
                 + "Mengeneinheit: " + einheitRoh;
 
-        var z = new Position
+        return new Position
         {
             Kennung = kennung,
             Name = p.Bezeichnung,
@@ -430,7 +430,6 @@ public sealed class EigeneXml : IERechnungXml
             Satz = p.Steuersatz,
             Netto = p.PositionsNetto,
         };
-        return z;
     }
 
     private static Kontakt? KontaktVon(Stammdaten stammdaten)

@@ -178,7 +178,7 @@ public static class PdfGlyphPruefung
             ?? throw new InvalidOperationException("Type3-Schrift ohne Kodierung.");
         // Every .notdef name in the array is replaced, including repeated ones.
         List<IToken> differenzen = ((ArrayToken)PdfSeitenMontage.Aufloesen(dokument, encoding.Data[NameToken.Differences.Data])).Data
-            .Select(t => (IToken)(PdfSeitenMontage.Aufloesen(dokument, t) is NameToken n && n.Data == ".notdef" ? NameToken.Create(ErsatzName) : t))
+            .Select(t => PdfSeitenMontage.Aufloesen(dokument, t) is NameToken n && n.Data == ".notdef" ? NameToken.Create(ErsatzName) : t)
             .ToList();
 
         DictionaryToken? prozeduren = schrift.Data.TryGetValue("CharProcs", out IToken? token)
