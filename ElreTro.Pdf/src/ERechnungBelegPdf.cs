@@ -57,7 +57,7 @@ namespace ElreTro.Pdf
             var w = b.Waehrung;
 
             // Briefkopf des Verkäufers, darunter der Empfänger; rechts die Kopfangaben.
-            s.Zeile(string.Join(" · ", new[] { b.Verkaeufer.Name }.Concat(b.Verkaeufer.Anschrift().Skip(1))), 8, normal: true);
+            s.Zeile(string.Join(" · ", new[] { b.Verkaeufer.Name }.Concat(b.Verkaeufer.Anschrift().Skip(1))), Klein, normal: true);
             s.Abstand(6);
             // Remembered so the header fields on the right can start at the same height as the
             // recipient block.
@@ -142,7 +142,7 @@ namespace ElreTro.Pdf
 
             // Steuerbefreiungsgründe unter der Tabelle.
             foreach (var st in b.Steuern.Where(x => x.Befreiungsgrund.Length > 0))
-                s.Zeile(ERechnungAnzeige.Kategorie(st.Kategorie) + ": " + st.Befreiungsgrund, 8, normal: true);
+                s.Zeile(ERechnungAnzeige.Kategorie(st.Kategorie) + ": " + st.Befreiungsgrund, Klein, normal: true);
 
             // Zahlung und Hinweise.
             s.Abstand(12);
@@ -172,7 +172,7 @@ namespace ElreTro.Pdf
             if (v.Ansprechpartner.Length > 0) kontakt.Add("Ansprechpartner " + v.Ansprechpartner);
             if (v.Telefon.Length > 0) kontakt.Add("Tel. " + v.Telefon);
             if (v.Mail.Length > 0) kontakt.Add(v.Mail);
-            if (kontakt.Count > 0) s.Zeile(string.Join(" · ", kontakt), 8, normal: true);
+            if (kontakt.Count > 0) s.Zeile(string.Join(" · ", kontakt), Klein, normal: true);
             foreach (var h in b.Hinweise)
                 foreach (var zeile in h.Split('\n')) s.Zeile(zeile, Schrift, normal: true);
 
