@@ -56,31 +56,31 @@ public static class AbrechnungsUebersichtErkenner
             return null;
 
         var vorige = new List<AbgezogeneRechnung>();
-        int i2 = start;
-        int letzteZeilenDatei = start;
-        while (i2 < zeilen.Count)
+        int kopfIndex = start;
+        int letzteWerteZeile = start;
+        while (kopfIndex < zeilen.Count)
         {
-            string kopf = Text(zeilen[i2]);
+            string kopf = Text(zeilen[kopfIndex]);
             // The block ends at the first line that is not a deduction header, or at a header
             // naming this invoice's own number, so the invoice never deducts itself.
             if (!IstAbzugsKopf(kopf) || Enthaelt(kopf, eigeneNummer))
                 break;
 
-            var werte = Dreier(zeilen[i2]);
-            int werteZeile = i2;
+            var werte = Dreier(zeilen[kopfIndex]);
+            int werteZeile = kopfIndex;
             // A header without amounts may carry them on the next line, but only if that line is
             // not itself another header; otherwise the row would take the amounts of the following
             // deduction.
-            if (werte is null && i2 + 1 < zeilen.Count && !IstAbzugsKopf(Text(zeilen[i2 + 1])))
+            if (werte is null && kopfIndex + 1 < zeilen.Count && !IstAbzugsKopf(Text(zeilen[kopfIndex + 1])))
             {
                 // Betrag eine Zeile tiefer unter der Bezeichnung.
-                werte = Dreier(zeilen[i2 + 1]);
-                werteZeile = i2 + 1;
+                werte = Dreier(zeilen[kopfIndex + 1]);
+                werteZeile = kopfIndex + 1;
             }
             if (werte is null)
                 return null;
-            vorige.Add(new AbgezogeneRechnung(Bezeichnung(zeilen[i2]), Referenz(kopf), werte));
-            letzteZeilenDatei = werteZeile;
+            vorige.Add(new AbgezogeneRechnung(Bezeichnung(zeilen[kopfIndex]), Referenz(kopf), werte));
+            letzteWerteZeile = werteZeile;
 
             // Leerzeilen überspringen; folgt direkt ein weiterer Abzugskopf, geht es mit ihm weiter,
             // sonst mit der nächsten Zeile, die Geldbeträge trägt.
@@ -90,8 +90,8 @@ public static class AbrechnungsUebersichtErkenner
             // Skips only blank lines to look for another deduction header; otherwise jumps to the
             // next line that carries amounts, at most MaxLuecke (40) lines ahead, and stops the
             // loop when none is found.
-            i2 = folge < zeilen.Count && IstAbzugsKopf(Text(zeilen[folge])) ? folge : NaechsteGeldzeile(zeilen, werteZeile + 1);
-            if (i2 < 0)
+            kopfIndex = folge < zeilen.Count && IstAbzugsKopf(Text(zeilen[folge])) ? folge : NaechsteGeldzeile(zeilen, werteZeile + 1);
+            if (kopfIndex < 0)
                 break;
         }
 
@@ -127,7 +127,7 @@ public static class AbrechnungsUebersichtErkenner
 
         AbrechnungsDreier? eigene = null;
         TextWort? zahlbetrag = null;
-        int blatt = NaechsteGeldzeile(zeilen, letzteZeilenDatei + 1);
+        int blatt = NaechsteGeldzeile(zeilen, letzteWerteZeile + 1);
         if (blatt >= 0)
         {
             string t = Text(zeilen[blatt]);

@@ -238,17 +238,17 @@ public sealed class Blockmodell
     {
         // Kopfzeile: Titel-Zeile, die einen Menge-Titel UND einen Einzelpreis-/
         // Gesamt-Titel enthaelt.
-        var be = LabelLexikon.Aktuell;
+        var lexikon = LabelLexikon.Aktuell;
         (int Index, List<TextWort> Zeile)? kopfZeile = null;
         for (var i = 0; i < zeilen.Count; i++)
         {
             var titel = zeilen[i].Select(w => w.Text.Trim().ToLowerInvariant()).ToList();
             // The header needs a quantity title together with a unit-price or total title. The
             // first line in reading order that has both is used.
-            if (!titel.Any(t => be.TitelPasst(t, LexikonRolle.Menge, "HistogrammTitel")))
+            if (!titel.Any(t => lexikon.TitelPasst(t, LexikonRolle.Menge, "HistogrammTitel")))
                 continue;
-            if (titel.Any(t => be.TitelPasst(t, LexikonRolle.Einzelpreis, "HistogrammTitel")
-                              || be.TitelPasst(t, LexikonRolle.Gesamt, "HistogrammTitel")))
+            if (titel.Any(t => lexikon.TitelPasst(t, LexikonRolle.Einzelpreis, "HistogrammTitel")
+                              || lexikon.TitelPasst(t, LexikonRolle.Gesamt, "HistogrammTitel")))
             {
                 kopfZeile = (i, zeilen[i]);
                 break;
@@ -265,9 +265,9 @@ public sealed class Blockmodell
             var t = w.Text.Trim().ToLowerInvariant();
             string? rolle = null;
             // Each word gets at most one role, checked in the order quantity, unit price, total.
-            if (be.TitelPasst(t, LexikonRolle.Menge, "HistogrammTitel")) rolle = "Menge";
-            else if (be.TitelPasst(t, LexikonRolle.Einzelpreis, "HistogrammTitel")) rolle = "Einzelpreis";
-            else if (be.TitelPasst(t, LexikonRolle.Gesamt, "HistogrammTitel")) rolle = "Gesamt";
+            if (lexikon.TitelPasst(t, LexikonRolle.Menge, "HistogrammTitel")) rolle = "Menge";
+            else if (lexikon.TitelPasst(t, LexikonRolle.Einzelpreis, "HistogrammTitel")) rolle = "Einzelpreis";
+            else if (lexikon.TitelPasst(t, LexikonRolle.Gesamt, "HistogrammTitel")) rolle = "Gesamt";
             if (rolle == null)
                 continue;
 

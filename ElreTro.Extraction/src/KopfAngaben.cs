@@ -283,8 +283,8 @@ public static class KopfAngaben
             return null;
         // Each space in the number counts as one more word, capped at the words left in the line
         // so GetRange stays in range.
-        var wertSpuren = wert.Split(' ').Length;
-        return Neu(text, wert, AngabenArt.Nummer, woerter.GetRange(ab, Math.Min(wertSpuren, woerter.Count - ab)));
+        var wertWoerter = wert.Split(' ').Length;
+        return Neu(text, wert, AngabenArt.Nummer, woerter.GetRange(ab, Math.Min(wertWoerter, woerter.Count - ab)));
     }
 
     /// <summary>Kennzahl aus Beschriftung, Wert, Art und den Trefferwörtern.</summary>
@@ -337,12 +337,12 @@ public static class KopfAngaben
         // Only the first and last page are compared, since Sammle keeps just the first hit per key
         // across all pages.
         var gefunden = Sammle(zeilen).Where(a => a.Seite == 1 || a.Seite == letzte).ToList();
-        var bildungen = new List<(LexikonRolle, KopfAngabe)>();
+        var gelernte = new List<(LexikonRolle, KopfAngabe)>();
         foreach (var eintrag in eintraege)
             foreach (var angabe in gefunden.Where(a => Norm(a.Beschriftung) == Norm(eintrag.Label)
                                                        && Passt(eintrag.Rolle, a.Art)))
-                if (!bildungen.Contains((eintrag.Rolle, angabe))) bildungen.Add((eintrag.Rolle, angabe));
-        return bildungen;
+                if (!gelernte.Contains((eintrag.Rolle, angabe))) gelernte.Add((eintrag.Rolle, angabe));
+        return gelernte;
     }
 
     /// <summary>Passt ein gelernter Wert auf die Rolle?</summary>

@@ -282,7 +282,7 @@ public static partial class RechnungsExtraktor
 		}
 
 		// Personennamen vor einer eigenständigen Firmenzeile gehören zur Zielperson, nicht zum Firmennamen
-		var zielpersonVorSchluss = false;
+		var zielpersonVorFirma = false;
 		if (zeilen.Count > 1 && zeilen.Skip(1).Any(EigenstaendigeFirmenzeile))
 		{
 			// Person-name lines are dropped from the top only while a separate company line still
@@ -293,7 +293,7 @@ public static partial class RechnungsExtraktor
 				// A dropped name counts as a target person only if neither the line nor the
 				// removed salutation marks it as attention of. Such a block is later rated
 				// ambiguous.
-				zielpersonVorSchluss |= !ZuHaenden.IsMatch(zeilen[0].Trim()) && (anrede == null || !ZuHaenden.IsMatch(anrede + " "));
+				zielpersonVorFirma |= !ZuHaenden.IsMatch(zeilen[0].Trim()) && (anrede == null || !ZuHaenden.IsMatch(anrede + " "));
 				// The salutation applies only to the first name that was dropped.
 				anrede = null;
 				zeilen.RemoveAt(0);
@@ -320,7 +320,7 @@ public static partial class RechnungsExtraktor
 			}
 		}
 
-		return zielpersonVorSchluss;
+		return zielpersonVorFirma;
 	}
 
 	/// <summary>Zeile direkt unter einer Rücksendezeile, die mit einer PLZ endet und eng darüber steht.</summary>
@@ -579,7 +579,7 @@ public static partial class RechnungsExtraktor
 	/// <summary>Index der Zeile, die <paramref name="schritte"/> Adresszeilen über dem Anker liegt; -1, wenn der Block vorher abreißt.</summary>
 	internal static int ZeileUeberInSpalte(IReadOnlyList<List<TextWort>> zeilen, int anker, int schritte, double startX)
 	{
-		var zeitLang = 0;
+		var ohneAdresse = 0;
 		var letzterTreffer = anker;
 		var i = anker;
 		for (; schritte > 0 && i > 0; i--)
@@ -587,14 +587,14 @@ public static partial class RechnungsExtraktor
 			if (AdressWoerter(zeilen[i - 1], startX, double.MaxValue).Count > 0)
 			{
 				schritte--;
-				zeitLang = 0;
+				ohneAdresse = 0;
 				letzterTreffer = i - 1;
 				continue;
 			}
 
 			// Up to two lines without address words are skipped. Beyond that the block ends,
 			// unless the line still sits closely above the last hit.
-			if (++zeitLang > 2 && !EngDarueber(zeilen, letzterTreffer, i - 1))
+			if (++ohneAdresse > 2 && !EngDarueber(zeilen, letzterTreffer, i - 1))
 			{
 				return -1;
 			}
@@ -671,7 +671,7 @@ public static partial class RechnungsExtraktor
 		}
 
 		var namen = adressblock.Zeilen.Select(z => z.Item2).ToList();
-		var zielpersonVorAnrede = BereinigeNamensZeilen(namen);
+		var zielpersonVorFirma = BereinigeNamensZeilen(namen);
 		if (namen.Count == 0)
 		{
 			probleme.Add("Kundenblock: keine Namenszeile ueber dem Anker gefunden.");
@@ -687,7 +687,7 @@ public static partial class RechnungsExtraktor
 
 		// WirktWieAbsender is only checked for unambiguous names. Either finding lowers the
 		// confidence from 0.5 to 0.45.
-		var mehrdeutig = zielpersonVorAnrede || !EindeutigerName(namen);
+		var mehrdeutig = zielpersonVorFirma || !EindeutigerName(namen);
 		// Ein eindeutiger Name, der anderswo wie ein Absender auftaucht, ist womöglich nicht der Kunde
 		var wirktWieAbsender = !mehrdeutig &&
 		                       WirktWieAbsender(zeilen, blockStart, plzOrtIndex, namen[0], adressblock.StartX);

@@ -180,10 +180,10 @@ private static IEnumerable<SummenBlockErgebnis> SteuerzeilenJeSatz(
             {
                 if (IstKopfzeile(zeilen[k]))
                 {
-                    var spalt = ErkenneZweizeilig(zeilen[k], zeile, index);
-                    if (spalt.Count > 0)
+                    var zweizeilig = ErkenneZweizeilig(zeilen[k], zeile, index);
+                    if (zweizeilig.Count > 0)
                     {
-                        kandidaten.AddRange(spalt);
+                        kandidaten.AddRange(zweizeilig);
                         return;
                     }
                     break;

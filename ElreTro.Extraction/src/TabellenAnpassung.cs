@@ -405,18 +405,18 @@ public static class TabellenAnpassung
     /// </summary>
     public static int ErsteZeileAb(IReadOnlyList<List<TextWort>> zeilen, int seite, double y) {
         var zeile = -1;
-        var tiefste = double.MinValue;
+        var hoechste = double.MinValue;
         for (var i = 0; i < zeilen.Count; i++) {
             List<TextWort> textWoerter = [.. zeilen[i].Where(w => w.Seite == seite && !string.IsNullOrWhiteSpace(w.Text))];
             if (textWoerter.Count == 0) {
                 continue;
             }
 
-            var text = textWoerter.Max(w => w.Y + w.Hoehe);
+            var oberkante = textWoerter.Max(w => w.Y + w.Hoehe);
             // Among lines whose top reaches at most 3 pt above y, the one with the highest top is
             // taken.
-            if (text <= y + 3 && text > tiefste) {
-                tiefste = text;
+            if (oberkante <= y + 3 && oberkante > hoechste) {
+                hoechste = oberkante;
                 zeile = i;
             }
         }
@@ -443,9 +443,9 @@ public static class TabellenAnpassung
         var bereich = Bereich(zeilen, vorlage);
         // A frame top falling on an upper line of a multi-line header is snapped to the header's
         // last line, so no change is detected.
-        if (bereich is (var gesKopf, _) && kopfMitte < gesKopf
-            && kopfMitte >= KopfSpalten.KopfAnfang(zeilen, gesKopf)) {
-            kopfMitte = gesKopf; // der Rahmen liegt in einer mehrzeiligen Überschrift
+        if (bereich is (var gespeicherterKopf, _) && kopfMitte < gespeicherterKopf
+            && kopfMitte >= KopfSpalten.KopfAnfang(zeilen, gespeicherterKopf)) {
+            kopfMitte = gespeicherterKopf; // der Rahmen liegt in einer mehrzeiligen Überschrift
         }
 
         var baender = Bereiche(zeilen, vorlage);

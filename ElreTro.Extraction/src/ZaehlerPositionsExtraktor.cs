@@ -382,57 +382,57 @@ public static class ZaehlerPositionsExtraktor
             {
                 // Kurzform ohne Preis und Nettowert: neben Alt hoechstens eine zweite Zahl -
                 // Freikopien oder, unter der Kopien-Spalte, die Kopien selbst.
-                bool abFortKopienSpalte = zahlen.Count == 2 && IstKopienSpalte(zeilen, zahlen[1]);
-                decimal abFortKopien = zahlen.Count == 2 ? RechnungsExtraktor.ParseDezimal(zahlen[1].Text) : decimal.Zero;
-                decimal freiFort = abFortKopienSpalte ? decimal.Zero : abFortKopien;
-                var neuFort = LiesZaehlerNeu(zeilen, i + 1, buchBis);
+                bool unterKopienSpalte = zahlen.Count == 2 && IstKopienSpalte(zeilen, zahlen[1]);
+                decimal zweiteZahl = zahlen.Count == 2 ? RechnungsExtraktor.ParseDezimal(zahlen[1].Text) : decimal.Zero;
+                decimal freiKurz = unterKopienSpalte ? decimal.Zero : zweiteZahl;
+                var neuKurz = LiesZaehlerNeu(zeilen, i + 1, buchBis);
                 // Without a new reading, (alt + frei) - alt - frei gives 0. For example, old
                 // 5.000, free 200 and new 5.300 give 100 copies. Under the copies column the value
                 // is always 0, because no price exists to bill it with.
-                decimal kopFort = abFortKopienSpalte ? decimal.Zero : (neuFort ?? zaehlerAlt + freiFort) - zaehlerAlt - freiFort;
+                decimal kopKurz = unterKopienSpalte ? decimal.Zero : (neuKurz ?? zaehlerAlt + freiKurz) - zaehlerAlt - freiKurz;
                 // Calculated copies without price or net value are reported but not booked, since
                 // no amount can be derived.
-                if (neuFort.HasValue && kopFort > 0m)
+                if (neuKurz.HasValue && kopKurz > 0m)
                 {
-                    probleme.Add($"Zaehlerformular: Zeile '{zeilenText}' ohne Preis/Nettowert, aber {kopFort.ToString("N0", De)} berechnete Kopien - Format pruefen.");
+                    probleme.Add($"Zaehlerformular: Zeile '{zeilenText}' ohne Preis/Nettowert, aber {kopKurz.ToString("N0", De)} berechnete Kopien - Format pruefen.");
                 }
                 // Copies that could be calculated, on a line without price, create no position
                 // even when zero readings are requested. A reading without a following line still
                 // does.
-                if (kopFort <= 0m && nullZaehlerAlsPosition)
+                if (kopKurz <= 0m && nullZaehlerAlsPosition)
                 {
                     // Zaehlermiete-Verbrauch: "Zaehlerstand"-Position, nullbetragig, Staende sichtbar
                     // (DATENFORMATE.md 2b).
                     posIndex++;
-                    var ltFort = new List<string>();
+                    var ltKurz = new List<string>();
                     if (zeitraumAktuell.Length > 0)
                     {
-                        ltFort.Add($"Zeitraum {zeitraumAktuell}");
+                        ltKurz.Add($"Zeitraum {zeitraumAktuell}");
                     }
 
                     if (vertragAktuell.Length > 0)
                     {
-                        ltFort.Add($"Vertragsnummer {vertragAktuell}");
+                        ltKurz.Add($"Vertragsnummer {vertragAktuell}");
                     }
 
-                    ltFort.Add("Zähler alt " + zaehlerAlt.ToString("N0", De)
-                        + (neuFort.HasValue ? ", neu " + neuFort.Value.ToString("N0", De) : string.Empty)
-                        + (freiFort > 0m ? ", Freikopien " + freiFort.ToString("N0", De) : string.Empty)
-                        + (abFortKopienSpalte ? ", Kopien " + abFortKopien.ToString("N0", De) : string.Empty));
-                    ltFort.Add(abFortKopienSpalte ? "Kopien ohne Preis, nicht einzeln berechnet" : "keine berechneten Kopien");
+                    ltKurz.Add("Zähler alt " + zaehlerAlt.ToString("N0", De)
+                        + (neuKurz.HasValue ? ", neu " + neuKurz.Value.ToString("N0", De) : string.Empty)
+                        + (freiKurz > 0m ? ", Freikopien " + freiKurz.ToString("N0", De) : string.Empty)
+                        + (unterKopienSpalte ? ", Kopien " + zweiteZahl.ToString("N0", De) : string.Empty));
+                    ltKurz.Add(unterKopienSpalte ? "Kopien ohne Preis, nicht einzeln berechnet" : "keine berechneten Kopien");
                     // The position anchors to the colour word, because this row has no net value.
                     var farbZelle = zahlen[0];
                     // Menge bleibt 0: die Kopien sind nicht einzeln berechnet.
                     positionen.Add(new RechnungsExtraktor.PositionsZeile(
                         posIndex.ToString(CultureInfo.InvariantCulture),
                         ("Zählerstand " + farbe + " " + geraetAktuell).Trim(),
-                        string.Join("\n", ltFort),
+                        string.Join("\n", ltKurz),
                         decimal.Zero, decimal.Zero, decimal.Zero,
                         farbZelle.Seite, farbZelle.X, farbZelle.Y));
-                    // ltFort[^2] is the readings line, because the hint was added last. The order
+                    // ltKurz[^2] is the readings line, because the hint was added last. The order
                     // of the two Add calls must not change.
                     nullZaehler.Add((positionen[^1], geraetAktuell,
-                        ZaehlerstandsZeile(farbe, zeitraumAktuell, ltFort[^2], abFortKopienSpalte ? "ohne Preis, nicht einzeln berechnet" : "keine berechneten Kopien")));
+                        ZaehlerstandsZeile(farbe, zeitraumAktuell, ltKurz[^2], unterKopienSpalte ? "ohne Preis, nicht einzeln berechnet" : "keine berechneten Kopien")));
                 }
             }
             else
