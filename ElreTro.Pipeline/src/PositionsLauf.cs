@@ -85,8 +85,8 @@ public sealed class PositionsLauf
         PreisZumBetrag();
         _betragOhneRabatt.RemoveWhere(l => _ergebnis.Rechnung.Positionen.Contains(l));
         _preisGesetzt.RemoveWhere(l => _ergebnis.Rechnung.Positionen.Contains(l));
-        foreach (var gone in _ergebnis.Rechnung.Positionen)
-            _rabatt.Remove(gone);
+        foreach (var linie in _ergebnis.Rechnung.Positionen)
+            _rabatt.Remove(linie);
     }
 
     // Passt den Einzelpreis an einen gesetzten Betrag ohne Rabatt an.
@@ -401,8 +401,8 @@ public sealed class PositionsLauf
 
             if (a.Operation == PositionsOperation.Verschiebe)
             {
-                var ziehte = EintragNach(a.Id);
-                if (ziehte == null)
+                var verschoben = EintragNach(a.Id);
+                if (verschoben == null)
                 {
                     Verworfen(VerwaistenGrund(a.Id));
                     continue;
@@ -411,19 +411,19 @@ public sealed class PositionsLauf
                 if (a.Nach != null)
                 {
                     var nach = EintragNach(a.Nach);
-                    if (nach == null || nach == ziehte)
+                    if (nach == null || nach == verschoben)
                     {
                         Verworfen("Position davor: " + VerwaistenGrund(a.Nach));
                         continue;
                     }
                     // The entry is removed before the target index is read, so the index is
                     // correct in the shortened list.
-                    arbeit.Remove(ziehte);
+                    arbeit.Remove(verschoben);
                     oben = arbeit.IndexOf(nach) + 1;
                 }
                 else
-                    arbeit.Remove(ziehte);
-                arbeit.Insert(oben, ziehte);
+                    arbeit.Remove(verschoben);
+                arbeit.Insert(oben, verschoben);
                 geaendert.Add(a);
                 hatBetrag = true;
             }
