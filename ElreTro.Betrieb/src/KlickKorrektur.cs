@@ -275,23 +275,23 @@ public static partial class KlickKorrektur
             messung = zeile.GetRange(von, bis - von + 1);
             // Eine Beschriftung mit ':' links vom Ziel schließt die Spalte nach
             // links ab.
-            var zielerLinks = idx - von;
+            var zielIndex = idx - von;
             // The search runs backwards from the target word and includes it. A target that itself
             // ends in ':' is therefore treated as the label.
-            var artikel = messung.FindLastIndex(zielerLinks, w => w.Text.TrimEnd().EndsWith(':'));
+            var beschriftungIndex = messung.FindLastIndex(zielIndex, w => w.Text.TrimEnd().EndsWith(':'));
             // A colon word in last position is not cut away, so the measured column can never
             // become empty.
-            if (artikel >= 0 && artikel < messung.Count - 1)
+            if (beschriftungIndex >= 0 && beschriftungIndex < messung.Count - 1)
             {
-                messung = messung.Skip(artikel + 1).ToList();
+                messung = messung.Skip(beschriftungIndex + 1).ToList();
                 // The target's index is shifted by the number of words removed, so it still points
                 // at the same word in the shortened list.
-                zielerLinks = Math.Max(0, zielerLinks - artikel - 1);
+                zielIndex = Math.Max(0, zielIndex - beschriftungIndex - 1);
             }
             // Eine Beschriftung mit ':' nach dem Ziel beendet die Spalte an der
             // größten Lücke davor.
-            var naechste = messung.FindIndex(zielerLinks + 1, w => w.Text.TrimEnd().EndsWith(':'));
-            if (naechste > zielerLinks)
+            var naechste = messung.FindIndex(zielIndex + 1, w => w.Text.TrimEnd().EndsWith(':'));
+            if (naechste > zielIndex)
             {
                 // Only a gap wider than 4.5 points, or 0.6 times the height of the hit word if
                 // that is larger, counts as a real break.
@@ -301,7 +301,7 @@ public static partial class KlickKorrektur
                 // The cut lands at the widest gap between the target and the next label. If no gap
                 // passes the threshold, the cut lands at the label itself, and the label is never
                 // included.
-                for (var i = zielerLinks + 1; i <= naechste; i++)
+                for (var i = zielIndex + 1; i <= naechste; i++)
                 {
                     var l = messung[i].X - (messung[i - 1].X + messung[i - 1].Breite);
                     if (l > luecke) { luecke = l; schnitt = i; }
@@ -318,12 +318,12 @@ public static partial class KlickKorrektur
         if (feld == "Leistungszeitraum"
             && KopfDatenErkenner.LeseZeitraum(ZeilenText(zeile)) is (var beginn, var ende))
             vorschlag = string.Create(CultureInfo.InvariantCulture, $"{beginn:dd.MM.yyyy} – {ende:dd.MM.yyyy}");
-        var x2 = messung.Min(w => w.X);
+        var links = messung.Min(w => w.X);
         var rechts = messung.Max(w => w.X + w.Breite);
-        var y2 = messung.Min(w => w.Y) - 2;
+        var unten = messung.Min(w => w.Y) - 2;
         var oben = messung.Max(w => w.Y + Math.Max(w.Hoehe, 7));
         return new KlickAuswahl(feld, vorschlag, ZeilenText(zeile),
-            new Markierung(seite, x2 - 1, y2, rechts - x2 + 2, oben - y2 + 1));
+            new Markierung(seite, links - 1, unten, rechts - links + 2, oben - unten + 1));
     }
 
     /// <summary>

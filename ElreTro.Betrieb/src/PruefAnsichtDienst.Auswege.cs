@@ -170,16 +170,16 @@ if (IstLayoutModus(halt))
         {
             // The main offer uses the core of the halt, and ways out of any extra halt are added.
             // Discarding here also deletes the newly learned layout.
-            var nullhaltig = new List<AktionsAngebot> { HauptAngebot(betrieb, halt.Kern) };
+            var angebote = new List<AktionsAngebot> { HauptAngebot(betrieb, halt.Kern) };
             var nebenbei = halt.Ausserdem;
             if (nebenbei is not null)
-                nullhaltig.AddRange(AuswegeNurDieserBeleg(nebenbei, betrieb));
-            nullhaltig.Add(new AktionsAngebot(
+                angebote.AddRange(AuswegeNurDieserBeleg(nebenbei, betrieb));
+            angebote.Add(new AktionsAngebot(
                 BelegAktion.Verwerfen,
                 "Keine E-Rechnung – Layout wieder löschen",
                 "Der Beleg wird aus „Zu prüfen“ entfernt, es entsteht keine E-Rechnung, und das neue Layout wird "
                 + "wieder gelöscht. Richtig z. B. bei einer fremden Rechnung."));
-            return nullhaltig;
+            return angebote;
         }
 
         // nur neu verarbeiten oder verwerfen

@@ -306,11 +306,11 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             if (IstSummenzeile(ergebnis, z)) continue;
             if (BereitsGefuehrt(rechnung, treffer.Value.Betrag)) continue;
             // Die Beschriftung muss auf dem Beleg genau eine Zeile treffen.
-            var taugt = LayoutRegeln.Finde(zeilen, new SummenzeilenRegel { Beschriftung = treffer.Value.Beschriftung },
+            var getroffen = LayoutRegeln.Finde(zeilen, new SummenzeilenRegel { Beschriftung = treffer.Value.Beschriftung },
                 ergebnis.PositionsZeilen);
             // A label that matches no line or several lines would make an ambiguous rule in the
             // template, so it is skipped.
-            if (taugt.Count != 1) continue;
+            if (getroffen.Count != 1) continue;
             kandidaten.Add(new LueckenZeile(treffer.Value.Beschriftung, treffer.Value.Betrag,
                 treffer.Value.Wort.Seite, treffer.Value.Wort.Y));
         }

@@ -274,7 +274,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
     {
         var zeilen = ergebnis.PositionsZeilen;
         // Ohne gelernte Gerätewörter gilt „Status“.
-        var geister = (ergebnis.VerwendetesTemplate?.Zaehler?.GeraeteWoerter?
+        var geraeteWoerter = (ergebnis.VerwendetesTemplate?.Zaehler?.GeraeteWoerter?
                 .Select(w => w.Trim()).Where(w => w.Length > 0).ToList())
             ?? new List<string> { "Status" };
         var zeilenWoerter = Zeilen(woerter).ToList();
@@ -294,7 +294,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 ? ergebnis.Rechnung.Positionen[i] : null;
             bool zaehler = ergebnis.VerwendetesTemplate?.Formular == FormularTyp.Zaehler;
             var bereiche = zaehler
-                ? ZaehlerBereiche(zeilenWoerter, zeile, folge, geister)
+                ? ZaehlerBereiche(zeilenWoerter, zeile, folge, geraeteWoerter)
                 : PositionsBereiche(zeilenWoerter, zeile, folge, RabattZeile.Grenze(ergebnis.VerwendetesTemplate), TabellenBildBauer.Langtext(zeile, eingelesen, zeilenWoerter), eingelesen?.Bezeichnung);
             var ort = bereiche.Count > 0 ? bereiche[0] : null;
             // Missing identifiers yield an empty string, and that never matches a "new" entry in

@@ -241,20 +241,20 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // Numbers of lines that already carry a line action count as left out: a copy needs a
         // chosen line that is not among them, and a new line never lands behind one of them.
         var entfernt = ansicht.PositionsAktionen.Select(a => a.Nummer).ToHashSet();
-        var erwaehlt = id != null ? PositionMitId(ansicht, id) : null;
-        if (id != null && erwaehlt is null)
+        var gewaehlt = id != null ? PositionMitId(ansicht, id) : null;
+        if (id != null && gewaehlt is null)
         {
             return PositionNichtMehrDa;
         }
         if (art is NeuePositionArt.Kopie
-            && (erwaehlt is null || entfernt.Contains(erwaehlt.Nummer)))
+            && (gewaehlt is null || entfernt.Contains(gewaehlt.Nummer)))
         {
             return "Zum Kopieren bitte zuerst eine Position wählen.";
         }
         // Hinter die gewählte Position; ist keine gewählt oder ist sie weggelassen,
         // hinter die letzte übrige.
-        var davor = erwaehlt is not null && !entfernt.Contains(erwaehlt.Nummer)
-            ? erwaehlt
+        var davor = gewaehlt is not null && !entfernt.Contains(gewaehlt.Nummer)
+            ? gewaehlt
             : ansicht.Positionen.Where(p => !entfernt.Contains(p.Nummer)).LastOrDefault();
         // The new id is taken from the changes stored so far, so each added line gets its own id
         // among those stored.
@@ -269,21 +269,21 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         switch (art)
         {
             case NeuePositionArt.Kopie:
-                werte["Bezeichnung"] = erwaehlt!.Bezeichnung;
-                werte["ArtikelNummer"] = erwaehlt.ArtikelNummer;
+                werte["Bezeichnung"] = gewaehlt!.Bezeichnung;
+                werte["ArtikelNummer"] = gewaehlt.ArtikelNummer;
                 // An empty or blank long text becomes the placeholder "(kein Langtext)".
-                werte["Beschreibung"] = string.IsNullOrWhiteSpace(erwaehlt.Beschreibung)
-                    ? "(kein Langtext)" : erwaehlt.Beschreibung;
+                werte["Beschreibung"] = string.IsNullOrWhiteSpace(gewaehlt.Beschreibung)
+                    ? "(kein Langtext)" : gewaehlt.Beschreibung;
                 // Quantity and amount are copied as printed, through WieGedruckt, not as the raw
                 // read values.
-                werte["Menge"] = zahl(WieGedruckt(ansicht, erwaehlt.Menge));
-                werte["Einheit"] = erwaehlt.Einheit;
+                werte["Menge"] = zahl(WieGedruckt(ansicht, gewaehlt.Menge));
+                werte["Einheit"] = gewaehlt.Einheit;
                 // A missing unit price is copied as 0 and a missing tax rate as 19, so the copy
                 // always carries both values.
-                werte["Einzelpreis"] = zahl(erwaehlt.Einzelpreis ?? 0m);
-                werte["Steuersatz"] = zahl(erwaehlt.Steuersatz ?? 19m);
-                werte["Betrag"] = zahl(WieGedruckt(ansicht, erwaehlt.Gesamt));
-                anzeige = $"Kopie von {AnzeigeVon(erwaehlt)}";
+                werte["Einzelpreis"] = zahl(gewaehlt.Einzelpreis ?? 0m);
+                werte["Steuersatz"] = zahl(gewaehlt.Steuersatz ?? 19m);
+                werte["Betrag"] = zahl(WieGedruckt(ansicht, gewaehlt.Gesamt));
+                anzeige = $"Kopie von {AnzeigeVon(gewaehlt)}";
                 break;
             case NeuePositionArt.Zuschlag:
                 werte["Bezeichnung"] = "Rabatt/Zuschlag";

@@ -365,10 +365,10 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         }
 
         // Zeilen zwischen den erkannten Zeilen der Beschreibung (Umbrüche) mit ins Feld nehmen.
-        var lkDnStart = start + 1;
+        var suchAb = start + 1;
         var danach = start;
         // Each description line is matched in order, at most 60 lines past the last match.
-        // lkDnStart only moves forward, so one text line is never matched twice.
+        // suchAb only moves forward, so one text line is never matched twice.
         foreach (var zeile in (beschreibung ?? string.Empty).Split('\n'))
         {
             var erwartet = MusterWort(zeile);
@@ -377,7 +377,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 continue;
             }
 
-            for (var j = lkDnStart; j < ende && j < lkDnStart + 60; j++)
+            for (var j = suchAb; j < ende && j < suchAb + 60; j++)
             {
                 if (!MusterWort(string.Concat(textZeilen[j].Select(w => w.Text))).Contains(erwartet, StringComparison.Ordinal))
                 {
@@ -385,7 +385,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 }
 
                 // keine Zeilen anderer Seiten dazwischen
-                for (var k = lkDnStart; k < j; k++)
+                for (var k = suchAb; k < j; k++)
                 {
                     // A gap line is taken only if it lies on the same page as both the new match
                     // and the previous match. Lines from a page boundary between them are left
@@ -398,7 +398,7 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
                 }
 
                 gefunden.Add(textZeilen[j]);
-                lkDnStart = j + 1;
+                suchAb = j + 1;
                 danach = j;
                 break;
             }
@@ -441,21 +441,21 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             // Looks at most 60 lines down, on the item's page, for the first line whose split
             // discount percent equals the item's own. This runs only when a real limit was passed
             // in.
-            for (var lkDnRabatt = start + 1; lkDnRabatt < ende && lkDnRabatt < start + 60; lkDnRabatt++)
+            for (var zeilenIndex = start + 1; zeilenIndex < ende && zeilenIndex < start + 60; zeilenIndex++)
             {
-                if (textZeilen[lkDnRabatt][0].Seite != p.Seite ||
-                    RabattZeile.Teile(textZeilen[lkDnRabatt], rabattGrenze).Prozent != rabattSoll)
+                if (textZeilen[zeilenIndex][0].Seite != p.Seite ||
+                    RabattZeile.Teile(textZeilen[zeilenIndex], rabattGrenze).Prozent != rabattSoll)
                 {
                     continue;
                 }
 
                 // The first matching line is already part of the frame, so nothing is added.
-                if (gefunden.Contains(textZeilen[lkDnRabatt]))
+                if (gefunden.Contains(textZeilen[zeilenIndex]))
                 {
                     break;
                 }
 
-                gefunden.Add(textZeilen[lkDnRabatt]);
+                gefunden.Add(textZeilen[zeilenIndex]);
                 // The discount line was appended at the end. Sorting by position in textZeilen
                 // restores page order, and the sort compares by reference.
                 gefunden = [..gefunden.OrderBy(z => IndexVon(textZeilen, z))];

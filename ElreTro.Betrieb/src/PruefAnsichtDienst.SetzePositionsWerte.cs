@@ -404,14 +404,14 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         var protokoll = BelegKorrekturen.LadePositionsAenderungen(beleg.PdfPfad);
         // This assumes the entry just added is the last one in the stored log.
         var gespeichert = protokoll[^1];
-        var vollzug = Erzeuge(beleg).Aenderungen.FirstOrDefault(a =>
+        var verwaisteTeilung = Erzeuge(beleg).Aenderungen.FirstOrDefault(a =>
             a.Art == AenderungsArt.PositionsVerwaist && a.Nr == gespeichert.Nr);
-        if (vollzug != null)
+        if (verwaisteTeilung != null)
         {
             BelegKorrekturen.EntfernePositionsAenderungen(beleg.PdfPfad,
                 a => a.Nr == gespeichert.Nr);
             return "Nicht geteilt: "
-                + vollzug.Text[(vollzug.Text.LastIndexOf(": ",
+                + verwaisteTeilung.Text[(verwaisteTeilung.Text.LastIndexOf(": ",
                     StringComparison.Ordinal) + 2)..] + ".";
         }
         return null;

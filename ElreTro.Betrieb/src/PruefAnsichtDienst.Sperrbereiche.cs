@@ -150,15 +150,15 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
 
         // Ist derselbe Bereich nur an diesem Beleg gesperrt, wird diese Sperre wieder entfernt,
         // statt eine neue Regel anzulegen.
-        var stattGestaltung = BelegKorrekturen.Lade(beleg.PdfPfad).FirstOrDefault(k =>
+        var belegSperre = BelegKorrekturen.Lade(beleg.PdfPfad).FirstOrDefault(k =>
         {
             var r = BelegRegeln.Lies(k);
             return r is { Art: BelegRegelArt.BereichNieLesen }
                 && BelegRegeln.BereichSchluessel(r.Bereich) == schluessel;
         });
-        if (stattGestaltung is not null)
+        if (belegSperre is not null)
         {
-            BelegKorrekturen.Entferne(beleg.PdfPfad, stattGestaltung.Feld);
+            BelegKorrekturen.Entferne(beleg.PdfPfad, belegSperre.Feld);
             return new VorlagenAenderung(null,
                 "Bereich wird wieder gelesen (" + bereich.Anzeige + ").", string.Empty, 0,
                 Array.Empty<PositionsKorrektur>(), Array.Empty<PositionsWerte>());

@@ -63,21 +63,21 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
         // Applies all of this document's rules, including an existing table of its own, so that a
         // new drawing builds on what the review window currently shows. The copy above leaves out
         // table rules and stays the comparison base.
-        var tabellenbahn = BelegRegeln.Kopie(vorlage);   // bekommt alle Regeln dieses Belegs, auch eine schon vorhandene eigene Tabelle
+        var mitTabelle = BelegRegeln.Kopie(vorlage);   // bekommt alle Regeln dieses Belegs, auch eine schon vorhandene eigene Tabelle
         foreach (var regel in BelegRegeln.Aus(BelegKorrekturen.Lade(beleg.PdfPfad)))
         {
             // A table rule already stored for this document must not leak into the base, or the
             // new version would be compared against it rather than against the layout.
             if (regel.Art != BelegRegelArt.Tabelle) BelegRegeln.WendeAn(korrigiert, regel);
-            BelegRegeln.WendeAn(tabellenbahn, regel);
+            BelegRegeln.WendeAn(mitTabelle, regel);
         }
-        fehler = WendeAn(tabellenbahn, zeilen, entwurf);
+        fehler = WendeAn(mitTabelle, zeilen, entwurf);
         if (fehler is not null) return (null, vorlage, fehler);
 
         // The version is built from both copies: one with the drawn table applied on top, one with
         // this document's other rules but no table of its own. Its description becomes the rule
         // text.
-        var fassung = TabellenFassung.Aus(tabellenbahn, korrigiert);
+        var fassung = TabellenFassung.Aus(mitTabelle, korrigiert);
         return (new BelegRegel
         {
             Art = BelegRegelArt.Tabelle,

@@ -119,10 +119,10 @@ public static class RahmenPosition
                 var mengen = fenster.Where(w => RolleVon(w) == "Menge").ToList();
                 if (mengen.Count == 0)
                     continue;
-                var faltungen = mengen.Where(w => MengenWort.IsMatch(w.Text.Trim())).ToList();
+                var mengenfoermige = mengen.Where(w => MengenWort.IsMatch(w.Text.Trim())).ToList();
                 // Two quantity-shaped words in the same column are ambiguous, so no quantity is
                 // taken at all rather than picking one.
-                return faltungen.Count == 1 ? faltungen[0].Text.Trim() : string.Empty;
+                return mengenfoermige.Count == 1 ? mengenfoermige[0].Text.Trim() : string.Empty;
             }
             return string.Empty;
         }

@@ -69,12 +69,12 @@ public static class Fundstellen
     {
         foreach (Match treffer in GeldImWort.Matches(text ?? string.Empty))
         {
-            var mitGrupp = treffer.Groups[2].Success ? treffer.Groups[2].Value
+            var gruppierung = treffer.Groups[2].Success ? treffer.Groups[2].Value
                                                      : string.Empty;
             var dezimal = treffer.Groups[3].Value;
             // The same character used for grouping and for decimals, as in "1,234,56", is not a
             // valid amount and is skipped.
-            if (mitGrupp == dezimal) continue;
+            if (gruppierung == dezimal) continue;
 
             var ganz = treffer.Groups[1].Value
                 .Replace(".", string.Empty, StringComparison.Ordinal)
