@@ -56,14 +56,14 @@ public static class Beispiel
         var hinweis = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(0, 0, 8, 0),
+            Margin = new Thickness(0, 0, AussenabstandRechts, 0),
             FontSize = 12,
             Opacity = 0.55,
             IsHitTestVisible = false,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            MaxWidth = 240,
+            MaxWidth = BeispielMaximaleBreite,
         };
-        // This class is how line 51 recognises the block as its own. Any other InnerRightContent
+        // This class is how the check above recognises the block as its own. Any other InnerRightContent
         // gets replaced by a new block.
         hinweis.Classes.Add(Klasse);
 
@@ -114,7 +114,7 @@ public static class Beispiel
         // The example is measured at 12, the block's FontSize, and capped at 240, the block's
         // MaxWidth, because trimming never lets it grow wider than that.
         double beispielBreite = Math.Min(Breite(beispiel, 12), BeispielMaximaleBreite);
-        double reserviert = beispielBreite + AbstandZurAbsenz;
+        double reserviert = beispielBreite + AussenabstandRechts;
 
         double text = Breite(box.Text ?? string.Empty, box.FontSize);
 
@@ -123,7 +123,7 @@ public static class Beispiel
     }
 
     /// <summary>Rechter Außenabstand des Beispiels.</summary>
-    private const double AbstandZurAbsenz = 8;
+    private const double AussenabstandRechts = 8;
 
     /// <summary>Zwischen Eingabetext und Beispiel.</summary>
     private const double PolsterText = 16;

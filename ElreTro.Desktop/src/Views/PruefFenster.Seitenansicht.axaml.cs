@@ -86,12 +86,12 @@ public partial class PruefFenster : Window
             }
 
             // Das Tag der getroffenen Zelle sagt, welche Spalte gemeint ist.
-            if (muster is null && quelle is Control control && control.Tag is string tupfer
-                && tupfer.StartsWith("Position", StringComparison.Ordinal))
+            if (muster is null && quelle is Control control && control.Tag is string tag
+                && tag.StartsWith("Position", StringComparison.Ordinal))
             {
                 // Only a tag found below or on the row element counts, because the walk returns as
                 // soon as the row is reached.
-                muster = tupfer;
+                muster = tag;
             }
 
             if (quelle.DataContext is FeldZeile or PositionsZeileAnzeige)
@@ -171,14 +171,14 @@ public partial class PruefFenster : Window
         // scrolled, not just the first one.
         foreach (string liste in Zeilenlisten)
         {
-            if (this.FindControl<ItemsControl>(liste) is not { } steuer)
+            if (this.FindControl<ItemsControl>(liste) is not { } listenElement)
             {
                 continue;
             }
 
             // Only lists that have already created a container for the item can bring it into
             // view; the others are skipped.
-            if (steuer.ContainerFromItem(ziel) is not { } zeile)
+            if (listenElement.ContainerFromItem(ziel) is not { } zeile)
             {
                 continue;
             }
@@ -193,8 +193,8 @@ public partial class PruefFenster : Window
 
     /// <summary>Der nutzbare Ausschnitt des Scrollbereichs ohne Rand.</summary>
     private Size Ausschnitt => new(
-        Math.Max(0, Scroller.Bounds.Width - 2 * 8 - 1),
-        Math.Max(0, Scroller.Bounds.Height - 2 * 8 - 1));
+        Math.Max(0, Scroller.Bounds.Width - 2 * Rand - 1),
+        Math.Max(0, Scroller.Bounds.Height - 2 * Rand - 1));
 
     /// <summary>Der Ganze-Seite-Maßstab: die größte Seite, die der Ausschnitt faßt.</summary>
     private double GanzeSeiteMassstab(PruefViewModel vm)
@@ -234,7 +234,7 @@ public partial class PruefFenster : Window
         }
 
         // Fill width never goes below whole page. Two pages never go above it. Example: a
-        // 1000-pixel view, 500-unit pages and a gap of 20 give 1000 / 1020 ≈ 0.98 for two pages.
+        // 1000-pixel view, 500-unit pages and the gap of 12 give 1000 / 1012 ≈ 0.99 for two pages.
         double vorgabe = vm.BreiteFuellen
             ? Math.Max(ganzeSeite, Ausschnitt.Width / vm.SeitenBreite)
             : vm.ZweiSeitenAktiv
@@ -275,15 +275,15 @@ public partial class PruefFenster : Window
 
         // Sizes the column so the page or pages fit the view height, with the same 8-pixel margin
         // used in Ausschnitt.
-        double hoehe = Scroller.Bounds.Height - 2 * 8;
+        double hoehe = Scroller.Bounds.Height - 2 * Rand;
         if (hoehe <= 0)
         {
             return;
         }
 
         int seiten = vm.ZweiSeitenAktiv ? 2 : 1;
-        // Example: two 600-unit-wide, 800-unit-high pages with a gap of 20 at a height of 400 give
-        // (1200 + 20) × 400 / 800 = 610.
+        // Example: two 600-unit-wide, 800-unit-high pages with the gap of 12 at a height of 400 give
+        // (1200 + 12) × 400 / 800 = 606.
         double sichtbareBreite = (seiten * vm.SeitenBreite + (seiten - 1) * SeitenAbstand)
             * hoehe / vm.SeitenHoehe;
         DockPanel bereich = this.FindControl<DockPanel>("Belegbereich")!;
@@ -295,7 +295,7 @@ public partial class PruefFenster : Window
         // The lower bound is capped at the maximum, because Math.Clamp throws when its minimum
         // exceeds its maximum.
         double breiteWollt = Math.Round(Math.Clamp(
-            sichtbareBreite + 2 * 8 + bereich.Margin.Left + bereich.Margin.Right,
+            sichtbareBreite + 2 * Rand + bereich.Margin.Left + bereich.Margin.Right,
             Math.Min(NebenKnopfDaneben, maximal), maximal));
         // Nur umstellen, wenn sich die Breite merklich ändert.
         if (!spalte.Width.IsAbsolute || Math.Abs(spalte.Width.Value - breiteWollt) >= 1)
@@ -366,7 +366,7 @@ public partial class PruefFenster : Window
 
         // Example: a whole-page scale of 0.5 allows at most 4.0. The lower limit is MinZoom times
         // 0.5.
-        massstab = Math.Clamp(massstab, ganzeSeite * MinZoom, ganzeSeite * 8);
+        massstab = Math.Clamp(massstab, ganzeSeite * MinZoom, ganzeSeite * MaxZoom);
         Point ziel = anker ?? new Point(Scroller.Bounds.Width / 2, Scroller.Bounds.Height / 2);
         // The anchor is converted to page-stack coordinates before the transform changes, so the
         // same page point can be found again afterwards.
@@ -614,7 +614,7 @@ public partial class PruefFenster : Window
         // Releasing always ends a drag-scroll, even if no press was recorded.
         _ziehenAb = null;
 
-        if (_gedruecktBei is not { } spitze || DataContext is not PruefViewModel vm)
+        if (_gedruecktBei is not { } druckpunkt || DataContext is not PruefViewModel vm)
         {
             return;
         }
@@ -622,7 +622,7 @@ public partial class PruefFenster : Window
         _gedruecktBei = null;
         Point ende = e.GetPosition(this);
         // Moving more than 4 pixels on either axis counts as dragging; less counts as a click.
-        bool gezogen = Math.Abs(ende.X - spitze.X) > 4 || Math.Abs(ende.Y - spitze.Y) > 4;
+        bool gezogen = Math.Abs(ende.X - druckpunkt.X) > 4 || Math.Abs(ende.Y - druckpunkt.Y) > 4;
 
         if (_griff is { } griff)
         {
