@@ -285,12 +285,9 @@ internal static class PdfBelegFilter
                     break;
 
                 case "k" when Zahlen.Count >= 4:
-                    // For CMYK, the components are converted to RGB when testing for white.
-                    _fill = ((1 - Zahlen[^4]) * (1 - Zahlen[^1]), (1 - Zahlen[^3]) * (1 - Zahlen[^1]), (1 - Zahlen[^2]) * (1 - Zahlen[^1]));
-                    break;
-
-                // Four operands are CMYK components and are converted like "k".
+                // Four operands of sc/scn are CMYK components as well.
                 case "sc" or "scn" when Zahlen.Count == 4:
+                    // For CMYK, the components are converted to RGB when testing for white.
                     _fill = ((1 - Zahlen[^4]) * (1 - Zahlen[^1]), (1 - Zahlen[^3]) * (1 - Zahlen[^1]), (1 - Zahlen[^2]) * (1 - Zahlen[^1]));
                     break;
 
