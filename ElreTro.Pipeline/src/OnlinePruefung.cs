@@ -433,11 +433,11 @@ public sealed class HttpUpdateAbruf : IUpdateAbruf
     if (antwort.Content.Headers.ContentLength is > MaxVersionsdatei)
       throw new UpdateAbgelehntException("Die Versionsdatei ist zu groß.");
 
-    // Obergrenze, die sich nicht auf den angegebenen Wert verlässt.
     // The client timeout ends with the headers, so the body read gets the same deadline again.
     using var zeit = CancellationTokenSource.CreateLinkedTokenSource(abbruch);
     zeit.CancelAfter(Client.Timeout);
     using var strom = antwort.Content.ReadAsStream(zeit.Token);
+    // Obergrenze, die sich nicht auf den angegebenen Wert verlässt.
     return LiesText(strom, MaxVersionsdatei, zeit.Token);
   }
 
