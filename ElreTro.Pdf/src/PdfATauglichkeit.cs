@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Graphics;
 using UglyToad.PdfPig.Graphics.Operations;
+using UglyToad.PdfPig.Parser;
 using UglyToad.PdfPig.Tokens;
 
 namespace ElreTro.Pdf;
@@ -53,14 +56,16 @@ internal static class PdfATauglichkeit
 
             // Ein direkter Seiteninhalt kann CMYK setzen, ohne selbst einen Farbraum-Eintrag zu benötigen
             // (z.B. "0 0 0 1 k").
-            cmyk |= page.Operations.Any(op =>
-                op is SetNonStrokeColorDeviceCmyk or SetStrokeColorDeviceCmyk
-                    || (op is SetNonStrokeColorSpace { Name: var nicht } && nicht == DeviceCmyk)
-                    || (op is SetStrokeColorSpace { Name: var strich } && strich == DeviceCmyk));
+            cmyk |= page.Operations.Any(SetztCmyk);
         }
 
         return new Befund(Verschluesselt: false, NichtEingebettet: [.. schriften], Cmyk: cmyk);
     }
+
+    private static bool SetztCmyk(IGraphicsStateOperation op) =>
+        op is SetNonStrokeColorDeviceCmyk or SetStrokeColorDeviceCmyk
+            || (op is SetNonStrokeColorSpace { Name: var nicht } && nicht == DeviceCmyk)
+            || (op is SetStrokeColorSpace { Name: var strich } && strich == DeviceCmyk);
 
     private static bool PruefeRessourcen(PdfDocument dokument, IToken token, SortedSet<string> schriften, HashSet<IToken> gesehen)
     {
@@ -101,16 +106,19 @@ internal static class PdfATauglichkeit
             var worterbuch = strom.StreamDictionary;
             string? art = worterbuch.Data.TryGetValue(NameToken.Subtype.Data, out var artWert)
                 && PdfSeitenMontage.Aufloesen(dokument, artWert) is NameToken benannt ? benannt.Data : null;
-            // Image colour space is checked directly; other subtypes, or forms without their own
-            // resources, are left alone.
+            // Image colour space is checked directly; a form's own content can set CMYK like a
+            // page's ("0 0 0 1 k"); other subtypes are left alone.
             if (art == "Image")
             {
                 cmyk |= FarbraumIstCmyk(dokument, worterbuch);
             }
-            else if (art == "Form" && worterbuch.Data.TryGetValue(NameToken.Resources.Data, out var formRessourcen))
+            else if (art == "Form")
             {
+                var parser = new PageContentParser(ReflectionGraphicsStateOperationFactory.Instance, StackDepthGuard.Infinite, true);
+                cmyk |= parser.Parse(1, new MemoryInputBytes(PdfSeitenMontage.Dekodiere(dokument, strom)), PdfGlyphPruefung.StillesLog.Instanz).Any(SetztCmyk);
                 // Formulare duerfen eigene Ressourcen tragen; das vererbt nichts, also direkt pruefen.
-                cmyk |= PruefeRessourcen(dokument, formRessourcen, schriften, gesehen);
+                if (worterbuch.Data.TryGetValue(NameToken.Resources.Data, out var formRessourcen))
+                    cmyk |= PruefeRessourcen(dokument, formRessourcen, schriften, gesehen);
             }
         }
 

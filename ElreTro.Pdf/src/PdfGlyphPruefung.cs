@@ -519,7 +519,7 @@ public static class PdfGlyphPruefung
     /// <summary>
     /// Swallows all parser log output.
     /// </summary>
-    private sealed class StillesLog : ILog
+    internal sealed class StillesLog : ILog
     {
         public static readonly StillesLog Instanz = new();
         public void Debug(string message) { }

@@ -205,6 +205,44 @@ public class EinstellungenTests
     }
 
     [Fact]
+    public void Briefpapier_dessen_form_cmyk_setzt_wird_abgelehnt()
+    {
+        Oberflaeche.Lauf(() =>
+        {
+            using var d = new Datenordner();
+            var p = Haupt(d.Basis).Einstellungen.Drucker;
+            p.Auswahl = p.Drucker[0];
+            var quelle = Path.Combine(d.Basis, "Briefkopf.pdf");
+            // The page only draws a form XObject; the form itself fills in CMYK black.
+            string[] objekte =
+            [
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /XObject << /Fm1 4 0 R >> >> /Contents 5 0 R >>",
+                "<< /Type /XObject /Subtype /Form /BBox [0 0 595 842] /Length 26 >>\nstream\n0 0 0 1 k 0 0 99 99 re f\nendstream",
+                "<< /Length 8 >>\nstream\n/Fm1 Do\nendstream",
+            ];
+            var pdf = new System.Text.StringBuilder("%PDF-1.7\n");
+            var versatz = new List<int>();
+            for (var i = 0; i < objekte.Length; i++)
+            {
+                versatz.Add(pdf.Length);
+                pdf.Append($"{i + 1} 0 obj\n{objekte[i]}\nendobj\n");
+            }
+            var xref = pdf.Length;
+            pdf.Append($"xref\n0 {objekte.Length + 1}\n0000000000 65535 f \n");
+            versatz.ForEach(v => pdf.Append($"{v:D10} 00000 n \n"));
+            pdf.Append($"trailer\n<< /Size {objekte.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+            File.WriteAllText(quelle, pdf.ToString());
+
+            p.Briefpapier.Importiere(quelle, "Briefkopf.pdf", "Briefkopf.pdf");
+
+            Assert.True(p.Briefpapier.MeldungIstFehler);
+            Assert.Contains("CMYK", p.Briefpapier.Meldung);
+        });
+    }
+
+    [Fact]
     public void Bezahlcode_je_drucker_und_probe_code_der_stammdaten()
     {
         Oberflaeche.Lauf(() =>
