@@ -41,22 +41,24 @@ public sealed partial class PruefAnsichtDienst : IBezahlCodeQuelle, IPruefQuelle
             return "Layout stammt aus neuerer Version: Auf einem anderen PC läuft "
                  + "bereits eine neuere Version. Bitte diesen PC aktualisieren – "
                  + "sonst lassen sich neuere Layouts hier nur lesen.";
-        // A rule with exactly the same start already exists, so it counts as success and is not
-        // stored twice.
-        if (vorlage.PositionsRegeln.Any(r => r.Beginnt == anfang))
-            return null;                 // schon da – nichts zu tun
-        vorlage.PositionsRegeln.Add(new PositionsRegel
+        var regelAktion = aktion switch
         {
-            Beginnt = anfang,
-            Aktion = aktion switch
-            {
-                PositionsKorrekturAktion.LangtextNachOben =>
-                    PositionsRegelAktion.ZurPositionDarueber,
-                PositionsKorrekturAktion.KeinePosition =>
-                    PositionsRegelAktion.ZeileUeberspringen,
-                _ => PositionsRegelAktion.ZeileAlsZuschlag,
-            },
-        });
+            PositionsKorrekturAktion.LangtextNachOben =>
+                PositionsRegelAktion.ZurPositionDarueber,
+            PositionsKorrekturAktion.KeinePosition =>
+                PositionsRegelAktion.ZeileUeberspringen,
+            _ => PositionsRegelAktion.ZeileAlsZuschlag,
+        };
+        // A rule with exactly the same start and action already exists, so it counts as success
+        // and is not stored twice; one of these actions with the same start takes the new one.
+        var vorhanden = vorlage.PositionsRegeln.FirstOrDefault(r => r.Beginnt == anfang && r.Aktion
+            is PositionsRegelAktion.ZurPositionDarueber or PositionsRegelAktion.ZeileUeberspringen or PositionsRegelAktion.ZeileAlsZuschlag);
+        if (vorhanden?.Aktion == regelAktion)
+            return null;                 // schon da – nichts zu tun
+        if (vorhanden != null)
+            vorhanden.Aktion = regelAktion;
+        else
+            vorlage.PositionsRegeln.Add(new PositionsRegel { Beginnt = anfang, Aktion = regelAktion });
         // The rule is saved with a readable description of the change; a store that refuses the
         // save (a newer version holds the layout) is not reported as success.
         if (!store.Speichere(vorlage,

@@ -146,6 +146,23 @@ public class PruefAnsichtTests
     }
 
     [Fact]
+    public void Positionsregel_mit_anderer_aktion_fuer_denselben_anfang_ersetzt_die_alte()
+    {
+        using var d = new Datenordner();
+        Assert.True(new PruefAnsichtDienst(d.Umgebung).Fuehre(ImDienstGehalten(d), BelegAktion.ErneutVerarbeiten).Erledigt);
+        var zweiter = ImDienstGehalten(d, "1002");
+        var dienst = new PruefAnsichtDienst(d.Umgebung);
+        Assert.Null(dienst.UebernimmPositionsRegel(zweiter, PositionsKorrekturAktion.LangtextNachOben, PositionsRegeln.Anfang("Reisekosten")));
+
+        // The user changes the mind: lines starting with "Reisekosten" are no position at all.
+        Assert.Null(dienst.UebernimmPositionsRegel(zweiter, PositionsKorrekturAktion.KeinePosition, PositionsRegeln.Anfang("Reisekosten")));
+
+        var ansicht = new PruefAnsichtDienst(d.Umgebung).Erzeuge(zweiter);
+        var beratung = Assert.Single(ansicht.Positionen);
+        Assert.DoesNotContain("Reisekosten", beratung.Beschreibung ?? string.Empty);
+    }
+
+    [Fact]
     public void Xml_vorschau_im_pruefenster_legt_keinen_lernbeleg_ab()
     {
         using var d = new Datenordner();
