@@ -55,8 +55,8 @@ namespace ElreTro.Desktop.ViewModels
                 // The snapshot taken at the moment of ticking is what PruefeHakenBeleg compares
                 // against later; clearing the tick drops it so no stale snapshot can be compared.
                 _kopfStand = value ? KopfStand() : null;
-                // Every change is recorded, clearing as well as setting, so NimmHakenZurueck can
-                // find the newest one.
+                // Every change goes through here: setting records the tick, clearing drops its
+                // entry, so NimmHakenZurueck only ever finds a tick that stands.
                 MerkeHakenSchritt(nameof(KopfVerglichen), value);
                 HakenGeaendert();
             }
